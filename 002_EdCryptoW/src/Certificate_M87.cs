@@ -1,0 +1,25 @@
+namespace EdCryptoW
+{
+    public class Certificate_M87
+    {
+        public Certificate_M87 ()
+        {
+        }
+
+        /// <summary>
+        /// Only the serial number is set; Kind, HolderName, LifeRange and AcSerials keep their
+        /// default values.
+        /// </summary>
+        public Certificate_M87 (string serialNumber)
+        {
+            SerialNumber = serialNumber;
+        }
+
+        public StdCertKind Kind { get; set; }
+        public string SerialNumber { get; set; }
+        public string HolderName { get; set; }
+        public int LifeRange { get; set; }
+
+        public string[] AcSerials { get; set; }
+    }
+}

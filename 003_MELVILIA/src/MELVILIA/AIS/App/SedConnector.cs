@@ -1,0 +1,83 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using DeloProvider;
+using MELVILIA.AIS.EosDelo;
+
+namespace MELVILIA.AIS.App
+{
+    /// <summary>
+    /// Static entry point for connecting to the document-management service; server and owner end
+    /// up in EosDeloVariables, read either from office.ini or from the app settings.
+    /// </summary>
+    public static class SedConnector
+    {
+        /// <summary>
+        /// Проверить подключение с параметрами из настроек
+        /// </summary>
+        public static bool CheckConnection()
+        {
+            var server = IniSettingsHelper.IniSettings.SED_Server;
+            var owner = IniSettingsHelper.IniSettings.SED_Owner;
+            var login = IniSettingsHelper.IniSettings.SED_Login;
+            var password = IniSettingsHelper.IniSettings.SED_Password;
+            var officeIni = IniSettingsHelper.IniSettings.SED_UseOfficeINI;
+            var result = CheckConnectionInternal(server, owner, login, password, officeIni);
+
+            return result;
+        }
+
+        /// <summary>
+        /// Проверить подключение с для переданными параметрами
+        /// </summary>
+        public static bool CheckConnection(string server, string owner, string login, string password, bool useOfficeINI)
+        {
+            var result = CheckConnectionInternal(server, owner, login, password, useOfficeINI);
+            return result;
+        }
+
+        private static bool CheckConnectionInternal(string server, string owner, string login, string password, bool useOfficeINI)
+        {
+            // Runs before Connect, so office.ini must exist and be readable even to test a
+            // connection; a missing file throws here and no connection is attempted.
+            ParseOfficeIni();
+            Connect(server, owner, login, password, useOfficeINI);
+            return EosDeloConnectionManager.IsConnected;
+        }
+
+        /// <summary>
+        /// Returns the connection manager's result and refreshes server and owner only when
+        /// connecting succeeded.
+        /// </summary>
+        public static bool Connect(string server, string owner, string login, string password, bool useOfficeINI)
+        {
+            var result = EosDeloConnectionManager.Connect(server, owner, login, password, useOfficeINI);
+            if (result)
+                ParseOfficeIni();
+            return result;
+        }
+
+        private static void ParseOfficeIni()
+        {
+            // Read in full even when SED_UseOfficeINI is false, so a missing office.ini throws on
+            // both branches.
+            string[] ofLines = File.ReadAllLines(EosLogic.OfficeIniPath, Encoding.Default);
+
+            // если используется данные из office.ini, парсим их
+            if (IniSettingsHelper.IniSettings.SED_UseOfficeINI)
+            {
+                // First throws if no line starts with "servername=", and Split('=')[1] keeps only
+                // the text up to the next '=' in the value.
+                EosDeloVariables.DeloSrv = ofLines.First(x => x.ToLower().StartsWith("servername=")).Split('=')[1];
+                EosDeloVariables.DeloDbs = ofLines.First(x => x.ToLower().StartsWith("owner=")).Split('=')[1];
+            }
+            // иначе считываем данные с ini файла
+            else
+            {
+                EosDeloVariables.DeloSrv = IniSettingsHelper.IniSettings.SED_Server;
+                EosDeloVariables.DeloDbs = IniSettingsHelper.IniSettings.SED_Owner;
+            }
+        }
+    }
+}

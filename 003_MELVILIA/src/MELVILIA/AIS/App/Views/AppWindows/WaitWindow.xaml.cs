@@ -1,0 +1,19 @@
+using System.Windows;
+
+namespace MELVILIA.AIS.App.Views.AppWindows 
+{ 
+    public partial class WaitWindow : Window
+    {
+        public WaitWindow(string infoText)
+        {
+            InitializeComponent();
+            infoTextLabel.Content = infoText;
+            pb1.IsIndeterminate = true;
+        }
+
+        public void SetText(string infoText)
+        {
+            infoTextLabel.Content = infoText;
+        }
+    }
+}

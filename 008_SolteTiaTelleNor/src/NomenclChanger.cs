@@ -1,0 +1,78 @@
+using System.Threading.Tasks;
+
+namespace SolteTia.TelleNor
+{
+    public static class NomenclChanger
+    {
+        public static async Task ChangeDeloStateAsync(int deloIsn, DeloState newState)
+        {
+            if (Hatiko.ApiKind == EdDelo.DeloApiKind.EAPI) ChangeDeloState_EAPI(deloIsn, newState);
+            else await ChangeDeloState_GRAFAsync(deloIsn, newState);
+        }
+
+        private static void ChangeDeloState_EAPI(int deloIsn, DeloState newState)
+        {
+            string server = Hatiko.CurrentProvider.DB_SERVER;
+            string owner = Hatiko.CurrentProvider.DB_OWNER;
+            string connString;
+            if (EdDelo.EapiStatiko.Offi.DBMSType == EdDelo.DatabaseKind.MSSQL)
+                connString = "Data Source=" + server + "; Initial Catalog=" + owner + "_DB; User Id=" + owner + "_web_user; Password=web_user; Provider=SqlOleDb";
+            else
+                connString = "Provider=OraOLEDB.Oracle;Data Source=" + server + ";User Id=" + owner + "_web_user;Password=web_user;DBA Privilege=SYSDBA;";
+            using (var cn = new System.Data.OleDb.OleDbConnection(connString))
+            {
+                cn.Open();
+                string commandText = "select closed from nomenkl_cl where isn_lclassif=?";
+                System.Data.OleDb.OleDbCommand dc = new System.Data.OleDb.OleDbCommand(commandText, cn);
+                dc.Parameters.AddWithValue("@isn", deloIsn);
+                bool deloIsClosed = System.Convert.ToBoolean(dc.ExecuteScalar());
+                if (!deloIsClosed && newState == DeloState.Закрыто)
+                {
+                    commandText = "update nomenkl_cl set closed=1, arch_flag=1 where isn_lclassif=?";
+                    dc = new System.Data.OleDb.OleDbCommand(commandText, cn);
+                    dc.Parameters.AddWithValue("@isn", deloIsn);
+                    dc.ExecuteNonQuery();
+
+                    commandText = "update nomenkl_cl set close_who=? where isn_lclassif=?";
+                    dc = new System.Data.OleDb.OleDbCommand(commandText, cn);
+                    dc.Parameters.AddWithValue("@who", Hatiko.CurrentProvider.ActiveUser.Isn);
+                    dc.Parameters.AddWithValue("@isn", deloIsn);
+                    dc.ExecuteNonQuery();
+                }
+                if (deloIsClosed && newState == DeloState.Открыто)
+                {
+                    commandText = "update nomenkl_cl set closed=0, arch_flag=0, close_who=null, close_date=null where isn_lclassif=?";
+                    dc = new System.Data.OleDb.OleDbCommand(commandText, cn);
+                    dc.Parameters.AddWithValue("@isn", deloIsn);
+                    dc.ExecuteNonQuery();
+                }
+                cn.Close();
+            }
+        }
+
+        private static async Task ChangeDeloState_GRAFAsync(int deloIsn, DeloState newState)
+        {
+            //узнать состояние дела
+            var query = $"{{getNomenklCl(isnLclassif:{deloIsn}){{closed}}}}";
+            dynamic objQuery1 = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
+            if (objQuery1.data.getNomenklCl == null) return;
+            long deloClosed = (long)objQuery1.data.getNomenklCl.closed;
+            //закрыть/открыть дело
+
+            if (deloClosed == 0 && newState == DeloState.Закрыто)
+            {
+                query = $"mutation {{updateNomenklCl(input:{{clientMutationId:\"zarkNomenkl\",data:{{isnLclassif:{deloIsn},closed:1,archFlag:1,closeWho:{Hatiko.CurrentProvider.ActiveUser.Isn}}}}}){{success,clientMutationId,message,messageCode,systemMessage}}}}";
+                dynamic objQuery = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
+                EdDelo.ErrorsProcessor.ProcessObjErrors(objQuery.data.updateNomenklCl);
+            }
+
+            if (deloClosed == 1 && newState == DeloState.Открыто)
+            {
+                query = $"mutation {{updateNomenklCl(input:{{clientMutationId:\"zarkNomenkl\",data:{{isnLclassif:{deloIsn},closed:0,archFlag:0,closeWho:null,closeDate:null}}}}){{success,clientMutationId,message,messageCode,systemMessage}}}}";
+                dynamic objQuery = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
+                EdDelo.ErrorsProcessor.ProcessObjErrors(objQuery.data.updateNomenklCl);
+            }
+        }
+
+    }
+}
