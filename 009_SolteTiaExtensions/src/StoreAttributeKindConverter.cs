@@ -52,7 +52,7 @@ namespace SolteTia.Extensions
                 // permanent storage and the 10 is ignored.
                 if (deloStorageString.ToLower().Contains("пост") || deloStorageString.ToLower().Contains("пх"))
                 {
-                    storeAttribute = StoreAttributeKind.STORE_FOREVER;
+                    storeAttribute = StoreAttributeKind.PERMANENT;
                     storeTime = 0;
                     return true;
                 }
@@ -60,7 +60,7 @@ namespace SolteTia.Extensions
                 // Personal storage always gets a term of 75 years.
                 if (deloStorageString.ToLower().Contains("лич") || deloStorageString.ToLower().Contains("сост") || deloStorageString.ToLower().Contains("лс"))
                 {
-                    storeAttribute = StoreAttributeKind.STORE_PERSONAL;
+                    storeAttribute = StoreAttributeKind.BY_STAFF;
                     storeTime = 75;
                     return true;
                 }
@@ -70,10 +70,10 @@ namespace SolteTia.Extensions
                     var res = TryGetStorageTime(deloStorageString);
                     if (res.HasValue)
                     {
-                        // Terms are capped at 99, so "150" gives 99 with STORE_TIMED; "10" gives
-                        // STORE_INTERIM, "11" gives STORE_TIMED.
+                        // Terms are capped at 99, so "150" gives 99 with TEMPORARY; "10" gives
+                        // END_OF_NEED, "11" gives TEMPORARY.
                         storeTime = res > 99 ? 99 : res;
-                        storeAttribute = storeTime.Value <= 10 ? StoreAttributeKind.STORE_INTERIM : StoreAttributeKind.STORE_TIMED;
+                        storeAttribute = storeTime.Value <= 10 ? StoreAttributeKind.END_OF_NEED : StoreAttributeKind.TEMPORARY;
                         return true;
                     }
                 }

@@ -19,7 +19,7 @@ namespace SolteTia.Loggers
                     rule.EnableLoggingForLevel(NLog.LogLevel.Trace);
                 else
                     rule.DisableLoggingForLevel(NLog.LogLevel.Trace);
-                NLog.LogManager.Configuration.Reload();
+                NLog.LogManager.ReconfigExistingLoggers();
             }
         }
     }
