@@ -55,7 +55,7 @@ namespace SolteTia.Database
          */
         public static bool CheckCheckIn(CheckInTargetType targetType, int targetTypeId)
         {
-            using (var c = new IPOContextA())
+            using (var c = new IPOContext())
                 return CheckCheckIn(targetType, targetTypeId, c);
         }
         /// <summary>
@@ -77,7 +77,7 @@ namespace SolteTia.Database
         /// </summary>
         public static void CreateCheckIn(OperationType operationType, int targetTypeId, CheckInTargetType targetType)
         {
-            using (var c = new IPOContextA())
+            using (var c = new IPOContext())
             {
                 CheckIn checkIn = new CheckIn()
                 {
@@ -115,7 +115,7 @@ namespace SolteTia.Database
         /// </summary>
         public static bool DeleteCheckIn(int targetTypeId, CheckInTargetType targetType)
         {
-            using (var c = new IPOContextA())
+            using (var c = new IPOContext())
             {
                 CheckIn checkIn1 = c.CheckIns
                     .Where(x => x.TargetTypeID == targetTypeId && x.TargetType == targetType)
@@ -150,7 +150,7 @@ public static bool DeleteCheckIn(int targetTypeId, CheckInTargetType targetType,
         /// </summary>
         public static CheckIn GetCheckIn(int targetTypeId, CheckInTargetType targetType)
         {
-            using (var c = new IPOContextA())
+            using (var c = new IPOContext())
             {
                 CheckIn checkIn1 = c.CheckIns
                     .Where(x => x.TargetTypeID == targetTypeId && x.TargetType == targetType)
@@ -177,7 +177,7 @@ public static bool DeleteCheckIn(int targetTypeId, CheckInTargetType targetType,
         /// </summary>
         public static string GetError(CheckInTargetType targetType, int targetTypeId)
         {
-            using (var c = new IPOContextA())
+            using (var c = new IPOContext())
             {
                 CheckIn checkIn1 = c.CheckIns
                     .Where(x => x.TargetTypeID == targetTypeId && x.TargetType == targetType)

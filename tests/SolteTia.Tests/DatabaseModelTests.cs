@@ -1,0 +1,154 @@
+using SolteTia.Database;
+using SolteTia.Enums;
+using System;
+using System.Data.Entity;
+using System.Data.Entity.Core.Objects;
+using System.Data.Entity.Infrastructure;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Reflection;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace SolteTia.Tests
+{
+    public class DatabaseModelTests
+    {
+        private readonly ITestOutputHelper _output;
+
+        public DatabaseModelTests(ITestOutputHelper output)
+        {
+            _output = output;
+        }
+
+        [Fact]
+        public void Model_BuildsForSqlServer_AndScriptCreatesEveryTable()
+        {
+            var builder = new DbModelBuilder();
+            var sets = typeof(IPOContext).GetProperties()
+                .Where(p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition() == typeof(DbSet<>))
+                .Select(p => p.PropertyType.GetGenericArguments()[0]).ToList();
+            var entity = typeof(DbModelBuilder).GetMethod(nameof(DbModelBuilder.Entity));
+            foreach (var type in sets)
+                entity.MakeGenericMethod(type).Invoke(builder, null);
+
+            var model = builder.Build(new DbProviderInfo("System.Data.SqlClient", "2008")).Compile();
+            string script;
+            using (var context = model.CreateObjectContext<ObjectContext>(new SqlConnection("Data Source=(none);Initial Catalog=IPO")))
+                script = context.CreateDatabaseScript();
+            _output.WriteLine(script);
+
+            foreach (var table in new[] { "CHECKIN", "PSO_LIST", "PSO_XML", "PSO_PARAMS", "DELO_LIST", "DELO_XML", "DOC_XML", "DOC_FILES",
+                "DOC_FILES_EDS", "DOC_LANGUAGES", "DOC_TYPE_CL", "DOC_CLASS_CL", "DOC_LANGUAGE_CL", "INNINV_XML", "INNINV_PARAMS", "IPO_FILES",
+                "IPO_FILES_CONTENTS", "IPO_FILES_EDSES", "IPO_USERS", "IPO_USER_ACTIVITIES", "AIS_ITEMS", "AIS_OWNERS", "LICENCE_ITEMS",
+                "DELIVERY_PLAN", "SEDINAIS", "WEB_REQUESTS", "WEB_SENT_PACKAGES", "WEB_SENT_PACKAGES_ELEMENTS", "WEB_RECEIVED_PACKAGES",
+                "WEB_RECEIVED_PACKAGES_ELEMENTS", "WEB_PACKAGES_CONTENTS" })
+                Assert.Contains($"create table [dbo].[{table}]", script);
+
+            // Computed members stay out of the tables; the inventory is linked to its case by DELO_LIST_ITEMID
+            Assert.DoesNotContain("[IsXML]", script);
+            Assert.DoesNotContain("SignsKindsToSendInEoPackageArray", script);
+            Assert.Contains("[DELO_LIST_ITEMID] [int] null", script);
+        }
+    }
+
+    public class EntityRulesTests
+    {
+        private static PSO_LIST_ITEM NewPso(int delos)
+        {
+            var pso = new PSO_LIST_ITEM { BeginDeloNumber = 5, NumberIndex = "7", Title = "Опись", Year = 2024, EPK = true, Send_FIO = "Иванов" };
+            for (int i = 0; i < delos; i++)
+                pso.Delos.Add(new DELO_LIST_ITEM());
+            return pso;
+        }
+
+        [Fact]
+        public void CalculateEndNumber_CountsCasesFromTheFirstNumber()
+        {
+            var pso = NewPso(3);
+            pso.CalculateEndNumber();
+            Assert.Equal(7, pso.EndDeloNumber);
+
+            pso.Delos.Clear();
+            pso.CalculateEndNumber();
+            Assert.Null(pso.EndDeloNumber);
+        }
+
+        [Fact]
+        public void PsoXmlFillBy_CopiesThePso_AndContinuesTheXmlNumbering()
+        {
+            var pso = NewPso(2);
+            pso.CalculateEndNumber();
+
+            var first = new PSO_XML_ITEM();
+            first.FillBy(pso, 12, 1);
+            Assert.Equal(1, first.NumberXmlInPSO);
+            Assert.Equal(6, first.EndDeloNumber);
+            Assert.Equal(12, first.FundNumber);
+            Assert.True(first.EPK);
+            Assert.Equal("Иванов", first.Send_FIO);
+            Assert.Equal(PsoStatusKind._020_XmlДляПСОПодпЭЦП, first.Status);
+
+            pso.SetActualPsoXml(first);
+            pso.SetActualPsoXml(first);
+            var second = new PSO_XML_ITEM();
+            second.FillBy(pso, 12, 2);
+            Assert.Equal(2, second.NumberXmlInPSO);
+            Assert.Single(pso.ActualXmls);
+
+            pso.EndDeloNumber = null;
+            Assert.Throws<InvalidOperationException>(() => new PSO_XML_ITEM().FillBy(pso, 12, 3));
+        }
+
+        [Fact]
+        public void AppendNote_AddsLines_AndProtectionFollowsTheSendingState()
+        {
+            var pso = NewPso(0);
+            pso.AppendNote("первая");
+            pso.AppendNote(null);
+            pso.AppendNote("вторая");
+            Assert.Equal("первая" + Environment.NewLine + "вторая", pso.Note);
+
+            pso.SetActualPsoXml(new PSO_XML_ITEM());
+            pso.UpdateIsProtected(SetProtectedKind.ПередОтправкой);
+            Assert.True(pso.IsProtected && pso.ActualXml.IsProtected);
+            pso.UpdateIsProtected(SetProtectedKind.ОписьОтклонена);
+            Assert.False(pso.IsProtected || pso.ActualXml.IsProtected);
+        }
+
+        [Fact]
+        public void DeloStatus_ReachesTheActualXmlOnlyWhenAsked()
+        {
+            var delo = new DELO_LIST_ITEM { ISN = 10, NumberIndex = "01-02", IndexInInventory = 3, ActualInnInv = new INNINV_XML_ITEM() };
+            delo.ActualInnInv.DocXmls.Add(new DOC_XML_ITEM());
+            var xml = new DELO_XML_ITEM();
+            xml.FillBy(delo, 12, 4, null);
+            Assert.Equal(10, xml.SedIsn);
+            Assert.Equal(3, xml.IndexInInventory);
+            Assert.Equal(4, xml.NumberKeeping);
+            Assert.Single(xml.DocXmls);
+
+            delo.SetActualDeloXml(xml);
+            Assert.Same(xml, delo.CurrentActualXml);
+            delo.SetStatus(DeloItemStatusKind.СформXmlДляДела, false);
+            Assert.Equal(DeloItemStatusKind.ИдетФормXmlДляВнОписи, xml.Status);
+            delo.SetStatus(DeloItemStatusKind.УспешнОтправПакетПСОсXmlДляДела, true);
+            Assert.Equal(DeloItemStatusKind.УспешнОтправПакетПСОсXmlДляДела, xml.Status);
+        }
+
+        [Fact]
+        public void AuditFields_AndComputedFileMembers()
+        {
+            SolteTia.Constants.AppVariables.CurrentUserId = 42;
+            var file = new IPO_FILE { FileType = IpoFileTypeKind.PsoDocx };
+            Assert.Equal(42, file.CREATE_WHO);
+            Assert.False(file.IsXML);
+            Assert.Equal("DOCX", file.DocumentType);
+            var param = new PSO_PARAM();
+            Assert.Equal(param.CREATE_DATE, param.CHANGE_DATE);
+
+            var ais = new AIS_ITEM { SignsKindsToSendInEoPackage = "Утверждающая;;Согласующая" };
+            Assert.Equal(new[] { "Утверждающая", "Согласующая" }, ais.SignsKindsToSendInEoPackageArray);
+        }
+    }
+}
