@@ -62,7 +62,7 @@ namespace EdDelo
 
 			StringBuilder sb = new StringBuilder();
 
-			if (!sourceUrlStr.StartsWithIgnoreCase("https://")) sb.Append("https://");
+			if (!sourceUrlStr.StartsWithIgnoreCase("https://") && !sourceUrlStr.StartsWithIgnoreCase("http://")) sb.Append("https://");
 
 			sb.Append(sourceUrlStr.Trim());
 
@@ -485,7 +485,7 @@ namespace EdDelo
 
 				string graf03 = graf02.Trim();
 
-				if (graf03.IsBase64())
+				if (graf03.IsBase64String())
 				{
 					byte[] graf04 = Convert.FromBase64String(graf03);
 

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
 using System.Linq;
 using System.Threading.Tasks;
+using EdExtensions;
 
 namespace EdDelo
 {
@@ -10,6 +13,193 @@ namespace EdDelo
     /// </summary>
     public sealed partial class EapiProvider : BaseProvider, IDeloProvider
     {
+
+        /// <summary>
+        /// Строка подключения последнего входа (для SqlQueries)
+        /// </summary>
+        internal static string LastConnectionString { get; private set; }
+
+        private string _connectionString;
+
+        public EapiProvider()
+        {
+            StoredProcedures = new EapiStoredProcedures { Owner = this };
+        }
+
+        #region IDeloProvider: вход и кэш
+
+        /// <summary>
+        /// Вход в базу данных СЭД (SQL Server): server - сервер, owner - база данных; без логина - учетная запись Windows
+        /// </summary>
+        public async Task LoginAsync(string useIni, string server, string owner, string user, string password)
+        {
+            if (string.IsNullOrEmpty(server) || string.IsNullOrEmpty(owner))
+                throw new InvalidOperationException(bool.TryParse(useIni, out bool ini) && ini
+                    ? "Параметры подключения из office.ini не получены: укажите сервер и владельца БД СЭД."
+                    : "Не указаны сервер и владелец БД СЭД.");
+
+            var builder = new SqlConnectionStringBuilder { DataSource = server, InitialCatalog = owner };
+            if (string.IsNullOrEmpty(user))
+            {
+                builder.IntegratedSecurity = true;
+                AuthKind = AuthKindEnum.AD;
+            }
+            else
+            {
+                builder.UserID = user;
+                builder.Password = password;
+                AuthKind = AuthKindEnum.Standard;
+            }
+
+            using (var connection = new SqlConnection(builder.ConnectionString))
+                await connection.OpenAsync();
+
+            _connectionString = LastConnectionString = builder.ConnectionString;
+            DB_SERVER = server;
+            DB_OWNER = owner;
+            EapiStatiko.Offi = new ParsedOfficeIni
+            {
+                DBMSType = DatabaseKind.MSSQL,
+                LoginType = AuthKind == AuthKindEnum.AD ? LoginKind.ViaOsAccess : LoginKind.ViaUsernameAndPassword
+            };
+            await UpdateCacheAsync();
+        }
+
+        /// <summary>
+        /// Вход без владельца БД невозможен: вход через базу данных требует сервер и владельца
+        /// </summary>
+        public Task LoginAsync(string server, string user, string password)
+            => LoginAsync(false.ToString(), server, null, user, password);
+
+        /// <summary>
+        /// Пользователь (по логину БД), его картотеки и группы документов для регистрации
+        /// </summary>
+        public async Task UpdateCacheAsync()
+        {
+            DataTable user = await SelectAsync("SELECT ISN_LCLASSIF, SURNAME_PATRON FROM USER_CL WHERE UPPER(ORACLE_ID) = UPPER(SUSER_SNAME())");
+            if (user.Rows.Count == 0)
+                throw new UnauthorizedAccessException("Пользователь БД не найден в справочнике пользователей СЭД.");
+            ActiveUser = new DeloUser(Convert.ToInt32(user.Rows[0]["ISN_LCLASSIF"]), Convert.ToString(user.Rows[0]["SURNAME_PATRON"]));
+
+            DataTable cards = await SelectAsync(
+                "SELECT D.ISN_NODE, D.DUE, D.CLASSIF_NAME, UC.FUNCLIST, UC.HOME_CARD FROM USER_CARD UC JOIN DEPARTMENT D ON D.DUE = UC.DUE WHERE UC.ISN_LCLASSIF = @user",
+                new SqlParameter("@user", ActiveUser.Isn));
+            var cardList = new List<CardModel>();
+            var mainCards = new HashSet<int>();
+            foreach (DataRow row in cards.Rows)
+            {
+                var card = new CardModel
+                {
+                    Isn = Convert.ToInt32(row["ISN_NODE"]),
+                    DCode = Convert.ToString(row["DUE"]),
+                    Name = Convert.ToString(row["CLASSIF_NAME"]),
+                    Permissions = ParseFuncList(Convert.ToString(row["FUNCLIST"]))
+                };
+                cardList.Add(card);
+                if (!(row["HOME_CARD"] is DBNull) && Convert.ToInt32(row["HOME_CARD"]) == 1)
+                    mainCards.Add(card.Isn);
+            }
+            AvailableCards = cardList;
+
+            DataTable groups = await SelectAsync("SELECT * FROM DOCGROUP_CL WHERE IS_NODE = 1");
+            var docGroups = groups.Rows.Cast<DataRow>().Select(row => new EdDocGroupModel
+            {
+                Isn = Convert.ToInt32(row["ISN_NODE"]),
+                Name = Convert.ToString(row["CLASSIF_NAME"]),
+                RcKind = (RcType)Convert.ToInt32(row["RC_TYPE"]),
+                Pattern = Convert.ToString(row["SHABLON"]),
+                EDocument = groups.Columns.Contains("E_DOCUMENT") && !(row["E_DOCUMENT"] is DBNull) ? Convert.ToInt32(row["E_DOCUMENT"]) : 0,
+                Weight = row["WEIGHT"] is DBNull ? 0 : Convert.ToInt32(row["WEIGHT"]),
+                Hidden = Convert.ToInt32(row["DELETED"]) == 1
+            }).ToList();
+            CardsForRegistration = cardList.Where(x => x.Permissions.Contains(CardPermission.RegisterOwn))
+                .Select(x => new CardFullModel { Card = x, IsMain = mainCards.Contains(x.Isn), DocGroups = docGroups }).ToList();
+        }
+
+        #endregion
+
+        #region IDeloProvider: SQL-запросы
+
+        private async Task<DataTable> SelectAsync(string sql, params SqlParameter[] parameters)
+        {
+            if (_connectionString == null)
+                throw new InvalidOperationException("Нет подключения к БД СЭД.");
+            using (var connection = new SqlConnection(_connectionString))
+            using (var command = new SqlCommand(sql, connection))
+            {
+                command.Parameters.AddRange(parameters);
+                await connection.OpenAsync();
+                using (var reader = await command.ExecuteReaderAsync())
+                {
+                    var table = new DataTable();
+                    table.Load(reader);
+                    return table;
+                }
+            }
+        }
+
+        public override async Task<T> ExecuteScalarAsync<T>(string query)
+        {
+            DataTable table = await SelectAsync(query);
+            return ConvertScalar<T>(table.Rows.Count == 0 || table.Columns.Count == 0 ? null : table.Rows[0][0]);
+        }
+
+        /// <summary>
+        /// Результат запроса (DataTable)
+        /// </summary>
+        public override async Task<dynamic> ExecuteDynamicAsync(string query) => await SelectAsync(query);
+
+        public Task<DataTable> ExecuteSelectQueryAsync(string query, CommandBehavior behavior) => SelectAsync(query);
+
+        public Task<object> GetObjectByQueryGrafAsync(string query, bool getSource)
+            => throw new NotSupportedException("Запросы GraphQL выполняются только через сервер СЭД.");
+
+        #endregion
+
+        #region IDeloProvider: РК и справочники
+
+        private const string _depColumns = "SELECT ISN_NODE, DUE, CLASSIF_NAME, IS_NODE, WEIGHT FROM DEPARTMENT";
+
+        public async Task<Department_CL> GetDepartmentByDueAsync(string due)
+        {
+            DataTable table = await SelectAsync(_depColumns + " WHERE DUE = @due", new SqlParameter("@due", due ?? string.Empty));
+            return table.Rows.Count == 0 ? null : ToDepartment(table.Rows[0]);
+        }
+
+        public override async Task<Department_CL[]> GetDepartmentChildsAsync(int isn)
+        {
+            DataTable table = await SelectAsync(_depColumns + " WHERE ISN_HIGH_NODE = @isn", new SqlParameter("@isn", isn));
+            return table.Rows.Cast<DataRow>().Select(ToDepartment).ToArray();
+        }
+
+        internal override async Task<Department_CL[]> FindDepartmentsAsync(string filter)
+        {
+            DataTable table = await SelectAsync(_depColumns + " WHERE DELETED = 0 AND UPPER(CLASSIF_NAME) LIKE '%' + UPPER(@filter) + '%'", new SqlParameter("@filter", filter ?? string.Empty));
+            return table.Rows.Cast<DataRow>().Select(ToDepartment).ToArray();
+        }
+
+        private async Task<string> GetDocGroupDefaultValueAsync(int docGroupIsn, string defaultId)
+        {
+            DataTable table = await SelectAsync("SELECT VALUE FROM DOC_DEFAULT_VALUE WHERE ISN_DOCGROUP = @dg AND DEFAULT_ID = @id",
+                new SqlParameter("@dg", docGroupIsn), new SqlParameter("@id", defaultId));
+            return table.Rows.Count == 0 ? null : Convert.ToString(table.Rows[0][0]);
+        }
+
+        public async Task<bool> IsnDocGroupRequiredWhomAsync(int docGroupIsn)
+            => await GetDocGroupDefaultValueAsync(docGroupIsn, "PERSONS_REQUIRED") == "1";
+
+        public async Task<int> GetRightForwardRecord(int docGroupIsn)
+            => await GetDocGroupDefaultValueAsync(docGroupIsn, "ISN_CARD_REG_FORWARD_W") == "1" ? 1 : 0;
+
+        /// <summary>
+        /// РК с файлами читается через API СЭД
+        /// </summary>
+        public Task<EdRcOut> GetEdRcOutAsync(int rcIsn)
+            => Task.FromException<EdRcOut>(new EApi.EApiNotAvailableException());
+
+        public object GetEapiHead() => new EApi.Head();
+
+        #endregion
         /// <summary>
         /// Builds the flat card for one document; returns null when no row matches rcIsn or the
         /// joins to DEPARTMENT and DOCGROUP_CL drop it.

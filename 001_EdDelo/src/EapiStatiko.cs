@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Net.Http.Headers;
 using EdExtensions;
-using EdModels;
 using Newtonsoft.Json;
 
 namespace EdDelo

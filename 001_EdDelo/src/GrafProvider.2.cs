@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Threading.Tasks;
-using EdModels;
 
 namespace EdDelo
 {

@@ -1,4 +1,3 @@
-using EdExtensions.GrafSupport;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.Http;
@@ -9,7 +8,7 @@ namespace EdDelo
     /// <summary>
     /// Провайдер
     /// </summary>
-    public sealed class GrafProvider : BaseProvider, IDeloProvider
+    public sealed partial class GrafProvider : BaseProvider, IDeloProvider
     {
         #region API
 

@@ -83,6 +83,19 @@ namespace EdDelo
             }
         }
 
+        /// <summary>
+        /// Записывает значение дополнительного реквизита РК (строки - в кавычках, числа - как есть)
+        /// </summary>
+        public async Task EditArAsync(int rcIsn, string apiName, string value, DataTypeKind dataType)
+        {
+            string field = char.ToLower(apiName[0]) + apiName.Substring(1);
+            string literal = value == null ? "null" : dataType == DataTypeKind.Number ? value : ToGrafLiteral(value);
+            dynamic result = await Owner.ExecuteDynamicAsync("mutation{updateDocRc(input:{clientMutationId:\"editAr\",data:{isnDoc:" + rcIsn
+                + ",arRcValue:{" + field + ":" + literal + "}}}){success,clientMutationId,message,messageCode,systemMessage}}");
+            ErrorsProcessor.ProcessRequestErrors(result);
+            ErrorsProcessor.ProcessObjErrors(result.data.updateDocRc);
+        }
+
         private static string ToGrafLiteral(string value)
         {
             // JsonConvert.ToString yields a double-quoted, escaped string, which is also a valid

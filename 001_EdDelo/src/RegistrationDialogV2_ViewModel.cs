@@ -1,6 +1,5 @@
 using EdExtensions;
 using EdWpfPack;
-using EdControls;
 using System;
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
@@ -11,7 +10,6 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using System.IO;
 using EdStorage;
-using EdControls.Helpers;
 
 namespace EdDelo {
 	/// <summary>

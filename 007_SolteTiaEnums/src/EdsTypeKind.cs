@@ -10,6 +10,9 @@ namespace SolteTia.Enums
         [System.ComponentModel.Description("ЭЦП составителя ПСО")]
         CreatorEds = 0,
         [System.ComponentModel.Description("ЭЦП утверждающего ПСО")]
-        ApproverEds = 1
+        ApproverEds = 1,
+        /// <summary>Подпись, проверенная средствами Авест (результат проверки без роли подписанта)</summary>
+        [System.ComponentModel.Description("ЭЦП Авест")]
+        Avest = 2
     };
 }

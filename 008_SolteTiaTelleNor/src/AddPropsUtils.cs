@@ -27,7 +27,7 @@ namespace SolteTia.TelleNor
         {
             // The stored procedures API uses fixed names; the other API looks each name up, and
             // the names there are spelled without underscores.
-            if (Hatiko.ApiKind == DeloApiKind.StoredProcedures)
+            if (Hatiko.ApiKind == DeloApiKind.Eapi)
             {
                 AP_Keywords = "Keywords";
                 AP_NoteInInven = "NoteInInven";
@@ -99,7 +99,7 @@ namespace SolteTia.TelleNor
             try
             {
                 string query_EPG = string.Empty;
-                if (Hatiko.ApiKind == DeloApiKind.StoredProcedures)
+                if (Hatiko.ApiKind == DeloApiKind.Eapi)
                 {
                     // Single quotes are doubled so the name stays one SQL string literal.
                     query_EPG = "SELECT count(*) FROM AR_DESCRIPT WHERE API_NAME = '" + apiName?.Replace("'", "''") + "'";

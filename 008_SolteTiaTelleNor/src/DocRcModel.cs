@@ -37,7 +37,7 @@ namespace SolteTia.TelleNor
             ANNOTAT = annotat;
 
             // Correspondent is kept for every kind except outgoing; for outgoing it stays empty.
-            if (docKind != RcType.Outgoing)
+            if (docKind != RcType.Исходящий)
                 Correspondent = correspondent;
 
             GRIF_NAME = grif_name;

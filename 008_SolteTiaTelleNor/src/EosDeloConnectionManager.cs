@@ -25,10 +25,10 @@ namespace SolteTia.TelleNor
             string emty = string.Empty;
             if(Hatiko.CurrentProvider.AuthKind == AuthKindEnum.UTP)
             {
-                // For UTP the server is checked but only two captions are given for three values.
+                // For UTP the server, login and password are checked.
                 hasEmpty = StringExtensions.IsNotFilled(
                     new string[] { server, login, password },
-                    new string[] { "Логин", "Пароль" }, out emty);
+                    new string[] { "Сервер", "Логин", "Пароль" }, out emty);
             }
             else
             {

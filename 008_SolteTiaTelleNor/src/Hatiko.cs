@@ -44,7 +44,7 @@ namespace SolteTia.TelleNor
             CustomStorageFlags.HideSedVersionIncompatibility = true;
             // Only the stored procedures API takes the INI flag and the owner database; the other
             // API signs in with server, user and password.
-            if (ApiKind == DeloApiKind.StoredProcedures)
+            if (ApiKind == DeloApiKind.Eapi)
             {
                 await CurrentProvider.LoginAsync(useIni.ToString(), srv, db, usr, pwd);
             }

@@ -6,7 +6,7 @@ namespace SolteTia.TelleNor
     {
         public static async Task ChangeDeloStateAsync(int deloIsn, DeloState newState)
         {
-            if (Hatiko.ApiKind == EdDelo.DeloApiKind.EAPI) ChangeDeloState_EAPI(deloIsn, newState);
+            if (Hatiko.ApiKind == EdDelo.DeloApiKind.Eapi) ChangeDeloState_EAPI(deloIsn, newState);
             else await ChangeDeloState_GRAFAsync(deloIsn, newState);
         }
 

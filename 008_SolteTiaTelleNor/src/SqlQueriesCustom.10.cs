@@ -2,13 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using EdDelo.Data;
-using EdDelo.Data.Interop;
-using EdDelo.Data.Mapping;
-using EdDelo.Extension;
-using SolteTia.Common;
 using SolteTia.Enums;
-using SolteTia.TelleNor.Models;
 using SolteTia.Extensions;
 
 namespace SolteTia.TelleNor
@@ -34,7 +28,7 @@ namespace SolteTia.TelleNor
             {
                 // Тут мы обрабатываем результат и отдаём на обработку анонимный набор тех же данных
                 //как-то криво пришлось делать, т.к. информация о вышестоящих бывает в разных местах, так что там есть повторы
-                List<DepartmentModel> list = await RecordsetToDepListForGrafAsync(depInit, loadNomencl);
+                List<DepartmentModel> list = await RecordsetToDepListForGrafAsync(depInit.data.source, loadNomencl);
 
                 // устанавливаем права для всех подразделений
                 foreach (var x in list)
@@ -47,7 +41,7 @@ namespace SolteTia.TelleNor
                     {
                         // ищем родительское подразделение текущего в списке
                         var resultItem = list[i];
-                        var item = list.FirstOrDefault(x => x.FULLNAME == resultItem.PARENTNODE_FULLNAME);
+                        var item = list.FirstOrDefault(x => x.DUE == resultItem.ParentDue);
                         if (item != null)
                             continue;
                         // если в нашем списке нет родительского подразделения

@@ -2,6 +2,7 @@ using EdDelo;
 using SolteTia.Loggers;
 using System;
 using System.Threading.Tasks;
+using static EdDelo.SqlQueries;
 
 namespace SolteTia.TelleNor
 {

@@ -7,8 +7,6 @@ namespace SolteTia.TelleNor
 
     using EdDelo;
 
-    using static EdDelo.SqlQueries;
-
     /// <summary>
     /// This class contains reads objects from the database.
     /// </summary>
@@ -27,16 +25,16 @@ namespace SolteTia.TelleNor
             string sql = string.Empty;
 
             // Any ApiKind other than Sql takes the query API branch.
-            if (Hatiko.ApiKind == DeloApiKind.Sql)
+            if (Hatiko.ApiKind == DeloApiKind.Eapi)
             {
                 // For Rkk the correspondent date comes first and the document date second; the API
                 // branch reads them in the opposite order.
-                if (kind == RcType.Rkk)
+                if (kind == RcType.Входящий)
                     sql = " select CORRESP_DATE as approveTs, DOC_RC.DOC_DATE from REF_CORRESP" +
                         string.Format(" left join DOC_RC on DOC_RC.ISN_DOC = REF_CORRESP.ISN_DOC_INP where DOC_RC.ISN_DOC={0}", isn);
                 // Any other kind leaves sql empty, and the empty string is still sent to the
                 // provider.
-                if (kind == RcType.Rko || kind == RcType.Rp)
+                if (kind == RcType.Исходящий || kind == RcType.Письмо)
                     sql = string.Format("select DOC_DATE as approveTs from DOC_RC where ISN_DOC={0}", isn);
 
                 // The left join can yield several rows for one document; only the first row is
@@ -56,7 +54,7 @@ namespace SolteTia.TelleNor
             }
             else
             {
-                if (kind == RcType.Rkk)
+                if (kind == RcType.Входящий)
                 {
                     // Only the first item and its first correspondent are read; further matches
                     // are ignored.
@@ -80,7 +78,7 @@ namespace SolteTia.TelleNor
                             res = resDt2;
                     }
                 }
-                else if (kind == RcType.Rko || kind == RcType.Rp)
+                else if (kind == RcType.Исходящий || kind == RcType.Письмо)
                 {
                     // Here docDate is parsed from text, unlike the Rkk branch, which accepts it
                     // only when it is already a DateTime.

@@ -2,9 +2,7 @@ using System;
 using System.Data.SqlClient;
 using System.Threading.Tasks;
 using System.Windows;
-using EdDelo.DataBase;
 using SolteTia.Enums;
-using SolteTia.Extensions.CommonUI;
 using SolteTia.Loggers;
 
 namespace SolteTia.TelleNor

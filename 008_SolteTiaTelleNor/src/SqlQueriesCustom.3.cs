@@ -19,7 +19,7 @@ namespace SolteTia.TelleNor
         /// <returns>Список подразделений.</returns>
         public static async Task<List<DepartmentModel>> GetDepartmentsForNomenclsAsync(List<CardIndexModel> cards, bool loadNomencl = false)
         {
-            if (Hatiko.ApiKind == DeloApiKind.EAPI)
+            if (Hatiko.ApiKind == DeloApiKind.Eapi)
                 return await GetDepartmentsForNomenclsInternalEapiAsync(cards, loadNomencl);
             else
                 return await GetDepartmentsForNomenclsInternalGrafAsync(cards, loadNomencl);
@@ -199,7 +199,7 @@ namespace SolteTia.TelleNor
             if (string.IsNullOrEmpty(due))
                 return null;
 
-            if (Hatiko.ApiKind == DeloApiKind.EAPI)
+            if (Hatiko.ApiKind == DeloApiKind.Eapi)
             {
                 string query = "select * from nomenkl_cl where nomenkl_cl.due='" + due.Replace("'", "''") + "'";
                 DataTable dt = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
@@ -226,7 +226,7 @@ namespace SolteTia.TelleNor
         public static async Task<NomenclDeloModel> GetNomenclByIsnAsync(int isn)
         {
             NomenclDeloModel result = null;
-            if (Hatiko.ApiKind == DeloApiKind.EAPI)
+            if (Hatiko.ApiKind == DeloApiKind.Eapi)
             {
                 string query = string.Format("select * from nomenkl_cl where nomenkl_cl.ISN_LCLASSIF={0}", isn);
                 DataTable dt = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
@@ -305,6 +305,25 @@ namespace SolteTia.TelleNor
                                           , Convert.ToString(row["ARTICLE"])
                                           );
             return nomenklMdl;
+        }
+
+        /// <summary>
+        /// Подразделение из элемента ответа departmentsPg (без сведений о дочерних и вышестоящем)
+        /// </summary>
+        private static DepartmentModel GetDepartmentFromGraf(dynamic item)
+        {
+            return new DepartmentModel(
+                Convert.ToString(item.classifName),
+                Convert.ToInt32(item.isnNode),
+                item.isnHighNode == null ? 0 : Convert.ToInt32(item.isnHighNode),
+                Convert.ToString(item.due),
+                item.startDate as DateTime?,
+                item.endDate as DateTime?,
+                Convert.ToInt32(item.deleted) == 1,
+                Convert.ToString(item.departmentDue),
+                false,
+                Convert.ToString(item.departmentIndex),
+                Convert.ToInt32(item.isNode));
         }
     }
 }

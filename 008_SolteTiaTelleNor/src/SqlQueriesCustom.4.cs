@@ -1,10 +1,8 @@
 using System;
-using SolteTia.Constants.Constants;
 using SolteTia.Enums;
 using SolteTia.TelleNor;
 using SolteTia.Extensions;
 using SolteTia.Loggers;
-using BasicTypesExtensions = SolteTia.Extensions.BasicTypesExtensions;
 
 namespace SolteTia.TelleNor
 {

@@ -26,7 +26,7 @@ namespace SolteTia.TelleNor
             {
                 var query = string.Empty;
 
-                if (Hatiko.ApiKind == DeloApiKind.Sql)
+                if (Hatiko.ApiKind == DeloApiKind.Eapi)
                 {
                     // Doubling single quotes keeps a quote in the prefix inside the SQL string
                     // literal. A null prefix stays null and interpolates as nothing, which matches
@@ -88,23 +88,23 @@ namespace SolteTia.TelleNor
             string query = null;
             string result;
 
-            if (Hatiko.ApiKind == DeloApiKind.Sql)
+            if (Hatiko.ApiKind == DeloApiKind.Eapi)
             {
                 switch (kind)
                 {
-                    case RcType.Incoming:
+                    case RcType.Входящий:
                         query = "select CORRESP_SIGN as owner from REF_CORRESP " +
                                 string.Format("left join DOC_RC on DOC_RC.ISN_DOC = REF_CORRESP.ISN_DOC_INP " +
                                               "where DOC_RC.ISN_DOC={0}", isn);
                         break;
 
-                    case RcType.Letter:
+                    case RcType.Письмо:
                         query = "select CITIZEN_SURNAME from CITIZEN left join REF_LETTER on REF_LETTER.ISN_CITIZEN = CITIZEN.ISN_CITIZEN " +
                                 string.Format("left join DOC_RC on DOC_RC.ISN_DOC = REF_LETTER.ISN_DOC_INP " +
                                               "where DOC_RC.ISN_DOC={0}", isn);
                         break;
 
-                    case RcType.Internal:
+                    case RcType.Исходящий:
                         query = "select SURNAME as owner from DEPARTMENT left join DOC_SIGN on DOC_SIGN.DUE_PERSON = DEPARTMENT.DUE " +
                                 string.Format("left join DOC_RC on DOC_RC.ISN_DOC = DOC_SIGN.ISN_DOC " +
                                               "where DOC_RC.ISN_DOC={0}", isn);
@@ -119,15 +119,15 @@ namespace SolteTia.TelleNor
             {
                 switch (kind)
                 {
-                    case RcType.Incoming:
+                    case RcType.Входящий:
                         query = "{getDocRc(isnDoc:" + isn + "){refCorresps{correspSign}}}";
                         break;
 
-                    case RcType.Letter:
+                    case RcType.Письмо:
                         query = "{getDocRc(isnDoc:" + isn + "){refLetters{citizen{citizenSurname}}}}";
                         break;
 
-                    case RcType.Internal:
+                    case RcType.Исходящий:
                         query = "{getDocRc(isnDoc:" + isn + "){docSigns{person{surname}}}}";
                         break;
                 }
@@ -154,7 +154,7 @@ namespace SolteTia.TelleNor
 
             try
             {
-                if (Hatiko.ApiKind == DeloApiKind.Sql)
+                if (Hatiko.ApiKind == DeloApiKind.Eapi)
                 {
                     // Ordering by weight gives the signature kinds in their set order, not
                     // alphabetical order.

@@ -30,7 +30,7 @@ namespace SolteTia.TelleNor
         {
             var sqlName = name?.Replace("'", "''");
             var graphName = name?.Replace("\\", "\\\\").Replace("\"", "\\\"");
-            string query_EPG = Hatiko.ApiKind == DeloApiKind.EPG
+            string query_EPG = Hatiko.ApiKind == DeloApiKind.Eapi
                 ? $"SELECT ISN_LCLASSIF FROM SIGN_KIND_CL where CLASSIF_NAME = '{sqlName}'" 
                 : $"{{signKindClsPg(filter:{{classifName:{{equal:{{value:\"{graphName}\"}}}}}}){{items{{isnLclassif}}}}}}";
             var scalar = await Hatiko.CurrentProvider.ExecuteScalarAsync<string>(query_EPG);

@@ -1,10 +1,7 @@
 using EdDelo;
-using EdDelo.Model;
-using EdDelo.Model.Output;
 using SolteTia.CommonUI;
 using SolteTia.Enums;
 using SolteTia.Loggers;
-using SolteTia.TableViewerWPF.Models;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -30,9 +27,9 @@ namespace SolteTia.TelleNor
                 // condition on isnNode, e.g. isn 42 gives {isnNode:{equal:{value:42}}}.
                 var sql = _cDepartmentQueryFieldsGraf.Replace(_cGrafPico, "{isnNode:{equal:{value:" + isn + "}}}");
                 var result = await Hatiko.CurrentProvider.ExecuteDynamicAsync(sql);
-                if (result.data.Count > 0)
+                if (result.data.source.items.Count > 0)
                 {
-                    List<DepartmentModel> depList = await RecordsetToDepListForGrafAsync(result, loadNomencl);
+                    List<DepartmentModel> depList = await RecordsetToDepListForGrafAsync(result.data.source, loadNomencl);
                     return depList.FirstOrDefault();
                 }
             }

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using SolteTia.Constants;
 using System.Data;
-using SolteTia.TelleNorUIContract;
 using System.Threading.Tasks;
 
 namespace SolteTia.TelleNor
@@ -24,7 +23,7 @@ namespace SolteTia.TelleNor
         {
             // Two access modes are served here. With EAPI the result comes back as a DataTable
             // from SQL. Otherwise the graph query's result is read through its data collection.
-            if (Hatiko.ApiKind == DeloApiKind.EAPI)
+            if (Hatiko.ApiKind == DeloApiKind.Eapi)
             {
                 // ChildCount counts the direct children that are not nodes, matched on
                 // ISN_HIGH_NODE. Rows with a null ISN_HIGH_NODE are left out, so only departments
@@ -52,15 +51,15 @@ namespace SolteTia.TelleNor
             {
                 string departmentsQueryGraf = _cDepartmentQueryFieldsGraf;
                 var result = await Hatiko.CurrentProvider.ExecuteDynamicAsync(departmentsQueryGraf);
-                // The result is dynamic, so data.Count is resolved at run time through
+                // The result is dynamic, so data.source.items.Count is resolved at run time through
                 // Microsoft.CSharp.
-                if (result.data.Count == 0)
+                if (result.data.source.items.Count == 0)
                 {
                     return new List<DepartmentModel>();
                 }
                 else
                 {
-                    List<DepartmentModel> dtDepartments = await RecordsetToDepListForGrafAsync(result, loadNomencl);
+                    List<DepartmentModel> dtDepartments = await RecordsetToDepListForGrafAsync(result.data.source, loadNomencl);
                     return dtDepartments.OrderBy(x => x.CLASSIF_NAME).ToList();
                 }
             }

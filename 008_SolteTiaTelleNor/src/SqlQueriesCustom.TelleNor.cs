@@ -1,8 +1,6 @@
 using EdDelo;
 using SolteTia.Enums;
-using SolteTia.TelleNor.Entities;
 using SolteTia.Extensions;
-using SolteTia.Helpers;
 using SolteTia.Loggers;
 using System;
 using System.Collections.Generic;
@@ -163,7 +161,7 @@ namespace SolteTia.TelleNor
                     // organisation for incoming. Any other kind leaves it null.
                     switch (kind_doc)
                     {
-                        case RcType.RcOut:
+                        case RcType.Исходящий:
                             if (journal.docRc.docSignsPg.items.Count > 0)
                             {
                                 var dog3 = journal.docRc.docSignsPg.items[0].person;
@@ -171,7 +169,7 @@ namespace SolteTia.TelleNor
                             }
 
                             break;
-                        case RcType.RcIo:
+                        case RcType.Письмо:
                             if (journal.docRc.refLettersPg.items.Count > 0)
                             {
                                 var dog3 = journal.docRc.refLettersPg.items[0].citizen;
@@ -179,7 +177,7 @@ namespace SolteTia.TelleNor
                             }
 
                             break;
-                        case RcType.RcIn:
+                        case RcType.Входящий:
                             if (journal.docRc.refCorrespsPg.items.Count > 0)
                             {
                                 var dog3 = journal.docRc.refCorrespsPg.items[0].organizCl;

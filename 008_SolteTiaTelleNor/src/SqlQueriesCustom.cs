@@ -81,18 +81,18 @@ namespace SolteTia.TelleNor
                 if (row["END_DATE"] is DateTime edp)
                     end_date = edt = edp;
                 DepartmentModel dep = new DepartmentModel(
-                    cName: Convert.ToString(row["CLASSIF_NAME"]),
-                    cIsn: Convert.ToInt32(row["ISN_NODE"]),
-                    cIsnHigh: Convert.ToInt32(row["ISN_HIGH_NODE"]),
-                    cDue: Convert.ToString(row["DUE"]),
-                    c_start_date: start_date,
-                    c_end_date: end_date,
-                    cDeleted: Convert.ToInt32(row["DELETED"]) == 1,
-                    cDocDue: Convert.ToString(row["DEPARTMENT_DUE"]),
-                    cHaveChild: Convert.ToInt32(row["ChildCount"]) > 0,
-                    cDepartmentIndex: Convert.ToString(row["DEPARTMENT_INDEX"]),
-                    cIsNode: Convert.ToInt32(row["IS_NODE"]),
-                    null
+                    classif_name: Convert.ToString(row["CLASSIF_NAME"]),
+                    isn_node: Convert.ToInt32(row["ISN_NODE"]),
+                    isn_high_node: Convert.ToInt32(row["ISN_HIGH_NODE"]),
+                    due: Convert.ToString(row["DUE"]),
+                    start_date: start_date,
+                    end_date: end_date,
+                    deleted: Convert.ToInt32(row["DELETED"]) == 1,
+                    department_due: Convert.ToString(row["DEPARTMENT_DUE"]),
+                    haschild: Convert.ToInt32(row["ChildCount"]) > 0,
+                    index: Convert.ToString(row["DEPARTMENT_INDEX"]),
+                    is_node: Convert.ToInt32(row["IS_NODE"]),
+                    parentDue: null
                     );
                 // When requested, nomenclature is loaded with one extra awaited query per
                 // department, one after another.
@@ -119,18 +119,18 @@ namespace SolteTia.TelleNor
                 // with isNode = 0, matching ChildCount in the SQL form.
                 bool haveChild = Convert.ToInt32(item.childNodesPg.totalCount) > 0;
                 DepartmentModel dep = new DepartmentModel(
-                    cName: Convert.ToString(item.classifName),
-                    cIsn: Convert.ToInt32(item.isnNode),
-                    cIsnHigh: Convert.ToInt32(item.isnHighNode),
-                    cDue: Convert.ToString(item.due),
-                    c_start_date: start_date,
-                    c_end_date: end_date,
-                    cDeleted: Convert.ToInt32(item.deleted) == 1,
-                    cDocDue: Convert.ToString(item.departmentDue),
-                    cHaveChild: haveChild,
-                    cDepartmentIndex: Convert.ToString(item.departmentIndex),
-                    cIsNode: Convert.ToInt32(item.isNode),
-                    null
+                    classif_name: Convert.ToString(item.classifName),
+                    isn_node: Convert.ToInt32(item.isnNode),
+                    isn_high_node: Convert.ToInt32(item.isnHighNode),
+                    due: Convert.ToString(item.due),
+                    start_date: start_date,
+                    end_date: end_date,
+                    deleted: Convert.ToInt32(item.deleted) == 1,
+                    department_due: Convert.ToString(item.departmentDue),
+                    haschild: haveChild,
+                    index: Convert.ToString(item.departmentIndex),
+                    is_node: Convert.ToInt32(item.isNode),
+                    parentDue: null
                     );
                 if (loadNomencl) dep.NomenclList = await GetNomenclListForDepartmentAsync(dep.DUE);
                 result.Add(dep);

@@ -78,7 +78,7 @@ namespace EdExtensions
 		{
 			if (string.IsNullOrEmpty(source))
 				return source;
-			return Regex.Replace(source, @"-----(BEGIN|END)[^-\r\n]*-----", string.Empty);
+			return Regex.Replace(source, @"-----\s*(BEGIN|END)[^-\r\n]*-----", string.Empty);
 		}
 
 		/// <summary>

@@ -1,0 +1,35 @@
+// STAND-IN: replaces the COM API of the Delo document system (EApi), which is installed with the
+// Delo client on Windows and cannot be had here. Every entry point answers "not available"
+// (EApiNotAvailableException); no document, file or value is ever made up.
+using System;
+
+namespace EApi
+{
+	/// <summary>
+	/// The API is not installed or cannot be reached
+	/// </summary>
+	public sealed class EApiNotAvailableException : NotSupportedException
+	{
+		public EApiNotAvailableException()
+			: base("API СЭД ДЕЛО (EApi) недоступно на этом компьютере.")
+		{
+		}
+	}
+
+	/// <summary>
+	/// Session object of the API (the stand-in cannot open one)
+	/// </summary>
+	public sealed class Head
+	{
+		public Head()
+		{
+			throw new EApiNotAvailableException();
+		}
+
+		/// <summary>Writes an additional requisite of a card</summary>
+		public void EditAr(int rcIsn, string apiName, string value)
+		{
+			throw new EApiNotAvailableException();
+		}
+	}
+}
