@@ -15,14 +15,17 @@ namespace EdDelo.Api
 	/// </summary>
 	public static class DeloProviderMgr
 	{
+		/// <summary>Последний созданный провайдер</summary>
+		public static IDeloProvider Current { get; private set; }
+
 		public static IDeloProvider GetProvider(DeloApiKind apiKind, AppTag appTag)
 		{
 			switch (apiKind)
 			{
 				case DeloApiKind.Server:
-					return new GrafProvider();
+					return Current = new GrafProvider();
 				case DeloApiKind.Eapi:
-					return new EapiProvider();
+					return Current = new EapiProvider();
 				default:
 					throw new ArgumentOutOfRangeException(nameof(apiKind));
 			}

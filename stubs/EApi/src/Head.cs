@@ -31,5 +31,17 @@ namespace EApi
 		{
 			throw new EApiNotAvailableException();
 		}
+
+		/// <summary>Opens a card in the Delo client</summary>
+		public void ViewRc(int rcIsn)
+		{
+			throw new EApiNotAvailableException();
+		}
+
+		/// <summary>Calls a stored procedure of the Delo database by name</summary>
+		public object RunProcedure(string name, params object[] parameters)
+		{
+			throw new EApiNotAvailableException();
+		}
 	}
 }

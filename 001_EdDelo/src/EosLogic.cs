@@ -1,0 +1,65 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using EdDelo.Api;
+
+namespace EdDelo
+{
+	/// <summary>
+	/// Синхронный доступ программы к СЭД через текущий провайдер и API СЭД
+	/// </summary>
+	public static class EosLogic
+	{
+		/// <summary>office.ini клиента СЭД (в папке Windows)</summary>
+		public static string OfficeIniPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "office.ini");
+
+		/// <summary>Способ входа последнего подключения</summary>
+		public static LoginKind LoginType => EapiStatiko.Offi?.LoginType ?? LoginKind.ViaUsernameAndPassword;
+
+		/// <summary>
+		/// РК через текущий провайдер СЭД
+		/// </summary>
+		public static EdRcOut GetEdRcOut(int rcIsn)
+		{
+			if (DeloProviderMgr.Current == null)
+				throw new InvalidOperationException("Нет подключения к СЭД.");
+			return Task.Run(() => DeloProviderMgr.Current.GetEdRcOutAsync(rcIsn)).GetAwaiter().GetResult();
+		}
+
+		/// <summary>
+		/// Открывает РК в клиенте СЭД (через API СЭД)
+		/// </summary>
+		public static void ViewRc(int rcIsn)
+		{
+			new EApi.Head().ViewRc(rcIsn);
+		}
+	}
+
+	/// <summary>
+	/// Хранимые процедуры СЭД через API СЭД; неудача - false и текст ошибки в LastError
+	/// </summary>
+	public static class StoredProcs
+	{
+		public static string LastError { get; private set; }
+
+		public static string GetLastError() => LastError;
+
+		private static bool Run(string procedure, params object[] parameters)
+		{
+			try
+			{
+				LastError = null;
+				return Convert.ToBoolean(new EApi.Head().RunProcedure(procedure, parameters));
+			}
+			catch (Exception ex)
+			{
+				LastError = ex.Message;
+				return false;
+			}
+		}
+
+		/// <summary>Значение дополнительного реквизита РК</summary>
+		public static bool EDIT_AR(int rcIsn, string apiName, string dataType, string value)
+			=> Run(nameof(EDIT_AR), rcIsn, apiName, dataType, value);
+	}
+}
