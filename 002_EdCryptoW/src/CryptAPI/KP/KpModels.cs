@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using System.Net.Http;
 using System.Windows.Forms;
+using EdCryptoW.CryptAPI.Avest;
 
 namespace EdCryptoW.CryptAPI.KP
 {
@@ -327,7 +328,7 @@ namespace EdCryptoW.CryptAPI.KP
                 {
                     switch (signResponse.error)
                     {
-                        case KpErrors.SUCCESS:
+                        case KpErrors.NO_ERROR_0:
                             return null;
                         case KpErrors.PASSWORD_ENTRY_CANCELED:
                             return null;
