@@ -22,15 +22,15 @@ namespace SolteTia.Reports
             switch (curSwitch)
             {
                 case "Incoming":
-                    this.rcType = RcType.Incoming;
+                    this.rcType = RcType.Входящий;
                     break;
                 // A "CitizenLetter" source maps to RcType.HotLine, so the text and the enum name
                 // differ by design of this mapping.
                 case "CitizenLetter":
-                    this.rcType = RcType.HotLine;
+                    this.rcType = RcType.Письмо;
                     break;
                 case "Outgoing":
-                    this.rcType = RcType.Outgoing;
+                    this.rcType = RcType.Исходящий;
                     break;
             }
         }

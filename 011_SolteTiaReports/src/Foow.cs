@@ -65,11 +65,11 @@ namespace SolteTia.Reports
             string query_EPG = rawQuery.Replace("xxx", rcIsn.ToString());
             dynamic raw = await SolteTia.TelleNor.Hatiko.CurrentProvider.ExecuteDynamicAsync(query_EPG);
 
-            // Only the data node is checked; a missing source node throws at runtime because
+            // Only the source node is checked; a missing data node throws at runtime because
             // access is dynamic.
-            if (raw.source.data == null) return null;
+            if (raw.data.source == null) return null;
 
-            dynamic rc = raw.source.data;
+            dynamic rc = raw.data.source;
             var result = new RC_23();
             result.Isn = Convert.ToInt32(rc.isnDoc);
             result.docDate = Convert.ToDateTime(rc.docDate);
