@@ -1,4 +1,4 @@
-namespace SolteTia
+namespace MELVILIA.AIS.ISProcessor
 {
     using System;
     using System.Collections.Generic;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Xml.Linq;
 using SolteTia.Enums;
 
-namespace SolteTia
+namespace SolteTia.XPackets
 {
     /// <summary>
     /// Сера класса для сериализации/десериализации данных архивного дела в xml. 

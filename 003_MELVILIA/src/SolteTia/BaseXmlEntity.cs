@@ -1,6 +1,6 @@
 using System.Xml.Linq;
 
-namespace SolteTia
+namespace SolteTia.XPackets
 {
     /// <summary>
     /// Базовый класс для сериализации/десерилиализации справок xml.

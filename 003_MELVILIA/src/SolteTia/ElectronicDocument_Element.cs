@@ -1,6 +1,6 @@
 using System;
 
-namespace SolteTia
+namespace SolteTia.XPackets
 {
     /// <summary>
     /// Описание структуры данных сведений об электронном документе.

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace SolteTia
+namespace MELVILIA.AIS.ISProcessor
 {
     /// <summary>
     /// Класс для сериализации/десерилиализации справок о файлах, отправляемых на сервер.

@@ -7,7 +7,7 @@ using System;
 using System.IO;
 using System.Text;
 
-namespace SolteTia
+namespace MELVILIA.AIS.ISProcessor
 {
     public static class PackageContentProcessor
     {

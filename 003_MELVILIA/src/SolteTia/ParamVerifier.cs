@@ -3,7 +3,7 @@ using System.Collections;
 using System.Linq;
 using SolteTia.CommonUI;
 
-namespace SolteTia
+namespace MELVILIA.AIS.ISProcessor
 {
     public sealed class ParamVerifier
     {

@@ -6,7 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace SolteTia
+namespace MELVILIA.AIS.ISProcessor
 {
     public static class RequestProcessor
     {
@@ -40,7 +40,7 @@ namespace SolteTia
         {
             sentPackageId = null;
 
-            using (var dbCtx = new MELVILIAContextA())
+            using (var dbCtx = new IPOContext())
             {
                 var sentPackageNew = new WEB_SENT_PACKAGE();
                 dbCtx.WEB_SENT_PACKAGES.Add(sentPackageNew);

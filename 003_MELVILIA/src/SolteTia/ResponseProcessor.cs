@@ -9,7 +9,7 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 
-namespace SolteTia
+namespace MELVILIA.AIS.ISProcessor
 {
     public static class ResponseProcessor
     {
@@ -32,7 +32,7 @@ namespace SolteTia
         /// </summary>
         private static void ProcessResponseStandartInternal(abstractPackageResponse responsePackage, Guid requestId)
         {
-            using (var dbCtx = new MELVILIAContextA())
+            using (var dbCtx = new IPOContext())
             {
                 var recPackNew = new WEB_RECEIVED_PACKAGE();
                 dbCtx.WEB_RECEIVED_PACKAGES.Add(recPackNew);
@@ -108,7 +108,7 @@ namespace SolteTia
                 PackageContentProcessor.SaveContentToFolder_IN(responsePackage.idpackage.ToUpper(), responsePackage.type, responsePackage.GetType().Name, recPackNew.PackageBody.Data);
 
                 dbCtx.SaveChanges();
-            } // using (var dbCtx = new MELVILIAContextA())
+            } // using (var dbCtx = new IPOContext())
         }
 
         /// <summary>
@@ -121,7 +121,7 @@ namespace SolteTia
             recPackId = -1;
             var r = true;
 
-            using (var dbCtx = new MELVILIAContextA())
+            using (var dbCtx = new IPOContext())
             {
                 var recPackNew = new WEB_RECEIVED_PACKAGE();
                 dbCtx.WEB_RECEIVED_PACKAGES.Add(recPackNew);

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Xml.Linq;
 using SolteTia.Enums;
 
-namespace SolteTia
+namespace SolteTia.XPackets
 {
     /// <summary>
     /// Класс для сериализации/десерилизации описи.

@@ -4,7 +4,7 @@ using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 
-namespace SolteTia
+namespace SolteTia.XPackets
 {
     public static class XmlToStrConverter
     {

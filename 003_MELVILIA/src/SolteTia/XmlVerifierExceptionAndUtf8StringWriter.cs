@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 
-namespace SolteTia
+namespace SolteTia.XPackets
 {
     public sealed class XmlVerifierException : Exception
     {

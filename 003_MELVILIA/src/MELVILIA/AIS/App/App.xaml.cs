@@ -1,4 +1,5 @@
 using EdExtensions;
+using SolteTia.Constants;
 
 namespace MELVILIA.AIS.App
 {
@@ -49,12 +50,12 @@ namespace MELVILIA.AIS.App
                     {
                         string[] parts = opt.Split('=');
 
-                        MELVILIA.AIS.Constants.GeneralConstants.AisTimeOutSec = int.Parse(parts[1]);
+                        AppVariables.AisTimeOutSec = int.Parse(parts[1]);
                         continue;
                     }
                     if (opt.EqualsIgnoreCase("-dbmaster"))
                     {
-                        MELVILIA.AIS.Constants.GeneralConstants.IsInDbMasterMode = true;
+                        AppVariables.IsInDbMasterMode = true;
                         continue;
                     }
                     if (opt.EqualsIgnoreCase("-update"))
@@ -94,7 +95,7 @@ namespace MELVILIA.AIS.App
             var info = System.Diagnostics.FileVersionInfo.GetVersionInfo(filename);
 
             var version = string.Format("{0}.{1}", info.ProductMajorPart, info.ProductMinorPart);
-            Constants.GeneralConstants.SysVersion = version;
+            AppVariables.SysVersion = version;
         }
 
         /// ------------------------------------------------------------------------------------
@@ -139,7 +140,7 @@ namespace MELVILIA.AIS.App
             {
                 if (opt.EqualsIgnoreCase("-devMode"))
                 {
-                    MELVILIA.AIS.Constants.GeneralConstants.IsDevMode = true;
+                    AppVariables.IsDevMode = true;
                 }
 
                 else if (opt.ContainsIgnoreCase("-homedir"))
@@ -150,18 +151,18 @@ namespace MELVILIA.AIS.App
                     // reported.
                     if (ar.Length == 2 && System.IO.Directory.Exists(ar[1]))
                     {
-                        MELVILIA.AIS.Constants.GeneralConstants.HomeDir = ar[1];
+                        AppFolders.HomeDir = ar[1];
                     }
                 }
             }
             // UpdateDirectories has to run after HomeDir is set, because the temp folders deleted
             // below come from it.
-            MELVILIA.AIS.Constants.GeneralConstants.UpdateDirectories();
+            AppFolders.UpdateDirectories();
             // A missing or locked folder is ignored. If TEMP fails, RCFILES is not attempted.
             try
             {
-                System.IO.Directory.Delete(Constants.GeneralConstants.Folder_TEMP, true);
-                System.IO.Directory.Delete(Constants.GeneralConstants.Folder_RCFILES, true);
+                System.IO.Directory.Delete(AppFolders.Folder_TEMP, true);
+                System.IO.Directory.Delete(AppFolders.Folder_RCFILES, true);
             }
             catch(System.Exception)
             {

@@ -1,7 +1,7 @@
 using System.Windows;
 using EdExtensions;
 using MELVILIA.AIS.App.Views.AppWindows;
-using MELVILIA.AIS.EosDelo;
+using SolteTia.TelleNor;
 
 namespace MELVILIA.AIS.App;
 

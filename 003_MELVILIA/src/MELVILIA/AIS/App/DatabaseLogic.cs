@@ -3,14 +3,14 @@ using System.Data.Entity;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Threading.Tasks;
-using MELVILIA.AIS.Database;
-using DeloProvider;
+using SolteTia.Database;
+using SolteTia.Enums;
+using EdDelo;
 using EdExtensions;
 using MELVILIA.AIS.App.Views.AppWindows;
-using MELVILIA.AIS.Constants;
-using MELVILIA.AIS.LG;
+using SolteTia.Constants;
+using SolteTia.LG;
 using SolteTia.CommonUI;
-using SolteTia.Enums;
 
 namespace MELVILIA.AIS.App
 {
@@ -183,7 +183,7 @@ namespace MELVILIA.AIS.App
             //reconnecting
             if (strLogin != "")
             {
-                GeneralConstants.ActualConnStr = BuildConnectionString(server, database, strLogin, password);
+                AppVariables.ActualConnStr = BuildConnectionString(server, database, strLogin, password);
 
                 // The parameterless context is assumed to use ActualConnStr set just above, so
                 // this order must be kept.
@@ -221,8 +221,8 @@ namespace MELVILIA.AIS.App
                     }
                 }
 
-                GeneralConstants.IsUserCorrect = IsCurrentUserAuthorized;
-                GeneralConstants.CurrentUserId = CurrentUserId;
+                AppVariables.IsUserCorrect = IsCurrentUserAuthorized;
+                AppVariables.CurrentUserId = CurrentUserId;
             }
 
             return true;
@@ -243,16 +243,16 @@ namespace MELVILIA.AIS.App
                 // makes owner null here.
                 var versionDb = new VersionModel($"{owner.MajorVer}.{owner.MinorVer}");
 
-                var versionApp = new VersionModel(GeneralConstants.SysVersion);
+                var versionApp = new VersionModel(AppVariables.SysVersion);
 
                 AppVersionIs = VersionComparer.TargetVersionIs(versionApp, versionDb);
                 if (AppVersionIs == VersionCompareResult.Greater)
-                    GeneralConstants.DatVersion = $"{owner.MajorVer}.{owner.MinorVer}";
+                    AppVariables.DatVersion = $"{owner.MajorVer}.{owner.MinorVer}";
                 // On equal versions the row is rewritten with the application version and the
                 // result marked Updated.
                 if (AppVersionIs == VersionCompareResult.Equal)
                 {
-                    var newVersion = new VersionModel(GeneralConstants.SysVersion);
+                    var newVersion = new VersionModel(AppVariables.SysVersion);
                     owner.MajorVer = newVersion.Maj;
                     owner.MinorVer = newVersion.Min;
                     context.SaveChanges();

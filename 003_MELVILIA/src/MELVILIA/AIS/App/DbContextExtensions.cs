@@ -3,8 +3,8 @@ using System.Data.Entity.Infrastructure;
 using System.Data.Entity.Validation;
 using System.Windows;
 using EdExtensions;
-using MELVILIA.AIS.App.Views;
-using MELVILIA.AIS.Database;
+using SolteTia.Database;
+using SolteTia.Enums;
 using SolteTia.CommonUI;
 
 namespace MELVILIA.AIS.App;

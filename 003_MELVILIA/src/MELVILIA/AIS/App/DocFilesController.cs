@@ -1,9 +1,10 @@
-using CryptProvider.CAPI;
-using DeloProvider;
-using MELVILIA.AIS.Constants;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.Logger;
+using EdCryptoW.CryptAPI.CAPI;
+using EdCryptoW;
+using EdDelo;
+using SolteTia.Constants;
+using SolteTia.Database;
 using SolteTia.Enums;
+using SolteTia.Loggers;
 using SolteTia.XPackets;
 using System;
 using System.Collections.Generic;
@@ -41,7 +42,7 @@ namespace MELVILIA.AIS.App
                 DHN_Counter++;
                 // A fresh GUID folder per file keeps files with the same name apart, so the first
                 // file found in it is the one just saved.
-                var dir = Path.Combine(GeneralConstants.Folder_RCFILES, Guid.NewGuid().ToString());
+                var dir = Path.Combine(AppFolders.Folder_RCFILES, Guid.NewGuid().ToString());
                 Directory.CreateDirectory(dir);
                 doc.SaveToFile(dir);
 
@@ -60,10 +61,10 @@ namespace MELVILIA.AIS.App
                     Encoding = null,
                     SedIsn = doc.Isn,
                     FileKind = DocFileKind.Until_16_04_2012,
-                    HashCode = HashHelper.CalcBeltOfFile(filePath),
+                    HashCode = BeltCalculator.CalcBeltOfFile(filePath),
                     Name = doc.Descript
                 };
-                TraceLogger.Write($"Файл '{doc_file.Name}' (isn: {doc_file.SedIsn}) из РК № {rc.RegNum} от {rc.DocDate}\r\nхеш: '{doc_file.HashCode}'");
+                TraceLogger.Instance.Write($"Файл '{doc_file.Name}' (isn: {doc_file.SedIsn}) из РК № {rc.RegNum} от {rc.DocDate}\r\nхеш: '{doc_file.HashCode}'");
                 doc_file.Volume = new FileInfo(filePath).Length;
                 doc_file.Edses = new List<DOC_FILE_EDS>();
                 //-------------Контроль сед файла------------
@@ -85,7 +86,7 @@ namespace MELVILIA.AIS.App
                         string Sp7File = $"{doc_file_ed.FileEdsIsn}.sig";
                         // The shared flag is passed by reference to every signature save of the
                         // card.
-                        ed.SaveToFile(Path.Combine(GeneralConstants.Folder_TEMP, Sp7File), ref uploaded);
+                        ed.SaveToFile(Path.Combine(AppFolders.Folder_TEMP, Sp7File), ref uploaded);
                         doc_file.Edses.Add(doc_file_ed);
                     }
                 }

@@ -1,4 +1,4 @@
-using MELVILIA.AIS.Database;
+using SolteTia.Database;
 using SolteTia.Enums;
 using System;
 

@@ -5,8 +5,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.Constants;
+using SolteTia.Database;
+using SolteTia.Enums;
+using SolteTia.Constants;
 using SolteTia.CommonUI;
 
 namespace MELVILIA.AIS.App;
@@ -23,7 +24,7 @@ public static class FileUnloader
     /// <param name="folder"></param>
     /// <param name="isUnloadEds"></param>
     /// <returns></returns>
-    public static bool UnloadMelviliaFileOnDisk(MELVILIA_FILE file, string folder, bool isUnloadEds)
+    public static bool UnloadIpoFileOnDisk(IPO_FILE file, string folder, bool isUnloadEds)
     {
         try
         {
@@ -91,23 +92,23 @@ public static class FileUnloader
     /// Выгружает файл из базы и открывает его
     /// </summary>
     /// <param name="fileId"></param>
-    public static void OpenMelviliaFile(int fileId)
+    public static void OpenIpoFile(int fileId)
     {
         try
         {
-            using (var db = new MELVILIAContext())
+            using (var db = new IPOContext())
             {
                 //Вытащим нужный файл
-                var melviliaFile = db.MELVILIA_FILES.AsNoTracking().Include("FileContent")
+                var ipoFile = db.IPO_FILES.AsNoTracking().Include("FileContent")
                     .Where(x => x.Id == fileId)
                     .FirstOrDefault();
 
-                if (melviliaFile?.FileContent != null)
+                if (ipoFile?.FileContent != null)
                 {
                     // A GUID prefix keeps repeated opens of the same file from colliding in the
                     // temp folder.
-                    var path = Path.Combine(GeneralConstants.Folder_TEMP, $"{Guid.NewGuid()}_{melviliaFile.FullFileName}");
-                    UnloadDataOnDisk(melviliaFile.FileContent.Content, path);
+                    var path = Path.Combine(AppFolders.Folder_TEMP, $"{Guid.NewGuid()}_{ipoFile.FullFileName}");
+                    UnloadDataOnDisk(ipoFile.FileContent.Content, path);
                     // Opens the file with the program associated with its extension.
                     Process.Start(path);
                 }
@@ -135,7 +136,7 @@ public static class FileUnloader
 
         // Anything not an INNINV_XML_ITEM is cast to PSO_XML_ITEM, which throws for other types.
         var isXmlItem = actualElement is INNINV_XML_ITEM;
-        var xmlFile = isXmlItem ? ((INNINV_XML_ITEM)actualElement).GeneratedMelviliaFile : ((PSO_XML_ITEM)actualElement).MelviliaFile;
+        var xmlFile = isXmlItem ? ((INNINV_XML_ITEM)actualElement).GeneratedIpoFile : ((PSO_XML_ITEM)actualElement).IpoFile;
         var docxFile = isXmlItem ? ((INNINV_XML_ITEM)actualElement).DocxReport : ((PSO_XML_ITEM)actualElement).DocxFile;
 
         if (!Directory.Exists(folderPath))
@@ -146,13 +147,13 @@ public static class FileUnloader
             // The count rises before the write and a failed write is not checked, so it is the
             // number attempted.
             answer++;
-            UnloadMelviliaFileOnDisk(xmlFile, folderPath, unloadEds);
+            UnloadIpoFileOnDisk(xmlFile, folderPath, unloadEds);
         }
 
         if (unloadDocx && docxFile != null)
         {
             answer++;
-            UnloadMelviliaFileOnDisk(docxFile, folderPath, unloadEds);
+            UnloadIpoFileOnDisk(docxFile, folderPath, unloadEds);
         }
 
         return answer;
@@ -169,7 +170,7 @@ public static class FileUnloader
     /// </summary>
     /// <param name="file"></param>
     /// <returns></returns>
-    public static Dictionary<string, string> UnloadFileWithEDSOnDiskForCheck(MELVILIA_FILE file)
+    public static Dictionary<string, string> UnloadFileWithEDSOnDiskForCheck(IPO_FILE file)
     {
         // Fixed names are used below, so the temp folder is emptied first so stale signatures are
         // not picked up.
@@ -177,13 +178,13 @@ public static class FileUnloader
 
         var answer = new Dictionary<string, string>();
 
-        var pathToXML = Path.Combine(GeneralConstants.Folder_TEMP, "CheckedXML.xml");
+        var pathToXML = Path.Combine(AppFolders.Folder_TEMP, "CheckedXML.xml");
         UnloadDataOnDisk(file.FileContent.Content, pathToXML);
 
         var i = 1;
         foreach (var ed in file.Edses)
         {
-            var pathToXmlED = Path.Combine(GeneralConstants.Folder_TEMP, $@"CheckedSig{i}.sig");
+            var pathToXmlED = Path.Combine(AppFolders.Folder_TEMP, $@"CheckedSig{i}.sig");
             var te = System.Text.Encoding.Default.GetString(ed.EdsContent);
             UnloadDataOnDisk(ed.EdsContent, pathToXmlED);
             // Key is the signature path and value is the shared XML path, so each signature maps
@@ -198,14 +199,14 @@ public static class FileUnloader
     /// <summary>
     /// Does not clear the temp folder, so it overwrites CheckedSig files from an earlier call.
     /// </summary>
-    public static Dictionary<MELVILIA_FILE_EDS, string> UnloadEDSOnDiskForCheck(MELVILIA_FILE file)
+    public static Dictionary<IPO_FILE_EDS, string> UnloadEDSOnDiskForCheck(IPO_FILE file)
     {
-        var answer = new Dictionary<MELVILIA_FILE_EDS, string>();
+        var answer = new Dictionary<IPO_FILE_EDS, string>();
 
         var i = 1;
         foreach (var ed in file.Edses)
         {
-            var edPath = Path.Combine(GeneralConstants.Folder_TEMP, $@"CheckedSig{i}.sig");
+            var edPath = Path.Combine(AppFolders.Folder_TEMP, $@"CheckedSig{i}.sig");
             var te = System.Text.Encoding.Default.GetString(ed.EdsContent);
             UnloadDataOnDisk(ed.EdsContent, edPath);
             answer.Add(ed, edPath);
@@ -222,7 +223,7 @@ public static class FileUnloader
     {
         try
         {
-            var directory = new DirectoryInfo(GeneralConstants.Folder_TEMP);
+            var directory = new DirectoryInfo(AppFolders.Folder_TEMP);
             // Deletes only top-level files; subfolders stay, and the first failure stops the rest
             // silently.
             foreach (var file in directory.GetFiles()) file.Delete();

@@ -1,4 +1,4 @@
-using MELVILIA.AIS.WebService.IntegraService;
+using SolteTia.WebService.IntegraService;
 namespace MELVILIA.AIS.App
 {
     /// <summary>

@@ -1,11 +1,11 @@
 namespace MELVILIA.AIS.App;
 
 using System.IO;
-using CryptProvider.Avest;
-using MELVILIA.AIS.Constants;
+using EdCryptoW.CryptAPI.Avest;
+using SolteTia.Constants;
 using Ookii.Dialogs.Wpf;
 
-using MELVILIA.AIS.EosDelo;
+using SolteTia.TelleNor;
 
 /// <summary>
 /// Текущие настройки
@@ -18,15 +18,15 @@ internal static class IniSettingsHelper
     /// </summary>
     static IniSettingsHelper()
     {
-        if (string.IsNullOrEmpty(GeneralConstants.HomeDir))
+        if (string.IsNullOrEmpty(AppFolders.HomeDir))
         {
             IniWorkFilePath = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "SOLTETIA.ini");
             IniBackFilePath = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "SOLTETIA.ini.bak");
         }
         else
         {
-            IniWorkFilePath = Path.Combine(GeneralConstants.HomeDir, @"SOLTETIA.ini");
-            IniBackFilePath = Path.Combine(GeneralConstants.HomeDir, @"SOLTETIA.ini.bak");
+            IniWorkFilePath = Path.Combine(AppFolders.HomeDir, @"SOLTETIA.ini");
+            IniBackFilePath = Path.Combine(AppFolders.HomeDir, @"SOLTETIA.ini.bak");
         }
     }
 

@@ -2,8 +2,8 @@ using System;
 using System.IO;
 using MELVILIA.AIS.App.ViewModels;
 using SharpConfig;
-using MELVILIA.AIS.Constants;
-using MELVILIA.AIS.LG;
+using SolteTia.Constants;
+using SolteTia.LG;
 using SolteTia.CommonUI;
 
 namespace MELVILIA.AIS.App

@@ -1,9 +1,9 @@
 namespace MELVILIA.AIS.App;
 
 using System.IO;
-using CryptProvider.Avest;
-using MELVILIA.AIS.Constants;
-using MELVILIA.AIS.LG;
+using EdCryptoW.CryptAPI.Avest;
+using SolteTia.Constants;
+using SolteTia.LG;
 using SharpConfig;
 
 /// <summary>
@@ -22,7 +22,7 @@ public static class IniSettingsReaderWriter
         // If decryption fails, the remaining password keeps its stored, encrypted form.
         try
         {
-            res.MELVILIA_Password = Encrypter.Decript(res.MELVILIA_Password);
+            res.IPO_Password = Encrypter.Decript(res.IPO_Password);
             res.SED_Password = Encrypter.Decript(res.SED_Password);
         }
         catch
@@ -50,13 +50,13 @@ public static class IniSettingsReaderWriter
         else
             cfg = new SharpConfig.Configuration();
 
-        SetValue(cfg, s_Settings, nameof(IniSettingsModel.MELVILIA_Server), SettingValueType.StringValue, Model.MELVILIA_Server);
-        SetValue(cfg, s_Settings, nameof(IniSettingsModel.MELVILIA_Server), SettingValueType.StringValue, Model.MELVILIA_Server);
-        SetValue(cfg, s_Settings, nameof(IniSettingsModel.MELVILIA_Base), SettingValueType.StringValue, Model.MELVILIA_Base);
-        SetValue(cfg, s_Settings, nameof(IniSettingsModel.MELVILIA_Login), SettingValueType.StringValue, Model.MELVILIA_Login);
+        SetValue(cfg, s_Settings, nameof(IniSettingsModel.IPO_Server), SettingValueType.StringValue, Model.IPO_Server);
+        SetValue(cfg, s_Settings, nameof(IniSettingsModel.IPO_Server), SettingValueType.StringValue, Model.IPO_Server);
+        SetValue(cfg, s_Settings, nameof(IniSettingsModel.IPO_Base), SettingValueType.StringValue, Model.IPO_Base);
+        SetValue(cfg, s_Settings, nameof(IniSettingsModel.IPO_Login), SettingValueType.StringValue, Model.IPO_Login);
         // A null password is saved as the encryption of an empty string.
-        SetValue(cfg, s_Settings, nameof(IniSettingsModel.MELVILIA_Password), SettingValueType.StringValue,
-            Encrypter.Encrypt(Model.MELVILIA_Password == null ? "" : Model.MELVILIA_Password));
+        SetValue(cfg, s_Settings, nameof(IniSettingsModel.IPO_Password), SettingValueType.StringValue,
+            Encrypter.Encrypt(Model.IPO_Password == null ? "" : Model.IPO_Password));
         SetValue(cfg, s_Settings, nameof(IniSettingsModel.MinimizeMainMenu), SettingValueType.BoolValue,
             Model.MinimizeMainMenu);
         SetValue(cfg, s_Settings, nameof(IniSettingsModel.NotificationShowTime), SettingValueType.IntValue,
@@ -77,7 +77,7 @@ public static class IniSettingsReaderWriter
 
         // The application version is stored in its own section beside the settings.
         SetValue(cfg, s_SoftwareInfo, "Version", SettingValueType.StringValue,
-            GeneralConstants.SysVersion);
+            AppVariables.SysVersion);
 
         AvCertificates.GetOnlyPrivateCerts = Model.GetOnlyPrivateCerts;
         AvCertificates.RefreshCertsList();

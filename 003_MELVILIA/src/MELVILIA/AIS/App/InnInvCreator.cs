@@ -1,4 +1,5 @@
 using System;
+using EdCryptoW;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data.Entity;
@@ -10,21 +11,21 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using System.Xml;
-using CryptProvider.Avest;
-using CryptProvider.CAPI;
-using DeloProvider;
+using EdCryptoW.CryptAPI.Avest;
+using EdCryptoW.CryptAPI.CAPI;
+using EdDelo;
 using EdExtensions;
 using MELVILIA.AIS.App.CustomExceptions;
 using MELVILIA.AIS.App.Logic;
 using MELVILIA.AIS.App.ViewModels;
 using MELVILIA.AIS.App.Views.AppWindows;
-using MELVILIA.AIS.Constants;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.EosDelo;
-using MELVILIA.AIS.ISProcessor;
-using MELVILIA.AIS.Logger;
-using SolteTia.CommonUI;
+using SolteTia.Constants;
+using SolteTia.Database;
 using SolteTia.Enums;
+using SolteTia.TelleNor;
+using MELVILIA.AIS.ISProcessor;
+using SolteTia.Loggers;
+using SolteTia.CommonUI;
 using SolteTia.XPackets;
 using Ookii.Dialogs.Wpf;
 
@@ -88,13 +89,13 @@ namespace MELVILIA.AIS.App
                 {
                     #region Для каждого дела
 
-                    InnInvLogger.Write("====================================================================================");
-                    InnInvLogger.Write("Дело " + delo.Index + " «" + delo.CLASSIF_NAME + "»: ");
-                    InnInvLogger.Write("Проверка дела:");
+                    InnInvLogger.Instance.Write("====================================================================================");
+                    InnInvLogger.Instance.Write("Дело " + delo.Index + " «" + delo.CLASSIF_NAME + "»: ");
+                    InnInvLogger.Instance.Write("Проверка дела:");
                     // The counter goes up before validation, so rejected cases count as processed
                     // too.
                     winVm.CounterForFormingInnInv++;
-                    using (var db = new MELVILIAContext())
+                    using (var db = new IPOContext())
                     {
                         #region Проверка дела
 
@@ -108,10 +109,10 @@ namespace MELVILIA.AIS.App
                             foreach (var error in errors)
                             {
                                 winVm.AddMessage(error);
-                                InnInvLogger.Write(error.Message);
+                                InnInvLogger.Instance.Write(error.Message);
                             }
 
-                            InnInvLogger.Write("Опись не сформирована");
+                            InnInvLogger.Instance.Write("Опись не сформирована");
                             message = new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
                                 "Опись не сформирована", ProgressMessageKind.Error, OperationKind.NotFormed);
                             winVm.AddMessage(message);
@@ -121,7 +122,7 @@ namespace MELVILIA.AIS.App
                         message = new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
                              "Проверка дела успешно завершена", ProgressMessageKind.Success, OperationKind.Check);
                         winVm.AddMessage(message);
-                        InnInvLogger.Write("Проверка дела успешно завершена");
+                        InnInvLogger.Instance.Write("Проверка дела успешно завершена");
 
                         // The previous status is kept so that every failure path below can restore
                         // it. This line has to run before the case is switched to waiting.
@@ -180,8 +181,8 @@ namespace MELVILIA.AIS.App
                         {
                             try
                             {
-                                InnInvLogger.Write("----------------------------------------------------");
-                                InnInvLogger.Write(string.Format("Обработка документа № {0} от {1}" +
+                                InnInvLogger.Instance.Write("----------------------------------------------------");
+                                InnInvLogger.Instance.Write(string.Format("Обработка документа № {0} от {1}" +
                                     "(isn:{2}, {3})",
                                     document.FREE_NUM, document.DOC_DATE.ToShortDateString(),
                                     document.Isn, GetDocKindAsString(document.DocKind)));
@@ -195,13 +196,13 @@ namespace MELVILIA.AIS.App
                                 var documentFiles = CheckFiles(edRc, document.FREE_NUM, document.DOC_DATE, createParams, errorsList, out hasRkk);
 
                                 if (errorsList.Count > 0)
-                                    InnInvLogger.Write("Итог по проверке файлов:");
+                                    InnInvLogger.Instance.Write("Итог по проверке файлов:");
 
                                 foreach (string s in errorsList)
                                 {
                                     var tmpMsg = new ProgressMessage(delo.Index + " " + $"{delo.CLASSIF_NAME}", s, ProgressMessageKind.Warning, OperationKind.PrepareDocuments);
                                     winVm.AddMessage(tmpMsg);
-                                    InnInvLogger.Write("        " + tmpMsg.Message);
+                                    InnInvLogger.Instance.Write("        " + tmpMsg.Message);
                                 }
                                 if (documentFiles.Count <= 0)
                                 {
@@ -239,8 +240,8 @@ namespace MELVILIA.AIS.App
                                     NeedSanction = Convert.ToString(edRc.Security.Note) == "СМДО_ограничение доступа",
                                     Note = createParams.PassRkNoteToAis ? document.Note : "",
                                     NoteED = AddPropsUtils.GetAddPropValue(edRc, "NoteInInven"),
-                                    OwnerName = EosDelo.SqlQueriesCustom.GetRcOwner(document.DocKind, document.Isn),
-                                    SourceApproveTs = EosDelo.SqlQueriesCustom.GetSourceApproveTs(document.DocKind, document.Isn),
+                                    OwnerName = SolteTia.TelleNor.SqlQueriesCustom.GetRcOwner(document.DocKind, document.Isn),
+                                    SourceApproveTs = SolteTia.TelleNor.SqlQueriesCustom.GetSourceApproveTs(document.DocKind, document.Isn),
                                     FileCount = documentFiles.Count,
                                     VolumeFileDocument = CalculateFilesVolume(documentFiles),
                                     DocLang = docLangList,
@@ -262,7 +263,7 @@ namespace MELVILIA.AIS.App
                                     ProgressMessageKind.Warning, OperationKind.PrepareDocuments);
 
                                 winVm.AddMessage(message);
-                                InnInvLogger.Write(message.Message);
+                                InnInvLogger.Instance.Write(message.Message);
                                 continue;
                             }
                             catch (CheckFilesSkipDocumentException ex)
@@ -272,7 +273,7 @@ namespace MELVILIA.AIS.App
                                     ProgressMessageKind.Warning, OperationKind.PrepareDocuments);
 
                                 winVm.AddMessage(message);
-                                InnInvLogger.Write(message.Message);
+                                InnInvLogger.Instance.Write(message.Message);
                                 continue;
                             }
                         }
@@ -282,7 +283,7 @@ namespace MELVILIA.AIS.App
                         // ends as having no documents.
                         if (documentDataList.Count == 0)
                         {
-                            InnInvLogger.Write("Ни осталось подходящих документов для формирования внутренней описи.");
+                            InnInvLogger.Instance.Write("Ни осталось подходящих документов для формирования внутренней описи.");
                             throw new NoDocumentsInDeloException();
                         }
 
@@ -310,7 +311,7 @@ namespace MELVILIA.AIS.App
                             var deloIsn = delo.ISN_LCLASSIF;
                             string pathToFileContent = CalculateHash(deloIsn.ToString(), d);
                             //Создание файла
-                            d.GeneratedMelviliaFile = CreateMelviliaFile(d.HashEDMetadata, pathToFileContent);
+                            d.GeneratedIpoFile = CreateIpoFile(d.HashEDMetadata, pathToFileContent);
                         }
                         #endregion
 
@@ -322,7 +323,7 @@ namespace MELVILIA.AIS.App
                         winVm.DeleteMessage(message);
                         message = new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
                              "Подготовка документов успешно завершена", ProgressMessageKind.Success, OperationKind.PrepareDocuments);
-                        InnInvLogger.Write("Подготовка документов успешно завершена");
+                        InnInvLogger.Instance.Write("Подготовка документов успешно завершена");
                         winVm.AddMessage(message);
                         #endregion
                         using (var transaction = db.Database.BeginTransaction())
@@ -423,7 +424,7 @@ namespace MELVILIA.AIS.App
                                     electrDocCollection); ;
 
                                 string xmlFileName =
-                                    Path.Combine(GeneralConstants.Folder_TEMP, "iiXDoc.xml");
+                                    Path.Combine(AppFolders.Folder_TEMP, "iiXDoc.xml");
 
                                 // The file is written without a byte order mark, and these bytes
                                 // are both signed and stored as the inventory content.
@@ -454,15 +455,15 @@ namespace MELVILIA.AIS.App
                                     }
                                     else
                                     {
-                                        InnInvLogger.Write("Операция подписания описи была отменена пользователем.");
+                                        InnInvLogger.Instance.Write("Операция подписания описи была отменена пользователем.");
                                     }
                                 }
                                 #endregion
-                                #region Создание записи MELVILIA_FILE для описи
+                                #region Создание записи IPO_FILE для описи
 
-                                var fileEntity = new MELVILIA_FILE()
+                                var fileEntity = new IPO_FILE()
                                 {
-                                    FileType = MelviliaFileTypeKind.DocXmlInInvFile,
+                                    FileType = IpoFileTypeKind.DocXmlInInvFile,
                                     Hash = "",
                                     EdsCount = signCount,
                                     IsDeleted = false,
@@ -470,10 +471,10 @@ namespace MELVILIA.AIS.App
                                         $"Вн_опись [{delo.Index}] за [{delo.YEAR_NUMBER.ToString()}-{delo.END_YEAR.ToString()}] [{indexInDelo}].xml"
                                 };
 
-                                innInvXml.GeneratedMelviliaFile = fileEntity;
+                                innInvXml.GeneratedIpoFile = fileEntity;
 
                                 //Относим контент описи
-                                var content = new MELVILIA_FILE_CONTENT()
+                                var content = new IPO_FILE_CONTENT()
                                 {
                                     Content = System.IO.File.ReadAllBytes(xmlFileName)
                                 };
@@ -481,10 +482,10 @@ namespace MELVILIA.AIS.App
                                 fileEntity.FileContent = content;
                                 fileEntity.FileSize = content.Content.Length;
 
-                                //Если ЭЦП есть, то ладим запись MELVILIA_FILE_EDS
+                                //Если ЭЦП есть, то ладим запись IPO_FILE_EDS
                                 if (fileSigned)
                                 {
-                                    var fileEdsEntity = new MELVILIA_FILE_EDS()
+                                    var fileEdsEntity = new IPO_FILE_EDS()
                                     {
                                         EdsContent = System.IO.File.ReadAllBytes(pathToEds),
                                         EdsDate = eds_signDate,
@@ -494,7 +495,7 @@ namespace MELVILIA.AIS.App
                                         SignerPosition = createParams.InnInvCreatorPos
                                     };
                                     fileEntity.EdsCount = 1;
-                                    fileEntity.Edses = new List<MELVILIA_FILE_EDS>() { fileEdsEntity };
+                                    fileEntity.Edses = new List<IPO_FILE_EDS>() { fileEdsEntity };
                                 }
 
                                 #endregion
@@ -526,7 +527,7 @@ namespace MELVILIA.AIS.App
                                 catch (Exception ex)
                                 {
                                     var message2 = ex.Message;
-                                    InnInvLogger.Write(message2 ?? "");
+                                    InnInvLogger.Instance.Write(message2 ?? "");
                                     winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, message2,
                                         ProgressMessageKind.Error, OperationKind.NotFormed));
                                 }
@@ -558,13 +559,13 @@ namespace MELVILIA.AIS.App
                                 winVm.SuccesFormed += 1;
                                 winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
                                     "Опись сформирована", ProgressMessageKind.Success, OperationKind.NotFormed));
-                                InnInvLogger.Write($"Опись успешно сформирована: включено документов в электронном виде - {deloListItem.AmountED}, объектов хранения (файлов) - {deloListItem.AmountFile}.");
+                                InnInvLogger.Instance.Write($"Опись успешно сформирована: включено документов в электронном виде - {deloListItem.AmountED}, объектов хранения (файлов) - {deloListItem.AmountFile}.");
 
                                 OleQueriesCustom.ChangeDeloState(deloListItem.ISN, DeloState.Queue);
                                 // Every file in the temporary folder is removed, including the
                                 // exported document files and signatures. Files that cannot be
                                 // deleted are left in place.
-                                DirectoryInfo di = new DirectoryInfo(GeneralConstants.Folder_TEMP);
+                                DirectoryInfo di = new DirectoryInfo(AppFolders.Folder_TEMP);
                                 foreach (var file in di.GetFiles())
                                 {
                                     try 
@@ -585,13 +586,13 @@ namespace MELVILIA.AIS.App
                                 // change to waiting was committed outside this transaction.
                                 transaction.Rollback();
                                 ChangeDeloStatus(delo.ISN_LCLASSIF, status);
-                                InnInvLogger.Write("Возникла ошибка при сохранении в бд: " + ex.Message);
+                                InnInvLogger.Instance.Write("Возникла ошибка при сохранении в бд: " + ex.Message);
                                 // Nested inner exceptions are logged one per line, where database
                                 // errors usually carry their details.
                                 Exception innerEx = ex.InnerException;
                                 while (innerEx != null)
                                 {
-                                    InnInvLogger.Write(" " + innerEx.Message);
+                                    InnInvLogger.Instance.Write(" " + innerEx.Message);
                                     innerEx = innerEx.InnerException;
                                 }
 
@@ -600,7 +601,7 @@ namespace MELVILIA.AIS.App
                                     OperationKind.NotFormed));
                                 winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
                                     "Опись не сформирована", ProgressMessageKind.Error, OperationKind.NotFormed));
-                                InnInvLogger.Write("Опись не сформирована");
+                                InnInvLogger.Instance.Write("Опись не сформирована");
                                 winVm.NotFormed++;
                             }
                         }
@@ -613,13 +614,13 @@ namespace MELVILIA.AIS.App
                     ChangeDeloStatus(delo.ISN_LCLASSIF, status);
                     winVm.DeleteMessage(message);
 
-                    InnInvLogger.Write(ex.GetErrorText());
+                    InnInvLogger.Instance.Write(ex.GetErrorText());
                     message = new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
                                     ex.GetErrorText(), ProgressMessageKind.Error, OperationKind.PrepareDocuments);
 
                     winVm.AddMessage(message);
                     winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Опись не сформирована", ProgressMessageKind.Error, OperationKind.NotFormed));
-                    InnInvLogger.Write("Опись не сформирована");
+                    InnInvLogger.Instance.Write("Опись не сформирована");
                     winVm.NotFormed++;
                     continue;
                 }
@@ -631,9 +632,9 @@ namespace MELVILIA.AIS.App
                     winVm.DeleteMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
                                 "Идет подготовка документов дела", ProgressMessageKind.Normal, OperationKind.PrepareDocuments));
                     winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "В деле нет документов, дальнейшее формирование описи невозможно", ProgressMessageKind.Error, OperationKind.PrepareDocuments));
-                    InnInvLogger.Write("В деле" + delo.Index + " - " + delo.CLASSIF_NAME + " нет документов, дальнейшее формирование описи невозможно");
+                    InnInvLogger.Instance.Write("В деле" + delo.Index + " - " + delo.CLASSIF_NAME + " нет документов, дальнейшее формирование описи невозможно");
                     winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Опись не сформирована", ProgressMessageKind.Error, OperationKind.NotFormed));
-                    InnInvLogger.Write("Опись не сформирована");
+                    InnInvLogger.Instance.Write("Опись не сформирована");
                     winVm.NotFormed++;
 
                     continue;
@@ -646,8 +647,8 @@ namespace MELVILIA.AIS.App
                     winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Возникла ошибка: " + ex.GetErrorText(), ProgressMessageKind.Error, OperationKind.PrepareDocuments));
 
                     winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Опись не сформирована", ProgressMessageKind.Error, OperationKind.NotFormed));
-                    InnInvLogger.Write("Возникла ошибка: " + ex.GetErrorText());
-                    InnInvLogger.Write("Опись не сформирована");
+                    InnInvLogger.Instance.Write("Возникла ошибка: " + ex.GetErrorText());
+                    InnInvLogger.Instance.Write("Опись не сформирована");
                     winVm.NotFormed++;
 
                     continue;
@@ -661,8 +662,8 @@ namespace MELVILIA.AIS.App
                         ProgressMessageKind.Error, OperationKind.PrepareDocuments));
 
                     winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Опись не сформирована", ProgressMessageKind.Error, OperationKind.NotFormed));
-                    InnInvLogger.Write("Возникла ошибка: " + ex.GetErrorText() + ":\r\n" + ex.DocsList);
-                    InnInvLogger.Write("Опись не сформирована");
+                    InnInvLogger.Instance.Write("Возникла ошибка: " + ex.GetErrorText() + ":\r\n" + ex.DocsList);
+                    InnInvLogger.Instance.Write("Опись не сформирована");
                     winVm.NotFormed++;
 
                     continue;
@@ -675,8 +676,8 @@ namespace MELVILIA.AIS.App
                     winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, ex.GetErrorText(), ProgressMessageKind.Error, OperationKind.PrepareDocuments));
 
                     winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Опись не сформирована", ProgressMessageKind.Error, OperationKind.NotFormed));
-                    InnInvLogger.Write("Возникла ошибка: " + ex.GetErrorText());
-                    InnInvLogger.Write("Опись не сформирована");
+                    InnInvLogger.Instance.Write("Возникла ошибка: " + ex.GetErrorText());
+                    InnInvLogger.Instance.Write("Опись не сформирована");
                     winVm.NotFormed++;
 
                     continue;
@@ -684,12 +685,12 @@ namespace MELVILIA.AIS.App
                 catch (Exception ex)
                 {
                     ChangeDeloStatus(delo.ISN_LCLASSIF, status);
-                    InnInvLogger.Write(string.Format("Возникла критическая ошибка: {0}", ex));
+                    InnInvLogger.Instance.Write(string.Format("Возникла критическая ошибка: {0}", ex));
                     winVm.DeleteMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
                                 "Идет подготовка документов дела", ProgressMessageKind.Normal, OperationKind.PrepareDocuments));
                     winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Возникла критическая ошибка: " + ex.Message, ProgressMessageKind.Error, OperationKind.NotFormed));
                     winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Опись не сформирована", ProgressMessageKind.Error, OperationKind.NotFormed));
-                    InnInvLogger.Write("Опись не сформирована");
+                    InnInvLogger.Instance.Write("Опись не сформирована");
                     winVm.NotFormed++;
                 }
                 finally
@@ -721,7 +722,7 @@ namespace MELVILIA.AIS.App
         /// <returns></returns>
         private static List<DOC_LANGUAGE> CheckLanguages(InnInvCreationParamsVM createParams, NomenclDeloModel delo, DocRcModel document, EdRcOut edRc)
         {
-            InnInvLogger.Write("Проверка языка документа: ");
+            InnInvLogger.Instance.Write("Проверка языка документа: ");
 
             List<string> pkSelectedLangCodes = SelectPKLangRubrics(edRc);
 
@@ -742,11 +743,11 @@ namespace MELVILIA.AIS.App
                     Code = createParams.SelectedLanguage.Code
                 };
                 docLangList.Add(newLanguage);
-                InnInvLogger.Write("В документе № " + document.FREE_NUM + " от " + document.DOC_DATE.ToShortDateString() + " не указан язык, будет присвоен выбранный язык - " + newLanguage.Code);
+                InnInvLogger.Instance.Write("В документе № " + document.FREE_NUM + " от " + document.DOC_DATE.ToShortDateString() + " не указан язык, будет присвоен выбранный язык - " + newLanguage.Code);
             }
             else
             {
-                InnInvLogger.Write("Проверка языка прошла успешно, добавленные в файл языки:");
+                InnInvLogger.Instance.Write("Проверка языка прошла успешно, добавленные в файл языки:");
                 foreach (var langCode in langCodes)
                 {
                     DOC_LANGUAGE lang = new DOC_LANGUAGE()
@@ -754,7 +755,7 @@ namespace MELVILIA.AIS.App
                         Code = langCode.Code
                     };
                     docLangList.Add(lang);
-                    InnInvLogger.Write(lang.Code);
+                    InnInvLogger.Instance.Write(lang.Code);
                 }
             }
             return docLangList;
@@ -768,9 +769,9 @@ namespace MELVILIA.AIS.App
         /// <param name="document"></param>
         /// <param name="edRc">EDRC объект рассматриваемого документа</param>
         /// <returns></returns>
-        private static DOC_TYPE_CL_ITEM CheckType(InnInvCreationParamsVM createParams, NomenclDeloModel delo, DocRcModel document, EdRcOut edRc, MELVILIAContext context)
+        private static DOC_TYPE_CL_ITEM CheckType(InnInvCreationParamsVM createParams, NomenclDeloModel delo, DocRcModel document, EdRcOut edRc, IPOContext context)
         {
-            InnInvLogger.Write("Проверка вида документа: ");
+            InnInvLogger.Instance.Write("Проверка вида документа: ");
 
             List<string> pkSelectedTypeCodes = SelectPKTypeRubrics(edRc);
 
@@ -780,12 +781,12 @@ namespace MELVILIA.AIS.App
             // consulted.
             if (delo.Storage == StoreAttributeKind.ВДД)
             {
-                InnInvLogger.Write(objectType == null ? "Документу не присвоен вид документа" : "Документу присвоен вид документа - " + objectType.Name);
+                InnInvLogger.Instance.Write(objectType == null ? "Документу не присвоен вид документа" : "Документу присвоен вид документа - " + objectType.Name);
                 return objectType;
             }
             if (objectType != null)
             {
-                InnInvLogger.Write("Документу присвоен вид документа - " + objectType.Name);
+                InnInvLogger.Instance.Write("Документу присвоен вид документа - " + objectType.Name);
                 return objectType;
             }
             if (createParams.EmptyDocTypeInRkFlag == 1)
@@ -799,7 +800,7 @@ namespace MELVILIA.AIS.App
             var docType = createParams.SelectedType.GetDocType(context);
             if (docType != null)
             {
-                InnInvLogger.Write("В документе № " + document.FREE_NUM + " от " + document.DOC_DATE.ToShortDateString() + " не указан вид документа, будет присвоен выбранный вид документа - " + docType.Name);
+                InnInvLogger.Instance.Write("В документе № " + document.FREE_NUM + " от " + document.DOC_DATE.ToShortDateString() + " не указан вид документа, будет присвоен выбранный вид документа - " + docType.Name);
                 return docType;
             }
             throw new Exception("Ошибка: указаный в параметрах вид не указан в БД.");
@@ -813,9 +814,9 @@ namespace MELVILIA.AIS.App
         /// <param name="document"></param>
         /// <param name="edRc">EDRC объект рассматриваемого документа</param>
         /// <returns></returns>
-        private static DOC_CLASS_CL_ITEM CheckClass(InnInvCreationParamsVM createParams, NomenclDeloModel delo, DocRcModel document, EdRcOut edRc, MELVILIAContext context)
+        private static DOC_CLASS_CL_ITEM CheckClass(InnInvCreationParamsVM createParams, NomenclDeloModel delo, DocRcModel document, EdRcOut edRc, IPOContext context)
         {
-            InnInvLogger.Write("Проверка класса документа: ");
+            InnInvLogger.Instance.Write("Проверка класса документа: ");
 
             List<string> pkSelectedClassCodes = SelectPKClassRubrics(edRc);
 
@@ -824,12 +825,12 @@ namespace MELVILIA.AIS.App
             // The same rule as for types: in ВДД a missing class is allowed.
             if (delo.Storage == StoreAttributeKind.ВДД)
             {
-                InnInvLogger.Write(classDoc == null ? "Документу не присвоен класс документа" : "Документу присвоен класс документа - " + classDoc.Name);
+                InnInvLogger.Instance.Write(classDoc == null ? "Документу не присвоен класс документа" : "Документу присвоен класс документа - " + classDoc.Name);
                 return classDoc;
             }
             if (classDoc != null)
             {
-                InnInvLogger.Write("Документу присвоен класс документа - " + classDoc.Name);
+                InnInvLogger.Instance.Write("Документу присвоен класс документа - " + classDoc.Name);
                 return classDoc;
             }
             if (createParams.EmptyDocClassInRkFlag == 1)
@@ -841,7 +842,7 @@ namespace MELVILIA.AIS.App
             var docClass = createParams.SelectedClass.GetDocClass(context);
             if (docClass != null)
             {
-                InnInvLogger.Write("В документе № " + document.FREE_NUM + " от " + document.DOC_DATE.ToShortDateString() + " не указан класс документа, будет присвоен выбранный класс документа - " + docClass.Name);
+                InnInvLogger.Instance.Write("В документе № " + document.FREE_NUM + " от " + document.DOC_DATE.ToShortDateString() + " не указан класс документа, будет присвоен выбранный класс документа - " + docClass.Name);
                 return docClass;
             }
             throw new Exception("Ошибка: указаный в параметрах класс не указан в БД.");
@@ -1007,12 +1008,12 @@ namespace MELVILIA.AIS.App
                     // returns false. A failure while writing is logged and never stops the
                     // numbering.
                     bool numIKNotExists = !AddPropsUtils.IsDpExistsInDb("NumInKeep");
-                    if(numIKNotExists) DeloProvider.StoredProcs.EDIT_AR(document.SedIsn, "NumInKeep", null, currentNumber.ToString());
+                    if(numIKNotExists) EdDelo.StoredProcs.EDIT_AR(document.SedIsn, "NumInKeep", null, currentNumber.ToString());
                 }
                 catch (Exception ex)
                 {
-                    InnInvLogger.Write("Возникла ошибка при занесении numinkeep в дело.");
-                    TraceLogger.Write("Возникла ошибка при занесении numinkeep в дело.\r\n" + ex.GetRootMessage());
+                    InnInvLogger.Instance.Write("Возникла ошибка при занесении numinkeep в дело.");
+                    TraceLogger.Instance.Write("Возникла ошибка при занесении numinkeep в дело.\r\n" + ex.GetRootMessage());
                 }
 
                 currentNumber++;
@@ -1051,7 +1052,7 @@ namespace MELVILIA.AIS.App
             var hashesCollection =
                 document.DocFiles.OrderBy(x => x.DocumentHashNumber).Select(x => x.HashCode);
             document.HashED =
-                HashHelper.CalcBeltOfContent(hashesCollection);
+                BeltCalculator.CalcBeltOfContent(hashesCollection);
 
             List<ElectronicObjectFile> electrObjList = new List<ElectronicObjectFile>();
             int filenum = 1;
@@ -1080,9 +1081,9 @@ namespace MELVILIA.AIS.App
                 document.SourceApproveTs,
                 electrObjList);
 
-            // Every document overwrites the same temporary eoDoc.xml. CreateMelviliaFile must read
+            // Every document overwrites the same temporary eoDoc.xml. CreateIpoFile must read
             // it before the next document is processed, which the loop in worker_DoWork does.
-            var resultPath = Path.Combine(GeneralConstants.Folder_TEMP, "eoDoc.xml");
+            var resultPath = Path.Combine(AppFolders.Folder_TEMP, "eoDoc.xml");
             using (XmlTextWriter wr = new XmlTextWriter(resultPath,
                 new UTF8Encoding(false)))
             {
@@ -1091,21 +1092,21 @@ namespace MELVILIA.AIS.App
 
             // The metadata hash is taken from the XML exactly as saved, without a byte order mark.
             // The encoding settings of the writer above therefore affect the hash.
-            document.HashEDMetadata = HashHelper.CalcBeltOfFile(resultPath);
+            document.HashEDMetadata = BeltCalculator.CalcBeltOfFile(resultPath);
             return resultPath;
         }
-        private static MELVILIA_FILE CreateMelviliaFile(string hash, string pathToContent)
+        private static IPO_FILE CreateIpoFile(string hash, string pathToContent)
         {
-            var fileEntity = new MELVILIA_FILE()
+            var fileEntity = new IPO_FILE()
             {
-                FileType = MelviliaFileTypeKind.EDFile,
+                FileType = IpoFileTypeKind.EDFile,
                 Hash = hash,
                 EdsCount = 0,
                 IsDeleted = false,
                 FullFileName = "eoDoc.xml"
             };
 
-            var content = new MELVILIA_FILE_CONTENT()
+            var content = new IPO_FILE_CONTENT()
             {
                 Content = System.IO.File.ReadAllBytes(pathToContent)
             };
@@ -1184,7 +1185,7 @@ namespace MELVILIA.AIS.App
         /// <returns></returns>
         private static bool CheckIfDeloHaveNonDeletedInventories(NomenclDeloModel nomenclDelo, out ProgressMessage error)
         {
-            using (var context = new MELVILIAContext())
+            using (var context = new IPOContext())
             {
                 var deloInBase = context.DELO_LIST_ITEMS.AsNoTracking().Where(x => x.ISN == nomenclDelo.ISN_LCLASSIF).FirstOrDefault();
                 // A case counts as already inventoried when its record points to an inventory. A
@@ -1209,7 +1210,7 @@ namespace MELVILIA.AIS.App
         private static bool CheckDeloTitle(NomenclDeloModel nomenclDelo, bool cutTitle,
             out ProgressMessage error)
         {
-            using (var context = new MELVILIAContext())
+            using (var context = new IPOContext())
             {
                 // The 500-character limit applies only when cutting is switched off. A null case
                 // passes this check.
@@ -1270,7 +1271,7 @@ namespace MELVILIA.AIS.App
         /// <returns></returns>
         private static List<DOC_LANGUAGE_CL_ITEM> GetActualLanguages(List<string> langCodes)
         {
-            using (var context = new MELVILIAContext())
+            using (var context = new IPOContext())
             {
                 var dbLanguages = context.DOC_LANGUAGE_CL_ITEMS.ToList();
                 var actualLanguages = new List<DOC_LANGUAGE_CL_ITEM>();
@@ -1298,7 +1299,7 @@ namespace MELVILIA.AIS.App
         private static DOC_TYPE_CL_ITEM GetActualType(List<string> typeCodes)
         {
 
-            using (var context = new MELVILIAContext())
+            using (var context = new IPOContext())
             {
                 var dbTypeItems = context.DOC_TYPE_CL_ITEMS.ToList();
 
@@ -1327,7 +1328,7 @@ namespace MELVILIA.AIS.App
         /// <returns></returns>
         private static DOC_CLASS_CL_ITEM GetActualClass(List<string> classCodes)
         {
-            using (var context = new MELVILIAContext())
+            using (var context = new IPOContext())
             {
                 var dbClassItems = context.DOC_CLASS_CL_ITEMS.ToList();
 
@@ -1365,10 +1366,10 @@ namespace MELVILIA.AIS.App
             // covers the converted content.
             if(docFileKind==DocFileKind.EDSFile)
                SignUtils.CheckSigContentAndConvertToBase64(datFilePath, true);
-            docFile.HashCode = HashHelper.CalcBeltOfFile(datFilePath);
+            docFile.HashCode = BeltCalculator.CalcBeltOfFile(datFilePath);
             docFile.Name = Descript;
 
-            InnInvLogger.Write(string.Format("Файл '{0}' (isn: {1})\r\nхеш: '{2}'", docFile.Name,
+            InnInvLogger.Instance.Write(string.Format("Файл '{0}' (isn: {1})\r\nхеш: '{2}'", docFile.Name,
                 docFile.SedIsn, docFile.HashCode));
 
             // Volume is the size on disk after any conversion above, in bytes.
@@ -1471,7 +1472,7 @@ namespace MELVILIA.AIS.App
         /// <param name="status"></param>
         private static void ChangeDeloStatus(int deloIsn, DeloItemStatusKind status)
         {
-            using (var context = new MELVILIAContext())
+            using (var context = new IPOContext())
             {
                 var delo = context.DELO_LIST_ITEMS.Where(x => x.ISN == deloIsn).FirstOrDefault();
                 if (null != delo)
@@ -1499,15 +1500,15 @@ namespace MELVILIA.AIS.App
 
             var edg = EosLogic.GetRc(document.Isn);
 
-            InnInvLogger.Write(string.Format("Кол-во файлов в РК - {0}", edg.FILESCNT));
+            InnInvLogger.Instance.Write(string.Format("Кол-во файлов в РК - {0}", edg.FILESCNT));
 
             foreach (EApi.Files file in edg.Files)
             {
                 try
                 {
-                    InnInvLogger.Write(string.Format("Обработка файла {0}(isn: {1})",
+                    InnInvLogger.Instance.Write(string.Format("Обработка файла {0}(isn: {1})",
                         file.Descript, Convert.ToInt32(file.Isn)));
-                    var tmpDir = Path.Combine(GeneralConstants.Folder_TEMP, Guid.NewGuid().ToString());
+                    var tmpDir = Path.Combine(AppFolders.Folder_TEMP, Guid.NewGuid().ToString());
                     if (!Directory.Exists(tmpDir))
                         Directory.CreateDirectory(tmpDir);
 
@@ -1544,7 +1545,7 @@ namespace MELVILIA.AIS.App
                     {
                         if (!fileInfo.Extension.ToLower().Contains("pdf"))
                         {
-                            InnInvLogger.Write("Не является файлом .pdf");
+                            InnInvLogger.Instance.Write("Не является файлом .pdf");
                             throw new CheckFilesSkipFileException(CheckFilesExceptionType.ФайлРКНеPdf)
                             {
                                 EdsIsn = Convert.ToInt32(file.Isn),
@@ -1554,7 +1555,7 @@ namespace MELVILIA.AIS.App
                         }
                         if (!PdfAHelper.IsPdfA1A2(fileResult))
                         {
-                            InnInvLogger.Write("Не является файлом формата pdf/A1, А2");
+                            InnInvLogger.Instance.Write("Не является файлом формата pdf/A1, А2");
                             throw new CheckFilesSkipFileException(CheckFilesExceptionType.ФайлРКНеPdf)
                             {
                                 EdsIsn = Convert.ToInt32(file.Isn),
@@ -1742,7 +1743,7 @@ namespace MELVILIA.AIS.App
                 }
                 if (signHaveAttr)
                 {
-                    InnInvLogger.Write(
+                    InnInvLogger.Instance.Write(
                         String.Format("В файле {0} (ID СЭД {1}), ЭЦП (ID СЭД {2}) {3} присутствует ЭЦП с неверным форматом (многострочный OID 1.7.1).",
                                       file.Descript, file.Isn, f.Isn, signinfo));
                     if (createParams.SelectedOperationMultiAttr == IsHaveAtributeOperationKind.StopForming)
@@ -1831,16 +1832,16 @@ namespace MELVILIA.AIS.App
         /// <returns></returns>
         private static string GetSignContent(EApi.FileEDS fileEDS, out string filePath)
         {
-            InnInvLogger.Write(string.Format("ЭЦП (isn:{0})", fileEDS.Isn));
+            InnInvLogger.Instance.Write(string.Format("ЭЦП (isn:{0})", fileEDS.Isn));
 
             string fileName = string.Format("{0}.sig", Guid.NewGuid());
-            InnInvLogger.Write("Имя для выгрузки ЭЦП " + fileName);
-            filePath = Path.Combine(GeneralConstants.Folder_TEMP, fileName);
+            InnInvLogger.Instance.Write("Имя для выгрузки ЭЦП " + fileName);
+            filePath = Path.Combine(AppFolders.Folder_TEMP, fileName);
 
-            InnInvLogger.Write("Путь для выгрузки ЭЦП " + filePath);
+            InnInvLogger.Instance.Write("Путь для выгрузки ЭЦП " + filePath);
             fileEDS.SaveToFile(filePath);
 
-            InnInvLogger.Write(System.IO.File.Exists(filePath)
+            InnInvLogger.Instance.Write(System.IO.File.Exists(filePath)
                 ? "Файл ЭЦП выгружен"
                 : "Файл ЭЦП не выгружен");
             // The text is read after conversion, so signer data is taken from the Base64 form.
@@ -1851,19 +1852,19 @@ namespace MELVILIA.AIS.App
 
         private static void WriteHeaderToLog(InnInvCreationParamsVM iiCreateParams, int deloListCount)
         {
-            InnInvLogger.WriteHeaderForInnInvCreate(DatabaseLogic.CurrentUser.Login, DatabaseLogic.CurrentUser.FIO, GeneralConstants.SysVersion, deloListCount);
-            InnInvLogger.Write(iiCreateParams.GetEmptyDocNumberInDeloString);
-            InnInvLogger.Write(iiCreateParams.GetEmptyDocLangInRkString);
-            InnInvLogger.Write(iiCreateParams.GetEmptyDocTypeInRkString);
-            InnInvLogger.Write(iiCreateParams.GetEmptyDocClassInRkString);
-            InnInvLogger.Write(iiCreateParams.GetNoFilesInDocumentString);
-            InnInvLogger.Write("Составитель вн.описи: " + iiCreateParams.InnInvCreatorFio + ", " + iiCreateParams.InnInvCreatorPos);
-            InnInvLogger.Write(iiCreateParams.GetUseSelectedCertForEdsString);
-            InnInvLogger.Write(iiCreateParams.GetPassRkNoteToAisString);
-            InnInvLogger.Write(iiCreateParams.GetGenerateInnInvDocxString);
-            InnInvLogger.Write(iiCreateParams.GetOperationMultiAttr);
-            InnInvLogger.Write(iiCreateParams.GetLongRecordsString);
-            InnInvLogger.Write(iiCreateParams.GetSendonlyPdfA);
+            InnInvLogger.Instance.WriteHeaderForInnInvCreate(DatabaseLogic.CurrentUser.Login, DatabaseLogic.CurrentUser.FIO, AppVariables.SysVersion, deloListCount);
+            InnInvLogger.Instance.Write(iiCreateParams.GetEmptyDocNumberInDeloString);
+            InnInvLogger.Instance.Write(iiCreateParams.GetEmptyDocLangInRkString);
+            InnInvLogger.Instance.Write(iiCreateParams.GetEmptyDocTypeInRkString);
+            InnInvLogger.Instance.Write(iiCreateParams.GetEmptyDocClassInRkString);
+            InnInvLogger.Instance.Write(iiCreateParams.GetNoFilesInDocumentString);
+            InnInvLogger.Instance.Write("Составитель вн.описи: " + iiCreateParams.InnInvCreatorFio + ", " + iiCreateParams.InnInvCreatorPos);
+            InnInvLogger.Instance.Write(iiCreateParams.GetUseSelectedCertForEdsString);
+            InnInvLogger.Instance.Write(iiCreateParams.GetPassRkNoteToAisString);
+            InnInvLogger.Instance.Write(iiCreateParams.GetGenerateInnInvDocxString);
+            InnInvLogger.Instance.Write(iiCreateParams.GetOperationMultiAttr);
+            InnInvLogger.Instance.Write(iiCreateParams.GetLongRecordsString);
+            InnInvLogger.Instance.Write(iiCreateParams.GetSendonlyPdfA);
         }
 
         /// <summary>
@@ -1875,7 +1876,7 @@ namespace MELVILIA.AIS.App
         {
             var pkLangCodes = new List<string>();
 
-            foreach (DeloProvider.EdRubric rub in edRc.Rubrics)
+            foreach (EdDelo.EdRubric rub in edRc.Rubrics)
             {
                 string rubrRs = rub.Index;
 
@@ -1896,7 +1897,7 @@ namespace MELVILIA.AIS.App
         {
             var pkClassCodes = new List<string>();
 
-            foreach (DeloProvider.EdRubric rub in edRc.Rubrics)
+            foreach (EdDelo.EdRubric rub in edRc.Rubrics)
             {
                 string rubrRs = rub.Index;
 
@@ -1920,7 +1921,7 @@ namespace MELVILIA.AIS.App
         {
             var pkTypeCodes = new List<string>();
 
-            foreach (DeloProvider.EdRubric rub in edRc.Rubrics)
+            foreach (EdDelo.EdRubric rub in edRc.Rubrics)
             {
                 string rubrRs = rub.Index;
 

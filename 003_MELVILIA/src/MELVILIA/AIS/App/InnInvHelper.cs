@@ -1,8 +1,9 @@
 using System.Linq;
+using SolteTia.Constants;
 using EdExtensions;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.EosDelo;
+using SolteTia.Database;
 using SolteTia.Enums;
+using SolteTia.TelleNor;
 using System;
 using System.Data.Entity;
 
@@ -21,7 +22,7 @@ namespace MELVILIA.AIS.App
         {
             error = null;
 
-            using (var context = new MELVILIAContext())
+            using (var context = new IPOContext())
             using (var trans = context.Database.BeginTransaction())
                 try
                 {
@@ -69,7 +70,7 @@ namespace MELVILIA.AIS.App
         /// </summary>
         public static bool RestoreInnventory(int deloId, int innInvId, out string error)
         {
-            using (var context = new MELVILIAContext())
+            using (var context = new IPOContext())
             {
                 error = string.Empty;
                 // LinkedInnInvXml is included so the inventory is looked up only among those
@@ -96,7 +97,7 @@ namespace MELVILIA.AIS.App
                 }
                 innInv.IsDeleted = false;
                 innInv.CHANGE_DATE = DateTime.Now;
-                innInv.CHANGE_WHO = Constants.GeneralConstants.CurrentUserId;
+                innInv.CHANGE_WHO = AppVariables.CurrentUserId;
 
                 // Setting ActualInnInv relinks the case to the restored inventory, which undoes
                 // the IDXmlInInv = null done by the delete methods.
@@ -106,7 +107,7 @@ namespace MELVILIA.AIS.App
                 delo.Status = DeloItemStatusKind.NotExported;
                 delo.StatusDate = DateTime.Now;
                 delo.CHANGE_DATE = DateTime.Now;
-                delo.CHANGE_WHO = Constants.GeneralConstants.CurrentUserId;
+                delo.CHANGE_WHO = AppVariables.CurrentUserId;
 
                 // The case fields that deletion cleared or zeroed are copied back from the
                 // inventory, so the case again matches it.
@@ -157,7 +158,7 @@ namespace MELVILIA.AIS.App
         /// <summary>
         /// Логическое удаление внутренней описи
         /// </summary>
-        private static bool LogicalDelete(INNINV_XML_ITEM innerInventory, MELVILIAContext context, out string error)
+        private static bool LogicalDelete(INNINV_XML_ITEM innerInventory, IPOContext context, out string error)
         {
             try
             {
@@ -198,7 +199,7 @@ namespace MELVILIA.AIS.App
         /// <summary>
         /// Физическое удаление внутренней описи
         /// </summary>
-        private static bool PhysicalDelete(INNINV_XML_ITEM innerInventory, MELVILIAContext context, out string error)
+        private static bool PhysicalDelete(INNINV_XML_ITEM innerInventory, IPOContext context, out string error)
         {
             try
             {
@@ -220,21 +221,21 @@ namespace MELVILIA.AIS.App
 
                     // Each XML item is assumed to have a generated file, since this line has no
                     // null check, unlike the inventory-level files below.
-                    context.MELVILIA_FILES_EDSES.RemoveRange(xmlItem.GeneratedMelviliaFile.Edses);
-                    context.MELVILIA_FILES_CONTENTS.Remove(xmlItem.GeneratedMelviliaFile.FileContent);
+                    context.IPO_FILES_EDSES.RemoveRange(xmlItem.GeneratedIpoFile.Edses);
+                    context.IPO_FILES_CONTENTS.Remove(xmlItem.GeneratedIpoFile.FileContent);
                 }
                 context.DOC_XML_ITEMS.RemoveRange(innerInventory.DocXmls);
 
-                if (innerInventory.GeneratedMelviliaFile != null)
+                if (innerInventory.GeneratedIpoFile != null)
                 {
-                    context.MELVILIA_FILES_EDSES.RemoveRange(innerInventory.GeneratedMelviliaFile.Edses);
-                    context.MELVILIA_FILES_CONTENTS.Remove(innerInventory.GeneratedMelviliaFile.FileContent);
+                    context.IPO_FILES_EDSES.RemoveRange(innerInventory.GeneratedIpoFile.Edses);
+                    context.IPO_FILES_CONTENTS.Remove(innerInventory.GeneratedIpoFile.FileContent);
                 }
 
                 if (innerInventory.DocxReport != null)
                 {
-                    context.MELVILIA_FILES_EDSES.RemoveRange(innerInventory.DocxReport.Edses);
-                    context.MELVILIA_FILES_CONTENTS.Remove(innerInventory.DocxReport.FileContent);
+                    context.IPO_FILES_EDSES.RemoveRange(innerInventory.DocxReport.Edses);
+                    context.IPO_FILES_CONTENTS.Remove(innerInventory.DocxReport.FileContent);
                 }
 
                 context.INNINV_XML_ITEMS.Remove(innerInventory);
@@ -282,18 +283,18 @@ namespace MELVILIA.AIS.App
         /// The inventory comes from the same context, so Attach leaves it tracked as it is; the
         /// loads pull every level PhysicalDelete removes.
         /// </summary>
-        private static void LoadAllDependencies(INNINV_XML_ITEM innerInventory, MELVILIAContext context)
+        private static void LoadAllDependencies(INNINV_XML_ITEM innerInventory, IPOContext context)
         {
             context.INNINV_XML_ITEMS.Attach(innerInventory);
 
             context.Entry(innerInventory).Reference(x => x.DocxReport).Load();
-            context.Entry(innerInventory).Reference(x => x.GeneratedMelviliaFile).Load();
+            context.Entry(innerInventory).Reference(x => x.GeneratedIpoFile).Load();
             context.Entry(innerInventory).Collection(x => x.DocXmls).Load();
 
-            if (innerInventory.GeneratedMelviliaFile != null)
+            if (innerInventory.GeneratedIpoFile != null)
             {
-                context.Entry(innerInventory.GeneratedMelviliaFile).Reference(x => x.FileContent).Load();
-                context.Entry(innerInventory.GeneratedMelviliaFile).Collection(x => x.Edses).Load();
+                context.Entry(innerInventory.GeneratedIpoFile).Reference(x => x.FileContent).Load();
+                context.Entry(innerInventory.GeneratedIpoFile).Collection(x => x.Edses).Load();
             }
             if (innerInventory.DocxReport != null)
             {
@@ -305,7 +306,7 @@ namespace MELVILIA.AIS.App
             {
                 context.Entry(xmlItem).Collection(x => x.DocFiles).Load();
                 context.Entry(xmlItem).Collection(x => x.DocLang).Load();
-                context.Entry(xmlItem).Reference(x => x.GeneratedMelviliaFile).Load();
+                context.Entry(xmlItem).Reference(x => x.GeneratedIpoFile).Load();
 
                 foreach (var file in xmlItem.DocFiles)
                 {
@@ -313,8 +314,8 @@ namespace MELVILIA.AIS.App
                 }
 
                 // The same per-item generated file that PhysicalDelete expects to be present.
-                context.Entry(xmlItem.GeneratedMelviliaFile).Reference(x => x.FileContent).Load();
-                context.Entry(xmlItem.GeneratedMelviliaFile).Collection(x => x.Edses).Load();
+                context.Entry(xmlItem.GeneratedIpoFile).Reference(x => x.FileContent).Load();
+                context.Entry(xmlItem.GeneratedIpoFile).Collection(x => x.Edses).Load();
             }
         }
 
@@ -324,7 +325,7 @@ namespace MELVILIA.AIS.App
         /// </summary>
         public static bool DeleteDocx(int objectId, int xmlId, bool isPso, out string error)
         {
-            using (var context = new MELVILIAContext())
+            using (var context = new IPOContext())
             {
                 error = string.Empty;
                 var checkIn = isPso ? CheckIn.CheckCheckIn(CheckInTargetType.PSO, objectId, context)
@@ -356,15 +357,15 @@ namespace MELVILIA.AIS.App
                         case PSO_XML_ITEM pso:
                             // Only the signatures and the content are removed; the docx file row
                             // itself stays.
-                            context.MELVILIA_FILES_EDSES.RemoveRange(pso.DocxFile.Edses);
-                            context.MELVILIA_FILES_CONTENTS.Remove(pso.DocxFile.FileContent);
+                            context.IPO_FILES_EDSES.RemoveRange(pso.DocxFile.Edses);
+                            context.IPO_FILES_CONTENTS.Remove(pso.DocxFile.FileContent);
 
                             context.SaveChanges();
                             return true;
 
                         case INNINV_XML_ITEM inv:
-                            context.MELVILIA_FILES_EDSES.RemoveRange(inv.DocxReport.Edses);
-                            context.MELVILIA_FILES_CONTENTS.Remove(inv.DocxReport.FileContent);
+                            context.IPO_FILES_EDSES.RemoveRange(inv.DocxReport.Edses);
+                            context.IPO_FILES_CONTENTS.Remove(inv.DocxReport.FileContent);
 
                             context.SaveChanges();
                             return true;

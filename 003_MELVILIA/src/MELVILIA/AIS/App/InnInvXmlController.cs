@@ -1,6 +1,6 @@
 namespace MELVILIA.AIS.App;
 using MELVILIA.AIS.App.ViewModels;
-using MELVILIA.AIS.EosDelo;
+using SolteTia.TelleNor;
 
 /// <summary>
 /// Entry point for building an inventory XML from a department, creation parameters and a set of

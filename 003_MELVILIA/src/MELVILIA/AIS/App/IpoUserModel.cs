@@ -1,5 +1,6 @@
 using MELVILIA.AIS.App.ViewModels;
-using MELVILIA.AIS.Database;
+using SolteTia.Database;
+using SolteTia.Enums;
 
 namespace MELVILIA.AIS.App
 {

@@ -1,10 +1,11 @@
-using DeloProvider;
+using EdDelo;
 using System;
 using EdExtensions;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.Logger;
+using SolteTia.Database;
+using SolteTia.Enums;
+using SolteTia.Loggers;
 using System.Linq;
-using MELVILIA.AIS.EosDelo;
+using SolteTia.TelleNor;
 
 namespace MELVILIA.AIS.App
 {
@@ -37,7 +38,7 @@ namespace MELVILIA.AIS.App
             }
             catch (Exception ex)
             {
-                SenderLogger.WriteException(ex, "FillAfterRequest");
+                SenderLogger.Instance.WriteException(ex, "FillAfterRequest");
             }
         }
 
@@ -67,7 +68,7 @@ namespace MELVILIA.AIS.App
             }
             catch (Exception ex)
             {
-                SenderLogger.WriteException(ex, "FillAfterResponse");
+                SenderLogger.Instance.WriteException(ex, "FillAfterResponse");
             }
         }
 
@@ -82,7 +83,7 @@ namespace MELVILIA.AIS.App
 
             if (pso?.Delos == null)
             {
-                SenderLogger.Write("Отсутствуют дела", "FillOnAcceptedOrRejected");
+                SenderLogger.Instance.Write("Отсутствуют дела", "FillOnAcceptedOrRejected");
                 return;
             }
 
@@ -99,7 +100,7 @@ namespace MELVILIA.AIS.App
                         var rc = EosLogic.GetEdRcOut(xml.SedIsn);
                         if (rc == null)
                         {
-                            SenderLogger.Write($"РК c isn {xml.SedIsn} не найдена", "FillOnAcceptedOrRejected");
+                            SenderLogger.Instance.Write($"РК c isn {xml.SedIsn} не найдена", "FillOnAcceptedOrRejected");
                             continue;
                         }
 
@@ -122,11 +123,11 @@ namespace MELVILIA.AIS.App
                                     throw new Exception(StoredProcs.LastError);
                             }
                         }
-                        else SenderLogger.Write($"РК c isn {xml.SedIsn} не найден доп. реквизит {"Nzey_Document"}", "FillOnAcceptedOrRejected");
+                        else SenderLogger.Instance.Write($"РК c isn {xml.SedIsn} не найден доп. реквизит {"Nzey_Document"}", "FillOnAcceptedOrRejected");
                     }
                     catch (Exception ex)
                     {
-                        SenderLogger.WriteException(ex, "FillOnAcceptedOrRejected");
+                        SenderLogger.Instance.WriteException(ex, "FillOnAcceptedOrRejected");
                     }
                 }
             }

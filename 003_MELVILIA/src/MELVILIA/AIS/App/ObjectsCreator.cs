@@ -1,15 +1,14 @@
-using DeloProvider;
-using MELVILIA.AIS.Constants;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.EosDelo;
+using EdDelo;
+using SolteTia.Constants;
+using SolteTia.Database;
 using SolteTia.Enums;
+using SolteTia.TelleNor;
 using SolteTia.Reports;
-using SolteTia.Reports.Logic;
 using SolteTia.XPackets;
 using System;
 using System.IO;
 using System.Linq;
-using MELVILIA.AIS.Logger;
+using SolteTia.Loggers;
 
 namespace MELVILIA.AIS.App
 {

@@ -1,5 +1,5 @@
 using System;
-using MELVILIA.AIS.Database;
+using SolteTia.Database;
 using SolteTia.Enums;
 using SolteTia.XPackets;
 
@@ -11,7 +11,7 @@ namespace MELVILIA.AIS.App
     public class PackageModel
     {
         public PackageModel(bool isRequest, DateTime date, SentPackageResultKind sentResult,
-            WebService.IntegraService.PackageType type, string errorCode, string errorText, Guid packageId)
+            SolteTia.WebService.IntegraService.PackageType type, string errorCode, string errorText, Guid packageId)
         {
             IsRequest = isRequest;
             Date = date;
@@ -28,7 +28,7 @@ namespace MELVILIA.AIS.App
 
         public SentPackageResultKind SentResult { get; set; }
 
-        public WebService.IntegraService.PackageType Type { get; set; }
+        public SolteTia.WebService.IntegraService.PackageType Type { get; set; }
         
         public string ErrorCode { get; set; }
         

@@ -1,14 +1,13 @@
-using DeloProvider;
-using DeloProvider.Enums;
+using EdDelo;
 using EdExtensions;
-using MELVILIA.AIS.Constants;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.EosDelo;
-using MELVILIA.AIS.ISProcessor;
-using MELVILIA.AIS.Logger;
-using MELVILIA.AIS.WebService.IntegraService;
-using SolteTia.CommonUI;
+using SolteTia.Constants;
+using SolteTia.Database;
 using SolteTia.Enums;
+using SolteTia.TelleNor;
+using MELVILIA.AIS.ISProcessor;
+using SolteTia.Loggers;
+using SolteTia.WebService.IntegraService;
+using SolteTia.CommonUI;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
@@ -136,7 +135,7 @@ namespace MELVILIA.AIS.App
         /// <param name="msg">Сообщение.</param>
         private static void AppendTrace(string msg, [CallerMemberName] string callerMemberName = "")
         {
-            SenderLogger.Write(callerMemberName + ": " + msg, nameof(AppendTrace));
+            SenderLogger.Instance.Write(callerMemberName + ": " + msg, nameof(AppendTrace));
         }
 
         /// <summary>
@@ -144,7 +143,7 @@ namespace MELVILIA.AIS.App
         /// </summary>
 		public static void Start()
         {
-            if (string.IsNullOrEmpty(GeneralConstants.ActualConnStr))
+            if (string.IsNullOrEmpty(AppVariables.ActualConnStr))
                 return;
 
             // The sender is set up only for a user with VAIS enabled. A missing registration only
@@ -1170,7 +1169,7 @@ namespace MELVILIA.AIS.App
                         }
 
                         //Сохранить готовый content из XML-описи во временный документ для того, чтобы в нём же подменять значения кавычек на специальные символы для корректной передачи в АИС
-                        string filePathOfTempXmlDoc = Path.Combine(GeneralConstants.Folder_TEMP, $"innInvXmlDoc_{Guid.NewGuid()}.xml");
+                        string filePathOfTempXmlDoc = Path.Combine(AppFolders.Folder_TEMP, $"innInvXmlDoc_{Guid.NewGuid()}.xml");
                         File.WriteAllBytes(filePathOfTempXmlDoc, innInvXml.GeneratedIpoFile.FileContent.Content);
 
                         var currentInnerInventory = new innerInventory()
@@ -1313,7 +1312,7 @@ namespace MELVILIA.AIS.App
 
                 filesCountInSendedPackage++;
 
-                FileInfo docXmlToUploadAtFtp = new FileInfo(Path.Combine(GeneralConstants.Folder_TEMP, $@"{filesCountInSendedPackage}_{Guid.NewGuid()}_{submittedDocXml.GeneratedIpoFile.FullFileName}"));
+                FileInfo docXmlToUploadAtFtp = new FileInfo(Path.Combine(AppFolders.Folder_TEMP, $@"{filesCountInSendedPackage}_{Guid.NewGuid()}_{submittedDocXml.GeneratedIpoFile.FullFileName}"));
 
                 File.WriteAllBytes(docXmlToUploadAtFtp.FullName, submittedDocXml.GeneratedIpoFile.FileContent.Content);
 
@@ -1341,9 +1340,9 @@ namespace MELVILIA.AIS.App
 
                 sb.Append("<Files>");
 
-                EdRcOut docFilesRcXml = MELVILIA.AIS.EosDelo.ApiQueriesCustom.GetRcSafe(submittedDocXml.SedIsn, out string msg);
+                EdRcOut docFilesRcXml = SolteTia.TelleNor.ApiQueriesCustom.GetRcSafe(submittedDocXml.SedIsn, out string msg);
 
-                var currentDeloRk = DeloProvider.EosLogic.GetRc(submittedDocXml.SedIsn);
+                var currentDeloRk = EdDelo.EosLogic.GetRc(submittedDocXml.SedIsn);
 
                 if (docFilesRcXml == null)
                 {
@@ -1351,7 +1350,7 @@ namespace MELVILIA.AIS.App
                     return false;
                 }
 
-                SenderLogger.Write($"Отправляется документ - дело: {deloItem.NumberIndex}; порядковый номер в ВО: {submittedDocXml.NumberInKeeping}; isn: {submittedDocXml.SedIsn}; заголовок '{submittedDocXml.Title}'", nameof(Send_P3_ElectronicObject_Auto));
+                SenderLogger.Instance.Write($"Отправляется документ - дело: {deloItem.NumberIndex}; порядковый номер в ВО: {submittedDocXml.NumberInKeeping}; isn: {submittedDocXml.SedIsn}; заголовок '{submittedDocXml.Title}'", nameof(Send_P3_ElectronicObject_Auto));
 
                 foreach (DOC_FILE docFileDb in submittedDocXml.DocFiles.OrderBy(x => x.DocumentHashNumber))
                 {
@@ -1369,7 +1368,7 @@ namespace MELVILIA.AIS.App
                             {
                                 isFound = true;
 
-                                string copyOfAddedFilePath = Path.Combine(GeneralConstants.Folder_RCFILES, System.Guid.NewGuid().ToString());
+                                string copyOfAddedFilePath = Path.Combine(AppFolders.Folder_RCFILES, System.Guid.NewGuid().ToString());
                                 Directory.CreateDirectory(copyOfAddedFilePath);
                                 int counter = 0;
 
@@ -1378,7 +1377,7 @@ namespace MELVILIA.AIS.App
                                 {
                                     if (currentDeloRk.Files[i].Contents is DBNull)
                                     {
-                                        SenderLogger.Write($"Нет доступа к файлу {currentDeloRk.Files[i].Descript} из РК №{docFilesRcXml.RegNum} от {docFilesRcXml.DocDate}", nameof(Send_P3_ElectronicObject_Auto));
+                                        SenderLogger.Instance.Write($"Нет доступа к файлу {currentDeloRk.Files[i].Descript} из РК №{docFilesRcXml.RegNum} от {docFilesRcXml.DocDate}", nameof(Send_P3_ElectronicObject_Auto));
                                         outError = $"Нет доступа к файлу {currentDeloRk.Files[i].Descript} из РК №{docFilesRcXml.RegNum} от {docFilesRcXml.DocDate}";
                                         return false;
                                     }
@@ -1397,7 +1396,7 @@ namespace MELVILIA.AIS.App
                                             continue;
                                         }
 
-                                        SenderLogger.Write($"Файл не найден '{currentDeloRk.Files[i].Descript}'");
+                                        SenderLogger.Instance.Write($"Файл не найден '{currentDeloRk.Files[i].Descript}'");
                                         outError = $"Файл не найден '{currentDeloRk.Files[i].Descript}'";
                                         return false;
                                     }
@@ -1412,7 +1411,7 @@ namespace MELVILIA.AIS.App
                                 sb.Append($@"<Hash>{docFileDb.HashCode}</Hash>");
                                 sb.Append($@"<DocumentHashNumber>{docFileDb.DocumentHashNumber}</DocumentHashNumber>");
                                 sb.Append($@"<CreateTs>{docFileDb.CreateTs:yyyy-MM-dd HH:mm:ss}</CreateTs>");
-                                string rcFileHash = CryptProvider.CAPI.HashHelper.CalcBeltOfFile(newRcFilePath);
+                                string rcFileHash = EdCryptoW.BeltCalculator.CalcBeltOfFile(newRcFilePath);
                                 // The file taken from the registration card must match the hash
                                 // stored from the SED. Any mismatch aborts the whole document
                                 // package.
@@ -1420,7 +1419,7 @@ namespace MELVILIA.AIS.App
                                 {
                                     outError = $"Хеш файла '{docFileDb.Name}' из РК № {docFilesRcXml.RegNum} от {docFilesRcXml.DocDate} не соответствует выгруженному из СЭД.";
 
-                                    TraceLogger.Write($"Файл '{docFileDb.Name}' (isn: {docFileDb.SedIsn}) из РК № {docFilesRcXml.RegNum} от {docFilesRcXml.DocDate}\r\n" +
+                                    TraceLogger.Instance.Write($"Файл '{docFileDb.Name}' (isn: {docFileDb.SedIsn}) из РК № {docFilesRcXml.RegNum} от {docFilesRcXml.DocDate}\r\n" +
                                                       $"хеш предыдущий: '{docFileDb.HashCode}'\r\n" +
                                                       $"хеш обновленый: '{rcFileHash}'");
                                     return false;
@@ -1459,7 +1458,7 @@ namespace MELVILIA.AIS.App
                                                     continue;
                                                 }
 
-                                                string rcFileEdsPath = Path.Combine(GeneralConstants.Folder_RCFILES, $"{Guid.NewGuid().ToString().ToUpper()}.sig");
+                                                string rcFileEdsPath = Path.Combine(AppFolders.Folder_RCFILES, $"{Guid.NewGuid().ToString().ToUpper()}.sig");
                                                 rcFileEds.SaveToFile(rcFileEdsPath);
 
                                                 SignUtils.CheckSigContentAndConvertToBase64(rcFileEdsPath, true);
@@ -1515,7 +1514,7 @@ namespace MELVILIA.AIS.App
                             {
                                 if (docFileDb.SedIsn == ap.Isn)
                                 {
-                                    string path = Path.Combine(GeneralConstants.Folder_RCFILES, $"{Guid.NewGuid().ToString().ToUpper()}.sig");
+                                    string path = Path.Combine(AppFolders.Folder_RCFILES, $"{Guid.NewGuid().ToString().ToUpper()}.sig");
                                     ap.SaveToFile(path, out bool isExpired);
 
                                     SignUtils.CheckSigContentAndConvertToBase64(path, true);
@@ -1526,12 +1525,12 @@ namespace MELVILIA.AIS.App
                                     sb.Append($@"<Hash>{docFileDb.HashCode}</Hash>");
                                     sb.Append($@"<DocumentHashNumber>{docFileDb.DocumentHashNumber}</DocumentHashNumber>");
                                     sb.Append($@"<CreateTs>{docFileDb.CreateTs:yyyy-MM-dd HH:mm:ss}</CreateTs>");
-                                    string hash = CryptProvider.CAPI.HashHelper.CalcBeltOfFile(path);
+                                    string hash = EdCryptoW.BeltCalculator.CalcBeltOfFile(path);
                                     if (hash != docFileDb.HashCode)
                                     {
                                         outError = $"Хеш файла '{docFileDb.Name}' из РК № {docFilesRcXml.RegNum} от {docFilesRcXml.DocDate} не соответствует выгруженному из СЭД.";
 
-                                        TraceLogger.Write($"Файл '{docFileDb.Name}' (isn: {docFileDb.SedIsn}) из РК № {docFilesRcXml.RegNum} от {docFilesRcXml.DocDate}\r\n" +
+                                        TraceLogger.Instance.Write($"Файл '{docFileDb.Name}' (isn: {docFileDb.SedIsn}) из РК № {docFilesRcXml.RegNum} от {docFilesRcXml.DocDate}\r\n" +
                                                           $"хеш предыдущий: '{docFileDb.HashCode}'\r\n" +
                                                           $"хеш обновленый: '{hash}'");
 
@@ -1608,7 +1607,7 @@ namespace MELVILIA.AIS.App
                         db.WEB_SENT_PACKAGES_ELEMENTS.AddRange(sendList);
                         db.SaveChanges();
 
-                        SenderLogger.Write($"Отправка пакета {requestIdEo}", nameof(Send_P3_ElectronicObject_Auto));
+                        SenderLogger.Instance.Write($"Отправка пакета {requestIdEo}", nameof(Send_P3_ElectronicObject_Auto));
 
                         // The headers-only completion option returns as soon as headers arrive.
                         // The body is read later with ReadAsStringAsync.
@@ -1663,18 +1662,18 @@ namespace MELVILIA.AIS.App
                                             // The document id from the response is written back
                                             // only to cards that carry the additional property
                                             // with this name.
-                                            if (MELVILIA.AIS.EosDelo.AddPropsUtils.IsRcContainsAddProp(docFilesRcXml, "Nzey_Id_Document"))
+                                            if (SolteTia.TelleNor.AddPropsUtils.IsRcContainsAddProp(docFilesRcXml, "Nzey_Id_Document"))
                                             {
-                                                MELVILIA.AIS.EosDelo.AddPropsUtils.SetApValue(docFilesRcXml, "Nzey_Id_Document", packInfoAnswer.EoIndexDoc);
+                                                SolteTia.TelleNor.AddPropsUtils.SetApValue(docFilesRcXml, "Nzey_Id_Document", packInfoAnswer.EoIndexDoc);
 
-                                                DeloProvider.StoredProcs.EDIT_AR(submittedDocXml.SedIsn, "NumInKeep", null, submittedDocXml.NumberInKeeping.ToString());
+                                                EdDelo.StoredProcs.EDIT_AR(submittedDocXml.SedIsn, "NumInKeep", null, submittedDocXml.NumberInKeeping.ToString());
                                             }
                                         }
                                     }
                                 }
                                 catch (Exception e)
                                 {
-                                    SenderLogger.WriteException(e);
+                                    SenderLogger.Instance.WriteException(e);
                                 }
                             }
                         }

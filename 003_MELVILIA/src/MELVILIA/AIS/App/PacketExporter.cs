@@ -3,8 +3,9 @@ namespace MELVILIA.AIS.App
     using System.IO;
     using System.Xml;
 
-    using MELVILIA.AIS.Database;
-    using MELVILIA.AIS.WebService.IntegraService;
+    using SolteTia.Database;
+    using SolteTia.Enums;
+    using SolteTia.WebService.IntegraService;
 
     using WPFFolderBrowser;
     using System;
@@ -15,11 +16,11 @@ namespace MELVILIA.AIS.App
 
     using SolteTia.Extensions;
 
-    using MELVILIA.AIS.Constants;
+    using SolteTia.Constants;
 
     using SolteTia.CommonUI;
 
-    using Logger;
+    using SolteTia.Loggers;
 
     /// <summary>
     /// Exports a package into its own subfolder of a user-chosen folder. The target path is kept in
@@ -32,7 +33,7 @@ namespace MELVILIA.AIS.App
         public static void ExportPackets(IExportablePackage packet)
         {
             var folderDialog = new WPFFolderBrowserDialog();
-            folderDialog.InitialDirectory = GeneralConstants.Folder_EXPORT;
+            folderDialog.InitialDirectory = AppFolders.Folder_EXPORT;
             var dlgResult = folderDialog.ShowDialog();
             // ShowDialog returns bool?, so a cancelled or closed dialog (false or null) exports
             // nothing.
@@ -57,7 +58,7 @@ namespace MELVILIA.AIS.App
                 catch (Exception e)
                 {
                     DialogFactory.ShowError(e.Message);
-                    TraceLogger.WriteException(e);
+                    TraceLogger.Instance.WriteException(e);
                 }
             }
         }
@@ -102,7 +103,7 @@ namespace MELVILIA.AIS.App
 
         private static void ExportPacket(IExportablePackage packet)
         {
-            using (var context = new MELVILIAContext())
+            using (var context = new IPOContext())
             {
                 var reqPacketFilaPath = Path.Combine(_fullFolderPath, "Запрос_" + packet.PackageTypeStr + " [" + packet.RequestPackageIdStr + "].xml");
                 // FirstOrDefault returns null when the row is gone, and the next read of
@@ -147,14 +148,14 @@ namespace MELVILIA.AIS.App
                                     // reqPack.Pso, so a later element overwrites an earlier file.
                                     string psoFilePath = Path.Combine(_fullFolderPath, string.Format("XML_ПСО [{0}] за [{1}] год.xml", reqPack.Pso.NumberIndex, reqPack.Pso.Year));
                                     var doc = new XmlDocument();
-                                    doc.LoadXml(System.Text.Encoding.UTF8.GetString(elem.XmlPSO.MelviliaFile.FileContent.Content));
+                                    doc.LoadXml(System.Text.Encoding.UTF8.GetString(elem.XmlPSO.IpoFile.FileContent.Content));
                                     doc.Save(psoFilePath);
                                 }
                                 if (elem.XmlDelo != null)
                                 {
                                     string dtFilePath = Path.Combine(_fullFolderPath, string.Format("XML_Дело [{0}] за [{1}-{2}]-[{3}].xml", elem.XmlDelo.NumberIndex, elem.XmlDelo.OpenTs.Year, elem.XmlDelo.ClosedTs.Year, elem.XmlDelo.IndexInInventory));
                                     var doc = new XmlDocument();
-                                    doc.LoadXml(System.Text.Encoding.UTF8.GetString(elem.XmlDelo.AssociatedMelviliaFile.FileContent.Content));
+                                    doc.LoadXml(System.Text.Encoding.UTF8.GetString(elem.XmlDelo.AssociatedIpoFile.FileContent.Content));
                                     doc.Save(dtFilePath);
                                 }
                             }
@@ -172,7 +173,7 @@ namespace MELVILIA.AIS.App
                                     {
                                         string filePath = Path.Combine(_fullFolderPath, string.Format("XML_ВО дела [{0}] за [{1}-{2}].xml", item.NumberIndex, item.OpenTs.Year, item.ClosedTs.Year));
                                         var doc = new XmlDocument();
-                                        doc.LoadXml(System.Text.Encoding.UTF8.GetString(elem.XmlInnInv.GeneratedMelviliaFile.FileContent.Content));
+                                        doc.LoadXml(System.Text.Encoding.UTF8.GetString(elem.XmlInnInv.GeneratedIpoFile.FileContent.Content));
                                         doc.Save(filePath);
                                     }
                                 }
@@ -195,7 +196,7 @@ namespace MELVILIA.AIS.App
                             // depends on regional settings.
                             string filePath = Path.Combine(_fullFolderPath, "XML_Документ [" + docCode + "] от [" + item.CreateTs.ToShortDateString() + "].xml");
                             var doc = new XmlDocument();
-                            doc.LoadXml(System.Text.Encoding.UTF8.GetString(item.GeneratedMelviliaFile.FileContent.Content));
+                            doc.LoadXml(System.Text.Encoding.UTF8.GetString(item.GeneratedIpoFile.FileContent.Content));
                             doc.Save(filePath);
                         }
                         break;

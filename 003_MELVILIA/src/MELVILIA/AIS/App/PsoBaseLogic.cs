@@ -2,7 +2,8 @@ namespace MELVILIA.AIS.App
 {
     using System.Windows;
 
-    using MELVILIA.AIS.Database;
+    using SolteTia.Database;
+    using SolteTia.Enums;
 
     using SolteTia.CommonUI;
 

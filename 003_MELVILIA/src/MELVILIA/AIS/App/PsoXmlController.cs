@@ -5,22 +5,22 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Windows;
-using CryptProvider.Avest;
-using CryptProvider.CAPI;
+using EdCryptoW.CryptAPI.Avest;
+using EdCryptoW.CryptAPI.CAPI;
 
 using EdExtensions;
 using MELVILIA.AIS.App.Views.AppWindows;
-using MELVILIA.AIS.Constants;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.EosDelo;
-using MELVILIA.AIS.Logger;
-using SolteTia.CommonUI;
+using SolteTia.Constants;
+using SolteTia.Database;
 using SolteTia.Enums;
+using SolteTia.TelleNor;
+using SolteTia.Loggers;
+using SolteTia.CommonUI;
 using SolteTia.XPackets;
 using System.Xml.Linq;
 using System.Xml;
 using System.Text;
-using CryptProvider;
+using EdCryptoW;
 
 namespace MELVILIA.AIS.App
 {
@@ -80,11 +80,11 @@ namespace MELVILIA.AIS.App
                     MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No)
                 return false;
 
-            PsoLogger.Write(string.Format("Удаление XML-документа от '{0}' для ПСО с индексом '{1}' за {2} год с признаком хранения '{3}'", xmlCreateDate, psoNumberIndex, psoYear, storeAttrName));
+            PsoLogger.Instance.Write(string.Format("Удаление XML-документа от '{0}' для ПСО с индексом '{1}' за {2} год с признаком хранения '{3}'", xmlCreateDate, psoNumberIndex, psoYear, storeAttrName));
 
             if (xmlIsProtected)
             {
-                PsoLogger.Write("ХML-документ для ПСО имеет защиту от удаления. Удаление ХML-документа невозможно");
+                PsoLogger.Instance.Write("ХML-документ для ПСО имеет защиту от удаления. Удаление ХML-документа невозможно");
                 MessageBox.Show("XML-документ от '" + xmlCreateDate +
                                                 "' для ПСО с индексом '" + psoNumberIndex +
                                                 "' и признаком хранения '" + storeAttrName + "' имеет защиту от удаления. Удаление XML-документа невозможно.",
@@ -98,7 +98,7 @@ namespace MELVILIA.AIS.App
             string fioChecker = GetCheckinerFio(psoId, psoXmlId);
             if (!string.IsNullOrEmpty(fioChecker))
             {
-                PsoLogger.Write("Пользователь '" + fioChecker + "' уже работает с ПСО или с XML-документом для ПСО. Удаление ХML-документа невозможно.");
+                PsoLogger.Instance.Write("Пользователь '" + fioChecker + "' уже работает с ПСО или с XML-документом для ПСО. Удаление ХML-документа невозможно.");
                 MessageBox.Show("Пользователь '" + fioChecker + "' уже работает с XML-документом от '" + xmlCreateDate +
                                                "' или с ПСО с индексом '" + psoNumberIndex + "' и признаком хранения '" + storeAttrName +
                                                "'. Удаление XML-документа невозможно. Повторите выполнение операции позже.",
@@ -124,7 +124,7 @@ namespace MELVILIA.AIS.App
                     res = DeleteLogically(psoId, psoXmlId);
                     if (res)
                     {
-                        PsoLogger.Write("ХML-документ для ПСО удален логически.");
+                        PsoLogger.Instance.Write("ХML-документ для ПСО удален логически.");
                         MessageBox.Show("XML-документ от '" + xmlCreateDate +
                                         "' для ПСО с индексом '" + psoNumberIndex +
                                         "' и признаком хранения '" + storeAttrName + "' удален логически.",
@@ -137,7 +137,7 @@ namespace MELVILIA.AIS.App
                     res = DeletePhysically(psoId, psoXmlId);
                     if (res)
                     {
-                        PsoLogger.Write("ХML-документ для ПСО удален физически.");
+                        PsoLogger.Instance.Write("ХML-документ для ПСО удален физически.");
                         MessageBox.Show("XML-документ от '" + xmlCreateDate +
                                         "' для ПСО с индексом '" + psoNumberIndex +
                                         "' и признаком хранения '" + storeAttrName + "' удален физически.",
@@ -167,7 +167,7 @@ namespace MELVILIA.AIS.App
                     MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No)
                 return;
 
-            PsoLogger.Write("Групповое удаление XML-документов для ПСО. Выделено ПСО: " + pairs.Count + "");
+            PsoLogger.Instance.Write("Групповое удаление XML-документов для ПСО. Выделено ПСО: " + pairs.Count + "");
 
             foreach (KeyValuePair<int, int> pair in pairs)
             {
@@ -204,11 +204,11 @@ namespace MELVILIA.AIS.App
                     xmlRequestId = xmlRes.RequestId;
                 }
 
-                PsoLogger.Write(string.Format("Удаление XML-документа от '{0}' для ПСО с индексом '{1}' за {2} год с признаком хранения '{3}'", xmlCreateDate, psoNumberIndex, psoYear, storeAttrName));
+                PsoLogger.Instance.Write(string.Format("Удаление XML-документа от '{0}' для ПСО с индексом '{1}' за {2} год с признаком хранения '{3}'", xmlCreateDate, psoNumberIndex, psoYear, storeAttrName));
 
                 if (xmlIsProtected)
                 {
-                    PsoLogger.Write("ХML-документ для ПСО имеет защиту от удаления. Удаление ХML-документа невозможно");
+                    PsoLogger.Instance.Write("ХML-документ для ПСО имеет защиту от удаления. Удаление ХML-документа невозможно");
                     notDeletions++;
                     continue;
                 }
@@ -216,7 +216,7 @@ namespace MELVILIA.AIS.App
                 string fioChecker = GetCheckinerFio(psoId, psoXmlId);
                 if (!string.IsNullOrEmpty(fioChecker))
                 {
-                    PsoLogger.Write("Пользователь '" + fioChecker + "' уже работает с ПСО или с XML-документом для ПСО. Удаление ХML-документа невозможно.");
+                    PsoLogger.Instance.Write("Пользователь '" + fioChecker + "' уже работает с ПСО или с XML-документом для ПСО. Удаление ХML-документа невозможно.");
                     notDeletions++;
                     continue;
                 }
@@ -231,7 +231,7 @@ namespace MELVILIA.AIS.App
                         bool resLg = DeleteLogically(psoId, psoXmlId);
                         if (resLg)
                         {
-                            PsoLogger.Write("ХML-документ для ПСО удален логически.");
+                            PsoLogger.Instance.Write("ХML-документ для ПСО удален логически.");
                             successfulDeletions++;
                         }
                         else
@@ -244,7 +244,7 @@ namespace MELVILIA.AIS.App
                         bool resPh = DeletePhysically(psoId, psoXmlId);
                         if (resPh)
                         {
-                            PsoLogger.Write("ХML-документ для ПСО удален физически.");
+                            PsoLogger.Instance.Write("ХML-документ для ПСО удален физически.");
                             successfulDeletions++;
                         }
                         else
@@ -258,10 +258,10 @@ namespace MELVILIA.AIS.App
                 DeleteCheckins(OperationType.PsoXmlDelete, CheckInTargetType.PSO_XML_ITEM, psoXmlId);
             }
 
-            PsoLogger.Write("Групповое удаление XML-документов для ПСО завершено:");
-            PsoLogger.Write(string.Format("было выделено ПСО: {0}", pairs.Count));
-            PsoLogger.Write(string.Format("удалено XML-документов: {0}", successfulDeletions));
-            PsoLogger.Write(string.Format("не удалено XML-документов: {0}", notDeletions));
+            PsoLogger.Instance.Write("Групповое удаление XML-документов для ПСО завершено:");
+            PsoLogger.Instance.Write(string.Format("было выделено ПСО: {0}", pairs.Count));
+            PsoLogger.Instance.Write(string.Format("удалено XML-документов: {0}", successfulDeletions));
+            PsoLogger.Instance.Write(string.Format("не удалено XML-документов: {0}", notDeletions));
 
             MessageBox.Show("Удаление XML-документов для ПСО завершено:\r\n" +
                             string.Format("для удаления выделено ПСО: {0}\r\n", pairs.Count) +
@@ -339,7 +339,7 @@ namespace MELVILIA.AIS.App
                         catch (Exception ex)
                         {
                             transaction.Rollback();
-                            PsoLogger.PushException(ex, "DeleteLogically");
+                            PsoLogger.Instance.PushException(ex, "DeleteLogically");
 
                             MessageBox.Show("Документ не был удалён, причина:\r\n" + ex.GetRootMessage(),
                                             "Удаление XML-документа ПСО", MessageBoxButton.OK, MessageBoxImage.Stop);
@@ -349,7 +349,7 @@ namespace MELVILIA.AIS.App
             }
             catch (Exception ex)
             {
-                PsoLogger.PushException(ex, "DeleteLogically");
+                PsoLogger.Instance.PushException(ex, "DeleteLogically");
             }
 
             return res;
@@ -423,7 +423,7 @@ namespace MELVILIA.AIS.App
                     catch (Exception ex)
                     {
                         transaction.Rollback();
-                        PsoLogger.PushException(ex, "DeletePhysically");
+                        PsoLogger.Instance.PushException(ex, "DeletePhysically");
 
                         MessageBox.Show("Документ не был удалён, причина:\r\n" + ex.GetRootMessage(),
                                         "Удаление XML-документа ПСО", MessageBoxButton.OK, MessageBoxImage.Stop);
@@ -457,7 +457,7 @@ namespace MELVILIA.AIS.App
             }
             catch (Exception ex)
             {
-                PsoLogger.PushException(ex, "GetCheckinerFio");
+                PsoLogger.Instance.PushException(ex, "GetCheckinerFio");
                 return fio;
             }
 
@@ -490,7 +490,7 @@ namespace MELVILIA.AIS.App
             }
             catch (Exception ex)
             {
-                PsoLogger.PushException(ex, "GetCheckinerFio2");
+                PsoLogger.Instance.PushException(ex, "GetCheckinerFio2");
                 return fio;
             }
 
@@ -529,7 +529,7 @@ namespace MELVILIA.AIS.App
                     ci = dbContext.CheckIns.FirstOrDefault(x => (int)x.OperationType == (int)operation &&
                                                                 (int)x.TargetType == (int)targetType &&
                                                                 x.TargetTypeID == targetId &&
-                                                                x.UserId == GeneralConstants.CurrentUserId);
+                                                                x.UserId == AppVariables.CurrentUserId);
 
                     if (ci != null)
                     {
@@ -541,7 +541,7 @@ namespace MELVILIA.AIS.App
             }
             catch (Exception ex)
             {
-                PsoLogger.PushException(ex, "DeleteCheckins");
+                PsoLogger.Instance.PushException(ex, "DeleteCheckins");
             }
             return res;
         }
@@ -561,7 +561,7 @@ namespace MELVILIA.AIS.App
                         var ci = dbContext.CheckIns.FirstOrDefault(x => (int)x.OperationType == (int)cc.Operation &&
                                                                         (int)x.TargetType == (int)cc.TargetType &&
                                                                         x.TargetTypeID == cc.TargetId &&
-                                                                        x.UserId == GeneralConstants.CurrentUserId);
+                                                                        x.UserId == AppVariables.CurrentUserId);
                         if (ci != null)
                         {
                             dbContext.CheckIns.Remove(ci);
@@ -632,15 +632,15 @@ namespace MELVILIA.AIS.App
                     MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No)
                 return false;
 
-            PsoLogger.PushInfo("-------------------------------------------------------------------------------", ref protocolContent);
-            PsoLogger.PushInfo(string.Format("Восстановление XML-документа от '{0}' для ПСО с индексом '{1}' с признаком хранения '{2}' за '{3}' год. ",
+            PsoLogger.Instance.PushInfo("-------------------------------------------------------------------------------", ref protocolContent);
+            PsoLogger.Instance.PushInfo(string.Format("Восстановление XML-документа от '{0}' для ПСО с индексом '{1}' с признаком хранения '{2}' за '{3}' год. ",
                                              psoXmlCreateDate, psoNumberIndex, psoStoreAttrName, psoYear), ref protocolContent);
 
             string fioChecker = GetCheckinerFio(psoId, psxId);
             if (!string.IsNullOrEmpty(fioChecker))
             {
-                PsoLogger.PushInfo("Пользователь '" + fioChecker + "' уже работает с ПСО или с XML-документом для ПСО. Восстановление ХML-документа невозможно.", ref protocolContent);
-                PsoLogger.PushInfo("-------------------------------------------------------------------------------", ref protocolContent);
+                PsoLogger.Instance.PushInfo("Пользователь '" + fioChecker + "' уже работает с ПСО или с XML-документом для ПСО. Восстановление ХML-документа невозможно.", ref protocolContent);
+                PsoLogger.Instance.PushInfo("-------------------------------------------------------------------------------", ref protocolContent);
                 MessageBox.Show("Пользователь '" + fioChecker + "' уже работает с XML-документом от '" + psoXmlCreateDate +
                                 "' или с ПСО с индексом '" + psoNumberIndex + "' и признаком хранения '" + psoStoreAttrName +
                                 "'. Восстановление XML-документа невозможно. Повторите выполнение операции позже.",
@@ -657,8 +657,8 @@ namespace MELVILIA.AIS.App
             // returning.
             if (psoIsDel)
             {
-                PsoLogger.PushInfo("ПСО имеет признак логического удаления. Восстановление ХML-документа для логически удаленной ПСО невозможно.", ref protocolContent);
-                PsoLogger.PushInfo("-------------------------------------------------------------------------------", ref protocolContent);
+                PsoLogger.Instance.PushInfo("ПСО имеет признак логического удаления. Восстановление ХML-документа для логически удаленной ПСО невозможно.", ref protocolContent);
+                PsoLogger.Instance.PushInfo("-------------------------------------------------------------------------------", ref protocolContent);
                 MessageBox.Show("ПСО с индексом '" + psoNumberIndex + "' и признаком хранения '" + psoStoreAttrName +
                                 "' имеет признак логического удаления. Восстановление XML-документа для логически удаленной ПСО невозможно.",
                                 "Восстановление XML-документа для ПСО",
@@ -672,8 +672,8 @@ namespace MELVILIA.AIS.App
 
             if (!psoXmlIsDel)
             {
-                PsoLogger.PushInfo("ХML-документ для ПСО уже восстановлен другим пользователем. Восстановление ХML-документа для ПСО невозможно.", ref protocolContent);
-                PsoLogger.PushInfo("-------------------------------------------------------------------------------", ref protocolContent);
+                PsoLogger.Instance.PushInfo("ХML-документ для ПСО уже восстановлен другим пользователем. Восстановление ХML-документа для ПСО невозможно.", ref protocolContent);
+                PsoLogger.Instance.PushInfo("-------------------------------------------------------------------------------", ref protocolContent);
                 MessageBox.Show("XML-документ от '" + psoXmlCreateDate + "' для ПСО с индексом '" + psoNumberIndex +
                                 "' и признаком хранения '" + psoStoreAttrName + "' уже восстановлен другим пользователем. Восстановление XML-документа невозможно.",
                                 "Восстановление XML-документа для ПСО",
@@ -687,8 +687,8 @@ namespace MELVILIA.AIS.App
 
             if (psoHasXml)
             {
-                PsoLogger.PushInfo("В ПСО уже есть актуальный ХML-документ. Восстановление выбранного ХML-документа для ПСО невозможно.", ref protocolContent);
-                PsoLogger.PushInfo("-------------------------------------------------------------------------------", ref protocolContent);
+                PsoLogger.Instance.PushInfo("В ПСО уже есть актуальный ХML-документ. Восстановление выбранного ХML-документа для ПСО невозможно.", ref protocolContent);
+                PsoLogger.Instance.PushInfo("-------------------------------------------------------------------------------", ref protocolContent);
                 MessageBox.Show("В ПСО с индексом '" + psoNumberIndex + "' и признаком хранения '" + psoStoreAttrName +
                                 "' уже есть актуальный XML-документ. Выполнение операции возможно только после его удаления.",
                                 "Восстановление XML-документа для ПСО",
@@ -701,8 +701,8 @@ namespace MELVILIA.AIS.App
 
             bool allDelosOK = true;
 
-            PsoLogger.Write("-------------------------------------------------------------------------------");
-            PsoLogger.PushInfo("Проверка возможности восстановления компонентов дел, включенных в xml-документ для ПСО:", ref protocolContent);
+            PsoLogger.Instance.Write("-------------------------------------------------------------------------------");
+            PsoLogger.Instance.PushInfo("Проверка возможности восстановления компонентов дел, включенных в xml-документ для ПСО:", ref protocolContent);
 
             var delosToBeAdd = new Dictionary<int, int>();
 
@@ -733,14 +733,14 @@ namespace MELVILIA.AIS.App
 
                             int xmlInInvId = dx.XmlInInv.Id;
 
-                            PsoLogger.PushInfo("Дело '" + doc.NumberIndex + "' ГН '" + doc.OpenTs.Year +
+                            PsoLogger.Instance.PushInfo("Дело '" + doc.NumberIndex + "' ГН '" + doc.OpenTs.Year +
                                                "' ГЗ '" + doc.ClosedTs.Year + "', " +
                                                "xml-документ для дела от '" + dx.CREATE_DATE + "', внутренняя опись дела от '" + dx.XmlInInv?.CREATE_DATE + "'", ref protocolContent);
 
                             string fioChecker2 = GetCheckinerFio2(deloId, xmlInInvId);
                             if (!string.IsNullOrEmpty(fioChecker2))
                             {
-                                PsoLogger.PushInfo("Пользователь '" + fioChecker2 + "' уже работает с делом или с внутренней описью дела.", ref protocolContent);
+                                PsoLogger.Instance.PushInfo("Пользователь '" + fioChecker2 + "' уже работает с делом или с внутренней описью дела.", ref protocolContent);
                                 allDelosOK = false;
                                 dx.DeloRestore = false;
                             }
@@ -756,7 +756,7 @@ namespace MELVILIA.AIS.App
                             // one.
                             if (doc.Pso != null && doc.Pso.Id != psoId)
                             {
-                                PsoLogger.PushInfo("Дело уже включено в другую ПСО с индексом '" + doc.Pso.NumberIndex + "' " +
+                                PsoLogger.Instance.PushInfo("Дело уже включено в другую ПСО с индексом '" + doc.Pso.NumberIndex + "' " +
                                                    "с признаком хранения '" + doc.Pso.StoreAttribute.GetDescription() +
                                                    "' за '" + doc.Pso.Year + "' год.", ref protocolContent);
                                 allDelosOK = false;
@@ -768,7 +768,7 @@ namespace MELVILIA.AIS.App
                             // well.
                             if (doc.IDXmlInInv != null && doc.IDXmlInInv != xmlInInvId)
                             {
-                                PsoLogger.PushInfo("В деле уже сформирована новая актуальная внутренняя опись " +
+                                PsoLogger.Instance.PushInfo("В деле уже сформирована новая актуальная внутренняя опись " +
                                                     "от '" + doc.ActualInnInv.CREATE_DATE + "'.", ref protocolContent);
                                 allDelosOK = false;
                                 dx.DeloRestore = false;
@@ -776,7 +776,7 @@ namespace MELVILIA.AIS.App
                             else if ((doc.IDXmlInInv == null || doc.IDXmlInInv == dx.XmlInInv.Id) &&
                                      dx.XmlInInv.GeneratedIpoFile.EdsCount == 0)
                             {
-                                PsoLogger.PushInfo("Во внутренней описи дела отсутствует ЭЦП.", ref protocolContent);
+                                PsoLogger.Instance.PushInfo("Во внутренней описи дела отсутствует ЭЦП.", ref protocolContent);
                                 allDelosOK = false;
                                 dx.DeloRestore = false;
                             }
@@ -786,16 +786,16 @@ namespace MELVILIA.AIS.App
                             }
 
                             if (!dx.DeloRestore)
-                                PsoLogger.PushInfo("Восстановление компонентов дела невозможно.", ref protocolContent);
+                                PsoLogger.Instance.PushInfo("Восстановление компонентов дела невозможно.", ref protocolContent);
                             else
-                                PsoLogger.PushInfo("Восстановление компонентов дела возможно.", ref protocolContent);
+                                PsoLogger.Instance.PushInfo("Восстановление компонентов дела возможно.", ref protocolContent);
 
-                            PsoLogger.PushInfo("-------------------------------------------------------------------------------", ref protocolContent);
+                            PsoLogger.Instance.PushInfo("-------------------------------------------------------------------------------", ref protocolContent);
                         }
 
                         if (!allDelosOK)
                         {
-                            PsoLogger.PushInfo("Восстановление XML-документа от '" + psoXmlCreateDate + "' для ПСО с индексом '" + psoNumberIndex +
+                            PsoLogger.Instance.PushInfo("Восстановление XML-документа от '" + psoXmlCreateDate + "' для ПСО с индексом '" + psoNumberIndex +
                                                "' с признаком хранения '" + psoStoreAttrName + "' за '" + psoYear + "' год невозможно.", ref protocolContent);
 
                             var vm = new PsoXmlRestoreDialog("Восстановление XML-документа от '" + psoXmlCreateDate + "' для ПСО с индексом '" + psoNumberIndex +
@@ -914,10 +914,10 @@ namespace MELVILIA.AIS.App
                         }
                         dbContext.SaveChanges();
 
-                        PsoLogger.PushInfo("Восстановление XML-документа от '" + psoXmlCreateDate + "' для ПСО с индексом '" + psoNumberIndex + "' за '" + psoYear + "' год " +
+                        PsoLogger.Instance.PushInfo("Восстановление XML-документа от '" + psoXmlCreateDate + "' для ПСО с индексом '" + psoNumberIndex + "' за '" + psoYear + "' год " +
                                            "с признаком хранения '" + psoStoreAttrName + "' завершено успешно", ref protocolContent);
 
-                        PsoLogger.Write("-------------------------------------------------------------------------------");
+                        PsoLogger.Instance.Write("-------------------------------------------------------------------------------");
 
                         var vm2 = new PsoXmlRestoreDialog("Восстановление XML-документа от '" + psoXmlCreateDate + "' для ПСО с индексом '" + psoNumberIndex +
                                            "' и признаком хранения '" + psoStoreAttrName + "' завершено успешно.");
@@ -937,7 +937,7 @@ namespace MELVILIA.AIS.App
                     }
                     catch (Exception ex)
                     {
-                        PsoLogger.PushException(ex, "RestoreLogically");
+                        PsoLogger.Instance.PushException(ex, "RestoreLogically");
                         transaction.Rollback();
                     }
                     finally
@@ -1080,7 +1080,7 @@ namespace MELVILIA.AIS.App
                                 ValidatePsoDeloXDoc(xmlDelFullFileName);
 
                                 // хэш-сумма должна быть дана для исходного невалидированного файла
-                                string delHashControlSum = HashHelper.CalcBeltOfFile(xmlDelFullFileName);
+                                string delHashControlSum = BeltCalculator.CalcBeltOfFile(xmlDelFullFileName);
 
                                 var instDoc = new ArchiveKeepingItem(deloString64, delHashControlSum);
                                 instDocs.Add(instDoc);
@@ -1227,7 +1227,7 @@ namespace MELVILIA.AIS.App
                             // directory remains.
                             Directory.Delete(rndDirectory, true);
 
-                            PsoLogger.Write(string.Format("{0}: Создал XML для ПСО: {1} за {2} c признаком хранения {3}",
+                            PsoLogger.Instance.Write(string.Format("{0}: Создал XML для ПСО: {1} за {2} c признаком хранения {3}",
                                             DatabaseLogic.CurrentUser.FIO, psoListItem.NumberIndex, psoListItem.Year, psoListItem.StoreAttribute.GetDescription()));
 
                             DialogFactory.ShowInfo("XML-документ для ПСО сформирован.", "Информация");

@@ -1,7 +1,7 @@
 using System;
-using MELVILIA.AIS.Database;
-using EdExtensions;
+using SolteTia.Database;
 using SolteTia.Enums;
+using EdExtensions;
 using MELVILIA.AIS.App.ViewModels;
 
 namespace MELVILIA.AIS.App

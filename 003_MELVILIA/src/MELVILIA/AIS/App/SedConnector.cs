@@ -2,8 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
-using DeloProvider;
-using MELVILIA.AIS.EosDelo;
+using EdDelo;
+using SolteTia.TelleNor;
 
 namespace MELVILIA.AIS.App
 {

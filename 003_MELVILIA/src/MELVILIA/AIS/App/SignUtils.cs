@@ -5,9 +5,9 @@ using System.Linq;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using CryptProvider.Avest;
+using EdCryptoW.CryptAPI.Avest;
 using EdExtensions;
-using MELVILIA.AIS.Logger;
+using SolteTia.Loggers;
 
 namespace MELVILIA.AIS.App
 {
@@ -23,7 +23,7 @@ namespace MELVILIA.AIS.App
         {
             signTs = DateTime.MinValue;
 
-            TraceLogger.Write(string.Format("Создание ЭЦП для '{0}' сертификатом '{1}'", datFilePath, serial));
+            TraceLogger.Instance.Write(string.Format("Создание ЭЦП для '{0}' сертификатом '{1}'", datFilePath, serial));
             var sigFile = Path.Combine(datFilePath + ".p7s");
             // An existing signature file is removed first, so a stale .p7s is never left behind if
             // the provider fails to write a new one.

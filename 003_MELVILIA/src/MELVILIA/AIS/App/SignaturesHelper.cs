@@ -1,10 +1,10 @@
 using System;
 using System.Linq;
-using CryptProvider.Avest;
-using DeloProvider;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.LG;
+using EdCryptoW.CryptAPI.Avest;
+using EdDelo;
+using SolteTia.Database;
 using SolteTia.Enums;
+using SolteTia.LG;
 using System.IO;
 
 namespace MELVILIA.AIS.App
@@ -18,20 +18,20 @@ namespace MELVILIA.AIS.App
         /// <summary>
         /// Вставить ЭЦП в документ
         /// </summary>
-        public static bool AddSignToFile(MELVILIA_FILE file, string pathToSig, DateTime sigDate, EdsTypeKind edsType, StdCert completeCert, string signerFio, string signerPosition)
+        public static bool AddSignToFile(IPO_FILE file, string pathToSig, DateTime sigDate, EdsTypeKind edsType, StdCert completeCert, string signerFio, string signerPosition)
         {
             try
             {
                 // Errors from reading the signature file, attaching or saving all fall to the
                 // catch and turn into a false return, with nothing rethrown.
-                using (var db = new MELVILIAContext())
+                using (var db = new IPOContext())
                 {
                     // привязываем объект к новому контексту
-                    db.MELVILIA_FILES.Attach(file);
+                    db.IPO_FILES.Attach(file);
 
                     var edsArray = File.ReadAllBytes(pathToSig);
 
-                    var newEdsToFile = CreateMelviliaEds(edsArray, sigDate, edsType, completeCert.FioAndUntilStr, signerFio, signerPosition);
+                    var newEdsToFile = CreateIpoEds(edsArray, sigDate, edsType, completeCert.FioAndUntilStr, signerFio, signerPosition);
 
                     // UpdateData saves on its own, so signer details reach the database even if
                     // the later SaveChanges for the signature fails.
@@ -54,9 +54,9 @@ namespace MELVILIA.AIS.App
         /// <summary>
         /// Создать запись ЭЦП для внутренней описи
         /// </summary>
-        public static MELVILIA_FILE_EDS CreateMelviliaEds(byte[] content, DateTime sigDate, EdsTypeKind edsType, string edsOwner, string signerFio, string signerPosition)
+        public static IPO_FILE_EDS CreateIpoEds(byte[] content, DateTime sigDate, EdsTypeKind edsType, string edsOwner, string signerFio, string signerPosition)
         {
-            var newEds = new MELVILIA_FILE_EDS();
+            var newEds = new IPO_FILE_EDS();
             newEds.EdsContent = content;
             newEds.EdsDate = sigDate;
             newEds.EdsOwner = edsOwner;
@@ -68,9 +68,9 @@ namespace MELVILIA.AIS.App
         }
 
         // после вставки или изменения подписи обновить данные в ПСО и ин описи
-        public static void UpdateData(MELVILIAContext context, int melviliaFileID, EdsTypeKind edsType, string signerFio, string signerPosition, DateTime sigDate)
+        public static void UpdateData(IPOContext context, int ipoFileID, EdsTypeKind edsType, string signerFio, string signerPosition, DateTime sigDate)
         {
-            var psoItem = context.PSO_LIST_ITEMS.Include("ActualXml").FirstOrDefault(x => x.ActualXml.MelviliaFile.Id == melviliaFileID);
+            var psoItem = context.PSO_LIST_ITEMS.Include("ActualXml").FirstOrDefault(x => x.ActualXml.IpoFile.Id == ipoFileID);
             if (psoItem != null)
             {
                 // Creator signatures fill the Sostavil fields and releaser signatures the Utverdil
@@ -113,7 +113,7 @@ namespace MELVILIA.AIS.App
             // Inner-inventory items take signer details whatever the signature type.
             var innInvItem = context.INNINV_XML_ITEMS
                 .Include("DELO_LIST_ITEM")
-                .FirstOrDefault(x => x.GeneratedMelviliaFile.Id == melviliaFileID);
+                .FirstOrDefault(x => x.GeneratedIpoFile.Id == ipoFileID);
             if (innInvItem != null)
             {
                 innInvItem.CreatorFio = signerFio;
@@ -290,7 +290,7 @@ namespace MELVILIA.AIS.App
             {
                 // A case may carry at most one creator signature; counted on the docx report or on
                 // the generated file, by operation variant.
-                int countEdss = isCheckDocX ? deloItem.ActualInnInv.DocxReport.Edses.Count : deloItem.ActualInnInv.GeneratedMelviliaFile.Edses.Count;
+                int countEdss = isCheckDocX ? deloItem.ActualInnInv.DocxReport.Edses.Count : deloItem.ActualInnInv.GeneratedIpoFile.Edses.Count;
                 //для проверки ЭЦП
                 if (countEdss <= 0)
                 {
@@ -337,7 +337,7 @@ namespace MELVILIA.AIS.App
             //если проверяем пso
             if (isCheckPso)
             {
-                var xwDocument = isCheckDocX ? psoItem.ActualXml.DocxFile : psoItem.ActualXml.MelviliaFile;
+                var xwDocument = isCheckDocX ? psoItem.ActualXml.DocxFile : psoItem.ActualXml.IpoFile;
 
                 // Each PSO document may hold at most one signature of each kind.
                 var isContainsApproveEds = xwDocument.Edses.FirstOrDefault(x => x.EdsType == EdsTypeKind.FileReleaser) != null;

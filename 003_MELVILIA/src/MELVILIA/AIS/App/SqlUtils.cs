@@ -2,7 +2,8 @@ using System;
 using System.Data.Entity;
 using System.Data.SqlClient;
 using System.Linq;
-using MELVILIA.AIS.Database;
+using SolteTia.Database;
+using SolteTia.Enums;
 
 namespace MELVILIA.AIS.App
 {
@@ -17,9 +18,9 @@ namespace MELVILIA.AIS.App
         public static bool IsServerLoginExists(string name)
         {
             return IsServerLoginExists(
-                IniSettingsHelper.IniSettings.MELVILIA_Server,
+                IniSettingsHelper.IniSettings.IPO_Server,
                 name,
-                IniSettingsModel.GetSystemLogin(IniSettingsHelper.IniSettings.MELVILIA_Base), "<system-password>");
+                IniSettingsModel.GetSystemLogin(IniSettingsHelper.IniSettings.IPO_Base), "<system-password>");
         }
 
         /// <summary>

@@ -5,8 +5,9 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using EdExtensions;
-using MELVILIA.AIS.Constants;
-using MELVILIA.AIS.Database;
+using SolteTia.Constants;
+using SolteTia.Database;
+using SolteTia.Enums;
 using SolteTia.CommonUI;
 
 /// <summary>
@@ -54,7 +55,7 @@ public static class UserActivitySpy
     /// <summary>
     /// В онлайне ли пользователь
     /// </summary>
-    public static bool IsUserOnline(MELVILIAContext db, int userId)
+    public static bool IsUserOnline(IPOContext db, int userId)
     {
         // This overload uses the caller's context and never creates or disposes one.
         if (db == null)
@@ -62,7 +63,7 @@ public static class UserActivitySpy
 
         var res = false;
         var activity =
-            db.MELVILIA_USER_ACTIVITIES.FirstOrDefault(x => x.UserId == userId);
+            db.IPO_USER_ACTIVITIES.FirstOrDefault(x => x.UserId == userId);
 
         if (activity != null)
             res = IsOnlineInternal(activity.LastActivity);
@@ -72,14 +73,14 @@ public static class UserActivitySpy
     /// <summary>
     /// В онлайне ли пользователь на другом хосте
     /// </summary>
-    public static bool IsUserOnlineOnAnotherHost(MELVILIAContext db, int userId)
+    public static bool IsUserOnlineOnAnotherHost(IPOContext db, int userId)
     {
         if (db == null)
             throw new ArgumentNullException(nameof(db), "Параметр не должен быть null");
 
         var res = false;
         var activity =
-            db.MELVILIA_USER_ACTIVITIES
+            db.IPO_USER_ACTIVITIES
                 .FirstOrDefault(x => x.UserId == userId && x.Host != Environment.MachineName);
 
         if (activity != null)
@@ -93,10 +94,10 @@ public static class UserActivitySpy
     public static bool IsUserOnline(int userId)
     {
         var res = false;
-        using (var db = new MELVILIAContext())
+        using (var db = new IPOContext())
         {
             var activity =
-                db.MELVILIA_USER_ACTIVITIES.FirstOrDefault(x => x.UserId == userId);
+                db.IPO_USER_ACTIVITIES.FirstOrDefault(x => x.UserId == userId);
 
             if (activity != null)
                 res = IsOnlineInternal(activity.LastActivity);
@@ -155,7 +156,7 @@ public static class UserActivitySpy
     private static void UpdateActivity()
     {
         // With no connection string, or before login, nothing is written.
-        if (string.IsNullOrEmpty(GeneralConstants.ActualConnStr))
+        if (string.IsNullOrEmpty(AppVariables.ActualConnStr))
             return;
 
         if (DatabaseLogic.CurrentUser?.Login == null)
@@ -169,14 +170,14 @@ public static class UserActivitySpy
 
         try
         {
-            using (var db = new MELVILIAContext())
+            using (var db = new IPOContext())
             {
-                var ev = db.MELVILIA_USER_ACTIVITIES.FirstOrDefault(x => x.UserId == DatabaseLogic.CurrentUserId);
+                var ev = db.IPO_USER_ACTIVITIES.FirstOrDefault(x => x.UserId == DatabaseLogic.CurrentUserId);
                 if (ev == null)
                 {
                     // A row is added only when none exists; the host is recorded just at creation.
-                    ev = new MELVILIA_USER_ACTIVITY { UserId = DatabaseLogic.CurrentUserId, UserLogin = DatabaseLogic.CurrentUser.Login, Host = Environment.MachineName };
-                    db.MELVILIA_USER_ACTIVITIES.Add(ev);
+                    ev = new IPO_USER_ACTIVITY { UserId = DatabaseLogic.CurrentUserId, UserLogin = DatabaseLogic.CurrentUser.Login, Host = Environment.MachineName };
+                    db.IPO_USER_ACTIVITIES.Add(ev);
                 }
 
                 //Обновим события
@@ -196,13 +197,13 @@ public static class UserActivitySpy
     {
         try
         {
-            if (string.IsNullOrEmpty(GeneralConstants.ActualConnStr))
+            if (string.IsNullOrEmpty(AppVariables.ActualConnStr))
                 return;
 
-            using (var db = new MELVILIAContext())
+            using (var db = new IPOContext())
             {
                 // Only the first user with VAIS set is considered.
-                var userData = db.MELVILIA_USERS
+                var userData = db.IPO_USERS
                     .Where(u => u.VAIS)
                     .Select(u => new { u.Id, u.FIO })
                     .FirstOrDefault();
@@ -240,14 +241,14 @@ public static class UserActivitySpy
     {
         try
         {
-            if (string.IsNullOrEmpty(GeneralConstants.ActualConnStr))
+            if (string.IsNullOrEmpty(AppVariables.ActualConnStr))
                 return;
-            using (var db = new MELVILIAContext())
+            using (var db = new IPOContext())
             {
                 // Removes every row for this user, including rows written from other hosts.
-                var ev = db.MELVILIA_USER_ACTIVITIES.Where(x => x.UserId == userId);
+                var ev = db.IPO_USER_ACTIVITIES.Where(x => x.UserId == userId);
 
-                db.MELVILIA_USER_ACTIVITIES.RemoveRange(ev);
+                db.IPO_USER_ACTIVITIES.RemoveRange(ev);
                 db.SaveChanges();
             }
         }

@@ -1,5 +1,5 @@
 using System;
-using MELVILIA.AIS.Database;
+using SolteTia.Database;
 using SolteTia.Enums;
 
 namespace MELVILIA.AIS.App

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
-using MELVILIA.AIS.Database;
+using SolteTia.Database;
+using SolteTia.Enums;
 
 namespace MELVILIA.AIS.App.Converters
 {

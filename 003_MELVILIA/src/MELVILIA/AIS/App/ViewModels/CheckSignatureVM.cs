@@ -1,4 +1,4 @@
-using MELVILIA.AIS.EosDelo;
+using SolteTia.TelleNor;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 

@@ -5,8 +5,8 @@ namespace MELVILIA.AIS.App.ViewModels
     using System.Linq;
     using System.Windows.Controls;
     using SolteTia.Enums;
-    using MELVILIA.AIS.Database;
-    using MELVILIA.AIS.TelleNor;
+    using SolteTia.Database;
+    using SolteTia.TelleNor;
 
     /// <summary>
     /// VM для текущего отдела в зависимости от конкретного интерфейса
@@ -33,7 +33,7 @@ namespace MELVILIA.AIS.App.ViewModels
 
         private void Init()
         {
-            if (DatabaseLogic.CurrentUser == null || !TelleNorConnectionManager.IsConnected)
+            if (DatabaseLogic.CurrentUser == null || !EosDeloConnectionManager.IsConnected)
             {
                 // Offline or without a user, only the year is set, to last year; Department stays
                 // null.
@@ -144,7 +144,7 @@ namespace MELVILIA.AIS.App.ViewModels
         /// </summary>
         public void RefreshDepartment()
         {
-            if (DatabaseLogic.CurrentUser == null || !TelleNorConnectionManager.IsConnected)
+            if (DatabaseLogic.CurrentUser == null || !EosDeloConnectionManager.IsConnected)
             {
                 return;
             }

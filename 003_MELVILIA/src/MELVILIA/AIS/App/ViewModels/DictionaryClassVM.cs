@@ -1,5 +1,6 @@
 using MELVILIA.AIS.App.Views.AppWindows;
-using MELVILIA.AIS.Database;
+using SolteTia.Database;
+using SolteTia.Enums;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
@@ -9,7 +10,7 @@ using Enums = SolteTia.Enums;
 namespace MELVILIA.AIS.App.ViewModels
 {
     /// <summary>
-    /// Класс, необходимый для работы справочника <see cref="MELVILIA.AIS.Database.DOC_CLASS_CL_ITEM" />
+    /// Класс, необходимый для работы справочника <see cref="SolteTia.Database.DOC_CLASS_CL_ITEM" />
     /// </summary>
     public class DictionaryClassVM : DictionaryItemVM
     {
@@ -74,7 +75,7 @@ namespace MELVILIA.AIS.App.ViewModels
                 // is being removed.
                 CheckIn.CreateCheckIn(OperationType.DeleteClasDocType, ID, Enums.CheckInTargetType.СlassDocType);
 
-                using (MELVILIAContext context = new MELVILIAContext())
+                using (IPOContext context = new IPOContext())
                 {
                     // Any document still pointing at this class keeps the row; only unused classes
                     // are removed from the table.
@@ -106,7 +107,7 @@ namespace MELVILIA.AIS.App.ViewModels
         {
             try
             {
-                using (MELVILIAContext context = new MELVILIAContext())
+                using (IPOContext context = new IPOContext())
                 {
                     // A missing row is treated as success, so Restore returns true even when
                     // nothing changed.
@@ -148,7 +149,7 @@ namespace MELVILIA.AIS.App.ViewModels
 
                 // The form edits this object directly, so its Name, Code and Note are saved even
                 // when the dialog was cancelled.
-                using (MELVILIAContext context = new MELVILIAContext())
+                using (IPOContext context = new IPOContext())
                 {
                     var item = context.DOC_CLASS_CL_ITEMS.FirstOrDefault(x => x.Id == ID);
 
@@ -183,7 +184,7 @@ namespace MELVILIA.AIS.App.ViewModels
         {
             // For a new entry any match on the code fails the check; for an existing one only a
             // row with a different ID does, so keeping its own code passes.
-            using (MELVILIAContext context = new MELVILIAContext())
+            using (IPOContext context = new IPOContext())
             {
                 var list = context.DOC_CLASS_CL_ITEMS.Where(x => x.Code == code).ToList();
                 // Deleted rows are also counted, so a logically deleted entry still holds its
@@ -207,7 +208,7 @@ namespace MELVILIA.AIS.App.ViewModels
         public override bool CheckNameInDB(string name, bool isAddNew)
         {
             // Name uniqueness follows the same rule as the code check, deleted rows included.
-            using (MELVILIAContext context = new MELVILIAContext())
+            using (IPOContext context = new IPOContext())
             {
                 var list = context.DOC_CLASS_CL_ITEMS.Where(x => x.Name == name).ToList();
                 if (isAddNew && list.Count > 0)
@@ -227,7 +228,7 @@ namespace MELVILIA.AIS.App.ViewModels
         {
             try
             {
-                using (MELVILIAContext context = new MELVILIAContext())
+                using (IPOContext context = new IPOContext())
                 {
                     // Takes IsDeleted from this view model rather than from a parameter; a new
                     // entry built from an empty item gets the item's default.
@@ -257,7 +258,7 @@ namespace MELVILIA.AIS.App.ViewModels
         {
             try
             {
-                using (MELVILIAContext context = new MELVILIAContext())
+                using (IPOContext context = new IPOContext())
                 {
                     // Looks up by code only; the first match is refreshed and brought back out of
                     // the deleted state.
@@ -288,7 +289,7 @@ namespace MELVILIA.AIS.App.ViewModels
         {
             try
             {
-                using (MELVILIAContext context = new MELVILIAContext())
+                using (IPOContext context = new IPOContext())
                 {
                     // Uses a separate context from the caller's usage check, so the row is fetched
                     // again by ID.
@@ -315,7 +316,7 @@ namespace MELVILIA.AIS.App.ViewModels
         {
             try
             {
-                using (MELVILIAContext context = new MELVILIAContext())
+                using (IPOContext context = new IPOContext())
                 {
                     // Sets the flag in the database first and updates the view model only after
                     // the save succeeds.
@@ -341,7 +342,7 @@ namespace MELVILIA.AIS.App.ViewModels
         /// </summary>
         /// <param name="context">контекст БД</param>
         /// <returns></returns>
-        public DOC_CLASS_CL_ITEM GetDocClass(MELVILIAContext context)
+        public DOC_CLASS_CL_ITEM GetDocClass(IPOContext context)
         {
             // Runs against the caller's context so the returned entity can be attached to that
             // context's other changes.

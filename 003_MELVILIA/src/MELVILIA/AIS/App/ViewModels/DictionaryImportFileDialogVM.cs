@@ -11,7 +11,8 @@ using System.Xml;
 namespace MELVILIA.AIS.App.ViewModels
 {
     using Views.AppControls.TabsViewModels;
-    using MELVILIA.AIS.Database;
+    using SolteTia.Database;
+    using SolteTia.Enums;
 
     /// <summary>
     /// View model for importing a dictionary from XML. It either adds only entries whose code is

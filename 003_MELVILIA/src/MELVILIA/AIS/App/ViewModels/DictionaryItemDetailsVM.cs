@@ -1,8 +1,9 @@
 namespace MELVILIA.AIS.App.ViewModels
 {
     using MELVILIA.AIS.App.Views.AppControls.TabsViewModels;
-    using MELVILIA.AIS.Database;
-    using MELVILIA.AIS.LG;
+    using SolteTia.Database;
+    using SolteTia.Enums;
+    using SolteTia.LG;
     using System;
     using System.Collections.Generic;
     using System.Text.RegularExpressions;

@@ -1,6 +1,6 @@
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.EosDelo;
+using SolteTia.Database;
 using SolteTia.Enums;
+using SolteTia.TelleNor;
 using SolteTia.Extensions;
 using System;
 using System.Collections.Generic;
@@ -239,7 +239,7 @@ namespace MELVILIA.AIS.App.ViewModels
         {
             // The context lives only for this call; the rows are materialised with ToList before
             // it is disposed, so the wrappers hold loaded entities.
-            using (MELVILIAContext context = new MELVILIAContext())
+            using (IPOContext context = new IPOContext())
             {
                 switch (dictionaryIndex)
                 {

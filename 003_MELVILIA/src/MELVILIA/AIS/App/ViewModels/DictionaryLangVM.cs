@@ -1,5 +1,6 @@
 using MELVILIA.AIS.App.Views.AppWindows;
-using MELVILIA.AIS.Database;
+using SolteTia.Database;
+using SolteTia.Enums;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
@@ -9,7 +10,7 @@ using Enums = SolteTia.Enums;
 namespace MELVILIA.AIS.App.ViewModels
 {
     /// <summary>
-    /// Класс, необходимый для работы справочника <see cref="MELVILIA.AIS.Database.DOC_LANGUAGE_CL_ITEM" />
+    /// Класс, необходимый для работы справочника <see cref="SolteTia.Database.DOC_LANGUAGE_CL_ITEM" />
     /// </summary>
     public class DictionaryLangVM : DictionaryItemVM
     {
@@ -72,7 +73,7 @@ namespace MELVILIA.AIS.App.ViewModels
                 // same save as the change, not here.
                 CheckIn.CreateCheckIn(OperationType.LanDelete, ID, Enums.CheckInTargetType.Languages);
 
-                using (MELVILIAContext context = new MELVILIAContext())
+                using (IPOContext context = new IPOContext())
                 {
                     // Usage is matched by Code, not ID, so documents linked to this language's
                     // code keep the row.
@@ -100,7 +101,7 @@ namespace MELVILIA.AIS.App.ViewModels
         {
             try
             {
-                using (MELVILIAContext context = new MELVILIAContext())
+                using (IPOContext context = new IPOContext())
                 {
                     // A missing row still counts as restored and returns true.
                     var item = context.DOC_LANGUAGE_CL_ITEMS.FirstOrDefault(x => x.Id == ID);
@@ -140,7 +141,7 @@ namespace MELVILIA.AIS.App.ViewModels
                 DocDictionaryDetails wndAddEditItem = new DocDictionaryDetails(true, false, this, isChange: true);
                 wndAddEditItem.ShowDialog();
 
-                using (MELVILIAContext context = new MELVILIAContext())
+                using (IPOContext context = new IPOContext())
                 {
                     var item = context.DOC_LANGUAGE_CL_ITEMS.FirstOrDefault(x => x.Id == ID);
 
@@ -176,7 +177,7 @@ namespace MELVILIA.AIS.App.ViewModels
         /// <returns></returns>
         public override bool CheckCodeInDB(string code, bool isAddNew)
         {
-            using (MELVILIAContext context = new MELVILIAContext())
+            using (IPOContext context = new IPOContext())
             {
                 // A new entry fails on any match; an existing one fails only if a row with another
                 // ID has the same code. Deleted rows count too.
@@ -199,7 +200,7 @@ namespace MELVILIA.AIS.App.ViewModels
         /// <returns></returns>
         public override bool CheckNameInDB(string name, bool isAddNew)
         {
-            using (MELVILIAContext context = new MELVILIAContext())
+            using (IPOContext context = new IPOContext())
             {
                 // Same rule for names: the entry's own row is ignored only when editing.
                 var list = context.DOC_LANGUAGE_CL_ITEMS.Where(x => x.Name == name).ToList();
@@ -220,7 +221,7 @@ namespace MELVILIA.AIS.App.ViewModels
         {
             try
             {
-                using (MELVILIAContext context = new MELVILIAContext())
+                using (IPOContext context = new IPOContext())
                 {
                     // IsDeleted is copied from this view model, not passed in.
                     DOC_LANGUAGE_CL_ITEM item = new DOC_LANGUAGE_CL_ITEM()
@@ -250,7 +251,7 @@ namespace MELVILIA.AIS.App.ViewModels
         {
             try
             {
-                using (MELVILIAContext context = new MELVILIAContext())
+                using (IPOContext context = new IPOContext())
                 {
                     // Matched by Code; an existing row gets the new numeric code, name and note
                     // and is marked not deleted.
@@ -281,7 +282,7 @@ namespace MELVILIA.AIS.App.ViewModels
         {
             try
             {
-                using (MELVILIAContext context = new MELVILIAContext())
+                using (IPOContext context = new IPOContext())
                 {
                     var item = context.DOC_LANGUAGE_CL_ITEMS.FirstOrDefault(x => x.Id == ID);
 
@@ -311,7 +312,7 @@ namespace MELVILIA.AIS.App.ViewModels
         {
             try
             {
-                using (MELVILIAContext context = new MELVILIAContext())
+                using (IPOContext context = new IPOContext())
                 {
                     var item = context.DOC_LANGUAGE_CL_ITEMS.FirstOrDefault(x => x.Id == ID);
 

@@ -5,7 +5,7 @@ namespace MELVILIA.AIS.App.ViewModels
     using System.Linq;
     using SolteTia.CommonUI;
     using SolteTia.Enums;
-    using MELVILIA.AIS.Database;
+    using SolteTia.Database;
     using MELVILIA.AIS.App.Views.AppWindows;
 
     /// <summary>
@@ -73,7 +73,7 @@ namespace MELVILIA.AIS.App.ViewModels
                 // The check-in is released in finally even when deletion fails or throws.
                 CheckIn.CreateCheckIn(OperationType.DELETE_DOC_TYPE, this.ID, CheckInTargetType.DocType);
 
-                using (var context = new MELVILIAContext())
+                using (var context = new IPOContext())
                 {
                     // A type referenced by any DOC_XML_ITEMS row is only hidden, so referencing
                     // records keep a valid type; an unreferenced type is removed outright.
@@ -104,7 +104,7 @@ namespace MELVILIA.AIS.App.ViewModels
         {
             try
             {
-                using (var context = new MELVILIAContext())
+                using (var context = new IPOContext())
                 {
                     var docType = context.DOC_TYPE_CL_ITEMS.FirstOrDefault(x => x.Id == this.ID);
                     // A row that no longer exists counts as restored and still returns true.
@@ -144,7 +144,7 @@ namespace MELVILIA.AIS.App.ViewModels
                 // even if the dialog was cancelled.
                 dictionaryDetails.ShowDialog();
 
-                using (var context = new MELVILIAContext())
+                using (var context = new IPOContext())
                 {
                     var docType = context.DOC_TYPE_CL_ITEMS.FirstOrDefault(x => x.Id == this.ID);
                     // If the row was removed meanwhile, the edit is dropped silently; finally
@@ -173,7 +173,7 @@ namespace MELVILIA.AIS.App.ViewModels
         /// <inheritdoc/>
         public override bool CheckCodeInDB(string code, bool isAddNew)
         {
-            using (var context = new MELVILIAContext())
+            using (var context = new IPOContext())
             {
                 // Comparison is exact on Code; soft-deleted rows are included, so a hidden type's
                 // code still counts as taken.
@@ -207,7 +207,7 @@ namespace MELVILIA.AIS.App.ViewModels
         /// <inheritdoc/>
         public override bool CheckNameInDB(string name, bool isAddNew)
         {
-            using (var context = new MELVILIAContext())
+            using (var context = new IPOContext())
             {
                 // Same rule as CheckCodeInDB, applied to Name.
                 List<DOC_TYPE_CL_ITEM> docTypeItems = context.DOC_TYPE_CL_ITEMS.Where(x => x.Name == name).ToList();
@@ -240,7 +240,7 @@ namespace MELVILIA.AIS.App.ViewModels
         {
             try
             {
-                using (var context = new MELVILIAContext())
+                using (var context = new IPOContext())
                 {
                     var type = new DOC_TYPE_CL_ITEM();
 
@@ -268,7 +268,7 @@ namespace MELVILIA.AIS.App.ViewModels
         {
             try
             {
-                using (var context = new MELVILIAContext())
+                using (var context = new IPOContext())
                 {
                     // Code is the matching key: an existing type with this code is updated and
                     // revived (IsDeleted cleared) rather than duplicated.
@@ -303,7 +303,7 @@ namespace MELVILIA.AIS.App.ViewModels
         {
             try
             {
-                using (var context = new MELVILIAContext())
+                using (var context = new IPOContext())
                 {
                     var docTypeItem = context.DOC_TYPE_CL_ITEMS.FirstOrDefault(x => x.Id == this.ID);
                     // A missing row counts as deleted and returns true.
@@ -329,7 +329,7 @@ namespace MELVILIA.AIS.App.ViewModels
         {
             try
             {
-                using (var context = new MELVILIAContext())
+                using (var context = new IPOContext())
                 {
                     var docTypeItem = context.DOC_TYPE_CL_ITEMS.FirstOrDefault(x => x.Id == this.ID);
                     if (docTypeItem != null)
@@ -355,7 +355,7 @@ namespace MELVILIA.AIS.App.ViewModels
         /// </summary>
         /// <param name="context">Контекст базы данных.</param>
         /// <returns>Объект "тип документа".</returns>
-        public DOC_TYPE_CL_ITEM GetDocType(MELVILIAContext context)
+        public DOC_TYPE_CL_ITEM GetDocType(IPOContext context)
         {
             // Returns null when no row has this ID; the entity is tracked by the caller's context.
             return context.DOC_TYPE_CL_ITEMS

@@ -1,5 +1,6 @@
-using DeloProvider;
-using MELVILIA.AIS.Database;
+using EdDelo;
+using SolteTia.Database;
+using SolteTia.Enums;
 using System;
 
 namespace MELVILIA.AIS.App.ViewModels

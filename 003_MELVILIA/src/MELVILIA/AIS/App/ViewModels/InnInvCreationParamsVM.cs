@@ -1,10 +1,10 @@
-using CryptProvider;
-using CryptProvider.Avest;
+using EdCryptoW;
+using EdCryptoW.CryptAPI.Avest;
 using EdExtensions;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.EosDelo;
-using SolteTia.CommonUI;
+using SolteTia.Database;
 using SolteTia.Enums;
+using SolteTia.TelleNor;
+using SolteTia.CommonUI;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -503,7 +503,7 @@ namespace MELVILIA.AIS.App.ViewModels
         /// </summary>
         private void LoadSavedParamsFromDB()
         {
-            using (var ic = new MELVILIAContext())
+            using (var ic = new IPOContext())
             {
                 var entity = ic.INNINV_PARAMS
                     .AsNoTracking()
@@ -776,7 +776,7 @@ namespace MELVILIA.AIS.App.ViewModels
 
         public string Error => null;
 
-        private DictionaryLangVM GetDocLang(MELVILIAContext ic, string codeStr)
+        private DictionaryLangVM GetDocLang(IPOContext ic, string codeStr)
         {
             DictionaryLangVM result = null;
             var docLanguageClItem =
@@ -790,7 +790,7 @@ namespace MELVILIA.AIS.App.ViewModels
 
             return result;
         }
-        private DictionaryTypeVM GetDocType(MELVILIAContext ic, string code)
+        private DictionaryTypeVM GetDocType(IPOContext ic, string code)
         {
             DictionaryTypeVM result = null;
             var docTypeClItem =
@@ -804,7 +804,7 @@ namespace MELVILIA.AIS.App.ViewModels
 
             return result;
         }
-        private DictionaryClassVM GetDocClass(MELVILIAContext ic, string code)
+        private DictionaryClassVM GetDocClass(IPOContext ic, string code)
         {
             DictionaryClassVM result = null;
             var docClassClItem =

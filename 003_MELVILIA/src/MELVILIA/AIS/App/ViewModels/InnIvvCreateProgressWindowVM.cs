@@ -1,6 +1,5 @@
 using SolteTia.Enums;
 using MELVILIA.AIS.App.Views.AppWindows;
-using SolteTia.Enums;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -14,7 +14,7 @@ namespace MELVILIA.AIS.App.ViewModels
         /// Copies a snapshot of the case row; later changes to the entity are not reflected, and
         /// DepName and IsSelected are not filled here.
         /// </summary>
-        public InnerInventoryDeloVM(Database.DELO_LIST_ITEM delo)
+        public InnerInventoryDeloVM(SolteTia.Database.DELO_LIST_ITEM delo)
         {
             Id = delo.Id;
             ISN = delo.ISN;
@@ -27,7 +27,7 @@ namespace MELVILIA.AIS.App.ViewModels
             // is kept as an unnamed enum value without error.
             StorageType = (StoreAttributeKind)delo.StoreAttribute;
             StorageTime = delo.StorageTime;
-            DeloStatus = (Database.DeloItemStatusKind)delo.Status;
+            DeloStatus = (SolteTia.Enums.DeloItemStatusKind)delo.Status;
             StatusChangeDate = delo.StatusDate;
             DocsCount = delo.AmountED;
             FilesCount = delo.AmountFile;
@@ -75,7 +75,7 @@ namespace MELVILIA.AIS.App.ViewModels
         /// <summary>
         /// текущий статус дела в БД
         /// </summary>
-        public Database.DeloItemStatusKind DeloStatus { get; set; }
+        public SolteTia.Enums.DeloItemStatusKind DeloStatus { get; set; }
         /// <summary>
         /// дата, зафиксированная в БД, смены статуса дела
         /// </summary>

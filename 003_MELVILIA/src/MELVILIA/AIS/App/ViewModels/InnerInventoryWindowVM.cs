@@ -5,16 +5,16 @@ using System.Data.Entity;
 using System.IO;
 using System.Linq;
 using System.Windows.Input;
-using CryptProvider.Avest;
+using EdCryptoW.CryptAPI.Avest;
 using EdExtensions;
 using MELVILIA.AIS.App.Views.AppWindows;
-using MELVILIA.AIS.Constants;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.EosDelo;
-using MELVILIA.AIS.Logger;
-using SolteTia.CommonUI;
-using MELVILIA.AIS.LG;
+using SolteTia.Constants;
+using SolteTia.Database;
 using SolteTia.Enums;
+using SolteTia.TelleNor;
+using SolteTia.Loggers;
+using SolteTia.CommonUI;
+using SolteTia.LG;
 using SolteTia.Extensions;
 using Ookii.Dialogs.Wpf;
 
@@ -342,7 +342,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                            "Предупреждение");
                                        return;
                                    }
-                                   InnInvLogger.WriteHeaderForInnInvDeleteRestore(DatabaseLogic.CurrentUser.Login, DatabaseLogic.CurrentUser.FIO, GeneralConstants.SysVersion);
+                                   InnInvLogger.Instance.WriteHeaderForInnInvDeleteRestore(DatabaseLogic.CurrentUser.Login, DatabaseLogic.CurrentUser.FIO, AppVariables.SysVersion);
                                    var hasLinkedDeloXml = context.DELO_XML_ITEMS.Any(
                                        x => x.XmlInInv != null && x.XmlInInv.Id == innerInventory.Id);
                                    // Physical removal only when the inventory has no case XML Id
@@ -373,7 +373,7 @@ namespace MELVILIA.AIS.App.ViewModels
 
                                    if (yesNo)
                                    {
-                                       InnInvLogger.Write($"Попытка удалить опись дела {Delo.NumberIndex}  {Delo.Title}");
+                                       InnInvLogger.Instance.Write($"Попытка удалить опись дела {Delo.NumberIndex}  {Delo.Title}");
 
                                        // Another operation holds a check-in on this case, so the
                                        // delete is refused and the reason is shown and logged.
@@ -381,7 +381,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                        {
                                            var s = CheckIn.GetError(CheckInTargetType.Delo, Delo.ISN);
                                            DialogFactory.ShowWarning(s, "Предупреждение");
-                                           InnInvLogger.Write(s);
+                                           InnInvLogger.Instance.Write(s);
                                        }
                                        else
                                        {
@@ -400,7 +400,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                                {
                                                    DialogFactory.ShowInfo("Внутренняя опись дела № " + Delo.NumberIndex + " «" + Delo.Title + "» была удалена " + (physicly ? "физически" : "логически") + ".",
                                                        "Информация");
-                                                   InnInvLogger.Write("Внутренняя опись дела № " + Delo.NumberIndex + " «" + Delo.Title + "» была удалена " + (physicly ? "физически" : "логически") + ".");
+                                                   InnInvLogger.Instance.Write("Внутренняя опись дела № " + Delo.NumberIndex + " «" + Delo.Title + "» была удалена " + (physicly ? "физически" : "логически") + ".");
                                                    // Если при удалении, мы удалили опись физически, то необходимо 
                                                    // удалить ее из списка, отображаемых описей в окне "Внутренние описи"
                                                    if (physicly)
@@ -435,8 +435,8 @@ namespace MELVILIA.AIS.App.ViewModels
                                                else
                                                {
                                                    DialogFactory.ShowWarning(error, "Предупреждение");
-                                                   InnInvLogger.Write(error);
-                                                   InnInvLogger.Write("Опись не удалена");
+                                                   InnInvLogger.Instance.Write(error);
+                                                   InnInvLogger.Instance.Write("Опись не удалена");
                                                }
                                            }
                                            finally
@@ -461,19 +461,19 @@ namespace MELVILIA.AIS.App.ViewModels
                        (_restoreInnerInventory =
                            new RelayCommand(() =>
                            {
-                               InnInvLogger.WriteHeaderForInnInvDeleteRestore(DatabaseLogic.CurrentUser.Login, DatabaseLogic.CurrentUser.FIO, GeneralConstants.SysVersion);
+                               InnInvLogger.Instance.WriteHeaderForInnInvDeleteRestore(DatabaseLogic.CurrentUser.Login, DatabaseLogic.CurrentUser.FIO, AppVariables.SysVersion);
                                var yesNo =
                                    DialogFactory.AskYesNo(
                                        $"Вы действительно хотите восстановить внутреннюю опись дела № {Delo.NumberIndex} «{Delo.Title}»?",
                                        "Восстановление описи");
                                if (yesNo)
                                {
-                                   InnInvLogger.Write($"Попытка восстановить опись дела {Delo.NumberIndex}  «{Delo.Title}»");
+                                   InnInvLogger.Instance.Write($"Попытка восстановить опись дела {Delo.NumberIndex}  «{Delo.Title}»");
                                    if (!CheckIn.CheckCheckIn(CheckInTargetType.Delo, Delo.ISN))
                                    {
                                        var s = CheckIn.GetError(CheckInTargetType.Delo, Delo.ISN);
                                        DialogFactory.ShowWarning(s, "Предупреждение");
-                                       InnInvLogger.Write(s);
+                                       InnInvLogger.Instance.Write(s);
                                    }
                                    else
                                    {
@@ -487,7 +487,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                            {
                                                DialogFactory.ShowInfo("Внутренняя опись дела № " + Delo.NumberIndex + " «" + Delo.Title + "» восстановлена.",
                                                        "Информация");
-                                               InnInvLogger.Write("Внутренняя опись дела № " + Delo.NumberIndex + " «" + Delo.Title + "» восстановлена.");
+                                               InnInvLogger.Instance.Write("Внутренняя опись дела № " + Delo.NumberIndex + " «" + Delo.Title + "» восстановлена.");
                                                SelectedInnerInventoryItem.IsDeleted = false;
                                                // Mirrors in memory what the restore made true in
                                                // the database, so the other commands see the
@@ -499,8 +499,8 @@ namespace MELVILIA.AIS.App.ViewModels
                                            else
                                            {
                                                DialogFactory.ShowWarning(error, "Предупреждение");
-                                               InnInvLogger.Write(error);
-                                               InnInvLogger.Write("Опись не восстановлена");
+                                               InnInvLogger.Instance.Write(error);
+                                               InnInvLogger.Instance.Write("Опись не восстановлена");
                                            }
                                        }
                                        finally
@@ -532,14 +532,14 @@ namespace MELVILIA.AIS.App.ViewModels
                             {
                                 using (var context = new IPOContext())
                                 {
-                                    InnInvLogger.Write("\r\n");
-                                    InnInvLogger.Write($"");
-                                    InnInvLogger.Write($"Операция формирования внутренней описи в формате .docx.");
-                                    InnInvLogger.Write($"Версия ИПО_АИС: {GeneralConstants.SysVersion}, пользователь: {DatabaseLogic.CurrentUser.Login} / {DatabaseLogic.CurrentUser.FIO}");
+                                    InnInvLogger.Instance.Write("\r\n");
+                                    InnInvLogger.Instance.Write($"");
+                                    InnInvLogger.Instance.Write($"Операция формирования внутренней описи в формате .docx.");
+                                    InnInvLogger.Instance.Write($"Версия ИПО_АИС: {AppVariables.SysVersion}, пользователь: {DatabaseLogic.CurrentUser.Login} / {DatabaseLogic.CurrentUser.FIO}");
                                     try
                                     {
-                                        InnInvLogger.Write("==========================================================================================================================");
-                                        InnInvLogger.Write(string.Format("Формирование внутренней описи в формате .docx  для дела {0} - {1} за [{2}-{3}] год", Delo.NumberIndex, Delo.Title, Delo.OpenTs.Year, Delo.ClosedTs.Year));
+                                        InnInvLogger.Instance.Write("==========================================================================================================================");
+                                        InnInvLogger.Instance.Write(string.Format("Формирование внутренней описи в формате .docx  для дела {0} - {1} за [{2}-{3}] год", Delo.NumberIndex, Delo.Title, Delo.OpenTs.Year, Delo.ClosedTs.Year));
                                         // The case is loaded again in this context with its actual
                                         // inventory and report, because the report is attached to
                                         // that tracked copy and saved here.
@@ -554,12 +554,12 @@ namespace MELVILIA.AIS.App.ViewModels
                                         if(!ObjectsCreator.CanCreateDocx(dbDelo, out errorMessage))
                                         {
                                             DialogFactory.ShowWarning(errorMessage, "Предупреждение");
-                                            InnInvLogger.Write(errorMessage);
-                                            InnInvLogger.Write("Операция формирования неприменима.");
+                                            InnInvLogger.Instance.Write(errorMessage);
+                                            InnInvLogger.Instance.Write("Операция формирования неприменима.");
                                             return;
                                         }
 
-                                        InnInvLogger.Write($"Создание .docx файла для актуальной внутренней описи за {Delo.ActualInnInv.CREATE_DATE}.");
+                                        InnInvLogger.Instance.Write($"Создание .docx файла для актуальной внутренней описи за {Delo.ActualInnInv.CREATE_DATE}.");
                                         var docxIpoFile = ObjectsCreator.CreateDocxForDelo(dbDelo, dbDelo.ActualInnInv);
                                         // The tracked copy is saved first. The in-memory Delo is
                                         // then given the same file so the window shows it without
@@ -568,14 +568,14 @@ namespace MELVILIA.AIS.App.ViewModels
                                         context.SaveChanges();
                                         Delo.ActualInnInv.DocxReport = docxIpoFile;
                                         OnPropertyChanged(nameof(FilesOfSelectedInventory));
-                                        InnInvLogger.Write("Файл в формате .docx создан.");
+                                        InnInvLogger.Instance.Write("Файл в формате .docx создан.");
                                         DialogFactory.ShowInfo("Внутренняя опись в формате .docx сформирована.",
                                             "Информация");
                                     }
                                     catch (Exception e)
                                     {
-                                        InnInvLogger.Write(e.ToString());
-                                        InnInvLogger.Write($"Файл в формате .docx не создан.");
+                                        InnInvLogger.Instance.Write(e.ToString());
+                                        InnInvLogger.Instance.Write($"Файл в формате .docx не создан.");
                                         DialogFactory.ShowInfo(e.Message ?? "", "Информация");
                                     }
                                     finally
@@ -713,18 +713,18 @@ namespace MELVILIA.AIS.App.ViewModels
                             {
                                 if (SelectedIpoFile == null) return;
 
-                                InnInvLogger.Write("\r\n");
-                                InnInvLogger.Write($"");
-                                InnInvLogger.Write($"Версия ИПО_АИС: {GeneralConstants.SysVersion}, пользователь: {DatabaseLogic.CurrentUser.Login} / {DatabaseLogic.CurrentUser.FIO}");
+                                InnInvLogger.Instance.Write("\r\n");
+                                InnInvLogger.Instance.Write($"");
+                                InnInvLogger.Instance.Write($"Версия ИПО_АИС: {AppVariables.SysVersion}, пользователь: {DatabaseLogic.CurrentUser.Login} / {DatabaseLogic.CurrentUser.FIO}");
                                 // The file kind is taken from whether the FileType name contains
                                 // "xml". The same test picks the paths loaded, the check type and
                                 // the file verified.
-                                InnInvLogger.Write($"Операция проверки подписи {(SelectedIpoFile.FileType.ToString().ToLower().Contains("xml") ? ("XML-документа") : "docx документа")} внутренней описи.");
-                                InnInvLogger.Write("========================================================================================================================");
+                                InnInvLogger.Instance.Write($"Операция проверки подписи {(SelectedIpoFile.FileType.ToString().ToLower().Contains("xml") ? ("XML-документа") : "docx документа")} внутренней описи.");
+                                InnInvLogger.Instance.Write("========================================================================================================================");
 
                                 var signMessages = new List<CheckSignatureMessage>();
 
-                                InnInvLogger.Write($"Проверка подписи {(SelectedIpoFile.FileType.ToString().ToLower().Contains("xml") ? ("XML-документа") : "docx документа")} внутренней описи для дела {Delo.NumberIndex} - {Delo.Title}");
+                                InnInvLogger.Instance.Write($"Проверка подписи {(SelectedIpoFile.FileType.ToString().ToLower().Contains("xml") ? ("XML-документа") : "docx документа")} внутренней описи для дела {Delo.NumberIndex} - {Delo.Title}");
 
                                 // Only the content and signatures of the chosen file are loaded,
                                 // on the case's actual inventory and not on the selected one.
@@ -741,19 +741,19 @@ namespace MELVILIA.AIS.App.ViewModels
                                     // the window.
                                     if(!SignaturesHelper.CheckForSignOperation(dbDelo, SelectedIpoFile.FileType.ToString().ToLower().Contains("xml") ? SignatureCheckType.CheckSignXmlInnInv : SignatureCheckType.CheckSignDocxInnInv, false, false, out checkSignatureMessage))
                                     {
-                                        InnInvLogger.Write($"Операция неприменима: {checkSignatureMessage.Message}");
+                                        InnInvLogger.Instance.Write($"Операция неприменима: {checkSignatureMessage.Message}");
                                         var message = CheckSignatureResultMessage.GetMessage(dbDelo, checkSignatureMessage.Result, dbDelo.NumberIndex, !SelectedIpoFile.IsXML);
                                         signMessages.Add(message);
                                         return;
                                     }
 
                                     var startMessage = SelectedIpoFile.FileType.ToString().ToLower().Contains("xml") ? ($"XML-документ от {dbDelo.ActualInnInv.CREATE_DATE.ToShortDateString()}, файл: " + dbDelo.ActualInnInv.GeneratedIpoFile.FullFileName) : ($"docx-документ от {dbDelo.ActualInnInv.DocxReport.CREATE_DATE.ToShortDateString()}, файл: " + dbDelo.ActualInnInv.DocxReport.FullFileName);
-                                    InnInvLogger.Write(startMessage);
+                                    InnInvLogger.Instance.Write(startMessage);
                                     // The temp folder is emptied before the file is written to the
                                     // fixed name "CheckedFile", so an earlier check's file cannot
                                     // be verified by mistake.
                                     FileUnloader.ClearTempFolder();
-                                    var ipoFile = Path.Combine(GeneralConstants.Folder_TEMP, "CheckedFile");
+                                    var ipoFile = Path.Combine(AppFolders.Folder_TEMP, "CheckedFile");
                                     FileUnloader.UnloadDataOnDisk(SelectedIpoFile.FileType.ToString().ToLower().Contains("xml") ? dbDelo.ActualInnInv.GeneratedIpoFile.FileContent.Content : dbDelo.ActualInnInv.DocxReport.FileContent.Content, ipoFile);
                                     // Each signature is written out separately and verified
                                     // against the same unloaded file.
@@ -763,7 +763,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                     {
                                         foreach (var eds in edsList)
                                         {
-                                            InnInvLogger.Write($"Проверка {eds.Key.EdsType.GetDescription()}:{eds.Key.EdsOwner}, дата: {eds.Key.EdsDate}, ФИО: {eds.Key.SignerFIO}.");
+                                            InnInvLogger.Instance.Write($"Проверка {eds.Key.EdsType.GetDescription()}:{eds.Key.EdsOwner}, дата: {eds.Key.EdsDate}, ФИО: {eds.Key.SignerFIO}.");
 
                                             var avVerify2 = avVerifier1.Verify((string)ipoFile, eds.Value);
                                             // A result without a code is reported as an error with
@@ -773,32 +773,32 @@ namespace MELVILIA.AIS.App.ViewModels
                                                 if (avVerify2.Code.Value == AvCmResult.AV_S_OK)
                                                 {
                                                     startMessage = "Подпись действительна. Сертификат действителен.";
-                                                    InnInvLogger.Write(startMessage);
+                                                    InnInvLogger.Instance.Write(startMessage);
                                                     signMessages.Add(new CheckSignatureMessage(true, dbDelo.NumberIndex, SelectedIpoFile.FileType.ToString().ToLower().Contains("xml") ? dbDelo.ActualInnInv.GeneratedIpoFile.FullFileName : dbDelo.ActualInnInv.DocxReport.FullFileName, eds.Key.EdsType.GetDescription(), eds.Key.EdsDate, eds.Key.EdsOwner, startMessage));
                                                 }
                                                 else if ((int)avVerify2.Code.Value == -399900377)
                                                 {
                                                     startMessage = "Ошибка: Подпись недействительна. Сертификат не проверялся.";
-                                                    InnInvLogger.Write(startMessage);
+                                                    InnInvLogger.Instance.Write(startMessage);
                                                     signMessages.Add(new CheckSignatureMessage(false, dbDelo.NumberIndex, SelectedIpoFile.FileType.ToString().ToLower().Contains("xml") ? dbDelo.ActualInnInv.GeneratedIpoFile.FullFileName : dbDelo.ActualInnInv.DocxReport.FullFileName, eds.Key.EdsType.GetDescription(), eds.Key.EdsDate, eds.Key.EdsOwner, startMessage));
                                                 }
                                                 else if ((int)avVerify2.Code.Value == -399900345 || (int)avVerify2.Code.Value == -399900368 || (int)avVerify2.Code.Value == -399900339 || (int)avVerify2.Code.Value == -399900400 || (int)avVerify2.Code.Value == -399900393 || (int)avVerify2.Code.Value == -399900367 || (int)avVerify2.Code.Value == -399900366)
                                                 {
                                                     startMessage = "Ошибка: Подпись действительна. " + avVerify2.Text;
-                                                    InnInvLogger.Write(startMessage);
+                                                    InnInvLogger.Instance.Write(startMessage);
                                                     signMessages.Add(new CheckSignatureMessage(false, dbDelo.NumberIndex, SelectedIpoFile.FileType.ToString().ToLower().Contains("xml") ? dbDelo.ActualInnInv.GeneratedIpoFile.FullFileName : dbDelo.ActualInnInv.DocxReport.FullFileName, eds.Key.EdsType.GetDescription(), eds.Key.EdsDate, eds.Key.EdsOwner, startMessage));
                                                 }
                                                 else
                                                 {
                                                     startMessage = "Ошибка: " + avVerify2.Text;
-                                                    InnInvLogger.Write(startMessage);
+                                                    InnInvLogger.Instance.Write(startMessage);
                                                     signMessages.Add(new CheckSignatureMessage(false, dbDelo.NumberIndex, SelectedIpoFile.FileType.ToString().ToLower().Contains("xml") ? dbDelo.ActualInnInv.GeneratedIpoFile.FullFileName : dbDelo.ActualInnInv.DocxReport.FullFileName, eds.Key.EdsType.GetDescription(), eds.Key.EdsDate, eds.Key.EdsOwner, startMessage));
                                                 }
                                             }
                                             else
                                             {
                                                 startMessage = "Ошибка: " + avVerify2.Text;
-                                                InnInvLogger.Write(startMessage);
+                                                InnInvLogger.Instance.Write(startMessage);
                                                 signMessages.Add(new CheckSignatureMessage(false, dbDelo.NumberIndex, SelectedIpoFile.FileType.ToString().ToLower().Contains("xml") ? dbDelo.ActualInnInv.GeneratedIpoFile.FullFileName : dbDelo.ActualInnInv.DocxReport.FullFileName, eds.Key.EdsType.GetDescription(), eds.Key.EdsDate, eds.Key.EdsOwner, startMessage));
                                             }
 
@@ -808,7 +808,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                 }
                                 catch (Exception e)
                                 {
-                                    InnInvLogger.Write(e.ToString());
+                                    InnInvLogger.Instance.Write(e.ToString());
                                     signMessages.Add(new CheckSignatureMessage(false, dbDelo.NumberIndex, "-", "-", null, "", $"Ошибка: {e.ToString()}"));
                                 }
                                 finally
@@ -843,12 +843,12 @@ namespace MELVILIA.AIS.App.ViewModels
                                    var cert = signatureWindow.CertForEds;
                                    var signerFio = signatureWindow.SignerFio;
                                    var signerPos = signatureWindow.SignerPosition;
-                                   InnInvLogger.Write("\r\n");
-                                   InnInvLogger.Write($"");
-                                   InnInvLogger.Write($"Версия ИПО_АИС: {GeneralConstants.SysVersion}, пользователь: {DatabaseLogic.CurrentUser.Login} / {DatabaseLogic.CurrentUser.FIO}");
-                                   InnInvLogger.Write($"Операция подписания {(SelectedIpoFile.IsXML ? "XML-" : "docx ")}документа для внутренней описи дела.");
-                                   InnInvLogger.Write($"Выбран СОК: {cert.Subject}");
-                                   InnInvLogger.Write($"==========================================================================================");
+                                   InnInvLogger.Instance.Write("\r\n");
+                                   InnInvLogger.Instance.Write($"");
+                                   InnInvLogger.Instance.Write($"Версия ИПО_АИС: {AppVariables.SysVersion}, пользователь: {DatabaseLogic.CurrentUser.Login} / {DatabaseLogic.CurrentUser.FIO}");
+                                   InnInvLogger.Instance.Write($"Операция подписания {(SelectedIpoFile.IsXML ? "XML-" : "docx ")}документа для внутренней описи дела.");
+                                   InnInvLogger.Instance.Write($"Выбран СОК: {cert.Subject}");
+                                   InnInvLogger.Instance.Write($"==========================================================================================");
                                    try
                                    {
                                        using (var context = new IPOContext())
@@ -873,12 +873,12 @@ namespace MELVILIA.AIS.App.ViewModels
                                                    .Include((nameof(DELO_LIST_ITEM.ActualInnInv) + "." + nameof(INNINV_XML_ITEM.DocxReport) + "." + nameof(INNINV_XML_ITEM.DocxReport.FileContent)))
                                                    .FirstOrDefault(x => x.Id == Delo.Id);
                                            }
-                                           InnInvLogger.Write($"Подписание ЭЦП {(SelectedIpoFile.IsXML ? "XML-" : "docx ")}документа внутренней описи для дела {Delo?.NumberIndex} с признаком хранения {Delo?.StoreAttribute.GetStorageCode()} за {Delo?.OpenTs}-{Delo?.ClosedTs} год.");
+                                           InnInvLogger.Instance.Write($"Подписание ЭЦП {(SelectedIpoFile.IsXML ? "XML-" : "docx ")}документа внутренней описи для дела {Delo?.NumberIndex} с признаком хранения {Delo?.StoreAttribute.GetStorageCode()} за {Delo?.OpenTs}-{Delo?.ClosedTs} год.");
                                            // A case without an actual inventory XML Id cannot have
                                            // its documents signed.
                                            if (!dbDelo.IDXmlInInv.HasValue)
                                            {
-                                               InnInvLogger.Write(
+                                               InnInvLogger.Instance.Write(
                                                    "Операция неприменима: подписание документов можно производить только в актуальной внутренней описи.");
                                                DialogFactory.ShowError(
                                                    $"Операция неприменима: подписание документов можно производить только в актуальной внутренней описи.",
@@ -905,7 +905,7 @@ namespace MELVILIA.AIS.App.ViewModels
 
                                            if (!checkResult)
                                            {
-                                               InnInvLogger.Write($"Операция неприменима: {checkSignMessage.Message}");
+                                               InnInvLogger.Instance.Write($"Операция неприменима: {checkSignMessage.Message}");
                                                DialogFactory.ShowError($"Операция неприменима: {checkSignMessage.Message}",
                                                    "Ошибка");
 
@@ -913,8 +913,8 @@ namespace MELVILIA.AIS.App.ViewModels
 
                                            }
 
-                                           InnInvLogger.Write($"{(SelectedIpoFile.IsXML ? "XML-" : "docx ")}документ от {SelectedIpoFile.CREATE_DATE.ToShortDateString()}, файл: {SelectedIpoFile.FullFileName}");
-                                           var tempFile = GeneralConstants.Folder_TEMP + $"\\tempfile{dbDelo.Id}";
+                                           InnInvLogger.Instance.Write($"{(SelectedIpoFile.IsXML ? "XML-" : "docx ")}документ от {SelectedIpoFile.CREATE_DATE.ToShortDateString()}, файл: {SelectedIpoFile.FullFileName}");
+                                           var tempFile = AppFolders.Folder_TEMP + $"\\tempfile{dbDelo.Id}";
 
                                            FileUnloader.UnloadDataOnDisk(SelectedIpoFile.IsXML ? dbDelo.ActualInnInv.GeneratedIpoFile.FileContent.Content : dbDelo.ActualInnInv.DocxReport.FileContent.Content, tempFile);
                                            DateTime startTime;
@@ -925,7 +925,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                            // shown instead of an error.
                                            if (avCmResultModel.Code == AvCmResult.AV_C_UNDEFINED_ERROR)
                                            {
-                                               InnInvLogger.Write($"Операция неприменима: Подписание {(SelectedIpoFile.IsXML == false ? "docx " : "XML-")}документа внутренней описи отменено пользователем в окне ввода пароля к контейнеру НКИ");
+                                               InnInvLogger.Instance.Write($"Операция неприменима: Подписание {(SelectedIpoFile.IsXML == false ? "docx " : "XML-")}документа внутренней описи отменено пользователем в окне ввода пароля к контейнеру НКИ");
                                                DialogFactory.ShowWarning($"Операция неприменима: Подписание {(SelectedIpoFile.IsXML == false ? "docx " : "XML-")}документа внутренней описи отменено пользователем в окне ввода пароля к контейнеру НКИ", "Предупреждение");
                                                return;
                                            }
@@ -934,7 +934,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                                if (SignaturesHelper.AddSignToFile(!SelectedIpoFile.IsXML ? dbDelo.ActualInnInv.DocxReport : dbDelo.ActualInnInv.GeneratedIpoFile, signData,
                                                    startTime, edsType, cert, signerFio, signerPos))
                                                {
-                                                   InnInvLogger.Write($"Операция выполнена успешно: ЭЦП сформирована для {(SelectedIpoFile.IsXML ? "XML-" : "docx ")}документа ВО от {dbDelo.ActualInnInv.CREATE_DATE} (выбран СОК: {cert.Subject}).Дата формирования ЭЦП: {startTime}");
+                                                   InnInvLogger.Instance.Write($"Операция выполнена успешно: ЭЦП сформирована для {(SelectedIpoFile.IsXML ? "XML-" : "docx ")}документа ВО от {dbDelo.ActualInnInv.CREATE_DATE} (выбран СОК: {cert.Subject}).Дата формирования ЭЦП: {startTime}");
                                                    DialogFactory.ShowInfo(
                                                        $"Операция выполнена успешно: ЭЦП сформирована для {(SelectedIpoFile.IsXML ? "XML-" : "docx ")}документа ВО от {dbDelo.ActualInnInv.CREATE_DATE} (выбран СОК: {cert.Subject}).Дата формирования ЭЦП: {startTime}",
                                                        "Информация");
@@ -952,7 +952,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                            }
                                            else
                                            {
-                                               InnInvLogger.Write($"Операция выполнена с ошибкой: ЭЦП не сформирована (выбран СОК: {cert.Subject}). {avCmResultModel.Text}");
+                                               InnInvLogger.Instance.Write($"Операция выполнена с ошибкой: ЭЦП не сформирована (выбран СОК: {cert.Subject}). {avCmResultModel.Text}");
                                                DialogFactory.ShowError($"Операция выполнена с ошибкой: ЭЦП не сформирована (выбран СОК: {cert.Subject}). {avCmResultModel.Text}",
                                                    "Ошибка");
                                            }
@@ -960,8 +960,8 @@ namespace MELVILIA.AIS.App.ViewModels
                                    }
                                    catch (Exception e)
                                    {
-                                       InnInvLogger.Write(e.ToString());
-                                       InnInvLogger.Write($"Операция выполнена с ошибкой: ЭЦП не сформирована (выбран СОК: {cert.Subject}).");
+                                       InnInvLogger.Instance.Write(e.ToString());
+                                       InnInvLogger.Instance.Write($"Операция выполнена с ошибкой: ЭЦП не сформирована (выбран СОК: {cert.Subject}).");
                                        DialogFactory.ShowError($"Операция выполнена с ошибкой: ЭЦП не сформирована (выбран СОК: {cert.Subject}).",
                                            "Ошибка");
                                    }
@@ -970,7 +970,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                        // Runs on every path after the certificate dialog was
                                        // accepted, including the early returns.
                                        CheckIn.DeleteCheckIn(Delo.ISN, CheckInTargetType.Delo);
-                                       InnInvLogger.Write("---------------------------------------------------------------------------------------------------------------------------------");
+                                       InnInvLogger.Instance.Write("---------------------------------------------------------------------------------------------------------------------------------");
                                    }
                                }
                            }, (x) => SelectedInnerInventoryItem != null && !SelectedInnerInventoryItem.IsDeleted));
@@ -992,15 +992,15 @@ namespace MELVILIA.AIS.App.ViewModels
 
                                using (var context = new IPOContext())
                                {
-                                    InnInvLogger.Write("\r\n");
-                                    InnInvLogger.Write($"");
-                                    InnInvLogger.Write($"Версия ИПО_АИС: {GeneralConstants.SysVersion}, пользователь: {DatabaseLogic.CurrentUser.Login} / {DatabaseLogic.CurrentUser.FIO}");
-                                    InnInvLogger.Write($"Операция удаления подписи  {(SelectedIpoFile.IsXML ? "XML-" : "docx ")}документа для внутренней описи.");
-                                    InnInvLogger.Write($"==========================================================================================");
+                                    InnInvLogger.Instance.Write("\r\n");
+                                    InnInvLogger.Instance.Write($"");
+                                    InnInvLogger.Instance.Write($"Версия ИПО_АИС: {AppVariables.SysVersion}, пользователь: {DatabaseLogic.CurrentUser.Login} / {DatabaseLogic.CurrentUser.FIO}");
+                                    InnInvLogger.Instance.Write($"Операция удаления подписи  {(SelectedIpoFile.IsXML ? "XML-" : "docx ")}документа для внутренней описи.");
+                                    InnInvLogger.Instance.Write($"==========================================================================================");
 
                                     if (!DialogFactory.AskYesNo("Вы действительно хотите удалить подпись?", "Подтверждение удаления ЭЦП"))
                                     {
-                                        InnInvLogger.Write("Операция отменена пользователем.");
+                                        InnInvLogger.Instance.Write("Операция отменена пользователем.");
                                         return;
                                     }
 
@@ -1012,7 +1012,7 @@ namespace MELVILIA.AIS.App.ViewModels
 
                                     try
                                     {
-                                         InnInvLogger.Write($"Удаление ЭЦП {(SelectedIpoFile.IsXML ? "XML-" : "docx ")}документа для внутренней описи делв с индексом {Delo?.NumberIndex} с признаком хранения {Delo?.StoreAttribute.GetStorageCode()} за {Delo?.OpenTs}-{Delo?.ClosedTs} год.");
+                                         InnInvLogger.Instance.Write($"Удаление ЭЦП {(SelectedIpoFile.IsXML ? "XML-" : "docx ")}документа для внутренней описи делв с индексом {Delo?.NumberIndex} с признаком хранения {Delo?.StoreAttribute.GetStorageCode()} за {Delo?.OpenTs}-{Delo?.ClosedTs} год.");
 
                                         CheckSignatureResultMessage resuklt;
 
@@ -1030,8 +1030,8 @@ namespace MELVILIA.AIS.App.ViewModels
                                                     {
                                                         var message = new CheckSignatureMessage(null, dbDelo.NumberIndex, SelectedIpoFile.IsXML ? dbDelo.ActualInnInv.GeneratedIpoFile.FullFileName : dbDelo.ActualInnInv.DocxReport.FullFileName, "ЭЦП составителя ВО", delEds.EdsDate, delEds.EdsOwner, CheckSignatureResultMessage.GetMessage(dbDelo, resuklt.Result, dbDelo.NumberIndex, !SelectedIpoFile.IsXML).CheckResult);
 
-                                                        InnInvLogger.Write($"ЭЦП составителя ВО: дата {delEds.EdsDate}, ФИО {dbDelo.CreatorFio}, СОК {delEds.EdsOwner}.");
-                                                        InnInvLogger.Write(message.CheckResult);
+                                                        InnInvLogger.Instance.Write($"ЭЦП составителя ВО: дата {delEds.EdsDate}, ФИО {dbDelo.CreatorFio}, СОК {delEds.EdsOwner}.");
+                                                        InnInvLogger.Instance.Write(message.CheckResult);
                                                         checkSignMessages.Add(message);
 
                                                     }
@@ -1042,7 +1042,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                                 }
                                             }
                                             var checkMessage = CheckSignatureResultMessage.GetMessage(dbDelo, resuklt.Result, Delo.NumberIndex, !SelectedIpoFile.IsXML);
-                                            InnInvLogger.Write(checkMessage.CheckResult);
+                                            InnInvLogger.Instance.Write(checkMessage.CheckResult);
                                             checkSignMessages.Add(checkMessage);
                                             var cswindow = new CheckSignatureResultWindow(checkSignMessages, $"Результат удаления ЭЦП {(SelectedIpoFile.IsXML ? "XML - " : "docx ")}документа для внутренней описи", LoggerType.InnerInventory);
                                             cswindow.ShowDialog();
@@ -1088,8 +1088,8 @@ namespace MELVILIA.AIS.App.ViewModels
                                         SelectedIpoFile.EdsCount--;
                                         OnPropertyChanged(nameof(FilesOfSelectedInventory));
 
-                                        InnInvLogger.Write( $"ЭЦП составителя ВО: дата {startTime}, ФИО {dbDelo.CreatorFio}, СОК {owner}.");
-                                        InnInvLogger.Write("Операция выполнена успешно: ЭЦП удалена");
+                                        InnInvLogger.Instance.Write( $"ЭЦП составителя ВО: дата {startTime}, ФИО {dbDelo.CreatorFio}, СОК {owner}.");
+                                        InnInvLogger.Instance.Write("Операция выполнена успешно: ЭЦП удалена");
                                         checkSignMessages.Add(new CheckSignatureMessage(true, Delo.NumberIndex, Delo.ActualInnInv.GeneratedIpoFile.FullFileName, "ЭЦП составителя ВО", startTime, owner, $"ЭЦП удалена."));
                                     }
                                     catch (Exception e)
@@ -1106,7 +1106,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                                 delEds.EdsDate,
                                                 delEds.EdsOwner, resultMessage);
                                             checkSignMessages.Add(message);
-                                            InnInvLogger.Write(e.ToString());
+                                            InnInvLogger.Instance.Write(e.ToString());
                                         }
                                     }
                                     finally

@@ -1,8 +1,8 @@
 using System;
-using MELVILIA.AIS.Database;
+using SolteTia.Database;
 using SolteTia.Enums;
-using MELVILIA.AIS.WebService.IntegraService;
-using MELVILIA.AIS.WebService;
+using SolteTia.WebService.IntegraService;
+using SolteTia.WebService;
 using EdExtensions;
 
 namespace MELVILIA.AIS.App.ViewModels

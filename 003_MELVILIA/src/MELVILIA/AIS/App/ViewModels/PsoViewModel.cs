@@ -1,8 +1,8 @@
 using System;
 using MELVILIA.AIS.App.Properties;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.WebService.IntegraService;
+using SolteTia.Database;
 using SolteTia.Enums;
+using SolteTia.WebService.IntegraService;
 using SolteTia.Extensions;
 using EdExtensions;
 

@@ -1,4 +1,5 @@
-using MELVILIA.AIS.Database;
+using SolteTia.Database;
+using SolteTia.Enums;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -88,7 +89,7 @@ namespace MELVILIA.AIS.App.ViewModels
 
         private void LoadLanguages()
         {
-            using (var context = new MELVILIAContext(0))
+            using (var context = new IPOContext(0))
             {
                 // Entries marked deleted are never offered for selection.
                 var result = context.DOC_LANGUAGE_CL_ITEMS.Where(x => x.IsDeleted == false).ToList();
@@ -103,7 +104,7 @@ namespace MELVILIA.AIS.App.ViewModels
 
         private void LoadTypes()
         {
-            using (var context = new MELVILIAContext(0))
+            using (var context = new IPOContext(0))
             {
                 var result = context.DOC_TYPE_CL_ITEMS.Where(x => x.IsDeleted == false).ToList();
                 foreach (var item in result)
@@ -117,7 +118,7 @@ namespace MELVILIA.AIS.App.ViewModels
 
         private void LoadClasses()
         {
-            using (var context = new MELVILIAContext(0))
+            using (var context = new IPOContext(0))
             {
                 var result = context.DOC_CLASS_CL_ITEMS.Where(x => x.IsDeleted == false).ToList();
                 foreach (var item in result)

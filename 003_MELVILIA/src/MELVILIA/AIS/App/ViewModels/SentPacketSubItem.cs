@@ -5,10 +5,10 @@ using System.Linq;
 using System.Text;
 using System.Windows.Input;
 using System.Xml;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.WebService;
-using MELVILIA.AIS.WebService.IntegraService;
+using SolteTia.Database;
 using SolteTia.Enums;
+using SolteTia.WebService;
+using SolteTia.WebService.IntegraService;
 
 namespace MELVILIA.AIS.App.ViewModels
 {
@@ -60,7 +60,7 @@ namespace MELVILIA.AIS.App.ViewModels
             // A fresh GUID file name avoids clashes with earlier files from repeated opens.
             var path = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.xml");
 
-            using (var ctx = new MELVILIAContext(1))
+            using (var ctx = new IPOContext(1))
             {
                 byte[] content = null;
                 switch (Kind)
@@ -68,13 +68,13 @@ namespace MELVILIA.AIS.App.ViewModels
                     case SentPacketSubItemKind.Delo:
                     {
                         var deloXmlItem = ctx.DELO_XML_ITEMS.FirstOrDefault(x => x.Id == Id);
-                        content = deloXmlItem?.AssociatedMelviliaFile?.FileContent?.Content;
+                        content = deloXmlItem?.AssociatedIpoFile?.FileContent?.Content;
                         break;
                     }
                     case SentPacketSubItemKind.InnInv:
                     {
                         var innInvXmlItem = ctx.INNINV_XML_ITEMS.FirstOrDefault(x => x.Id == Id);
-                        content = innInvXmlItem?.GeneratedMelviliaFile?.FileContent?.Content;
+                        content = innInvXmlItem?.GeneratedIpoFile?.FileContent?.Content;
                         break;
                     }
                 }

@@ -1,5 +1,5 @@
 using System;
-using MELVILIA.AIS.Constants;
+using SolteTia.Constants;
 using Ookii.Dialogs.Wpf;
 
 namespace MELVILIA.AIS.App.ViewModels
@@ -16,7 +16,7 @@ namespace MELVILIA.AIS.App.ViewModels
         /// <summary>
         /// The default target is the export folder constant until the user picks another.
         /// </summary>
-        private string _filePath = GeneralConstants.Folder_EXPORT;
+        private string _filePath = AppFolders.Folder_EXPORT;
         public string FilePath
         {
             get

@@ -1,13 +1,11 @@
-using MELVILIA.AIS.App.WorkFlows;
 using MELVILIA.AIS.App.Views.AppControls.TabsControls;
-using MELVILIA.AIS.Constants;
-using MELVILIA.AIS.Constants.Receipt;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.EosDelo;
-using MELVILIA.AIS.LG;
-using MELVILIA.AIS.Logger;
-using SolteTia.CommonUI;
+using SolteTia.Constants;
+using SolteTia.Database;
 using SolteTia.Enums;
+using SolteTia.TelleNor;
+using SolteTia.LG;
+using SolteTia.Loggers;
+using SolteTia.CommonUI;
 using IpoUpdater;
 using System;
 using System.Collections.Generic;
@@ -75,7 +73,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
       // In master-database mode the window only hosts the database creation dialog and then ends
       // the application; nothing below runs, so _modesControls and _viewModel stay unset.
-      if (GeneralConstants.IsInDbMasterMode)
+      if (AppVariables.IsInDbMasterMode)
       {
         // Вызов XAML-окна, формирующего запрос на создание мастер-БД.
         DatabaseCreationWindow win = new DatabaseCreationWindow();
@@ -138,11 +136,11 @@ namespace MELVILIA.AIS.App.Views.AppWindows
     /// </summary>
     private static void InitTraceLogs()
     {
-      InnInvLogger.Init();
-      TraceLogger.Init();
-      SenderLogger.Init();
-      PsoLogger.Init();
-      CommandLogger.Init();
+      InnInvLogger.Instance.Init();
+      TraceLogger.Instance.Init();
+      SenderLogger.Instance.Init();
+      PsoLogger.Instance.Init();
+      CommandLogger.Instance.Init();
     }
 
     /// <summary>
@@ -152,15 +150,15 @@ namespace MELVILIA.AIS.App.Views.AppWindows
     {
       // Current user fields use null-conditional access because this may run when no user is
       // authorized; the log line then shows an empty login and FIO.
-      string appVer = GeneralConstants.SysVersion;
+      string appVer = AppVariables.SysVersion;
       string userLogin = DatabaseLogic.CurrentUser?.Login;
       string userFio = DatabaseLogic.CurrentUser?.FIO;
 
-      InnInvLogger.Write($"Приложение запущено [версия: {appVer}] [пользователь: {userLogin}/{userFio}]");
-      TraceLogger.Write($"Приложение запущено [версия: {appVer}] [пользователь: {userLogin}/{userFio}]");
-      SenderLogger.Write($"Приложение запущено [версия: {appVer}] [пользователь: {userLogin}/{userFio}]");
-      PsoLogger.Write($"Приложение запущено [версия: {appVer}] [пользователь: {userLogin}/{userFio}]");
-      CommandLogger.Write($"Приложение запущено [версия: {appVer}] [пользователь: {userLogin}/{userFio}]");
+      InnInvLogger.Instance.Write($"Приложение запущено [версия: {appVer}] [пользователь: {userLogin}/{userFio}]");
+      TraceLogger.Instance.Write($"Приложение запущено [версия: {appVer}] [пользователь: {userLogin}/{userFio}]");
+      SenderLogger.Instance.Write($"Приложение запущено [версия: {appVer}] [пользователь: {userLogin}/{userFio}]");
+      PsoLogger.Instance.Write($"Приложение запущено [версия: {appVer}] [пользователь: {userLogin}/{userFio}]");
+      CommandLogger.Instance.Write($"Приложение запущено [версия: {appVer}] [пользователь: {userLogin}/{userFio}]");
     }
 
     /// <summary>
@@ -209,7 +207,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
       }
 
       // Соединение с криптопровайдером.
-      CryptProvider.Avest.AvConnector.Connect();
+      EdCryptoW.CryptAPI.Avest.AvConnector.Connect();
 
 
       // Показывается окно ожидания. 
@@ -277,7 +275,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
         // This check sits after the try so it also applies when a warning-only exception was
         // caught above.
         DialogFactory.ShowError(
-          $"Версия клиента ИПО_АИС {GeneralConstants.SysVersion} ниже версии базы данных ИПО_АИС {GeneralConstants.DatVersion}.\r\n" +
+          $"Версия клиента ИПО_АИС {AppVariables.SysVersion} ниже версии базы данных ИПО_АИС {AppVariables.DatVersion}.\r\n" +
           $"Выполните обновление клиента ИПО_АИС.");
 
         // Закрытие формы и завершение работы приложения.
@@ -668,7 +666,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
       // The crypto provider is disconnected only after the sender has stopped, since sending may
       // still need it.
-      CryptProvider.Avest.AvConnector.Disconnect();
+      EdCryptoW.CryptAPI.Avest.AvConnector.Disconnect();
 
       // Закрытие журнально-регистрационных файлов.
       CloseTraceLogs();
@@ -683,11 +681,11 @@ namespace MELVILIA.AIS.App.Views.AppWindows
     private static void CloseTraceLogs()
     {
       // Запись информации в файлы о завершении работы приложения.
-      InnInvLogger.Write($"Завершение работы ИПО_АИС");
-      TraceLogger.Write($"Завершение работы ИПО_АИС");
-      SenderLogger.Write($"Завершение работы ИПО_АИС");
-      PsoLogger.Write($"Завершение работы ИПО_АИС");
-      CommandLogger.Write($"Завершение работы ИПО_АИС");
+      InnInvLogger.Instance.Write($"Завершение работы ИПО_АИС");
+      TraceLogger.Instance.Write($"Завершение работы ИПО_АИС");
+      SenderLogger.Instance.Write($"Завершение работы ИПО_АИС");
+      PsoLogger.Instance.Write($"Завершение работы ИПО_АИС");
+      CommandLogger.Instance.Write($"Завершение работы ИПО_АИС");
     }
 
     /// <summary>
@@ -718,7 +716,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
     private void Label_MouseUp(object sender, MouseButtonEventArgs e)
     {
       // Opens the log folder in the shell; Process.Start throws if the folder does not exist.
-      Process.Start(GeneralConstants.Folder_LOGS);
+      Process.Start(AppFolders.Folder_LOGS);
     }
 
     /// <summary>

@@ -3,11 +3,10 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Input;
 using MELVILIA.AIS.App.ViewModels;
-using MELVILIA.AIS.Constants;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.EosDelo;
+using SolteTia.Constants;
+using SolteTia.Database;
 using SolteTia.Enums;
-using SolteTia.XPackets.V02;
+using SolteTia.TelleNor;
 
 namespace MELVILIA.AIS.App.Views.AppWindows
 {
@@ -44,10 +43,10 @@ namespace MELVILIA.AIS.App.Views.AppWindows
         {
             get
             {
-                if(GeneralConstants.IsDevMode)
-                    return "ИПО \"ЭЛЕКТРОННОЕ ДЕЛО - АИС ВЕДОМСТВЕННЫЙ АРХИВ\" v." + GeneralConstants.SysVersion + " [Режим разработчика]";
+                if(AppVariables.IsDevMode)
+                    return "ИПО \"ЭЛЕКТРОННОЕ ДЕЛО - АИС ВЕДОМСТВЕННЫЙ АРХИВ\" v." + AppVariables.SysVersion + " [Режим разработчика]";
 
-                return "ИПО \"ЭЛЕКТРОННОЕ ДЕЛО - АИС ВЕДОМСТВЕННЫЙ АРХИВ\" v." + GeneralConstants.SysVersion;
+                return "ИПО \"ЭЛЕКТРОННОЕ ДЕЛО - АИС ВЕДОМСТВЕННЫЙ АРХИВ\" v." + AppVariables.SysVersion;
             }
         }
 

@@ -1,6 +1,7 @@
 using System.Windows;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.Logger;
+using SolteTia.Database;
+using SolteTia.Enums;
+using SolteTia.Loggers;
 using SolteTia.CommonUI;
 using SolteTia.Extensions;
 using static SolteTia.CommonUI.DialogFactory;

@@ -1,7 +1,7 @@
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.EosDelo;
-using MELVILIA.AIS.WebService;
+using SolteTia.Database;
 using SolteTia.Enums;
+using SolteTia.TelleNor;
+using SolteTia.WebService;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Windows;

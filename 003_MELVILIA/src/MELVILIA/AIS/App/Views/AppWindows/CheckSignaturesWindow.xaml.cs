@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Windows;
 using MELVILIA.AIS.App.ViewModels;
-using MELVILIA.AIS.EosDelo;
+using SolteTia.TelleNor;
 
 namespace MELVILIA.AIS.App.Views.AppWindows
 {

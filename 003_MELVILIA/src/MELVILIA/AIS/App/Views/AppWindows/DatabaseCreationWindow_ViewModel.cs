@@ -5,12 +5,12 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using EdExtensions;
 using MELVILIA.AIS.App.ViewModels;
-using MELVILIA.AIS.Constants;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.EosDelo;
-using MELVILIA.AIS.Logger;
-using SolteTia.CommonUI;
+using SolteTia.Constants;
+using SolteTia.Database;
 using SolteTia.Enums;
+using SolteTia.TelleNor;
+using SolteTia.Loggers;
+using SolteTia.CommonUI;
 using SolteTia.Extensions;
 
 namespace MELVILIA.AIS.App.Views.AppWindows
@@ -264,7 +264,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
                             // Stores the application's major and minor version in the new
                             // database's AIS_OWNERS table.
-                            var verModel = new VersionModel(GeneralConstants.SysVersion);
+                            var verModel = new VersionModel(AppVariables.SysVersion);
 
                             aIS_OWNER.MajorVer = verModel.Maj;
                             aIS_OWNER.MinorVer = verModel.Min;

@@ -1,6 +1,6 @@
 using System;
 using MELVILIA.AIS.App.ViewModels;
-using MELVILIA.AIS.Constants;
+using SolteTia.Constants;
 using Ookii.Dialogs.Wpf;
 
 namespace MELVILIA.AIS.App.Views.AppWindows
@@ -18,7 +18,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
         private bool _deleteOnlyRkk;
         private bool _saveDeletedFiles = true;
-        private string _pathToSave = GeneralConstants.DeletedFilesFromRCFolder;
+        private string _pathToSave = AppFolders.Folder_DelFilesFromRK;
         private RelayCommand _changeFolderPath;
         private RelayCommand _ok;
 
@@ -50,7 +50,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                            var dialog = new VistaFolderBrowserDialog();
                            // The browser always opens at the default folder, not at the currently
                            // chosen PathToSave.
-                           dialog.SelectedPath = GeneralConstants.DeletedFilesFromRCFolder + "\\";
+                           dialog.SelectedPath = AppFolders.Folder_DelFilesFromRK + "\\";
                            var result = dialog.ShowDialog();
 
                            // PathToSave is left unchanged when the dialog is cancelled.

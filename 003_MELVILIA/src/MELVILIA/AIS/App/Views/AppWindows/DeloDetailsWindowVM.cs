@@ -1,11 +1,12 @@
 using MELVILIA.AIS.App.ViewModels;
-using MELVILIA.AIS.Database;
+using SolteTia.Database;
+using SolteTia.Enums;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data.Entity;
 using System.Linq;
 using System.Windows.Input;
-using MELVILIA.AIS.EosDelo;
+using SolteTia.TelleNor;
 using SolteTia.Extensions;
 using System;
 
@@ -36,7 +37,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
         private void InitVM(int deloIsn)
         {
-            using (var context = new MELVILIAContext())
+            using (var context = new IPOContext())
             {
                 // Pso and ActualInnInv are loaded eagerly because the context is disposed before
                 // the properties are read.
@@ -130,7 +131,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                 return _saveDelo ??
                        (_saveDelo = new RelayCommand(() =>
                        {
-                           using (var context = new MELVILIAContext())
+                           using (var context = new IPOContext())
                            {
                                // Another user's check-in on this record blocks saving; the warning
                                // shows who holds it.
@@ -168,7 +169,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
         /// </summary>
         private void LoadPackages()
         {
-            using (var db = new MELVILIAContext())
+            using (var db = new IPOContext())
             {
                 _packets.Clear();
 

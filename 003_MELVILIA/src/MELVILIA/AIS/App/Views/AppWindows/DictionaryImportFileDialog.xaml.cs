@@ -1,7 +1,7 @@
-using MELVILIA.AIS.App.Utils.Common.Extensions;
 using MELVILIA.AIS.App.ViewModels;
 using MELVILIA.AIS.App.Views.AppControls.TabsViewModels;
-using MELVILIA.AIS.Database;
+using SolteTia.Database;
+using SolteTia.Enums;
 using SolteTia.CommonUI;
 using Ookii.Dialogs.Wpf;
 using System.Windows;

@@ -1,9 +1,9 @@
-using CryptProvider.Avest;
+using EdCryptoW.CryptAPI.Avest;
 using MELVILIA.AIS.App.ViewModels;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.EosDelo;
-using SolteTia.CommonUI;
+using SolteTia.Database;
 using SolteTia.Enums;
+using SolteTia.TelleNor;
+using SolteTia.CommonUI;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
@@ -43,7 +43,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
         /// </summary>
         private void SaveSettings()
         {
-            using (var context = new MELVILIAContext())
+            using (var context = new IPOContext())
             {
                 if (_instanceVM.NeedSaveSettings)
                 {
@@ -119,7 +119,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                 }
             }
 
-            using (var context = new MELVILIAContext())
+            using (var context = new IPOContext())
             {
                 // Dictionary checks are skipped for the Public storage type.
                 if ((_instanceVM.SelectedStorageType != StoreAttributeKind.Public))

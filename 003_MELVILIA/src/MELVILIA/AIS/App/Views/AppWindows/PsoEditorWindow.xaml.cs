@@ -1,10 +1,11 @@
 using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Input;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.EosDelo;
+using SolteTia.Database;
+using SolteTia.Enums;
+using SolteTia.TelleNor;
 using MELVILIA.AIS.App.ViewModels;
-using MELVILIA.AIS.Logger;
+using SolteTia.Loggers;
 using SolteTia.CommonUI;
 
 
@@ -60,7 +61,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                 _instance.SaveData();
                 // The entry is logged only after a successful save. Setting DialogResult then
                 // closes the window.
-                TraceLogger.Write(DatabaseLogic.CurrentUser.FIO + ": " + Title + ": " + _instance.NumberIndex);
+                TraceLogger.Instance.Write(DatabaseLogic.CurrentUser.FIO + ": " + Title + ": " + _instance.NumberIndex);
                 DialogResult = true;
             }
             else

@@ -4,9 +4,9 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using MELVILIA.AIS.App.ViewModels;
-using MELVILIA.AIS.Database;
-using EdExtensions;
+using SolteTia.Database;
 using SolteTia.Enums;
+using EdExtensions;
 using SolteTia.Extensions;
 
 
@@ -481,7 +481,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
         {
             if (_pso == null) return;
 
-            using (MELVILIAContext db = new MELVILIAContext())
+            using (IPOContext db = new IPOContext())
             {
                 // First throws InvalidOperationException if the record no longer exists.
                 var record = db.PSO_LIST_ITEMS.First(x => x.Id == _pso.Id);
@@ -521,7 +521,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
             // In edit mode no duplicate check is made, so a changed index is saved without
             // comparing it against other records.
             if (InEditMode) return result.ToArray();
-            using (MELVILIAContext db = new MELVILIAContext())
+            using (IPOContext db = new IPOContext())
             {
                 StoreAttributeKind storeKind = StoreAttributeKindConverter.GetByCaption(SelectedStorageKindStr);
                 // A duplicate is a record with the same department code and index, both compared
@@ -547,7 +547,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
         {
             // All changes made in this context are committed together by the single SaveChanges at
             // the end.
-            using (MELVILIAContext db = new MELVILIAContext())
+            using (IPOContext db = new IPOContext())
             {
                 // A new record stores only the main fields plus the compiler and approver.
                 // Approval and transfer fields, which are hidden in create mode, are not written.

@@ -6,12 +6,12 @@ using System.Linq;
 using SolteTia.Enums;
 using System.Windows;
 using System.Windows.Input;
-using CryptProvider.Avest;
+using EdCryptoW.CryptAPI.Avest;
 using EdExtensions;
 using Ookii.Dialogs.Wpf;
-using MELVILIA.AIS.Constants;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.Logger;
+using SolteTia.Constants;
+using SolteTia.Database;
+using SolteTia.Loggers;
 using MELVILIA.AIS.App.ViewModels;
 using SolteTia.CommonUI;
 using SolteTia.Extensions;
@@ -543,10 +543,10 @@ namespace MELVILIA.AIS.App.Views.AppWindows
             {
                 try
                 {
-                    PsoLogger.Write("\r\n");
-                    PsoLogger.Write("");
-                    PsoLogger.Write("Операция формирования ПСО в формате .docx");
-                    PsoLogger.Write("Версия ИПО_АИС: " + GeneralConstants.SysVersion + ", пользователь: " + DatabaseLogic.CurrentUser.Login + " / " + DatabaseLogic.CurrentUser.FIO);
+                    PsoLogger.Instance.Write("\r\n");
+                    PsoLogger.Instance.Write("");
+                    PsoLogger.Instance.Write("Операция формирования ПСО в формате .docx");
+                    PsoLogger.Instance.Write("Версия ИПО_АИС: " + AppVariables.SysVersion + ", пользователь: " + DatabaseLogic.CurrentUser.Login + " / " + DatabaseLogic.CurrentUser.FIO);
 
                     var psoItem = db.PSO_LIST_ITEMS.Include("ActualXml.DocxFile").Include("ActualXml.IpoFile")
                         .FirstOrDefault(x => x.Id == this._psoId);
@@ -555,11 +555,11 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                     if (!ObjectsCreator.CanCreateDocx(psoItem, out msg))
                     {
                         DialogFactory.ShowWarning(msg);
-                        PsoLogger.Write(msg);
-                        PsoLogger.Write("Операция формирования неприменима.");
+                        PsoLogger.Instance.Write(msg);
+                        PsoLogger.Instance.Write("Операция формирования неприменима.");
                         return;
                     }
-                    PsoLogger.Write($"Формирование .docx файла для актуального XML-документа для ПСО {psoItem.ActualXml.NumberIndex} за {psoItem.ActualXml.Year} год с признаком хранения {psoItem.ActualXml.StoreAttribute.GetDescription()}");
+                    PsoLogger.Instance.Write($"Формирование .docx файла для актуального XML-документа для ПСО {psoItem.ActualXml.NumberIndex} за {psoItem.ActualXml.Year} год с признаком хранения {psoItem.ActualXml.StoreAttribute.GetDescription()}");
 
                     IPO_FILE docxFileInDb = ObjectsCreator.CreateDocxForPSO(db, psoItem.ActualXml);
 
@@ -573,11 +573,11 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
                     DialogFactory.ShowInfo("ПСО в формате .docx сформирована.", "Информация");
 
-                    PsoLogger.Write("ПСО в формате .docx сформирована");
+                    PsoLogger.Instance.Write("ПСО в формате .docx сформирована");
                 }
                 catch (Exception exc)
                 {
-                    PsoLogger.Write(exc.ToString());
+                    PsoLogger.Instance.Write(exc.ToString());
                 }
                 finally
                 {
@@ -687,13 +687,13 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                 string fio = signForm.SignerFio;
                 string position = signForm.SignerPosition;
 
-                PsoLogger.Write("\r\n");
-                PsoLogger.Write("");
-                PsoLogger.Write("Версия ИПО_АИС: " + GeneralConstants.SysVersion + ", пользователь: " + DatabaseLogic.CurrentUser.Login + " / " + DatabaseLogic.CurrentUser.FIO);
-                PsoLogger.Write("Операция подписания " + (SelectedFile.FileImg ? "docx " : "XML-") + "документа для ПСО.");
-                PsoLogger.Write("Выбран тип ЭЦП: " + (edsType == EdsTypeKind.Sostavil ? EdsTypeKind.Sostavil.GetDescription() : EdsTypeKind.Utverdil.GetDescription()) + "; ФИО - " + fio + "; должность - " + position);
-                PsoLogger.Write("Выбран СОК: " + cert.Subject);
-                PsoLogger.Write("==========================================================================================");
+                PsoLogger.Instance.Write("\r\n");
+                PsoLogger.Instance.Write("");
+                PsoLogger.Instance.Write("Версия ИПО_АИС: " + AppVariables.SysVersion + ", пользователь: " + DatabaseLogic.CurrentUser.Login + " / " + DatabaseLogic.CurrentUser.FIO);
+                PsoLogger.Instance.Write("Операция подписания " + (SelectedFile.FileImg ? "docx " : "XML-") + "документа для ПСО.");
+                PsoLogger.Instance.Write("Выбран тип ЭЦП: " + (edsType == EdsTypeKind.Sostavil ? EdsTypeKind.Sostavil.GetDescription() : EdsTypeKind.Utverdil.GetDescription()) + "; ФИО - " + fio + "; должность - " + position);
+                PsoLogger.Instance.Write("Выбран СОК: " + cert.Subject);
+                PsoLogger.Instance.Write("==========================================================================================");
 
                 try
                 {
@@ -709,11 +709,11 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                             psItem = db.PSO_LIST_ITEMS.AsNoTracking().Include("ActualXml.IpoFile.Edses").Include("ActualXml.IpoFile.FileContent").FirstOrDefault(x => x.Id == this._psoId);
                         }
 
-                        PsoLogger.Write(string.Format("Подписание ЭЦП {0}документа для ПСО с индексом {1} с признаком хранения {2} за {3} год.",
+                        PsoLogger.Instance.Write(string.Format("Подписание ЭЦП {0}документа для ПСО с индексом {1} с признаком хранения {2} за {3} год.",
                             SelectedFile.FileImg ? "docx " : "XML-", psItem?.NumberIndex, psItem?.StoreAttribute.GetStorageCode(), psItem?.ActualXml?.Year));
                         if (psItem?.ActualXml?.Id != this.SelectedComboDate.Id)
                         {
-                            PsoLogger.Write("Операция неприменима: подписание документов можно производить только в актуальном XML-документе для ПСО.");
+                            PsoLogger.Instance.Write("Операция неприменима: подписание документов можно производить только в актуальном XML-документе для ПСО.");
                             DialogFactory.ShowError("Операция неприменима: подписание документов можно производить только в актуальном XML-документе для ПСО.");
                             return;
                         }
@@ -746,22 +746,22 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                         }
                         if (!outbool)
                         {
-                            PsoLogger.Write("Операция неприменима: " + checkSignResult.Message);
+                            PsoLogger.Instance.Write("Операция неприменима: " + checkSignResult.Message);
                             DialogFactory.ShowError("Операция неприменима: " + checkSignResult.Message);
                             return;
                         }
 
-                        PsoLogger.Write((SelectedFile.FileImg ? "docx " : "XML-") + "документ от " + SelectedFile.CreatedTs + ", файл: " + SelectedFile.Caption);
+                        PsoLogger.Instance.Write((SelectedFile.FileImg ? "docx " : "XML-") + "документ от " + SelectedFile.CreatedTs + ", файл: " + SelectedFile.Caption);
 
-                        string tempFilePath = Path.Combine(GeneralConstants.Folder_TEMP, $"tempfile{psItem.Id}");
+                        string tempFilePath = Path.Combine(AppFolders.Folder_TEMP, $"tempfile{psItem.Id}");
                         FileUnloader.UnloadDataOnDisk(SelectedFile.FileImg ? psItem.ActualXml.DocxFile.FileContent.Content : psItem.ActualXml.IpoFile.FileContent.Content, tempFilePath);
 
-                        PsoLogger.Write("Выбранная подпись: " + cert.Subject);
+                        PsoLogger.Instance.Write("Выбранная подпись: " + cert.Subject);
 
                         string funcResult = SignUtils.SignFile(cert.SerialNumber, tempFilePath, out DateTime signDate, out AvCmResultModel signResult);
                         if (signResult.Code == unchecked((AvCmResult)-399900361))
                         {
-                            PsoLogger.Write("Операция неприменима: Подписание " + (SelectedFile.FileImg ? "docx " : "XML-") + $"документа для ПСО отменено пользователем в окне ввода пароля к контейнеру НКИ");
+                            PsoLogger.Instance.Write("Операция неприменима: Подписание " + (SelectedFile.FileImg ? "docx " : "XML-") + $"документа для ПСО отменено пользователем в окне ввода пароля к контейнеру НКИ");
                             DialogFactory.ShowWarning("Операция неприменима: Подписание " + (SelectedFile.FileImg ? "docx " : "XML-") + $"документа для ПСО отменено пользователем в окне ввода пароля к контейнеру НКИ");
                             return;
                         }
@@ -770,31 +770,31 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                         {
                             if (SignaturesHelper.AddSignToFile((SelectedFile.FileImg ? psItem.ActualXml.DocxFile : psItem.ActualXml.IpoFile), funcResult, signDate, edsType, cert, fio, position))
                             {
-                                PsoLogger.Write($"Операция выполнена успешно: ЭЦП сформирована для {(SelectedFile.FileImg ? "docx " : "XML-")}документа. Дата формирования ЭЦП: {signDate}");
+                                PsoLogger.Instance.Write($"Операция выполнена успешно: ЭЦП сформирована для {(SelectedFile.FileImg ? "docx " : "XML-")}документа. Дата формирования ЭЦП: {signDate}");
                                 DialogFactory.ShowInfo($"Операция выполнена успешно: ЭЦП сформирована для {(SelectedFile.FileImg ? "docx " : "XML-")}документа. Дата формирования ЭЦП: {signDate}");
                             }
                             else
                             {
-                                PsoLogger.Write("Операция выполнена с ошибкой: ощибка сохранения подписи в БД.");
+                                PsoLogger.Instance.Write("Операция выполнена с ошибкой: ощибка сохранения подписи в БД.");
                             }
                         }
                         else
                         {
-                            PsoLogger.Write("Операция выполнена с ошибкой: ЭЦП не сформирована (выбран СОК: " + cert.Subject + "). " + signResult.Text);
+                            PsoLogger.Instance.Write("Операция выполнена с ошибкой: ЭЦП не сформирована (выбран СОК: " + cert.Subject + "). " + signResult.Text);
                             DialogFactory.ShowError("Операция выполнена с ошибкой: ЭЦП не сформирована (выбран СОК: " + cert.Subject + "). " + signResult.Text);
                         }
                     }
                 }
                 catch (Exception exc)
                 {
-                    PsoLogger.Write(exc.ToString());
-                    PsoLogger.Write("Операция выполнена с ошибкой: ЭЦП не сформирована (выбран СОК: " + cert.Subject + ").");
+                    PsoLogger.Instance.Write(exc.ToString());
+                    PsoLogger.Instance.Write("Операция выполнена с ошибкой: ЭЦП не сформирована (выбран СОК: " + cert.Subject + ").");
                     DialogFactory.ShowError("Операция выполнена с ошибкой: ЭЦП не сформирована (выбран СОК: " + cert.Subject + ").");
                 }
                 finally
                 {
                     CheckIn.DeleteCheckIn(this._psoId, CheckInTargetType.Pso);
-                    PsoLogger.Write("---------------------------------------------------------------------------------------------------------------------------------");
+                    PsoLogger.Instance.Write("---------------------------------------------------------------------------------------------------------------------------------");
                 }
             }
         }
@@ -809,15 +809,15 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                 if (SelectedFile == null)
                     return;
 
-                PsoLogger.Write("\r\n");
-                PsoLogger.Write("");
-                PsoLogger.Write("Версия ИПО_АИС: " + GeneralConstants.SysVersion + ", пользователь: " + DatabaseLogic.CurrentUser.Login + " / " + DatabaseLogic.CurrentUser.FIO);
-                PsoLogger.Write("Операция проверки подписи " + (SelectedFile.FileImg ? "docx файла" : "XML-документа") + " для ПСО.");
-                PsoLogger.Write("========================================================================================================================");
+                PsoLogger.Instance.Write("\r\n");
+                PsoLogger.Instance.Write("");
+                PsoLogger.Instance.Write("Версия ИПО_АИС: " + AppVariables.SysVersion + ", пользователь: " + DatabaseLogic.CurrentUser.Login + " / " + DatabaseLogic.CurrentUser.FIO);
+                PsoLogger.Instance.Write("Операция проверки подписи " + (SelectedFile.FileImg ? "docx файла" : "XML-документа") + " для ПСО.");
+                PsoLogger.Instance.Write("========================================================================================================================");
 
                 List<CheckSignatureMessage> msgs = new List<CheckSignatureMessage>();
 
-                PsoLogger.Write("Проверка ЭЦП " + (SelectedFile.FileImg ? "docx документа" : "XML-документа") + " для ПСО от " + SelectedFile.CreatedTs.ToShortDateString() + " с индексом " + SelectedFile.Caption + " с признаком хранения " + PsoStorageKind + ".");
+                PsoLogger.Instance.Write("Проверка ЭЦП " + (SelectedFile.FileImg ? "docx документа" : "XML-документа") + " для ПСО от " + SelectedFile.CreatedTs.ToShortDateString() + " с индексом " + SelectedFile.Caption + " с признаком хранения " + PsoStorageKind + ".");
 
                 PSO_LIST_ITEM psItem = db.PSO_LIST_ITEMS.Include(SelectedFile.FileImg ? "ActualXml.DocxFile.FileContent" : "ActualXml.IpoFile.FileContent")
                     .Include(SelectedFile.FileImg ? "ActualXml.DocxFile.Edses" : "ActualXml.IpoFile.Edses")
@@ -830,7 +830,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                     if (!SignaturesHelper.CheckForSignOperation(psItem, signCheckType, false, false,
                         out CheckSignatureResultMessage result))
                     {
-                        PsoLogger.Write("Операция неприменима: " + result.Message);
+                        PsoLogger.Instance.Write("Операция неприменима: " + result.Message);
 
                         CheckSignatureMessage checkResult = CheckSignatureResultMessage.GetMessage(psItem, result.Result, psItem.NumberIndex, SelectedFile.FileImg);
 
@@ -840,13 +840,13 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
                     string titleFileInDoc = SelectedFile.FileImg ? "docx-документ от " + psItem.ActualXml.DocxFile.CREATE_DATE.ToShortDateString() + ", файл: " + psItem.ActualXml.DocxFile.FullFileName :
                         "XML-документ от " + psItem.ActualXml.CREATE_DATE.ToShortDateString() + ", файл: " + psItem.ActualXml.IpoFile.FullFileName;
-                    PsoLogger.Write(titleFileInDoc);
+                    PsoLogger.Instance.Write(titleFileInDoc);
 
                     //Очистка временной папки
                     FileUnloader.ClearTempFolder();
 
                     //Выгрузка файла для проверки
-                    string fileNameForCheck = Path.Combine(GeneralConstants.Folder_TEMP, "CheckedFile");
+                    string fileNameForCheck = Path.Combine(AppFolders.Folder_TEMP, "CheckedFile");
                     FileUnloader.UnloadDataOnDisk(SelectedFile.FileImg ? psItem.ActualXml.DocxFile.FileContent.Content : psItem.ActualXml.IpoFile.FileContent.Content, fileNameForCheck);
 
                     //Получаем список ЭЦП в виде "IPO_FILE_EDS, имя_файла_с_ЭЦП"
@@ -856,13 +856,13 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                     {
                         foreach (var item in edsAndFileName)
                         {
-                            PsoLogger.Write($"Проверка {item.Key.EdsType.GetDescription()}:{item.Key.EdsOwner}, дата: {item.Key.EdsDate}, ФИО: {item.Key.SignerFIO}.");
+                            PsoLogger.Instance.Write($"Проверка {item.Key.EdsType.GetDescription()}:{item.Key.EdsOwner}, дата: {item.Key.EdsDate}, ФИО: {item.Key.SignerFIO}.");
                             AvCmResultModel funcResult = verifier.Verify(fileNameForCheck, item.Value);
 
                             if (!funcResult.Code.HasValue)
                             {
                                 string failReport = "Ошибка: " + funcResult.Text;
-                                PsoLogger.Write(failReport);
+                                PsoLogger.Instance.Write(failReport);
                                 msgs.Add(new CheckSignatureMessage(false, psItem.NumberIndex, SelectedFile.FileImg ? psItem.ActualXml.DocxFile.FullFileName : psItem.ActualXml.IpoFile.FullFileName,
                                      item.Key.EdsType.GetDescription(), item.Key.EdsDate, item.Key.EdsOwner, failReport));
 
@@ -872,7 +872,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                             if (funcResult.Code.Value == AvCmResult.cmeNoErr)
                             {
                                 string okReport = "Подпись действительна. Сертификат действителен.";
-                                PsoLogger.Write(okReport);
+                                PsoLogger.Instance.Write(okReport);
                                 msgs.Add(new CheckSignatureMessage(true, psItem.NumberIndex, SelectedFile.FileImg ? psItem.ActualXml.DocxFile.FullFileName : psItem.ActualXml.IpoFile.FullFileName,
                                      item.Key.EdsType.GetDescription(), item.Key.EdsDate, item.Key.EdsOwner, okReport));
 
@@ -882,7 +882,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                             if (funcResult.Code.Value == AvCmResult.cmeCert_Not_Verified_ok)
                             {
                                 string failReport = "Ошибка: Подпись недействительна. Сертификат не проверялся.";
-                                PsoLogger.Write(failReport);
+                                PsoLogger.Instance.Write(failReport);
                                 msgs.Add(new CheckSignatureMessage(false, psItem.NumberIndex, SelectedFile.FileImg ? psItem.ActualXml.DocxFile.FullFileName : psItem.ActualXml.IpoFile.FullFileName,
                                      item.Key.EdsType.GetDescription(), item.Key.EdsDate, item.Key.EdsOwner, failReport));
 
@@ -898,7 +898,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                                 || funcResult.Code.Value == AvCmResult.cmeChainChecked)
                             {
                                 string failReport = "Ошибка: Подпись действительна. " + funcResult.Text;
-                                PsoLogger.Write(failReport);
+                                PsoLogger.Instance.Write(failReport);
                                 msgs.Add(new CheckSignatureMessage(false, psItem.NumberIndex, SelectedFile.FileImg ? psItem.ActualXml.DocxFile.FullFileName : psItem.ActualXml.IpoFile.FullFileName,
                                      item.Key.EdsType.GetDescription(), item.Key.EdsDate, item.Key.EdsOwner, failReport));
 
@@ -907,7 +907,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                             else
                             {
                                 string failReport = "Ошибка: " + funcResult.Text;
-                                PsoLogger.Write(failReport);
+                                PsoLogger.Instance.Write(failReport);
                                 msgs.Add(new CheckSignatureMessage(false, psItem.NumberIndex, SelectedFile.FileImg ? psItem.ActualXml.DocxFile.FullFileName : psItem.ActualXml.IpoFile.FullFileName,
                                      item.Key.EdsType.GetDescription(), item.Key.EdsDate, item.Key.EdsOwner, failReport));
 
@@ -921,7 +921,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                 }
                 catch (Exception exc)
                 {
-                    PsoLogger.Write(exc.ToString());
+                    PsoLogger.Instance.Write(exc.ToString());
                     msgs.Add(new CheckSignatureMessage(false, psItem.NumberIndex, "-", "-", null, "", "Ошибка: " + exc.ToString()));
                 }
                 finally
@@ -950,12 +950,12 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
             using (IPOContext db = new IPOContext())
             {
-                PsoLogger.Write("\r\n");
-                PsoLogger.Write("");
-                PsoLogger.Write("Версия ИПО_АИС: " + GeneralConstants.SysVersion + ", пользователь: " + DatabaseLogic.CurrentUser.Login + " / " + DatabaseLogic.CurrentUser.FIO);
-                PsoLogger.Write("Операция удаления подписей  " + (SelectedFile.FileImg ? "docx " : "XML-") + "документа для ПСО.");
-                PsoLogger.Write("Выбран тип ЭЦП для удаления: ЭЦП утверждающего ПСО - " + (existDeleteAproveEds ? "удалить" : "не удалять") + ", ЭЦП составляющего ПСО - " + (existDeleteCreatorEds ? "удалить" : "не удалять") + ".");
-                PsoLogger.Write("==========================================================================================");
+                PsoLogger.Instance.Write("\r\n");
+                PsoLogger.Instance.Write("");
+                PsoLogger.Instance.Write("Версия ИПО_АИС: " + AppVariables.SysVersion + ", пользователь: " + DatabaseLogic.CurrentUser.Login + " / " + DatabaseLogic.CurrentUser.FIO);
+                PsoLogger.Instance.Write("Операция удаления подписей  " + (SelectedFile.FileImg ? "docx " : "XML-") + "документа для ПСО.");
+                PsoLogger.Instance.Write("Выбран тип ЭЦП для удаления: ЭЦП утверждающего ПСО - " + (existDeleteAproveEds ? "удалить" : "не удалять") + ", ЭЦП составляющего ПСО - " + (existDeleteCreatorEds ? "удалить" : "не удалять") + ".");
+                PsoLogger.Instance.Write("==========================================================================================");
 
                 List<CheckSignatureMessage> outMessage = new List<CheckSignatureMessage>();
 
@@ -965,7 +965,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
                 try
                 {
-                    PsoLogger.Write(string.Format("Удаление ЭЦП {0}документа для ПСО с индексом {1} с признаком хранения {2} за {3} год.",
+                    PsoLogger.Instance.Write(string.Format("Удаление ЭЦП {0}документа для ПСО с индексом {1} с признаком хранения {2} за {3} год.",
                         SelectedFile.FileImg ? "docx " : "XML-", psItem?.NumberIndex, psItem?.StoreAttribute.GetStorageCode(), psItem?.ActualXml?.Year));
 
                     //Код операции проверки
@@ -986,8 +986,8 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
                                     string message = $"{item.EdsType.GetDescription()}: дата {item.EdsDate}, ФИО {(item.EdsType == EdsTypeKind.Sostavil ? psItem.ActualXml.SostavilFIO : psItem.ActualXml.UtverdilFIO)}, СОК {item.EdsOwner}.";
 
-                                    PsoLogger.Write(message);
-                                    PsoLogger.Write(res.CheckResult);
+                                    PsoLogger.Instance.Write(message);
+                                    PsoLogger.Instance.Write(res.CheckResult);
 
                                     outMessage.Add(res);
                                 }
@@ -999,7 +999,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
                         var resultMessage = CheckSignatureResultMessage.GetMessage(psItem, result.Result, psItem?.NumberIndex, SelectedFile.FileImg);
 
-                        PsoLogger.Write(resultMessage.CheckResult);
+                        PsoLogger.Instance.Write(resultMessage.CheckResult);
                         outMessage.Add(resultMessage);
 
                         new CheckSignatureResultWindow(outMessage, "Результат удаления ЭЦП " + (SelectedFile.FileImg ? "docx " : "XML - ") + "документа для ПСО", LoggerType.IPO_PSO).ShowDialog();
@@ -1057,16 +1057,16 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                     {
                         outMessage.Add(resultForApproveMsg);
 
-                        PsoLogger.Write($"ЭЦП утверждающего ПСО: дата {resultForApproveMsg.SignDate}, ФИО {psItem.UtverdilFIO}, СОК {approveEds.EdsOwner}.");
-                        PsoLogger.Write("Операция выполнена успешно: ЭЦП удалена");
+                        PsoLogger.Instance.Write($"ЭЦП утверждающего ПСО: дата {resultForApproveMsg.SignDate}, ФИО {psItem.UtverdilFIO}, СОК {approveEds.EdsOwner}.");
+                        PsoLogger.Instance.Write("Операция выполнена успешно: ЭЦП удалена");
                     }
 
                     if (resultForCreateMsg != null)
                     {
                         outMessage.Add(resultForCreateMsg);
 
-                        PsoLogger.Write($"ЭЦП составителя ПСО: дата {resultForCreateMsg.SignDate}, ФИО {psItem.SostavilFIO}, СОК {createEds.EdsOwner}.");
-                        PsoLogger.Write("Операция выполнена успешно: ЭЦП удалена");
+                        PsoLogger.Instance.Write($"ЭЦП составителя ПСО: дата {resultForCreateMsg.SignDate}, ФИО {psItem.SostavilFIO}, СОК {createEds.EdsOwner}.");
+                        PsoLogger.Instance.Write("Операция выполнена успешно: ЭЦП удалена");
                     }
 
                     new CheckSignatureResultWindow(outMessage, "Результат удаления ЭЦП " + (SelectedFile.FileImg ? "docx " : "XML - ") + "документа для ПСО", LoggerType.IPO_PSO).ShowDialog();
@@ -1080,7 +1080,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                                      item.EdsType.GetDescription(), item.EdsDate, item.EdsOwner, msg);
                         outMessage.Add(error);
 
-                        PsoLogger.Write(exc.ToString());
+                        PsoLogger.Instance.Write(exc.ToString());
                     }
 
                     new CheckSignatureResultWindow(outMessage, "Результат удаления ЭЦП " + (SelectedFile.FileImg ? "docx " : "XML - ") + "документа для ПСО", LoggerType.IPO_PSO).ShowDialog();

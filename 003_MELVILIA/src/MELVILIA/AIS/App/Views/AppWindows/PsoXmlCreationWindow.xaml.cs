@@ -3,9 +3,10 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using SolteTia.CommonUI;
-using CryptProvider.Avest;
-using MELVILIA.AIS.Constants;
-using MELVILIA.AIS.Database;
+using EdCryptoW.CryptAPI.Avest;
+using SolteTia.Constants;
+using SolteTia.Database;
+using SolteTia.Enums;
 
 namespace MELVILIA.AIS.App.Views.AppWindows
 {
@@ -23,11 +24,11 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
         private void TryLoadParameters()
         {
-            using (var context = new MELVILIAContext(ConfigLoader.PSO_CONNECT_STRING))
+            using (var context = new IPOContext(ConfigLoader.PSO_CONNECT_STRING))
             {
                 // Saved settings are per user; when a row exists they override the names and
                 // positions stored on the delivery document itself.
-                var psoParam = context.PSO_PARAMS.FirstOrDefault(x => x.UserId == GeneralConstants.CurrentUserId);
+                var psoParam = context.PSO_PARAMS.FirstOrDefault(x => x.UserId == AppVariables.CurrentUserId);
                 if (psoParam != null)
                 {
                     noNumComboBox.SelectedIndex = psoParam.FlagNumInKeep;
@@ -70,13 +71,13 @@ namespace MELVILIA.AIS.App.Views.AppWindows
         {
             if (saveAllThisCheckBox.IsChecked==true)
             {
-                using (var context = new MELVILIAContext(ConfigLoader.PSO_CONNECT_STRING))
+                using (var context = new IPOContext(ConfigLoader.PSO_CONNECT_STRING))
                 {
                     var psoParam =
-                        context.PSO_PARAMS.FirstOrDefault(x => x.UserId == GeneralConstants.CurrentUserId);
+                        context.PSO_PARAMS.FirstOrDefault(x => x.UserId == AppVariables.CurrentUserId);
                     if (psoParam == null)
                     {
-                        psoParam = new PSO_PARAM {UserId = GeneralConstants.CurrentUserId};
+                        psoParam = new PSO_PARAM {UserId = AppVariables.CurrentUserId};
                         context.PSO_PARAMS.Add(psoParam);
                     }
                     psoParam.FlagNumInKeep = noNumComboBox.SelectedIndex;
@@ -96,9 +97,9 @@ namespace MELVILIA.AIS.App.Views.AppWindows
             }
             else
             {
-                using (var context = new MELVILIAContext(ConfigLoader.PSO_CONNECT_STRING))
+                using (var context = new IPOContext(ConfigLoader.PSO_CONNECT_STRING))
                 {
-                    var psoParam = context.PSO_PARAMS.FirstOrDefault(x => x.UserId == GeneralConstants.CurrentUserId);
+                    var psoParam = context.PSO_PARAMS.FirstOrDefault(x => x.UserId == AppVariables.CurrentUserId);
                     if (psoParam != null)
                     {
                         context.PSO_PARAMS.Remove(psoParam);

@@ -4,10 +4,10 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using MELVILIA.AIS.Database;
+using SolteTia.Database;
+using SolteTia.Enums;
 using MELVILIA.AIS.App.ViewModels;
 using System.Data.Entity;
-using SolteTia.Enums;
 using System.Runtime.CompilerServices;
 
 namespace MELVILIA.AIS.App.Views.AppWindows
@@ -60,11 +60,11 @@ namespace MELVILIA.AIS.App.Views.AppWindows
             get => _regDate;
             set => SetPropertyCustom(ref _regDate, value);
         }
-        private string _sedIdInMELVILIA;
-        public string SedIdInMELVILIA
+        private string _sedIdInIPO;
+        public string SedIdInIPO
         {
-            get => _sedIdInMELVILIA;
-            set => SetPropertyCustom(ref _sedIdInMELVILIA, value);
+            get => _sedIdInIPO;
+            set => SetPropertyCustom(ref _sedIdInIPO, value);
         }
         private string _sedIdInAIS;
         public string SedIdInAIS
@@ -103,10 +103,10 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
         private void RefreshInfo()
         {
-            using (MELVILIAContext context = new MELVILIAContext(ConfigLoader.IPOCONN))
+            using (IPOContext context = new IPOContext(ConfigLoader.IPOCONN))
             {
                 // Only the first registration row is read; any row at all counts as registered.
-                var regInfo = context.SEDINAIS_ITEMS.Select(e => new { e.RegResponseTs, e.SedIdFromMelvilia, e.SedIdFromAis, e.FundNumber}).FirstOrDefault();
+                var regInfo = context.SEDINAIS_ITEMS.Select(e => new { e.RegResponseTs, e.SedIdFromIpo, e.SedIdFromAis, e.FundNumber}).FirstOrDefault();
 
                 if (regInfo == null)
                 {
@@ -121,7 +121,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                     Foreg = Brushes.Green;
                     // A registered row with no response time shows "---" instead of an empty date.
                     RegDate = regInfo.RegResponseTs?.ToString() ?? "---";
-                    SedIdInMELVILIA = regInfo.SedIdFromMelvilia;
+                    SedIdInIPO = regInfo.SedIdFromIpo;
                     SedIdInAIS = regInfo.SedIdFromAis;
                     FundNumber = regInfo.FundNumber;
                 }
@@ -143,7 +143,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
         /// </summary>
         private void RefreshPackages()
         {
-            using (MELVILIAContext context = new MELVILIAContext(ConfigLoader.IPOCONN))
+            using (IPOContext context = new IPOContext(ConfigLoader.IPOCONN))
             {
                 // Clearing inside the using block keeps the list from doubling on each refresh.
                 RegPackets.Clear();

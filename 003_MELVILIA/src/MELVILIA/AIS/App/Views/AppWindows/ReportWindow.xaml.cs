@@ -4,7 +4,7 @@ using System.Text;
 using System.Windows;
 using EdExtensions;
 using SolteTia.Enums;
-using MELVILIA.AIS.Constants;
+using SolteTia.Constants;
 
 namespace MELVILIA.AIS.App.Views.AppWindows
 {
@@ -29,7 +29,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
         /// </summary>
         private void LoadReport()
         {
-            string path = GeneralConstants.Folder_LOGS + logFilePath;
+            string path = AppFolders.Folder_LOGS + logFilePath;
 
             if (File.Exists(path))
             {

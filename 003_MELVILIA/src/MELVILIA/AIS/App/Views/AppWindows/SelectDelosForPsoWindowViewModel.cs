@@ -5,7 +5,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
     using System.Windows.Input;
     using MELVILIA.AIS.App.ViewModels;
     using System.Collections.Generic;
-    using Database;
+    using SolteTia.Database;
     using System.Collections.ObjectModel;
 
     /// <summary>
@@ -76,7 +76,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
         {
             _delosListFull.Clear();
 
-            using (var db = new MELVILIAContext(0))
+            using (var db = new IPOContext(0))
             {
                 // Matches on closing year only, so a file opened in 2019 and closed in 2021
                 // appears only for depYear 2021.

@@ -1,6 +1,6 @@
 namespace MELVILIA.AIS.App.Views.AppWindows
 {
-    using CryptProvider.Avest;
+    using EdCryptoW.CryptAPI.Avest;
     using SolteTia.Enums;
     using System;
     using System.ComponentModel;

@@ -1,9 +1,9 @@
 namespace MELVILIA.AIS.App.Views.AppWindows
 {
-    using CryptProvider.Avest;
-    using Database;
-    using EdExtensions;
+    using EdCryptoW.CryptAPI.Avest;
+    using SolteTia.Database;
     using SolteTia.Enums;
+    using EdExtensions;
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;

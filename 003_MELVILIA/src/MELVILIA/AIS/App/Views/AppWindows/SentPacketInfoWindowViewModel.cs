@@ -4,13 +4,13 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml;
-using DeloProvider;
+using EdDelo;
 using EdExtensions;
 using MELVILIA.AIS.App.ViewModels;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.WebService.IntegraService;
-using SolteTia.CommonUI;
+using SolteTia.Database;
 using SolteTia.Enums;
+using SolteTia.WebService.IntegraService;
+using SolteTia.CommonUI;
 
 namespace MELVILIA.AIS.App.Views.AppWindows
 {
@@ -208,7 +208,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
         private void LoadInfo()
         {
-            using (var db = new MELVILIAContext(1))
+            using (var db = new IPOContext(1))
             {
                 // An unknown id returns early and leaves every title at its default and the list
                 // empty.
@@ -367,7 +367,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                 // A GUID name keeps each opening in its own temp file, so repeated opens never
                 // overwrite a file that a viewer still holds.
                 string path = Path.Combine(Path.GetTempPath(), string.Format("{0}.xml", Guid.NewGuid()));
-                using (var db = new MELVILIAContext(1))
+                using (var db = new IPOContext(1))
                 {
                     var item = db.WEB_SENT_PACKAGES.FirstOrDefault(x=>x.Id==_packetId);
                     // item is not null-checked here. A missing row throws, and the outer catch
@@ -404,7 +404,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
             try
             {
                 string path = Path.Combine(Path.GetTempPath(), string.Format("{0}.xml", Guid.NewGuid()));
-                using (var db = new MELVILIAContext(1))
+                using (var db = new IPOContext(1))
                 {
                     var item = db.WEB_SENT_PACKAGES.FirstOrDefault(x => x.Id == _packetId);
                     if (item.Elements != null)
@@ -413,7 +413,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                         if (psoXml != null)
                         {
                             var doc = new XmlDocument();
-                            doc.LoadXml(Encoding.UTF8.GetString(psoXml.MelviliaFile.FileContent.Content));
+                            doc.LoadXml(Encoding.UTF8.GetString(psoXml.IpoFile.FileContent.Content));
                             doc.Save(path);
 
                             if (File.Exists(path))
@@ -433,7 +433,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
             try
             {
                 string path = Path.Combine(Path.GetTempPath(), string.Format("{0}.xml", Guid.NewGuid()));
-                using (var db = new MELVILIAContext(1))
+                using (var db = new IPOContext(1))
                 {
                     var item = db.WEB_SENT_PACKAGES.FirstOrDefault(x => x.Id == _packetId);
                     if (item.Elements != null)
@@ -442,7 +442,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                         if (docXml != null)
                         {
                             var doc = new XmlDocument();
-                            doc.LoadXml(Encoding.UTF8.GetString(docXml.GeneratedMelviliaFile.FileContent.Content));
+                            doc.LoadXml(Encoding.UTF8.GetString(docXml.GeneratedIpoFile.FileContent.Content));
                             doc.Save(path);
 
                             if (File.Exists(path))
@@ -462,7 +462,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
             try
             {
                 string path = Path.Combine(Path.GetTempPath(), string.Format("{0}.xml", Guid.NewGuid()));
-                using (var db = new MELVILIAContext(1))
+                using (var db = new IPOContext(1))
                 {
                     var item = db.WEB_RECEIVED_PACKAGES.FirstOrDefault(x => x.Id == _responseId);
                     if (item == null)

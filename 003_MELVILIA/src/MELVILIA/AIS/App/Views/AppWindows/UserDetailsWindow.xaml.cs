@@ -1,4 +1,5 @@
-using MELVILIA.AIS.Database;
+using SolteTia.Database;
+using SolteTia.Enums;
 using System;
 using System.Windows;
 

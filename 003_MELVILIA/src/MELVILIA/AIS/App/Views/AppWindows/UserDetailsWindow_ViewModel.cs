@@ -1,10 +1,12 @@
 using System;
+using SolteTia.Constants;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using MELVILIA.AIS.App.ViewModels;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.Logger;
+using SolteTia.Database;
+using SolteTia.Enums;
+using SolteTia.Loggers;
 using System.Data.Entity;
 using SolteTia.CommonUI;
 
@@ -201,14 +203,14 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                         db.SaveChanges();
 
                         if (!isCreated)
-                            TraceLogger.Write("Изменён пользователь " + FullName + "/" + Login + "; " +
+                            TraceLogger.Instance.Write("Изменён пользователь " + FullName + "/" + Login + "; " +
                                 $"Сис.Тех: {Mode_SysTech}; " +
                                 $"Режим ПСО: {Mode_PSO}; " +
                                 $"Режим ВО: {Mode_VO}; " +
                                 $"Перед. в АИС: {Mode_SendMark}; " +
                                 $"Взаим. с АИС: {Mode_SendThread}");
                         else
-                            TraceLogger.Write("Создан пользователь " + FullName + "/" + Login + "; " +
+                            TraceLogger.Instance.Write("Создан пользователь " + FullName + "/" + Login + "; " +
                                 $"Сис.Тех: {Mode_SysTech}; " +
                                 $"Режим ПСО: {Mode_PSO}; " +
                                 $"Режим ВО: {Mode_VO}; " +
@@ -256,7 +258,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                                         settings.IPO_Login = Login;
                                         if (!string.IsNullOrEmpty(Password))
                                         {
-                                            MELVILIA.AIS.EosDelo.OleQueriesCustom.ChangeLoginPwd(
+                                            SolteTia.TelleNor.OleQueriesCustom.ChangeLoginPwd(
                                                 IniSettingsHelper.IniSettings.IPO_Server,
                                                 IniSettingsHelper.IniSettings.IPO_Base,
                                                 IniSettingsHelper.IniSettings.IPO_SystemLogin,
@@ -264,7 +266,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                                                 Password,
                                                 DatabaseLogic.CurrentUser.ServerLogin);
 
-                                            Constants.GeneralConstants.ActualConnStr =
+                                            AppVariables.ActualConnStr =
                                                 "data source=" + IniSettingsHelper.IniSettings.IPO_Server + ";" +
                                                 "Initial Catalog=" + IniSettingsHelper.IniSettings.IPO_Base + ";" +
                                                 "User id=" + DatabaseLogic.CurrentUser.ServerLogin + ";" +

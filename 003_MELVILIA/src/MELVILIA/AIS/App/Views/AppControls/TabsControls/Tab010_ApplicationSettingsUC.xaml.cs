@@ -4,8 +4,8 @@ using System.Windows;
 using System.Windows.Controls;
 using MELVILIA.AIS.App.Views.AppControls.TabsViewModels;
 using MELVILIA.AIS.App.Views.AppWindows;
-using MELVILIA.AIS.Constants;
-using MELVILIA.AIS.EosDelo;
+using SolteTia.Constants;
+using SolteTia.TelleNor;
 using EdExtensions;
 using SolteTia.CommonUI;
 using SolteTia.Extensions;
@@ -38,7 +38,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsControls
                 _instance.IniModel.PropertyChanged += IniModel_PropertyChanged;
                 // PasswordBox.Password cannot be bound in XAML, so both boxes are filled and kept
                 // in step by hand.
-                melviliaPasswordPwdBox.Password = _instance.MELVILIA_Password;
+                ipoPasswordPwdBox.Password = _instance.IPO_Password;
                 sedPasswordPwdBox.Password = _instance.SED_Password;
                 beltOidTextBox.Text = "1.2.112.0.2.0.34.101.31.81";
             }
@@ -58,8 +58,8 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsControls
             _instance.IniModel.PropertyChanged += IniModel_PropertyChanged;
             // Writing only when the text differs avoids a PasswordChanged round trip back into the
             // view model.
-            if (!_instance.MELVILIA_Password.EqualsIgnoreCase(melviliaPasswordPwdBox.Password))
-                melviliaPasswordPwdBox.Password = _instance.MELVILIA_Password;
+            if (!_instance.IPO_Password.EqualsIgnoreCase(ipoPasswordPwdBox.Password))
+                ipoPasswordPwdBox.Password = _instance.IPO_Password;
             if (!_instance.SED_Password.EqualsIgnoreCase(sedPasswordPwdBox.Password))
                 sedPasswordPwdBox.Password = _instance.SED_Password;
         }
@@ -68,8 +68,8 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsControls
         {
             _instance.IniModel.PropertyChanged -= IniModel_PropertyChanged;
             _instance.IniModel.PropertyChanged += IniModel_PropertyChanged;
-            if (!_instance.MELVILIA_Password.EqualsIgnoreCase(melviliaPasswordPwdBox.Password))
-                melviliaPasswordPwdBox.Password = _instance.MELVILIA_Password;
+            if (!_instance.IPO_Password.EqualsIgnoreCase(ipoPasswordPwdBox.Password))
+                ipoPasswordPwdBox.Password = _instance.IPO_Password;
             if (!_instance.SED_Password.EqualsIgnoreCase(sedPasswordPwdBox.Password))
                 sedPasswordPwdBox.Password = _instance.SED_Password;
         }
@@ -82,13 +82,13 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsControls
         {
             switch (e.PropertyName)
             {
-                case nameof(_instance.MELVILIA_Password):
-                    if (!_instance.MELVILIA_Password.EqualsIgnoreCase(melviliaPasswordPwdBox.Password))
+                case nameof(_instance.IPO_Password):
+                    if (!_instance.IPO_Password.EqualsIgnoreCase(ipoPasswordPwdBox.Password))
                     {
-                        melviliaPasswordPwdBox.Password = _instance.MELVILIA_Password;
+                        ipoPasswordPwdBox.Password = _instance.IPO_Password;
                         // A password replaced from the model side turns off the password-change
                         // option for this login.
-                        _instance.MELVILIACanChangePassword = false;
+                        _instance.IPOCanChangePassword = false;
                     }
                     break;
                 case nameof(_instance.SED_Password):
@@ -104,7 +104,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsControls
         /// </summary>
         private void btChangePassword_Click(object sender, RoutedEventArgs e)
         {
-            if (new[] { edMELVILIAServerName.Text, edIPODBName.Text, edMELVILIA_Login.Text }.IsNotFilled(new[] { "Сервер", "База", "Логин" }, out var missedParameters))
+            if (new[] { edIPOServerName.Text, edIPODBName.Text, edIPO_Login.Text }.IsNotFilled(new[] { "Сервер", "База", "Логин" }, out var missedParameters))
             {
                 DialogFactory.ShowWarning("Введите значения параметров: " + missedParameters + " для соединения с базой данных ИПО.",
                     "Предупреждение");
@@ -114,10 +114,10 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsControls
             // non-empty, meaning the dialog was not cancelled.
             if (DatabaseLogic.CurrentUserIsDbOwner)
             {
-                var strNew = ChangeDBOwnerPassword.Start(edMELVILIAServerName.Text, edIPODBName.Text);
+                var strNew = ChangeDBOwnerPassword.Start(edIPOServerName.Text, edIPODBName.Text);
                 if (!string.IsNullOrEmpty(strNew))
                 {
-                    _instance.MELVILIA_Password = strNew;
+                    _instance.IPO_Password = strNew;
                     _instance.SaveApplicationSettings();
                 }
 
@@ -125,7 +125,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsControls
             }
             var newPassword = string.Empty;
 
-            var dialog = new ChangePasswordWindow(edMELVILIA_Login.Text);
+            var dialog = new ChangePasswordWindow(edIPO_Login.Text);
 
             if (dialog.ShowDialog() == true)
             {
@@ -134,10 +134,10 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsControls
                 {
                     // The change runs under the system login, then the active connection string is
                     // rebuilt with the new password so later queries use it.
-                    OleQueriesCustom.ChangeLoginPwd(edMELVILIAServerName.Text, edIPODBName.Text,
-                        IniSettingsHelper.IniSettings.MELVILIA_SystemLogin, IniSettingsHelper.MelviliaSystemPassword, newPassword,
+                    OleQueriesCustom.ChangeLoginPwd(edIPOServerName.Text, edIPODBName.Text,
+                        IniSettingsHelper.IniSettings.IPO_SystemLogin, IniSettingsHelper.IpoSystemPassword, newPassword,
                         DatabaseLogic.CurrentUser.ServerLogin);
-                    GeneralConstants.ActualConnStr = "data source=" + edMELVILIAServerName.Text + ";Initial Catalog=" + edIPODBName.Text +
+                    AppVariables.ActualConnStr = "data source=" + edIPOServerName.Text + ";Initial Catalog=" + edIPODBName.Text +
                                                      ";User id=" + DatabaseLogic.CurrentUser.ServerLogin + ";Password=" +
                                                      newPassword;
                 }
@@ -146,7 +146,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsControls
                     DialogFactory.ShowError("Пароль пользователя не изменен: " + exception.Message + ".", "Ошибка");
                     return;
                 }
-                _instance.MELVILIA_Password = newPassword;
+                _instance.IPO_Password = newPassword;
                 DialogFactory.ShowInfo("Пароль пользователя изменен.", "Информация");
                 _instance.SaveApplicationSettings();
             }
@@ -173,9 +173,9 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsControls
             return string.IsNullOrEmpty(denyReason);
         }
 
-        private void MelviliaPasswordPwdBox_PasswordChanged(object sender, RoutedEventArgs e)
+        private void IpoPasswordPwdBox_PasswordChanged(object sender, RoutedEventArgs e)
         {
-            _instance.MELVILIA_Password = melviliaPasswordPwdBox.Password;
+            _instance.IPO_Password = ipoPasswordPwdBox.Password;
         }
 
         private void SedPasswordPwdBox_PasswordChanged(object sender, RoutedEventArgs e)

@@ -2,12 +2,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Text.RegularExpressions;
-using DeloProvider;
+using EdDelo;
 using MELVILIA.AIS.App.Views.AppControls.TabsViewModels;
 using MELVILIA.AIS.App.Views.AppWindows;
-using MELVILIA.AIS.EosDelo;
+using SolteTia.TelleNor;
 using SolteTia.CommonUI;
-using Xceed.Wpf.Toolkit;
 
 namespace MELVILIA.AIS.App.Views.AppControls.TabsControls
 {

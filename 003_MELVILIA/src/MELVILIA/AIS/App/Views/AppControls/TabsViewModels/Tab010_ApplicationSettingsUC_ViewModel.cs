@@ -1,12 +1,12 @@
-using DeloProvider;
+using EdDelo;
 using EdExtensions;
 using MELVILIA.AIS.App.Views.AppWindows;
-using MELVILIA.AIS.Constants;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.EosDelo;
-using MELVILIA.AIS.Logger;
-using SolteTia.CommonUI;
+using SolteTia.Constants;
+using SolteTia.Database;
 using SolteTia.Enums;
+using SolteTia.TelleNor;
+using SolteTia.Loggers;
+using SolteTia.CommonUI;
 using SolteTia.Extensions;
 using System;
 using System.Collections.ObjectModel;
@@ -141,7 +141,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
             {
                 // The department is reloaded only when both databases are reachable; otherwise it
                 // keeps its previous value.
-                if (!String.IsNullOrEmpty(GeneralConstants.ActualConnStr))
+                if (!String.IsNullOrEmpty(AppVariables.ActualConnStr))
                     if (EosDeloConnectionManager.IsConnected)
                         using (var db = new IPOContext())
                         {
@@ -200,7 +200,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
         {
             try
             {
-                if (!string.IsNullOrEmpty(GeneralConstants.ActualConnStr))
+                if (!string.IsNullOrEmpty(AppVariables.ActualConnStr))
                 {
                     using (var db = new IPOContext())
                     {
@@ -306,7 +306,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
             // Writes the chosen department and year into the user's row; a missing department is
             // stored as ISN 0.
-            if (!string.IsNullOrEmpty(GeneralConstants.ActualConnStr))
+            if (!string.IsNullOrEmpty(AppVariables.ActualConnStr))
                 using (var db = new IPOContext())
                 {
                     var currentUser = db.IPO_USERS.FirstOrDefault(x => x.Id == DatabaseLogic.CurrentUserId);
@@ -384,7 +384,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                 if (!success)
                 {
                     DialogFactory.ShowInfo("Не удалось активировать пользователя ИПО.", "Информация");
-                    TraceLogger.Write($"Не активирован пользователь '{IniModel.IPO_Login}'");
+                    TraceLogger.Instance.Write($"Не активирован пользователь '{IniModel.IPO_Login}'");
                     return;
                 }
 
@@ -399,7 +399,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                 if (success)
                     MruHelper.AddItem(MruKind.IpoServers, IpoServersMru, IniModel.IPO_Server);
 
-                TraceLogger.Write($"Активирован пользователь '{IniModel.IPO_Login}'");
+                TraceLogger.Instance.Write($"Активирован пользователь '{IniModel.IPO_Login}'");
 
                 // Start is guarded by IsWorking so a second activation does not start the sender
                 // twice.
@@ -667,7 +667,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
             // Department focus lives in the database rather than the INI file, so it is checked
             // separately and only when a connection string is set.
-            if (!String.IsNullOrEmpty(GeneralConstants.ActualConnStr))
+            if (!String.IsNullOrEmpty(AppVariables.ActualConnStr))
                 using (var db = new IPOContext())
                 {
                     var currentUser = db.IPO_USERS.FirstOrDefault(x => x.Id == DatabaseLogic.CurrentUserId);

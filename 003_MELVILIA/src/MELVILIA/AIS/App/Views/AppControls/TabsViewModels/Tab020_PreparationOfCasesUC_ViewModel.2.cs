@@ -1,32 +1,24 @@
 using Ookii.Dialogs.Wpf;
-using MELVILIA.AIS.Constants;
+using SolteTia.Constants;
 using SolteTia.Extensions;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.EosDelo;
-using MELVILIA.AIS.Logger.Clients;
+using SolteTia.Database;
+using SolteTia.Enums;
+using SolteTia.TelleNor;
+using SolteTia.Loggers;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data.Entity;
 using System.IO;
 using System.Linq;
-using MELVILIA.AIS.App.Helpers;
 using MELVILIA.AIS.App.ViewModels;
 using MELVILIA.AIS.App.Views.AppWindows;
-using MELVILIA.AIS.App.Views.AppWindows.InnerOpisSigner;
 using MELVILIA.AIS.App.Views.AppWindows.PreparingCasesProgressWindow;
 using SolteTia.CommonUI;
-using SolteTia.ECPModule;
-using SolteTia.Enums;
-using MELVILIA.AIS.App.Views.AppControls.PaginationControl;
-using MELVILIA.AIS.EosDelo.ViewModels;
 using System.ComponentModel.Design;
 using System.Data.SqlClient;
 using System.Windows.Documents;
-using MELVILIA.AIS.App.Views.AppControls.Tab010_NomenclatureListTransferUC;
 using MELVILIA.AIS.App.Views.AppWindows.PreparingCasesSettings;
-using MELVILIA.AIS.App.Views.AppWindows.RecievePackageInfo;
-using SolteTia.CommonUI.TreeViewUC;
 using SolteTia.XPackets;
 
 namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
@@ -136,9 +128,9 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
         private void IsAllowUserToCreateInnInv()
         {
-            using (var melviliaContext = new MELVILIAContext())
+            using (var ipoContext = new IPOContext())
             {
-                var user = melviliaContext.MELVILIA_USERS.AsNoTracking().Where(x => x.Id == DatabaseLogic.CurrentUserId).FirstOrDefault();
+                var user = ipoContext.IPO_USERS.AsNoTracking().Where(x => x.Id == DatabaseLogic.CurrentUserId).FirstOrDefault();
                 if (user == null)
                     throw new Exception(
                         "Текущий пользователь удален из списка пользователей ИПО. Формирование внутренней описи невозможно. Обратитесь к системному технологу ИПО.");
@@ -182,7 +174,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
         public void UpdateDelo(List<int> nomenclISNs)
         {
-            using (var context = new MELVILIAContext())
+            using (var context = new IPOContext())
             {
                 foreach (var nomenclISN in nomenclISNs)
                 {
@@ -268,9 +260,9 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     // not affect the cases being processed.
                     var selectedNomenclList = FullNomenclList.Where(x => x.IsSelected).ToList();
 
-                    ArchiveKeepengLogger.WriteHeaderForNewRecord();
-                    ArchiveKeepengLogger.Write($"Начало обработки документов подготовки дел. Выбрано дел: {selectedNomenclList.Count}");
-                    ArchiveKeepengLogger.Write($"Параметры:" +
+                    ArchiveKeepengLogger.Instance.WriteHeaderForNewRecord();
+                    ArchiveKeepengLogger.Instance.Write($"Начало обработки документов подготовки дел. Выбрано дел: {selectedNomenclList.Count}");
+                    ArchiveKeepengLogger.Instance.Write($"Параметры:" +
                         $"\r\nПечать РКК - {(PrintRkk ? "да" : "нет")}" +
                         $"\r\nПреобразовывать в PDF/A1,A2 - {(convertToPdf ? "да" : "нет")}({convertibleFormates})" +
                         $"\r\nПодписание файлов PDF/A1,A2 -" + " " + (SignPdfFiles ? "да (serial: " + CertSerialNumber + ", owner: " + CertOwner + ")" : "нет"));
@@ -286,7 +278,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
             {
                 // Only exceptions thrown while setting up reach this handler; errors inside the
                 // worker happen on another thread and are not caught here.
-                ArchiveKeepengLogger.Write($"{e} - {e.StackTrace}");
+                ArchiveKeepengLogger.Instance.Write($"{e} - {e.StackTrace}");
                 DialogFactory.ShowError("Возникло исключение: " + e);
             }
         }

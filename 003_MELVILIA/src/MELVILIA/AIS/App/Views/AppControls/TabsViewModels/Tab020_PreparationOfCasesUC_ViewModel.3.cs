@@ -3,26 +3,25 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Controls;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.EosDelo;
+using SolteTia.Database;
+using SolteTia.Enums;
+using SolteTia.TelleNor;
 using MELVILIA.AIS.App.Models;
 using MELVILIA.AIS.App.Views.AppWindows;
 using MELVILIA.AIS.App.Views.AppWindows.PreparingCasesProgressWindow;
-using DeloProvider;
-using MELVILIA.AIS.Logger;
-using MELVILIA.AIS.Logger.Clients;
+using EdDelo;
+using SolteTia.Loggers;
 using SolteTia.CommonUI;
 using SolteTia.Extensions;
 using SolteTia.Reports;
 using System.ComponentModel;
-using CryptProvider.Avest;
-using MELVILIA.AIS.Constants;
+using EdCryptoW.CryptAPI.Avest;
+using SolteTia.Constants;
 using System.Windows;
-using CryptProvider;
+using EdCryptoW;
 using MELVILIA.AIS.App.Views.AppControls.TabsViewModels;
-using SolteTia.Enums;
 using MELVILIA.AIS.App.Logic;
-using MELVILIA.AIS.LG;
+using SolteTia.LG;
 using MELVILIA.AIS.App.ViewModels;
 
 namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
@@ -74,22 +73,22 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                 ///////////////////////////////////////////////////////////////////////////
                 if (generateRkkFiles)
                 {
-                    ArchiveKeepengLogger.Write("Начало формирования файлов РКК.pdf.");
+                    ArchiveKeepengLogger.Instance.Write("Начало формирования файлов РКК.pdf.");
                     foreach (var c in nomenclDelos)
                     {
                         mes1 = $"Дело {c.Index} - {c.CLASSIF_NAME}";
-                        ArchiveKeepengLogger.Write(" " + mes1 + ".");
+                        ArchiveKeepengLogger.Instance.Write(" " + mes1 + ".");
 
                         var Docrcs = SqlQueriesCustom.GetDocRCsByNomenclISN(c.ISN_LCLASSIF);
                         foreach (var d in Docrcs)
                         {
                             mes2 = $"Документ №{d.FREE_NUM} от {d.DOC_DATE.ToShortDateString()} (isn {d.Isn})";
-                            ArchiveKeepengLogger.Write("   " + mes2 + ".");
+                            ArchiveKeepengLogger.Instance.Write("   " + mes2 + ".");
 
                             // The temp paths are unique per document and are handed to the report
                             // generator. Only te1 is removed in the finally block below.
-                            var te1 = Path.Combine(GeneralConstants.Folder_TEMP, Guid.NewGuid().ToString());
-                            var te2 = Path.Combine(GeneralConstants.Folder_TEMP, Guid.NewGuid().ToString());
+                            var te1 = Path.Combine(AppFolders.Folder_TEMP, Guid.NewGuid().ToString());
+                            var te2 = Path.Combine(AppFolders.Folder_TEMP, Guid.NewGuid().ToString());
                             try
                             {
                                 viewmodel.AddMessage(new PCProgressMessage(mes1, "Формирование файла РКК.pdf", mes2, ProgressMessageKind.InProcess, PCOperationKind.RkkCreation));
@@ -100,14 +99,14 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                 if (d.DocKind != RcType.Входящие && d.DocKind != RcType.Исходящие)
                                 {
                                     viewmodel.EditLastMessage(mes1, mes2, "Файл РКК.pdf не сформирован: файл формируется только для РК с видом «Входящие» или «Исходящие».", ProgressMessageKind.Warning);
-                                    ArchiveKeepengLogger.Write("     Файл РКК.pdf не сформирован: файл формируется только для РК с видом «Входящие» или «Исходящие».");
+                                    ArchiveKeepengLogger.Instance.Write("     Файл РКК.pdf не сформирован: файл формируется только для РК с видом «Входящие» или «Исходящие».");
                                     continue;
                                 }
                                 var rc = EosLogic.GetRc(d.Isn);
                                 if (rc == null)
                                 {
                                     viewmodel.AddMessage(new PCProgressMessage(mes1, $"Не удалось получить РК из СЭД {mes2}", mes2, ProgressMessageKind.Error, PCOperationKind.PdfAConversion));
-                                    ArchiveKeepengLogger.Write($"     Не удалось получить РК из СЭД {mes2}.");
+                                    ArchiveKeepengLogger.Instance.Write($"     Не удалось получить РК из СЭД {mes2}.");
                                     continue;
                                 }
 
@@ -117,13 +116,13 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                 if (IsFileExistsInRc(rc, "РКК.pdf"))
                                 {
                                     viewmodel.EditLastMessage(mes1, mes2, "Файл РКК.pdf уже был сформирован.", ProgressMessageKind.Warning);
-                                    ArchiveKeepengLogger.Write("     Файл РКК.pdf уже был сформирован.");
+                                    ArchiveKeepengLogger.Instance.Write("     Файл РКК.pdf уже был сформирован.");
                                     continue;
                                 }
 
-                                ArchiveKeepengLogger.Write("     Создание генератора");
+                                ArchiveKeepengLogger.Instance.Write("     Создание генератора");
                                 var rkkrep = new RkkReportGenerator(te1, te2);
-                                ArchiveKeepengLogger.Write("     Создание отчета");
+                                ArchiveKeepengLogger.Instance.Write("     Создание отчета");
                                 string path = rkkrep.CreateForRC(rc, d);
 
                                 var n = Path.GetFileName(path);
@@ -151,19 +150,19 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                 if (errorEnablesNext & ok)
                                 {
                                     viewmodel.EditLastMessage(mes1, mes2, "Файл РКК.pdf сформирован успешно.", ProgressMessageKind.Success);
-                                    ArchiveKeepengLogger.Write("     Файл РКК.pdf сформирован успешно.");
+                                    ArchiveKeepengLogger.Instance.Write("     Файл РКК.pdf сформирован успешно.");
                                 }
                                 else
                                 {
                                     string err = StoredProcs.GetLastError();
                                     viewmodel.EditLastMessage(mes1, mes2, "Файл РКК.pdf не сформирован. " + err, ProgressMessageKind.Error);
-                                    ArchiveKeepengLogger.Write($"     Файл РКК.pdf не сформирован. " + err);
+                                    ArchiveKeepengLogger.Instance.Write($"     Файл РКК.pdf не сформирован. " + err);
                                 }
                             }
                             catch (Exception ex)
                             {
                                 viewmodel.EditLastMessage(mes1, mes2, "Файл РКК.pdf не сформирован: возникло исключение при создании РКК. Ошибка: " + ex.Message, ProgressMessageKind.Error);
-                                ArchiveKeepengLogger.Write("     Файл РКК.pdf не сформирован: возникло исключение при создании РКК. Ошибка: " + ex.Message + ".");
+                                ArchiveKeepengLogger.Instance.Write("     Файл РКК.pdf не сформирован: возникло исключение при создании РКК. Ошибка: " + ex.Message + ".");
                             }
                             finally
                             {
@@ -188,29 +187,29 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                 ///////////////////////////////////////////////////////////////////////////
                 if (convertFilesIntoPdfA)
                 {
-                    ArchiveKeepengLogger.Write("Начало конвертации документов в формат PDF/A1.");
+                    ArchiveKeepengLogger.Instance.Write("Начало конвертации документов в формат PDF/A1.");
                     foreach (var nomencl in nomenclDelos)
                     {
                         mes1 = $"Дело {nomencl.Index} - {nomencl.CLASSIF_NAME}";
-                        ArchiveKeepengLogger.Write(" " + mes1 + ".");
+                        ArchiveKeepengLogger.Instance.Write(" " + mes1 + ".");
 
                         var Docrcs = SqlQueriesCustom.GetDocRCsByNomenclISN(nomencl.ISN_LCLASSIF);
                         foreach (var doc in Docrcs)
                         {
                             mes2 = $"Документ №{doc.FREE_NUM} от {doc.DOC_DATE.ToShortDateString()} (isn {doc.Isn})";
-                            ArchiveKeepengLogger.Write("   " + mes2 + ".");
+                            ArchiveKeepengLogger.Instance.Write("   " + mes2 + ".");
 
                             var rc = EosLogic.GetRc(doc.Isn);
                             if (rc == null)
                             {
                                 viewmodel.AddMessage(new PCProgressMessage(mes1, $"Не удалось получить РК из СЭД {mes2}", mes2, ProgressMessageKind.Error, PCOperationKind.PdfAConversion));
-                                ArchiveKeepengLogger.Write($"       Не удалось получить РК из СЭД {mes2}.");
+                                ArchiveKeepengLogger.Instance.Write($"       Не удалось получить РК из СЭД {mes2}.");
                                 continue;
                             }
 
                             foreach (EApi.Files file in rc.Files)
                             {
-                                var tempDir = Path.Combine(GeneralConstants.Folder_TEMP, Guid.NewGuid().ToString());
+                                var tempDir = Path.Combine(AppFolders.Folder_TEMP, Guid.NewGuid().ToString());
 
                                 try
                                 {
@@ -226,12 +225,12 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                     if (Convert.ToString(file.Descript).Contains("PDF-A_")) continue;
 
                                     viewmodel.AddMessage(new PCProgressMessage(mes1, $"Конвертация в формат PDF/A1 файла {file.Descript} (isn {file.Isn})", mes2, ProgressMessageKind.InProcess, PCOperationKind.PdfAConversion));
-                                    ArchiveKeepengLogger.Write($"     Конвертация в формат PDF/A1 файла {file.Descript} (isn {file.Isn}).");
+                                    ArchiveKeepengLogger.Instance.Write($"     Конвертация в формат PDF/A1 файла {file.Descript} (isn {file.Isn}).");
 
                                     if (IsFileExistsInRc(rc, newPdfAFilename))
                                     {
                                         viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Конвертация уже выполнена ранее.", ProgressMessageKind.Warning);
-                                        ArchiveKeepengLogger.Write($"       Файл {file.Descript} (isn {file.Isn}). Конвертация уже выполнена ранее.");
+                                        ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}). Конвертация уже выполнена ранее.");
                                         continue;
                                     }
                                     // The temp folder is created only after the cheap checks pass.
@@ -244,7 +243,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                     if (file.Contents is DBNull)
                                     {
                                         viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: недостаточно прав для выгрузки файла из РК.", ProgressMessageKind.Error);
-                                        ArchiveKeepengLogger.Write($"       Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: недостаточно прав для выгрузки файла из РК.");
+                                        ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: недостаточно прав для выгрузки файла из РК.");
                                         continue;
                                     }
 
@@ -254,10 +253,10 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                     if (!unloaded)
                                     {
                                         viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: не удалось выгрузить файл из РК.", ProgressMessageKind.Error);
-                                        ArchiveKeepengLogger.Write($"       Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: не удалось выгрузить файл из РК.");
+                                        ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: не удалось выгрузить файл из РК.");
                                         continue;
                                     }
-                                    ArchiveKeepengLogger.Write($"       Файл {file.Descript} (isn {file.Isn}) выгружен успешно.");
+                                    ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}) выгружен успешно.");
 
                                     // On success the unloader's out string carries the path of the
                                     // written file, not a message.
@@ -271,13 +270,13 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                     if (fi.Extension.ToLower() == ".pdf" && PdfAHelper.IsPdfA1A2(filePath))
                                     {
                                         viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: файл уже имеет формат PDF/A1.", ProgressMessageKind.Warning);
-                                        ArchiveKeepengLogger.Write($"       Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: файл уже имеет формат PDF/A1.");
+                                        ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: файл уже имеет формат PDF/A1.");
                                         continue;
                                     }
                                     if (!PdfAHelper.IsExtensionSuitale(fi.Extension, convertibleFormates))
                                     {
                                         viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: файл имеет расширение, не подлежащее конвертации.", ProgressMessageKind.Warning);
-                                        ArchiveKeepengLogger.Write($"       Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: файл имеет расширение, не подлежащее конвертации.");
+                                        ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: файл имеет расширение, не подлежащее конвертации.");
                                         continue;
                                     }
 
@@ -332,7 +331,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                         }
                                     }
 
-                                    ArchiveKeepengLogger.Write("       Начало преобразования файла.");
+                                    ArchiveKeepengLogger.Instance.Write("       Начало преобразования файла.");
 
                                     // The table gets one empty row when no matching signatures
                                     // were found, so Convert always receives at least one entry.
@@ -344,7 +343,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                     var converted = PdfAHelper.Convert(filePath, file.Descript, true, signs);
                                     var newFilename = Path.GetFileName((string)converted);
                                     int? isnFile = 0;
-                                    ArchiveKeepengLogger.Write($"       Добавление файла {newFilename} в РК.");
+                                    ArchiveKeepengLogger.Instance.Write($"       Добавление файла {newFilename} в РК.");
                                     var ok = StoredProcs.SAVE_FILE_WF(ref isnFile, doc.Isn, (int)doc.DocKind,
                                         newFilename, null, 1, 0, null,
                                         0, converted,
@@ -353,19 +352,19 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                     if (ok)
                                     {
                                         viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Конвертация выполнена успешно.", ProgressMessageKind.Success);
-                                        ArchiveKeepengLogger.Write($"       Файл {file.Descript} (isn {file.Isn}). Конвертация выполнена успешно.");
+                                        ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}). Конвертация выполнена успешно.");
                                     }
                                     else
                                     {
-                                        var lasterr = DeloProvider.StoredProcs.GetLastError();
+                                        var lasterr = EdDelo.StoredProcs.GetLastError();
                                         viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: возникло исключение при сохранении в СЭД. Ошибка: {lasterr}.", ProgressMessageKind.Error);
-                                        ArchiveKeepengLogger.Write($"     Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: возникло исключение при сохранении в СЭД. Ошибка: {lasterr}.");
+                                        ArchiveKeepengLogger.Instance.Write($"     Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: возникло исключение при сохранении в СЭД. Ошибка: {lasterr}.");
                                     }
                                 }
                                 catch (Exception ex)
                                 {
                                     viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: возникло исключение при конвертации в формат PDF/A1. Ошибка: {ex.Message}.", ProgressMessageKind.Error);
-                                    ArchiveKeepengLogger.Write($"       Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: возникло исключение при конвертации в формат PDF/A1. Ошибка: {ex.Message}.");
+                                    ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: возникло исключение при конвертации в формат PDF/A1. Ошибка: {ex.Message}.");
                                 }
                                 finally
                                 {
@@ -391,7 +390,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
                 if (signPdfA)
                 {
-                    ArchiveKeepengLogger.Write("Начало подписания файлов формата PDF/A1,А2.");
+                    ArchiveKeepengLogger.Instance.Write("Начало подписания файлов формата PDF/A1,А2.");
 
                     // A missing certificate serial stops the whole signing pass, not just one
                     // file. The return still runs the outer finally, so the window is unlocked and
@@ -399,7 +398,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     if (signCert == null || string.IsNullOrWhiteSpace(signCert))
                     {
                         viewmodel.AddMessage(new PCProgressMessage("", "Подписание невозможно: не удалось получить серийный номер сертификата подписи.", "", ProgressMessageKind.Error, PCOperationKind.AISSign));
-                        ArchiveKeepengLogger.Write("   Подписание невозможно: не удалось получить серийный номер сертификата подписи.");
+                        ArchiveKeepengLogger.Instance.Write("   Подписание невозможно: не удалось получить серийный номер сертификата подписи.");
                         return;
                     }
 
@@ -407,32 +406,32 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     // The allowed signature kinds come from the first AIS_ITEMS row. If the table
                     // is empty, FirstOrDefault returns null and the resulting exception is caught
                     // by the outer handler, which ends the run.
-                    using (MELVILIAContext db = new MELVILIAContext(0)) allowedEdsKindsInAis = new List<string>(db.AIS_ITEMS.FirstOrDefault().SignsKindsToSendInEoPackageArray);
+                    using (IPOContext db = new IPOContext(0)) allowedEdsKindsInAis = new List<string>(db.AIS_ITEMS.FirstOrDefault().SignsKindsToSendInEoPackageArray);
 
-                    ArchiveKeepengLogger.Write("В системных параметрах для отправки в АИС выбран вид ЭЦП: " + string.Join(",", allowedEdsKindsInAis) + ".");
+                    ArchiveKeepengLogger.Instance.Write("В системных параметрах для отправки в АИС выбран вид ЭЦП: " + string.Join(",", allowedEdsKindsInAis) + ".");
 
                     foreach (var nomencl in nomenclDelos)
                     {
                         mes1 = $"Дело {nomencl.Index} - {nomencl.CLASSIF_NAME}";
-                        ArchiveKeepengLogger.Write(" " + mes1 + ".");
+                        ArchiveKeepengLogger.Instance.Write(" " + mes1 + ".");
 
                         var Docrcs = SqlQueriesCustom.GetDocRCsByNomenclISN(nomencl.ISN_LCLASSIF);
                         foreach (var doc in Docrcs)
                         {
                             mes2 = $"Документ №{doc.FREE_NUM} от {doc.DOC_DATE.ToShortDateString()} (isn {doc.Isn})";
-                            ArchiveKeepengLogger.Write("   " + mes2 + ".");
+                            ArchiveKeepengLogger.Instance.Write("   " + mes2 + ".");
 
                             var rc = EosLogic.GetRc(doc.Isn);
                             if (rc == null)
                             {
                                 viewmodel.AddMessage(new PCProgressMessage(mes1, $"Не удалось получить РК из СЭД", mes2, ProgressMessageKind.Error, PCOperationKind.PdfAConversion));
-                                ArchiveKeepengLogger.Write($"     Не удалось получить РК из СЭД {mes2}.");
+                                ArchiveKeepengLogger.Instance.Write($"     Не удалось получить РК из СЭД {mes2}.");
                                 continue;
                             }
 
                             foreach (EApi.Files file in rc.Files)
                             {
-                                var tempDir = Path.Combine(GeneralConstants.Folder_TEMP, Guid.NewGuid().ToString());
+                                var tempDir = Path.Combine(AppFolders.Folder_TEMP, Guid.NewGuid().ToString());
 
                                 try
                                 {
@@ -445,7 +444,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                     if (ext.ToLower() != ".pdf") continue;
 
                                     viewmodel.AddMessage(new PCProgressMessage(mes1, $"Подписание файла {file.Descript} (isn {file.Isn})", mes2, ProgressMessageKind.InProcess, PCOperationKind.AISSign));
-                                    ArchiveKeepengLogger.Write($"     Подписание файла {file.Descript} (isn {file.Isn}).");
+                                    ArchiveKeepengLogger.Instance.Write($"     Подписание файла {file.Descript} (isn {file.Isn}).");
 
 
                                     // проверка, есть ли уже подпись с видом, выбранным для отправки в АИС
@@ -462,14 +461,14 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
                                     if (alreadysigned)
                                     {
-                                        ArchiveKeepengLogger.Write($"       Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: файл уже подписан ЭЦП, вид которой выбран для передачи в АИС.");
+                                        ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: файл уже подписан ЭЦП, вид которой выбран для передачи в АИС.");
                                         viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: файл уже подписан ЭЦП, вид которой выбран для передачи в АИС.", ProgressMessageKind.Warning);
                                         continue;
                                     }
 
                                     if (file.Contents is DBNull)
                                     {
-                                        ArchiveKeepengLogger.Write($"       Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: недостаточно прав для выгрузки файла из РК.");
+                                        ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: недостаточно прав для выгрузки файла из РК.");
                                         viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: недостаточно прав для выгрузки файла из РК.", ProgressMessageKind.Error);
                                         continue;
                                     }
@@ -477,11 +476,11 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                     bool unloaded = FileUnloader.UnloadSedFileOnDisk(file, tempDir, out extractResultMessage);
                                     if (!unloaded)
                                     {
-                                        ArchiveKeepengLogger.Write($"       Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: не удалось выгрузить файл из РК.");
+                                        ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: не удалось выгрузить файл из РК.");
                                         viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: не удалось выгрузить файл из РК.", ProgressMessageKind.Error);
                                         continue;
                                     }
-                                    ArchiveKeepengLogger.Write($"       Файл {file.Descript} (isn {file.Isn}) выгружен успешно.");
+                                    ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}) выгружен успешно.");
 
                                     string filePath = extractResultMessage;
                                     // A .pdf that is not PDF/A is skipped with a warning, not
@@ -489,7 +488,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                     bool isPdftA = PdfAHelper.IsPdfA1A2(filePath);
                                     if (!isPdftA)
                                     {
-                                        ArchiveKeepengLogger.Write($"       Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: файл не является файлом формата PDF/A1,А2.");
+                                        ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: файл не является файлом формата PDF/A1,А2.");
                                         viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: файл не является файлом формата PDF/A1,А2.", ProgressMessageKind.Warning);
                                         continue;
                                     }
@@ -505,7 +504,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                     {
                                         if (errorData.Text == "Действие отменено пользователем.")
                                         {
-                                            ArchiveKeepengLogger.Write($"       Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: пользователь отменил опрацию. Ошибка: {errorData}");
+                                            ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: пользователь отменил опрацию. Ошибка: {errorData}");
                                             var res = DialogFactory.AskYesNo("Продолжить операцию подписания для остальных файлов?", "");
                                             if (res)
                                             {
@@ -514,7 +513,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                             }
                                             else
                                             {
-                                                ArchiveKeepengLogger.Write("       Операция подписания файлов формата PDF/A1,A2 отменена пользователем.");
+                                                ArchiveKeepengLogger.Instance.Write("       Операция подписания файлов формата PDF/A1,A2 отменена пользователем.");
                                                 viewmodel.EditLastMessage("", "", "Операция подписания файлов формата PDF/A1,A2 отменена пользователем", ProgressMessageKind.Error);
                                                 // Declining to continue ends the whole run. Any
                                                 // cases and documents left in the loops are not
@@ -524,14 +523,14 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                         }
                                         else
                                         {
-                                            ArchiveKeepengLogger.Write($"       Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: возникла ошибка при подписании файла. Ошибка: {errorData}");
+                                            ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: возникла ошибка при подписании файла. Ошибка: {errorData}");
                                             viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: возникла ошибка при подписании файла. Ошибка: {errorData}", ProgressMessageKind.Error);
                                             continue;
                                         }
                                     }
 
                                     // конвертация подписи в base64
-                                    ArchiveKeepengLogger.Write("       Конвертация подписи в base64.");
+                                    ArchiveKeepengLogger.Instance.Write("       Конвертация подписи в base64.");
                                     // The signature file is converted to base64 text in place. The
                                     // next line reads it as text and passes it to the import call.
                                     SignUtils.CheckSigContentAndConvertToBase64(signedFilePath, true);
@@ -551,17 +550,17 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                     if (!(bool)result)
                                     {
                                         viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: возникла ошибка при добавлении подписи к файлу в РК. Ошибка: {StoredProcs.LastError}.", ProgressMessageKind.Error);
-                                        ArchiveKeepengLogger.Write($"       Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: возникла ошибка при добавлении подписи к файлу в РК. Ошибка: {StoredProcs.LastError}.");
+                                        ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: возникла ошибка при добавлении подписи к файлу в РК. Ошибка: {StoredProcs.LastError}.");
                                         continue;
                                     }
 
                                     viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Подписание выполнено успешно.", ProgressMessageKind.Success);
-                                    ArchiveKeepengLogger.Write($"       Файл {file.Descript} (isn {file.Isn}). Подписание выполнено успешно.");
+                                    ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}). Подписание выполнено успешно.");
                                 }
                                 catch (Exception ex)
                                 {
                                     viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: возникло исключение при подписании файла. Ошибка: {ex.Message}.", ProgressMessageKind.Error);
-                                    ArchiveKeepengLogger.Write($"Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: возникло исключение при подписании файла. Ошибка: {ex.Message}.");
+                                    ArchiveKeepengLogger.Instance.Write($"Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: возникло исключение при подписании файла. Ошибка: {ex.Message}.");
                                 }
                                 finally
                                 {
@@ -584,13 +583,13 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
             {
                 // Only exceptions outside the per-file and per-document try blocks reach this
                 // handler. They end all remaining passes.
-                ArchiveKeepengLogger.Write($"Возникло исключение: {ex}.");
+                ArchiveKeepengLogger.Instance.Write($"Возникло исключение: {ex}.");
                 DialogFactory.ShowError($"Возникло исключение: {ex}", "Ошибка");
             }
             finally
             {
                 window.CanCloseWindow = true;
-                ArchiveKeepengLogger.Write("Подготовка дел завершена.");
+                ArchiveKeepengLogger.Instance.Write("Подготовка дел завершена.");
                 // This message is shown on every exit, including after an error dialog, an early
                 // return or a user cancellation.
                 DialogFactory.ShowInfo("Готово", "Информация");

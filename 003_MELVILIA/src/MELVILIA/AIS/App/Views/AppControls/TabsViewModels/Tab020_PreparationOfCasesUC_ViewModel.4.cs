@@ -1,6 +1,6 @@
 using MELVILIA.AIS.App.ViewModels;
 using MELVILIA.AIS.App.Views.AppWindows;
-using MELVILIA.AIS.Logger.Clients;
+using SolteTia.Loggers;
 using SolteTia.CommonUI;
 using System;
 using System.ComponentModel;
@@ -43,9 +43,9 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                 worker.WorkerReportsProgress = true;
                 worker.DoWork += DeleteFilesFromRcThread;
 
-                ArchiveKeepengLogger.WriteHeaderForNewRecord();
-                ArchiveKeepengLogger.Write($"Начало удаления файлов из РК. Выбрано дел: {selectedNomencls.Count}");
-                ArchiveKeepengLogger.Write($"Параметры:\r\nУдалять только РКК - {(onlyRkk ? "да" : "нет")}" +
+                ArchiveKeepengLogger.Instance.WriteHeaderForNewRecord();
+                ArchiveKeepengLogger.Instance.Write($"Начало удаления файлов из РК. Выбрано дел: {selectedNomencls.Count}");
+                ArchiveKeepengLogger.Instance.Write($"Параметры:\r\nУдалять только РКК - {(onlyRkk ? "да" : "нет")}" +
                     $"\r\nСохранять файлы - {(saveFiles ? "да" : "нет")}" +
                     $"{(saveFiles ? $"\r\nПуть для сохранения файлов: {pathToSave}" : "")}");
 
@@ -56,7 +56,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
             catch (Exception ex)
             {
                 // Covers only setup; exceptions thrown inside DoWork never reach this catch.
-                ArchiveKeepengLogger.Write($"{ex} - {ex.StackTrace}");
+                ArchiveKeepengLogger.Instance.Write($"{ex} - {ex.StackTrace}");
                 DialogFactory.ShowError("Возникло исключение: " + ex.ToString());
             }
         }

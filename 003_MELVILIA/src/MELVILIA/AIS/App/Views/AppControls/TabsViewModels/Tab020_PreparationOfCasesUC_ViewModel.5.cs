@@ -1,22 +1,12 @@
-using DeloProvider;
+using EdDelo;
 using EApi;
 using EdExtensions;
-using MELVILIA.AIS.App.Helpers;
-using MELVILIA.AIS.App.Models;
 using MELVILIA.AIS.App.ViewModels;
+using MELVILIA.AIS.App.Models;
 using MELVILIA.AIS.App.Views.AppWindows;
-using MELVILIA.AIS.App.Views.AppWindows.ArchivePreparation;
-using MELVILIA.AIS.App.Views.AppWindows.ArchivePreparation.RubricationWindow;
-using MELVILIA.AIS.App.Views.AppWindows.ArchivePreparation.RubricatorNomenclatureCommandWindow;
-using MELVILIA.AIS.App.Views.AppWindows.ArchivePreparation.RubricatorSectorsCommandWindow;
 using MELVILIA.AIS.App.Views.AppWindows.DeleteFilesFromRcWindow;
-using MELVILIA.AIS.App.Views.AppWindows.PackageWindow;
-using MELVILIA.AIS.App.Views.AppWindows.ServicesNomenclatureCommandWindow;
-using MELVILIA.AIS.App.Views.CustomControls;
-using MELVILIA.AIS.Constants.DAL;
-using MELVILIA.AIS.DataBase.DBProcs;
-using MELVILIA.AIS.EosDelo;
-using MELVILIA.AIS.Logger.Clients;
+using SolteTia.TelleNor;
+using SolteTia.Loggers;
 using SolteTia.CommonUI;
 using SolteTia.Enums;
 using SolteTia.XPackets;
@@ -66,13 +56,13 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                 foreach (NomenclDeloModel nomencl in selected)
                 {
                     nomenclName = "Дело " + nomencl.Index + " - " + nomencl.CLASSIF_NAME;
-                    ArchiveKeepengLogger.Write(nomenclName);
+                    ArchiveKeepengLogger.Instance.Write(nomenclName);
                     
                     // A case with a current internal inventory is reported as an exception and
                     // skipped whole, so none of its cards are touched.
                     if (nomencl.HasXml)
                     {
-                        ArchiveKeepengLogger.Write("В деле " + nomencl.Index + " есть актуальная внутренняя опись. Удаление доп.файлов в РК невозможно.");
+                        ArchiveKeepengLogger.Instance.Write("В деле " + nomencl.Index + " есть актуальная внутренняя опись. Удаление доп.файлов в РК невозможно.");
                         vm.AddMessage(new DeleteFileMessage(nomenclName, "В деле " + nomencl.Index + " есть актуальная внутренняя опись. Удаление доп.файлов в РК невозможно."
                                 , "", ProgressMessageKind.Exception, "Удаление файлов из РК"));
                         continue;
@@ -81,7 +71,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     foreach (DocRcModel d in docs)
                     {
                         docName = $"Документ №{d.FREE_NUM} от {d.DOC_DATE.ToShortDateString()} (isn {d.Isn})";
-                        ArchiveKeepengLogger.Write($"   {d.DocKind.GetDescription()} №{d.FREE_NUM} от {d.DOC_DATE.ToShortDateString()} (isn {d.Isn}):");
+                        ArchiveKeepengLogger.Instance.Write($"   {d.DocKind.GetDescription()} №{d.FREE_NUM} от {d.DOC_DATE.ToShortDateString()} (isn {d.Isn}):");
                         path = string.Empty;
                         // The folder name is built from the card kind plus its isn, so two cards
                         // never share a folder. Undefined and unknown kinds both map to the same
@@ -105,7 +95,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                         foreach (var file in files)
                         {
                             vm.AddMessage(new DeleteFileMessage(nomenclName, $"Удаление файла {file.Descript} (isn {file.Isn})", docName, ProgressMessageKind.Information, "Удаление файлов из РК"));
-                            ArchiveKeepengLogger.Write($"       Файл {Convert.ToString(file.Descript)} (isn {Convert.ToInt32(file.Isn)})");
+                            ArchiveKeepengLogger.Instance.Write($"       Файл {Convert.ToString(file.Descript)} (isn {Convert.ToInt32(file.Isn)})");
                             
                             // Starts as true so that with noSave the delete goes ahead. When
                             // saving is on, only a successful save allows the delete.
@@ -119,12 +109,12 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                 if (!saveResult)
                                 {
                                     vm.EditLastMessage(nomenclName, docName, $"Сохранение не выполнено: {saveError}. Удаление файла {Convert.ToString(file.Descript)} в РК не выполнялось", ProgressMessageKind.Error); //не удалось сохранить - файл не удаляется
-                                    ArchiveKeepengLogger.Write($"       Сохранение не выполнено: {saveError}");
-                                    ArchiveKeepengLogger.Write($"       Удаление файла {Convert.ToString(file.Descript)} в РК не выполнялось"); //не удалось сохранить - файл не удаляется
+                                    ArchiveKeepengLogger.Instance.Write($"       Сохранение не выполнено: {saveError}");
+                                    ArchiveKeepengLogger.Instance.Write($"       Удаление файла {Convert.ToString(file.Descript)} в РК не выполнялось"); //не удалось сохранить - файл не удаляется
                                 }
                                 else
                                 {
-                                    ArchiveKeepengLogger.Write($"       Сохранен на диске успешно: {fileNameWithPath}");
+                                    ArchiveKeepengLogger.Instance.Write($"       Сохранен на диске успешно: {fileNameWithPath}");
                                     succesSave = true;
                                 }
                             }
@@ -142,7 +132,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                 if (!succesUnsetrf)
                                 {
                                     vm.EditLastMessage(nomenclName, docName, $"Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} ошибка при снятии запрета на редактирование РК: {StoredProcs.GetLastError()}", ProgressMessageKind.Error);
-                                    ArchiveKeepengLogger.Write($"        Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} ошибка при снятии запрета на редактирование РК: {StoredProcs.GetLastError()}");
+                                    ArchiveKeepengLogger.Instance.Write($"        Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} ошибка при снятии запрета на редактирование РК: {StoredProcs.GetLastError()}");
                                     vm.AddMessage(new DeleteFileMessage(nomenclName, $"Удаление файла {file.Descript} (isn {file.Isn})", docName, ProgressMessageKind.Information, "Удаление файлов из РК"));
                                 }
                                 // The file and card isn values are converted to int. The card kind
@@ -151,12 +141,12 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                 if (successDelete)
                                 {
                                     vm.EditLastMessage(nomenclName, docName, $"Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} успешно удален в РК", ProgressMessageKind.Success);
-                                    ArchiveKeepengLogger.Write($"        Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} успешно удален в РК");
+                                    ArchiveKeepengLogger.Instance.Write($"        Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} успешно удален в РК");
                                 }
                                 else
                                 {
                                     vm.EditLastMessage(nomenclName, docName, $"Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} не удален в РК: {StoredProcs.GetLastError()}", ProgressMessageKind.Error);
-                                    ArchiveKeepengLogger.Write($"        Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} не удален в РК: {StoredProcs.GetLastError()}");
+                                    ArchiveKeepengLogger.Instance.Write($"        Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} не удален в РК: {StoredProcs.GetLastError()}");
                                 }
                             }
                         }
@@ -184,12 +174,12 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                 if (relatedFiles.Count == 0)
                                 {
                                     vm.EditLastMessage(nomenclName, docName, $"Файл {Convert.ToString(file.Descript)} не удалялся, так как не был найден исходный файл", ProgressMessageKind.Exception);
-                                    ArchiveKeepengLogger.Write($"       Файл {Convert.ToString(file.Descript)} не удалялся, так как не был найден исходный файл");
+                                    ArchiveKeepengLogger.Instance.Write($"       Файл {Convert.ToString(file.Descript)} не удалялся, так как не был найден исходный файл");
                                     // When the copy is skipped, its log header line is never
                                     // written.
                                     continue;
                                 }
-                                ArchiveKeepengLogger.Write($"       Файл {Convert.ToString(file.Descript)} (isn {Convert.ToInt32(file.Isn)})");
+                                ArchiveKeepengLogger.Instance.Write($"       Файл {Convert.ToString(file.Descript)} (isn {Convert.ToInt32(file.Isn)})");
 
                                 var succesSave = true;
                                 if (!noSave)
@@ -199,12 +189,12 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                     if (!saveResult)
                                     {
                                         vm.EditLastMessage(nomenclName, docName, $"Сохранение не выполнено: {saveError}. Удаление файла {Convert.ToString(file.Descript)} в РК не выполнялось", ProgressMessageKind.Error); //не удалось сохранить - файл не удаляется
-                                        ArchiveKeepengLogger.Write($"       Сохранение не выполнено: {saveError}");
-                                        ArchiveKeepengLogger.Write($"       Удаление файла {Convert.ToString(file.Descript)} в РК не выполнялось"); //не удалось сохранить - файл не удаляется
+                                        ArchiveKeepengLogger.Instance.Write($"       Сохранение не выполнено: {saveError}");
+                                        ArchiveKeepengLogger.Instance.Write($"       Удаление файла {Convert.ToString(file.Descript)} в РК не выполнялось"); //не удалось сохранить - файл не удаляется
                                     }
                                     else
                                     {
-                                        ArchiveKeepengLogger.Write($"       Сохранен на диске успешно: {fileNameWithPath}");
+                                        ArchiveKeepengLogger.Instance.Write($"       Сохранен на диске успешно: {fileNameWithPath}");
                                         succesSave = true;
                                     }
                                 }
@@ -218,19 +208,19 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                     if (!succesUnsetrf)
                                     {
                                         vm.EditLastMessage(nomenclName, docName, $"Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} ошибка при снятии запрета на редактирование РК: {StoredProcs.GetLastError()}", ProgressMessageKind.Error);
-                                        ArchiveKeepengLogger.Write($"        Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} ошибка при снятии запрета на редактирование РК: {StoredProcs.GetLastError()}");
+                                        ArchiveKeepengLogger.Instance.Write($"        Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} ошибка при снятии запрета на редактирование РК: {StoredProcs.GetLastError()}");
                                         vm.AddMessage(new DeleteFileMessage(nomenclName, $"Удаление файла {file.Descript} (isn {file.Isn})", docName, ProgressMessageKind.Information, "Удаление файлов из РК"));
                                     }
                                     bool successDelete = StoredProcs.DeleteFileFromRc(Convert.ToInt32(file.Isn), Convert.ToInt32(d.Isn), want_kind, id, null, 1, 0, null, 0, "", 1);
                                     if (successDelete)
                                     {
                                         vm.EditLastMessage(nomenclName, docName, $"Файл {Convert.ToString(file.Descript)} (isn {Convert.ToString(file.Isn)}) успешно удален в РК ", ProgressMessageKind.Success);
-                                        ArchiveKeepengLogger.Write($"        Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} успешно удален в РК");
+                                        ArchiveKeepengLogger.Instance.Write($"        Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} успешно удален в РК");
                                     }
                                     else
                                     {
                                         vm.EditLastMessage(nomenclName, docName, $"Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} не удален в РК: {StoredProcs.GetLastError()}", ProgressMessageKind.Error);
-                                        ArchiveKeepengLogger.Write($"        Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} не удален в РК: {StoredProcs.GetLastError()}");
+                                        ArchiveKeepengLogger.Instance.Write($"        Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} не удален в РК: {StoredProcs.GetLastError()}");
                                     }
                                 }
                             }
@@ -244,7 +234,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
             catch (Exception ex)
             {
                 DialogFactory.ShowInfo("Возникла ошибка: " + ex.Message, "Информация");
-                ArchiveKeepengLogger.Write("Возникла ошибка: " + ex.Message);
+                ArchiveKeepengLogger.Instance.Write("Возникла ошибка: " + ex.Message);
             }
             finally
             {

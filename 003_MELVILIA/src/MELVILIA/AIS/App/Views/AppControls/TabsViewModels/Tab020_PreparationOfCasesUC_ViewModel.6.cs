@@ -1,24 +1,9 @@
 using EApi;
-using MELVILIA.AIS.App.DbModels;
-using MELVILIA.AIS.CommonUI.Dialog;
-using MELVILIA.AIS.CommonUI.Tools;
-using MELVILIA.AIS.Constants;
-using MELVILIA.AIS.Database.EF;
-using MELVILIA.AIS.DeloWebService;
-using MELVILIA.AIS.Logger;
-using MELVILIA.AIS.LG;
-using MELVILIA.AIS.App.Views.AdditionalWindows;
-using MELVILIA.AIS.App.Helps;
-using MELVILIA.AIS.EosDelo;
-using SolteTia.Extensions.Documents;
-using SolteTia.Extensions.Documents.Constants;
-using SolteTia.Extensions.Documents.Entities.Archives;
-using SolteTia.Extensions.Documents.Entities.Contents;
-using SolteTia.Extensions.Documents.Entities.Dictionaries;
-using SolteTia.Extensions.Documents.Entities.Registration;
-using SolteTia.Extensions.Documents.Services.Implements;
-using SolteTia.Extensions.Documents.Services.Interfaces;
-using SolteTia.PathHelper;
+using SolteTia.Constants;
+using SolteTia.Database;
+using SolteTia.Loggers;
+using SolteTia.LG;
+using SolteTia.TelleNor;
 using SolteTia.Reports;
 using MELVILIA.AIS.App.ViewModels;
 using System;
@@ -27,8 +12,6 @@ using System.IO;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Windows;
-using cnst = SolteTia.Extensions.Documents.Constants;
-using CM = MELVILIA.AIS.CommonUI.Mvvm;
 using System.Xml.Linq;
 
 namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
@@ -180,7 +163,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
 				// A fresh GUID-named subfolder of the temp folder keeps the unload's own output
 				// name from colliding with other files before the move.
-				string tempFolderPath = Path.Combine(GeneralConstants.Folder_TEMP, Guid.NewGuid().ToString());
+				string tempFolderPath = Path.Combine(AppFolders.Folder_TEMP, Guid.NewGuid().ToString());
 				if (!Directory.Exists(tempFolderPath)) //эта проверка на всякий случай
 					Directory.CreateDirectory(tempFolderPath);
 

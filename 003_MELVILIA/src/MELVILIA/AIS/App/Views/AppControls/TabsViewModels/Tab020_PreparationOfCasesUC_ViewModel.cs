@@ -8,13 +8,13 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
-using DeloProvider;
-using MELVILIA.AIS.Constants;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.EosDelo;
+using EdDelo;
+using SolteTia.Constants;
+using SolteTia.Database;
+using SolteTia.Enums;
+using SolteTia.TelleNor;
 using MELVILIA.AIS.App.ViewModels;
 using MELVILIA.AIS.App.Views.AppWindows;
-using SolteTia.Enums;
 using SolteTia.Reports;
 using Application = System.Windows.Application;
 using DialogFactory = SolteTia.CommonUI.DialogFactory;
@@ -256,7 +256,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
         /// <summary>
         /// The repair button is shown only in dev mode.
         /// </summary>
-        public Visibility IsRepairButtonEnbled => GeneralConstants.IsDevMode ? Visibility.Visible : Visibility.Collapsed;
+        public Visibility IsRepairButtonEnbled => AppVariables.IsDevMode ? Visibility.Visible : Visibility.Collapsed;
 
         public ICollectionView DocList
         {
@@ -287,7 +287,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                 return;
             }
 
-            using (MELVILIAContext context = new MELVILIAContext())
+            using (IPOContext context = new IPOContext())
             {
                 // Numbering runs only when the check-in check passes for this case; otherwise the
                 // else branch reports which user holds the case and nothing is changed.
@@ -312,7 +312,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                         // When the flag is false, numbers are only set on the in-memory rows and
                         // kept in docNumeration; the second message tells the user they will be
                         // lost unless the internal inventory is rebuilt.
-                        if (found) DeloProvider.StoredProcs.EDIT_AR(row.Isn, "NumInKeep", null, num.ToString());
+                        if (found) EdDelo.StoredProcs.EDIT_AR(row.Isn, "NumInKeep", null, num.ToString());
                         num++;
                     }
 
@@ -341,8 +341,8 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     }
 
                     // FirstOrDefault can return null if the user id from the check-in is not in
-                    // MELVILIA_USERS.
-                    var usr = context.MELVILIA_USERS.FirstOrDefault(x => x.Id == test.UserId);
+                    // IPO_USERS.
+                    var usr = context.IPO_USERS.FirstOrDefault(x => x.Id == test.UserId);
 
                     DialogFactory.ShowWarning($"Невозможно выполнить присвоение порядковых номеров, т.к. пользователь {usr.FIO} уже работает с делом {SelectedNomencl.Index}. Повторите выполнение операции позже." , "Предупреждение");
                     return;
@@ -533,7 +533,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
         private void FillHasXmlIndex(List<NomenclDeloModel> nomenclList)
         {
-            using (MELVILIAContext context = new MELVILIAContext())
+            using (IPOContext context = new IPOContext())
             {
                 var isns = nomenclList.Select(x => x.ISN_LCLASSIF).ToArray();
 
@@ -609,7 +609,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                 // The file name uses the case index, start and end year and a timestamp; with no
                 // end year that part is left empty.
                 string fileName = $"Дело_[{SelectedNomencl.Index}]_за_[{SelectedNomencl.YEAR_NUMBER}-{SelectedNomencl.END_YEAR}]_{DateTime.Now:dd/MM/yyyy_HH.mm.ss}.xlsx";
-                string path = Path.Combine(GeneralConstants.PrintDocumentsFolder, fileName);
+                string path = Path.Combine(AppFolders.Folder_PrintDocuments, fileName);
 
                 ExcelReport _state = new ExcelReport(path, "Documents");
 

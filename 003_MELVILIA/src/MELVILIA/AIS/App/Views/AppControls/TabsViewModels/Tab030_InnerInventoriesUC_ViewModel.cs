@@ -1,12 +1,13 @@
 using MELVILIA.AIS.App.ViewModels;
+using SolteTia.Constants;
 using MELVILIA.AIS.App.Views.AppWindows;
 using MELVILIA.AIS.App.Views.AppWindows.OperationResultWindow;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.EosDelo;
-using MELVILIA.AIS.LG;
-using MELVILIA.AIS.Logger;
-using SolteTia.CommonUI;
+using SolteTia.Database;
 using SolteTia.Enums;
+using SolteTia.TelleNor;
+using SolteTia.LG;
+using SolteTia.Loggers;
+using SolteTia.CommonUI;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -18,7 +19,7 @@ using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using SolteTia.Reports;
 using System.Data.Entity;
-using CryptProvider.Avest;
+using EdCryptoW.CryptAPI.Avest;
 using EdExtensions;
 
 namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
@@ -370,10 +371,10 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                           // With several cases, outcomes go only to the log, and one summary is
                           // shown at the end.
                           bool showInfo = (deloVMs.Count == 1);
-                          InnInvLogger.Write("\r\n");
-                          InnInvLogger.Write("----------------------------------------------------------------------------------------------------");
-                          InnInvLogger.Write("Версия ИПО_АИС: " + Constants.GeneralConstants.SysVersion + ", пользователь: " + DatabaseLogic.CurrentUser.Login + " / " + DatabaseLogic.CurrentUser.FIO);
-                          InnInvLogger.Write(string.Format("Удаление вн. описи: выделено дел {0}", deloVMs.Count));
+                          InnInvLogger.Instance.Write("\r\n");
+                          InnInvLogger.Instance.Write("----------------------------------------------------------------------------------------------------");
+                          InnInvLogger.Instance.Write("Версия ИПО_АИС: " + AppVariables.SysVersion + ", пользователь: " + DatabaseLogic.CurrentUser.Login + " / " + DatabaseLogic.CurrentUser.FIO);
+                          InnInvLogger.Instance.Write(string.Format("Удаление вн. описи: выделено дел {0}", deloVMs.Count));
                           #endregion Записи в лог-файл
 
                           int delCount = 0;
@@ -384,14 +385,14 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                               foreach (InnerInventoryDeloVM delo in deloVMs)
                               {
                                   #region Записи в лог-файл
-                                  InnInvLogger.Write("Попытка удалить опись дела " + delo.DeloIndex + "  " + delo.DeloTitle);
+                                  InnInvLogger.Instance.Write("Попытка удалить опись дела " + delo.DeloIndex + "  " + delo.DeloTitle);
                                   #endregion Записи в лог-файл
 
                                   // Проверка на занятость дела
                                   if (!CheckIn.CheckCheckIn(CheckInTargetType.Delo, delo.ISN, context))
                                   {
                                       string errStr = CheckIn.GetError(CheckInTargetType.Delo, delo.ISN, context);
-                                      InnInvLogger.Write(errStr);
+                                      InnInvLogger.Instance.Write(errStr);
                                       notDelCount++;
                                       if (showInfo)
                                           DialogFactory.ShowWarning(errStr);
@@ -410,7 +411,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                       if (deloItem.IDXmlInInv == null)
                                       {
                                           string infoString = "В деле № " + deloItem.NumberIndex + " «" + deloItem.Title + "» отсутствует актуальная внутренняя опись.";
-                                          InnInvLogger.Write(infoString);
+                                          InnInvLogger.Instance.Write(infoString);
                                           notDelCount++;
                                           if (showInfo)
                                               DialogFactory.ShowWarning(infoString);
@@ -432,7 +433,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                       if (deleted)
                                       {
                                           string infoString = "Внутренняя опись дела № " + deloItem.NumberIndex + " «" + deloItem.Title + "» была удалена " + (kind == DeleteKind.Physical ? "физически" : "логически") + ".";
-                                          InnInvLogger.Write(infoString);
+                                          InnInvLogger.Instance.Write(infoString);
                                           delCount++;
                                           if (showInfo)
                                               DialogFactory.ShowWarning(infoString);
@@ -440,8 +441,8 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                       }
                                       else
                                       {
-                                          InnInvLogger.Write(error);
-                                          InnInvLogger.Write("Опись не удалена");
+                                          InnInvLogger.Instance.Write(error);
+                                          InnInvLogger.Instance.Write("Опись не удалена");
                                           notDelCount++;
                                           if (showInfo)
                                               DialogFactory.ShowWarning(error);
@@ -486,10 +487,10 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                       List<InnerInventoryDeloVM> deloVMs = _delos.Where(x => x.IsSelected).ToList();
                       if (deloVMs.Count == 0) return;
 
-                      InnInvLogger.Write("\r\n");
-                      InnInvLogger.Write("");
-                      InnInvLogger.Write("Версия ИПО_АИС: " + Constants.GeneralConstants.SysVersion + ", пользователь: " + DatabaseLogic.CurrentUser.Login + " / " + DatabaseLogic.CurrentUser.FIO);
-                      InnInvLogger.Write(string.Format("Операция выгрузки файлов ВО. Выделено ВО: {0}", deloVMs.Count));
+                      InnInvLogger.Instance.Write("\r\n");
+                      InnInvLogger.Instance.Write("");
+                      InnInvLogger.Instance.Write("Версия ИПО_АИС: " + AppVariables.SysVersion + ", пользователь: " + DatabaseLogic.CurrentUser.Login + " / " + DatabaseLogic.CurrentUser.FIO);
+                      InnInvLogger.Instance.Write(string.Format("Операция выгрузки файлов ВО. Выделено ВО: {0}", deloVMs.Count));
 
                       using (IPOContext context = new IPOContext(DepartmentTypeKind.ВНУТРЕННИЙ_ИНВЕНТАРЬ))
                       {
@@ -503,14 +504,14 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                               bool isEds = uiivow.UnloadEds;
                               bool isXml = uiivow.UnloadXML;
                               bool isDocx = uiivow.UnloadDocx;
-                              InnInvLogger.Write("Выбранные параметры: путь выгрузки - " + unloadDirectory + "; выгружать XML - " + (isXml ? "да" : "нет")
+                              InnInvLogger.Instance.Write("Выбранные параметры: путь выгрузки - " + unloadDirectory + "; выгружать XML - " + (isXml ? "да" : "нет")
                                                                    + "; выгружать Docx - " + (isDocx ? "да" : "нет") + "; выгружать ЭЦП - " + (isEds ? "да" : "нет") + ".");
-                              InnInvLogger.Write("=====================================================================================================================================");
+                              InnInvLogger.Instance.Write("=====================================================================================================================================");
 
                               int unloadCount = 0;
                               foreach (InnerInventoryDeloVM item in deloVMs)
                               {
-                                  InnInvLogger.Write(string.Format("Обработка дела {0} за {1}", item.DeloIndex, SelectedDepYear));
+                                  InnInvLogger.Instance.Write(string.Format("Обработка дела {0} за {1}", item.DeloIndex, SelectedDepYear));
                                   // Both queries are read-only (`AsNoTracking`), because export
                                   // does not change any data.
                                   DELO_LIST_ITEM delo = context.DELO_LIST_ITEMS.AsNoTracking().FirstOrDefault(x => x.Id == item.Id);
@@ -530,17 +531,17 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                       // total is summed across all cases for the final report.
                                       unloadCount = unloadCount + FileUnloader.UnloadData(inv, directory, isXml, isDocx, isEds);
                                       if (isXml)
-                                          InnInvLogger.Write("Файл " + inv.GeneratedIpoFile.FullFileName + " выгружен.");
+                                          InnInvLogger.Instance.Write("Файл " + inv.GeneratedIpoFile.FullFileName + " выгружен.");
                                       if (isDocx && inv.DocxReport != null)
-                                          InnInvLogger.Write("Файл " + inv.DocxReport.FullFileName + " выгружен.");
+                                          InnInvLogger.Instance.Write("Файл " + inv.DocxReport.FullFileName + " выгружен.");
                                   }
                                   else
                                   {
-                                      InnInvLogger.Write("Ошибка: " + (delo == null ? "Дело не найдено в БД." : "У дела нет актуальной описи."));
+                                      InnInvLogger.Instance.Write("Ошибка: " + (delo == null ? "Дело не найдено в БД." : "У дела нет актуальной описи."));
                                   }
-                                  InnInvLogger.Write("=====================================================================================================================================");
+                                  InnInvLogger.Instance.Write("=====================================================================================================================================");
                               }
-                              InnInvLogger.Write(string.Format("Операция выгрузки файлов ВО завершена. Выгружено файлов {0}.", unloadCount));
+                              InnInvLogger.Instance.Write(string.Format("Операция выгрузки файлов ВО завершена. Выгружено файлов {0}.", unloadCount));
 
                               // Only the selected count and the number of exported files are
                               // reported. The other two counts are passed as zero.
@@ -584,13 +585,13 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                               int notOKResult = 0;
                               int cancelResult = 0;
 
-                              InnInvLogger.Write("\r\n");
-                              InnInvLogger.Write("");
-                              InnInvLogger.Write("Версия ИПО_АИС: " + Constants.GeneralConstants.SysVersion + ", пользователь: " + DatabaseLogic.CurrentUser.Login + " / " + DatabaseLogic.CurrentUser.FIO);
-                              InnInvLogger.Write(string.Format("Операция подписания актуальных внутренних описей дел. Выделено дел: {0}", deloVMs.Count));
-                              InnInvLogger.Write("Выбран тип ЭЦП: ЭЦП составителя ВО; ФИО - " + signerFIO + "; должность - " + signerPosition);
-                              InnInvLogger.Write("Выбран СОК: " + certForSign.Subject);
-                              InnInvLogger.Write("==========================================================================================");
+                              InnInvLogger.Instance.Write("\r\n");
+                              InnInvLogger.Instance.Write("");
+                              InnInvLogger.Instance.Write("Версия ИПО_АИС: " + AppVariables.SysVersion + ", пользователь: " + DatabaseLogic.CurrentUser.Login + " / " + DatabaseLogic.CurrentUser.FIO);
+                              InnInvLogger.Instance.Write(string.Format("Операция подписания актуальных внутренних описей дел. Выделено дел: {0}", deloVMs.Count));
+                              InnInvLogger.Instance.Write("Выбран тип ЭЦП: ЭЦП составителя ВО; ФИО - " + signerFIO + "; должность - " + signerPosition);
+                              InnInvLogger.Instance.Write("Выбран СОК: " + certForSign.Subject);
+                              InnInvLogger.Instance.Write("==========================================================================================");
 
                               foreach (InnerInventoryDeloVM item in deloVMs)
                               {
@@ -600,7 +601,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                                                                        .Include("ActualInnInv.GeneratedIpoFile.FileContent")
                                                                                        .Include("ActualInnInv.GeneratedIpoFile.Edses")
                                                                                        .FirstOrDefault(x => x.Id == item.Id);
-                                      InnInvLogger.Write(string.Format("Выполняется подпись файла актуальной описи для дела {0} - {1} за [{2}-{3}] год",
+                                      InnInvLogger.Instance.Write(string.Format("Выполняется подпись файла актуальной описи для дела {0} - {1} за [{2}-{3}] год",
                                                                          item.DeloIndex, item.DeloTitle, item.OpenYear, item.ClosedYear));
                                       // The temp folder is cleared before each case, so files from
                                       // earlier cases do not accumulate.
@@ -612,18 +613,18 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                       // check-in and refreshes the row.
                                       if (!SignaturesHelper.CheckForSignOperation(deloItem, SignatureCheckType.Sign, false, false, out checkResult))
                                       {
-                                          InnInvLogger.Write("Операция неприменима: " + checkResult.Message);
+                                          InnInvLogger.Instance.Write("Операция неприменима: " + checkResult.Message);
                                           notOKResult++;
                                           continue;
                                       }
 
-                                      InnInvLogger.Write(string.Format("XML-документ от {0}, файл: {1}", deloItem.ActualInnInv.CREATE_DATE, deloItem.ActualInnInv.GeneratedIpoFile.FullFileName));
+                                      InnInvLogger.Instance.Write(string.Format("XML-документ от {0}, файл: {1}", deloItem.ActualInnInv.CREATE_DATE, deloItem.ActualInnInv.GeneratedIpoFile.FullFileName));
 
                                       // Temporary file names follow the case's position in the
                                       // selection, for example `tempfile0` and `tempfile1`.
-                                      string filePath = Constants.GeneralConstants.Folder_TEMP + string.Format(@"\tempfile{0}", deloVMs.IndexOf(item));
+                                      string filePath = AppFolders.Folder_TEMP + string.Format(@"\tempfile{0}", deloVMs.IndexOf(item));
                                       FileUnloader.UnloadDataOnDisk(deloItem.ActualInnInv.GeneratedIpoFile.FileContent.Content,
-                                                                    Constants.GeneralConstants.Folder_TEMP + string.Format(@"\tempfile{0}", deloVMs.IndexOf(item)));
+                                                                    AppFolders.Folder_TEMP + string.Format(@"\tempfile{0}", deloVMs.IndexOf(item)));
 
                                       DateTime edsDate;
                                       AvCmResultModel avErr;
@@ -633,7 +634,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                       // ask for the same password again.
                                       if (avErr.Code == AvCmResult.Avest_E_CANCELLED)
                                       {
-                                          InnInvLogger.Write("Операция неприменима: " + "Подписание XML-документов для ПСО отменено пользователем в окне ввода пароля к контейнеру НКИ");
+                                          InnInvLogger.Instance.Write("Операция неприменима: " + "Подписание XML-документов для ПСО отменено пользователем в окне ввода пароля к контейнеру НКИ");
                                           // If the user cancels at the key-container password
                                           // prompt, the current case and every case after it are
                                           // counted as not signed. For example, with 5 cases
@@ -656,24 +657,24 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                           if (edSaved)
                                           {
                                               okResult++;
-                                              InnInvLogger.Write(string.Format("Операция выполнена успешно: ЭЦП сформирована для XML-документа внутренней описи. Дата формирования ЭЦП: {0}", edsDate));
+                                              InnInvLogger.Instance.Write(string.Format("Операция выполнена успешно: ЭЦП сформирована для XML-документа внутренней описи. Дата формирования ЭЦП: {0}", edsDate));
                                           }
                                           else
                                           {
                                               notOKResult++;
-                                              InnInvLogger.Write("Операция выполнена с ошибкой: ошибка сохранения подписи в БД.");
+                                              InnInvLogger.Instance.Write("Операция выполнена с ошибкой: ошибка сохранения подписи в БД.");
                                           }
                                       }
                                       else
                                       {
                                           cancelResult++;
-                                          InnInvLogger.Write("Операция выполнена с ошибкой: ЭЦП не сформирована (выбран СОК: " + certForSign.Subject + "). " + avErr.Text);
+                                          InnInvLogger.Instance.Write("Операция выполнена с ошибкой: ЭЦП не сформирована (выбран СОК: " + certForSign.Subject + "). " + avErr.Text);
                                       }
                                   }
                                   catch (Exception ex)
                                   {
-                                      InnInvLogger.Write(ex.ToString());
-                                      InnInvLogger.Write("Операция выполнена с ошибкой: ЭЦП не сформирована (выбран СОК: " + certForSign.Subject + ").");
+                                      InnInvLogger.Instance.Write(ex.ToString());
+                                      InnInvLogger.Instance.Write("Операция выполнена с ошибкой: ЭЦП не сформирована (выбран СОК: " + certForSign.Subject + ").");
                                       cancelResult++;
                                       continue;
                                   }
@@ -682,7 +683,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                       // The check-in is released and the row is refreshed after
                                       // every case, including skipped and failed ones.
                                       CheckIn.DeleteCheckIn(item.ISN, CheckInTargetType.Delo);
-                                      InnInvLogger.Write("---------------------------------------------------------------------------------------------------------------------------------");
+                                      InnInvLogger.Instance.Write("---------------------------------------------------------------------------------------------------------------------------------");
                                       UpdateDelo(item.Id, context);
                                   }
                               }
@@ -712,17 +713,17 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                           List<InnerInventoryDeloVM> deloVMs = _delos.Where(x => x.IsSelected).ToList();
                           if (deloVMs.Count == 0) return;
 
-                          InnInvLogger.Write("\r\n");
-                          InnInvLogger.Write("");
-                          InnInvLogger.Write("Версия ИПО_АИС: " + Constants.GeneralConstants.SysVersion + ", пользователь: " + DatabaseLogic.CurrentUser.Login + " / " + DatabaseLogic.CurrentUser.FIO);
-                          InnInvLogger.Write(string.Format("Производится проверка подписей: выделено дел {0}", deloVMs.Count));
-                          InnInvLogger.Write("==========================================================================================");
+                          InnInvLogger.Instance.Write("\r\n");
+                          InnInvLogger.Instance.Write("");
+                          InnInvLogger.Instance.Write("Версия ИПО_АИС: " + AppVariables.SysVersion + ", пользователь: " + DatabaseLogic.CurrentUser.Login + " / " + DatabaseLogic.CurrentUser.FIO);
+                          InnInvLogger.Instance.Write(string.Format("Производится проверка подписей: выделено дел {0}", deloVMs.Count));
+                          InnInvLogger.Instance.Write("==========================================================================================");
 
                           List<CheckSignatureMessage> mesList = new List<CheckSignatureMessage>();
 
                           foreach (InnerInventoryDeloVM item in deloVMs)
                           {
-                              InnInvLogger.Write("Проверка подписи актуального XML-документа внутренней описи для дела " + item.DeloIndex + " - " + item.DeloTitle);
+                              InnInvLogger.Instance.Write("Проверка подписи актуального XML-документа внутренней описи для дела " + item.DeloIndex + " - " + item.DeloTitle);
 
                               DELO_LIST_ITEM deloItem = context.DELO_LIST_ITEMS.Include("ActualInnInv.GeneratedIpoFile.FileContent")
                                                                                .Include("ActualInnInv.GeneratedIpoFile.Edses")
@@ -734,18 +735,18 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                   // its signatures are not verified.
                                   if (!SignaturesHelper.CheckForSignOperation(deloItem, SignatureCheckType.CheckSigns, false, false, out checkResult))
                                   {
-                                      InnInvLogger.Write("Операция неприменима: " + checkResult.Message);
+                                      InnInvLogger.Instance.Write("Операция неприменима: " + checkResult.Message);
                                       CheckSignatureMessage mes = CheckSignatureResultMessage.GetMessage(deloItem, checkResult.Result, item.DeloIndex);
                                       mesList.Add(mes);
                                       continue;
                                   }
-                                  InnInvLogger.Write("Внутренняя опись от " + deloItem.ActualInnInv.CREATE_DATE.ToShortDateString() + ", файл: " + deloItem.ActualInnInv.GeneratedIpoFile.FullFileName);
+                                  InnInvLogger.Instance.Write("Внутренняя опись от " + deloItem.ActualInnInv.CREATE_DATE.ToShortDateString() + ", файл: " + deloItem.ActualInnInv.GeneratedIpoFile.FullFileName);
                                   FileUnloader.ClearTempFolder();
 
                                   // A single fixed temporary file is used. The temp folder is
                                   // cleared before each case, so this file never holds data from
                                   // the previous case.
-                                  string inputFile = Path.Combine(Constants.GeneralConstants.Folder_TEMP, "CheckedXML.xml");
+                                  string inputFile = Path.Combine(AppFolders.Folder_TEMP, "CheckedXML.xml");
                                   FileUnloader.UnloadDataOnDisk(deloItem.ActualInnInv.GeneratedIpoFile.FileContent.Content, inputFile);
                                   // Each signature record is written to its own file. The
                                   // dictionary maps the record to that file's path, and each one
@@ -756,7 +757,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                   {
                                       foreach (KeyValuePair<IPO_FILE_EDS, string> ds in dsDic)
                                       {
-                                          InnInvLogger.Write(string.Format("Проверка ЭЦП составителя ВО: {0},{1},{2},{3}.",
+                                          InnInvLogger.Instance.Write(string.Format("Проверка ЭЦП составителя ВО: {0},{1},{2},{3}.",
                                                                                                        ds.Key.EdsOwner, ds.Key.EdsDate, ds.Key.SignerFIO, ds.Key.SignerPosition));
                                           AvCmResultModel result = ver.Verify(inputFile, ds.Value);
                                           // A result without a code is treated as an error, and
@@ -764,21 +765,21 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                           if (result.Code == null)
                                           {
                                               string infoStr = "Ошибка: " + result.Text;
-                                              InnInvLogger.Write(infoStr);
+                                              InnInvLogger.Instance.Write(infoStr);
                                               mesList.Add(new CheckSignatureMessage(false, item.DeloIndex, deloItem.ActualInnInv.GeneratedIpoFile.FullFileName,
                                                                                                                           "ЭЦП составителя ВО", ds.Key.EdsDate, ds.Key.EdsOwner, infoStr));
                                           }
                                           else if (result.Code == 0)
                                           {
                                               string infoStr = "Подпись действительна. Сертификат действителен.";
-                                              InnInvLogger.Write(infoStr);
+                                              InnInvLogger.Instance.Write(infoStr);
                                               mesList.Add(new CheckSignatureMessage(true, item.DeloIndex, deloItem.ActualInnInv.GeneratedIpoFile.FullFileName,
                                                                                                                           "ЭЦП составителя ВО", ds.Key.EdsDate, ds.Key.EdsOwner, infoStr));
                                           }
                                           else if (result.Code == (AvCmResult)(-399900377))
                                           {
                                               string infoStr = "Ошибка: Подпись недействительна. Сертификат не проверялся.";
-                                              InnInvLogger.Write(infoStr);
+                                              InnInvLogger.Instance.Write(infoStr);
                                               mesList.Add(new CheckSignatureMessage(false, item.DeloIndex, deloItem.ActualInnInv.GeneratedIpoFile.FullFileName,
                                                                                                                           "ЭЦП составителя ВО", ds.Key.EdsDate, ds.Key.EdsOwner, infoStr));
                                           }
@@ -787,14 +788,14 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                                         result.Code == (AvCmResult)(-399900366))
                                           {
                                               string infoStr = "Ошибка: Подпись действительна. " + result.Text;
-                                              InnInvLogger.Write(infoStr);
+                                              InnInvLogger.Instance.Write(infoStr);
                                               mesList.Add(new CheckSignatureMessage(false, item.DeloIndex, deloItem.ActualInnInv.GeneratedIpoFile.FullFileName,
                                                                                                                           "ЭЦП составителя ВО", ds.Key.EdsDate, ds.Key.EdsOwner, infoStr));
                                           }
                                           else
                                           {
                                               string infoStr = "Ошибка: " + result.Text;
-                                              InnInvLogger.Write(infoStr);
+                                              InnInvLogger.Instance.Write(infoStr);
                                               mesList.Add(new CheckSignatureMessage(false, item.DeloIndex, deloItem.ActualInnInv.GeneratedIpoFile.FullFileName,
                                                                                                                         "ЭЦП составителя ВО", ds.Key.EdsDate, ds.Key.EdsOwner, infoStr));
                                           }
@@ -804,7 +805,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                               }
                               catch (Exception ex)
                               {
-                                  InnInvLogger.Write(ex.ToString());
+                                  InnInvLogger.Instance.Write(ex.ToString());
                                   // When an exception occurs, "-" fills the file and signature
                                   // columns because they may not have been read.
                                   mesList.Add(new CheckSignatureMessage(false, item.DeloIndex, "-", "-", null, string.Empty, "Ошибка: " + ex.ToString()));
@@ -812,7 +813,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                               }
                               finally
                               {
-                                  InnInvLogger.Write("------------------------------------------------------------------------------------------------------------------------");
+                                  InnInvLogger.Instance.Write("------------------------------------------------------------------------------------------------------------------------");
                               }
                           }
 
@@ -844,16 +845,16 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                           if (!DialogFactory.AskYesNo("Вы действительно хотите удалить подписи с выбранных описей?", "Удаление подписей"))
                               return;
 
-                          InnInvLogger.Write("\r\n");
-                          InnInvLogger.Write("");
-                          InnInvLogger.Write("Версия ИПО_АИС: " + Constants.GeneralConstants.SysVersion + ", пользователь: " + DatabaseLogic.CurrentUser.Login + " / " + DatabaseLogic.CurrentUser.FIO);
-                          InnInvLogger.Write(string.Format("Операция удаления подписей актуальных внутренних описей дел. Выделено дел: {0}", deloVMs.Count));
-                          InnInvLogger.Write("==========================================================================================");
+                          InnInvLogger.Instance.Write("\r\n");
+                          InnInvLogger.Instance.Write("");
+                          InnInvLogger.Instance.Write("Версия ИПО_АИС: " + AppVariables.SysVersion + ", пользователь: " + DatabaseLogic.CurrentUser.Login + " / " + DatabaseLogic.CurrentUser.FIO);
+                          InnInvLogger.Instance.Write(string.Format("Операция удаления подписей актуальных внутренних описей дел. Выделено дел: {0}", deloVMs.Count));
+                          InnInvLogger.Instance.Write("==========================================================================================");
 
                           List<CheckSignatureMessage> mesList = new List<CheckSignatureMessage>();
                           foreach (InnerInventoryDeloVM item in deloVMs)
                           {
-                              InnInvLogger.Write(string.Format("Выполняется удаление подписи актуальной внутренней описи для дела {0} - {1} за [{2}-{3}] год",
+                              InnInvLogger.Instance.Write(string.Format("Выполняется удаление подписи актуальной внутренней описи для дела {0} - {1} за [{2}-{3}] год",
                                                                               item.DeloIndex, item.DeloTitle, item.OpenYear, item.ClosedYear));
 
                               DELO_LIST_ITEM deloItem = context.DELO_LIST_ITEMS.Include("ActualInnInv.GeneratedIpoFile.FileContent")
@@ -878,8 +879,8 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                                   {
                                                       CheckSignatureMessage mes = new CheckSignatureMessage(null, deloItem.NumberIndex, deloItem.ActualInnInv.GeneratedIpoFile.FullFileName, eds.EdsType.GetDescription(), eds.EdsDate,
                                                                                                                                               eds.EdsOwner, CheckSignatureResultMessage.GetMessage(deloItem, checkResult.Result, deloItem.NumberIndex).CheckResult);
-                                                      InnInvLogger.Write(string.Format("{0}: дата {1}, ФИО {2}, СОК {3}.", eds.EdsType.GetDescription(), eds.EdsDate, item.InnInvCreatorName, eds.EdsOwner));
-                                                      InnInvLogger.Write(mes.CheckResult);
+                                                      InnInvLogger.Instance.Write(string.Format("{0}: дата {1}, ФИО {2}, СОК {3}.", eds.EdsType.GetDescription(), eds.EdsDate, item.InnInvCreatorName, eds.EdsOwner));
+                                                      InnInvLogger.Instance.Write(mes.CheckResult);
                                                       mesList.Add(mes);
                                                   }
                                                   // This case has been fully reported through its
@@ -892,7 +893,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                       // For any other reason the operation does not apply, one
                                       // general message per case is reported.
                                       CheckSignatureMessage mes1 = CheckSignatureResultMessage.GetMessage(deloItem, checkResult.Result, deloItem.NumberIndex);
-                                      InnInvLogger.Write(mes1.CheckResult);
+                                      InnInvLogger.Instance.Write(mes1.CheckResult);
                                       mesList.Add(mes1);
                                       continue;
                                   }
@@ -927,7 +928,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                       CheckSignatureMessage mes = new CheckSignatureMessage(false, deloItem?.NumberIndex, deloItem?.ActualInnInv?.GeneratedIpoFile.FullFileName,
                                                                                                                                     "ЭЦП составителя ВО", eds.EdsDate, eds.EdsOwner, infoStr);
                                       mesList.Add(mes);
-                                      InnInvLogger.Write(ex.ToString());
+                                      InnInvLogger.Instance.Write(ex.ToString());
                                   }
                               }
                               finally
@@ -969,15 +970,15 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                           int notOkResult = 0;
                           int cancelResult = 0;
 
-                          InnInvLogger.Write("\r\n");
-                          InnInvLogger.Write("");
-                          InnInvLogger.Write(string.Format("Операция формирования внутренней описи в формате .docx. Выделено дел: {0}", deloVMs.Count));
-                          InnInvLogger.Write("Версия ИПО_АИС: " + Constants.GeneralConstants.SysVersion + ", пользователь: " + DatabaseLogic.CurrentUser.Login + " / " + DatabaseLogic.CurrentUser.FIO);
+                          InnInvLogger.Instance.Write("\r\n");
+                          InnInvLogger.Instance.Write("");
+                          InnInvLogger.Instance.Write(string.Format("Операция формирования внутренней описи в формате .docx. Выделено дел: {0}", deloVMs.Count));
+                          InnInvLogger.Instance.Write("Версия ИПО_АИС: " + AppVariables.SysVersion + ", пользователь: " + DatabaseLogic.CurrentUser.Login + " / " + DatabaseLogic.CurrentUser.FIO);
 
                           foreach (InnerInventoryDeloVM deloVM in deloVMs)
                           {
-                              InnInvLogger.Write("==========================================================================================================================");
-                              InnInvLogger.Write(string.Format("Формирование внутренней описи в формате .docx  для дела {0} - {1} за [{2}-{3}] год",
+                              InnInvLogger.Instance.Write("==========================================================================================================================");
+                              InnInvLogger.Instance.Write(string.Format("Формирование внутренней описи в формате .docx  для дела {0} - {1} за [{2}-{3}] год",
                                                                                               deloVM.DeloIndex, deloVM.DeloTitle, deloVM.OpenYear, deloVM.ClosedYear));
                               try
                               {
@@ -989,12 +990,12 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                   // cancelled, not as failed.
                                   if (!ObjectsCreator.CanCreateDocx(deloItem, out infoStr))
                                   {
-                                      InnInvLogger.Write(infoStr);
-                                      InnInvLogger.Write("Операция формирования неприменима.");
+                                      InnInvLogger.Instance.Write(infoStr);
+                                      InnInvLogger.Instance.Write("Операция формирования неприменима.");
                                       cancelResult++;
                                       continue;
                                   }
-                                  InnInvLogger.Write(string.Format("Создание .docx файла для актуальной внутренней описи за {0}.", deloItem.ActualInnInv.CREATE_DATE));
+                                  InnInvLogger.Instance.Write(string.Format("Создание .docx файла для актуальной внутренней описи за {0}.", deloItem.ActualInnInv.CREATE_DATE));
                                   IPO_FILE docxFile = ObjectsCreator.CreateDocxForDelo(deloItem, deloItem.ActualInnInv);
                                   // The new file replaces any previous report reference on the
                                   // actual inventory.
@@ -1003,13 +1004,13 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                   // The report is saved per case, so earlier successes persist if
                                   // a later case throws.
                                   context.SaveChanges();
-                                  InnInvLogger.Write("Файл в формате .docx создан.");
+                                  InnInvLogger.Instance.Write("Файл в формате .docx создан.");
                               }
                               catch (Exception ex)
                               {
                                   notOkResult++;
-                                  InnInvLogger.Write(ex.ToString());
-                                  InnInvLogger.Write("Файл в формате .docx не создан.");
+                                  InnInvLogger.Instance.Write(ex.ToString());
+                                  InnInvLogger.Instance.Write("Файл в формате .docx не создан.");
                                   continue;
                               }
                               finally

@@ -1,14 +1,14 @@
-using CryptProvider.Avest;
+using EdCryptoW.CryptAPI.Avest;
 using EdExtensions;
 using MELVILIA.AIS.App.ViewModels;
 using MELVILIA.AIS.App.Views.AppWindows;
 using MELVILIA.AIS.App.Views.AppWindows.OperationResultWindow;
-using MELVILIA.AIS.Constants;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.EosDelo;
-using MELVILIA.AIS.Logger;
-using SolteTia.CommonUI;
+using SolteTia.Constants;
+using SolteTia.Database;
 using SolteTia.Enums;
+using SolteTia.TelleNor;
+using SolteTia.Loggers;
+using SolteTia.CommonUI;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -200,10 +200,10 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
             // The check-in is taken only after all the checks above pass, and is always released
             // in finally even if the editor window throws; exceptions from the editor are
             // swallowed.
-            CheckIn.CreateCheckIn(MELVILIA.AIS.Database.OperationType.Редактированиереквизитов, SelectedPso.Id, CheckInTargetType.ПСО);
+            CheckIn.CreateCheckIn(SolteTia.Enums.OperationType.Редактированиереквизитов, SelectedPso.Id, CheckInTargetType.ПСО);
             try
             {
-                PsoLogger.Write($"Пользователь изменяет ПСО '{SelectedPso.Number}'");
+                PsoLogger.Instance.Write($"Пользователь изменяет ПСО '{SelectedPso.Number}'");
 
                 var window = new PsoEditorWindow(AppMainWindow.Instance, SelectedPso.DepDue, SelectedPso);
                 if (window.ShowDialog() == true)
@@ -293,7 +293,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
             }
             else
             {
-                PsoLogger.Write($"В ПСО нет актуального ХML-документа. Удаление ХML-документа невозможно");
+                PsoLogger.Instance.Write($"В ПСО нет актуального ХML-документа. Удаление ХML-документа невозможно");
                 System.Windows.MessageBox.Show($"Удаление XML-документа для ПСО невозможно, так как в ПСО с индексом {SelectedPso.Number} и признаком хранения {SelectedPso.StoreAttribute.GetDescription()} нет актуального XML-документа.", "Удаление XML-документа для ПСО", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             }
         }
@@ -370,40 +370,40 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
             {
                 int cSuccess = 0, cFail = 0, cException = 0;
 
-                PsoLogger.Write("\r\n");
-                PsoLogger.Write("");
-                PsoLogger.Write($"Операция формирования ПСО в формате .docx. Выделено ПСО: {ps.Count}");
-                PsoLogger.Write($"Версия ИПО_АИС: {GeneralConstants.SysVersion}, пользователь: {DatabaseLogic.CurrentUser.Login} / {DatabaseLogic.CurrentUser.FIO}");
+                PsoLogger.Instance.Write("\r\n");
+                PsoLogger.Instance.Write("");
+                PsoLogger.Instance.Write($"Операция формирования ПСО в формате .docx. Выделено ПСО: {ps.Count}");
+                PsoLogger.Instance.Write($"Версия ИПО_АИС: {AppVariables.SysVersion}, пользователь: {DatabaseLogic.CurrentUser.Login} / {DatabaseLogic.CurrentUser.FIO}");
 
                 foreach (var p in ps)
                 {
-                    PsoLogger.Write("==========================================================================================================================");
-                    PsoLogger.Write($"Формирование .docx файла для актуального XML-документа для ПСО - {p}");
+                    PsoLogger.Instance.Write("==========================================================================================================================");
+                    PsoLogger.Instance.Write($"Формирование .docx файла для актуального XML-документа для ПСО - {p}");
                     try
                     {
                         var pso = ctx.PSO_LIST_ITEMS.Include("ActualXml.DocxFile").Include("ActualXml.IpoFile").FirstOrDefault(x => x.Id == p.Id);
                         if (!ObjectsCreator.CanCreateDocx(pso, out var chkMsg))
                         {
-                            PsoLogger.Write(chkMsg);
-                            PsoLogger.Write("Операция формирования неприменима.");
+                            PsoLogger.Instance.Write(chkMsg);
+                            PsoLogger.Instance.Write("Операция формирования неприменима.");
                             ++cFail;
                             continue;
                         }
 
-                        PsoLogger.Write($"Формирование .docx файла для актуального XML-документа для ПСО {pso.ActualXml.NumberIndex} за {pso.ActualXml.Year} год с признаком хранения {pso.ActualXml.StoreAttribute.GetDescription()}");
+                        PsoLogger.Instance.Write($"Формирование .docx файла для актуального XML-документа для ПСО {pso.ActualXml.NumberIndex} за {pso.ActualXml.Year} год с признаком хранения {pso.ActualXml.StoreAttribute.GetDescription()}");
                         var depIpoFile = ObjectsCreator.CreateDocxForPSO(ctx, pso.ActualXml);
                         pso.ActualXml.DocxFile = depIpoFile;
                         ctx.SaveChanges();
 
-                        PsoLogger.Write("Файл в формате .docx создан.");
+                        PsoLogger.Instance.Write("Файл в формате .docx создан.");
                         ++cSuccess;
                     }
                     catch (Exception ex)
                     {
                         ++cException;
 
-                        PsoLogger.Write(ex.ToString());
-                        PsoLogger.Write("Файл в формате .docx не создан.");
+                        PsoLogger.Instance.Write(ex.ToString());
+                        PsoLogger.Instance.Write("Файл в формате .docx не создан.");
                         continue;
                     }
                     finally { CheckIn.DeleteCheckIn(p.Id, CheckInTargetType.ПСО); }
@@ -445,7 +445,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     ctx.PSO_LIST_ITEMS.Remove(pso);
                     ctx.SaveChanges();
 
-                    PsoLogger.Write($"{DatabaseLogic.CurrentUser.FIO}: Удалена ПСО: {SelectedPso.Title} с индексом {SelectedPso.Number} за {SelectedPso.Year} год с признаком хранения {SelectedPso.StoreAttribute.GetDescription()}");
+                    PsoLogger.Instance.Write($"{DatabaseLogic.CurrentUser.FIO}: Удалена ПСО: {SelectedPso.Title} с индексом {SelectedPso.Number} за {SelectedPso.Year} год с признаком хранения {SelectedPso.StoreAttribute.GetDescription()}");
 
                     RefreshPsosList();
                 }
@@ -820,7 +820,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
                     ctx.SaveChanges();
 
-                    PsoLogger.Write($"{DatabaseLogic.CurrentUser.FIO}: Добавил дела '{string.Join("; ", delos)}' в ПСО '{SelectedPso.Number}' за '{SelectedPso.Year}' год с признаком хранения '{SelectedPso.StoreAttribute.GetDescription()}'");
+                    PsoLogger.Instance.Write($"{DatabaseLogic.CurrentUser.FIO}: Добавил дела '{string.Join("; ", delos)}' в ПСО '{SelectedPso.Number}' за '{SelectedPso.Year}' год с признаком хранения '{SelectedPso.StoreAttribute.GetDescription()}'");
 
                     // Recalculated only after the case links are saved, so the calculation sees
                     // the newly attached cases.
@@ -845,7 +845,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
                 ctx.SaveChanges();
 
-                PsoLogger.Write($"{DatabaseLogic.CurrentUser.FIO}: Удалил дело {currDelo.NumberIndex} из ПСО {SelectedPso.Number} за {SelectedPso.Year} год с признаком хранения {SelectedPso.StoreAttribute.GetDescription()}");
+                PsoLogger.Instance.Write($"{DatabaseLogic.CurrentUser.FIO}: Удалил дело {currDelo.NumberIndex} из ПСО {SelectedPso.Number} за {SelectedPso.Year} год с признаком хранения {SelectedPso.StoreAttribute.GetDescription()}");
 
                 // The PSO is reloaded after the case is detached and saved, so CalculateEndNumber
                 // works on the reduced case set.
@@ -946,7 +946,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                 currPso.CalculateEndNumber();
                 ctx.SaveChanges();
 
-                PsoLogger.Write($"{DatabaseLogic.CurrentUser.FIO}: Перенумеровал дела в ПСО {SelectedPso.Number} за {SelectedPso.Year} год с признаком хранения {SelectedPso.StoreAttribute.GetDescription()}");
+                PsoLogger.Instance.Write($"{DatabaseLogic.CurrentUser.FIO}: Перенумеровал дела в ПСО {SelectedPso.Number} за {SelectedPso.Year} год с признаком хранения {SelectedPso.StoreAttribute.GetDescription()}");
             }
 
             RefreshPsosList();
@@ -1019,13 +1019,13 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
                     int cSuccess = 0, cFail = 0, cException = 0;
 
-                    PsoLogger.Write("\r\n");
-                    PsoLogger.Write("");
-                    PsoLogger.Write($"Версия ИПО_АИС: {GeneralConstants.SysVersion}, пользователь: {DatabaseLogic.CurrentUser.Login} / {DatabaseLogic.CurrentUser.FIO}");
-                    PsoLogger.Write($"Операция подписания XML-документов для ПСО. Выделено ПСО: {checks.Count}");
-                    PsoLogger.Write($"Выбран тип ЭЦП: {(selectedKind == EdsTypeKind.Creator ? EdsTypeKind.Creator.GetDescription() : EdsTypeKind.Approval.GetDescription())}; ФИО - {signerFio}; должность - {signerPosition}");
-                    PsoLogger.Write($"Выбран СОК: {selectedCert.Subject}");
-                    PsoLogger.Write("==========================================================================================");
+                    PsoLogger.Instance.Write("\r\n");
+                    PsoLogger.Instance.Write("");
+                    PsoLogger.Instance.Write($"Версия ИПО_АИС: {AppVariables.SysVersion}, пользователь: {DatabaseLogic.CurrentUser.Login} / {DatabaseLogic.CurrentUser.FIO}");
+                    PsoLogger.Instance.Write($"Операция подписания XML-документов для ПСО. Выделено ПСО: {checks.Count}");
+                    PsoLogger.Instance.Write($"Выбран тип ЭЦП: {(selectedKind == EdsTypeKind.Creator ? EdsTypeKind.Creator.GetDescription() : EdsTypeKind.Approval.GetDescription())}; ФИО - {signerFio}; должность - {signerPosition}");
+                    PsoLogger.Instance.Write($"Выбран СОК: {selectedCert.Subject}");
+                    PsoLogger.Instance.Write("==========================================================================================");
 
                     foreach (var c in checks)
                     {
@@ -1037,7 +1037,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                             var pso = ctx.PSO_LIST_ITEMS.AsNoTracking().Include("ActualXml.IpoFile.Edses")
                                 .Include("ActualXml.IpoFile.FileContent").FirstOrDefault(x => x.Id == c.Id);
 
-                            PsoLogger.Write($"Подписание ЭЦП XML-документа для ПСО с индексом {c.Number} с признаком хранения {c.StoreAttributeCode} за {pso.ActualXml?.Year} год.");
+                            PsoLogger.Instance.Write($"Подписание ЭЦП XML-документа для ПСО с индексом {c.Number} с признаком хранения {c.StoreAttributeCode} за {pso.ActualXml?.Year} год.");
 
                             FileUnloader.ClearTempFolder();
 
@@ -1063,18 +1063,18 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
                             if (!checkOp)
                             {
-                                PsoLogger.Write($"Операция неприменима: {cMsg.Message}");
+                                PsoLogger.Instance.Write($"Операция неприменима: {cMsg.Message}");
                                 ++cFail;
 
                                 continue;
                             }
 
-                            PsoLogger.Write($"XML-документ от {pso.ActualXml.CREATE_DATE}, файл: {pso.ActualXml.IpoFile.FullFileName}");
+                            PsoLogger.Instance.Write($"XML-документ от {pso.ActualXml.CREATE_DATE}, файл: {pso.ActualXml.IpoFile.FullFileName}");
 
                             // The temporary name includes the PSO id so that each PSO in the batch
                             // is written to its own file; the temp folder is cleared before each
                             // one.
-                            var tempFileName = GeneralConstants.Folder_TEMP + $"\\tempfile{pso.Id}";
+                            var tempFileName = AppFolders.Folder_TEMP + $"\\tempfile{pso.Id}";
                             FileUnloader.UnloadDataOnDisk(pso.ActualXml.IpoFile.FileContent.Content, tempFileName);
 
                             var signResult = SignUtils.SignFile(
@@ -1085,7 +1085,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                             // instead of being counted as a single signing error.
                             if (cmResult.Code == AvCmResult.USER_CANCEL)
                             {
-                                PsoLogger.Write("Операция неприменима: Подписание XML-документов для ПСО отменено пользователем в окне ввода пароля к контейнеру НКИ");
+                                PsoLogger.Instance.Write("Операция неприменима: Подписание XML-документов для ПСО отменено пользователем в окне ввода пароля к контейнеру НКИ");
 
                                 // Cancelling the container password dialog aborts the whole batch:
                                 // the current and every later selected PSO are counted as failed,
@@ -1118,32 +1118,32 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
                                     ++cSuccess;
 
-                                    PsoLogger.Write($"Операция выполнена успешно: ЭЦП сформирована для XML-документа ПСО. Дата формирования ЭЦП: {signDateTime}");
+                                    PsoLogger.Instance.Write($"Операция выполнена успешно: ЭЦП сформирована для XML-документа ПСО. Дата формирования ЭЦП: {signDateTime}");
                                 }
                                 else
                                 {
                                     ++cFail;
 
-                                    PsoLogger.Write($"Операция выполнена с ошибкой: ощибка сохранения подписи в БД.");
+                                    PsoLogger.Instance.Write($"Операция выполнена с ошибкой: ощибка сохранения подписи в БД.");
                                 }
                             }
                             else
                             {
                                 ++cException;
 
-                                PsoLogger.Write($"Операция выполнена с ошибкой: ЭЦП не сформирована (выбран СОК: {selectedCert.Subject}). {cmResult.Text}");
+                                PsoLogger.Instance.Write($"Операция выполнена с ошибкой: ЭЦП не сформирована (выбран СОК: {selectedCert.Subject}). {cmResult.Text}");
                             }
                         }
                         catch (Exception ex)
                         {
-                            PsoLogger.Write(ex.ToString());
-                            PsoLogger.Write($"Операция выполнена с ошибкой: ЭЦП не сформирована (выбран СОК: {selectedCert.Subject}).");
+                            PsoLogger.Instance.Write(ex.ToString());
+                            PsoLogger.Instance.Write($"Операция выполнена с ошибкой: ЭЦП не сформирована (выбран СОК: {selectedCert.Subject}).");
                             ++cException;
                         }
                         finally
                         {
                             CheckIn.DeleteCheckIn(c.Id, CheckInTargetType.ПСО);
-                            PsoLogger.Write("---------------------------------------------------------------------------------------------------------------------------------");
+                            PsoLogger.Instance.Write("---------------------------------------------------------------------------------------------------------------------------------");
                         }
                     }
 
@@ -1184,16 +1184,16 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                 var checks = Psos.Where(x => x.IsSelected).ToList();
                 if (checks.Count == 0) return;
 
-                PsoLogger.Write("\r\n");
-                PsoLogger.Write("");
-                PsoLogger.Write($"Версия ИПО_АИС: {GeneralConstants.SysVersion}, пользователь: {DatabaseLogic.CurrentUser.Login} / {DatabaseLogic.CurrentUser.FIO}");
-                PsoLogger.Write($"Операция проверки подписей XML-документов для ПСО. Выделено ПСО: {checks.Count}");
-                PsoLogger.Write("========================================================================================================================");
+                PsoLogger.Instance.Write("\r\n");
+                PsoLogger.Instance.Write("");
+                PsoLogger.Instance.Write($"Версия ИПО_АИС: {AppVariables.SysVersion}, пользователь: {DatabaseLogic.CurrentUser.Login} / {DatabaseLogic.CurrentUser.FIO}");
+                PsoLogger.Instance.Write($"Операция проверки подписей XML-документов для ПСО. Выделено ПСО: {checks.Count}");
+                PsoLogger.Instance.Write("========================================================================================================================");
 
                 var res = new List<CheckSignatureMessage>();
                 foreach (var c in checks)
                 {
-                    PsoLogger.Write($"Проверка ЭЦП XML-документа для ПСО с индексом {c.Number} с признаком хранения {c.StoreAttributeCode}.");
+                    PsoLogger.Instance.Write($"Проверка ЭЦП XML-документа для ПСО с индексом {c.Number} с признаком хранения {c.StoreAttributeCode}.");
 
                     var pso = ctx.PSO_LIST_ITEMS
                         .Include("ActualXml.IpoFile.FileContent")
@@ -1204,7 +1204,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                         if (!SignaturesHelper.CheckForSignOperation(pso,
                             SignatureCheckType.Check, false, false, out var cMsg))
                         {
-                            PsoLogger.Write($"Операция неприменима: {cMsg.Message}");
+                            PsoLogger.Instance.Write($"Операция неприменима: {cMsg.Message}");
 
                             var reMsg = CheckSignatureResultMessage.GetMessage(pso,
                                 cMsg.Result,
@@ -1215,20 +1215,20 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                             continue;
                         }
 
-                        PsoLogger.Write($"XML-документ от {pso.ActualXml.CREATE_DATE.ToShortDateString()}, файл: {pso.ActualXml.IpoFile.FullFileName}");
+                        PsoLogger.Instance.Write($"XML-документ от {pso.ActualXml.CREATE_DATE.ToShortDateString()}, файл: {pso.ActualXml.IpoFile.FullFileName}");
 
                         FileUnloader.ClearTempFolder();
 
                         // A fixed file name is reused for every PSO; the temp folder is cleared
                         // just before so each check reads the current PSO's content.
-                        var tempFileName = Path.Combine(GeneralConstants.Folder_TEMP, "CheckedXML.xml");
+                        var tempFileName = Path.Combine(AppFolders.Folder_TEMP, "CheckedXML.xml");
                         FileUnloader.UnloadDataOnDisk(pso.ActualXml.IpoFile.FileContent.Content, tempFileName);
                         var edsFiles = FileUnloader.UnloadEDSOnDiskForCheck(pso.ActualXml.IpoFile);
                         using (var av = new AvVerifier())
                         {
                             foreach (var f in edsFiles)
                             {
-                                PsoLogger.Write($"Проверка {f.Key.EdsType.GetDescription()}:{f.Key.EdsOwner}, дата: {f.Key.EdsDate}, ФИО: {f.Key.SignerFIO}.");
+                                PsoLogger.Instance.Write($"Проверка {f.Key.EdsType.GetDescription()}:{f.Key.EdsOwner}, дата: {f.Key.EdsDate}, ФИО: {f.Key.SignerFIO}.");
 
                                 // Every signature of the file is verified against the same
                                 // unloaded XML copy; each outcome adds exactly one row to the
@@ -1240,7 +1240,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                 {
                                     var text = "Ошибка: " + cmVerifyResult.Text;
 
-                                    PsoLogger.Write(text);
+                                    PsoLogger.Instance.Write(text);
 
                                     res.Add(new CheckSignatureMessage(false, c.Number, pso.ActualXml.IpoFile.FullFileName,
                                         f.Key.EdsType.GetDescription(), f.Key.EdsDate, f.Key.EdsOwner, text));
@@ -1249,7 +1249,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                 else if (cmVerifyResult.Code == AvCmResult.RESULT_OK)
                                 {
                                     var text = "Подпись действительна. Сертификат действителен.";
-                                    PsoLogger.Write(text);
+                                    PsoLogger.Instance.Write(text);
 
                                     res.Add(new CheckSignatureMessage(true, c.Number, pso.ActualXml.IpoFile.FullFileName,
                                         f.Key.EdsType.GetDescription(), f.Key.EdsDate, f.Key.EdsOwner, text));
@@ -1258,7 +1258,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                 else if (cmVerifyResult.Code == AvCmResult.SIGN_NOT_VERIFIED)
                                 {
                                     var text = "Ошибка: Подпись недействительна. Сертификат не проверялся.";
-                                    PsoLogger.Write(text);
+                                    PsoLogger.Instance.Write(text);
 
                                     res.Add(new CheckSignatureMessage(false, c.Number, pso.ActualXml.IpoFile.FullFileName,
                                         f.Key.EdsType.GetDescription(), f.Key.EdsDate, f.Key.EdsOwner, text));
@@ -1274,7 +1274,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                 {
                                     var text = "Ошибка: Подпись действительна. " + cmVerifyResult.Text;
 
-                                    PsoLogger.Write(text);
+                                    PsoLogger.Instance.Write(text);
 
                                     res.Add(new CheckSignatureMessage(false, c.Number, pso.ActualXml.IpoFile.FullFileName,
                                         f.Key.EdsType.GetDescription(), f.Key.EdsDate, f.Key.EdsOwner, text));
@@ -1284,7 +1284,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                 {
                                     var text = "Ошибка: " + cmVerifyResult.Text;
 
-                                    PsoLogger.Write(text);
+                                    PsoLogger.Instance.Write(text);
 
                                     res.Add(new CheckSignatureMessage(false, c.Number, pso.ActualXml.IpoFile.FullFileName,
                                         f.Key.EdsType.GetDescription(), f.Key.EdsDate, f.Key.EdsOwner, text));
@@ -1294,13 +1294,13 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     }
                     catch (Exception ex)
                     {
-                        PsoLogger.Write(ex.ToString());
+                        PsoLogger.Instance.Write(ex.ToString());
 
                         res.Add(new CheckSignatureMessage(false, c.Number, "-", "-", null, "", "Ошибка: " + ex.ToString()));
                     }
                     finally
                     {
-                        PsoLogger.Write("------------------------------------------------------------------------------------------------------------------------");
+                        PsoLogger.Instance.Write("------------------------------------------------------------------------------------------------------------------------");
                     }
                 }
 
@@ -1325,17 +1325,17 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                 var checks = Psos.Where(x => x.IsSelected).ToList();
                 if (checks.Count == 0) return;
 
-                PsoLogger.Write("\r\n");
-                PsoLogger.Write("");
-                PsoLogger.Write($"Версия ИПО_АИС: {GeneralConstants.SysVersion}, пользователь: {DatabaseLogic.CurrentUser.Login} / {DatabaseLogic.CurrentUser.FIO}");
-                PsoLogger.Write($"Операция удаления подписей XML-документов для ПСО. Выделено ПСО: {checks.Count}");
-                PsoLogger.Write($"Выбран тип ЭЦП для удаления: ЭЦП утверждающего ПСО - {(deleteAproveEds ? "удалить" : "не удалять")}, ЭЦП составляющего ПСО - {(deleteCreatorEds ? "удалить" : "не удалять")}.");
-                PsoLogger.Write("==========================================================================================");
+                PsoLogger.Instance.Write("\r\n");
+                PsoLogger.Instance.Write("");
+                PsoLogger.Instance.Write($"Версия ИПО_АИС: {AppVariables.SysVersion}, пользователь: {DatabaseLogic.CurrentUser.Login} / {DatabaseLogic.CurrentUser.FIO}");
+                PsoLogger.Instance.Write($"Операция удаления подписей XML-документов для ПСО. Выделено ПСО: {checks.Count}");
+                PsoLogger.Instance.Write($"Выбран тип ЭЦП для удаления: ЭЦП утверждающего ПСО - {(deleteAproveEds ? "удалить" : "не удалять")}, ЭЦП составляющего ПСО - {(deleteCreatorEds ? "удалить" : "не удалять")}.");
+                PsoLogger.Instance.Write("==========================================================================================");
 
                 var res = new List<CheckSignatureMessage>();
                 foreach (var c in checks)
                 {
-                    PsoLogger.Write($"Удаление ЭЦП XML-документа для ПСО с индексом {c.Number} с признаком хранения {c.StoreAttributeCode} за {c.Year} год.");
+                    PsoLogger.Instance.Write($"Удаление ЭЦП XML-документа для ПСО с индексом {c.Number} с признаком хранения {c.StoreAttributeCode} за {c.Year} год.");
 
                     var pso = ctx.PSO_LIST_ITEMS.Include("ActualXml.IpoFile.Edses").Include("ActualXml.DocxFile.Edses").FirstOrDefault(x => x.Id == c.Id);
 
@@ -1365,8 +1365,8 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                             eds.EdsOwner,
                                             CheckSignatureResultMessage.GetMessage(pso, cMsg.Result, c.Number, false).CheckResult);
 
-                                        PsoLogger.Write($"{eds.EdsType.GetDescription()}: дата {eds.EdsDate}, ФИО {(eds.EdsType == EdsTypeKind.Creator ? c.SostavilFIO : c.UtverdilFIO)}, СОК {eds.EdsOwner}.");
-                                        PsoLogger.Write(p.CheckResult);
+                                        PsoLogger.Instance.Write($"{eds.EdsType.GetDescription()}: дата {eds.EdsDate}, ФИО {(eds.EdsType == EdsTypeKind.Creator ? c.SostavilFIO : c.UtverdilFIO)}, СОК {eds.EdsOwner}.");
+                                        PsoLogger.Instance.Write(p.CheckResult);
 
                                         res.Add(p);
                                     }
@@ -1377,7 +1377,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
                             var reMsg = CheckSignatureResultMessage.GetMessage(pso, cMsg.Result, c.Number, false);
 
-                            PsoLogger.Write(CheckSignatureResultMessage.GetErrorString(pso, cMsg.Result, c.Number, false));
+                            PsoLogger.Instance.Write(CheckSignatureResultMessage.GetErrorString(pso, cMsg.Result, c.Number, false));
 
                             res.Add(reMsg);
 
@@ -1443,15 +1443,15 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                         {
                             res.Add(checkMsgApprove);
 
-                            PsoLogger.Write($"ЭЦП утверждающего ПСО: дата {checkMsgApprove.SignDate}, ФИО {c.UtverdilFIO}, СОК {approveEds.EdsOwner}.");
-                            PsoLogger.Write($"Операция выполнена успешно: ЭЦП удалена");
+                            PsoLogger.Instance.Write($"ЭЦП утверждающего ПСО: дата {checkMsgApprove.SignDate}, ФИО {c.UtverdilFIO}, СОК {approveEds.EdsOwner}.");
+                            PsoLogger.Instance.Write($"Операция выполнена успешно: ЭЦП удалена");
                         }
                         if (checkMsgCreator != null)
                         {
                             res.Add(checkMsgCreator);
 
-                            PsoLogger.Write($"ЭЦП составителя ПСО: дата {checkMsgCreator.SignDate}, ФИО {c.SostavilFIO}, СОК {creatorEds.EdsOwner}.");
-                            PsoLogger.Write($"Операция выполнена успешно: ЭЦП удалена");
+                            PsoLogger.Instance.Write($"ЭЦП составителя ПСО: дата {checkMsgCreator.SignDate}, ФИО {c.SostavilFIO}, СОК {creatorEds.EdsOwner}.");
+                            PsoLogger.Instance.Write($"Операция выполнена успешно: ЭЦП удалена");
                         }
                     }
                     catch (Exception ex)
@@ -1470,14 +1470,14 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
                             res.Add(p);
 
-                            PsoLogger.Write(ex.ToString());
+                            PsoLogger.Instance.Write(ex.ToString());
                         }
                     }
                     finally
                     {
                         CheckIn.DeleteCheckIn(c.Id, CheckInTargetType.ПСО);
 
-                        PsoLogger.Write("------------------------------------------------------------------------------------------------------------------------");
+                        PsoLogger.Instance.Write("------------------------------------------------------------------------------------------------------------------------");
                     }
                 }
 
@@ -1493,10 +1493,10 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
             var ps = Psos.Where(x => x.IsSelected).ToList();
             if (ps.Count == 0) return;
 
-            PsoLogger.Write("\r\n");
-            PsoLogger.Write("");
-            PsoLogger.Write($"Версия ИПО_АИС: {GeneralConstants.SysVersion}, пользователь: {DatabaseLogic.CurrentUser.Login} / {DatabaseLogic.CurrentUser.FIO}");
-            PsoLogger.Write($"Операция выгрузки файлов ПСО. Выделено ПСО: {ps.Count}");
+            PsoLogger.Instance.Write("\r\n");
+            PsoLogger.Instance.Write("");
+            PsoLogger.Instance.Write($"Версия ИПО_АИС: {AppVariables.SysVersion}, пользователь: {DatabaseLogic.CurrentUser.Login} / {DatabaseLogic.CurrentUser.FIO}");
+            PsoLogger.Instance.Write($"Операция выгрузки файлов ПСО. Выделено ПСО: {ps.Count}");
 
             using (var ctx = new IPOContext())
             {
@@ -1509,13 +1509,13 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     var unloadXML = unloadEdsFiles.UnloadXML;
                     var unloadDocx = unloadEdsFiles.UnloadDocx;
 
-                    PsoLogger.Write($"Выбранные параметры: путь выгрузки - {savePath}; выгружать XML - {(unloadXML ? "да" : "нет")}; выгружать Docx - {(unloadDocx ? "да" : "нет")}; выгружать ЭЦП - {(unloadEds ? "да" : "нет")}.");
-                    PsoLogger.Write("=====================================================================================================================================");
+                    PsoLogger.Instance.Write($"Выбранные параметры: путь выгрузки - {savePath}; выгружать XML - {(unloadXML ? "да" : "нет")}; выгружать Docx - {(unloadDocx ? "да" : "нет")}; выгружать ЭЦП - {(unloadEds ? "да" : "нет")}.");
+                    PsoLogger.Instance.Write("=====================================================================================================================================");
 
                     int count = 0;
                     foreach (var p in ps)
                     {
-                        PsoLogger.Write($"Обработка ПСО {p} за {SelectedDepYear}");
+                        PsoLogger.Instance.Write($"Обработка ПСО {p} за {SelectedDepYear}");
                         var pso = ctx.PSO_LIST_ITEMS.AsNoTracking().FirstOrDefault(x => x.Id == p.Id);
                         if (pso != null && pso.ActualXml != null)
                         {
@@ -1540,20 +1540,20 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                 unloadDocx,
                                 unloadEds);
                             if (unloadXML)
-                                PsoLogger.Write("Файл " + pXml.IpoFile.FullFileName + " выгружен.");
+                                PsoLogger.Instance.Write("Файл " + pXml.IpoFile.FullFileName + " выгружен.");
                             if (unloadDocx && pXml.DocxFile != null)
-                                PsoLogger.Write("Файл " + pXml.DocxFile.FullFileName + " выгружен.");
+                                PsoLogger.Instance.Write("Файл " + pXml.DocxFile.FullFileName + " выгружен.");
                         }
                         else
                         {
-                            PsoLogger.Write($"Операция неприменима: {(pso == null ? "ПСО не найдено в БД." : "У ПСО нет актуального XML-документа.")}");
+                            PsoLogger.Instance.Write($"Операция неприменима: {(pso == null ? "ПСО не найдено в БД." : "У ПСО нет актуального XML-документа.")}");
                         }
 
 
-                        PsoLogger.Write("=====================================================================================================================================");
+                        PsoLogger.Instance.Write("=====================================================================================================================================");
                     }
 
-                    PsoLogger.Write($"Операция выгрузки файлов ПСО завершена. Выгружено файлов {count}.");
+                    PsoLogger.Instance.Write($"Операция выгрузки файлов ПСО завершена. Выгружено файлов {count}.");
 
                     var wnd = new OperationResultWindow(System.Windows.Application.Current.MainWindow,
                         ResultWindowKind.UnloadingResult,

@@ -1,15 +1,13 @@
-using MELVILIA.AIS.App.Classes;
 using MELVILIA.AIS.App.ViewModels;
 using SolteTia.CommonUI;
 using SolteTia.Enums;
-using MELVILIA.AIS.App.Views.AppControls.ContentCtrls.Data;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.EosDelo;
-using MELVILIA.AIS.Logger;
+using SolteTia.Database;
+using SolteTia.TelleNor;
+using SolteTia.Loggers;
 using SolteTia.Extensions;
 using EdExtensions;
-using MELVILIA.AIS.WebService;
-using MELVILIA.AIS.WebService.IntegraService;
+using SolteTia.WebService;
+using SolteTia.WebService.IntegraService;
 using LinqKit;
 using System;
 using System.Collections.Generic;
@@ -337,7 +335,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 						x.CREATE_DATE
 					}).ToList();
 
-				var deps = MELVILIA.AIS.EosDelo.ApiQueriesCustom.GetDepartmentsByDepositRight();
+				var deps = SolteTia.TelleNor.ApiQueriesCustom.GetDepartmentsByDepositRight();
 
 				foreach (var pso in source)
 				{
@@ -512,7 +510,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
 			if (reg)
 			{
-				CommandLogger.Write($"Сформирована заявка на отправку пакета регистрации");
+				CommandLogger.Instance.Write($"Сформирована заявка на отправку пакета регистрации");
 				// The sender reports through added whether the packet request was queued; the
 				// information dialog appears only in that case.
 				PacketAutoSender.AddRegPacketInRequest(out bool added);
@@ -542,7 +540,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 		private void GetPsoStatus()
 		{
 			GettingStatus = true;
-			CommandLogger.Write($"Запрос статуса ПСО '{SelectedPso.Number}', {SelectedPso.Title} за {SelectedPso.Year} год, {SelectedPso.StoreAttributeName}");
+			CommandLogger.Instance.Write($"Запрос статуса ПСО '{SelectedPso.Number}', {SelectedPso.Title} за {SelectedPso.Year} год, {SelectedPso.StoreAttributeName}");
 			try
 			{
 				using (IPOContext c = new IPOContext(DbConnectKind.UseGeneral))
@@ -579,7 +577,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 			}
 			catch (Exception ex)
 			{
-				TraceLogger.WriteException(ex);
+				TraceLogger.Instance.WriteException(ex);
 			}
 
 			GettingStatus = false;
@@ -734,7 +732,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 							};
 							c.WEB_REQUESTS.Add(request);
 							c.SaveChanges();
-							CommandLogger.Write($"Добавлен запрос на начало отправки ПСО '{SelectedPso.Number}' '{SelectedPso.Title}' за {SelectedPso.Year} год, {SelectedPso.StoreAttributeName}");
+							CommandLogger.Instance.Write($"Добавлен запрос на начало отправки ПСО '{SelectedPso.Number}' '{SelectedPso.Title}' за {SelectedPso.Year} год, {SelectedPso.StoreAttributeName}");
 						}
 						else
 						{
@@ -749,7 +747,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 								pso.SetStatus(PsoStatusKind.SuccessPackRegister);
 								pso.UpdateIsProtected(SetProtectedKind.ByAis);
 								c.SaveChanges();
-								CommandLogger.Write($"Добавлен запрос на продолжение отправки ПСО '{SelectedPso.Number}' '{SelectedPso.Title}' за {SelectedPso.Year} год, {SelectedPso.StoreAttributeName}");
+								CommandLogger.Instance.Write($"Добавлен запрос на продолжение отправки ПСО '{SelectedPso.Number}' '{SelectedPso.Title}' за {SelectedPso.Year} год, {SelectedPso.StoreAttributeName}");
 							}
 						}
 					}
@@ -788,7 +786,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 					c.SaveChanges();
 				}
 				this.RefreshPsosList();
-				CommandLogger.Write($"Добавлен запрос на приостановку отправки ПСО '{SelectedPso.Number}' '{SelectedPso.Title}' за {SelectedPso.Year} год, {SelectedPso.StoreAttributeName}");
+				CommandLogger.Instance.Write($"Добавлен запрос на приостановку отправки ПСО '{SelectedPso.Number}' '{SelectedPso.Title}' за {SelectedPso.Year} год, {SelectedPso.StoreAttributeName}");
 			}
 		}
 
@@ -812,7 +810,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 					c.SaveChanges();
 				}
 				this.RefreshPsosList();
-				CommandLogger.Write($"Добавлен запрос на прерывание отправки ПСО '{SelectedPso.Number}' '{SelectedPso.Title}' за {SelectedPso.Year} год, {SelectedPso.StoreAttributeName}");
+				CommandLogger.Instance.Write($"Добавлен запрос на прерывание отправки ПСО '{SelectedPso.Number}' '{SelectedPso.Title}' за {SelectedPso.Year} год, {SelectedPso.StoreAttributeName}");
 			}
 		}
 

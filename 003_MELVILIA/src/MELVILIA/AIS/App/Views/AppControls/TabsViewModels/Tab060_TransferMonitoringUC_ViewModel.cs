@@ -1,8 +1,9 @@
 using EdExtensions;
 using MELVILIA.AIS.App.ViewModels;
 using MELVILIA.AIS.App.Views.AppWindows;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.WebService;
+using SolteTia.Database;
+using SolteTia.Enums;
+using SolteTia.WebService;
 using SolteTia.Extensions;
 using System;
 using System.Collections.Generic;

@@ -5,9 +5,10 @@ using System.Linq;
 using System.Windows.Input;
 using EdExtensions;
 using MELVILIA.AIS.App.Views.AppWindows;
-using MELVILIA.AIS.Constants;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.EosDelo;
+using SolteTia.Constants;
+using SolteTia.Database;
+using SolteTia.Enums;
+using SolteTia.TelleNor;
 using SolteTia.CommonUI;
 using SolteTia.Extensions;
 using System.Xml;
@@ -331,11 +332,11 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
         // заполнение данных из модели (БД) в контрол
         private void FillVmFromDb()
         {
-            using (MELVILIAContext melviliaContext = new MELVILIAContext())
+            using (IPOContext ipoContext = new IPOContext())
             {
                 // Only the first row is read. SaveParameters deletes the rows when more than one
                 // exists and then adds a single new row, so one row is expected.
-                LICENSE_ITEM licenseItem = melviliaContext.LICENCE_ITEMS.FirstOrDefault();
+                LICENSE_ITEM licenseItem = ipoContext.LICENCE_ITEMS.FirstOrDefault();
                 if (licenseItem != null)
                 {
                     this.LIC_OrgName = licenseItem.OrgName;
@@ -355,7 +356,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     this.LIC_MaxUsersCount = this._defActUsersCnt;
                 }
 
-                AIS_ITEM aisItem = melviliaContext.AIS_ITEMS.FirstOrDefault();
+                AIS_ITEM aisItem = ipoContext.AIS_ITEMS.FirstOrDefault();
                 if (aisItem != null)
                 {
                     // Any exception while copying the fields is swallowed. The fields set before
@@ -369,12 +370,12 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                         this.AIS_Plan_FileCount = aisItem.Plan_FileCount;
                         // The sent count and size are shown only. They are never written back in
                         // SaveParameters or compared in CanLeaveTab.
-                        this.AIS_Sent_FileCount = aisItem.MELVILIA_FileCount;
+                        this.AIS_Sent_FileCount = aisItem.IPO_FileCount;
                         this.AIS_Plan_FileSize = aisItem.Plan_FileSize;
                         // The stored value is divided by 1024 three times, so it is treated as
                         // bytes. For example, 3221225472 becomes 3.0. Zero is special-cased to
                         // return 0.00 directly.
-                        decimal convertedMBbackToGB = aisItem.MELVILIA_FileSize == 0 ? 0.00m : aisItem.MELVILIA_FileSize / 1024.0m / 1024.0m / 1024.0m;
+                        decimal convertedMBbackToGB = aisItem.IPO_FileSize == 0 ? 0.00m : aisItem.IPO_FileSize / 1024.0m / 1024.0m / 1024.0m;
                         // Truncates to three decimals and does not round. For example, 2.99987
                         // becomes 2.999.
                         this.AIS_Sent_FileSize = Math.Truncate(1000 * convertedMBbackToGB) / 1000;
@@ -459,7 +460,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
             // The key is trimmed for the check only. The untrimmed value is what SaveParameters
             // stores and what CanLeaveTab compares.
-            if (!LG.LicenseGenerator.CheckLicense(this.LIC_UNP, this.LIC_EndDate, this.LIC_MaxUsersCount.ToString(), this.LIC_KeyValue.Trim()))
+            if (!SolteTia.LG.LicenseGenerator.CheckLicense(this.LIC_UNP, this.LIC_EndDate, this.LIC_MaxUsersCount.ToString(), this.LIC_KeyValue.Trim()))
             {
                 this.MainTabSelectedIndex = 0;
                 DialogFactory.ShowWarning("Лицензия недействительна.\r\nНа вкладке 'Общие' проверьте значения: УНП, лицензионный ключ, дата окончания, количество пользователей.", "Предупреждение");
@@ -540,26 +541,26 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
         {
             if (this.IsValidLicense() && this.IsAisValuesProperlyEntered())
             {
-                using (MELVILIAContext melviliaContext = new MELVILIAContext())
+                using (IPOContext ipoContext = new IPOContext())
                 {
                     // для сведения оставляем изначальное значение web-сервиса
-                    string initUrl = melviliaContext.AIS_ITEMS.FirstOrDefault()?.URL_WebService;
+                    string initUrl = ipoContext.AIS_ITEMS.FirstOrDefault()?.URL_WebService;
 
                     // With more than one row, all rows are deleted and a single fresh row is added
                     // below. The deleted rows are not returned by the FirstOrDefault below,
                     // because that query reads the database and nothing has been saved yet.
-                    if (melviliaContext.LICENCE_ITEMS.Count() > 1)
+                    if (ipoContext.LICENCE_ITEMS.Count() > 1)
                     {
-                        melviliaContext.LICENCE_ITEMS.RemoveRange(melviliaContext.LICENCE_ITEMS);
+                        ipoContext.LICENCE_ITEMS.RemoveRange(ipoContext.LICENCE_ITEMS);
                     }
 
                     // When exactly one row exists, FirstOrDefault returns it. Because this context
                     // already tracks that row, it is changed in place and not added again.
-                    LICENSE_ITEM licenseItem = melviliaContext.LICENCE_ITEMS.FirstOrDefault();
+                    LICENSE_ITEM licenseItem = ipoContext.LICENCE_ITEMS.FirstOrDefault();
                     if (licenseItem == null)
                     {
                         licenseItem = new LICENSE_ITEM();
-                        melviliaContext.LICENCE_ITEMS.Add(licenseItem);
+                        ipoContext.LICENCE_ITEMS.Add(licenseItem);
                     }
 
                     licenseItem.OrgName = this.LIC_OrgName;
@@ -569,16 +570,16 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     licenseItem.EndDate = this.LIC_EndDate;
                     licenseItem.MaxUsersCount = this.LIC_MaxUsersCount;
 
-                    if (melviliaContext.AIS_ITEMS.Count() > 1)
+                    if (ipoContext.AIS_ITEMS.Count() > 1)
                     {
-                        melviliaContext.AIS_ITEMS.RemoveRange(melviliaContext.AIS_ITEMS);
+                        ipoContext.AIS_ITEMS.RemoveRange(ipoContext.AIS_ITEMS);
                     }
 
-                    AIS_ITEM aisItem = melviliaContext.AIS_ITEMS.FirstOrDefault();
+                    AIS_ITEM aisItem = ipoContext.AIS_ITEMS.FirstOrDefault();
                     if (aisItem == null)
                     {
                         aisItem = new AIS_ITEM();
-                        melviliaContext.AIS_ITEMS.Add(aisItem);
+                        ipoContext.AIS_ITEMS.Add(aisItem);
                     }
 
                     aisItem.URL_WebService = this.AIS_URL_WebService;
@@ -586,7 +587,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     aisItem.IsLimit = this.AIS_NeedWarnAboutLimit;
                     aisItem.Plan_FileCount = this.AIS_Plan_FileCount;
                     aisItem.Plan_FileSize = this.AIS_Plan_FileSize;
-                    aisItem.CREATE_WHO = GeneralConstants.CurrentUserId;
+                    aisItem.CREATE_WHO = AppVariables.CurrentUserId;
 
                     // Runs after the entities have been changed but before SaveChanges. Returning
                     // here disposes the context and none of the changes are written.
@@ -600,9 +601,9 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     // CanLeaveTab compares.
                     aisItem.SignsKindsToSendInEoPackage = string.Join(";", this.SignKindsToSentList.Where(x => x.IsChecked).Select(x => x.Text));
 
-                    melviliaContext.SaveChanges();
+                    ipoContext.SaveChanges();
                     // Refreshed after every successful save, and not only when the URL changed.
-                    DatabaseLogic.FundNumberFromAis = melviliaContext.SEDINAIS_ITEMS.FirstOrDefault()?.FundNumber;
+                    DatabaseLogic.FundNumberFromAis = ipoContext.SEDINAIS_ITEMS.FirstOrDefault()?.FundNumber;
                     // если изменился url - перезапуск!
                     if (!string.Equals(initUrl, this.AIS_URL_WebService))
                     {
@@ -637,10 +638,10 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
         public bool CanLeaveTab(out string reason)
         {
             reason = null;
-            using (MELVILIAContext melviliaContext = new MELVILIAContext())
+            using (IPOContext ipoContext = new IPOContext())
             {
                 // начальные to-db значения
-                LICENSE_ITEM licenseItem = melviliaContext.LICENCE_ITEMS.FirstOrDefault();
+                LICENSE_ITEM licenseItem = ipoContext.LICENCE_ITEMS.FirstOrDefault();
                 if (licenseItem != null)
                 {
                     // Plain string equality, so null and an empty string count as different. Once
@@ -670,7 +671,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     }
                 }
 
-                AIS_ITEM aisItem = melviliaContext.AIS_ITEMS.FirstOrDefault();
+                AIS_ITEM aisItem = ipoContext.AIS_ITEMS.FirstOrDefault();
                 // When there is no AIS row, the AIS fields are not compared at all. Edits to them
                 // do not block leaving the tab, as long as at least one sign kind is ticked.
                 if (aisItem != null)

@@ -1,9 +1,9 @@
-using MELVILIA.AIS.App.Helpers;
+using MELVILIA.AIS.App.ViewModels;
 using MELVILIA.AIS.App.Logic;
-using MELVILIA.AIS.App.Resources;
 using MELVILIA.AIS.App.Views.AppWindows;
-using MELVILIA.AIS.Database;
-using MELVILIA.AIS.Logger;
+using SolteTia.Database;
+using SolteTia.Enums;
+using SolteTia.Loggers;
 using SolteTia.CommonUI;
 using LinqKit;
 using System.Collections.ObjectModel;
@@ -317,9 +317,9 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                 db.SaveChanges();
 
                 if (user.IsDeleted)
-                    TraceLogger.Write("Удалён пользователь " + desc);
+                    TraceLogger.Instance.Write("Удалён пользователь " + desc);
                 else
-                    TraceLogger.Write("Восстановлен пользователь " + desc);
+                    TraceLogger.Instance.Write("Восстановлен пользователь " + desc);
             }
 
             RefreshIpoUsers();
@@ -351,12 +351,12 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     if (u.Id == SelectedIpoUser.Id)
                     {
                         u.VAIS = true;
-                        TraceLogger.Write("Добавлен признак взаимодействия с АИС для " + u.FIO + "/" + u.Login);
+                        TraceLogger.Instance.Write("Добавлен признак взаимодействия с АИС для " + u.FIO + "/" + u.Login);
                     }
                     else
                     {
                         if (u.VAIS)
-                            TraceLogger.Write("Убран признак взаимодействия с АИС для " + u.FIO + "/" + u.Login);
+                            TraceLogger.Instance.Write("Убран признак взаимодействия с АИС для " + u.FIO + "/" + u.Login);
                         u.VAIS = false;
                     }
                 }

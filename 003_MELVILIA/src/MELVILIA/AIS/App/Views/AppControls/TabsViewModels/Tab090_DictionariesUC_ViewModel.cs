@@ -1,8 +1,8 @@
 using MELVILIA.AIS.App.Logic;
 using MELVILIA.AIS.App.ViewModels;
 using MELVILIA.AIS.App.Views.AppWindows;
-using MELVILIA.AIS.Common.Constants;
-using MELVILIA.AIS.Database;
+using SolteTia.Database;
+using SolteTia.Enums;
 using System;
 using System.CodeDom;
 using System.Collections.Generic;
@@ -65,7 +65,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
             // The list is cleared before the query, so if the query throws the tab shows no
             // languages rather than stale ones.
             dictLists[1].Clear();
-            using (var context = new MELVILIAContext())
+            using (var context = new IPOContext())
             {
                 // Resetting the filter also re-raises SelectedDictionary and runs the sort, so
                 // every reload starts with an unfiltered view.
@@ -88,7 +88,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
         private void RefreshDocTypeList(bool clearCache = false)
         {
             dictLists[2].Clear();
-            using (var context = new MELVILIAContext())
+            using (var context = new IPOContext())
             {
                 FilterText = String.Empty;
                 var factFormList = context.DOC_TYPE_CL_ITEMS.ToList();
@@ -107,7 +107,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
         private void RefreshDocClassList(bool clearCache = false)
         {
             dictLists[3].Clear();
-            using (var context = new MELVILIAContext())
+            using (var context = new IPOContext())
             {
                 FilterText = String.Empty;
                 var factFormList = context.DOC_CLASS_CL_ITEMS.ToList();

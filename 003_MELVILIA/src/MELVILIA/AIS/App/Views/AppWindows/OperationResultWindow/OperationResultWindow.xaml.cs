@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using MELVILIA.AIS.App.Views.AppControls.TabsControls.LogsTabPage;
 using SolteTia.Enums;
 
 namespace MELVILIA.AIS.App.Views.AppWindows.OperationResultWindow

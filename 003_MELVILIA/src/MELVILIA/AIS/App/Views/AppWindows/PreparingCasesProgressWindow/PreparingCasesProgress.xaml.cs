@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media.TextFormatting;
-using MELVILIA.AIS.App.Services;
 
 namespace MELVILIA.AIS.App.Views.AppWindows.PreparingCasesProgressWindow
 {

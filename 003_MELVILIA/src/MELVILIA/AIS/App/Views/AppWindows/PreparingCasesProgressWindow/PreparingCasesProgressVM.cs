@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
-using static MELVILIA.AIS.App.Views.ReportWindow;
 
 namespace MELVILIA.AIS.App.Views.AppWindows.PreparingCasesProgressWindow
 {

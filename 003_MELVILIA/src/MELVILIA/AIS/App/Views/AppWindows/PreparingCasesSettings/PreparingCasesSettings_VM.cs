@@ -1,4 +1,4 @@
-using CryptProvider.Avest;
+using EdCryptoW.CryptAPI.Avest;
 using MELVILIA.AIS.App.ViewModels;
 using System;
 using System.Collections.Generic;
