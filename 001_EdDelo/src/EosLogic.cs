@@ -27,6 +27,14 @@ namespace EdDelo
 		}
 
 		/// <summary>
+		/// РК с файлами (объект API СЭД)
+		/// </summary>
+		public static dynamic GetRc(int rcIsn)
+		{
+			return new EApi.Head().GetRc(rcIsn);
+		}
+
+		/// <summary>
 		/// Открывает РК в клиенте СЭД (через API СЭД)
 		/// </summary>
 		public static void ViewRc(int rcIsn)

@@ -1,4 +1,4 @@
-namespace MELVILIA.AIS.ISProcessor
+namespace SolteTia
 {
     using System;
     using EdExtensions;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Xml.Linq;
 using SolteTia.Enums;
 
-namespace SolteTia.XPackets
+namespace SolteTia
 {
     /// <summary>
     /// Сера класса для сериализации/десериализации данных архивного дела в xml. 

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 
-namespace SolteTia.XPackets
+namespace SolteTia
 {
     /// <summary>
     /// Базовый класс для формирования xml.

@@ -1,6 +1,6 @@
 using System.Xml.Linq;
 
-namespace SolteTia.XPackets
+namespace SolteTia
 {
     /// <summary>
     /// Базовый класс для сериализации/десерилиализации справок xml.

@@ -1,6 +1,6 @@
 using System;
 
-namespace SolteTia.XPackets
+namespace SolteTia
 {
     /// <summary>
     /// Описание структуры данных сведений об электронном документе.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 
-namespace SolteTia.XPackets
+namespace SolteTia
 {
     /// <summary>
     /// Класс для сериализации/десериализации данных ЭД.

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace MELVILIA.AIS.ISProcessor
+namespace SolteTia
 {
     /// <summary>
     /// Класс для сериализации/десерилиализации справок о файлах, отправляемых на сервер.

@@ -7,7 +7,7 @@ using System;
 using System.IO;
 using System.Text;
 
-namespace MELVILIA.AIS.ISProcessor
+namespace SolteTia
 {
     public static class PackageContentProcessor
     {

@@ -3,7 +3,7 @@ using System.Collections;
 using System.Linq;
 using SolteTia.CommonUI;
 
-namespace MELVILIA.AIS.ISProcessor
+namespace SolteTia
 {
     public sealed class ParamVerifier
     {

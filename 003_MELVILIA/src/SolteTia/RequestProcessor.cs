@@ -6,7 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace MELVILIA.AIS.ISProcessor
+namespace SolteTia
 {
     public static class RequestProcessor
     {

@@ -9,7 +9,7 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 
-namespace MELVILIA.AIS.ISProcessor
+namespace SolteTia
 {
     public static class ResponseProcessor
     {

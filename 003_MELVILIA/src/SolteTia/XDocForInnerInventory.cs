@@ -3,7 +3,7 @@ using System.Linq;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 
-namespace SolteTia.XPackets
+namespace SolteTia
 {
     /// <summary>
     /// Класс для сериализации/десерилизации внутренней описи архивного дела.

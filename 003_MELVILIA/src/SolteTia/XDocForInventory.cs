@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Xml.Linq;
 using SolteTia.Enums;
 
-namespace SolteTia.XPackets
+namespace SolteTia
 {
     /// <summary>
     /// Класс для сериализации/десерилизации описи.

@@ -4,7 +4,7 @@ using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 
-namespace SolteTia.XPackets
+namespace SolteTia
 {
     public static class XmlToStrConverter
     {

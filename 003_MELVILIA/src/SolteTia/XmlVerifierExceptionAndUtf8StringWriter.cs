@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 
-namespace SolteTia.XPackets
+namespace SolteTia
 {
     public sealed class XmlVerifierException : Exception
     {

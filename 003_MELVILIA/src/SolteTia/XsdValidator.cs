@@ -4,7 +4,7 @@ using System.Xml.Linq;
 using System.Xml.Schema;
 using EdExtensions;
 
-namespace SolteTia.XPackets
+namespace SolteTia
 {
     /// <summary>
     /// Проверка XML по XSD-файлу.

@@ -3,21 +3,21 @@ using System.ComponentModel;
 namespace SolteTia.WebService.IntegraService
 {
     /// <summary>
-    /// Вид пакета обмена с АИС
+    /// Вид пакета обмена с АИС (имена значений передаются в пакетах)
     /// </summary>
     public enum PackageType
     {
         [Description("Регистрация")]
-        Registration,
+        ПакетРегистрации,
         [Description("ПСО")]
-        PSO,
+        saveAcceptanceInventory,
         [Description("Внутренняя опись")]
-        VO,
+        saveInnerInventory,
         [Description("Электронный объект")]
-        EO,
+        eo,
         [Description("Передача завершена")]
-        PTC,
+        inventoryTransferCompleted,
         [Description("Запрос статуса")]
-        STS
+        КодСоответствиеПФ
     }
 }

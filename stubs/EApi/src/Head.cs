@@ -32,6 +32,12 @@ namespace EApi
 			throw new EApiNotAvailableException();
 		}
 
+		/// <summary>A registration card with its files (Files)</summary>
+		public object GetRc(int rcIsn)
+		{
+			throw new EApiNotAvailableException();
+		}
+
 		/// <summary>Opens a card in the Delo client</summary>
 		public void ViewRc(int rcIsn)
 		{

@@ -19,20 +19,39 @@ namespace Microsoft.Office.Interop.Word
 		public object Run(string MacroName, object varg1, object varg2, object varg3, object varg4, object varg5) => throw new NotSupportedException();
 
 		public void Quit(ref object SaveChanges, ref object OriginalFormat, ref object RouteDocument) => throw new NotSupportedException();
+
+		public void Quit(object SaveChanges, ref object OriginalFormat, ref object RouteDocument) => throw new NotSupportedException();
 	}
 
 	public class Documents
 	{
 		public Document Open(object FileName) => throw new NotSupportedException();
+
+		public Document Open(ref object FileName, ref object ConfirmConversions, ref object ReadOnly, ref object AddToRecentFiles, ref object PasswordDocument,
+			ref object PasswordTemplate, ref object Revert, ref object WritePasswordDocument, ref object WritePasswordTemplate, ref object Format,
+			ref object Encoding, ref object Visible, ref object OpenAndRepair, ref object DocumentDirection, ref object NoEncodingDialog, ref object XMLTransform)
+			=> throw new NotSupportedException();
 	}
 
 	public class Document
 	{
 		public void Close(ref object SaveChanges, ref object OriginalFormat, ref object RouteDocument) => throw new NotSupportedException();
+
+		public void Close(object SaveChanges, ref object OriginalFormat, ref object RouteDocument) => throw new NotSupportedException();
+
+		public void ExportAsFixedFormat(string OutputFileName, WdExportFormat ExportFormat, bool OpenAfterExport, WdExportOptimizeFor OptimizeFor,
+			WdExportRange Range, int From, int To, WdExportItem Item, bool IncludeDocProps, bool KeepIRM, WdExportCreateBookmarks CreateBookmarks,
+			bool DocStructureTags, bool BitmapMissingFonts, bool UseISO19005_1, ref object FixedFormatExtClassPtr) => throw new NotSupportedException();
+
+		public void ExportAsFixedFormat(string OutputFileName, WdExportFormat ExportFormat, bool OpenAfterExport, WdExportOptimizeFor OptimizeFor,
+			WdExportRange Range, int From, int To, WdExportItem Item, bool IncludeDocProps, bool KeepIRM, WdExportCreateBookmarks CreateBookmarks,
+			bool DocStructureTags, bool BitmapMissingFonts, bool UseISO19005_1, object FixedFormatExtClassPtr) => throw new NotSupportedException();
 	}
 
-	public enum WdSaveOptions
-	{
-		wdDoNotSaveChanges = 0
-	}
+	public enum WdSaveOptions { wdDoNotSaveChanges = 0 }
+	public enum WdExportFormat { wdExportFormatPDF = 17 }
+	public enum WdExportOptimizeFor { wdExportOptimizeForPrint = 0 }
+	public enum WdExportRange { wdExportAllDocument = 0 }
+	public enum WdExportItem { wdExportDocumentContent = 0 }
+	public enum WdExportCreateBookmarks { wdExportCreateNoBookmarks = 0 }
 }

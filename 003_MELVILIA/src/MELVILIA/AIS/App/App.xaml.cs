@@ -60,7 +60,7 @@ namespace MELVILIA.AIS.App
                     }
                     if (opt.EqualsIgnoreCase("-update"))
                     {
-                        using (var updMan = new IpoUpdater.UpdateManager(IpoUpdater.AppForUpdate.AppAisVedomArchiv, System.Reflection.Assembly.GetExecutingAssembly()))
+                        using (var updMan = new IpoUpdater.UpdateManager(IpoUpdater.AppForUpdate.ClientSolteTia, System.Reflection.Assembly.GetExecutingAssembly()))
                         {
                             // A successful update ends the process at once with exit code 0, and
                             // the remaining arguments are not read.

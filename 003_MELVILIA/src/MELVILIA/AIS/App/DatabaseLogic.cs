@@ -9,7 +9,6 @@ using EdDelo;
 using EdExtensions;
 using MELVILIA.AIS.App.Views.AppWindows;
 using SolteTia.Constants;
-using SolteTia.LG;
 using SolteTia.CommonUI;
 
 namespace MELVILIA.AIS.App

@@ -3,8 +3,6 @@ using System.Data.Entity.Infrastructure;
 using System.Data.Entity.Validation;
 using System.Windows;
 using EdExtensions;
-using SolteTia.Database;
-using SolteTia.Enums;
 using SolteTia.CommonUI;
 
 namespace MELVILIA.AIS.App;

@@ -5,7 +5,6 @@ using SolteTia.Constants;
 using SolteTia.Database;
 using SolteTia.Enums;
 using SolteTia.Loggers;
-using SolteTia.XPackets;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -5,7 +5,6 @@ using EdCryptoW.CryptAPI.Avest;
 using SolteTia.Constants;
 using Ookii.Dialogs.Wpf;
 
-using SolteTia.TelleNor;
 
 /// <summary>
 /// Текущие настройки

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using MELVILIA.AIS.App.ViewModels;
 using SharpConfig;
-using SolteTia.Constants;
 using SolteTia.LG;
 using SolteTia.CommonUI;
 

@@ -23,10 +23,9 @@ using SolteTia.Constants;
 using SolteTia.Database;
 using SolteTia.Enums;
 using SolteTia.TelleNor;
-using MELVILIA.AIS.ISProcessor;
+using SolteTia;
 using SolteTia.Loggers;
 using SolteTia.CommonUI;
-using SolteTia.XPackets;
 using Ookii.Dialogs.Wpf;
 
 namespace MELVILIA.AIS.App

@@ -18,7 +18,7 @@ namespace MELVILIA.AIS.App
         /// <summary>
         /// Удаление описи
         /// </summary>
-        public static bool DeleteInventory(int innInvId, DeleteKind deleteKind, out string error)
+        public static bool DeleteInventory(int innInvId, DeletionKind deleteKind, out string error)
         {
             error = null;
 
@@ -38,7 +38,7 @@ namespace MELVILIA.AIS.App
                     // inventory and may remove the case itself.
                     var deloIsn = innerInv.DELO_LIST_ITEM.ISN;
                     var result = false;
-                    if (deleteKind == DeleteKind.Physical)
+                    if (deleteKind == DeletionKind.Физически)
                         result = PhysicalDelete(innerInv, context, out error);
                     else
                         result = LogicalDelete(innerInv, context, out error);

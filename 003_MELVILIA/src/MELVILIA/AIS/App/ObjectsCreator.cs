@@ -1,14 +1,9 @@
-using EdDelo;
-using SolteTia.Constants;
 using SolteTia.Database;
 using SolteTia.Enums;
-using SolteTia.TelleNor;
 using SolteTia.Reports;
-using SolteTia.XPackets;
 using System;
 using System.IO;
 using System.Linq;
-using SolteTia.Loggers;
 
 namespace MELVILIA.AIS.App
 {

@@ -1,7 +1,6 @@
 using System;
 using SolteTia.Database;
 using SolteTia.Enums;
-using SolteTia.XPackets;
 
 namespace MELVILIA.AIS.App
 {

@@ -16,11 +16,10 @@ using SolteTia.Enums;
 using SolteTia.TelleNor;
 using SolteTia.Loggers;
 using SolteTia.CommonUI;
-using SolteTia.XPackets;
+using SolteTia;
 using System.Xml.Linq;
 using System.Xml;
 using System.Text;
-using EdCryptoW;
 
 namespace MELVILIA.AIS.App
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using EdDelo;
 using MELVILIA.AIS.App.ViewModels;
 
 namespace MELVILIA.AIS.App

@@ -1,10 +1,8 @@
 using System;
 using System.Linq;
 using EdCryptoW.CryptAPI.Avest;
-using EdDelo;
 using SolteTia.Database;
 using SolteTia.Enums;
-using SolteTia.LG;
 using System.IO;
 
 namespace MELVILIA.AIS.App

@@ -2,8 +2,6 @@ using System;
 using System.Data.Entity;
 using System.Data.SqlClient;
 using System.Linq;
-using SolteTia.Database;
-using SolteTia.Enums;
 
 namespace MELVILIA.AIS.App
 {

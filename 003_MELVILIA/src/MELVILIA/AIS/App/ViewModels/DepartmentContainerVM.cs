@@ -4,8 +4,6 @@ namespace MELVILIA.AIS.App.ViewModels
     using System.Data.SqlClient;
     using System.Linq;
     using System.Windows.Controls;
-    using SolteTia.Enums;
-    using SolteTia.Database;
     using SolteTia.TelleNor;
 
     /// <summary>

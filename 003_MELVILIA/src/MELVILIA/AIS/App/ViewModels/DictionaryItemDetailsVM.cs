@@ -1,9 +1,6 @@
 namespace MELVILIA.AIS.App.ViewModels
 {
     using MELVILIA.AIS.App.Views.AppControls.TabsViewModels;
-    using SolteTia.Database;
-    using SolteTia.Enums;
-    using SolteTia.LG;
     using System;
     using System.Collections.Generic;
     using System.Text.RegularExpressions;

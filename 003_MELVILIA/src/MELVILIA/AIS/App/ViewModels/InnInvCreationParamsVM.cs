@@ -1,4 +1,3 @@
-using EdCryptoW;
 using EdCryptoW.CryptAPI.Avest;
 using EdExtensions;
 using SolteTia.Database;

@@ -14,7 +14,6 @@ using SolteTia.Enums;
 using SolteTia.TelleNor;
 using SolteTia.Loggers;
 using SolteTia.CommonUI;
-using SolteTia.LG;
 using SolteTia.Extensions;
 using Ookii.Dialogs.Wpf;
 
@@ -349,8 +348,8 @@ namespace MELVILIA.AIS.App.ViewModels
                                    // (zero or less) and no DELO_XML_ITEMS row points to it.
                                    // Otherwise the row is kept and only marked.
                                    var isPhysicDel = innerInventory.IdXmlDelo <= 0 && !hasLinkedDeloXml ? 
-                                                                DeleteKind.Physically : 
-                                                                DeleteKind.Logicaly;
+                                                                DeletionKind.Физически : 
+                                                                DeletionKind.Логически;
                                    // The same condition as isPhysicDel, kept as a bool for the
                                    // message text and the UI branch below.
                                    var physicly = innerInventory.IdXmlDelo <= 0 && !hasLinkedDeloXml;

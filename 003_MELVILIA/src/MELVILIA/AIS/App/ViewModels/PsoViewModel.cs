@@ -2,7 +2,6 @@ using System;
 using MELVILIA.AIS.App.Properties;
 using SolteTia.Database;
 using SolteTia.Enums;
-using SolteTia.WebService.IntegraService;
 using SolteTia.Extensions;
 using EdExtensions;
 

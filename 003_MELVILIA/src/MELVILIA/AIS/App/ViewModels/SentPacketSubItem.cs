@@ -7,8 +7,6 @@ using System.Windows.Input;
 using System.Xml;
 using SolteTia.Database;
 using SolteTia.Enums;
-using SolteTia.WebService;
-using SolteTia.WebService.IntegraService;
 
 namespace MELVILIA.AIS.App.ViewModels
 {

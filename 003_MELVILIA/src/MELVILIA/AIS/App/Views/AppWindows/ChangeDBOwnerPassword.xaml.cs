@@ -1,7 +1,6 @@
 using System.Windows;
 using SolteTia.Database;
 using SolteTia.Enums;
-using SolteTia.Loggers;
 using SolteTia.CommonUI;
 using SolteTia.Extensions;
 using static SolteTia.CommonUI.DialogFactory;

@@ -1,7 +1,5 @@
 using SolteTia.Database;
 using SolteTia.Enums;
-using SolteTia.TelleNor;
-using SolteTia.WebService;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Windows;

@@ -8,8 +8,6 @@ using MELVILIA.AIS.App.ViewModels;
 using SolteTia.Constants;
 using SolteTia.Database;
 using SolteTia.Enums;
-using SolteTia.TelleNor;
-using SolteTia.Loggers;
 using SolteTia.CommonUI;
 using SolteTia.Extensions;
 

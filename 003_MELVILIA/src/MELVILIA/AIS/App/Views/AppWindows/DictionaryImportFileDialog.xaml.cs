@@ -1,7 +1,5 @@
 using MELVILIA.AIS.App.ViewModels;
 using MELVILIA.AIS.App.Views.AppControls.TabsViewModels;
-using SolteTia.Database;
-using SolteTia.Enums;
 using SolteTia.CommonUI;
 using Ookii.Dialogs.Wpf;
 using System.Windows;

@@ -1,8 +1,6 @@
 using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Input;
-using SolteTia.Database;
-using SolteTia.Enums;
 using SolteTia.TelleNor;
 using MELVILIA.AIS.App.ViewModels;
 using SolteTia.Loggers;

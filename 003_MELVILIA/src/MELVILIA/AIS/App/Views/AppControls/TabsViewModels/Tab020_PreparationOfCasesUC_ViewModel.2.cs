@@ -1,5 +1,4 @@
 using Ookii.Dialogs.Wpf;
-using SolteTia.Constants;
 using SolteTia.Extensions;
 using SolteTia.Database;
 using SolteTia.Enums;
@@ -19,24 +18,11 @@ using System.ComponentModel.Design;
 using System.Data.SqlClient;
 using System.Windows.Documents;
 using MELVILIA.AIS.App.Views.AppWindows.PreparingCasesSettings;
-using SolteTia.XPackets;
 
 namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 {
     public sealed partial class Tab020_PreparationOfCasesUC_ViewModel : DepartmentContainerVM, IUpdate, IStopTabOperations
     {
-        public List<int> UpdateISNs;
-        private Dictionary<int, List<int>> docNumeration;
-        private bool inWork = false;
-        public ICollectionView NomenclList { get; }
-        public NomenclDeloModel SelectedNomencl { get; set; }
-
-        public bool HasRefOnly { get; set; }
-        public bool NoRefFilesOnly { get; set; }
-        public bool HasNonECPFileOnly { get; set; }
-
-        DocSortMode _sortingMode;
-
         /// <summary>
         /// The filters combine as AND: a document must pass every enabled flag. With no flag set, a
         /// copy of the full list is returned, never the list itself.

@@ -18,10 +18,8 @@ using System.ComponentModel;
 using EdCryptoW.CryptAPI.Avest;
 using SolteTia.Constants;
 using System.Windows;
-using EdCryptoW;
 using MELVILIA.AIS.App.Views.AppControls.TabsViewModels;
 using MELVILIA.AIS.App.Logic;
-using SolteTia.LG;
 using MELVILIA.AIS.App.ViewModels;
 
 namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels

@@ -9,7 +9,6 @@ using SolteTia.TelleNor;
 using SolteTia.Loggers;
 using SolteTia.CommonUI;
 using SolteTia.Enums;
-using SolteTia.XPackets;
 using LinqKit;
 using SharpConfig;
 using System;

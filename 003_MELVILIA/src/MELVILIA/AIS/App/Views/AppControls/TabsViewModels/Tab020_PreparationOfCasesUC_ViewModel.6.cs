@@ -1,9 +1,5 @@
 using EApi;
 using SolteTia.Constants;
-using SolteTia.Database;
-using SolteTia.Loggers;
-using SolteTia.LG;
-using SolteTia.TelleNor;
 using SolteTia.Reports;
 using MELVILIA.AIS.App.ViewModels;
 using System;

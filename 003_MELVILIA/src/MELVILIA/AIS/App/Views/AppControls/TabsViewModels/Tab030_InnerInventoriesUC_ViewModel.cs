@@ -4,8 +4,6 @@ using MELVILIA.AIS.App.Views.AppWindows;
 using MELVILIA.AIS.App.Views.AppWindows.OperationResultWindow;
 using SolteTia.Database;
 using SolteTia.Enums;
-using SolteTia.TelleNor;
-using SolteTia.LG;
 using SolteTia.Loggers;
 using SolteTia.CommonUI;
 using System;
@@ -427,12 +425,12 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                       // `DELO_XML_ITEM` refers to it. In every other case it is
                                       // deleted logically, so records that still point to it stay
                                       // valid.
-                                      DeleteKind kind = (deloItem.ActualInnInv.IdXmlDelo <= 0 && !isDeletedFromDelo ? DeleteKind.Physical : DeleteKind.Logical);
+                                      DeletionKind kind = (deloItem.ActualInnInv.IdXmlDelo <= 0 && !isDeletedFromDelo ? DeletionKind.Физически : DeletionKind.Логически);
                                       string error;
                                       bool deleted = InnInvHelper.DeleteInventory(deloItem.IDXmlInInv.Value, kind, out error);
                                       if (deleted)
                                       {
-                                          string infoString = "Внутренняя опись дела № " + deloItem.NumberIndex + " «" + deloItem.Title + "» была удалена " + (kind == DeleteKind.Physical ? "физически" : "логически") + ".";
+                                          string infoString = "Внутренняя опись дела № " + deloItem.NumberIndex + " «" + deloItem.Title + "» была удалена " + (kind == DeletionKind.Физически ? "физически" : "логически") + ".";
                                           InnInvLogger.Instance.Write(infoString);
                                           delCount++;
                                           if (showInfo)

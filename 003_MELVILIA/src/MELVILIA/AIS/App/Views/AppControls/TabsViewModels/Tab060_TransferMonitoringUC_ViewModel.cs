@@ -1,8 +1,6 @@
 using EdExtensions;
 using MELVILIA.AIS.App.ViewModels;
 using MELVILIA.AIS.App.Views.AppWindows;
-using SolteTia.Database;
-using SolteTia.Enums;
 using SolteTia.WebService;
 using SolteTia.Extensions;
 using System;
