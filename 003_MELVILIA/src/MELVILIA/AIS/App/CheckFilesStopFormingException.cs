@@ -20,15 +20,15 @@ namespace MELVILIA.AIS.App
         /// </summary>
         public string GetErrorText()
         {
-            if (ExceptionType == CheckFilesExceptionType.EdsInvalidIsn)
+            if (ExceptionType == CheckFilesExceptionType.EdsError)
                 return $"В документе № {DocNum} от {DocDate.ToShortDateString()} в файле - " +
                     $"{FileName} от {FileDate.ToShortDateString()} обнаружена ЭЦП с многострочным атрибутом " +
                     $"ISN ЭЦП - {EdsIsn}. Дальнейшее формирование описи невозможно.";
-            else if(ExceptionType == CheckFilesExceptionType.PdfNotValid)
+            else if(ExceptionType == CheckFilesExceptionType.FileNotPdfA1A2)
                 return $"В документе № {DocNum} от {DocDate.ToShortDateString()} в файле - " +
                     $"{FileName} от {FileDate.ToShortDateString()} произошла ошибка при проверке файла " +
                     $"на соответствиее формату PDF/A1/A2. Дальнейшее формирование описи невозможно.";
-            else if (ExceptionType == CheckFilesExceptionType.FileNameHaveSpecialSymbols)
+            else if (ExceptionType == CheckFilesExceptionType.NameError)
                 return $"В документе № {DocNum} от {DocDate.ToShortDateString()} в файле - " +
                     $"{FileName} от {FileDate.ToShortDateString()} произошла ошибка: имя файла содержит недопустимые символы(\\ / < > \" | : ? * )." +
                     $" Дальнейшее формирование описи невозможно.";

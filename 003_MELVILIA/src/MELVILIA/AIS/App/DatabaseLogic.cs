@@ -245,18 +245,18 @@ namespace MELVILIA.AIS.App
                 var versionApp = new VersionModel(AppVariables.SysVersion);
 
                 AppVersionIs = VersionComparer.TargetVersionIs(versionApp, versionDb);
-                if (AppVersionIs == VersionCompareResult.Greater)
+                if (AppVersionIs == VersionCompareResult.Выше)
                     AppVariables.DatVersion = $"{owner.MajorVer}.{owner.MinorVer}";
                 // On equal versions the row is rewritten with the application version and the
                 // result marked Updated.
-                if (AppVersionIs == VersionCompareResult.Equal)
+                if (AppVersionIs == VersionCompareResult.Равна)
                 {
                     var newVersion = new VersionModel(AppVariables.SysVersion);
                     owner.MajorVer = newVersion.Maj;
                     owner.MinorVer = newVersion.Min;
                     context.SaveChanges();
 
-                    AppVersionIs = VersionCompareResult.Updated;
+                    AppVersionIs = VersionCompareResult.Равна;
                 }
 
                 NeedCheckDbCompatibleVersion = false;
@@ -494,6 +494,6 @@ namespace MELVILIA.AIS.App
         /// <summary>
         /// Starts as Updated until the version check runs.
         /// </summary>
-        public static VersionCompareResult AppVersionIs { get; set; } = VersionCompareResult.Updated;
+        public static VersionCompareResult AppVersionIs { get; set; } = VersionCompareResult.Равна;
     }
 }

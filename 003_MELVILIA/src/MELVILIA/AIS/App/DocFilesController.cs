@@ -59,7 +59,7 @@ namespace MELVILIA.AIS.App
                     EDSCount = doc.EDSes.Count,
                     Encoding = null,
                     SedIsn = doc.Isn,
-                    FileKind = DocFileKind.Until_16_04_2012,
+                    FileKind = DocFileKind.Файл_Документа,
                     HashCode = BeltCalculator.CalcBeltOfFile(filePath),
                     Name = doc.Descript
                 };

@@ -82,7 +82,7 @@ namespace MELVILIA.AIS.App
             {
                 var message = new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Идет проверка дела");
                 winVm.AddMessage(message);
-                var status = DeloItemStatusKind.None;
+                var status = DeloItemStatusKind.ИдетФормXmlДляВнОписи;
 
                 try
                 {
@@ -113,13 +113,13 @@ namespace MELVILIA.AIS.App
 
                             InnInvLogger.Instance.Write("Опись не сформирована");
                             message = new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
-                                "Опись не сформирована", ProgressMessageKind.Error, OperationKind.NotFormed);
+                                "Опись не сформирована", ProgressMessageKind.Error, OperationKind.ФормированиеОписи);
                             winVm.AddMessage(message);
                             continue;
                         }
                         winVm.DeleteMessage(message);
                         message = new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
-                             "Проверка дела успешно завершена", ProgressMessageKind.Success, OperationKind.Check);
+                             "Проверка дела успешно завершена", ProgressMessageKind.Complete, OperationKind.ПроверкаДела);
                         winVm.AddMessage(message);
                         InnInvLogger.Instance.Write("Проверка дела успешно завершена");
 
@@ -129,14 +129,14 @@ namespace MELVILIA.AIS.App
                         // ChangeDeloStatus opens its own context and saves at once. The status
                         // change is therefore not part of the transaction opened later, and it is
                         // undone by hand in the catch blocks.
-                        ChangeDeloStatus(delo.ISN_LCLASSIF, DeloItemStatusKind.WaitingForInnvCreation);
+                        ChangeDeloStatus(delo.ISN_LCLASSIF, DeloItemStatusKind.ИдетФормXmlДляВнОписи);
 
                         #endregion
 
                         #region Формирование описи дела
 
                         message = new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
-                             "Идет подготовка документов дела", ProgressMessageKind.Normal, OperationKind.PrepareDocuments);
+                             "Идет подготовка документов дела", ProgressMessageKind.None, OperationKind.ПодготовкаДокументов);
                         winVm.AddMessage(message);
                         var documents = SqlQueriesCustom.GetDocRCsByNomenclISN(delo.ISN_LCLASSIF);
                         var groupedByIsnDocuments = documents.GroupBy(x => x.Isn).ToList();
@@ -199,7 +199,7 @@ namespace MELVILIA.AIS.App
 
                                 foreach (string s in errorsList)
                                 {
-                                    var tmpMsg = new ProgressMessage(delo.Index + " " + $"{delo.CLASSIF_NAME}", s, ProgressMessageKind.Warning, OperationKind.PrepareDocuments);
+                                    var tmpMsg = new ProgressMessage(delo.Index + " " + $"{delo.CLASSIF_NAME}", s, ProgressMessageKind.Inform, OperationKind.ПодготовкаДокументов);
                                     winVm.AddMessage(tmpMsg);
                                     InnInvLogger.Instance.Write("        " + tmpMsg.Message);
                                 }
@@ -259,7 +259,7 @@ namespace MELVILIA.AIS.App
                                     "В документе дела № " + document.FREE_NUM + " от " +
                                     document.DOC_DATE.ToShortDateString() +
                                     " нет файлов. Документ не будет включен в опись.",
-                                    ProgressMessageKind.Warning, OperationKind.PrepareDocuments);
+                                    ProgressMessageKind.Inform, OperationKind.ПодготовкаДокументов);
 
                                 winVm.AddMessage(message);
                                 InnInvLogger.Instance.Write(message.Message);
@@ -269,7 +269,7 @@ namespace MELVILIA.AIS.App
                             {
                                 message = new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
                                     $"В документе № {document.FREE_NUM} от {document.DOC_DATE.ToShortDateString()} в файле {ex.FileName} (ID СЭД {ex.FileIsn}), ЭЦП (ID СЭД {ex.EdsIsn}) присутствует ЭЦП с неверным форматом (многострочный OID 1.7.1). Документ не будет включен в опись.",
-                                    ProgressMessageKind.Warning, OperationKind.PrepareDocuments);
+                                    ProgressMessageKind.Inform, OperationKind.ПодготовкаДокументов);
 
                                 winVm.AddMessage(message);
                                 InnInvLogger.Instance.Write(message.Message);
@@ -321,7 +321,7 @@ namespace MELVILIA.AIS.App
 
                         winVm.DeleteMessage(message);
                         message = new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
-                             "Подготовка документов успешно завершена", ProgressMessageKind.Success, OperationKind.PrepareDocuments);
+                             "Подготовка документов успешно завершена", ProgressMessageKind.Complete, OperationKind.ПодготовкаДокументов);
                         InnInvLogger.Instance.Write("Подготовка документов успешно завершена");
                         winVm.AddMessage(message);
                         #endregion
@@ -355,7 +355,7 @@ namespace MELVILIA.AIS.App
                                         OpenTs = new DateTime(delo.YEAR_NUMBER, 1, 1),
                                         ISN = delo.ISN_LCLASSIF,
                                         Security = delo.SECURITY,
-                                        Status = DeloItemStatusKind.Initial,
+                                        Status = DeloItemStatusKind.ИдетФормXmlДляВнОписи,
                                         StatusDate = DateTime.Now,
                                         InInvCount = 1,
                                         StorageArticle = delo.ARTICLE,
@@ -368,7 +368,7 @@ namespace MELVILIA.AIS.App
                                     // This runs through a separate context outside the
                                     // transaction. The Status assignment further down sets the
                                     // same value on the tracked entity anyway.
-                                    ChangeDeloStatus(deloListItem.ISN, DeloItemStatusKind.Initial);
+                                    ChangeDeloStatus(deloListItem.ISN, DeloItemStatusKind.ИдетФормXmlДляВнОписи);
                                     deloListItem.InInvCount += 1;
                                 }
                                 deloListItem.RkkCount = documentDataList.Where(x => x.HasRkk).Count();
@@ -462,7 +462,7 @@ namespace MELVILIA.AIS.App
 
                                 var fileEntity = new IPO_FILE()
                                 {
-                                    FileType = IpoFileTypeKind.DocXmlInInvFile,
+                                    FileType = IpoFileTypeKind.DocXml,
                                     Hash = "",
                                     EdsCount = signCount,
                                     IsDeleted = false,
@@ -489,7 +489,7 @@ namespace MELVILIA.AIS.App
                                         EdsContent = System.IO.File.ReadAllBytes(pathToEds),
                                         EdsDate = eds_signDate,
                                         EdsOwner = createParams.CertForEds.FioAndUntilStr,
-                                        EdsType = EdsTypeKind.Base64,
+                                        EdsType = EdsTypeKind.CreatorEds,
                                         SignerFIO = createParams.InnInvCreatorFio,
                                         SignerPosition = createParams.InnInvCreatorPos
                                     };
@@ -503,7 +503,7 @@ namespace MELVILIA.AIS.App
 
                                 #region Обновление записи о деле
 
-                                deloListItem.Status = DeloItemStatusKind.Initial;
+                                deloListItem.Status = DeloItemStatusKind.ИдетФормXmlДляВнОписи;
                                 deloListItem.AmountED = documentDataList.Count;
                                 deloListItem.VolumeED = documentDataList.Sum(x => x.VolumeFileDocument);
                                 deloListItem.AmountFile = documentDataList.Sum(x => x.FileCount);
@@ -528,7 +528,7 @@ namespace MELVILIA.AIS.App
                                     var message2 = ex.Message;
                                     InnInvLogger.Instance.Write(message2 ?? "");
                                     winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, message2,
-                                        ProgressMessageKind.Error, OperationKind.NotFormed));
+                                        ProgressMessageKind.Error, OperationKind.ФормированиеОписи));
                                 }
 
                                 #endregion
@@ -557,10 +557,10 @@ namespace MELVILIA.AIS.App
                                 transaction.Commit();
                                 winVm.SuccesFormed += 1;
                                 winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
-                                    "Опись сформирована", ProgressMessageKind.Success, OperationKind.NotFormed));
+                                    "Опись сформирована", ProgressMessageKind.Complete, OperationKind.ФормированиеОписи));
                                 InnInvLogger.Instance.Write($"Опись успешно сформирована: включено документов в электронном виде - {deloListItem.AmountED}, объектов хранения (файлов) - {deloListItem.AmountFile}.");
 
-                                OleQueriesCustom.ChangeDeloState(deloListItem.ISN, DeloState.Queue);
+                                OleQueriesCustom.ChangeDeloState(deloListItem.ISN, DeloState.Закрыто);
                                 // Every file in the temporary folder is removed, including the
                                 // exported document files and signatures. Files that cannot be
                                 // deleted are left in place.
@@ -597,9 +597,9 @@ namespace MELVILIA.AIS.App
 
                                 winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
                                     "Возникла ошибка при сохранении в бд: " + ex.Message, ProgressMessageKind.Error,
-                                    OperationKind.NotFormed));
+                                    OperationKind.ФормированиеОписи));
                                 winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
-                                    "Опись не сформирована", ProgressMessageKind.Error, OperationKind.NotFormed));
+                                    "Опись не сформирована", ProgressMessageKind.Error, OperationKind.ФормированиеОписи));
                                 InnInvLogger.Instance.Write("Опись не сформирована");
                                 winVm.NotFormed++;
                             }
@@ -615,10 +615,10 @@ namespace MELVILIA.AIS.App
 
                     InnInvLogger.Instance.Write(ex.GetErrorText());
                     message = new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
-                                    ex.GetErrorText(), ProgressMessageKind.Error, OperationKind.PrepareDocuments);
+                                    ex.GetErrorText(), ProgressMessageKind.Error, OperationKind.ПодготовкаДокументов);
 
                     winVm.AddMessage(message);
-                    winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Опись не сформирована", ProgressMessageKind.Error, OperationKind.NotFormed));
+                    winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Опись не сформирована", ProgressMessageKind.Error, OperationKind.ФормированиеОписи));
                     InnInvLogger.Instance.Write("Опись не сформирована");
                     winVm.NotFormed++;
                     continue;
@@ -629,10 +629,10 @@ namespace MELVILIA.AIS.App
                     // The removed message is built anew with the same text. It only disappears if
                     // ProgressMessage equality matches by value.
                     winVm.DeleteMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
-                                "Идет подготовка документов дела", ProgressMessageKind.Normal, OperationKind.PrepareDocuments));
-                    winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "В деле нет документов, дальнейшее формирование описи невозможно", ProgressMessageKind.Error, OperationKind.PrepareDocuments));
+                                "Идет подготовка документов дела", ProgressMessageKind.None, OperationKind.ПодготовкаДокументов));
+                    winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "В деле нет документов, дальнейшее формирование описи невозможно", ProgressMessageKind.Error, OperationKind.ПодготовкаДокументов));
                     InnInvLogger.Instance.Write("В деле" + delo.Index + " - " + delo.CLASSIF_NAME + " нет документов, дальнейшее формирование описи невозможно");
-                    winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Опись не сформирована", ProgressMessageKind.Error, OperationKind.NotFormed));
+                    winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Опись не сформирована", ProgressMessageKind.Error, OperationKind.ФормированиеОписи));
                     InnInvLogger.Instance.Write("Опись не сформирована");
                     winVm.NotFormed++;
 
@@ -642,10 +642,10 @@ namespace MELVILIA.AIS.App
                 {
                     ChangeDeloStatus(delo.ISN_LCLASSIF, status);
                     winVm.DeleteMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
-                               "Идет подготовка документов дела", ProgressMessageKind.Normal, OperationKind.PrepareDocuments));
-                    winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Возникла ошибка: " + ex.GetErrorText(), ProgressMessageKind.Error, OperationKind.PrepareDocuments));
+                               "Идет подготовка документов дела", ProgressMessageKind.None, OperationKind.ПодготовкаДокументов));
+                    winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Возникла ошибка: " + ex.GetErrorText(), ProgressMessageKind.Error, OperationKind.ПодготовкаДокументов));
 
-                    winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Опись не сформирована", ProgressMessageKind.Error, OperationKind.NotFormed));
+                    winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Опись не сформирована", ProgressMessageKind.Error, OperationKind.ФормированиеОписи));
                     InnInvLogger.Instance.Write("Возникла ошибка: " + ex.GetErrorText());
                     InnInvLogger.Instance.Write("Опись не сформирована");
                     winVm.NotFormed++;
@@ -656,11 +656,11 @@ namespace MELVILIA.AIS.App
                 {
                     ChangeDeloStatus(delo.ISN_LCLASSIF, status);
                     winVm.DeleteMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
-                                "Идет подготовка документов дела", ProgressMessageKind.Normal, OperationKind.PrepareDocuments));
+                                "Идет подготовка документов дела", ProgressMessageKind.None, OperationKind.ПодготовкаДокументов));
                     winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, ex.GetErrorText(),
-                        ProgressMessageKind.Error, OperationKind.PrepareDocuments));
+                        ProgressMessageKind.Error, OperationKind.ПодготовкаДокументов));
 
-                    winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Опись не сформирована", ProgressMessageKind.Error, OperationKind.NotFormed));
+                    winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Опись не сформирована", ProgressMessageKind.Error, OperationKind.ФормированиеОписи));
                     InnInvLogger.Instance.Write("Возникла ошибка: " + ex.GetErrorText() + ":\r\n" + ex.DocsList);
                     InnInvLogger.Instance.Write("Опись не сформирована");
                     winVm.NotFormed++;
@@ -671,10 +671,10 @@ namespace MELVILIA.AIS.App
                 {
                     ChangeDeloStatus(delo.ISN_LCLASSIF, status);
                     winVm.DeleteMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
-                                "Идет подготовка документов дела", ProgressMessageKind.Normal, OperationKind.PrepareDocuments));
-                    winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, ex.GetErrorText(), ProgressMessageKind.Error, OperationKind.PrepareDocuments));
+                                "Идет подготовка документов дела", ProgressMessageKind.None, OperationKind.ПодготовкаДокументов));
+                    winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, ex.GetErrorText(), ProgressMessageKind.Error, OperationKind.ПодготовкаДокументов));
 
-                    winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Опись не сформирована", ProgressMessageKind.Error, OperationKind.NotFormed));
+                    winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Опись не сформирована", ProgressMessageKind.Error, OperationKind.ФормированиеОписи));
                     InnInvLogger.Instance.Write("Возникла ошибка: " + ex.GetErrorText());
                     InnInvLogger.Instance.Write("Опись не сформирована");
                     winVm.NotFormed++;
@@ -686,9 +686,9 @@ namespace MELVILIA.AIS.App
                     ChangeDeloStatus(delo.ISN_LCLASSIF, status);
                     InnInvLogger.Instance.Write(string.Format("Возникла критическая ошибка: {0}", ex));
                     winVm.DeleteMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
-                                "Идет подготовка документов дела", ProgressMessageKind.Normal, OperationKind.PrepareDocuments));
-                    winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Возникла критическая ошибка: " + ex.Message, ProgressMessageKind.Error, OperationKind.NotFormed));
-                    winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Опись не сформирована", ProgressMessageKind.Error, OperationKind.NotFormed));
+                                "Идет подготовка документов дела", ProgressMessageKind.None, OperationKind.ПодготовкаДокументов));
+                    winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Возникла критическая ошибка: " + ex.Message, ProgressMessageKind.Error, OperationKind.ФормированиеОписи));
+                    winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Опись не сформирована", ProgressMessageKind.Error, OperationKind.ФормированиеОписи));
                     InnInvLogger.Instance.Write("Опись не сформирована");
                     winVm.NotFormed++;
                 }
@@ -697,13 +697,13 @@ namespace MELVILIA.AIS.App
                     // The check-in created by CheckCheckIn is released on every path, including
                     // rejection at validation and "continue". A case that failed its own check-in
                     // check also gets this call.
-                    CheckIn.DeleteCheckIn(delo.ISN_LCLASSIF, CheckInTargetType.Delo);
+                    CheckIn.DeleteCheckIn(delo.ISN_LCLASSIF, CheckInTargetType.ISNDelo);
                 }
             }
 
-            winVm.AddMessage(new ProgressMessage("", string.Format("выделено дел - {0}", winVm.DelosCount), ProgressMessageKind.Resume, OperationKind.Statistics));
-            winVm.AddMessage(new ProgressMessage("", string.Format("сформировано внутренних описей - {0}", winVm.SuccesFormed), ProgressMessageKind.Resume, OperationKind.Statistics));
-            winVm.AddMessage(new ProgressMessage("", string.Format("не сформировано внутренних описей - {0}", winVm.NotFormed), ProgressMessageKind.Resume, OperationKind.Statistics));
+            winVm.AddMessage(new ProgressMessage("", string.Format("выделено дел - {0}", winVm.DelosCount), ProgressMessageKind.Loading, OperationKind.ФормированиеЗавершено));
+            winVm.AddMessage(new ProgressMessage("", string.Format("сформировано внутренних описей - {0}", winVm.SuccesFormed), ProgressMessageKind.Loading, OperationKind.ФормированиеЗавершено));
+            winVm.AddMessage(new ProgressMessage("", string.Format("не сформировано внутренних описей - {0}", winVm.NotFormed), ProgressMessageKind.Loading, OperationKind.ФормированиеЗавершено));
 
             // The window can be closed only after every case is done.
             win.CanCloseWindow = true;
@@ -734,7 +734,7 @@ namespace MELVILIA.AIS.App
             {
                 if (createParams.EmptyDocLangInRkFlag == 1)
                 {
-                    throw new StopFormingException(StopFormingErrorKind.НепроставлениЯзык, document.DOC_DATE, delo.Index,
+                    throw new StopFormingException(StopFormingErrorKind.Язык, document.DOC_DATE, delo.Index,
                         delo.CLASSIF_NAME, document.FREE_NUM);
                 }
                 var newLanguage = new DOC_LANGUAGE()
@@ -778,7 +778,7 @@ namespace MELVILIA.AIS.App
 
             // In the storage kind ВДД a missing type is allowed, and the settings are never
             // consulted.
-            if (delo.Storage == StoreAttributeKind.ВДД)
+            if (delo.Storage == StoreAttributeKind.END_OF_NEED)
             {
                 InnInvLogger.Instance.Write(objectType == null ? "Документу не присвоен вид документа" : "Документу присвоен вид документа - " + objectType.Name);
                 return objectType;
@@ -790,7 +790,7 @@ namespace MELVILIA.AIS.App
             }
             if (createParams.EmptyDocTypeInRkFlag == 1)
             {
-                throw new StopFormingException(StopFormingErrorKind.НепроставленВидДокумента, document.DOC_DATE,
+                throw new StopFormingException(StopFormingErrorKind.Тип, document.DOC_DATE,
                     delo.Index,
                     delo.CLASSIF_NAME, document.FREE_NUM);
             }
@@ -822,7 +822,7 @@ namespace MELVILIA.AIS.App
             var classDoc = GetActualClass(pkSelectedClassCodes);
 
             // The same rule as for types: in ВДД a missing class is allowed.
-            if (delo.Storage == StoreAttributeKind.ВДД)
+            if (delo.Storage == StoreAttributeKind.END_OF_NEED)
             {
                 InnInvLogger.Instance.Write(classDoc == null ? "Документу не присвоен класс документа" : "Документу присвоен класс документа - " + classDoc.Name);
                 return classDoc;
@@ -834,7 +834,7 @@ namespace MELVILIA.AIS.App
             }
             if (createParams.EmptyDocClassInRkFlag == 1)
             {
-                throw new StopFormingException(StopFormingErrorKind.НепроставленКлассДокумента, document.DOC_DATE,
+                throw new StopFormingException(StopFormingErrorKind.Класс, document.DOC_DATE,
                     delo.Index,
                     delo.CLASSIF_NAME, document.FREE_NUM);
             }
@@ -876,21 +876,21 @@ namespace MELVILIA.AIS.App
                     {
                         var item = documentList.Where(x => x.NumberInKeeping == 0).FirstOrDefault();
                         if (null != item)
-                            throw new StopFormingException(StopFormingErrorKind.НепроставленПорядковыйНомерДокумента, item.CreateTs, "", "", item.IdentificationCode);
-                        throw new StopFormingException(StopFormingErrorKind.НепроставленПорядковыйНомерДокумента, DateTime.Now, "", "", "ошибка");
+                            throw new StopFormingException(StopFormingErrorKind.НумерацияНоль, item.CreateTs, "", "", item.IdentificationCode);
+                        throw new StopFormingException(StopFormingErrorKind.НумерацияНоль, DateTime.Now, "", "", "ошибка");
                     }
                     if (numInKeepDuplicateFlag)
                     {
                         var group = numInKeepDict.GroupBy(y => y.Value).Where(g => g.Count() > 1).FirstOrDefault();
                         if (null != group)
-                            throw new StopFormingException(StopFormingErrorKind.ДублированиеПорядковогоНомераДокумента, DateTime.Now, "", "", "", group.Key.ToString());
-                        throw new StopFormingException(StopFormingErrorKind.НепроставленПорядковыйНомерДокумента, DateTime.Now, "", "", "", "ошибка");
+                            throw new StopFormingException(StopFormingErrorKind.НумерацияДубли, DateTime.Now, "", "", "", group.Key.ToString());
+                        throw new StopFormingException(StopFormingErrorKind.НумерацияНоль, DateTime.Now, "", "", "", "ошибка");
                     }
                     if (numInKeepBreakFlag)
                     {
                         // nInKeepBreakIsn is the first missing position, so minus and plus one
                         // name the numbers on either side of the gap.
-                        throw new StopFormingException(StopFormingErrorKind.РазрывПорядковыхНомеровДокументов, DateTime.Now, "", "", "", (nInKeepBreakIsn - 1).ToString(), (nInKeepBreakIsn + 1).ToString());
+                        throw new StopFormingException(StopFormingErrorKind.НумерацияПопуски, DateTime.Now, "", "", "", (nInKeepBreakIsn - 1).ToString(), (nInKeepBreakIsn + 1).ToString());
                     }
                 }
                 else
@@ -1098,7 +1098,7 @@ namespace MELVILIA.AIS.App
         {
             var fileEntity = new IPO_FILE()
             {
-                FileType = IpoFileTypeKind.EDFile,
+                FileType = IpoFileTypeKind.DocXml,
                 Hash = hash,
                 EdsCount = 0,
                 IsDeleted = false,
@@ -1191,7 +1191,7 @@ namespace MELVILIA.AIS.App
                 // record without that link, or no record at all, passes.
                 if (null != deloInBase && deloInBase.IDXmlInInv != null)
                 {
-                    error = new ProgressMessage(nomenclDelo.Index + " " + nomenclDelo.CLASSIF_NAME, "В деле уже есть актуальная внутренняя опись", ProgressMessageKind.Error, OperationKind.Check);
+                    error = new ProgressMessage(nomenclDelo.Index + " " + nomenclDelo.CLASSIF_NAME, "В деле уже есть актуальная внутренняя опись", ProgressMessageKind.Error, OperationKind.ПроверкаДела);
                     return true;
                 }
             }
@@ -1215,7 +1215,7 @@ namespace MELVILIA.AIS.App
                 // passes this check.
                 if (nomenclDelo != null && !cutTitle && nomenclDelo.CLASSIF_NAME.Length > 500)
                 {
-                    error = new ProgressMessage(nomenclDelo.Index + " " + nomenclDelo.CLASSIF_NAME, "Заголовок дела содержит более 500 символов", ProgressMessageKind.Error, OperationKind.Check);
+                    error = new ProgressMessage(nomenclDelo.Index + " " + nomenclDelo.CLASSIF_NAME, "Заголовок дела содержит более 500 символов", ProgressMessageKind.Error, OperationKind.ПроверкаДела);
                     return true;
                 }
             }
@@ -1363,7 +1363,7 @@ namespace MELVILIA.AIS.App
             };
             // A signature file is checked and converted to Base64 before hashing, so the hash
             // covers the converted content.
-            if(docFileKind==DocFileKind.EDSFile)
+            if(docFileKind==DocFileKind.Файл_Подписи)
                SignUtils.CheckSigContentAndConvertToBase64(datFilePath, true);
             docFile.HashCode = BeltCalculator.CalcBeltOfFile(datFilePath);
             docFile.Name = Descript;
@@ -1418,16 +1418,16 @@ namespace MELVILIA.AIS.App
 
         private static bool CheckCheckIn(NomenclDeloModel delo, out ProgressMessage message)
         {
-            var checkInResult = CheckIn.CheckCheckIn(CheckInTargetType.Delo, delo.ISN_LCLASSIF);
+            var checkInResult = CheckIn.CheckCheckIn(CheckInTargetType.ISNDelo, delo.ISN_LCLASSIF);
             if (!checkInResult)
             {
-                string errorText = CheckIn.GetError(CheckInTargetType.Delo, delo.ISN_LCLASSIF);
-                message = new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, errorText, ProgressMessageKind.Error, OperationKind.Check);
+                string errorText = CheckIn.GetError(CheckInTargetType.ISNDelo, delo.ISN_LCLASSIF);
+                message = new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, errorText, ProgressMessageKind.Error, OperationKind.ПроверкаДела);
                 return true;
             }
             // A successful check also creates this operation's check-in. The check therefore has a
             // side effect and must run once per case, as the first check in IsDeloHaveErrors.
-            CheckIn.CreateCheckIn(OperationType.InnInvCreate, delo.ISN_LCLASSIF, CheckInTargetType.Delo);
+            CheckIn.CreateCheckIn(OperationType.Формирование_внутренней_описи, delo.ISN_LCLASSIF, CheckInTargetType.ISNDelo);
 
             message = new ProgressMessage();
             return false;
@@ -1442,7 +1442,7 @@ namespace MELVILIA.AIS.App
         {
             if (delo.END_YEAR == null)
             {
-                error = new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "В деле не проставлена дата закрытия", ProgressMessageKind.Error, OperationKind.Check);
+                error = new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "В деле не проставлена дата закрытия", ProgressMessageKind.Error, OperationKind.ПроверкаДела);
                 return true;
             }
             error = new ProgressMessage();
@@ -1458,7 +1458,7 @@ namespace MELVILIA.AIS.App
         {
             if (delo.Storage == null)
             {
-                error = new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Не удалось распознать признак хранения дела", ProgressMessageKind.Error, OperationKind.Check);
+                error = new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Не удалось распознать признак хранения дела", ProgressMessageKind.Error, OperationKind.ПроверкаДела);
                 return true;
             }
             error = new ProgressMessage();
@@ -1515,7 +1515,7 @@ namespace MELVILIA.AIS.App
                     // this case.
                     if (file.Contents is DBNull)
                     {
-                        throw new StopFormingException(StopFormingErrorKind.ПустойФайл, DateTime.Now);
+                        throw new StopFormingException(StopFormingErrorKind.Права, DateTime.Now);
                     }
 
                     // Up to 60 export attempts, one second apart, with a connection check after
@@ -1545,7 +1545,7 @@ namespace MELVILIA.AIS.App
                         if (!fileInfo.Extension.ToLower().Contains("pdf"))
                         {
                             InnInvLogger.Instance.Write("Не является файлом .pdf");
-                            throw new CheckFilesSkipFileException(CheckFilesExceptionType.ФайлРКНеPdf)
+                            throw new CheckFilesSkipFileException(CheckFilesExceptionType.FileNotPdfA1A2)
                             {
                                 EdsIsn = Convert.ToInt32(file.Isn),
                                 FileName = file.Descript,
@@ -1555,7 +1555,7 @@ namespace MELVILIA.AIS.App
                         if (!PdfAHelper.IsPdfA1A2(fileResult))
                         {
                             InnInvLogger.Instance.Write("Не является файлом формата pdf/A1, А2");
-                            throw new CheckFilesSkipFileException(CheckFilesExceptionType.ФайлРКНеPdf)
+                            throw new CheckFilesSkipFileException(CheckFilesExceptionType.FileNotPdfA1A2)
                             {
                                 EdsIsn = Convert.ToInt32(file.Isn),
                                 FileName = file.Descript,
@@ -1572,7 +1572,7 @@ namespace MELVILIA.AIS.App
                     // An empty exported file stops the whole case.
                     if (fileInfo.Length <= 0)
                     {
-                        throw new CheckFilesStopFormingException(CheckFilesExceptionType.ПустойФайлРК)
+                        throw new CheckFilesStopFormingException(CheckFilesExceptionType.FileSizeError)
                         {
                             DocNum = docNum,
                             DocDate = docDate,
@@ -1596,7 +1596,7 @@ namespace MELVILIA.AIS.App
 
                         var docFile = CreateNewDocFile(fileInfo.FullName, timeForSort,
                            0, edsList.Count,
-                           Convert.ToInt32(file.Isn), DocFileKind.OriginalFile, fileName);
+                           Convert.ToInt32(file.Isn), DocFileKind.Файл_Документа, fileName);
                         docFile.Edses.AddRange(edsList);
                         documentFileList.Add(docFile);
                     }
@@ -1609,7 +1609,7 @@ namespace MELVILIA.AIS.App
 
                         var docFile = CreateNewDocFile(fileInfo.FullName, timeForSort,
                             0, 0,
-                            Convert.ToInt32(file.Isn), DocFileKind.OriginalFile, fileName);
+                            Convert.ToInt32(file.Isn), DocFileKind.Файл_Документа, fileName);
 
                         documentFileList.Add(docFile);
                     }
@@ -1619,7 +1619,7 @@ namespace MELVILIA.AIS.App
                 {
                     // A skipped signature with a multi-line OID becomes a skip of the whole
                     // document. Only the PDF check skips just the file.
-                    if (ex.ExceptionType == CheckFilesExceptionType.ПрисутсивуетМногострочныйOID)
+                    if (ex.ExceptionType == CheckFilesExceptionType.MultiEds)
                     {
                         throw new CheckFilesSkipDocumentException(ex.FileName, ex.FileDate, Convert.ToInt32(ex.EdsIsn), Convert.ToInt32(file.Isn));
                     }
@@ -1630,7 +1630,7 @@ namespace MELVILIA.AIS.App
                 }
                 catch (XmlException ex)
                 {
-                    var cff = new CheckFilesStopFormingException(CheckFilesExceptionType.НевалиднаяСтруктураДляКриптопровайдера)
+                    var cff = new CheckFilesStopFormingException(CheckFilesExceptionType.EdsError)
                     {
                         DocNum = docNum,
                         DocDate = docDate,
@@ -1643,7 +1643,7 @@ namespace MELVILIA.AIS.App
                 {
                     if (!IsValidFilename(Convert.ToString(file.Descript)))
                     {
-                        var cff = new CheckFilesStopFormingException(CheckFilesExceptionType.НевалиднаяСтруктураИмениФайла)
+                        var cff = new CheckFilesStopFormingException(CheckFilesExceptionType.NameError)
                         {
                             DocNum = docNum,
                             DocDate = docDate,
@@ -1745,7 +1745,7 @@ namespace MELVILIA.AIS.App
                     InnInvLogger.Instance.Write(
                         String.Format("В файле {0} (ID СЭД {1}), ЭЦП (ID СЭД {2}) {3} присутствует ЭЦП с неверным форматом (многострочный OID 1.7.1).",
                                       file.Descript, file.Isn, f.Isn, signinfo));
-                    if (createParams.SelectedOperationMultiAttr == IsHaveAtributeOperationKind.StopForming)
+                    if (createParams.SelectedOperationMultiAttr == IsHaveAtributeOperationKind.ОстановитьФормирование)
                     {
                         // The stop mode uses the default exception type.
                         throw new CheckFilesStopFormingException(default(CheckFilesExceptionType))
@@ -1757,9 +1757,9 @@ namespace MELVILIA.AIS.App
                             FileDate = file.Date_CR
                         };
                     }
-                    if (createParams.SelectedOperationMultiAttr == IsHaveAtributeOperationKind.SkipFile)
+                    if (createParams.SelectedOperationMultiAttr == IsHaveAtributeOperationKind.Пропустить)
                     {
-                        throw new CheckFilesSkipFileException(CheckFilesExceptionType.ПрисутсивуетМногострочныйOID)
+                        throw new CheckFilesSkipFileException(CheckFilesExceptionType.MultiEds)
                         {
                             EdsIsn = Convert.ToInt32(f.Isn),
                             FileName = file.Descript,
@@ -1768,7 +1768,7 @@ namespace MELVILIA.AIS.App
                     }
                     // In "ignore" mode the signature is left out of edsList, so the file is sent
                     // without it and only a warning is kept.
-                    if (createParams.SelectedOperationMultiAttr == IsHaveAtributeOperationKind.IgnoreEds)
+                    if (createParams.SelectedOperationMultiAttr == IsHaveAtributeOperationKind.НеПередаватьЭЦП)
                     {
                         errorsList.Add(String.Format(
                                                     "В документе №{0} от {1} в файле {2} (ID СЭД {3}), ЭЦП (ID СЭД {4}) {5} присутствует ЭЦП с неверным форматом (многострочный OID 1.7.1). Файл будет передан без этой ЭЦП.",
@@ -1778,7 +1778,7 @@ namespace MELVILIA.AIS.App
                     }
                     // In "add new file" mode the signature becomes a separate file of the
                     // document. It takes the signing date, or the current time if there is none.
-                    if (createParams.SelectedOperationMultiAttr == IsHaveAtributeOperationKind.AddNewFile)
+                    if (createParams.SelectedOperationMultiAttr == IsHaveAtributeOperationKind.ПередаватьЭЦПвВидеФайла)
                     {
                         var timeForSort = DateTime.Now;
                         if (f.SignDate is DateTime)
@@ -1788,7 +1788,7 @@ namespace MELVILIA.AIS.App
                         string dPath = signPath;
                         var docFile = CreateNewDocFile(dPath, timeForSort,
                            0, 0,
-                           Convert.ToInt32(f.Isn), DocFileKind.EDSFile, newName);
+                           Convert.ToInt32(f.Isn), DocFileKind.Файл_Подписи, newName);
 
                         docFiles.Add(docFile);
                     }
@@ -1936,13 +1936,13 @@ namespace MELVILIA.AIS.App
         {
             switch (rcType)
             {
-                case RcType.Inc:
+                case RcType.Входящий:
                     return "вх.";
-                case RcType.Org:
+                case RcType.Письмо:
                     return "обр.";
-                case RcType.Out:
+                case RcType.Исходящий:
                     return "исх.";
-                case RcType.Undefined:
+                case RcType.Неопределен:
                     return "неопр.";
                 default:
                     return "";

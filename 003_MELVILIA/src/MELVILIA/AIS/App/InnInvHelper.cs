@@ -47,7 +47,7 @@ namespace MELVILIA.AIS.App
                     {
                         // The external case state changes before Commit, so if Commit then throws,
                         // the catch rolls back the database while that state is already set.
-                        OleQueriesCustom.ChangeDeloState(deloIsn, DeloState.NotExists);
+                        OleQueriesCustom.ChangeDeloState(deloIsn, DeloState.Открыто);
                         trans.Commit();
                     }
                     else
@@ -104,7 +104,7 @@ namespace MELVILIA.AIS.App
                 delo.ActualInnInv = innInv;
 
                 // Восстановление состояния дела, если отменили удаление описи
-                delo.Status = DeloItemStatusKind.NotExported;
+                delo.Status = DeloItemStatusKind.ВДелеОтсутАктуальВнОпись;
                 delo.StatusDate = DateTime.Now;
                 delo.CHANGE_DATE = DateTime.Now;
                 delo.CHANGE_WHO = AppVariables.CurrentUserId;
@@ -123,7 +123,7 @@ namespace MELVILIA.AIS.App
                 context.SaveChanges();
                 // The external state is changed only after SaveChanges succeeds; an exception from
                 // SaveChanges leaves it untouched.
-                OleQueriesCustom.ChangeDeloState(delo.ISN, DeloState.ExistsAndModified);
+                OleQueriesCustom.ChangeDeloState(delo.ISN, DeloState.Закрыто);
                 return true;
             }
         }
@@ -166,7 +166,7 @@ namespace MELVILIA.AIS.App
                 // The inventory row is kept and only flagged deleted; the case loses its link and
                 // the summary taken from the inventory, which RestoreInnventory later copies back.
                 innerInventory.DELO_LIST_ITEM.IDXmlInInv = null;
-                innerInventory.DELO_LIST_ITEM.Status = DeloItemStatusKind.ExportedNotRequested;
+                innerInventory.DELO_LIST_ITEM.Status = DeloItemStatusKind.СформXmlДляВнОписи;
                 innerInventory.DELO_LIST_ITEM.StatusDate = DateTime.Now;
 
                 innerInventory.DELO_LIST_ITEM.CHANGE_DATE = DateTime.Now;
@@ -254,7 +254,7 @@ namespace MELVILIA.AIS.App
                 }
                 else
                 {
-                    delo.Status = DeloItemStatusKind.ExportedNotRequested;
+                    delo.Status = DeloItemStatusKind.СформXmlДляВнОписи;
                     delo.StatusDate = DateTime.Now;
                     delo.IDXmlInInv = null;
                     delo.CHANGE_DATE = DateTime.Now;
@@ -328,20 +328,20 @@ namespace MELVILIA.AIS.App
             using (var context = new IPOContext())
             {
                 error = string.Empty;
-                var checkIn = isPso ? CheckIn.CheckCheckIn(CheckInTargetType.PSO, objectId, context)
-                                    : CheckIn.CheckCheckIn(CheckInTargetType.Delo, objectId, context);
+                var checkIn = isPso ? CheckIn.CheckCheckIn(CheckInTargetType.PsoId, objectId, context)
+                                    : CheckIn.CheckCheckIn(CheckInTargetType.ISNDelo, objectId, context);
                 if (!checkIn)
                 {
-                    error = isPso ? CheckIn.GetError(CheckInTargetType.PSO, objectId, context)
-                                  : CheckIn.GetError(CheckInTargetType.Delo, objectId, context);
+                    error = isPso ? CheckIn.GetError(CheckInTargetType.PsoId, objectId, context)
+                                  : CheckIn.GetError(CheckInTargetType.ISNDelo, objectId, context);
                     return false;
                 }
                 // The finally releases the lock on every path after it is taken, including the
                 // no-item result and exceptions.
                 try
                 {
-                    CheckIn.CreateCheckIn(isPso ? OperationType.REFRESH_PSO_DOCX : OperationType.REFRESH_INNINV_DOCX,
-                                          objectId, isPso ? CheckInTargetType.PSO : CheckInTargetType.Delo, context);
+                    CheckIn.CreateCheckIn(isPso ? OperationType.Формирование_ПСО_в_формате_docx : OperationType.Формирование_внутренней_описи_в_формате_docx,
+                                          objectId, isPso ? CheckInTargetType.PsoId : CheckInTargetType.ISNDelo, context);
 
                     // The object cast lets both entity types share one variable; an item that is
                     // not found is null, matches no case and gives false.
@@ -375,7 +375,7 @@ namespace MELVILIA.AIS.App
                 }
                 finally
                 {
-                    CheckIn.DeleteCheckIn(objectId, isPso ? CheckInTargetType.PSO : CheckInTargetType.Delo);
+                    CheckIn.DeleteCheckIn(objectId, isPso ? CheckInTargetType.PsoId : CheckInTargetType.ISNDelo);
                 }
             }
         }

@@ -109,7 +109,7 @@ namespace MELVILIA.AIS.App
                         {
                             // The note is written only for accepted statuses, with or without
                             // errors; other statuses change nothing here.
-                            if (status == PsoAisStatusKind.Принят || status == PsoAisStatusKind.Принят_с_ошибками)
+                            if (status == PsoAisStatusKind.ACCEPTED || status == PsoAisStatusKind.ACCEPTED)
                             {
                                 var s = $@"<АИС: ответ на пакет 'Статус ПСО', {receiveTs}, № ПСО в АИС: '{pso.AIS_invIndex}', статус: '{status.GetDescription()}' (ID пакета: {packetId})/>" + Environment.NewLine +
                                         apField.ValueAsStr;
@@ -117,7 +117,7 @@ namespace MELVILIA.AIS.App
                             }
                             // The document ID field is cleared only for a plain accepted status
                             // and only on cards that have this field.
-                            if (AddPropsUtils.IsRcContainsAddProp(rc, "Nzey_Id_Document") && status == PsoAisStatusKind.Принят)
+                            if (AddPropsUtils.IsRcContainsAddProp(rc, "Nzey_Id_Document") && status == PsoAisStatusKind.ACCEPTED)
                             {
                                 if (!StoredProcs.EDIT_AR(xml.SedIsn, "Nzey_Id_Document", null, String.Empty))
                                     throw new Exception(StoredProcs.LastError);

@@ -57,7 +57,7 @@ namespace MELVILIA.AIS.App
 					FileContent = content,
 					FileSize = new FileInfo(path).Length,
 					FullFileName = fileName,
-					FileType = IpoFileTypeKind.InvXMLReport
+					FileType = IpoFileTypeKind.InnInvDocx
 				};
 				return ifile;
 			}
@@ -87,7 +87,7 @@ namespace MELVILIA.AIS.App
 				int storageTime = delo.StorageTime ?? 0;
 				// EPK packages use the seven-column row without storage time; every other store
 				// attribute gets the storage time column.
-				if (psox.StoreAttribute == StoreAttributeKind.EPK)rows.AddRow7(delo.IndexInInventory, delo.NumberIndex, delo.Title, dates,
+				if (psox.StoreAttribute == StoreAttributeKind.PERMANENT)rows.AddRow7(delo.IndexInInventory, delo.NumberIndex, delo.Title, dates,
 					delo.AmountED, delo.VolumeED, delo.Note);
 				else rows.AddRow(delo.IndexInInventory, delo.NumberIndex, delo.Title, dates,
 					delo.AmountED, delo.VolumeED, storageTime, delo.Note);
@@ -103,7 +103,7 @@ namespace MELVILIA.AIS.App
 				psox.Send_Post, psox.Send_FIO, psox.Send_Date,
 				psox.NumberKeeping,
 				psox.Accept_Post, psox.Accept_FIO, psox.Accept_Date,
-				psox.EPK, rows, psox.StoreAttribute == StoreAttributeKind.EPK);
+				psox.EPK, rows, psox.StoreAttribute == StoreAttributeKind.PERMANENT);
 
 			var content = new IPO_FILE_CONTENT();
 			db.IPO_FILES_CONTENTS.Add(content);
@@ -114,7 +114,7 @@ namespace MELVILIA.AIS.App
 			ifile.FileSize = new FileInfo(path).Length;
 			// The name is built from the PSO fields, not from the generated path.
 			ifile.FullFileName = $"ПСО [{psox.NumberIndex}] за [{psox.Year}] [{psox.NumberXmlInPSO}].docx";
-			ifile.FileType = IpoFileTypeKind.InvXMLReport;
+			ifile.FileType = IpoFileTypeKind.PsoDocx;
 			return ifile;
 		}
 
@@ -137,8 +137,8 @@ namespace MELVILIA.AIS.App
 			var objId = checkableObject is PSO_LIST_ITEM ?
 				((PSO_LIST_ITEM)checkableObject).Id :
 				((DELO_LIST_ITEM)checkableObject).ISN;
-			var checkType = checkableObject is PSO_LIST_ITEM ? CheckInTargetType.PSO : CheckInTargetType.Delo;
-			var operType = checkableObject is PSO_LIST_ITEM ? OperationType.CreateDocx4PSO : OperationType.CreateDocx4DELO;
+			var checkType = checkableObject is PSO_LIST_ITEM ? CheckInTargetType.PsoId : CheckInTargetType.ISNDelo;
+			var operType = checkableObject is PSO_LIST_ITEM ? OperationType.Формирование_ПСО_в_формате_docx : OperationType.Формирование_внутренней_описи_в_формате_docx;
 			// Only PSO items go through the check-in; passing it also records a check-in for this
 			// operation before the remaining checks, so it is created even if a later check fails.
 			if (checkableObject is PSO_LIST_ITEM)

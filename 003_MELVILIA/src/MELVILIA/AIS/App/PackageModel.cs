@@ -49,7 +49,7 @@ namespace MELVILIA.AIS.App
                 }
                 else
                 {
-                    if (SentResult != SentPackageResultKind.Success)
+                    if (SentResult != SentPackageResultKind.Принят_без_ошибок)
                     {
                         return "/IPO.AIS.App;component/Images/arrow_left_red_24.png";
                     }

@@ -211,7 +211,7 @@ namespace MELVILIA.AIS.App
         {
             // The state change is announced before the token is cancelled. The thread itself can
             // take up to 30 s more to end.
-            OnSenderStateChanged?.Invoke(null, new OnSenderStateChangedEventArgs(SenderStateKind.NotWorking));
+            OnSenderStateChanged?.Invoke(null, new OnSenderStateChangedEventArgs(SenderStateKind.Wait));
 
             if (DatabaseLogic.CurrentUser != null)
                 AppendTrace($"Начало остановки потока отправки [{DatabaseLogic.CurrentUser.Login}].");
@@ -285,7 +285,7 @@ namespace MELVILIA.AIS.App
                     continue;
                 }
 
-                if (nextPackageType == PackageType.Registration)
+                if (nextPackageType == PackageType.ПакетРегистрации)
                 {
                     ProcessNextPackage_0_Reg(wrId);
                     continue;
@@ -304,11 +304,11 @@ namespace MELVILIA.AIS.App
                 //В зависимости от типа пакета
                 switch (nextPackageType.Value)
                 {
-                    case PackageType.PSO: //ПС
+                    case PackageType.saveAcceptanceInventory: //ПС
                         //Обработать ПС
                         ProcessNextPackage_1_PSO(wrId);
                         break;
-                    case PackageType.VO://ВО
+                    case PackageType.saveInnerInventory://ВО
                         try
                         {
                             //Обработать ВО
@@ -322,7 +322,7 @@ namespace MELVILIA.AIS.App
                                 WEB_REQUEST webRequest = db.WEB_REQUESTS.FirstOrDefault(x => x.Id == wrId);
                                 if (webRequest != null)
                                 {
-                                    webRequest.Status = RequestStatus.READYTOSEND;
+                                    webRequest.Status = RequestStatus._10_ОжидаетОтправки;
                                     db.SaveChanges();
                                 }
                             }
@@ -330,7 +330,7 @@ namespace MELVILIA.AIS.App
                             throw exc;
                         }
                         break;
-                    case PackageType.EO://ЭО
+                    case PackageType.eo://ЭО
                         ProcessNextPackage_3_EO(wrId);
 
                         using (var db = new IPOContext(1))
@@ -342,19 +342,19 @@ namespace MELVILIA.AIS.App
                                 // that ProcessFailedRequest set to ERROR keeps that status and is
                                 // not picked up again. A request deleted after the final step is
                                 // not found here.
-                                if (webRequest.Status == RequestStatus.INWORK)
+                                if (webRequest.Status == RequestStatus._20_ВзятВРаботу)
                                 {
-                                    webRequest.Status = RequestStatus.READYTOSEND;
+                                    webRequest.Status = RequestStatus._10_ОжидаетОтправки;
                                     db.SaveChanges();
                                 }
                             }
                         }
 
                         break;
-                    case PackageType.PTC://ПЗ
+                    case PackageType.inventoryTransferCompleted://ПЗ
                         ProcessNextPackage_4_PTC(wrId);
                         break;
-                    case PackageType.STS://ЗС
+                    case PackageType.КодСоответствиеПФ://ЗС
                         ProcessNextPackage_5_STS(wrId);
                         break;
                 }
@@ -388,14 +388,14 @@ namespace MELVILIA.AIS.App
                     // A PAUSE request for the same PSO XML acts as a pause marker. The PSO is
                     // marked paused, the marker is removed, and the current request is parked as
                     // PAUSE. Null is returned so the caller skips it.
-                    WEB_REQUEST webRequestToPause = db.WEB_REQUESTS.FirstOrDefault(x => x.IDXmlPSO == webRequestToSend.IDXmlPSO && x.Status == RequestStatus.PAUSE);
+                    WEB_REQUEST webRequestToPause = db.WEB_REQUESTS.FirstOrDefault(x => x.IDXmlPSO == webRequestToSend.IDXmlPSO && x.Status == RequestStatus._30_ПриостановленСлужбой);
 
                     if (webRequestToPause != null)
                     {
                         PSO_LIST_ITEM psoToSetBreaked = db.PSO_LIST_ITEMS.FirstOrDefault(x => x.Id == webRequestToPause.PsoId);
-                        psoToSetBreaked.SetStatus(PsoStatusKind.Paused);
+                        psoToSetBreaked.SetStatus(PsoStatusKind._120_АвтОтпрПриостСлужбой);
                         db.WEB_REQUESTS.Remove(webRequestToPause);
-                        webRequestToSend.Status = RequestStatus.PAUSE;
+                        webRequestToSend.Status = RequestStatus._30_ПриостановленСлужбой;
                         packageType = null;
                         db.SaveChanges();
                     }
@@ -504,8 +504,8 @@ namespace MELVILIA.AIS.App
 
                     webRequestToDelete.IDXmlPSO = webRequestToSend.IDXmlPSO;
                     webRequestToDelete.PsoId = webRequestToSend.PsoId;
-                    webRequestToDelete.Status = RequestStatus.READYTOSEND;
-                    webRequestToDelete.PackageType = PackageType.VO;
+                    webRequestToDelete.Status = RequestStatus._10_ОжидаетОтправки;
+                    webRequestToDelete.PackageType = PackageType.saveInnerInventory;
 
                     db.WEB_REQUESTS.Add(webRequestToDelete);
                     db.SaveChanges();
@@ -556,8 +556,8 @@ namespace MELVILIA.AIS.App
 
                     webRequestToDelete.IDXmlPSO = wrToSend.IDXmlPSO;
                     webRequestToDelete.PsoId = wrToSend.PsoId;
-                    webRequestToDelete.Status = RequestStatus.READYTOSEND;
-                    webRequestToDelete.PackageType = PackageType.EO;
+                    webRequestToDelete.Status = RequestStatus._10_ОжидаетОтправки;
+                    webRequestToDelete.PackageType = PackageType.eo;
 
                     db.WEB_REQUESTS.Add(webRequestToDelete);
                     db.SaveChanges();
@@ -648,7 +648,7 @@ namespace MELVILIA.AIS.App
                             {
                                 var psoToSetError = db.PSO_LIST_ITEMS.FirstOrDefault(x => x.Id == wrToSend.PsoId);
                                 psoToSetError.AppendNote(outErr);
-                                psoToSetError.SetStatus(PsoStatusKind.Breaked);
+                                psoToSetError.SetStatus(PsoStatusKind._120_АвтОтпрПриостСлужбой);
                                 ProcessFailedRequest(db, wrToSend.Id);
                             }
 
@@ -666,8 +666,8 @@ namespace MELVILIA.AIS.App
 
                             webRequestToDelete.IDXmlPSO = wrToSend.IDXmlPSO;
                             webRequestToDelete.PsoId = wrToSend.PsoId;
-                            webRequestToDelete.Status = RequestStatus.READYTOSEND;
-                            webRequestToDelete.PackageType = PackageType.PTC;
+                            webRequestToDelete.Status = RequestStatus._10_ОжидаетОтправки;
+                            webRequestToDelete.PackageType = PackageType.inventoryTransferCompleted;
 
                             db.WEB_REQUESTS.Add(webRequestToDelete);
                             db.SaveChanges();
@@ -705,7 +705,7 @@ namespace MELVILIA.AIS.App
                 if (Send_P4_InventoryTransferCompleted(wrToSend.PsoId, out string outErr) && string.IsNullOrEmpty(outErr))
                 {
                     var psoToSetTransfer = db.PSO_LIST_ITEMS.FirstOrDefault(x => x.Id == wrToSend.PsoId);
-                    psoToSetTransfer.SetStatus(PsoStatusKind.InTransfer);
+                    psoToSetTransfer.SetStatus(PsoStatusKind._110_ИдетАвтОтпрПакетов);
                     UpdatePsoSentProgress(db, wrToSend.PsoId, 0);
                 }
 
@@ -713,7 +713,7 @@ namespace MELVILIA.AIS.App
                 {
                     ProcessFailedRequest(db, webRequestId);
                     var pso = db.PSO_LIST_ITEMS.FirstOrDefault(x => x.Id == wrToSend.PsoId);
-                    pso.SetStatus(PsoStatusKind.Breaked);
+                    pso.SetStatus(PsoStatusKind._120_АвтОтпрПриостСлужбой);
                 }
 
                 db.SaveChanges();
@@ -779,7 +779,7 @@ namespace MELVILIA.AIS.App
 
                         // The sender state is reported on every check, so the UI follows changes
                         // to the VAIS flag.
-                        SenderStateKind kind = vAISArray[0] ? SenderStateKind.Working : SenderStateKind.NotWorking;
+                        SenderStateKind kind = vAISArray[0] ? SenderStateKind.Work : SenderStateKind.Wait;
                         OnSenderStateChanged?.Invoke(null, new OnSenderStateChangedEventArgs(kind));
                         return vAISArray[0];
                     }
@@ -826,14 +826,14 @@ namespace MELVILIA.AIS.App
                     //Взять запросы для формирования пакетов
                     var webRequestsToSend =
                         from x in db.WEB_REQUESTS
-                        where x.Status == RequestStatus.READYTOSEND
+                        where x.Status == RequestStatus._10_ОжидаетОтправки
                         select x;
 
                     var webRequestsToSendList = webRequestsToSend.ToList();
                     webRequestIds = webRequestsToSendList.Select(x => x.Id).ToArray();
 
                     //Установить статусы обрабатываемым запросам
-                    webRequestsToSendList.ForEach(x => x.Status = RequestStatus.INWORK);
+                    webRequestsToSendList.ForEach(x => x.Status = RequestStatus._20_ВзятВРаботу);
 
                     db.SaveChanges();
                 }
@@ -1002,7 +1002,7 @@ namespace MELVILIA.AIS.App
                         return false;
                     }
 
-                    if (innInvXml.GeneratedIpoFile.FileType == IpoFileTypeKind.InnerInventory_Xml)
+                    if (innInvXml.GeneratedIpoFile.FileType == IpoFileTypeKind.InnInvXml)
                     {
                         if (!innInvXml.GeneratedIpoFile.Edses.Any())
                         {
@@ -1012,7 +1012,7 @@ namespace MELVILIA.AIS.App
                     }
                 }
 
-                pso.SetStatus(PsoStatusKind.InProcessing);
+                pso.SetStatus(PsoStatusKind._110_ИдетАвтОтпрПакетов);
 
                 //Сохранить историю редактирования
                 var psoHistory = AddSendElement_1_PsoXml(pso);
@@ -1057,7 +1057,7 @@ namespace MELVILIA.AIS.App
                                 {
                                     correspondingState.AIS_akIndex = ii.akIndex;
                                     correspondingState.DeloXml.AIS_akIndex = ii.akIndex;
-                                    correspondingState.SetStatus(DeloItemStatusKind.Successfully, true);
+                                    correspondingState.SetStatus(DeloItemStatusKind.УспешнОтправПакетПСОсXmlДляДела, true);
                                 }
                             }
                         }
@@ -1066,7 +1066,7 @@ namespace MELVILIA.AIS.App
                             var correspondingState = delos.FirstOrDefault(x => x.NumberIndex.Equals(ii.extIndex, StringComparison.OrdinalIgnoreCase));
                             if (correspondingState != null)
                             {
-                                correspondingState.SetStatus(DeloItemStatusKind.Failed, true);
+                                correspondingState.SetStatus(DeloItemStatusKind.ОшибкаПриОтправПакетаПСОсXmlДляДела, true);
                             }
                         }
                     }
@@ -1077,7 +1077,7 @@ namespace MELVILIA.AIS.App
                         // single response item carries an error.
                         if (externalSysPackage.ListInformation.Any(x => x.errorcode != "000"))
                         {
-                            pso.SetStatus(PsoStatusKind.Breaked);
+                            pso.SetStatus(PsoStatusKind._120_АвтОтпрПриостСлужбой);
                             outErrors = String.Join("; ", externalSysPackage.ListInformation.Where(x => !string.IsNullOrEmpty(x.errortext)).Select(x => x.errortext));
                             isSuccessForAll = false;
                         }
@@ -1089,13 +1089,13 @@ namespace MELVILIA.AIS.App
                     }
                     else
                     {
-                        pso.SetStatus(PsoStatusKind.Breaked);
+                        pso.SetStatus(PsoStatusKind._120_АвтОтпрПриостСлужбой);
                         isSuccessForAll = false;
                     }
                 }
                 else
                 {
-                    pso.SetStatus(PsoStatusKind.Breaked);
+                    pso.SetStatus(PsoStatusKind._120_АвтОтпрПриостСлужбой);
                     isSuccessForAll = false;
                 }
 
@@ -1153,7 +1153,7 @@ namespace MELVILIA.AIS.App
                         string doInventoryEntityEsFio = string.Empty;
                         string doInventoryEntityEsPosition = string.Empty;
 
-                        if (innInvXml.GeneratedIpoFile.FileType == IpoFileTypeKind.InnerInventory_Xml && innInvXml.GeneratedIpoFile.Edses.Any())
+                        if (innInvXml.GeneratedIpoFile.FileType == IpoFileTypeKind.InnInvXml && innInvXml.GeneratedIpoFile.Edses.Any())
                         {
                             var currDeloInnInvEds = innInvXml.GeneratedIpoFile.Edses.First();
                             doInventoryEntity = currDeloInnInvEds.EdsContent;
@@ -1203,7 +1203,7 @@ namespace MELVILIA.AIS.App
                         // error. A mix of results counts as success.
                         if (externalSysPackage.ListInformation.All(x => x.errorcode != "000"))
                         {
-                            pso.SetStatus(PsoStatusKind.Breaked);
+                            pso.SetStatus(PsoStatusKind._120_АвтОтпрПриостСлужбой);
                             outErrors = String.Join("; ", externalSysPackage.ListInformation.Where(x => !string.IsNullOrEmpty(x.errortext)).Select(x => x.errortext));
                             retVal = false;
                         }
@@ -1214,7 +1214,7 @@ namespace MELVILIA.AIS.App
                     }
                     else
                     {
-                        pso.SetStatus(PsoStatusKind.Breaked);
+                        pso.SetStatus(PsoStatusKind._120_АвтОтпрПриостСлужбой);
                         retVal = false;
                     }
 
@@ -1356,7 +1356,7 @@ namespace MELVILIA.AIS.App
                     bool isFound = false;
 
                     //Если файл - основной
-                    if (docFileDb.FileKind == DocFileKind.MainFile)
+                    if (docFileDb.FileKind == DocFileKind.Файл_Документа)
                     {
                         // A main file is matched to a card file by ISN. If no card file matches,
                         // the package fails below.
@@ -1505,7 +1505,7 @@ namespace MELVILIA.AIS.App
 
                     // A comment-kind file is matched against the signature ISNs of every card
                     // file. The saved signature file itself becomes the attached source.
-                    if (docFileDb.FileKind == DocFileKind.Comment)
+                    if (docFileDb.FileKind == DocFileKind.Файл_Подписи)
                     {
                         foreach (EdFile item in docFilesRcXml.Files)
                         {
@@ -1798,7 +1798,7 @@ namespace MELVILIA.AIS.App
                 pso.Note = $"<{DateTime.Now}: ПСО '{pso.NumberIndex}' в АИС не передавалась. Проверка статуса ПСО невозможна./>";
                 // Status cannot be checked for a PSO that was never transferred. It is reset to
                 // New and unprotected so it can be sent again.
-                pso.SetStatus(PsoStatusKind.New);
+                pso.SetStatus(PsoStatusKind._000_ПСОСоздана);
                 pso.IsProtected = false;
                 if (pso.ActualXml != null)
                     pso.ActualXml.IsProtected = false;
@@ -1826,25 +1826,25 @@ namespace MELVILIA.AIS.App
                 switch (respPackage.Inventory.Status)
                 {
                     case "FORMED": //Сформирован
-                        pso.SetStatus(PsoStatusKind.FormedByOsp);
+                        pso.SetStatus(PsoStatusKind._200_СтатусПСОвАИССформирована);
                         break;
                     case "ACCEPTED": //Принят
-                        pso.SetStatus(PsoStatusKind.AcceptedByOsp);
+                        pso.SetStatus(PsoStatusKind._220_СтатусПСОвАИСПринята);
                         // Acceptance is the only status that triggers the size update below.
                         processSize = true;
-                        NzeyArLogic.FillOnAcceptedOrRejected(pso, PsoAisStatusKind.Accepted,
+                        NzeyArLogic.FillOnAcceptedOrRejected(pso, PsoAisStatusKind.ACCEPTED,
                                                              respPackage.dateoftransmission, respPackage.idpackage);
                         break;
                     case "REJECTED": //Отклонен
                         //В статус ПС записать RJCT
-                        pso.SetStatus(PsoStatusKind.RejectedByOsp);
+                        pso.SetStatus(PsoStatusKind._210_СтатусПСОвАИСОтклонена);
                         // A rejected PSO shows progress as 0 of 1.
                         pso.SentProgressTotal = 1;
                         pso.SentProgressValue = 0;
                         //В запись ПС в Доставках в Примечания записать Комментарий приложенный в пакете
-                        pso.UpdateIsProtected(SetProtectedKind.Unprotected);
+                        pso.UpdateIsProtected(SetProtectedKind.ОписьОтклонена);
                         pso.AppendNote("ПСО отклонена: " + respPackage.Inventory.Comment);
-                        NzeyArLogic.FillOnAcceptedOrRejected(pso, PsoAisStatusKind.Rejected,
+                        NzeyArLogic.FillOnAcceptedOrRejected(pso, PsoAisStatusKind.REJECTED,
                                                              respPackage.dateoftransmission, respPackage.idpackage);
                         break;
                 }
@@ -1944,10 +1944,10 @@ namespace MELVILIA.AIS.App
             if (failedRequest != null)
             {
             //Установить статус Error
-                failedRequest.Status = RequestStatus.ERROR;
+                failedRequest.Status = RequestStatus._30_ПриостановленСлужбой;
 
                 //Получить остальные запросы у той же ПСО
-                var otherRequests = db.WEB_REQUESTS.Where(x => x.IDXmlPSO == failedRequest.IDXmlPSO && x.Status == RequestStatus.PAUSE);
+                var otherRequests = db.WEB_REQUESTS.Where(x => x.IDXmlPSO == failedRequest.IDXmlPSO && x.Status == RequestStatus._30_ПриостановленСлужбой);
 
                 //Удалить найденные
                 db.WEB_REQUESTS.RemoveRange(otherRequests);
@@ -1996,15 +1996,15 @@ namespace MELVILIA.AIS.App
             {
                 // A registration request is added only when none is already waiting, which
                 // prevents duplicates. It is not tied to a PSO, so both ids are -1.
-                WEB_REQUEST reg = db.WEB_REQUESTS.FirstOrDefault(x => x.PackageType == PackageType.Registration && x.Status == RequestStatus.READYTOSEND);
+                WEB_REQUEST reg = db.WEB_REQUESTS.FirstOrDefault(x => x.PackageType == PackageType.ПакетРегистрации && x.Status == RequestStatus._10_ОжидаетОтправки);
 
                 if (reg == null)
                 {
                     WEB_REQUEST regRequest = new WEB_REQUEST();
                     regRequest.IDXmlPSO = -1;
                     regRequest.PsoId = -1;
-                    regRequest.PackageType = PackageType.Registration;
-                    regRequest.Status = RequestStatus.READYTOSEND;
+                    regRequest.PackageType = PackageType.ПакетРегистрации;
+                    regRequest.Status = RequestStatus._10_ОжидаетОтправки;
                     db.WEB_REQUESTS.Add(regRequest);
                     db.SaveChanges();
                     needInform = true;

@@ -138,7 +138,7 @@ namespace MELVILIA.AIS.App
 
                 switch (packet.PackageType)
                 {
-                    case PackageType.PSO:
+                    case PackageType.saveAcceptanceInventory:
                         if (reqPack.Elements != null)
                             foreach (var elem in reqPack.Elements)
                             {
@@ -160,7 +160,7 @@ namespace MELVILIA.AIS.App
                                 }
                             }
                         break;
-                    case PackageType.OM_CD:
+                    case PackageType.saveInnerInventory:
                         if (reqPack.Elements != null)
                             foreach (var elem in reqPack.Elements)
                             {
@@ -179,7 +179,7 @@ namespace MELVILIA.AIS.App
                                 }
                             }
                         break;
-                    case PackageType.DOC_CD:
+                    case PackageType.eo:
                         // Document files are found through the hashes listed in the sent XML
                         // rather than through the package elements.
                         XmlElement root = sentPacket.DocumentElement;

@@ -108,18 +108,18 @@ namespace MELVILIA.AIS.App
 
             // Locks are taken only after the protection and busy checks pass. An early return
             // above therefore leaves no CheckIn rows behind.
-            AddCheckin(OperationType.PsoXmlDelete, CheckInTargetType.PSO_LIST_ITEM, psoId, false);
-            AddCheckin(OperationType.PsoXmlDelete, CheckInTargetType.PSO_XML_ITEM, psoXmlId, false);
+            AddCheckin(OperationType.Удаление_xml_документа_для_ПСО, CheckInTargetType.PsoId, psoId, false);
+            AddCheckin(OperationType.Удаление_xml_документа_для_ПСО, CheckInTargetType.PsxId, psoXmlId, false);
 
 
             // A document with a RequestId is only marked deleted, with the flag cascaded to its
             // files and case XMLs, so it can be restored later. Without a RequestId, its rows,
             // file contents and signatures are removed for good.
-            DeletionKind deletionKind = xmlRequestId == null ? DeletionKind.Physically : DeletionKind.Logically;
+            DeletionKind deletionKind = xmlRequestId == null ? DeletionKind.Физически : DeletionKind.Логически;
 
             switch (deletionKind)
             {
-                case DeletionKind.Logically:
+                case DeletionKind.Логически:
                     res = DeleteLogically(psoId, psoXmlId);
                     if (res)
                     {
@@ -132,7 +132,7 @@ namespace MELVILIA.AIS.App
                     }
                     break;
 
-                case DeletionKind.Physically:
+                case DeletionKind.Физически:
                     res = DeletePhysically(psoId, psoXmlId);
                     if (res)
                     {
@@ -148,8 +148,8 @@ namespace MELVILIA.AIS.App
 
             // Locks are released whether the deletion succeeded or failed. DeleteCheckins removes
             // only rows owned by the current user, so another user's lock is never dropped here.
-            DeleteCheckins(OperationType.PsoXmlDelete, CheckInTargetType.PSO_LIST_ITEM, psoId);
-            DeleteCheckins(OperationType.PsoXmlDelete, CheckInTargetType.PSO_XML_ITEM, psoXmlId);
+            DeleteCheckins(OperationType.Удаление_xml_документа_для_ПСО, CheckInTargetType.PsoId, psoId);
+            DeleteCheckins(OperationType.Удаление_xml_документа_для_ПСО, CheckInTargetType.PsxId, psoXmlId);
 
             return res;
         }
@@ -220,13 +220,13 @@ namespace MELVILIA.AIS.App
                     continue;
                 }
 
-                AddCheckin(OperationType.PsoXmlDelete, CheckInTargetType.PSO_LIST_ITEM, psoId, false);
-                AddCheckin(OperationType.PsoXmlDelete, CheckInTargetType.PSO_XML_ITEM, psoXmlId, false);
+                AddCheckin(OperationType.Удаление_xml_документа_для_ПСО, CheckInTargetType.PsoId, psoId, false);
+                AddCheckin(OperationType.Удаление_xml_документа_для_ПСО, CheckInTargetType.PsxId, psoXmlId, false);
 
-                DeletionKind deletionKind = xmlRequestId == null ? DeletionKind.Physically : DeletionKind.Logically;
+                DeletionKind deletionKind = xmlRequestId == null ? DeletionKind.Физически : DeletionKind.Логически;
                 switch (deletionKind)
                 {
-                    case DeletionKind.Logically:
+                    case DeletionKind.Логически:
                         bool resLg = DeleteLogically(psoId, psoXmlId);
                         if (resLg)
                         {
@@ -239,7 +239,7 @@ namespace MELVILIA.AIS.App
                         }
                         break;
 
-                    case DeletionKind.Physically:
+                    case DeletionKind.Физически:
                         bool resPh = DeletePhysically(psoId, psoXmlId);
                         if (resPh)
                         {
@@ -253,8 +253,8 @@ namespace MELVILIA.AIS.App
                         break;
                 }
 
-                DeleteCheckins(OperationType.PsoXmlDelete, CheckInTargetType.PSO_LIST_ITEM, psoId);
-                DeleteCheckins(OperationType.PsoXmlDelete, CheckInTargetType.PSO_XML_ITEM, psoXmlId);
+                DeleteCheckins(OperationType.Удаление_xml_документа_для_ПСО, CheckInTargetType.PsoId, psoId);
+                DeleteCheckins(OperationType.Удаление_xml_документа_для_ПСО, CheckInTargetType.PsxId, psoXmlId);
             }
 
             PsoLogger.Instance.Write("Групповое удаление XML-документов для ПСО завершено:");
@@ -287,7 +287,7 @@ namespace MELVILIA.AIS.App
                             var psoXmlItem = dbContext.PSO_XML_ITEMS.First(x => x.Id == psoXmlId);
 
                             psoListItem.ActualXml = null;
-                            psoListItem.SetStatus(PsoStatusKind.NotCreated);
+                            psoListItem.SetStatus(PsoStatusKind._000_ПСОСоздана);
                             psoListItem.SostavilEdsDat = null;
                             psoListItem.UtverdilEdsDat = null;
                             psoListItem.RequestId = null;
@@ -309,7 +309,7 @@ namespace MELVILIA.AIS.App
                                 var doc = dbContext.DELO_LIST_ITEMS.Include("DeloXml").FirstOrDefault(x => x.DeloXml != null && x.DeloXml.Id == dx.Id);
                                 if (doc != null)
                                 {
-                                    doc.SetStatus(DeloItemStatusKind.PsoXmlDeleted, false);
+                                    doc.SetStatus(DeloItemStatusKind.СформXmlДляВнОписи, false);
                                     doc.EPK = false;
                                     // The guard keeps the counter from going below zero.
                                     if (doc.XmlDeloCount > 0)
@@ -370,7 +370,7 @@ namespace MELVILIA.AIS.App
 
                         psoListItem.ActualXml = null;
                         psoListItem.ActualXmls?.Remove(psoXmlItem);
-                        psoListItem.SetStatus(PsoStatusKind.NotCreated);
+                        psoListItem.SetStatus(PsoStatusKind._000_ПСОСоздана);
                         // One XML fewer now exists for this ПСО, so its counter goes down by one.
                         psoListItem.PSOCount -= 1;
                         psoListItem.SostavilEdsDat = null;
@@ -393,7 +393,7 @@ namespace MELVILIA.AIS.App
                             var doc = dbContext.DELO_LIST_ITEMS.Include("DeloXml").FirstOrDefault(x => x.DeloXml != null && x.DeloXml.Id == dx.Id);
                             if (doc != null)
                             {
-                                doc.SetStatus(DeloItemStatusKind.PsoXmlDeleted, false);
+                                doc.SetStatus(DeloItemStatusKind.СформXmlДляВнОписи, false);
                                 doc.EPK = false;
                                 doc.XmlDeloCount -= 1;
                                 doc.AIS_akIndex = null;
@@ -442,8 +442,8 @@ namespace MELVILIA.AIS.App
             {
                 using (var dbContext = new IPOContext())
                 {
-                    checkinUserIds = dbContext.CheckIns.Where(c => ((int)c.TargetType == (int)CheckInTargetType.PSO_LIST_ITEM && c.TargetTypeID == psoId) ||
-                                                               ((int)c.TargetType == (int)CheckInTargetType.PSO_XML_ITEM && c.TargetTypeID == psoXmlId))
+                    checkinUserIds = dbContext.CheckIns.Where(c => ((int)c.TargetType == (int)CheckInTargetType.PsoId && c.TargetTypeID == psoId) ||
+                                                               ((int)c.TargetType == (int)CheckInTargetType.PsxId && c.TargetTypeID == psoXmlId))
                                            .Select(c => c.UserId).ToArray();
 
                     if (checkinUserIds.Length > 0)
@@ -475,8 +475,8 @@ namespace MELVILIA.AIS.App
             {
                 using (var dbContext = new IPOContext())
                 {
-                    checkinUserIds = dbContext.CheckIns.Where(c => ((int)c.TargetType == (int)CheckInTargetType.DELO_LIST_ITEM && c.TargetTypeID == deloListId) ||
-                                                               ((int)c.TargetType == (int)CheckInTargetType.INNINV_XML_ITEM && c.TargetTypeID == innInvXml))
+                    checkinUserIds = dbContext.CheckIns.Where(c => ((int)c.TargetType == (int)CheckInTargetType.ISNDelo && c.TargetTypeID == deloListId) ||
+                                                               ((int)c.TargetType == (int)CheckInTargetType.IDXmlInInv && c.TargetTypeID == innInvXml))
                                            .Select(c => c.UserId).ToArray();
 
                     if (checkinUserIds.Length > 0)
@@ -648,8 +648,8 @@ namespace MELVILIA.AIS.App
                 return false;
             }
 
-            AddCheckin(OperationType.PsoXmlRestore, CheckInTargetType.PSO_LIST_ITEM, psoId, false);
-            AddCheckin(OperationType.PsoXmlRestore, CheckInTargetType.PSO_XML_ITEM, psxId, false);
+            AddCheckin(OperationType.Восстановление_xml_документа_для_ПСО, CheckInTargetType.PsoId, psoId, false);
+            AddCheckin(OperationType.Восстановление_xml_документа_для_ПСО, CheckInTargetType.PsxId, psxId, false);
 
             // The checks run in a fixed order: the ПСО itself is deleted, the XML is already
             // restored, the ПСО already has an actual XML. Each one releases both ПСО locks before
@@ -663,8 +663,8 @@ namespace MELVILIA.AIS.App
                                 "Восстановление XML-документа для ПСО",
                                 MessageBoxButton.OK, MessageBoxImage.Exclamation);
 
-                DeleteCheckins(OperationType.PsoXmlRestore, CheckInTargetType.PSO_LIST_ITEM, psoId);
-                DeleteCheckins(OperationType.PsoXmlRestore, CheckInTargetType.PSO_XML_ITEM, psxId);
+                DeleteCheckins(OperationType.Восстановление_xml_документа_для_ПСО, CheckInTargetType.PsoId, psoId);
+                DeleteCheckins(OperationType.Восстановление_xml_документа_для_ПСО, CheckInTargetType.PsxId, psxId);
 
                 return false;
             }
@@ -678,8 +678,8 @@ namespace MELVILIA.AIS.App
                                 "Восстановление XML-документа для ПСО",
                                 MessageBoxButton.OK, MessageBoxImage.Exclamation);
 
-                DeleteCheckins(OperationType.PsoXmlRestore, CheckInTargetType.PSO_LIST_ITEM, psoId);
-                DeleteCheckins(OperationType.PsoXmlRestore, CheckInTargetType.PSO_XML_ITEM, psxId);
+                DeleteCheckins(OperationType.Восстановление_xml_документа_для_ПСО, CheckInTargetType.PsoId, psoId);
+                DeleteCheckins(OperationType.Восстановление_xml_документа_для_ПСО, CheckInTargetType.PsxId, psxId);
 
                 return false;
             }
@@ -693,8 +693,8 @@ namespace MELVILIA.AIS.App
                                 "Восстановление XML-документа для ПСО",
                                 MessageBoxButton.OK, MessageBoxImage.Exclamation);
 
-                DeleteCheckins(OperationType.PsoXmlRestore, CheckInTargetType.PSO_LIST_ITEM, psoId);
-                DeleteCheckins(OperationType.PsoXmlRestore, CheckInTargetType.PSO_XML_ITEM, psxId);
+                DeleteCheckins(OperationType.Восстановление_xml_документа_для_ПСО, CheckInTargetType.PsoId, psoId);
+                DeleteCheckins(OperationType.Восстановление_xml_документа_для_ПСО, CheckInTargetType.PsxId, psxId);
                 return false;
             }
 
@@ -747,8 +747,8 @@ namespace MELVILIA.AIS.App
                             {
                                 // The case locks go into the cache, so both the failure path and
                                 // the finally block release them.
-                                AddCheckin(OperationType.DeloConsist, CheckInTargetType.DELO_LIST_ITEM, deloId, true);
-                                AddCheckin(OperationType.DeloInnInv, CheckInTargetType.INNINV_XML_ITEM, xmlInInvId, true);
+                                AddCheckin(OperationType.Восстановление_xml_документа_для_дела, CheckInTargetType.ISNDelo, deloId, true);
+                                AddCheckin(OperationType.Восстановление_внутренней_описи, CheckInTargetType.IDXmlInInv, xmlInInvId, true);
                             }
 
                             // A case already moved to another ПСО cannot be put back into this
@@ -810,8 +810,8 @@ namespace MELVILIA.AIS.App
                             // The return below is inside the try, so the finally block also runs
                             // and repeats these releases. Repeated releases find no row and do
                             // nothing.
-                            DeleteCheckins(OperationType.PsoXmlRestore, CheckInTargetType.PSO_LIST_ITEM, psoId);
-                            DeleteCheckins(OperationType.PsoXmlRestore, CheckInTargetType.PSO_XML_ITEM, psxId);
+                            DeleteCheckins(OperationType.Восстановление_xml_документа_для_ПСО, CheckInTargetType.PsoId, psoId);
+                            DeleteCheckins(OperationType.Восстановление_xml_документа_для_ПСО, CheckInTargetType.PsxId, psxId);
                             DeleteCheckinsFromCache();
 
                             return false;
@@ -875,7 +875,7 @@ namespace MELVILIA.AIS.App
                                 // Changes the case state in the external registry as well. This
                                 // call is not part of the database transaction, so a later
                                 // rollback leaves it in place.
-                                OleQueriesCustom.ChangeDeloState(xDelo.SedIsn, DeloState.ConsistInPso);
+                                OleQueriesCustom.ChangeDeloState(xDelo.SedIsn, DeloState.Закрыто);
                             }
                             // Every case XML of the ПСО XML is reattached, and its inventory is
                             // protected again whether or not it was restored above.
@@ -943,8 +943,8 @@ namespace MELVILIA.AIS.App
                     {
                         // Runs on success, failure and the early return above, so this run's locks
                         // never outlive the call.
-                        DeleteCheckins(OperationType.PsoXmlRestore, CheckInTargetType.PSO_LIST_ITEM, psoId);
-                        DeleteCheckins(OperationType.PsoXmlRestore, CheckInTargetType.PSO_XML_ITEM, psxId);
+                        DeleteCheckins(OperationType.Восстановление_xml_документа_для_ПСО, CheckInTargetType.PsoId, psoId);
+                        DeleteCheckins(OperationType.Восстановление_xml_документа_для_ПСО, CheckInTargetType.PsxId, psxId);
 
                         DeleteCheckinsFromCache();
                     }
@@ -1065,7 +1065,7 @@ namespace MELVILIA.AIS.App
                                 var deloXmlItem = new DELO_XML_ITEM();
                                 deloXmlItem.FillBy(deli, Convert.ToInt32(DatabaseLogic.FundNumberFromAis), numberXmlInPso, psoXmlItem);
                                 deloXmlItem.Note = passNote;
-                                deloXmlItem.SetStatus(DeloItemStatusKind.PsoXmlCreated);
+                                deloXmlItem.SetStatus(DeloItemStatusKind.СформXmlДляДела);
 
                                 dbContext.DELO_XML_ITEMS.Add(deloXmlItem);
                                 xmlDelFileName = string.Format("delo-{0}.xml", deli.Id);
@@ -1091,14 +1091,14 @@ namespace MELVILIA.AIS.App
 
                                 var updf = new IPO_FILE();
                                 dbContext.IPO_FILES.Add(updf);
-                                updf.FileType = IpoFileTypeKind.PIO_XML_FILE;
+                                updf.FileType = IpoFileTypeKind.DeloXml;
                                 updf.FileContent = updb;
                                 updf.FileSize = new FileInfo(xmlDelFullFileName).Length;
                                 updf.FullFileName = xmlDelFileName;
 
                                 deloXmlItem.AssociatedIpoFile = updf;
 
-                                deli.SetStatus(DeloItemStatusKind.PsoXmlCreated, true);
+                                deli.SetStatus(DeloItemStatusKind.СформXmlДляДела, true);
                                 deli.SetActualDeloXml(deloXmlItem);
                                 deli.IsProtected = true;
                                 deli.XmlDeloCount += 1;
@@ -1130,9 +1130,9 @@ namespace MELVILIA.AIS.App
                                 // unsigned and the ПСО gets the CreatedNotToStore status instead
                                 // of CreatedMayBeToStore.
                                 eds = SignUtils.SignFile(certSerial, instFile, out var dt, out var result);
-                                if (result.Code == AvCmResult.S_OK) edsDate = dt;
-                                isEds = (result.Code == AvCmResult.S_OK);
-                                if (result.Code != AvCmResult.S_OK)
+                                if (result.Code == AvCmResult.AVCMR_OK) edsDate = dt;
+                                isEds = (result.Code == AvCmResult.AVCMR_OK);
+                                if (result.Code != AvCmResult.AVCMR_OK)
                                 {
                                     DialogFactory.ShowInfo("Невозможно подписать XML-документ для ПСО: " + result.Text + "\r\n" +
                                                            "Операция формирования XML-документа будет продолжена.", "Информация");
@@ -1158,7 +1158,7 @@ namespace MELVILIA.AIS.App
 
                             var updf2 = new IPO_FILE();
                             dbContext.IPO_FILES.Add(updf2);
-                            updf2.FileType = IpoFileTypeKind.PSO_XML_FILE;
+                            updf2.FileType = IpoFileTypeKind.PsoXml;
                             updf2.FileContent = updb2;
                             updf2.FileSize = new FileInfo(instFile).Length;
                             // For example: "ПСО [12] за [2020] [3].xml", meaning index, year and
@@ -1172,7 +1172,7 @@ namespace MELVILIA.AIS.App
                                 var updb3 = new IPO_FILE_EDS();
                                 dbContext.IPO_FILES_EDSES.Add(updb3);
                                 updb3.EdsContent = File.ReadAllBytes(eds);
-                                updb3.EdsType = EdsTypeKind.PrimaryEds;
+                                updb3.EdsType = EdsTypeKind.CreatorEds;
                                 updb3.EdsOwner = certFIO;
                                 updb3.EdsDate = (DateTime)edsDate;
                                 updb3.SignerFIO = sostFio;
@@ -1193,9 +1193,9 @@ namespace MELVILIA.AIS.App
                             if (!string.IsNullOrEmpty(utvFio)) psoListItem.UtverdilFIO = utvFio;
                             if (!string.IsNullOrEmpty(utvPos)) psoListItem.UtverdilPos = utvPos;
                             if (isEds)
-                                psoListItem.SetStatus(PsoStatusKind.CreatedMayBeToStore);
+                                psoListItem.SetStatus(PsoStatusKind._020_XmlДляПСОПодпЭЦП);
                             else
-                                psoListItem.SetStatus(PsoStatusKind.CreatedNotToStore);
+                                psoListItem.SetStatus(PsoStatusKind._010_СформXmlДляПСО);
 
                             psoListItem.AIS_invIndex = null;
                             dbContext.SaveChanges();
@@ -1305,7 +1305,7 @@ namespace MELVILIA.AIS.App
             }
             finally
             {
-                CheckIn.DeleteCheckIn(psoId, CheckInTargetType.PSO_LIST_ITEM);
+                CheckIn.DeleteCheckIn(psoId, CheckInTargetType.PsoId);
             }
         }
 

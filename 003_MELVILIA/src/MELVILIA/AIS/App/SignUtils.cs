@@ -29,7 +29,7 @@ namespace MELVILIA.AIS.App
             // the provider fails to write a new one.
             if (File.Exists(sigFile)) File.Delete(sigFile);
             acrResult = AvcmWrapper.CreateSign(datFilePath, sigFile, serial);
-            if (acrResult.Code == AvCmResult.success)
+            if (acrResult.Code == AvCmResult.AVCMR_OK)
             {
                 // Reading the signing time can throw when the new signature has no signing-time
                 // attribute, even though signing itself succeeded.

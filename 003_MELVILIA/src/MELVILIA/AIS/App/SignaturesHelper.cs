@@ -73,7 +73,7 @@ namespace MELVILIA.AIS.App
             {
                 // Creator signatures fill the Sostavil fields and releaser signatures the Utverdil
                 // fields; any other type only stamps who changed the item and when.
-                if (edsType == EdsTypeKind.FileCreator)
+                if (edsType == EdsTypeKind.CreatorEds)
                 {
                     psoItem.SostavilFIO = signerFio;
                     psoItem.SostavilPos = signerPosition;
@@ -88,7 +88,7 @@ namespace MELVILIA.AIS.App
                         psoItem.ActualXml.CHANGE_DATE = DateTime.Now;
                     }
                 }
-                else if (edsType == SolteTia.Enums.EdsTypeKind.FileReleaser)
+                else if (edsType == SolteTia.Enums.EdsTypeKind.ApproverEds)
                 {
                     psoItem.UtverdilFIO = signerFio;
                     psoItem.UtverdilPos = signerPosition;
@@ -169,23 +169,23 @@ namespace MELVILIA.AIS.App
             }
 
             //если не проверка
-            if (checkType != SignatureCheckType.CheckApprovalEds && checkType != SignatureCheckType.CheckApprovalEdsDocX &&
-                checkType != SignatureCheckType.CheckCreatorEds && checkType != SignatureCheckType.CheckCreatorEdsDocX)
+            if (checkType != SignatureCheckType.ПроверкаXmlПСО && checkType != SignatureCheckType.ПроверкаDocxПСО &&
+                checkType != SignatureCheckType.ПроверкаXmlДела && checkType != SignatureCheckType.ПроверкаDocxДела)
             {
                 var objId = isCheckPso ? psoItem.Id : deloItem.ISN;
-                var curType = isCheckPso ? CheckInTargetType.PSO : CheckInTargetType.DELO;
-                var operationType = OperationType.TryEditActualDocument;
+                var curType = isCheckPso ? CheckInTargetType.PsoId : CheckInTargetType.ISNDelo;
+                var operationType = OperationType.Редактирование_ПСО;
                 if (isCheckPso)
                 {
-                    operationType = checkType == SignatureCheckType.AddApprovalEds || checkType == SignatureCheckType.AddApprovalEdsDocX
-                        ? OperationType.TryAddPsoActualDocumentSign
-                        : OperationType.TryEditPsoActualDocumentApprovalSign;
+                    operationType = checkType == SignatureCheckType.ПодписаниеXmlПСО || checkType == SignatureCheckType.ПодписаниеDocxПСО
+                        ? OperationType.Формирование_ЭЦП_к_xml_документу_для_ПСО
+                        : OperationType.Удаление_ЭЦП_к_xml_документу_для_ПСО;
                 }
                 if (isCheckDelo)
                 {
-                    operationType = checkType == SignatureCheckType.AddCreatorEds || checkType == SignatureCheckType.AddCreatorEdsDocX
-                        ? OperationType.TryAddDeloCreatorSign
-                        : OperationType.TryEditDeloCreatorSign;
+                    operationType = checkType == SignatureCheckType.ПодписаниеXmlДела || checkType == SignatureCheckType.ПодписаниеDocxДела
+                        ? OperationType.Подпись_ЭЦП_XML_документа_для_внутренней_описи
+                        : OperationType.Удаление_ЭЦП_с_XML_документа_для_внутренней_описи;
                 }
 
                 // Locks only when no other check-in holds the item; otherwise the holder's error
@@ -237,8 +237,8 @@ namespace MELVILIA.AIS.App
             }
 
             //если не проверка
-            if (checkType != SignatureCheckType.CheckApprovalEds && checkType != SignatureCheckType.CheckApprovalEdsDocX &&
-                checkType != SignatureCheckType.CheckCreatorEds && checkType != SignatureCheckType.CheckCreatorEdsDocX)
+            if (checkType != SignatureCheckType.ПроверкаXmlПСО && checkType != SignatureCheckType.ПроверкаDocxПСО &&
+                checkType != SignatureCheckType.ПроверкаXmlДела && checkType != SignatureCheckType.ПроверкаDocxДела)
             {
                 // The protection flag blocks non-docx operations only; docx variants skip this
                 // test.
@@ -293,7 +293,7 @@ namespace MELVILIA.AIS.App
                 if (countEdss <= 0)
                 {
                     //если проверка
-                    if (checkType == SignatureCheckType.CheckCreatorEds || checkType == SignatureCheckType.CheckCreatorEdsDocX)
+                    if (checkType == SignatureCheckType.ПроверкаXmlДела || checkType == SignatureCheckType.ПроверкаDocxДела)
                     {
                         result = new CheckSignatureResultMessage()
                         {
@@ -305,7 +305,7 @@ namespace MELVILIA.AIS.App
                     }
 
                     //если удаление
-                    if (checkType == SignatureCheckType.RemoveCreatorEds || checkType == SignatureCheckType.RemoveCreatorEdsDocX)
+                    if (checkType == SignatureCheckType.УдалениеXmlДела || checkType == SignatureCheckType.УдалениеDocxДела)
                     {
                         result = new CheckSignatureResultMessage()
                         {
@@ -320,7 +320,7 @@ namespace MELVILIA.AIS.App
                 if (countEdss > 0)
                 {
                     //если добавление
-                    if (checkType == SignatureCheckType.AddCreatorEds || checkType == SignatureCheckType.AddCreatorEdsDocX)
+                    if (checkType == SignatureCheckType.ПодписаниеXmlДела || checkType == SignatureCheckType.ПодписаниеDocxДела)
                     {
                         result = new CheckSignatureResultMessage()
                         {
@@ -338,12 +338,12 @@ namespace MELVILIA.AIS.App
                 var xwDocument = isCheckDocX ? psoItem.ActualXml.DocxFile : psoItem.ActualXml.IpoFile;
 
                 // Each PSO document may hold at most one signature of each kind.
-                var isContainsApproveEds = xwDocument.Edses.FirstOrDefault(x => x.EdsType == EdsTypeKind.FileReleaser) != null;
-                var isContainsCreatorEds = xwDocument.Edses.FirstOrDefault(x => x.EdsType == EdsTypeKind.FileCreator) != null;
+                var isContainsApproveEds = xwDocument.Edses.FirstOrDefault(x => x.EdsType == EdsTypeKind.ApproverEds) != null;
+                var isContainsCreatorEds = xwDocument.Edses.FirstOrDefault(x => x.EdsType == EdsTypeKind.CreatorEds) != null;
 
                 var flag = false;
                 //добавление
-                if (checkType == SignatureCheckType.AddApprovalEdsDocX || checkType == SignatureCheckType.AddApprovalEds)
+                if (checkType == SignatureCheckType.ПодписаниеDocxПСО || checkType == SignatureCheckType.ПодписаниеXmlПСО)
                 {
                     // Adding is allowed when at least one requested kind is still missing.
                     // Example: both flags true with only the creator signature present gives true.
@@ -353,13 +353,13 @@ namespace MELVILIA.AIS.App
                         result = new CheckSignatureResultMessage()
                         {
                             Message = "У данной ПСО уже присутствует подпись " + (isCheckCreatorEdsEds ? "составителя" : "утверждающего") + ". Подписей может быть только 1 каждого вида.",
-                            Result = isCheckCreatorEdsEds ? CheckSignatureResultKind.HasCreatorEdsPso : CheckSignatureResultKind.HasApprovalEdsPso
+                            Result = isCheckCreatorEdsEds ? CheckSignatureResultKind.HasHCreatorEdsPso : CheckSignatureResultKind.HasApproveEdsPso
                         };
                         return false;
                     }
                 }
                 //проверка
-                if (checkType == SignatureCheckType.CheckApprovalEdsDocX || checkType == SignatureCheckType.CheckApprovalEds)
+                if (checkType == SignatureCheckType.ПроверкаDocxПСО || checkType == SignatureCheckType.ПроверкаXmlПСО)
                 {
                     // The check passes when any signature exists, whichever kind was requested.
                     flag = isContainsApproveEds || isContainsCreatorEds;
@@ -375,7 +375,7 @@ namespace MELVILIA.AIS.App
                     }
                 }
                 //удаление
-                if (checkType == SignatureCheckType.RemoveApprovalEdsDocX || checkType == SignatureCheckType.RemoveApprovalEds)
+                if (checkType == SignatureCheckType.УдалениеDocxПСО || checkType == SignatureCheckType.УдалениеXmlПСО)
                 {
                     flag = (isCheckApproveEds && isContainsApproveEds) || (isCheckCreatorEdsEds && isContainsCreatorEds);
                     if (!flag)

@@ -48,19 +48,19 @@ internal sealed class StopFormingException : Exception
         // Dates are formatted with the current culture's short date pattern.
         switch (this.StopFormingErrorKind)
         {
-            case StopFormingErrorKind.Language:
+            case StopFormingErrorKind.Язык:
                 return "В документе № " + this.DocNumber + " от " + this.DocDate.ToShortDateString() + " не указан язык документа, дальнейшее формирование описи невозможно.";
-            case StopFormingErrorKind.KindDoc:
+            case StopFormingErrorKind.Тип:
                 return "В документе № " + this.DocNumber + " от " + this.DocDate.ToShortDateString() + " не указан вид документа, дальнейшее формирование описи невозможно.";
-            case StopFormingErrorKind.ClassDoc:
+            case StopFormingErrorKind.Класс:
                 return "В документе № " + this.DocNumber + " от " + this.DocDate.ToShortDateString() + " не указан класс документа, дальнейшее формирование описи невозможно.";
-            case StopFormingErrorKind.OrdNumber0:
+            case StopFormingErrorKind.НумерацияНоль:
                 return "В деле есть РК № " + this.DocNumber + " от " + this.DocDate.ToShortDateString() + " с порядковым номером = 0. Дальнейшее формирование описи невозможно.";
-            case StopFormingErrorKind.OrdNumberBadOrder:
+            case StopFormingErrorKind.НумерацияПопуски:
                 return "В деле порядковые номера РК (" + this.Number1 + ", " + this.Number2 + ") сформированы не по порядку. Возможно наличие документов, не включенных в опись на этапе ее формирования. Дальнейшее формирование описи невозможно.";
-            case StopFormingErrorKind.OrdNumberDublicate:
+            case StopFormingErrorKind.НумерацияДубли:
                 return "В деле есть несколько РК с одинаковым порядковым номером = " + this.Number1 + ". Дальнейшее формирование описи невозможно.";
-            case StopFormingErrorKind.DeloFileLoadError:
+            case StopFormingErrorKind.Права:
                 return "Ошибка при выгрузке файла из СЭД Дело, возможно у вас недостаточно прав.";
             default:
                 // Kinds not listed give an empty string, so callers must not count on a message.

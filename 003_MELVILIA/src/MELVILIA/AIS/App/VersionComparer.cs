@@ -16,19 +16,19 @@ namespace MELVILIA.AIS.App
             {
                 if (trg.Min == cur.Min)
                 {
-                    return VersionCompareResult.VersionsEquals;
+                    return VersionCompareResult.Равна;
                 }
-                if (trg.Min < cur.Min) return VersionCompareResult.VersionLessThenOriginal;
-                if (trg.Min > cur.Min) return VersionCompareResult.VersionIsMore;
+                if (trg.Min < cur.Min) return VersionCompareResult.Ниже;
+                if (trg.Min > cur.Min) return VersionCompareResult.Выше;
             }
             else
             {
-                if (trg.Maj < cur.Maj) return VersionCompareResult.VersionLessThenOriginal;
-                if (trg.Maj > cur.Maj) return VersionCompareResult.VersionIsMore;
+                if (trg.Maj < cur.Maj) return VersionCompareResult.Ниже;
+                if (trg.Maj > cur.Maj) return VersionCompareResult.Выше;
             }
             // Only reached if every branch above falls through, which cannot happen for integer
             // comparisons.
-            return VersionCompareResult.VersionIsMore;
+            return VersionCompareResult.Выше;
         }
     }
 
@@ -98,14 +98,14 @@ namespace MELVILIA.AIS.App
         public static CheckSignatureMessage GetMessage(object checkableObject, CheckSignatureResultKind result, string index, bool isDocx)
         {
             string fullName = "-";
-            CheckInTargetType type = CheckInTargetType.Pso;
+            CheckInTargetType type = CheckInTargetType.PsoId;
             int id = 0;
 
             if (checkableObject is PSO_LIST_ITEM)
             {
                 if (((PSO_LIST_ITEM)checkableObject).ActualXml != null)
                     fullName = ((PSO_LIST_ITEM)checkableObject).ActualXml.IpoFile.FullFileName;
-                type = CheckInTargetType.Pso;
+                type = CheckInTargetType.PsoId;
                 id = ((PSO_LIST_ITEM)checkableObject).Id;
             }
 
@@ -115,7 +115,7 @@ namespace MELVILIA.AIS.App
                 // the two must stay consistent.
                 if (((DELO_LIST_ITEM)checkableObject).IDXmlInInv != null)
                     fullName = ((DELO_LIST_ITEM)checkableObject).ActualInnInv.GeneratedIpoFile.FullFileName;
-                type = CheckInTargetType.VnutreneeDelo;
+                type = CheckInTargetType.ISNDelo;
                 id = ((DELO_LIST_ITEM)checkableObject).ISN;
             }
 
@@ -176,14 +176,14 @@ namespace MELVILIA.AIS.App
         public static string GetErrorString(object checkableObject, CheckSignatureResultKind result, string index, bool isDocx)
         {
             string fullName = "-";
-            CheckInTargetType type = CheckInTargetType.Pso;
+            CheckInTargetType type = CheckInTargetType.PsoId;
             int id = 0;
 
             if (checkableObject is PSO_LIST_ITEM)
             {
                 if (((PSO_LIST_ITEM)checkableObject).ActualXml != null)
                     fullName = ((PSO_LIST_ITEM)checkableObject).ActualXml.IpoFile.FullFileName;
-                type = CheckInTargetType.Pso;
+                type = CheckInTargetType.PsoId;
                 id = ((PSO_LIST_ITEM)checkableObject).Id;
             }
 
@@ -191,7 +191,7 @@ namespace MELVILIA.AIS.App
             {
                 if (((DELO_LIST_ITEM)checkableObject).IDXmlInInv != null)
                     fullName = ((DELO_LIST_ITEM)checkableObject).ActualInnInv.GeneratedIpoFile.FullFileName;
-                type = CheckInTargetType.VnutreneeDelo;
+                type = CheckInTargetType.ISNDelo;
                 id = ((DELO_LIST_ITEM)checkableObject).ISN;
             }
 

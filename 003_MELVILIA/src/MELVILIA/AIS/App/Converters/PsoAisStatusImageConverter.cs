@@ -29,11 +29,11 @@ namespace MELVILIA.AIS.App.Converters
                 // non-PsoStatusKind values all give null.
                 switch (psoStatus)
                 {
-                    case PsoStatusKind.FormedAisOk:
+                    case PsoStatusKind._200_СтатусПСОвАИССформирована:
                         return "/Images/16/AisFormed_16.png";
-                    case PsoStatusKind.Sended:
+                    case PsoStatusKind._160_АвтОтпрУспешЗавершСлужбой:
                         return null;
-                    case PsoStatusKind.FinishSend:
+                    case PsoStatusKind._220_СтатусПСОвАИСПринята:
                         return "/Images/16/AisAccepted_16.png";
                 }
             }

@@ -20,22 +20,22 @@ namespace MELVILIA.AIS.App.Converters
                 {
                     // Statuses accepted for sending, autosending or rejection share the resume
                     // icon.
-                    case PsoStatusKind.PSO_ACCEPTED_FOR_AUTOSENDING:
-                    case PsoStatusKind.PSO_ACCEPTED_FOR_SENDING:
-                    case PsoStatusKind.PSO_ACCEPTED_FOR_REJECTION:
+                    case PsoStatusKind._110_ИдетАвтОтпрПакетов:
+                    case PsoStatusKind._100_ЗаявленаОтправка:
+                    case PsoStatusKind._140_СформЗаявкаНаПродолжАвтОтпр:
                         return "/Images/16/ResumeSending16.png";
 
                     // Repeat and postponed states, manual or automatic, share the pause icon.
-                    case PsoStatusKind.PSO_SEND_REPEAT1:
-                    case PsoStatusKind.PSO_SEND_POSTPONED:
-                    case PsoStatusKind.PSO_SEND_POSTPONED_AUTO:
+                    case PsoStatusKind._120_АвтОтпрПриостСлужбой:
+                    case PsoStatusKind._131_АвтОтпрПриостПольз:
+                    case PsoStatusKind._130_СформЗаявкаНаПриостАвтОтпр:
                         return "/Images/16/PauseSending16.png";
 
-                    case PsoStatusKind.PSO_SENDER_FAILURE:
-                    case PsoStatusKind.PSO_ADRESSEE_FAILURE:
+                    case PsoStatusKind._150_СформЗаявкаНаПрерывАвтОтпр:
+                    case PsoStatusKind._151_АвтОтпрПрервПольз:
                         return "/Images/16/StopSending16.png";
 
-                    case PsoStatusKind.PSO_STATUS_REQUESTED:
+                    case PsoStatusKind._190_СформЗаявкаНаПроверСтатусаПСО:
                         return "/Images/16/GetPsoStatus16.png";
                 }
             }

@@ -14,7 +14,7 @@ namespace MELVILIA.AIS.App.Converters
             if (value is SenderStateKind)
             {
                 var val = (SenderStateKind)value;
-                if (val == SenderStateKind.Working)
+                if (val == SenderStateKind.Work)
                     return "/Images/SenderWork_16.png";
 
                 if (val == SenderStateKind.Wait)

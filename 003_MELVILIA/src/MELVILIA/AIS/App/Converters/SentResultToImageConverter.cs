@@ -18,17 +18,17 @@ namespace MELVILIA.AIS.App.Converters
                 var val = (SentPackageResultKind)value;
                 switch (val)
                 {
-                    case SentPackageResultKind.Success:
+                    case SentPackageResultKind.Принят_без_ошибок:
                         return "/Images/success16.png";
 
-                    case SentPackageResultKind.SuccessWithError:
+                    case SentPackageResultKind.Принят_с_ошибками:
                         return "/Images/withErr16.png";
 
-                    case SentPackageResultKind.Reject:
+                    case SentPackageResultKind.Отклонён_системой:
                         return "/Images/deny16.png";
 
                     // A service error shows the same deny icon as a rejection.
-                    case SentPackageResultKind.ServiceError:
+                    case SentPackageResultKind.Пакет_не_отправлен:
                         return "/Images/deny16.png";
                 }
             }

@@ -299,39 +299,39 @@ namespace MELVILIA.AIS.App.Logic
             switch (extension.ToLower())
             {
                 case ".pdf":
-                    if (formates.HasFlag(ConvertibleFormates.FormatPdf))
+                    if (formates.HasFlag(ConvertibleFormates.pdf))
                     {
                         return true;
                     }
                     return false;
                 case ".doc":
                 case ".docx":
-                    if (formates.HasFlag(ConvertibleFormates.FormatDoc))
+                    if (formates.HasFlag(ConvertibleFormates.docx))
                     {
                         return true;
                     }
                     return false;
                 case ".txt":
-                    if (formates.HasFlag(ConvertibleFormates.FormatTxt))
+                    if (formates.HasFlag(ConvertibleFormates.txt))
                     {
                         return true;
                     }
                     return false;
                 case ".rtf":
-                    if (formates.HasFlag(ConvertibleFormates.FormatRtf))
+                    if (formates.HasFlag(ConvertibleFormates.rtf))
                     {
                         return true;
                     }
                     return false;
                 case ".odt":
-                    if (formates.HasFlag(ConvertibleFormates.FormatOdt))
+                    if (formates.HasFlag(ConvertibleFormates.odt))
                     {
                         return true;
                     }
                     return false;
                 case ".xls":
                 case ".xlsx":
-                    if (formates.HasFlag(ConvertibleFormates.FormatExcel))
+                    if (formates.HasFlag(ConvertibleFormates.xls))
                     {
                         return true;
                     }

@@ -64,16 +64,16 @@ namespace MELVILIA.AIS.App.ViewModels
             {
                 // Another user's lock on this entry stops the delete; the warning text comes from
                 // the lock record.
-                if (!CheckIn.CheckCheckIn(Enums.CheckInTargetType.СlassDocType, ID))
+                if (!CheckIn.CheckCheckIn(Enums.CheckInTargetType.DocClassDictionary, ID))
                 {
-                    SolteTia.CommonUI.DialogFactory.ShowWarning(CheckIn.GetError(Enums.CheckInTargetType.СlassDocType, ID),
+                    SolteTia.CommonUI.DialogFactory.ShowWarning(CheckIn.GetError(Enums.CheckInTargetType.DocClassDictionary, ID),
                         "Предупреждение");
                     return false;
                 }
 
                 // The lock is taken before the usage check so no one can edit the entry while it
                 // is being removed.
-                CheckIn.CreateCheckIn(OperationType.DeleteClasDocType, ID, Enums.CheckInTargetType.СlassDocType);
+                CheckIn.CreateCheckIn(OperationType.Справочник_Классы_документов_удаление_записи, ID, Enums.CheckInTargetType.DocClassDictionary);
 
                 using (IPOContext context = new IPOContext())
                 {
@@ -96,7 +96,7 @@ namespace MELVILIA.AIS.App.ViewModels
             {
                 // The lock is released on every path, including the early return above and any
                 // failure.
-                CheckIn.DeleteCheckIn( ID, Enums.CheckInTargetType.СlassDocType);
+                CheckIn.DeleteCheckIn( ID, Enums.CheckInTargetType.DocClassDictionary);
             }
         }
 
@@ -136,13 +136,13 @@ namespace MELVILIA.AIS.App.ViewModels
             try
             {
                 // Editing needs a free lock; if another user holds it the form is not opened.
-                if (!CheckIn.CheckCheckIn(Enums.CheckInTargetType.СlassDocType, ID))
+                if (!CheckIn.CheckCheckIn(Enums.CheckInTargetType.DocClassDictionary, ID))
                 {
-                    SolteTia.CommonUI.DialogFactory.ShowWarning(CheckIn.GetError(Enums.CheckInTargetType.СlassDocType, ID), 
+                    SolteTia.CommonUI.DialogFactory.ShowWarning(CheckIn.GetError(Enums.CheckInTargetType.DocClassDictionary, ID), 
                         "Предупреждение");
                     return;
                 }
-                CheckIn.CreateCheckIn(OperationType.UpdateClasDocType, ID, Enums.CheckInTargetType.СlassDocType);
+                CheckIn.CreateCheckIn(OperationType.Справочник_Классы_документов_редактирование_записи, ID, Enums.CheckInTargetType.DocClassDictionary);
 
                 DocDictionaryDetails wndAddEditItem = new DocDictionaryDetails(false, false, this, isChange: true);
                 wndAddEditItem.ShowDialog();
@@ -170,7 +170,7 @@ namespace MELVILIA.AIS.App.ViewModels
             finally
             {
                 // The lock is released after saving whether the save succeeded or threw.
-                CheckIn.DeleteCheckIn(ID, Enums.CheckInTargetType.СlassDocType);
+                CheckIn.DeleteCheckIn(ID, Enums.CheckInTargetType.DocClassDictionary);
             }
         }
 

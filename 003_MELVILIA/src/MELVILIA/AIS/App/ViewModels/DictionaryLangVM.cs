@@ -62,16 +62,16 @@ namespace MELVILIA.AIS.App.ViewModels
             {
                 // Another user's lock on this entry stops the delete and shows that lock's
                 // message.
-                if (!CheckIn.CheckCheckIn(Enums.CheckInTargetType.Languages, ID))
+                if (!CheckIn.CheckCheckIn(Enums.CheckInTargetType.LangDictionary, ID))
                 {
-                    SolteTia.CommonUI.DialogFactory.ShowWarning(CheckIn.GetError(Enums.CheckInTargetType.Languages, ID), 
+                    SolteTia.CommonUI.DialogFactory.ShowWarning(CheckIn.GetError(Enums.CheckInTargetType.LangDictionary, ID), 
                         "Предупреждение");
                     return false;
                 }
 
                 // On success the lock is released inside PhysicalDelete or LogicalDelete in the
                 // same save as the change, not here.
-                CheckIn.CreateCheckIn(OperationType.LanDelete, ID, Enums.CheckInTargetType.Languages);
+                CheckIn.CreateCheckIn(OperationType.Справочник_Языки_документов_удаление_записи, ID, Enums.CheckInTargetType.LangDictionary);
 
                 using (IPOContext context = new IPOContext())
                 {
@@ -89,7 +89,7 @@ namespace MELVILIA.AIS.App.ViewModels
             {
                 // Only the failure path releases the lock here; the delete methods rethrow so this
                 // block runs when their save fails.
-                CheckIn.DeleteCheckIn(ID, Enums.CheckInTargetType.Languages);
+                CheckIn.DeleteCheckIn(ID, Enums.CheckInTargetType.LangDictionary);
                 return false;
             }
         }
@@ -128,13 +128,13 @@ namespace MELVILIA.AIS.App.ViewModels
         {
             try
             {
-                if (!CheckIn.CheckCheckIn(Enums.CheckInTargetType.Languages, ID))
+                if (!CheckIn.CheckCheckIn(Enums.CheckInTargetType.LangDictionary, ID))
                 {
-                    SolteTia.CommonUI.DialogFactory.ShowWarning(CheckIn.GetError(Enums.CheckInTargetType.Languages, ID), 
+                    SolteTia.CommonUI.DialogFactory.ShowWarning(CheckIn.GetError(Enums.CheckInTargetType.LangDictionary, ID), 
                         "Предупреждение");
                     return;
                 }
-                CheckIn.CreateCheckIn(OperationType.LanUpdate, ID, Enums.CheckInTargetType.Languages);
+                CheckIn.CreateCheckIn(OperationType.Справочник_Языки_документов_редактирование_записи, ID, Enums.CheckInTargetType.LangDictionary);
 
                 // The form writes straight into this object, so its current values are saved after
                 // the dialog closes, cancelled or not.
@@ -165,7 +165,7 @@ namespace MELVILIA.AIS.App.ViewModels
             finally
             {
                 // The lock is dropped whatever the outcome of the edit.
-                CheckIn.DeleteCheckIn(ID, Enums.CheckInTargetType.Languages);
+                CheckIn.DeleteCheckIn(ID, Enums.CheckInTargetType.LangDictionary);
             }
         }
 
@@ -291,7 +291,7 @@ namespace MELVILIA.AIS.App.ViewModels
                         context.DOC_LANGUAGE_CL_ITEMS.Remove(item);
                         // The lock row is removed through the same context, so the delete and the
                         // lock release are saved together or not at all.
-                        CheckIn.DeleteCheckIn(ID, Enums.CheckInTargetType.Languages, context);
+                        CheckIn.DeleteCheckIn(ID, Enums.CheckInTargetType.LangDictionary, context);
                         context.SaveChanges();
                     }
                 }
@@ -321,7 +321,7 @@ namespace MELVILIA.AIS.App.ViewModels
                         item.IsDeleted = true;
                         // Marking deleted and releasing the lock share one save; IsDeleted on the
                         // view model changes only after it succeeds.
-                        CheckIn.DeleteCheckIn(ID, Enums.CheckInTargetType.Languages, context);
+                        CheckIn.DeleteCheckIn(ID, Enums.CheckInTargetType.LangDictionary, context);
                         context.SaveChanges();
                         IsDeleted = true;
                     }

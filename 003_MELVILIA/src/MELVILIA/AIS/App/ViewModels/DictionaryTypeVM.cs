@@ -64,14 +64,14 @@ namespace MELVILIA.AIS.App.ViewModels
             {
                 // Another user's active check-in on this type blocks deletion; the warning shows
                 // that check-in's error and nothing is changed.
-                if (!CheckIn.CheckCheckIn(CheckInTargetType.DocType, this.ID))
+                if (!CheckIn.CheckCheckIn(CheckInTargetType.DocKindDictionary, this.ID))
                 {
-                    DialogFactory.ShowWarning(CheckIn.GetError(CheckInTargetType.DocType, this.ID));
+                    DialogFactory.ShowWarning(CheckIn.GetError(CheckInTargetType.DocKindDictionary, this.ID));
                     return false;
                 }
 
                 // The check-in is released in finally even when deletion fails or throws.
-                CheckIn.CreateCheckIn(OperationType.DELETE_DOC_TYPE, this.ID, CheckInTargetType.DocType);
+                CheckIn.CreateCheckIn(OperationType.Справочник_Виды_документов_удаление_записи, this.ID, CheckInTargetType.DocKindDictionary);
 
                 using (var context = new IPOContext())
                 {
@@ -95,7 +95,7 @@ namespace MELVILIA.AIS.App.ViewModels
             }
             finally
             {
-                CheckIn.DeleteCheckIn(this.ID, CheckInTargetType.DocType);
+                CheckIn.DeleteCheckIn(this.ID, CheckInTargetType.DocKindDictionary);
             }
         }
 
@@ -131,13 +131,13 @@ namespace MELVILIA.AIS.App.ViewModels
             {
                 // Editing is refused while another check-in holds this type, before the dialog
                 // opens.
-                if (!CheckIn.CheckCheckIn(CheckInTargetType.DocType, this.ID))
+                if (!CheckIn.CheckCheckIn(CheckInTargetType.DocKindDictionary, this.ID))
                 {
-                    DialogFactory.ShowWarning(CheckIn.GetError(CheckInTargetType.DocType, this.ID));
+                    DialogFactory.ShowWarning(CheckIn.GetError(CheckInTargetType.DocKindDictionary, this.ID));
                     return;
                 }
 
-                CheckIn.CreateCheckIn(OperationType.EDIT_DOC_TYPE, this.ID, CheckInTargetType.DocType);
+                CheckIn.CreateCheckIn(OperationType.Справочник_Виды_документов_редактирование_записи, this.ID, CheckInTargetType.DocKindDictionary);
 
                 var dictionaryDetails = new DocDictionaryDetails(isViewingMode: false, isAddingNew: false, dictionaryTypeVM: this, isTypeDictionary: true);
                 // The dialog result is not checked: the VM's current Name, Code and Note are saved
@@ -166,7 +166,7 @@ namespace MELVILIA.AIS.App.ViewModels
             }
             finally
             {
-                CheckIn.DeleteCheckIn(this.ID, CheckInTargetType.DocType);
+                CheckIn.DeleteCheckIn(this.ID, CheckInTargetType.DocKindDictionary);
             }
         }
 

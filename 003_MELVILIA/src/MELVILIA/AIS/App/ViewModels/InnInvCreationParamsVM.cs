@@ -137,10 +137,10 @@ namespace MELVILIA.AIS.App.ViewModels
                     // Default times when SHELF_LIFE does not parse: 75 for permanent, 11 for the
                     // up-to-1-year kind, 1 for the up-to-10-years kind. The value 11 and the value
                     // 1 are the lower bounds checked in the indexer.
-                    if (value == StoreAttributeKind.Постоянно) { if (isShelfLifeSed) SelectedStorageTime = shelfLifeSed; else SelectedStorageTime = 75; }
-                    if (value == StoreAttributeKind.ВременнойДо1Года) { if (isShelfLifeSed) SelectedStorageTime = shelfLifeSed; else SelectedStorageTime = 11; }
-                    if (value == StoreAttributeKind.ВременнойДо10Лет) { if (isShelfLifeSed) SelectedStorageTime = shelfLifeSed; else SelectedStorageTime = 1; }
-                    if (value == StoreAttributeKind.НетТипаХранения) { SelectedStorageTime = null; }
+                    if (value == StoreAttributeKind.PERMANENT) { if (isShelfLifeSed) SelectedStorageTime = shelfLifeSed; else SelectedStorageTime = 75; }
+                    if (value == StoreAttributeKind.TEMPORARY) { if (isShelfLifeSed) SelectedStorageTime = shelfLifeSed; else SelectedStorageTime = 11; }
+                    if (value == StoreAttributeKind.END_OF_NEED) { if (isShelfLifeSed) SelectedStorageTime = shelfLifeSed; else SelectedStorageTime = 1; }
+                    if (value == null) { SelectedStorageTime = null; }
                 }
                 // An empty name raises change for every property. This lets dependent values such
                 // as IsEditableStorageTime, IsTypeAndClassShown and the validation messages
@@ -155,10 +155,10 @@ namespace MELVILIA.AIS.App.ViewModels
             {
                 switch (SelectedStorageType)
                 {
-                    case StoreAttributeKind.Постоянно: return false;
-                    case StoreAttributeKind.ВременнойДо1Года: return true;
-                    case StoreAttributeKind.ВременнойДо10Лет: return true;
-                    case StoreAttributeKind.НетТипаХранения: return false;
+                    case StoreAttributeKind.PERMANENT: return false;
+                    case StoreAttributeKind.TEMPORARY: return true;
+                    case StoreAttributeKind.END_OF_NEED: return true;
+                    case null: return false;
                     default: return false;
                 }
             }
@@ -338,20 +338,20 @@ namespace MELVILIA.AIS.App.ViewModels
             {
                 if (value)
                 {
-                    if (oidOperatinKind.Contains(IsHaveAtributeOperationKind.OnlySign))
+                    if (oidOperatinKind.Contains(IsHaveAtributeOperationKind.ПередаватьЭЦПвВидеФайла))
                     {
-                        if (SelectedOperationMultiAttr==IsHaveAtributeOperationKind.OnlySign) SelectedOperationMultiAttr = IsHaveAtributeOperationKind.Nothing;
-                        oidOperatinKind.Remove(IsHaveAtributeOperationKind.OnlySign);
+                        if (SelectedOperationMultiAttr==IsHaveAtributeOperationKind.ПередаватьЭЦПвВидеФайла) SelectedOperationMultiAttr = IsHaveAtributeOperationKind.НеВыбрано;
+                        oidOperatinKind.Remove(IsHaveAtributeOperationKind.ПередаватьЭЦПвВидеФайла);
                         OnPropertyChanged(nameof(OidOperatinKind));
                     }
                 }
                 else
                 {
-                    if (!oidOperatinKind.Contains(IsHaveAtributeOperationKind.OnlySign))
+                    if (!oidOperatinKind.Contains(IsHaveAtributeOperationKind.ПередаватьЭЦПвВидеФайла))
                     {
                         // Index 3 restores OnlySign to its enum position. This requires at least
                         // three items before it, or Insert throws.
-                        oidOperatinKind.Insert(3, IsHaveAtributeOperationKind.OnlySign);                        
+                        oidOperatinKind.Insert(3, IsHaveAtributeOperationKind.ПередаватьЭЦПвВидеФайла);                        
                         OnPropertyChanged(nameof(OidOperatinKind));
                     }
                 }
@@ -445,7 +445,7 @@ namespace MELVILIA.AIS.App.ViewModels
         {
             get
             {
-                if (SelectedStorageType.HasValue && SelectedStorageType == StoreAttributeKind.ВременнойДо10Лет)
+                if (SelectedStorageType.HasValue && SelectedStorageType == StoreAttributeKind.END_OF_NEED)
                 {
                     return Visibility.Collapsed;
                 }
@@ -637,13 +637,13 @@ namespace MELVILIA.AIS.App.ViewModels
                         {
                             // A null storage time gives false for the < and > comparisons. So a
                             // null time passes this range check.
-                            if (SelectedStorageType == StoreAttributeKind.ВременнойДо1Года &&
+                            if (SelectedStorageType == StoreAttributeKind.TEMPORARY &&
                             (SelectedStorageTime < 11 || SelectedStorageTime > 99))
                             {
                                 result = @"Число должно быть в диапазоне от 11 до 99.";
                                 AddValidationError(columnName, result);
                             }
-                            else if (SelectedStorageType == StoreAttributeKind.ВременнойДо10Лет &&
+                            else if (SelectedStorageType == StoreAttributeKind.END_OF_NEED &&
                                 (SelectedStorageTime < 1 || SelectedStorageTime > 10))
                             {
                                 result = @"Число должно быть в диапазоне от 1 до 9.";
@@ -667,7 +667,7 @@ namespace MELVILIA.AIS.App.ViewModels
                         }
                         break;
                     case nameof(SelectedType):
-                        if (EmptyDocTypeInRkFlag == 0 && SelectedType == null && SelectedStorageType != StoreAttributeKind.ВременнойДо10Лет)
+                        if (EmptyDocTypeInRkFlag == 0 && SelectedType == null && SelectedStorageType != StoreAttributeKind.END_OF_NEED)
                         {
                             result = "Заполните вид документа который должен быть передан в АИС";
                             AddValidationError(columnName, result);
@@ -678,7 +678,7 @@ namespace MELVILIA.AIS.App.ViewModels
                         }
                         break;
                     case nameof(SelectedClass):
-                        if (EmptyDocClassInRkFlag == 0 && SelectedClass == null && SelectedStorageType != StoreAttributeKind.ВременнойДо10Лет)
+                        if (EmptyDocClassInRkFlag == 0 && SelectedClass == null && SelectedStorageType != StoreAttributeKind.END_OF_NEED)
                         {
                             result = "Заполните класс документа который должен быть передан в АИС";
                             AddValidationError(columnName, result);
@@ -737,7 +737,7 @@ namespace MELVILIA.AIS.App.ViewModels
                         }
                         break;
                     case nameof(SelectedOperationMultiAttr):
-                        if (SelectedOperationMultiAttr==IsHaveAtributeOperationKind.Nothing)
+                        if (SelectedOperationMultiAttr==IsHaveAtributeOperationKind.НеВыбрано)
                         {
                             result = "Выберите действие при эцп с многострочным OID";
                             AddValidationError(columnName, result);

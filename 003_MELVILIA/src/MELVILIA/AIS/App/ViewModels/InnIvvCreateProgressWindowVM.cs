@@ -151,7 +151,7 @@ namespace MELVILIA.AIS.App.ViewModels
                 var v = messages.Where(x => x.NameOfDelo.Contains(deloIndex) && x.NameOfOperation == operationKind && x.Message == oldMessage).FirstOrDefault();
                 if (v != null)
                 {
-                    v.MessageKind = ProgressMessageKind.Completed;
+                    v.MessageKind = ProgressMessageKind.Complete;
                     // A null newMessage keeps the existing text and only flips the kind.
                     if (newMessage != null)
                     {
@@ -172,7 +172,7 @@ namespace MELVILIA.AIS.App.ViewModels
                 var v = messages.Where(x => x.NameOfDelo.Contains(message.DeloName) && x.NameOfOperation == message.OperationKind && x.Message == message.Message).FirstOrDefault();
                 if (v != null)
                 {
-                    v.MessageKind = ProgressMessageKind.Completed;
+                    v.MessageKind = ProgressMessageKind.Complete;
                     if (newMessage != null)
                     {
                         v.Message = newMessage;
@@ -234,7 +234,7 @@ namespace MELVILIA.AIS.App.ViewModels
                 // The command is created lazily once and reused on later gets.
                 return _showReport ?? (_showReport = new RelayCommand(() =>
                 {
-                    var report = new ReportWindow(LoggerType.Report);
+                    var report = new ReportWindow(LoggerType.ArchiveKeeping);
                     report.Show();
                     report.Activate();
 

@@ -376,9 +376,9 @@ namespace MELVILIA.AIS.App.ViewModels
 
                                        // Another operation holds a check-in on this case, so the
                                        // delete is refused and the reason is shown and logged.
-                                       if (!CheckIn.CheckCheckIn(CheckInTargetType.Delo, Delo.ISN))
+                                       if (!CheckIn.CheckCheckIn(CheckInTargetType.ISNDelo, Delo.ISN))
                                        {
-                                           var s = CheckIn.GetError(CheckInTargetType.Delo, Delo.ISN);
+                                           var s = CheckIn.GetError(CheckInTargetType.ISNDelo, Delo.ISN);
                                            DialogFactory.ShowWarning(s, "Предупреждение");
                                            InnInvLogger.Instance.Write(s);
                                        }
@@ -389,8 +389,8 @@ namespace MELVILIA.AIS.App.ViewModels
                                                // The check-in is created before the delete. The
                                                // finally block removes it whether the delete
                                                // succeeds, fails or throws.
-                                               CheckIn.CreateCheckIn(OperationType.DeleteInnerInventory, Delo.ISN,
-                                                  CheckInTargetType.Delo);
+                                               CheckIn.CreateCheckIn(OperationType.Удаление_внутренней_описи, Delo.ISN,
+                                                  CheckInTargetType.ISNDelo);
                                                string error;
                                                var result =
                                                    InnInvHelper.DeleteInventory(innerInventory.Id,
@@ -440,7 +440,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                            }
                                            finally
                                            {
-                                               CheckIn.DeleteCheckIn(Delo.ISN, CheckInTargetType.Delo);
+                                               CheckIn.DeleteCheckIn(Delo.ISN, CheckInTargetType.ISNDelo);
                                            }
                                        }
                                    }
@@ -468,9 +468,9 @@ namespace MELVILIA.AIS.App.ViewModels
                                if (yesNo)
                                {
                                    InnInvLogger.Instance.Write($"Попытка восстановить опись дела {Delo.NumberIndex}  «{Delo.Title}»");
-                                   if (!CheckIn.CheckCheckIn(CheckInTargetType.Delo, Delo.ISN))
+                                   if (!CheckIn.CheckCheckIn(CheckInTargetType.ISNDelo, Delo.ISN))
                                    {
-                                       var s = CheckIn.GetError(CheckInTargetType.Delo, Delo.ISN);
+                                       var s = CheckIn.GetError(CheckInTargetType.ISNDelo, Delo.ISN);
                                        DialogFactory.ShowWarning(s, "Предупреждение");
                                        InnInvLogger.Instance.Write(s);
                                    }
@@ -478,8 +478,8 @@ namespace MELVILIA.AIS.App.ViewModels
                                    {
                                        try
                                        {
-                                           CheckIn.CreateCheckIn(OperationType.RestoreInnerInventory, Delo.ISN,
-                                               CheckInTargetType.Delo);
+                                           CheckIn.CreateCheckIn(OperationType.Восстановление_внутренней_описи, Delo.ISN,
+                                               CheckInTargetType.ISNDelo);
                                            string error;
                                            var result = InnInvHelper.RestoreInnventory(Delo.Id, SelectedInnerInventoryItem.Id, out error);
                                            if (result)
@@ -504,7 +504,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                        }
                                        finally
                                        {
-                                           CheckIn.DeleteCheckIn(Delo.ISN, CheckInTargetType.Delo);
+                                           CheckIn.DeleteCheckIn(Delo.ISN, CheckInTargetType.ISNDelo);
                                        }
                                    }
                                }
@@ -582,7 +582,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                         // Runs on every path, including the early return. It
                                         // removes the case check-in through this context and saves
                                         // that removal.
-                                        CheckIn.DeleteCheckIn(Delo.ISN, CheckInTargetType.Delo, context);
+                                        CheckIn.DeleteCheckIn(Delo.ISN, CheckInTargetType.ISNDelo, context);
                                         context.SaveChanges();
                                     }
                                 }
@@ -738,7 +738,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                     // When the check refuses the operation, a single result row is
                                     // added and the return still goes through finally, which shows
                                     // the window.
-                                    if(!SignaturesHelper.CheckForSignOperation(dbDelo, SelectedIpoFile.FileType.ToString().ToLower().Contains("xml") ? SignatureCheckType.CheckSignXmlInnInv : SignatureCheckType.CheckSignDocxInnInv, false, false, out checkSignatureMessage))
+                                    if(!SignaturesHelper.CheckForSignOperation(dbDelo, SelectedIpoFile.FileType.ToString().ToLower().Contains("xml") ? SignatureCheckType.ПроверкаXmlДела : SignatureCheckType.ПроверкаDocxДела, false, false, out checkSignatureMessage))
                                     {
                                         InnInvLogger.Instance.Write($"Операция неприменима: {checkSignatureMessage.Message}");
                                         var message = CheckSignatureResultMessage.GetMessage(dbDelo, checkSignatureMessage.Result, dbDelo.NumberIndex, !SelectedIpoFile.IsXML);
@@ -769,7 +769,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                             // the verifier's text.
                                             if (avVerify2.Code.HasValue)
                                             {
-                                                if (avVerify2.Code.Value == AvCmResult.AV_S_OK)
+                                                if (avVerify2.Code.Value == AvCmResult.AVCMR_OK)
                                                 {
                                                     startMessage = "Подпись действительна. Сертификат действителен.";
                                                     InnInvLogger.Instance.Write(startMessage);
@@ -814,7 +814,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                 {
                                     // Shown on every path: success, refusal, or exception. Any
                                     // messages gathered up to that point are listed.
-                                    var message = new CheckSignatureResultWindow(signMessages, $"Результат проверки ЭЦП {(SelectedIpoFile.IsXML == false ? "docx " : "XML-")}документа для ВО", LoggerType.InnerInventory);
+                                    var message = new CheckSignatureResultWindow(signMessages, $"Результат проверки ЭЦП {(SelectedIpoFile.IsXML == false ? "docx " : "XML-")}документа для ВО", LoggerType.InnInv);
                                     message.ShowDialog();
                                 }
                             }
@@ -893,12 +893,12 @@ namespace MELVILIA.AIS.App.ViewModels
 
                                            if (SelectedIpoFile.IsXML == false)
                                            {
-                                               checkResult = SignaturesHelper.CheckForSignOperation(dbDelo, SignatureCheckType.SignDocxForInnInv,
+                                               checkResult = SignaturesHelper.CheckForSignOperation(dbDelo, SignatureCheckType.ПодписаниеDocxДела,
                                                    false, false, out checkSignMessage);
                                            }
                                            else
                                            {
-                                               checkResult = SignaturesHelper.CheckForSignOperation(dbDelo, SignatureCheckType.SignXmlInvInv,
+                                               checkResult = SignaturesHelper.CheckForSignOperation(dbDelo, SignatureCheckType.ПодписаниеXmlДела,
                                                    false, false, out checkSignMessage);
                                            }
 
@@ -922,13 +922,13 @@ namespace MELVILIA.AIS.App.ViewModels
                                            // This code is treated as the user cancelling the
                                            // password prompt for the key container. A warning is
                                            // shown instead of an error.
-                                           if (avCmResultModel.Code == AvCmResult.AV_C_UNDEFINED_ERROR)
+                                           if (avCmResultModel.Code == AvCmResult.AVCMR_PROVIDER_NOT_AVAILABLE)
                                            {
                                                InnInvLogger.Instance.Write($"Операция неприменима: Подписание {(SelectedIpoFile.IsXML == false ? "docx " : "XML-")}документа внутренней описи отменено пользователем в окне ввода пароля к контейнеру НКИ");
                                                DialogFactory.ShowWarning($"Операция неприменима: Подписание {(SelectedIpoFile.IsXML == false ? "docx " : "XML-")}документа внутренней описи отменено пользователем в окне ввода пароля к контейнеру НКИ", "Предупреждение");
                                                return;
                                            }
-                                           if (avCmResultModel.Code == AvCmResult.AV_S_OK)
+                                           if (avCmResultModel.Code == AvCmResult.AVCMR_OK)
                                            {
                                                if (SignaturesHelper.AddSignToFile(!SelectedIpoFile.IsXML ? dbDelo.ActualInnInv.DocxReport : dbDelo.ActualInnInv.GeneratedIpoFile, signData,
                                                    startTime, edsType, cert, signerFio, signerPos))
@@ -968,7 +968,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                    {
                                        // Runs on every path after the certificate dialog was
                                        // accepted, including the early returns.
-                                       CheckIn.DeleteCheckIn(Delo.ISN, CheckInTargetType.Delo);
+                                       CheckIn.DeleteCheckIn(Delo.ISN, CheckInTargetType.ISNDelo);
                                        InnInvLogger.Instance.Write("---------------------------------------------------------------------------------------------------------------------------------");
                                    }
                                }
@@ -1019,7 +1019,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                         // protection and signatures exist, each signature is
                                         // listed with the reason. Any other refusal shows a single
                                         // message.
-                                        if(!SignaturesHelper.CheckForSignOperation(dbDelo, SelectedIpoFile.IsXML ? SignatureCheckType.DeleteEDSFromInnInvXML : SignatureCheckType.DeleteEDSFromInnInvDocx, false, false, out resuklt))
+                                        if(!SignaturesHelper.CheckForSignOperation(dbDelo, SelectedIpoFile.IsXML ? SignatureCheckType.УдалениеXmlДела : SignatureCheckType.УдалениеDocxДела, false, false, out resuklt))
                                         {
                                             if (resuklt.Result == CheckSignatureResultKind.CheckIn || resuklt.Result == CheckSignatureResultKind.Protected)
                                             {
@@ -1035,7 +1035,7 @@ namespace MELVILIA.AIS.App.ViewModels
 
                                                     }
 
-                                                    var resultWindow = new CheckSignatureResultWindow(checkSignMessages, $"Результат удаления ЭЦП {(SelectedIpoFile.IsXML ? "XML - " : "docx ")}документа для внутренней описи", LoggerType.InnerInventory);
+                                                    var resultWindow = new CheckSignatureResultWindow(checkSignMessages, $"Результат удаления ЭЦП {(SelectedIpoFile.IsXML ? "XML - " : "docx ")}документа для внутренней описи", LoggerType.InnInv);
                                                     resultWindow.ShowDialog();
                                                     return;
                                                 }
@@ -1043,7 +1043,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                             var checkMessage = CheckSignatureResultMessage.GetMessage(dbDelo, resuklt.Result, Delo.NumberIndex, !SelectedIpoFile.IsXML);
                                             InnInvLogger.Instance.Write(checkMessage.CheckResult);
                                             checkSignMessages.Add(checkMessage);
-                                            var cswindow = new CheckSignatureResultWindow(checkSignMessages, $"Результат удаления ЭЦП {(SelectedIpoFile.IsXML ? "XML - " : "docx ")}документа для внутренней описи", LoggerType.InnerInventory);
+                                            var cswindow = new CheckSignatureResultWindow(checkSignMessages, $"Результат удаления ЭЦП {(SelectedIpoFile.IsXML ? "XML - " : "docx ")}документа для внутренней описи", LoggerType.InnInv);
                                             cswindow.ShowDialog();
                                             return;
                                         }
@@ -1112,9 +1112,9 @@ namespace MELVILIA.AIS.App.ViewModels
                                     {
                                         // The case check-in is removed after every attempt that
                                         // got past the confirmation.
-                                        CheckIn.DeleteCheckIn(Delo.ISN, CheckInTargetType.Delo);
+                                        CheckIn.DeleteCheckIn(Delo.ISN, CheckInTargetType.ISNDelo);
                                     }
-                                    var window = new CheckSignatureResultWindow(checkSignMessages, $"Результат удаления ЭЦП {(SelectedIpoFile.IsXML ? "XML - " : "docx ")}документа для внутренней описи", LoggerType.InnerInventory);
+                                    var window = new CheckSignatureResultWindow(checkSignMessages, $"Результат удаления ЭЦП {(SelectedIpoFile.IsXML ? "XML - " : "docx ")}документа для внутренней описи", LoggerType.InnInv);
                                     window.ShowDialog();
                                }
                            }, (x) => SelectedInnerInventoryItem != null && !SelectedInnerInventoryItem.IsDeleted));

@@ -23,7 +23,7 @@ namespace MELVILIA.AIS.App.ViewModels
 			this._rcName = message.RcName;
 		}
 
-        private ProgressMessageKind _messageKind = ProgressMessageKind.Simple;
+        private ProgressMessageKind _messageKind = ProgressMessageKind.None;
         public ProgressMessageKind MessageKind
         {
             get => this._messageKind;

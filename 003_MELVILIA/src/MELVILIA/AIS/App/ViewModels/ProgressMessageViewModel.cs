@@ -12,7 +12,7 @@ namespace MELVILIA.AIS.App.ViewModels
         /// <summary>
         /// A row made with the parameterless constructor starts as in progress.
         /// </summary>
-        private ProgressMessageKind _messageKind = ProgressMessageKind.InProgress;
+        private ProgressMessageKind _messageKind = ProgressMessageKind.Loading;
         private string _nameOfDelo;
         private OperationKind _nameOfOperation;
         private string _message;

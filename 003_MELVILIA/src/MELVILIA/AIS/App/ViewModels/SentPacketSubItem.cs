@@ -63,13 +63,13 @@ namespace MELVILIA.AIS.App.ViewModels
                 byte[] content = null;
                 switch (Kind)
                 {
-                    case SentPacketSubItemKind.Delo:
+                    case SentPacketSubItemKind.pso:
                     {
                         var deloXmlItem = ctx.DELO_XML_ITEMS.FirstOrDefault(x => x.Id == Id);
                         content = deloXmlItem?.AssociatedIpoFile?.FileContent?.Content;
                         break;
                     }
-                    case SentPacketSubItemKind.InnInv:
+                    case SentPacketSubItemKind.vo:
                     {
                         var innInvXmlItem = ctx.INNINV_XML_ITEMS.FirstOrDefault(x => x.Id == Id);
                         content = innInvXmlItem?.GeneratedIpoFile?.FileContent?.Content;

@@ -48,7 +48,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
     /// <summary>
     /// Предыдущий выбранный режим.
     /// </summary>
-    private TargetModeKind _previousMode = TargetModeKind.Unknown;
+    private TargetModeKind _previousMode = TargetModeKind.mode_null;
 
     /// <summary>
     /// ViewModel окна.
@@ -223,7 +223,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
         // The plan usage warning is skipped when the client is older than the database, because
         // that case ends the application just after.
-        if (DatabaseLogic.AppVersionIs != VersionCompareResult.AppVerIsLowerThanDb) // Версия клиента актуальна (возможно, выше версии базы данных).
+        if (DatabaseLogic.AppVersionIs != VersionCompareResult.Ниже) // Версия клиента актуальна (возможно, выше версии базы данных).
           CheckAisPlanUsage();
 
       }
@@ -270,7 +270,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
       }
 
       // Если текущая версия клиента ниже версии БД ИПО.
-      if (DatabaseLogic.AppVersionIs == VersionCompareResult.AppVerIsLowerThanDb)
+      if (DatabaseLogic.AppVersionIs == VersionCompareResult.Ниже)
       {
         // This check sits after the try so it also applies when a warning-only exception was
         // caught above.
@@ -286,7 +286,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
       // Проверка наличия и корректности лицензии ТОЛЬКО для рабочего режима программы.
       if (!_viewModel.NeedGoToSettings && !IsValidLicense(false))
-        InitControlBySelectedMode(TargetModeKind.SystemParameters);
+        InitControlBySelectedMode(TargetModeKind.tm_070_SYSPR);
 
       try
       {
@@ -313,7 +313,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
       // Update check and start-up log entries run only when versions match exactly, not when the
       // client is newer than the database.
-      if (DatabaseLogic.AppVersionIs == VersionCompareResult.AppVerIsOk)
+      if (DatabaseLogic.AppVersionIs == VersionCompareResult.Равна)
       {
         #region Проверка наличия новой версии клиентской части ИПО АИС из настроек.
 
@@ -475,11 +475,11 @@ namespace MELVILIA.AIS.App.Views.AppWindows
       bool hasError = false;
       bool hasSelected = true;
       // Проверка корректности лицензии только на нужных режимах работы программы.
-      if (selectedMode == TargetModeKind.PreparingOfCases ||
-          selectedMode == TargetModeKind.InnerInvetories ||
-          selectedMode == TargetModeKind.PsoManagement ||
-          selectedMode == TargetModeKind.TransferingToAis ||
-          selectedMode == TargetModeKind.TransferMonitoring
+      if (selectedMode == TargetModeKind.tm_020_DELOS ||
+          selectedMode == TargetModeKind.tm_030_VNOPS ||
+          selectedMode == TargetModeKind.tm_040_PSOPS ||
+          selectedMode == TargetModeKind.tm_050_UPLOD ||
+          selectedMode == TargetModeKind.tm_060_HISTR
         )
       {
         if (!IsValidLicense(true))
@@ -571,25 +571,25 @@ namespace MELVILIA.AIS.App.Views.AppWindows
     {
       switch (selectedMode)
       {
-        case TargetModeKind.AboutApplication:
+        case TargetModeKind.tm_000_INFOR:
           return typeof(Tab000_AboutApplicationUC);
-        case TargetModeKind.ApplicationSettings:
+        case TargetModeKind.tm_010_NASTR:
           return typeof(Tab010_ApplicationSettingsUC);
-        case TargetModeKind.PreparingOfCases:
+        case TargetModeKind.tm_020_DELOS:
           return typeof(Tab020_PreparationOfCasesUC);
-        case TargetModeKind.InnerInvetories:
+        case TargetModeKind.tm_030_VNOPS:
           return typeof(Tab030_InnerInventoriesUC);
-        case TargetModeKind.PsoManagement:
+        case TargetModeKind.tm_040_PSOPS:
           return typeof(Tab040_PsoManagementUC);
-        case TargetModeKind.TransferingToAis:
+        case TargetModeKind.tm_050_UPLOD:
           return typeof(Tab050_TransferingToAisUC);
-        case TargetModeKind.TransferMonitoring:
+        case TargetModeKind.tm_060_HISTR:
           return typeof(Tab060_TransferMonitoringUC);
-        case TargetModeKind.SystemParameters:
+        case TargetModeKind.tm_070_SYSPR:
           return typeof(Tab070_SystemParametersUC);
-        case TargetModeKind.UserManagement:
+        case TargetModeKind.tm_080_USERS:
           return typeof(Tab080_UserManagementUC);
-        case TargetModeKind.Dictionaries:
+        case TargetModeKind.tm_090_SPRAV:
           return typeof(Tab090_DictionariesUC);
         default:
           // Every TargetModeKind that can be selected must have a case here, otherwise creating

@@ -106,7 +106,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
         {
             CreateModesMenuByDefault();
 
-            SelectMode(TargetModeKind.Info);
+            SelectMode(TargetModeKind.tm_000_INFOR);
 
             // Subscribed on every InitVM call and never unsubscribed. Calling it twice doubles the
             // handlers.
@@ -156,16 +156,16 @@ namespace MELVILIA.AIS.App.Views.AppWindows
         {
             ModesMenu.Clear();
 
-            ModesMenu.Add(new ModeButton(TargetModeKind.Info, tab000_info, true));
-            ModesMenu.Add(new ModeButton(TargetModeKind.Settings, tab010_sett, true));
-            ModesMenu.Add(new ModeButton(TargetModeKind.Docs, tab020_dels, false));
-            ModesMenu.Add(new ModeButton(TargetModeKind.VODsManaging, tab030_vops, false));
-            ModesMenu.Add(new ModeButton(TargetModeKind.PSOsManaging, tab040_psos, false));
-            ModesMenu.Add(new ModeButton(TargetModeKind.UploadsManaging, tab050_upld, false));
-            ModesMenu.Add(new ModeButton(TargetModeKind.Monitoring, tab060_mont, false));
-            ModesMenu.Add(new ModeButton(TargetModeKind.SystemSettings, tab070_ssys, false));
-            ModesMenu.Add(new ModeButton(TargetModeKind.UsersManaging, tab080_usrs, false));
-            ModesMenu.Add(new ModeButton(TargetModeKind.Dictionaries, tab090_dcts, false));
+            ModesMenu.Add(new ModeButton(TargetModeKind.tm_000_INFOR, tab000_info, true));
+            ModesMenu.Add(new ModeButton(TargetModeKind.tm_010_NASTR, tab010_sett, true));
+            ModesMenu.Add(new ModeButton(TargetModeKind.tm_020_DELOS, tab020_dels, false));
+            ModesMenu.Add(new ModeButton(TargetModeKind.tm_030_VNOPS, tab030_vops, false));
+            ModesMenu.Add(new ModeButton(TargetModeKind.tm_040_PSOPS, tab040_psos, false));
+            ModesMenu.Add(new ModeButton(TargetModeKind.tm_050_UPLOD, tab050_upld, false));
+            ModesMenu.Add(new ModeButton(TargetModeKind.tm_060_HISTR, tab060_mont, false));
+            ModesMenu.Add(new ModeButton(TargetModeKind.tm_070_SYSPR, tab070_ssys, false));
+            ModesMenu.Add(new ModeButton(TargetModeKind.tm_080_USERS, tab080_usrs, false));
+            ModesMenu.Add(new ModeButton(TargetModeKind.tm_090_SPRAV, tab090_dcts, false));
         }
 
         /// <summary>
@@ -180,36 +180,36 @@ namespace MELVILIA.AIS.App.Views.AppWindows
             {
                 if (!DatabaseLogic.CurrentUserIsDbOwner)
                 {
-                    SetModeAvailability(TargetModeKind.Docs, true);
-                    SetModeAvailability(TargetModeKind.VODsManaging, DatabaseLogic.CurrentUser.RVOD);
-                    SetModeAvailability(TargetModeKind.PSOsManaging, DatabaseLogic.CurrentUser.RPSO);
-                    SetModeAvailability(TargetModeKind.UploadsManaging, DatabaseLogic.CurrentUser.PAIS);
-                    SetModeAvailability(TargetModeKind.Monitoring, DatabaseLogic.CurrentUser.PAIS);
+                    SetModeAvailability(TargetModeKind.tm_020_DELOS, true);
+                    SetModeAvailability(TargetModeKind.tm_030_VNOPS, DatabaseLogic.CurrentUser.RVOD);
+                    SetModeAvailability(TargetModeKind.tm_040_PSOPS, DatabaseLogic.CurrentUser.RPSO);
+                    SetModeAvailability(TargetModeKind.tm_050_UPLOD, DatabaseLogic.CurrentUser.PAIS);
+                    SetModeAvailability(TargetModeKind.tm_060_HISTR, DatabaseLogic.CurrentUser.PAIS);
                 }
                 else
                 {
-                    SetModeAvailability(TargetModeKind.Docs, false);
-                    SetModeAvailability(TargetModeKind.VODsManaging, false);
-                    SetModeAvailability(TargetModeKind.PSOsManaging, false);
-                    SetModeAvailability(TargetModeKind.UploadsManaging, false);
-                    SetModeAvailability(TargetModeKind.Monitoring, false);
+                    SetModeAvailability(TargetModeKind.tm_020_DELOS, false);
+                    SetModeAvailability(TargetModeKind.tm_030_VNOPS, false);
+                    SetModeAvailability(TargetModeKind.tm_040_PSOPS, false);
+                    SetModeAvailability(TargetModeKind.tm_050_UPLOD, false);
+                    SetModeAvailability(TargetModeKind.tm_060_HISTR, false);
                 }
 
-                SetModeAvailability(TargetModeKind.SystemSettings, DatabaseLogic.CurrentUserIsDbOwner || DatabaseLogic.CurrentUser.IsTechnolog);
-                SetModeAvailability(TargetModeKind.UsersManaging, DatabaseLogic.CurrentUserIsDbOwner || DatabaseLogic.CurrentUser.IsTechnolog);
-                SetModeAvailability(TargetModeKind.Dictionaries, DatabaseLogic.CurrentUserIsDbOwner || DatabaseLogic.CurrentUser.IsTechnolog);
+                SetModeAvailability(TargetModeKind.tm_070_SYSPR, DatabaseLogic.CurrentUserIsDbOwner || DatabaseLogic.CurrentUser.IsTechnolog);
+                SetModeAvailability(TargetModeKind.tm_080_USERS, DatabaseLogic.CurrentUserIsDbOwner || DatabaseLogic.CurrentUser.IsTechnolog);
+                SetModeAvailability(TargetModeKind.tm_090_SPRAV, DatabaseLogic.CurrentUserIsDbOwner || DatabaseLogic.CurrentUser.IsTechnolog);
             }
             else
             {
-                SetModeAvailability(TargetModeKind.Docs, false);
-                SetModeAvailability(TargetModeKind.VODsManaging, false);
-                SetModeAvailability(TargetModeKind.PSOsManaging, false);
-                SetModeAvailability(TargetModeKind.UploadsManaging, false);
-                SetModeAvailability(TargetModeKind.Monitoring, false);
+                SetModeAvailability(TargetModeKind.tm_020_DELOS, false);
+                SetModeAvailability(TargetModeKind.tm_030_VNOPS, false);
+                SetModeAvailability(TargetModeKind.tm_040_PSOPS, false);
+                SetModeAvailability(TargetModeKind.tm_050_UPLOD, false);
+                SetModeAvailability(TargetModeKind.tm_060_HISTR, false);
 
-                SetModeAvailability(TargetModeKind.SystemSettings, false);
-                SetModeAvailability(TargetModeKind.UsersManaging, false);
-                SetModeAvailability(TargetModeKind.Dictionaries, false);
+                SetModeAvailability(TargetModeKind.tm_070_SYSPR, false);
+                SetModeAvailability(TargetModeKind.tm_080_USERS, false);
+                SetModeAvailability(TargetModeKind.tm_090_SPRAV, false);
             }
 
             // An unauthorized user is always sent to Settings. NeedGoToSettings forces the same
@@ -217,7 +217,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
             if (!DatabaseLogic.IsCurrentUserAuthorized || NeedGoToSettings)
             {
                 NeedGoToSettings = false;
-                SelectMode(TargetModeKind.Settings);
+                SelectMode(TargetModeKind.tm_010_NASTR);
             }
         }
 

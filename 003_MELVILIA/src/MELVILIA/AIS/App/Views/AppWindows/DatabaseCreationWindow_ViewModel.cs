@@ -101,7 +101,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
         public void InitVM ()
         {
-            var mru = MruHelper.ReadItems(MruKind.Servers);
+            var mru = MruHelper.ReadItems(MruKind.IPO_SERVER_LIST);
             foreach (var item in mru)
                 ServersMru.Add(item);
 
@@ -131,7 +131,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                     if (isCorrect)
                     {
                         DialogFactory.ShowInfo("Соединение успешно установлено.", "Информация");
-                        MruHelper.AddItem(MruKind.Servers, ServersMru, ServerName);
+                        MruHelper.AddItem(MruKind.IPO_SERVER_LIST, ServersMru, ServerName);
                     }
 
                     CheckSuccess = isCorrect;

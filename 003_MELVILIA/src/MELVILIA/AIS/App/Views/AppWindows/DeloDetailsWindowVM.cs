@@ -135,14 +135,14 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                            {
                                // Another user's check-in on this record blocks saving; the warning
                                // shows who holds it.
-                               if (!CheckIn.CheckCheckIn(SolteTia.Enums.CheckInTargetType.Delo, delo.ISN))
+                               if (!CheckIn.CheckCheckIn(SolteTia.Enums.CheckInTargetType.ISNDelo, delo.ISN))
                                {
-                                   SolteTia.CommonUI.DialogFactory.ShowWarning($"{CheckIn.GetError(SolteTia.Enums.CheckInTargetType.Delo, delo.ISN)}Повторите операцию позже.", "Предупреждение");
+                                   SolteTia.CommonUI.DialogFactory.ShowWarning($"{CheckIn.GetError(SolteTia.Enums.CheckInTargetType.ISNDelo, delo.ISN)}Повторите операцию позже.", "Предупреждение");
                                    return;
                                }
                                // Check-in marks the record as being edited so others are blocked
                                // until DeleteCheckIn below.
-                               CheckIn.CreateCheckIn(OperationType.ChangeDocCharacteristics, delo.ISN, SolteTia.Enums.CheckInTargetType.Delo);
+                               CheckIn.CreateCheckIn(OperationType.Редактирование_реквизитов_дела, delo.ISN, SolteTia.Enums.CheckInTargetType.ISNDelo);
 
                                // Matched by Id, not ISN; only description and storage comment are
                                // copied from the edited instance.
@@ -156,7 +156,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
                                // Runs after SaveChanges; if saving throws, this check-in is not
                                // removed.
-                               CheckIn.DeleteCheckIn(delo.ISN, SolteTia.Enums.CheckInTargetType.Delo);
+                               CheckIn.DeleteCheckIn(delo.ISN, SolteTia.Enums.CheckInTargetType.ISNDelo);
                                closeWindow?.Invoke();
                            }
                        }, null));

@@ -122,7 +122,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
             using (var context = new IPOContext())
             {
                 // Dictionary checks are skipped for the Public storage type.
-                if ((_instanceVM.SelectedStorageType != StoreAttributeKind.Public))
+                if ((_instanceVM.SelectedStorageType != StoreAttributeKind.END_OF_NEED))
                 {
                     // A flag of 0 together with a selected entry means the chosen entry will be
                     // passed on, so it must still exist and not be marked deleted. A dictionary

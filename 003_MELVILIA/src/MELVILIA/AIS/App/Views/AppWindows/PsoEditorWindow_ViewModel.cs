@@ -573,7 +573,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                         UtverdilPos = UtverdilPos,
                         UtverdilEdsDat = null,
                     };
-                    record.SetStatus(PsoStatusKind.New);
+                    record.SetStatus(PsoStatusKind._000_ПСОСоздана);
                     db.PSO_LIST_ITEMS.Add(record);
                 }
                 else

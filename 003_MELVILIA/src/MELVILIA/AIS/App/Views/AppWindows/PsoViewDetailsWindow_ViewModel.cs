@@ -581,7 +581,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                 }
                 finally
                 {
-                    CheckIn.DeleteCheckIn(this._psoId, CheckInTargetType.Pso);
+                    CheckIn.DeleteCheckIn(this._psoId, CheckInTargetType.PsoId);
                 }
             }
         }
@@ -691,7 +691,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                 PsoLogger.Instance.Write("");
                 PsoLogger.Instance.Write("Версия ИПО_АИС: " + AppVariables.SysVersion + ", пользователь: " + DatabaseLogic.CurrentUser.Login + " / " + DatabaseLogic.CurrentUser.FIO);
                 PsoLogger.Instance.Write("Операция подписания " + (SelectedFile.FileImg ? "docx " : "XML-") + "документа для ПСО.");
-                PsoLogger.Instance.Write("Выбран тип ЭЦП: " + (edsType == EdsTypeKind.Sostavil ? EdsTypeKind.Sostavil.GetDescription() : EdsTypeKind.Utverdil.GetDescription()) + "; ФИО - " + fio + "; должность - " + position);
+                PsoLogger.Instance.Write("Выбран тип ЭЦП: " + (edsType == EdsTypeKind.CreatorEds ? EdsTypeKind.CreatorEds.GetDescription() : EdsTypeKind.ApproverEds.GetDescription()) + "; ФИО - " + fio + "; должность - " + position);
                 PsoLogger.Instance.Write("Выбран СОК: " + cert.Subject);
                 PsoLogger.Instance.Write("==========================================================================================");
 
@@ -724,24 +724,24 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                         CheckSignatureResultMessage checkSignResult = new CheckSignatureResultMessage();
                         if (SelectedFile.FileImg)
                         {
-                            if (edsType == EdsTypeKind.Sostavil)
+                            if (edsType == EdsTypeKind.CreatorEds)
                             {
-                                outbool = SignaturesHelper.CheckForSignOperation(psItem, SignatureCheckType.Docx, false, true, out checkSignResult);
+                                outbool = SignaturesHelper.CheckForSignOperation(psItem, SignatureCheckType.ПодписаниеDocxПСО, false, true, out checkSignResult);
                             }
-                            if (edsType == EdsTypeKind.Utverdil)
+                            if (edsType == EdsTypeKind.ApproverEds)
                             {
-                                outbool = SignaturesHelper.CheckForSignOperation(psItem, SignatureCheckType.Docx, true, false, out checkSignResult);
+                                outbool = SignaturesHelper.CheckForSignOperation(psItem, SignatureCheckType.ПодписаниеDocxПСО, true, false, out checkSignResult);
                             }
                         }
                         else
                         {
-                            if (edsType == EdsTypeKind.Sostavil)
+                            if (edsType == EdsTypeKind.CreatorEds)
                             {
-                                outbool = SignaturesHelper.CheckForSignOperation(psItem, SignatureCheckType.Xml, false, true, out checkSignResult);
+                                outbool = SignaturesHelper.CheckForSignOperation(psItem, SignatureCheckType.ПодписаниеXmlПСО, false, true, out checkSignResult);
                             }
-                            if (edsType == EdsTypeKind.Utverdil)
+                            if (edsType == EdsTypeKind.ApproverEds)
                             {
-                                outbool = SignaturesHelper.CheckForSignOperation(psItem, SignatureCheckType.Xml, true, false, out checkSignResult);
+                                outbool = SignaturesHelper.CheckForSignOperation(psItem, SignatureCheckType.ПодписаниеXmlПСО, true, false, out checkSignResult);
                             }
                         }
                         if (!outbool)
@@ -766,7 +766,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                             return;
                         }
 
-                        if (signResult.Code == AvCmResult.cmeNoErr)
+                        if (signResult.Code == AvCmResult.AVCMR_OK)
                         {
                             if (SignaturesHelper.AddSignToFile((SelectedFile.FileImg ? psItem.ActualXml.DocxFile : psItem.ActualXml.IpoFile), funcResult, signDate, edsType, cert, fio, position))
                             {
@@ -793,7 +793,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                 }
                 finally
                 {
-                    CheckIn.DeleteCheckIn(this._psoId, CheckInTargetType.Pso);
+                    CheckIn.DeleteCheckIn(this._psoId, CheckInTargetType.PsoId);
                     PsoLogger.Instance.Write("---------------------------------------------------------------------------------------------------------------------------------");
                 }
             }
@@ -825,7 +825,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
                 try
                 {
-                    SignatureCheckType signCheckType = SelectedFile.FileImg ? SignatureCheckType.CheckDocx : SignatureCheckType.CheckXml;
+                    SignatureCheckType signCheckType = SelectedFile.FileImg ? SignatureCheckType.ПроверкаDocxПСО : SignatureCheckType.ПроверкаXmlПСО;
 
                     if (!SignaturesHelper.CheckForSignOperation(psItem, signCheckType, false, false,
                         out CheckSignatureResultMessage result))
@@ -869,7 +869,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                                 continue;
                             }
 
-                            if (funcResult.Code.Value == AvCmResult.cmeNoErr)
+                            if (funcResult.Code.Value == AvCmResult.AVCMR_OK)
                             {
                                 string okReport = "Подпись действительна. Сертификат действителен.";
                                 PsoLogger.Instance.Write(okReport);
@@ -879,7 +879,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                                 continue;
                             }
 
-                            if (funcResult.Code.Value == AvCmResult.cmeCert_Not_Verified_ok)
+                            if (funcResult.Code.Value == AvCmResult.AVCMR_CRL_NOT_FOUND)
                             {
                                 string failReport = "Ошибка: Подпись недействительна. Сертификат не проверялся.";
                                 PsoLogger.Instance.Write(failReport);
@@ -889,13 +889,13 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                                 continue;
                             }
 
-                            if (funcResult.Code.Value == AvCmResult.cmeNotSigned
-                                || funcResult.Code.Value == AvCmResult.cmeTimeNotValid
-                                || funcResult.Code.Value == AvCmResult.cmeKeyUsageNotValid
-                                || funcResult.Code.Value == AvCmResult.cmeCertInCRL
-                                || funcResult.Code.Value == AvCmResult.cmeInvalidCert
-                                || funcResult.Code.Value == AvCmResult.cmeChainUsageNotValid
-                                || funcResult.Code.Value == AvCmResult.cmeChainChecked)
+                            if (funcResult.Code.Value == AvCmResult.AVCMR_SIGN_INVALID
+                                || funcResult.Code.Value == AvCmResult.AVCMR_CERT_ALREADY_EXPIRED
+                                || funcResult.Code.Value == AvCmResult.AVCMR_CERT_NOT_TRUSTED
+                                || funcResult.Code.Value == AvCmResult.AVCMR_CERT_REVOKED
+                                || funcResult.Code.Value == AvCmResult.AVCMR_CERT_NOT_TRUSTED
+                                || funcResult.Code.Value == AvCmResult.AVCMR_CERT_NOT_TRUSTED
+                                || funcResult.Code.Value == AvCmResult.AVCMR_CRL_NOT_FOUND)
                             {
                                 string failReport = "Ошибка: Подпись действительна. " + funcResult.Text;
                                 PsoLogger.Instance.Write(failReport);
@@ -926,7 +926,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                 }
                 finally
                 {
-                    CheckSignatureResultWindow view = new CheckSignatureResultWindow(msgs, "Результат проверки ЭЦП " + (SelectedFile.FileImg ? "docx " : "XML-") + "документа для ПСО", LoggerType.IPO_PSO);
+                    CheckSignatureResultWindow view = new CheckSignatureResultWindow(msgs, "Результат проверки ЭЦП " + (SelectedFile.FileImg ? "docx " : "XML-") + "документа для ПСО", LoggerType.Pso);
                     view.ShowDialog();
                 }
             }
@@ -969,7 +969,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                         SelectedFile.FileImg ? "docx " : "XML-", psItem?.NumberIndex, psItem?.StoreAttribute.GetStorageCode(), psItem?.ActualXml?.Year));
 
                     //Код операции проверки
-                    SignatureCheckType signCheckType = SelectedFile.FileImg ? SignatureCheckType.DeleteDocx : SignatureCheckType.DeleteXml;
+                    SignatureCheckType signCheckType = SelectedFile.FileImg ? SignatureCheckType.УдалениеDocxПСО : SignatureCheckType.УдалениеXmlПСО;
 
                     if (!SignaturesHelper.CheckForSignOperation(psItem, signCheckType, existDeleteAproveEds,
                         existDeleteCreatorEds, out CheckSignatureResultMessage result))
@@ -984,7 +984,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                                          item.EdsType.GetDescription(), item.EdsDate, item.EdsOwner, CheckSignatureResultMessage.GetMessage(psItem,
                                         result.Result, psItem.NumberIndex, SelectedFile.FileImg).CheckResult);
 
-                                    string message = $"{item.EdsType.GetDescription()}: дата {item.EdsDate}, ФИО {(item.EdsType == EdsTypeKind.Sostavil ? psItem.ActualXml.SostavilFIO : psItem.ActualXml.UtverdilFIO)}, СОК {item.EdsOwner}.";
+                                    string message = $"{item.EdsType.GetDescription()}: дата {item.EdsDate}, ФИО {(item.EdsType == EdsTypeKind.CreatorEds ? psItem.ActualXml.SostavilFIO : psItem.ActualXml.UtverdilFIO)}, СОК {item.EdsOwner}.";
 
                                     PsoLogger.Instance.Write(message);
                                     PsoLogger.Instance.Write(res.CheckResult);
@@ -992,7 +992,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                                     outMessage.Add(res);
                                 }
 
-                                new CheckSignatureResultWindow(outMessage, "Результат удаления ЭЦП " + (SelectedFile.FileImg ? "docx " : "XML - ") + "документа для ПСО", LoggerType.IPO_PSO).ShowDialog();
+                                new CheckSignatureResultWindow(outMessage, "Результат удаления ЭЦП " + (SelectedFile.FileImg ? "docx " : "XML - ") + "документа для ПСО", LoggerType.Pso).ShowDialog();
                                 return;
                             }
                         }
@@ -1002,12 +1002,12 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                         PsoLogger.Instance.Write(resultMessage.CheckResult);
                         outMessage.Add(resultMessage);
 
-                        new CheckSignatureResultWindow(outMessage, "Результат удаления ЭЦП " + (SelectedFile.FileImg ? "docx " : "XML - ") + "документа для ПСО", LoggerType.IPO_PSO).ShowDialog();
+                        new CheckSignatureResultWindow(outMessage, "Результат удаления ЭЦП " + (SelectedFile.FileImg ? "docx " : "XML - ") + "документа для ПСО", LoggerType.Pso).ShowDialog();
                         return;
                     }
 
-                    IPO_FILE_EDS approveEds = SelectedFile.FileImg ? psItem.ActualXml.DocxFile.Edses.FirstOrDefault(x => x.EdsType == EdsTypeKind.Utverdil) : psItem.ActualXml.IpoFile.Edses.FirstOrDefault(x => x.EdsType == EdsTypeKind.Utverdil);
-                    IPO_FILE_EDS createEds = SelectedFile.FileImg ? psItem.ActualXml.DocxFile.Edses.FirstOrDefault(x => x.EdsType == EdsTypeKind.Sostavil) : psItem.ActualXml.IpoFile.Edses.FirstOrDefault(x => x.EdsType == EdsTypeKind.Sostavil);
+                    IPO_FILE_EDS approveEds = SelectedFile.FileImg ? psItem.ActualXml.DocxFile.Edses.FirstOrDefault(x => x.EdsType == EdsTypeKind.ApproverEds) : psItem.ActualXml.IpoFile.Edses.FirstOrDefault(x => x.EdsType == EdsTypeKind.ApproverEds);
+                    IPO_FILE_EDS createEds = SelectedFile.FileImg ? psItem.ActualXml.DocxFile.Edses.FirstOrDefault(x => x.EdsType == EdsTypeKind.CreatorEds) : psItem.ActualXml.IpoFile.Edses.FirstOrDefault(x => x.EdsType == EdsTypeKind.CreatorEds);
                     CheckSignatureMessage resultForApproveMsg = null;
                     CheckSignatureMessage resultForCreateMsg = null;
                     if (existDeleteAproveEds)
@@ -1069,7 +1069,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                         PsoLogger.Instance.Write("Операция выполнена успешно: ЭЦП удалена");
                     }
 
-                    new CheckSignatureResultWindow(outMessage, "Результат удаления ЭЦП " + (SelectedFile.FileImg ? "docx " : "XML - ") + "документа для ПСО", LoggerType.IPO_PSO).ShowDialog();
+                    new CheckSignatureResultWindow(outMessage, "Результат удаления ЭЦП " + (SelectedFile.FileImg ? "docx " : "XML - ") + "документа для ПСО", LoggerType.Pso).ShowDialog();
                 }
                 catch (Exception exc)
                 {
@@ -1083,11 +1083,11 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                         PsoLogger.Instance.Write(exc.ToString());
                     }
 
-                    new CheckSignatureResultWindow(outMessage, "Результат удаления ЭЦП " + (SelectedFile.FileImg ? "docx " : "XML - ") + "документа для ПСО", LoggerType.IPO_PSO).ShowDialog();
+                    new CheckSignatureResultWindow(outMessage, "Результат удаления ЭЦП " + (SelectedFile.FileImg ? "docx " : "XML - ") + "документа для ПСО", LoggerType.Pso).ShowDialog();
                 }
                 finally
                 {
-                    CheckIn.DeleteCheckIn(this._psoId, CheckInTargetType.Pso);
+                    CheckIn.DeleteCheckIn(this._psoId, CheckInTargetType.PsoId);
                 }
             }
         }

@@ -149,7 +149,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                 RegPackets.Clear();
                 var initPackages = context.WEB_SENT_PACKAGES
                    .Include("ReceivedPackage.InfoItems")
-                    .Where(x => x.PackType == PackageType.INIT).ToArray();
+                    .Where(x => x.PackType == PackageType.ПакетРегистрации).ToArray();
 
                 foreach (var package in initPackages)
                 {

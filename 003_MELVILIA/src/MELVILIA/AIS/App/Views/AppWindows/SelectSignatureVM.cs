@@ -48,7 +48,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
             // entry; in transfer-list mode every EdsTypeKind is offered.
             if (!isForPsoSelect)//если не для пso, то только составитель
             {
-                storeEdsTypeWithDescriptions.Add(EdsTypeKind.Signer, "ЭЦП составителя ВО");
+                storeEdsTypeWithDescriptions.Add(EdsTypeKind.CreatorEds, "ЭЦП составителя ВО");
             }
             else
             {
@@ -74,7 +74,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
             }
         }
 
-        EdsTypeKind selectedEdsType = EdsTypeKind.Signer;
+        EdsTypeKind selectedEdsType = EdsTypeKind.CreatorEds;
         
         public EdsTypeKind SelectedEdsType
         {
@@ -84,7 +84,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
             set
             {
                 selectedEdsType = value;
-                if(selectedEdsType == EdsTypeKind.Signer)
+                if(selectedEdsType == EdsTypeKind.CreatorEds)
                 {
                     SignerFio = sostavilFio;
                     SignerPosition = sostavilPos;

@@ -224,14 +224,14 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                 // and the default titles.
                 switch (pack.PackType)
                 {
-                    case PackageType.Registration:
+                    case PackageType.ПакетРегистрации:
                         {
                             SelectedTabIndex = 5;
                             RequestTitle = "Пакет \"Регистрация\"";
                             ResponseTitle = "Пакет-ответ";
                             break;
                         }
-                    case PackageType.Pso:
+                    case PackageType.saveAcceptanceInventory:
                         {
                             SelectedTabIndex = 0;
                             RequestTitle = "Пакет \"Приёмо-сдаточная опись\"";
@@ -258,7 +258,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                                     string title = string.Format("{0}. Дело № {1}. Год начала: {2}. Год закрытия: {3}.",
                                         elem.XmlDelo.IndexInInventory, elem.XmlDelo.NumberIndex, elem.XmlDelo.OpenTs.Year, elem.XmlDelo.ClosedTs.Year);
                                     string info = "Заголовок: " + elem.XmlDelo.Title + ".";
-                                    PackElements.Add(new SentPacketSubItem(SentPacketSubItemKind.Delo, elem.XmlDelo.Id, title, info));
+                                    PackElements.Add(new SentPacketSubItem(SentPacketSubItemKind.pso, elem.XmlDelo.Id, title, info));
                                 }
                             }
 
@@ -267,7 +267,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                             OnPropertyChanged("PackElements");
                             break;
                         }
-                    case PackageType.InnerInventoryList:
+                    case PackageType.saveInnerInventory:
                         {
                             SelectedTabIndex = 1;
                             RequestTitle = "Пакет \"Внутренние описи\"";
@@ -287,7 +287,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                                         string title = string.Format("{0}. Дело № {1}. Год начала: {2}. Год закрытия: {3}. ВО от {4}",
                                             delo.IndexInInventory, delo.NumberIndex, delo.OpenTs.Year, delo.ClosedTs.Year, delo.XmlInInv.CREATE_DATE);
                                         string info = "Заголовок: " + delo.Title + ".";
-                                        PackElements.Add(new SentPacketSubItem(SentPacketSubItemKind.InnerInventoryList, elemII.XmlInnInv.Id, title, info));
+                                        PackElements.Add(new SentPacketSubItem(SentPacketSubItemKind.vo, elemII.XmlInnInv.Id, title, info));
                                     }
                                 }
                             }
@@ -295,7 +295,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                             OnPropertyChanged("PackElements");
                             break;
                         }
-                    case PackageType.Docs:
+                    case PackageType.eo:
                         {
                             SelectedTabIndex = 2;
                             RequestTitle = "Пакет \"Документы\"";
@@ -323,13 +323,13 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                             {
                                 string title = string.Format("{0}. {1}.",item.DocumentHashNumber, item.Name);
                                 string info = string.Format("Объём, байт: {0}.",item.Volume);
-                                PackElements.Add(new SentPacketSubItem(SentPacketSubItemKind.EDocFile, elem.XmlDoc.SedIsn, title, info));
+                                PackElements.Add(new SentPacketSubItem(SentPacketSubItemKind.doc, elem.XmlDoc.SedIsn, title, info));
                             }
 
                             OnPropertyChanged("PackElements");
                             break;
                         }
-                    case PackageType.PsoEnd:
+                    case PackageType.inventoryTransferCompleted:
                         {
                             SelectedTabIndex = 3;
                             RequestTitle = "Пакет \"Признак окончания передачи данных по ПСО\"";
@@ -341,7 +341,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                             EndPsoDep = "Подразделение: " + pack.Pso.DepName;
                             break;
                         }
-                    case PackageType.PsoInfo:
+                    case PackageType.КодСоответствиеПФ:
                         {
                             SelectedTabIndex = 4;
                             RequestTitle = "Пакет \"Статус ПСО\"";

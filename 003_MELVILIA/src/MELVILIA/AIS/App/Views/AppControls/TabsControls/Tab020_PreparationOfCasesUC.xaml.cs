@@ -156,21 +156,21 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsControls
                 var docSortMode = (DocSortMode)docSortingComboBox.SelectedIndex;
                 switch (docSortMode)
                 {
-                    case DocSortMode.SortByDocDate:
+                    case DocSortMode.Item3_Дата_РегНом:
                         docsListView.SetVisualSort(1);
                         break;
                     // Several SetVisualSort calls are issued in sequence; the column indices here
                     // must track the column order in the XAML.
-                    case DocSortMode.SortByDocEosGroup:
+                    case DocSortMode.Item2_Дата_РегНом_СвязДокумент:
                         docsListView.SetVisualSort(3);
                         docsListView.SetVisualSort(2);
                         docsListView.SetVisualSort(8);
                         break;
-                    case DocSortMode.SortByDocClassifier:
+                    case DocSortMode.Item1_ПорядковыйНомер:
                         docsListView.SetVisualSort(3);
                         docsListView.SetVisualSort(2);
                         break;
-                    case DocSortMode.SortByDocNumber:
+                    case DocSortMode.Item4_РегНом_Дата:
                         docsListView.SetVisualSort(2);
                         docsListView.SetVisualSort(3);
                         break;

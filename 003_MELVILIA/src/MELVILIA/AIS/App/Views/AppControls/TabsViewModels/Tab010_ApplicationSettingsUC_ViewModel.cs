@@ -183,7 +183,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
         public void LoadIpoServersMru()
         {
             IpoServersMru.Clear();
-            var read = MruHelper.ReadItems(MruKind.IpoServers);
+            var read = MruHelper.ReadItems(MruKind.IPO_SERVER_LIST);
             foreach (var s in read)
             {
                 IpoServersMru.Add(s);
@@ -345,7 +345,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
             // 4. Настройка доступных режимов 
             AppMainWindow.Instance._viewModel.UpdateModesByUserRights();
-            AppMainWindow.Instance._viewModel.SelectMode(TargetModeKind.Verification);
+            AppMainWindow.Instance._viewModel.SelectMode(TargetModeKind.tm_020_DELOS);
 
             AppMainWindow.Instance?.SetStatusText("Настройки сохранены.");
             return true;
@@ -397,7 +397,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
                 OnPropertyChanged(string.Empty);
                 if (success)
-                    MruHelper.AddItem(MruKind.IpoServers, IpoServersMru, IniModel.IPO_Server);
+                    MruHelper.AddItem(MruKind.IPO_SERVER_LIST, IpoServersMru, IniModel.IPO_Server);
 
                 TraceLogger.Instance.Write($"Активирован пользователь '{IniModel.IPO_Login}'");
 
@@ -472,7 +472,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
             // Сброс доступных режимов
             AppMainWindow.Instance._viewModel.UpdateModesByUserRights();
-            AppMainWindow.Instance._viewModel.SelectMode(TargetModeKind.Verification);
+            AppMainWindow.Instance._viewModel.SelectMode(TargetModeKind.tm_020_DELOS);
             OnRolledBack?.Invoke(this, null);
             AppMainWindow.Instance?.SetStatusText("Настройки отменены.");
         }

@@ -51,18 +51,18 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
         {
             switch (_sortingMode)
             {
-                case DocSortMode.OnNomenclatureSortOrder:
+                case DocSortMode.Item1_ПорядковыйНомер:
                     _docList = _docList.OrderBy(x => x.NumInKeep).ToList();
                     break;
-                case DocSortMode.OnDocTypeRegNumDate:
+                case DocSortMode.Item2_Дата_РегНом_СвязДокумент:
                     // Documents are grouped by NumGroup first, and within a group ordered by date,
                     // kind and then number.
                     _docList = _docList.OrderBy(x => x.NumGroup).ThenBy(x => x.DOC_DATE).ThenBy(x => x.DocKind).ThenBy(x => x.FREE_NUM).ToList();
                     break;
-                case DocSortMode.OnRegNumDate:
+                case DocSortMode.Item3_Дата_РегНом:
                     _docList = _docList.OrderBy(x => x.DOC_DATE).ThenBy(x => x.FREE_NUM).ToList();
                     break;
-                case DocSortMode.OnDateRegNum:
+                case DocSortMode.Item4_РегНом_Дата:
                     _docList = _docList.OrderBy(x => x.FREE_NUM).ThenBy(x => x.DOC_DATE).ToList();
                     break;
             }

@@ -89,21 +89,21 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                             var te2 = Path.Combine(AppFolders.Folder_TEMP, Guid.NewGuid().ToString());
                             try
                             {
-                                viewmodel.AddMessage(new PCProgressMessage(mes1, "Формирование файла РКК.pdf", mes2, ProgressMessageKind.InProcess, PCOperationKind.RkkCreation));
+                                viewmodel.AddMessage(new PCProgressMessage(mes1, "Формирование файла РКК.pdf", mes2, ProgressMessageKind.Loading, PCOperationKind.ПечатьРКК));
 
                                 // Registration-card PDFs are produced only for incoming and
                                 // outgoing cards. Any other kind is marked as a warning and
                                 // skipped before the card is even loaded.
-                                if (d.DocKind != RcType.Входящие && d.DocKind != RcType.Исходящие)
+                                if (d.DocKind != RcType.Входящий && d.DocKind != RcType.Исходящий)
                                 {
-                                    viewmodel.EditLastMessage(mes1, mes2, "Файл РКК.pdf не сформирован: файл формируется только для РК с видом «Входящие» или «Исходящие».", ProgressMessageKind.Warning);
+                                    viewmodel.EditLastMessage(mes1, mes2, "Файл РКК.pdf не сформирован: файл формируется только для РК с видом «Входящие» или «Исходящие».", ProgressMessageKind.Inform);
                                     ArchiveKeepengLogger.Instance.Write("     Файл РКК.pdf не сформирован: файл формируется только для РК с видом «Входящие» или «Исходящие».");
                                     continue;
                                 }
                                 var rc = EosLogic.GetRc(d.Isn);
                                 if (rc == null)
                                 {
-                                    viewmodel.AddMessage(new PCProgressMessage(mes1, $"Не удалось получить РК из СЭД {mes2}", mes2, ProgressMessageKind.Error, PCOperationKind.PdfAConversion));
+                                    viewmodel.AddMessage(new PCProgressMessage(mes1, $"Не удалось получить РК из СЭД {mes2}", mes2, ProgressMessageKind.Error, PCOperationKind.Преобразование));
                                     ArchiveKeepengLogger.Instance.Write($"     Не удалось получить РК из СЭД {mes2}.");
                                     continue;
                                 }
@@ -113,7 +113,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                 // attach a second registration card to the same document.
                                 if (IsFileExistsInRc(rc, "РКК.pdf"))
                                 {
-                                    viewmodel.EditLastMessage(mes1, mes2, "Файл РКК.pdf уже был сформирован.", ProgressMessageKind.Warning);
+                                    viewmodel.EditLastMessage(mes1, mes2, "Файл РКК.pdf уже был сформирован.", ProgressMessageKind.Inform);
                                     ArchiveKeepengLogger.Instance.Write("     Файл РКК.pdf уже был сформирован.");
                                     continue;
                                 }
@@ -147,7 +147,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
                                 if (errorEnablesNext & ok)
                                 {
-                                    viewmodel.EditLastMessage(mes1, mes2, "Файл РКК.pdf сформирован успешно.", ProgressMessageKind.Success);
+                                    viewmodel.EditLastMessage(mes1, mes2, "Файл РКК.pdf сформирован успешно.", ProgressMessageKind.Complete);
                                     ArchiveKeepengLogger.Instance.Write("     Файл РКК.pdf сформирован успешно.");
                                 }
                                 else
@@ -200,7 +200,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                             var rc = EosLogic.GetRc(doc.Isn);
                             if (rc == null)
                             {
-                                viewmodel.AddMessage(new PCProgressMessage(mes1, $"Не удалось получить РК из СЭД {mes2}", mes2, ProgressMessageKind.Error, PCOperationKind.PdfAConversion));
+                                viewmodel.AddMessage(new PCProgressMessage(mes1, $"Не удалось получить РК из СЭД {mes2}", mes2, ProgressMessageKind.Error, PCOperationKind.Преобразование));
                                 ArchiveKeepengLogger.Instance.Write($"       Не удалось получить РК из СЭД {mes2}.");
                                 continue;
                             }
@@ -222,12 +222,12 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                     // again.
                                     if (Convert.ToString(file.Descript).Contains("PDF-A_")) continue;
 
-                                    viewmodel.AddMessage(new PCProgressMessage(mes1, $"Конвертация в формат PDF/A1 файла {file.Descript} (isn {file.Isn})", mes2, ProgressMessageKind.InProcess, PCOperationKind.PdfAConversion));
+                                    viewmodel.AddMessage(new PCProgressMessage(mes1, $"Конвертация в формат PDF/A1 файла {file.Descript} (isn {file.Isn})", mes2, ProgressMessageKind.Loading, PCOperationKind.Преобразование));
                                     ArchiveKeepengLogger.Instance.Write($"     Конвертация в формат PDF/A1 файла {file.Descript} (isn {file.Isn}).");
 
                                     if (IsFileExistsInRc(rc, newPdfAFilename))
                                     {
-                                        viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Конвертация уже выполнена ранее.", ProgressMessageKind.Warning);
+                                        viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Конвертация уже выполнена ранее.", ProgressMessageKind.Inform);
                                         ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}). Конвертация уже выполнена ранее.");
                                         continue;
                                     }
@@ -267,13 +267,13 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                     // PDF that fails the check continues on to conversion.
                                     if (fi.Extension.ToLower() == ".pdf" && PdfAHelper.IsPdfA1A2(filePath))
                                     {
-                                        viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: файл уже имеет формат PDF/A1.", ProgressMessageKind.Warning);
+                                        viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: файл уже имеет формат PDF/A1.", ProgressMessageKind.Inform);
                                         ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: файл уже имеет формат PDF/A1.");
                                         continue;
                                     }
                                     if (!PdfAHelper.IsExtensionSuitale(fi.Extension, convertibleFormates))
                                     {
-                                        viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: файл имеет расширение, не подлежащее конвертации.", ProgressMessageKind.Warning);
+                                        viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: файл имеет расширение, не подлежащее конвертации.", ProgressMessageKind.Inform);
                                         ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}). Конвертация не выполнена: файл имеет расширение, не подлежащее конвертации.");
                                         continue;
                                     }
@@ -349,7 +349,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
                                     if (ok)
                                     {
-                                        viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Конвертация выполнена успешно.", ProgressMessageKind.Success);
+                                        viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Конвертация выполнена успешно.", ProgressMessageKind.Complete);
                                         ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}). Конвертация выполнена успешно.");
                                     }
                                     else
@@ -395,7 +395,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     // "Готово" is shown.
                     if (signCert == null || string.IsNullOrWhiteSpace(signCert))
                     {
-                        viewmodel.AddMessage(new PCProgressMessage("", "Подписание невозможно: не удалось получить серийный номер сертификата подписи.", "", ProgressMessageKind.Error, PCOperationKind.AISSign));
+                        viewmodel.AddMessage(new PCProgressMessage("", "Подписание невозможно: не удалось получить серийный номер сертификата подписи.", "", ProgressMessageKind.Error, PCOperationKind.Подписание));
                         ArchiveKeepengLogger.Instance.Write("   Подписание невозможно: не удалось получить серийный номер сертификата подписи.");
                         return;
                     }
@@ -422,7 +422,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                             var rc = EosLogic.GetRc(doc.Isn);
                             if (rc == null)
                             {
-                                viewmodel.AddMessage(new PCProgressMessage(mes1, $"Не удалось получить РК из СЭД", mes2, ProgressMessageKind.Error, PCOperationKind.PdfAConversion));
+                                viewmodel.AddMessage(new PCProgressMessage(mes1, $"Не удалось получить РК из СЭД", mes2, ProgressMessageKind.Error, PCOperationKind.Преобразование));
                                 ArchiveKeepengLogger.Instance.Write($"     Не удалось получить РК из СЭД {mes2}.");
                                 continue;
                             }
@@ -441,7 +441,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                     var ext = Path.GetExtension(file.Descript);
                                     if (ext.ToLower() != ".pdf") continue;
 
-                                    viewmodel.AddMessage(new PCProgressMessage(mes1, $"Подписание файла {file.Descript} (isn {file.Isn})", mes2, ProgressMessageKind.InProcess, PCOperationKind.AISSign));
+                                    viewmodel.AddMessage(new PCProgressMessage(mes1, $"Подписание файла {file.Descript} (isn {file.Isn})", mes2, ProgressMessageKind.Loading, PCOperationKind.Подписание));
                                     ArchiveKeepengLogger.Instance.Write($"     Подписание файла {file.Descript} (isn {file.Isn}).");
 
 
@@ -460,7 +460,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                     if (alreadysigned)
                                     {
                                         ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: файл уже подписан ЭЦП, вид которой выбран для передачи в АИС.");
-                                        viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: файл уже подписан ЭЦП, вид которой выбран для передачи в АИС.", ProgressMessageKind.Warning);
+                                        viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: файл уже подписан ЭЦП, вид которой выбран для передачи в АИС.", ProgressMessageKind.Inform);
                                         continue;
                                     }
 
@@ -487,7 +487,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                     if (!isPdftA)
                                     {
                                         ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: файл не является файлом формата PDF/A1,А2.");
-                                        viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: файл не является файлом формата PDF/A1,А2.", ProgressMessageKind.Warning);
+                                        viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Подписание не выполнено: файл не является файлом формата PDF/A1,А2.", ProgressMessageKind.Inform);
                                         continue;
                                     }
 
@@ -552,7 +552,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                         continue;
                                     }
 
-                                    viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Подписание выполнено успешно.", ProgressMessageKind.Success);
+                                    viewmodel.EditLastMessage(mes1, mes2, $"Файл {file.Descript} (isn {file.Isn}). Подписание выполнено успешно.", ProgressMessageKind.Complete);
                                     ArchiveKeepengLogger.Instance.Write($"       Файл {file.Descript} (isn {file.Isn}). Подписание выполнено успешно.");
                                 }
                                 catch (Exception ex)

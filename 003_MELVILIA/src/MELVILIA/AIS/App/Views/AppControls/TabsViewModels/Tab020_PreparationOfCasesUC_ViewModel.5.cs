@@ -63,7 +63,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     {
                         ArchiveKeepengLogger.Instance.Write("В деле " + nomencl.Index + " есть актуальная внутренняя опись. Удаление доп.файлов в РК невозможно.");
                         vm.AddMessage(new DeleteFileMessage(nomenclName, "В деле " + nomencl.Index + " есть актуальная внутренняя опись. Удаление доп.файлов в РК невозможно."
-                                , "", ProgressMessageKind.Exception, "Удаление файлов из РК"));
+                                , "", ProgressMessageKind.Error, "Удаление файлов из РК"));
                         continue;
                     }
                     docs = SqlQueriesCustom.GetDocRCsByNomenclISN(nomencl.ISN_LCLASSIF);
@@ -77,10 +77,10 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                         // prefix.
                         switch (d.DocKind)
                         {
-                            case RcType.kUndefined: { path = $"неопр_isn{d.Isn}"; break; }
-                            case RcType.kIn: { path = $"вх_isn{d.Isn}"; break; }
-                            case RcType.kOut: { path = $"исх_isn{d.Isn}"; break; }
-                            case RcType.kLetter: { path = $"обр_isn{d.Isn}"; break; }
+                            case RcType.Неопределен: { path = $"неопр_isn{d.Isn}"; break; }
+                            case RcType.Входящий: { path = $"вх_isn{d.Isn}"; break; }
+                            case RcType.Исходящий: { path = $"исх_isn{d.Isn}"; break; }
+                            case RcType.Письмо: { path = $"обр_isn{d.Isn}"; break; }
                             default: { path = $"неопр_isn{d.Isn}"; break; }
                         }
 
@@ -93,7 +93,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                         List<Files> files = SearchFilesInRc(doc,  "РКК.pdf");
                         foreach (var file in files)
                         {
-                            vm.AddMessage(new DeleteFileMessage(nomenclName, $"Удаление файла {file.Descript} (isn {file.Isn})", docName, ProgressMessageKind.Information, "Удаление файлов из РК"));
+                            vm.AddMessage(new DeleteFileMessage(nomenclName, $"Удаление файла {file.Descript} (isn {file.Isn})", docName, ProgressMessageKind.Inform, "Удаление файлов из РК"));
                             ArchiveKeepengLogger.Instance.Write($"       Файл {Convert.ToString(file.Descript)} (isn {Convert.ToInt32(file.Isn)})");
                             
                             // Starts as true so that with noSave the delete goes ahead. When
@@ -132,14 +132,14 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                 {
                                     vm.EditLastMessage(nomenclName, docName, $"Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} ошибка при снятии запрета на редактирование РК: {StoredProcs.GetLastError()}", ProgressMessageKind.Error);
                                     ArchiveKeepengLogger.Instance.Write($"        Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} ошибка при снятии запрета на редактирование РК: {StoredProcs.GetLastError()}");
-                                    vm.AddMessage(new DeleteFileMessage(nomenclName, $"Удаление файла {file.Descript} (isn {file.Isn})", docName, ProgressMessageKind.Information, "Удаление файлов из РК"));
+                                    vm.AddMessage(new DeleteFileMessage(nomenclName, $"Удаление файла {file.Descript} (isn {file.Isn})", docName, ProgressMessageKind.Inform, "Удаление файлов из РК"));
                                 }
                                 // The file and card isn values are converted to int. The card kind
                                 // is passed as its numeric enum value.
                                 bool successDelete = StoredProcs.DeleteFileFromRc(Convert.ToInt32(file.Isn), Convert.ToInt32(d.Isn), want_kind, id, null, 1, 0, null, 0, "", 1);
                                 if (successDelete)
                                 {
-                                    vm.EditLastMessage(nomenclName, docName, $"Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} успешно удален в РК", ProgressMessageKind.Success);
+                                    vm.EditLastMessage(nomenclName, docName, $"Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} успешно удален в РК", ProgressMessageKind.Complete);
                                     ArchiveKeepengLogger.Instance.Write($"        Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} успешно удален в РК");
                                 }
                                 else
@@ -158,7 +158,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                             List<Files> filesByConditions = SearchFilesInRcByConditions(doc, regexList);
                             foreach (var file in filesByConditions)
                             {
-                                vm.AddMessage(new DeleteFileMessage(nomenclName, $"Удаление файла {file.Descript} (isn {file.Isn})", docName, ProgressMessageKind.Information, "Удаление файлов из РК"));
+                                vm.AddMessage(new DeleteFileMessage(nomenclName, $"Удаление файла {file.Descript} (isn {file.Isn})", docName, ProgressMessageKind.Inform, "Удаление файлов из РК"));
                                 string fileName = file.Descript;
                                 // Derives the name of the original from the copy's name. It drops
                                 // the last 4 characters (the extension) and then removes "PDF-A_".
@@ -172,7 +172,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                 // no related file found it is kept and reported.
                                 if (relatedFiles.Count == 0)
                                 {
-                                    vm.EditLastMessage(nomenclName, docName, $"Файл {Convert.ToString(file.Descript)} не удалялся, так как не был найден исходный файл", ProgressMessageKind.Exception);
+                                    vm.EditLastMessage(nomenclName, docName, $"Файл {Convert.ToString(file.Descript)} не удалялся, так как не был найден исходный файл", ProgressMessageKind.Error);
                                     ArchiveKeepengLogger.Instance.Write($"       Файл {Convert.ToString(file.Descript)} не удалялся, так как не был найден исходный файл");
                                     // When the copy is skipped, its log header line is never
                                     // written.
@@ -208,12 +208,12 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                     {
                                         vm.EditLastMessage(nomenclName, docName, $"Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} ошибка при снятии запрета на редактирование РК: {StoredProcs.GetLastError()}", ProgressMessageKind.Error);
                                         ArchiveKeepengLogger.Instance.Write($"        Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} ошибка при снятии запрета на редактирование РК: {StoredProcs.GetLastError()}");
-                                        vm.AddMessage(new DeleteFileMessage(nomenclName, $"Удаление файла {file.Descript} (isn {file.Isn})", docName, ProgressMessageKind.Information, "Удаление файлов из РК"));
+                                        vm.AddMessage(new DeleteFileMessage(nomenclName, $"Удаление файла {file.Descript} (isn {file.Isn})", docName, ProgressMessageKind.Inform, "Удаление файлов из РК"));
                                     }
                                     bool successDelete = StoredProcs.DeleteFileFromRc(Convert.ToInt32(file.Isn), Convert.ToInt32(d.Isn), want_kind, id, null, 1, 0, null, 0, "", 1);
                                     if (successDelete)
                                     {
-                                        vm.EditLastMessage(nomenclName, docName, $"Файл {Convert.ToString(file.Descript)} (isn {Convert.ToString(file.Isn)}) успешно удален в РК ", ProgressMessageKind.Success);
+                                        vm.EditLastMessage(nomenclName, docName, $"Файл {Convert.ToString(file.Descript)} (isn {Convert.ToString(file.Isn)}) успешно удален в РК ", ProgressMessageKind.Complete);
                                         ArchiveKeepengLogger.Instance.Write($"        Файл {Convert.ToString(file.Descript)} isn {Convert.ToString(file.Isn)} успешно удален в РК");
                                     }
                                     else

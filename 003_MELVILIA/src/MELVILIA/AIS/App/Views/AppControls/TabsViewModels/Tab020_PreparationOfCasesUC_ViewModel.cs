@@ -38,7 +38,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
         private ObservableCollection<NomenclDeloModel> FullNomenclList { get; set; } = new ObservableCollection<NomenclDeloModel>();
         
         private bool _isEnabled = true;
-        private DocSortMode _sortingMode = DocSortMode.Unsorted;
+        private DocSortMode _sortingMode = DocSortMode.Item0_Пользовательская;
         private NomenclDeloModel _selectedNomencl;
         private DocRcModel _selectedDoc;
         private string _nomenclFilter = string.Empty;
@@ -181,7 +181,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                 _sortingMode = (DocSortMode)value;
                 OnPropertyChanged(nameof(SortingMode));
 
-                if (_sortingMode != DocSortMode.Unsorted)
+                if (_sortingMode != DocSortMode.Item0_Пользовательская)
                 {
                     ApplySorting();
                     OnPropertyChanged(nameof(DocList));
@@ -291,11 +291,11 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
             {
                 // Numbering runs only when the check-in check passes for this case; otherwise the
                 // else branch reports which user holds the case and nothing is changed.
-                if (CheckIn.CheckCheckIn(CheckInTargetType.Case, SelectedNomencl.ISN_LCLASSIF))
+                if (CheckIn.CheckCheckIn(CheckInTargetType.ISNDelo, SelectedNomencl.ISN_LCLASSIF))
                 {
                     // The check-in is created before any number is written and deleted after the
                     // loop, so it covers the whole numbering pass.
-                    CheckIn.CreateCheckIn(OperationType.E_RegAINomerateAsYear, SelectedNomencl.ISN_LCLASSIF, CheckInTargetType.Case);
+                    CheckIn.CreateCheckIn(OperationType.Присвоение_порядковых_номеров, SelectedNomencl.ISN_LCLASSIF, CheckInTargetType.ISNDelo);
 
                     // The flag is the negation of whether the "NumInKeep" property exists, and it
                     // decides both whether EDIT_AR is called per document and which success
@@ -316,7 +316,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                         num++;
                     }
 
-                    CheckIn.DeleteCheckIn(SelectedNomencl.ISN_LCLASSIF, CheckInTargetType.Case);
+                    CheckIn.DeleteCheckIn(SelectedNomencl.ISN_LCLASSIF, CheckInTargetType.ISNDelo);
 
                     // The numbering is remembered per case so that ReloadDocList can reapply it
                     // after the list is fetched again from the database.
@@ -333,7 +333,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                 }
                 else
                 {
-                    var test = CheckIn.GetCheckIn(SelectedNomencl.ISN_LCLASSIF, CheckInTargetType.Case);
+                    var test = CheckIn.GetCheckIn(SelectedNomencl.ISN_LCLASSIF, CheckInTargetType.ISNDelo);
                     if (test == null)
                     {
                         DialogFactory.ShowWarning($"Checkin для дела {SelectedNomencl.ISN_LCLASSIF} не найден.", "Предупреждение");
@@ -387,7 +387,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
             // A manual move switches to Unsorted so the swapped order is not re-sorted away; the
             // setter skips ApplySorting for Unsorted.
-            SortingMode = (int)DocSortMode.Unsorted;
+            SortingMode = (int)DocSortMode.Item0_Пользовательская;
 
             ApplyChangesToDocList();
 
@@ -408,7 +408,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                 _docList[index + 1] = oldDoc;
             }
 
-            SortingMode = (int)DocSortMode.Unsorted;
+            SortingMode = (int)DocSortMode.Item0_Пользовательская;
 
             ApplyChangesToDocList();
 
@@ -589,8 +589,8 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
             // If any document has NumInKeep 0 the list is sorted by NumInKeep, otherwise by
             // ascending ISN; the backing field is set so the SortingMode setter logic does not run
             // here.
-            if (_docList.Any(x => x.NumInKeep == 0)) _sortingMode = DocSortMode.NumInKeep;
-            else _sortingMode = DocSortMode.ByIsnAsc;
+            if (_docList.Any(x => x.NumInKeep == 0)) _sortingMode = DocSortMode.Item1_ПорядковыйНомер;
+            else _sortingMode = DocSortMode.Item0_Пользовательская;
 
             ApplySorting();
             OnPropertyChanged(nameof(DocList));

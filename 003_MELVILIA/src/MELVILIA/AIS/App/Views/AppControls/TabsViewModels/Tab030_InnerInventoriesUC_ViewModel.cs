@@ -387,9 +387,9 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                   #endregion Записи в лог-файл
 
                                   // Проверка на занятость дела
-                                  if (!CheckIn.CheckCheckIn(CheckInTargetType.Delo, delo.ISN, context))
+                                  if (!CheckIn.CheckCheckIn(CheckInTargetType.ISNDelo, delo.ISN, context))
                                   {
-                                      string errStr = CheckIn.GetError(CheckInTargetType.Delo, delo.ISN, context);
+                                      string errStr = CheckIn.GetError(CheckInTargetType.ISNDelo, delo.ISN, context);
                                       InnInvLogger.Instance.Write(errStr);
                                       notDelCount++;
                                       if (showInfo)
@@ -401,7 +401,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                       // The check-in is taken before the case is read and is
                                       // released in the `finally` block. Because of this, the
                                       // `continue` statements inside this `try` still release it.
-                                      CheckIn.CreateCheckIn(OperationType.НК001, delo.ISN, CheckInTargetType.Delo);
+                                      CheckIn.CreateCheckIn(OperationType.Удаление_внутренней_описи, delo.ISN, CheckInTargetType.ISNDelo);
                                       DELO_LIST_ITEM deloItem = context.DELO_LIST_ITEMS.Include("ActualInnInv").FirstOrDefault(x => x.Id == delo.Id);
                                       // A case without an actual inventory (`IDXmlInInv` is null)
                                       // is counted as not deleted. Its check-in is still released
@@ -448,7 +448,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                   }
                                   finally
                                   {
-                                      CheckIn.DeleteCheckIn(delo.ISN, CheckInTargetType.Delo);
+                                      CheckIn.DeleteCheckIn(delo.ISN, CheckInTargetType.ISNDelo);
                                       // This refreshes the row from the database in its own
                                       // context, so the list reflects the new state whether or not
                                       // the deletion succeeded.
@@ -543,7 +543,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
                               // Only the selected count and the number of exported files are
                               // reported. The other two counts are passed as zero.
-                              OperationResultWindow window = new OperationResultWindow(Application.Current.MainWindow, ResultWindowKind.UnloadTransferPS, deloVMs.Count, unloadCount,
+                              OperationResultWindow window = new OperationResultWindow(Application.Current.MainWindow, ResultWindowKind.ВыгрузкаФайловПСО, deloVMs.Count, unloadCount,
                                                                                                                                                         0, 0, Constants.FileLogWriter.VnInv);
                               window.ShowDialog();
                           }
@@ -609,7 +609,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                       // Cases for which signing does not apply are counted as not
                                       // OK and skipped. The `finally` block still releases the
                                       // check-in and refreshes the row.
-                                      if (!SignaturesHelper.CheckForSignOperation(deloItem, SignatureCheckType.Sign, false, false, out checkResult))
+                                      if (!SignaturesHelper.CheckForSignOperation(deloItem, SignatureCheckType.ПодписаниеXmlДела, false, false, out checkResult))
                                       {
                                           InnInvLogger.Instance.Write("Операция неприменима: " + checkResult.Message);
                                           notOKResult++;
@@ -630,7 +630,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                       // A cancel at the password prompt aborts the whole batch
                                       // rather than only this case, because every later case would
                                       // ask for the same password again.
-                                      if (avErr.Code == AvCmResult.Avest_E_CANCELLED)
+                                      if (avErr.Code == AvCmResult.AVCMR_USER_CANCELLED)
                                       {
                                           InnInvLogger.Instance.Write("Операция неприменима: " + "Подписание XML-документов для ПСО отменено пользователем в окне ввода пароля к контейнеру НКИ");
                                           // If the user cancels at the key-container password
@@ -641,7 +641,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                           // below still runs for the current case before the
                                           // return completes.
                                           notOKResult = notOKResult + (deloVMs.Count - deloVMs.IndexOf(item));
-                                          OperationResultWindow window = new OperationResultWindow(Application.Current.MainWindow, ResultWindowKind.SignFilesCancel, deloVMs.Count, okResult, cancelResult,
+                                          OperationResultWindow window = new OperationResultWindow(Application.Current.MainWindow, ResultWindowKind.ПодписаниеЭЦПXmlВО, deloVMs.Count, okResult, cancelResult,
                                                                                                                                                                  notOKResult, Constants.FileLogWriter.VnInv);
                                           window.ShowDialog();
                                           return;
@@ -651,7 +651,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                       // counts toward `cancelResult`.
                                       if (avErr.Code == 0)
                                       {
-                                          bool edSaved = SignaturesHelper.AddSignToFile(deloItem.ActualInnInv.GeneratedIpoFile, sign, edsDate, EdsTypeKind.СОСТАВИТЕЛЬ_ВО, certForSign, signerFIO, signerPosition);
+                                          bool edSaved = SignaturesHelper.AddSignToFile(deloItem.ActualInnInv.GeneratedIpoFile, sign, edsDate, EdsTypeKind.CreatorEds, certForSign, signerFIO, signerPosition);
                                           if (edSaved)
                                           {
                                               okResult++;
@@ -680,14 +680,14 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                   {
                                       // The check-in is released and the row is refreshed after
                                       // every case, including skipped and failed ones.
-                                      CheckIn.DeleteCheckIn(item.ISN, CheckInTargetType.Delo);
+                                      CheckIn.DeleteCheckIn(item.ISN, CheckInTargetType.ISNDelo);
                                       InnInvLogger.Instance.Write("---------------------------------------------------------------------------------------------------------------------------------");
                                       UpdateDelo(item.Id, context);
                                   }
                               }
                               // The total, OK, cancelled and not-OK counts are passed in this
                               // order.
-                              OperationResultWindow window1 = new OperationResultWindow(Application.Current.MainWindow, ResultWindowKind.SignFilesCancel, deloVMs.Count, okResult, cancelResult, notOKResult,
+                              OperationResultWindow window1 = new OperationResultWindow(Application.Current.MainWindow, ResultWindowKind.ПодписаниеЭЦПXmlВО, deloVMs.Count, okResult, cancelResult, notOKResult,
                                                                                                                                                                    Constants.FileLogWriter.VnInv);
                               window1.ShowDialog();
                           }
@@ -731,7 +731,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                   CheckSignatureResultMessage checkResult;
                                   // When the check fails, the reason is reported for the case and
                                   // its signatures are not verified.
-                                  if (!SignaturesHelper.CheckForSignOperation(deloItem, SignatureCheckType.CheckSigns, false, false, out checkResult))
+                                  if (!SignaturesHelper.CheckForSignOperation(deloItem, SignatureCheckType.ПроверкаXmlДела, false, false, out checkResult))
                                   {
                                       InnInvLogger.Instance.Write("Операция неприменима: " + checkResult.Message);
                                       CheckSignatureMessage mes = CheckSignatureResultMessage.GetMessage(deloItem, checkResult.Result, item.DeloIndex);
@@ -861,7 +861,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                               try
                               {
                                   CheckSignatureResultMessage checkResult;
-                                  if (!SignaturesHelper.CheckForSignOperation(deloItem, SignatureCheckType.SignRemove, false, false, out checkResult))
+                                  if (!SignaturesHelper.CheckForSignOperation(deloItem, SignatureCheckType.УдалениеXmlДела, false, false, out checkResult))
                                   {
                                       // When the case is checked in elsewhere or is protected,
                                       // each existing signature is reported with a null status
@@ -933,7 +933,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                               {
                                   // The check-in is released and the row is refreshed whatever the
                                   // outcome.
-                                  CheckIn.DeleteCheckIn(item.ISN, CheckInTargetType.Delo);
+                                  CheckIn.DeleteCheckIn(item.ISN, CheckInTargetType.ISNDelo);
                                   UpdateDelo(item.Id, context);
                               }
                           }
@@ -1015,12 +1015,12 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                               {
                                   // The case's check-in is released and the row is refreshed after
                                   // every case.
-                                  CheckIn.DeleteCheckIn(deloVM.ISN, CheckInTargetType.Delo);
+                                  CheckIn.DeleteCheckIn(deloVM.ISN, CheckInTargetType.ISNDelo);
                                   UpdateDelo(deloVM.Id, context);
                               }
                           }
                           // The OK, not-OK and cancelled counts are passed in this order.
-                          OperationResultWindow window = new OperationResultWindow(Application.Current.MainWindow, ResultWindowKind.CreationDocXFilesPS, deloVMs.Count, okResult,
+                          OperationResultWindow window = new OperationResultWindow(Application.Current.MainWindow, ResultWindowKind.СозданиеDocxПСО, deloVMs.Count, okResult,
                                                                                                                                        notOkResult, cancelResult, Constants.FileLogWriter.VnInv);
                           window.ShowDialog();
                       }

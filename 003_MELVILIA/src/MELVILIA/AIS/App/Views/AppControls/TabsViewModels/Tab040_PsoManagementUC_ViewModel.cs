@@ -138,7 +138,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
         private bool IsPsoSelected() => SelectedPso != null;
         private bool IsPsoSelectedGotXml() => SelectedPso != null && SelectedPso.HasXml;
-        private bool CanDeletePso() => SelectedPso != null && SelectedPso.Status == PsoStatusKind.BeingFormed;
+        private bool CanDeletePso() => SelectedPso != null && SelectedPso.Status == PsoStatusKind._000_ПСОСоздана;
 
         private void CreatePso()
         {
@@ -187,7 +187,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
                 // Any existing check-in on this PSO, including one left by the current user,
                 // blocks editing.
-                var existingCheckIn = ctx.CheckIns.FirstOrDefault(x => x.TargetType == CheckInTargetType.ПСО && x.TargetTypeID == SelectedPso.Id);
+                var existingCheckIn = ctx.CheckIns.FirstOrDefault(x => x.TargetType == CheckInTargetType.PsoId && x.TargetTypeID == SelectedPso.Id);
                 if (existingCheckIn != null)
                 {
                     var existingUser = ctx.IPO_USERS.FirstOrDefault(x => x.Id == existingCheckIn.UserId)?.FIO;
@@ -200,7 +200,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
             // The check-in is taken only after all the checks above pass, and is always released
             // in finally even if the editor window throws; exceptions from the editor are
             // swallowed.
-            CheckIn.CreateCheckIn(SolteTia.Enums.OperationType.Редактированиереквизитов, SelectedPso.Id, CheckInTargetType.ПСО);
+            CheckIn.CreateCheckIn(SolteTia.Enums.OperationType.Редактирование_ПСО, SelectedPso.Id, CheckInTargetType.PsoId);
             try
             {
                 PsoLogger.Instance.Write($"Пользователь изменяет ПСО '{SelectedPso.Number}'");
@@ -210,7 +210,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     RefreshPsosList();
             }
             catch { }
-            finally { CheckIn.DeleteCheckIn(SelectedPso.Id, CheckInTargetType.ПСО); }
+            finally { CheckIn.DeleteCheckIn(SelectedPso.Id, CheckInTargetType.PsoId); }
         }
 
         private void ViewPso()
@@ -406,16 +406,16 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                         PsoLogger.Instance.Write("Файл в формате .docx не создан.");
                         continue;
                     }
-                    finally { CheckIn.DeleteCheckIn(p.Id, CheckInTargetType.ПСО); }
+                    finally { CheckIn.DeleteCheckIn(p.Id, CheckInTargetType.PsoId); }
                 }
 
                 var wnd = new OperationResultWindow(System.Windows.Application.Current.MainWindow,
-                                            ResultWindowKind.DocxFormingResult,
+                                            ResultWindowKind.СозданиеDocxПСО,
                                             ps.Count,
                                             cSuccess,
                                             cException,
                                             cFail,
-                                            LoggerType.ПСО);
+                                            LoggerType.Pso);
                 wnd.ShowDialog();
             }
         }
@@ -1023,7 +1023,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     PsoLogger.Instance.Write("");
                     PsoLogger.Instance.Write($"Версия ИПО_АИС: {AppVariables.SysVersion}, пользователь: {DatabaseLogic.CurrentUser.Login} / {DatabaseLogic.CurrentUser.FIO}");
                     PsoLogger.Instance.Write($"Операция подписания XML-документов для ПСО. Выделено ПСО: {checks.Count}");
-                    PsoLogger.Instance.Write($"Выбран тип ЭЦП: {(selectedKind == EdsTypeKind.Creator ? EdsTypeKind.Creator.GetDescription() : EdsTypeKind.Approval.GetDescription())}; ФИО - {signerFio}; должность - {signerPosition}");
+                    PsoLogger.Instance.Write($"Выбран тип ЭЦП: {(selectedKind == EdsTypeKind.CreatorEds ? EdsTypeKind.CreatorEds.GetDescription() : EdsTypeKind.ApproverEds.GetDescription())}; ФИО - {signerFio}; должность - {signerPosition}");
                     PsoLogger.Instance.Write($"Выбран СОК: {selectedCert.Subject}");
                     PsoLogger.Instance.Write("==========================================================================================");
 
@@ -1046,18 +1046,18 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                             // The two boolean flags are passed in opposite order depending on the
                             // signature kind, so creator and approval signing are checked against
                             // different existing signatures.
-                            if (selectedKind == EdsTypeKind.Creator)
+                            if (selectedKind == EdsTypeKind.CreatorEds)
                             {
                                 checkOp = SignaturesHelper.CheckForSignOperation(
                                     pso,
-                                    SignatureCheckType.Sign,
+                                    SignatureCheckType.ПодписаниеXmlПСО,
                                     false, true, out cMsg);
                             }
                             else
                             {
                                 checkOp = SignaturesHelper.CheckForSignOperation(
                                     pso,
-                                    SignatureCheckType.Sign,
+                                    SignatureCheckType.ПодписаниеXmlПСО,
                                     true, false, out cMsg);
                             }
 
@@ -1083,7 +1083,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
                             // Cancellation is checked before RESULT_OK so it ends the batch
                             // instead of being counted as a single signing error.
-                            if (cmResult.Code == AvCmResult.USER_CANCEL)
+                            if (cmResult.Code == AvCmResult.AVCMR_USER_CANCELLED)
                             {
                                 PsoLogger.Instance.Write("Операция неприменима: Подписание XML-документов для ПСО отменено пользователем в окне ввода пароля к контейнеру НКИ");
 
@@ -1094,16 +1094,16 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                 // (index 2) adds 5 - 2 = 3 failures.
                                 cFail += (checks.Count - checks.IndexOf(c));
                                 _ = new OperationResultWindow(System.Windows.Application.Current.MainWindow,
-                                                            ResultWindowKind.SigningResult,
+                                                            ResultWindowKind.ПодписаниеЭЦПXmlПСО,
                                                             checks.Count,
                                                             cSuccess,
                                                             cException,
                                                             cFail,
-                                                            LoggerType.ПСО).ShowDialog();
+                                                            LoggerType.Pso).ShowDialog();
                                 return;
                             }
 
-                            if (cmResult.Code == AvCmResult.RESULT_OK)
+                            if (cmResult.Code == AvCmResult.AVCMR_OK)
                             {
                                 var addSignResult = SignaturesHelper.AddSignToFile(pso.ActualXml.IpoFile,
                                 signResult,
@@ -1114,7 +1114,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                 signerPosition);
                                 if (addSignResult)
                                 {
-                                    ChangePsoStatus(pso.Id, PsoStatusKind.Signed);
+                                    ChangePsoStatus(pso.Id, PsoStatusKind._020_XmlДляПСОПодпЭЦП);
 
                                     ++cSuccess;
 
@@ -1142,18 +1142,18 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                         }
                         finally
                         {
-                            CheckIn.DeleteCheckIn(c.Id, CheckInTargetType.ПСО);
+                            CheckIn.DeleteCheckIn(c.Id, CheckInTargetType.PsoId);
                             PsoLogger.Instance.Write("---------------------------------------------------------------------------------------------------------------------------------");
                         }
                     }
 
                     _ = new OperationResultWindow(System.Windows.Application.Current.MainWindow,
-                                            ResultWindowKind.SigningResult,
+                                            ResultWindowKind.ПодписаниеЭЦПXmlПСО,
                                             checks.Count,
                                             cSuccess,
                                             cException,
                                             cFail,
-                                            LoggerType.ПСО).ShowDialog();
+                                            LoggerType.Pso).ShowDialog();
 
                     RefreshPsosList();
                 }
@@ -1202,7 +1202,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     try
                     {
                         if (!SignaturesHelper.CheckForSignOperation(pso,
-                            SignatureCheckType.Check, false, false, out var cMsg))
+                            SignatureCheckType.ПроверкаXmlПСО, false, false, out var cMsg))
                         {
                             PsoLogger.Instance.Write($"Операция неприменима: {cMsg.Message}");
 
@@ -1246,7 +1246,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                         f.Key.EdsType.GetDescription(), f.Key.EdsDate, f.Key.EdsOwner, text));
                                 }
                                 // подпись действительна и сертификат действителен
-                                else if (cmVerifyResult.Code == AvCmResult.RESULT_OK)
+                                else if (cmVerifyResult.Code == AvCmResult.AVCMR_OK)
                                 {
                                     var text = "Подпись действительна. Сертификат действителен.";
                                     PsoLogger.Instance.Write(text);
@@ -1255,7 +1255,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                         f.Key.EdsType.GetDescription(), f.Key.EdsDate, f.Key.EdsOwner, text));
                                 }
                                 // подпись недействительна, сертификат не проверялся
-                                else if (cmVerifyResult.Code == AvCmResult.SIGN_NOT_VERIFIED)
+                                else if (cmVerifyResult.Code == AvCmResult.AVCMR_SIGN_INVALID)
                                 {
                                     var text = "Ошибка: Подпись недействительна. Сертификат не проверялся.";
                                     PsoLogger.Instance.Write(text);
@@ -1264,13 +1264,13 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                         f.Key.EdsType.GetDescription(), f.Key.EdsDate, f.Key.EdsOwner, text));
                                 }
                                 // подпись действительна, сертификат недействителен, т.к. сертификат отозван, аннулирован, закрыт или приостановлен
-                                else if (cmVerifyResult.Code == AvCmResult.CERT_NOT_VALID
-                                    || cmVerifyResult.Code == AvCmResult.CERT_REVOKED
-                                    || cmVerifyResult.Code == AvCmResult.CERT_CACHED_REVOKED
-                                    || cmVerifyResult.Code == AvCmResult.CERT_CACHED_CLOSED
-                                    || cmVerifyResult.Code == AvCmResult.CERT_CACHED_SUSPENDED
-                                    || cmVerifyResult.Code == AvCmResult.CERT_CACHED_NOT_VALID
-                                    || cmVerifyResult.Code == AvCmResult.CERT_CACHED_CHECK_FAILED)
+                                else if (cmVerifyResult.Code == AvCmResult.AVCMR_CERT_NOT_TRUSTED
+                                    || cmVerifyResult.Code == AvCmResult.AVCMR_CERT_REVOKED
+                                    || cmVerifyResult.Code == AvCmResult.AVCMR_CERT_REVOKED
+                                    || cmVerifyResult.Code == AvCmResult.AVCMR_CERT_ALREADY_EXPIRED
+                                    || cmVerifyResult.Code == AvCmResult.AVCMR_CERT_TEMPORARY_REVOKED
+                                    || cmVerifyResult.Code == AvCmResult.AVCMR_CERT_NOT_TRUSTED
+                                    || cmVerifyResult.Code == AvCmResult.AVCMR_CRL_NOT_FOUND)
                                 {
                                     var text = "Ошибка: Подпись действительна. " + cmVerifyResult.Text;
 
@@ -1304,7 +1304,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     }
                 }
 
-                var wnd = new CheckSignatureResultWindow(res, "Результат проверки ЭЦП XML-документов для ПСО", LoggerType.ПСО);
+                var wnd = new CheckSignatureResultWindow(res, "Результат проверки ЭЦП XML-документов для ПСО", LoggerType.Pso);
                 wnd.ShowDialog();
             }
         }
@@ -1343,7 +1343,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     {
                         var checkOp = SignaturesHelper.CheckForSignOperation(
                             pso,
-                            SignatureCheckType.SignDelete,
+                            SignatureCheckType.УдалениеXmlПСО,
                             deleteAproveEds, deleteCreatorEds, out var cMsg);
 
                         if (!checkOp)
@@ -1365,7 +1365,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                             eds.EdsOwner,
                                             CheckSignatureResultMessage.GetMessage(pso, cMsg.Result, c.Number, false).CheckResult);
 
-                                        PsoLogger.Instance.Write($"{eds.EdsType.GetDescription()}: дата {eds.EdsDate}, ФИО {(eds.EdsType == EdsTypeKind.Creator ? c.SostavilFIO : c.UtverdilFIO)}, СОК {eds.EdsOwner}.");
+                                        PsoLogger.Instance.Write($"{eds.EdsType.GetDescription()}: дата {eds.EdsDate}, ФИО {(eds.EdsType == EdsTypeKind.CreatorEds ? c.SostavilFIO : c.UtverdilFIO)}, СОК {eds.EdsOwner}.");
                                         PsoLogger.Instance.Write(p.CheckResult);
 
                                         res.Add(p);
@@ -1384,8 +1384,8 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                             continue;
                         }
 
-                        var approveEds = pso.ActualXml.IpoFile.Edses.FirstOrDefault(x => x.EdsType == EdsTypeKind.Approval);
-                        var creatorEds = pso.ActualXml.IpoFile.Edses.FirstOrDefault(x => x.EdsType == EdsTypeKind.Creator);
+                        var approveEds = pso.ActualXml.IpoFile.Edses.FirstOrDefault(x => x.EdsType == EdsTypeKind.ApproverEds);
+                        var creatorEds = pso.ActualXml.IpoFile.Edses.FirstOrDefault(x => x.EdsType == EdsTypeKind.CreatorEds);
 
                         CheckSignatureMessage checkMsgApprove = null;
                         CheckSignatureMessage checkMsgCreator = null;
@@ -1427,14 +1427,14 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
                         ctx.SaveChanges();
 
-                        var approveExist = pso.ActualXml.IpoFile.Edses.Any(x => x.EdsType == EdsTypeKind.Approval);
-                        var creatorExist = pso.ActualXml.IpoFile.Edses.Any(x => x.EdsType == EdsTypeKind.Creator);
+                        var approveExist = pso.ActualXml.IpoFile.Edses.Any(x => x.EdsType == EdsTypeKind.ApproverEds);
+                        var creatorExist = pso.ActualXml.IpoFile.Edses.Any(x => x.EdsType == EdsTypeKind.CreatorEds);
                         // Status drops back to Transferred only when neither the approval nor the
                         // creator signature remains; with one left the status stays as it was.
                         if (!approveExist && !creatorExist)
                         {
                             // сброс статуса только в случае когда подписи нет вообще, даже если одна из двух осталась, то сброс статуса не нужен
-                            pso.SetStatus(PsoStatusKind.Transferred);
+                            pso.SetStatus(PsoStatusKind._160_АвтОтпрУспешЗавершСлужбой);
                             ctx.SaveChanges();
                         }
 
@@ -1475,13 +1475,13 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     }
                     finally
                     {
-                        CheckIn.DeleteCheckIn(c.Id, CheckInTargetType.ПСО);
+                        CheckIn.DeleteCheckIn(c.Id, CheckInTargetType.PsoId);
 
                         PsoLogger.Instance.Write("------------------------------------------------------------------------------------------------------------------------");
                     }
                 }
 
-                var wnd = new CheckSignatureResultWindow(res, "Результат удаления ЭЦП XML-документов для ПСО", LoggerType.ПСО);
+                var wnd = new CheckSignatureResultWindow(res, "Результат удаления ЭЦП XML-документов для ПСО", LoggerType.Pso);
                 wnd.ShowDialog();
 
                 RefreshPsosList();
@@ -1556,12 +1556,12 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     PsoLogger.Instance.Write($"Операция выгрузки файлов ПСО завершена. Выгружено файлов {count}.");
 
                     var wnd = new OperationResultWindow(System.Windows.Application.Current.MainWindow,
-                        ResultWindowKind.UnloadingResult,
+                        ResultWindowKind.ВыгрузкаФайловПСО,
                         ps.Count,
                         count,
                         0,
                         0,
-                        LoggerType.ПСО);
+                        LoggerType.Pso);
                     wnd.ShowDialog();
                 }
             }

@@ -65,7 +65,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 			StopSendingCommand = new RelayCommand(StopSending, x => StopSending_IsEnabled);
 			// Status requests are allowed only in the listed sending or finalising states, and not
 			// while a request is being written.
-			GetPsoStatusCommand = new RelayCommand(GetPsoStatus, x => SelectedPso != null && !GettingStatus && (SelectedPso.Status == PsoStatusKind.StoppingCurrTask || SelectedPso.Status == PsoStatusKind.WaitForFinalizeResp || SelectedPso.Status == PsoStatusKind.GetPsoStatus || SelectedPso.Status == PsoStatusKind.GotFinalizeResp || SelectedPso.Status == PsoStatusKind.SendingCycleEnd || SelectedPso.Status == PsoStatusKind.AccAndTransOk));
+			GetPsoStatusCommand = new RelayCommand(GetPsoStatus, x => SelectedPso != null && !GettingStatus && (SelectedPso.Status == PsoStatusKind._150_СформЗаявкаНаПрерывАвтОтпр || SelectedPso.Status == PsoStatusKind._160_АвтОтпрУспешЗавершСлужбой || SelectedPso.Status == PsoStatusKind._190_СформЗаявкаНаПроверСтатусаПСО || SelectedPso.Status == PsoStatusKind._160_АвтОтпрУспешЗавершСлужбой || SelectedPso.Status == PsoStatusKind._160_АвтОтпрУспешЗавершСлужбой || SelectedPso.Status == PsoStatusKind._220_СтатусПСОвАИСПринята));
 
 			RefreshPacketsCommand = new RelayCommand(RefreshPacketsListForPso);
 			ViewPacketInfoCommand = new RelayCommand(ViewPacketInfo, x => SelectedPacket != null);
@@ -278,15 +278,15 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 			if (ShowAllPsos)
 			{
 				if (this.HideAcceptedPsos)
-					psoFilter = psoFilter.And(x => x.Status != PsoStatusKind.AccAndTransOk);
+					psoFilter = psoFilter.And(x => x.Status != PsoStatusKind._220_СтатусПСОвАИСПринята);
 			}
 			else
 			{
-				psoFilter = psoFilter.And(x => x.Status != PsoStatusKind.FormingActualXml
-							   && x.Status != PsoStatusKind.ActualXmlIsFormed
-							   && x.Status != PsoStatusKind.ActualXmlIsDeleted);
+				psoFilter = psoFilter.And(x => x.Status != PsoStatusKind._001_ИдетФормXmlДляПСО
+							   && x.Status != PsoStatusKind._010_СформXmlДляПСО
+							   && x.Status != PsoStatusKind._000_ПСОСоздана);
 				if (this.HideAcceptedPsos)
-					psoFilter = psoFilter.And(x => x.Status != PsoStatusKind.AccAndTransOk);
+					psoFilter = psoFilter.And(x => x.Status != PsoStatusKind._220_СтатусПСОвАИСПринята);
 			}
 
 			using (IPOContext c = new IPOContext(DbConnectKind.UseGeneral))
@@ -366,7 +366,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 			this._doSort(true);
 
 			OnPropertyChanged(nameof(PsosGroupTitle));
-			OkPackCnt = PsoPackets.Count(x => x.PackageType == PackageType.Response && x.RequestSentResult == SentPackageResultKind.RequestAccepted);
+			OkPackCnt = PsoPackets.Count(x => x.PackageType == PackageType.saveAcceptanceInventory && x.RequestSentResult == SentPackageResultKind.Принят_без_ошибок);
 			OnPropertyChanged(nameof(PacketsGroupTitle));
 
 			// The selection is restored by Id because the PsoViewModel instances are new after
@@ -547,13 +547,13 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 					if (request == null)
 					{
 						var pso = c.PSO_LIST_ITEMS.First(x => x.Id == SelectedPso.Id);
-						pso.SetStatus(PsoStatusKind.GetPsoStatus);
+						pso.SetStatus(PsoStatusKind._190_СформЗаявкаНаПроверСтатусаПСО);
 
 						request = new WEB_REQUEST()
 						{
 							PsoId = pso.Id,
-							PackageType = PackageType.GetStatus,
-							Status = RequestStatus.Added
+							PackageType = PackageType.КодСоответствиеПФ,
+							Status = RequestStatus._10_ОжидаетОтправки
 						};
 						c.WEB_REQUESTS.Add(request);
 						c.SaveChanges();
@@ -565,9 +565,9 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 						if ((DateTime.Now - request.CREATE_DATE).TotalSeconds > 10)
 						{
 							var pso = c.PSO_LIST_ITEMS.First(x => x.Id == SelectedPso.Id);
-							pso.SetStatus(PsoStatusKind.GetPsoStatus);
+							pso.SetStatus(PsoStatusKind._190_СформЗаявкаНаПроверСтатусаПСО);
 
-							request.Status = RequestStatus.Added;
+							request.Status = RequestStatus._10_ОжидаетОтправки;
 							c.SaveChanges();
 						}
 					}
@@ -647,7 +647,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 					}
 					// Accepted documents are counted as Response packets with RequestAccepted
 					// among the packets currently listed, so the count depends on ShowAllPackets.
-					this.OkPackCnt = this.PsoPackets.Count(x => x.PackageType == PackageType.Response && x.RequestSentResult == SentPackageResultKind.RequestAccepted);
+					this.OkPackCnt = this.PsoPackets.Count(x => x.PackageType == PackageType.saveAcceptanceInventory && x.RequestSentResult == SentPackageResultKind.Принят_без_ошибок);
 				}
 			}
 			OnPropertyChanged(nameof(SelectedPso));
@@ -716,8 +716,8 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 							var pso = c.PSO_LIST_ITEMS.First(x => x.Id == SelectedPso.Id);
 							if (pso.ActualXml == null)
 								throw new Exception("Отсутствует актуальный XML.");
-							pso.SetStatus(PsoStatusKind.WaitForRegisteredResp);
-							pso.UpdateIsProtected(SetProtectedKind.ByAis);
+							pso.SetStatus(PsoStatusKind._100_ЗаявленаОтправка);
+							pso.UpdateIsProtected(SetProtectedKind.ПередОтправкой);
 							pso.RequestId = null;
 							pso.AIS_invIndex = null;
 
@@ -725,8 +725,8 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 							{
 								IDXmlPSO = pso.ActualXml.Id,
 								PsoId = pso.Id,
-								PackageType = PackageType.Request,
-								Status = RequestStatus.Added
+								PackageType = PackageType.saveAcceptanceInventory,
+								Status = RequestStatus._10_ОжидаетОтправки
 							};
 							c.WEB_REQUESTS.Add(request);
 							c.SaveChanges();
@@ -737,13 +737,13 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 							// An existing request that is not already Added is re-armed to
 							// continue sending, and the inventory status is set to
 							// SuccessPackRegister rather than restarting registration.
-							if (request.Status != RequestStatus.Added)
+							if (request.Status != RequestStatus._10_ОжидаетОтправки)
 							{
-								request.Status = RequestStatus.Added;
+								request.Status = RequestStatus._10_ОжидаетОтправки;
 
 								var pso = c.PSO_LIST_ITEMS.First(x => x.Id == SelectedPso.Id);
-								pso.SetStatus(PsoStatusKind.SuccessPackRegister);
-								pso.UpdateIsProtected(SetProtectedKind.ByAis);
+								pso.SetStatus(PsoStatusKind._110_ИдетАвтОтпрПакетов);
+								pso.UpdateIsProtected(SetProtectedKind.ПередОтправкой);
 								c.SaveChanges();
 								CommandLogger.Instance.Write($"Добавлен запрос на продолжение отправки ПСО '{SelectedPso.Number}' '{SelectedPso.Title}' за {SelectedPso.Year} год, {SelectedPso.StoreAttributeName}");
 							}
@@ -765,19 +765,19 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 				using (IPOContext c = new IPOContext(DbConnectKind.UseGeneral))
 				{
 					var pso = c.PSO_LIST_ITEMS.First(x => x.Id == SelectedPso.Id);
-					pso.SetStatus(PsoStatusKind.Suspending);
+					pso.SetStatus(PsoStatusKind._130_СформЗаявкаНаПриостАвтОтпр);
 
 					// Pausing adds at most one Added_Suspended request per actual XML, so repeated
 					// pauses do not stack requests. The status change is saved either way.
-					bool exists = c.WEB_REQUESTS.Any(x => x.PsoId == pso.Id && x.IDXmlPSO == pso.ActualXml.Id && x.PackageType == PackageType.Request && x.Status == RequestStatus.Added_Suspended);
+					bool exists = c.WEB_REQUESTS.Any(x => x.PsoId == pso.Id && x.IDXmlPSO == pso.ActualXml.Id && x.PackageType == PackageType.saveAcceptanceInventory && x.Status == RequestStatus._50_ЗапросНаПриостановку);
 					if (!exists)
 					{
 						var request = new WEB_REQUEST()
 						{
 							PsoId = pso.Id,
 							IDXmlPSO = pso.ActualXml.Id,
-							PackageType = PackageType.Request,
-							Status = RequestStatus.Added_Suspended
+							PackageType = PackageType.saveAcceptanceInventory,
+							Status = RequestStatus._50_ЗапросНаПриостановку
 						};
 						c.WEB_REQUESTS.Add(request);
 					}
@@ -795,7 +795,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 				using (IPOContext c = new IPOContext(DbConnectKind.UseGeneral))
 				{
 					var pso = c.PSO_LIST_ITEMS.First(x => x.Id == SelectedPso.Id);
-					pso.SetStatus(PsoStatusKind.StoppingCurrTask);
+					pso.SetStatus(PsoStatusKind._150_СформЗаявкаНаПрерывАвтОтпр);
 
 					// Stopping deletes every request and delivery plan row of the inventory in one
 					// SaveChanges call, so a later start begins with a new request.
@@ -822,10 +822,10 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 				if (SelectedPso == null)
 					return false;
 
-				if (SelectedPso.Status == PsoStatusKind.NewRecord ||
-					SelectedPso.Status == PsoStatusKind.RegisterOk ||
-					SelectedPso.Status == PsoStatusKind.Suspended ||
-					SelectedPso.Status == PsoStatusKind.SendingCycleEnd)
+				if (SelectedPso.Status == PsoStatusKind._000_ПСОСоздана ||
+					SelectedPso.Status == PsoStatusKind._110_ИдетАвтОтпрПакетов ||
+					SelectedPso.Status == PsoStatusKind._131_АвтОтпрПриостПольз ||
+					SelectedPso.Status == PsoStatusKind._160_АвтОтпрУспешЗавершСлужбой)
 					return true;
 
 				return false;
@@ -842,10 +842,10 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 				if (SelectedPso == null)
 					return false;
 
-				if (SelectedPso.Status == PsoStatusKind.WaitForRegisteredResp ||
-					SelectedPso.Status == PsoStatusKind.GotRegisteredResp ||
-					SelectedPso.Status == PsoStatusKind.SuccessPackRegister ||
-					SelectedPso.Status == PsoStatusKind.SuccessFinalizing)
+				if (SelectedPso.Status == PsoStatusKind._100_ЗаявленаОтправка ||
+					SelectedPso.Status == PsoStatusKind._110_ИдетАвтОтпрПакетов ||
+					SelectedPso.Status == PsoStatusKind._110_ИдетАвтОтпрПакетов ||
+					SelectedPso.Status == PsoStatusKind._160_АвтОтпрУспешЗавершСлужбой)
 					return true;
 
 				return false;
@@ -862,10 +862,10 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 				if (SelectedPso == null)
 					return false;
 
-				if (SelectedPso.Status == PsoStatusKind.RegisterOk ||
-					SelectedPso.Status == PsoStatusKind.Suspending ||
-					SelectedPso.Status == PsoStatusKind.Suspended ||
-					SelectedPso.Status == PsoStatusKind.FinalizeOk)
+				if (SelectedPso.Status == PsoStatusKind._110_ИдетАвтОтпрПакетов ||
+					SelectedPso.Status == PsoStatusKind._130_СформЗаявкаНаПриостАвтОтпр ||
+					SelectedPso.Status == PsoStatusKind._131_АвтОтпрПриостПольз ||
+					SelectedPso.Status == PsoStatusKind._160_АвтОтпрУспешЗавершСлужбой)
 					return true;
 
 				return false;

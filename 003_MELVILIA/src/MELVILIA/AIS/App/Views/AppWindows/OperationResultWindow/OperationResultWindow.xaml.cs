@@ -39,25 +39,25 @@ namespace MELVILIA.AIS.App.Views.AppWindows.OperationResultWindow
 
       // Each paired kind shares one branch; the title picks the inner-inventory wording only if
       // the enum name contains "ВО", otherwise the transfer-act wording is used.
-      if (resultWindowKind == ResultWindowKind.SigningOperation || resultWindowKind == ResultWindowKind.SigningOperationForPso)
+      if (resultWindowKind == ResultWindowKind.ПодписаниеЭЦПXmlВО || resultWindowKind == ResultWindowKind.ПодписаниеЭЦПXmlПСО)
       {
         Title = (resultWindowKind.ToString().Contains("ВО")) ? "Подписание ЭЦП XML-документа для внутренней описи" : "Подписание ЭЦП XML-документа для ПСО";
         OperationLabel.Content = Title + " завершено:";
       }
 
-      if (resultWindowKind == ResultWindowKind.CheckingOperation || resultWindowKind == ResultWindowKind.CheckingOperationForPso)
+      if (resultWindowKind == ResultWindowKind.ПроверкаЭЦПXmlВО || resultWindowKind == ResultWindowKind.ПроверкаЭЦПXmlПСО)
       {
         Title = (resultWindowKind.ToString().Contains("ВО")) ? "Проверка ЭЦП XML-документа для внутренней описи" : "Проверка ЭЦП XML-документа для ПСО";
         OperationLabel.Content = Title + " завершено:";
       }
 
-      if (resultWindowKind == ResultWindowKind.UnsigningOperation || resultWindowKind == ResultWindowKind.UnsigningOperationForPso)
+      if (resultWindowKind == ResultWindowKind.УдалениеЭЦПXmlВО || resultWindowKind == ResultWindowKind.УдалениеЭЦПXmlПСО)
       {
         Title = (resultWindowKind.ToString().Contains("ВО")) ? "Удаление ЭЦП XML-документа для внутренней описи" : "Удаление ЭЦП XML-документа для ПСО";
         OperationLabel.Content = Title + " завершено:";
       }
 
-      if (resultWindowKind == ResultWindowKind.Rtf2DocxOperation || resultWindowKind == ResultWindowKind.Rtf2DocxOperationForPso)
+      if (resultWindowKind == ResultWindowKind.СозданиеDocxВО || resultWindowKind == ResultWindowKind.СозданиеDocxПСО)
       {
         Title = (resultWindowKind.ToString().Contains("ВО")) ? "Операция формирования актуальной внутренней описи в формате .docx" : "Операция формирования ПСО в формате .docx";
         OperationLabel.Content = (resultWindowKind.ToString().Contains("ВО")) ? $"Формирование актуальной внутренней описи в формате .docx завершено:" : $"Формирование ПСО в формате .docx завершено:";
@@ -72,19 +72,19 @@ namespace MELVILIA.AIS.App.Views.AppWindows.OperationResultWindow
       }
 
       // DocumentDeleted и PsoDocumentDeleted
-      if (resultWindowKind == ResultWindowKind.PsoDocumentDeleted || resultWindowKind == ResultWindowKind.DocumentDeleted)
+      if (resultWindowKind == ResultWindowKind.УдалениеXmlПСО || resultWindowKind == ResultWindowKind.УдалениеXmlВО)
       {
         Title = (resultWindowKind.ToString().Contains("ВО")) ? "Удаление XML-документа для внутренней описи" : "Удаление XML-документа для ПСО";
         OperationLabel.Content = Title + " завершено:";
       }
 
-      if (resultWindowKind == ResultWindowKind.PsoDocumentCreated)
+      if (resultWindowKind == ResultWindowKind.СозданиеXMLПСО)
       {
         Title = $"Создание XML-документа для ПСО";
         OperationLabel.Content = Title + " завершено:";
       }
 
-      if (resultWindowKind == ResultWindowKind.PsoDeleted)
+      if (resultWindowKind == ResultWindowKind.УдалениеПСО)
       {
         Title = $"Удаление ПСО";
         OperationLabel.Content = Title + " завершено:";
@@ -92,7 +92,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows.OperationResultWindow
 
       // Uploads report only a file count, so the failure and error rows are hidden and the success
       // label is reworded.
-      if (resultWindowKind == ResultWindowKind.UploadDocumentsToBaseForPso || resultWindowKind == ResultWindowKind.UploadDocumentsToBaseForDelo)
+      if (resultWindowKind == ResultWindowKind.ВыгрузкаФайловПСО || resultWindowKind == ResultWindowKind.ВыгрузкаФайловВО)
       {
         Title = resultWindowKind.ToString().Contains("ВО") ? "Выгрузка файлов ВО" : "Выгрузка файлов ПСО";
         OperationLabel.Content = Title + " завершена:";
