@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using EdCryptoW;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -138,7 +139,7 @@ namespace MELVILIA.AIS.App
                         message = new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
                              "Идет подготовка документов дела", ProgressMessageKind.None, OperationKind.ПодготовкаДокументов);
                         winVm.AddMessage(message);
-                        var documents = SqlQueriesCustom.GetDocRCsByNomenclISN(delo.ISN_LCLASSIF);
+                        var documents = Task.Run(() => SqlQueriesCustom.GetDocRCsByNomenclIsnAsync(delo.ISN_LCLASSIF)).GetAwaiter().GetResult();
                         var groupedByIsnDocuments = documents.GroupBy(x => x.Isn).ToList();
 
                         // Any ISN returned more than once stops the whole case. Only the first
@@ -239,8 +240,8 @@ namespace MELVILIA.AIS.App
                                     NeedSanction = Convert.ToString(edRc.Security.Note) == "СМДО_ограничение доступа",
                                     Note = createParams.PassRkNoteToAis ? document.Note : "",
                                     NoteED = AddPropsUtils.GetAddPropValue(edRc, "NoteInInven"),
-                                    OwnerName = SolteTia.TelleNor.SqlQueriesCustom.GetRcOwner(document.DocKind, document.Isn),
-                                    SourceApproveTs = SolteTia.TelleNor.SqlQueriesCustom.GetSourceApproveTs(document.DocKind, document.Isn),
+                                    OwnerName = Task.Run(() => SqlQueriesCustom.GetRcOwnerAsync(document.DocKind, document.Isn)).GetAwaiter().GetResult(),
+                                    SourceApproveTs = Task.Run(() => SqlQueriesCustom.GetRcApproveDate(document.Isn, document.DocKind)).GetAwaiter().GetResult(),
                                     FileCount = documentFiles.Count,
                                     VolumeFileDocument = CalculateFilesVolume(documentFiles),
                                     DocLang = docLangList,
@@ -1006,7 +1007,7 @@ namespace MELVILIA.AIS.App
                     // The number is written back to the register card only when IsDpExistsInDb
                     // returns false. A failure while writing is logged and never stops the
                     // numbering.
-                    bool numIKNotExists = !AddPropsUtils.IsDpExistsInDb("NumInKeep");
+                    bool numIKNotExists = !Task.Run(() => AddPropsUtils.IsDpExistsInDbAsync("NumInKeep")).GetAwaiter().GetResult();
                     if(numIKNotExists) EdDelo.StoredProcs.EDIT_AR(document.SedIsn, "NumInKeep", null, currentNumber.ToString());
                 }
                 catch (Exception ex)

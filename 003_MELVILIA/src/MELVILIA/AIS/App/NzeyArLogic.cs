@@ -1,4 +1,5 @@
 using EdDelo;
+using System.Threading.Tasks;
 using System;
 using EdExtensions;
 using SolteTia.Database;
@@ -33,12 +34,12 @@ namespace MELVILIA.AIS.App
                     // first.
                     var s = string.Format(@"<ИПО_АИС: пакет 'Документы', {0}, отправлен в АИС (ID пакета: {1})/>" + Environment.NewLine +
                                            "{2}", sentTs, packetId, apField.ValueAsStr);
-                    AddPropsUtils.SetApValue(rc, "Nzey_Document", s.Trim());
+                    Task.Run(() => AddPropsUtils.SetApValueAsync(rc.Isn, "Nzey_Document", s.Trim(), DataTypeKind.String)).GetAwaiter().GetResult();
                 }
             }
             catch (Exception ex)
             {
-                SenderLogger.Instance.WriteException(ex, "FillAfterRequest");
+                SenderLogger.Instance.Write(ex, "FillAfterRequest");
             }
         }
 
@@ -63,12 +64,12 @@ namespace MELVILIA.AIS.App
                             + "errorText='" + errorText + "', "
                             + "extIndex='" + extIndex + "'/>" + Environment.NewLine
                             + apField.ValueAsStr;
-                    AddPropsUtils.SetApValue(rc, "Nzey_Document", s.Trim());
+                    Task.Run(() => AddPropsUtils.SetApValueAsync(rc.Isn, "Nzey_Document", s.Trim(), DataTypeKind.String)).GetAwaiter().GetResult();
                 }
             }
             catch (Exception ex)
             {
-                SenderLogger.Instance.WriteException(ex, "FillAfterResponse");
+                SenderLogger.Instance.Write(ex, "FillAfterResponse");
             }
         }
 
@@ -79,7 +80,7 @@ namespace MELVILIA.AIS.App
                                                     string packetId)
         {
             // Nothing is done when the "Nzey_Id_Document" field is not defined in the database.
-            if (!AddPropsUtils.IsDpExistsInDb("Nzey_Id_Document")) return;
+            if (!Task.Run(() => AddPropsUtils.IsDpExistsInDbAsync("Nzey_Id_Document")).GetAwaiter().GetResult()) return;
 
             if (pso?.Delos == null)
             {
@@ -113,7 +114,7 @@ namespace MELVILIA.AIS.App
                             {
                                 var s = $@"<АИС: ответ на пакет 'Статус ПСО', {receiveTs}, № ПСО в АИС: '{pso.AIS_invIndex}', статус: '{status.GetDescription()}' (ID пакета: {packetId})/>" + Environment.NewLine +
                                         apField.ValueAsStr;
-                                AddPropsUtils.SetApValue(rc, "Nzey_Document", s.Trim());
+                                Task.Run(() => AddPropsUtils.SetApValueAsync(rc.Isn, "Nzey_Document", s.Trim(), DataTypeKind.String)).GetAwaiter().GetResult();
                             }
                             // The document ID field is cleared only for a plain accepted status
                             // and only on cards that have this field.
@@ -127,7 +128,7 @@ namespace MELVILIA.AIS.App
                     }
                     catch (Exception ex)
                     {
-                        SenderLogger.Instance.WriteException(ex, "FillOnAcceptedOrRejected");
+                        SenderLogger.Instance.Write(ex, "FillOnAcceptedOrRejected");
                     }
                 }
             }

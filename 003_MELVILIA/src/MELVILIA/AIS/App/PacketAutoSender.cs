@@ -1663,7 +1663,7 @@ namespace MELVILIA.AIS.App
                                             // with this name.
                                             if (SolteTia.TelleNor.AddPropsUtils.IsRcContainsAddProp(docFilesRcXml, "Nzey_Id_Document"))
                                             {
-                                                SolteTia.TelleNor.AddPropsUtils.SetApValue(docFilesRcXml, "Nzey_Id_Document", packInfoAnswer.EoIndexDoc);
+                                                Task.Run(() => AddPropsUtils.SetApValueAsync(docFilesRcXml.Isn, "Nzey_Id_Document", packInfoAnswer.EoIndexDoc, DataTypeKind.String)).GetAwaiter().GetResult();
 
                                                 EdDelo.StoredProcs.EDIT_AR(submittedDocXml.SedIsn, "NumInKeep", null, submittedDocXml.NumberInKeeping.ToString());
                                             }
@@ -1672,7 +1672,7 @@ namespace MELVILIA.AIS.App
                                 }
                                 catch (Exception e)
                                 {
-                                    SenderLogger.Instance.WriteException(e);
+                                    SenderLogger.Instance.Write(e);
                                 }
                             }
                         }

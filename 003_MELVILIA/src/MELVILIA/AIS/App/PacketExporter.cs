@@ -58,7 +58,7 @@ namespace MELVILIA.AIS.App
                 catch (Exception e)
                 {
                     DialogFactory.ShowError(e.Message);
-                    TraceLogger.Instance.WriteException(e);
+                    TraceLogger.Instance.Write(e);
                 }
             }
         }

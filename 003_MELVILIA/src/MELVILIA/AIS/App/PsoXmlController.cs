@@ -338,7 +338,7 @@ namespace MELVILIA.AIS.App
                         catch (Exception ex)
                         {
                             transaction.Rollback();
-                            PsoLogger.Instance.PushException(ex, "DeleteLogically");
+                            PsoLogger.Instance.Write(ex, "DeleteLogically");
 
                             MessageBox.Show("Документ не был удалён, причина:\r\n" + ex.GetRootMessage(),
                                             "Удаление XML-документа ПСО", MessageBoxButton.OK, MessageBoxImage.Stop);
@@ -348,7 +348,7 @@ namespace MELVILIA.AIS.App
             }
             catch (Exception ex)
             {
-                PsoLogger.Instance.PushException(ex, "DeleteLogically");
+                PsoLogger.Instance.Write(ex, "DeleteLogically");
             }
 
             return res;
@@ -422,7 +422,7 @@ namespace MELVILIA.AIS.App
                     catch (Exception ex)
                     {
                         transaction.Rollback();
-                        PsoLogger.Instance.PushException(ex, "DeletePhysically");
+                        PsoLogger.Instance.Write(ex, "DeletePhysically");
 
                         MessageBox.Show("Документ не был удалён, причина:\r\n" + ex.GetRootMessage(),
                                         "Удаление XML-документа ПСО", MessageBoxButton.OK, MessageBoxImage.Stop);
@@ -456,7 +456,7 @@ namespace MELVILIA.AIS.App
             }
             catch (Exception ex)
             {
-                PsoLogger.Instance.PushException(ex, "GetCheckinerFio");
+                PsoLogger.Instance.Write(ex, "GetCheckinerFio");
                 return fio;
             }
 
@@ -489,7 +489,7 @@ namespace MELVILIA.AIS.App
             }
             catch (Exception ex)
             {
-                PsoLogger.Instance.PushException(ex, "GetCheckinerFio2");
+                PsoLogger.Instance.Write(ex, "GetCheckinerFio2");
                 return fio;
             }
 
@@ -540,7 +540,7 @@ namespace MELVILIA.AIS.App
             }
             catch (Exception ex)
             {
-                PsoLogger.Instance.PushException(ex, "DeleteCheckins");
+                PsoLogger.Instance.Write(ex, "DeleteCheckins");
             }
             return res;
         }
@@ -936,7 +936,7 @@ namespace MELVILIA.AIS.App
                     }
                     catch (Exception ex)
                     {
-                        PsoLogger.Instance.PushException(ex, "RestoreLogically");
+                        PsoLogger.Instance.Write(ex, "RestoreLogically");
                         transaction.Rollback();
                     }
                     finally

@@ -56,7 +56,7 @@ namespace MELVILIA.AIS.App.ViewModels
 
                         if (depConItem.Value.Department != null)
                         {
-                            var dep = SqlQueriesCustom.GetDepartmentByISN(depConItem.Value.Department.ISN_NODE);
+                            var dep = Task.Run(() => SqlQueriesCustom.GetDepartmentByIsnAsync(depConItem.Value.Department.ISN_NODE)).GetAwaiter().GetResult();
                             this.Department = dep;
                             this.SelectedDepYear = depConItem.Value.SelectedDepYear;
                         }
@@ -68,7 +68,7 @@ namespace MELVILIA.AIS.App.ViewModels
                 }
                 else
                 {
-                    var dep = SqlQueriesCustom.GetDepartmentByISN(DatabaseLogic.CurrentUser.FocusDepISN);
+                    var dep = Task.Run(() => SqlQueriesCustom.GetDepartmentByIsnAsync(DatabaseLogic.CurrentUser.FocusDepISN)).GetAwaiter().GetResult();
                     this.Department = dep;
                     // A saved year of null or 0 falls back to last year.
                     this.SelectedDepYear = DatabaseLogic.CurrentUser.FocusDepYear != null && DatabaseLogic.CurrentUser.FocusDepYear != 0 ? DatabaseLogic.CurrentUser.FocusDepYear.Value : DateTime.Now.Year - 1;
@@ -157,7 +157,7 @@ namespace MELVILIA.AIS.App.ViewModels
             }
             else
             {
-                var dep = SqlQueriesCustom.GetDepartmentByISN(DatabaseLogic.CurrentUser.FocusDepISN);
+                var dep = Task.Run(() => SqlQueriesCustom.GetDepartmentByIsnAsync(DatabaseLogic.CurrentUser.FocusDepISN)).GetAwaiter().GetResult();
                 this.Department = dep;
                 this.SelectedDepYear = !DatabaseLogic.CurrentUser.FocusDepYear.HasValue
                     ? DateTime.Now.Year - 1
@@ -181,7 +181,7 @@ namespace MELVILIA.AIS.App.ViewModels
                     continue;
                 }
 
-                var dep = SqlQueriesCustom.GetDepartmentByISN(this.DepIsn);
+                var dep = Task.Run(() => SqlQueriesCustom.GetDepartmentByIsnAsync(this.DepIsn)).GetAwaiter().GetResult();
                 depConItem.Value.Department = dep;
                 depConItem.Value.SelectedDepYear = this.SelectedDepYear;
             }

@@ -1,4 +1,5 @@
 using SolteTia.Database;
+using System.Threading.Tasks;
 using SolteTia.Enums;
 using SolteTia.TelleNor;
 using SolteTia.Extensions;
@@ -294,7 +295,7 @@ namespace MELVILIA.AIS.App.ViewModels
             // The SED prefix is taken from the first element only, so every element of the list is
             // assumed to belong to the same dictionary and share one prefix; an empty list returns
             // before list[0] is read.
-            var rubsList = SqlQueriesCustom.GetRubricsByPrefix(list[0].SedCodePrefix);
+            var rubsList = Task.Run(() => SqlQueriesCustom.GetRubricsByPrefixAsync(list[0].SedCodePrefix)).GetAwaiter().GetResult();
             foreach (var dictItem in list)
             {
                 // Each element starts as 3 (absent) and keeps that value unless a rubric code

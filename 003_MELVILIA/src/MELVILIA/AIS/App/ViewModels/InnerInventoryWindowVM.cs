@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data.Entity;
@@ -109,7 +110,7 @@ namespace MELVILIA.AIS.App.ViewModels
                     throw new NotFoundInDBException();
                 }
 
-                DepartmentName = SqlQueriesCustom.GetDepartmentNameByDueCode(Delo.DUE);
+                DepartmentName = Task.Run(() => SqlQueriesCustom.GetDepartmentNameByDueCodeAsync(Delo.DUE)).GetAwaiter().GetResult();
                 // Newest first. UpdateSelectedInventory relies on this order when it picks the
                 // first inventory that is not deleted.
                 var innInvs = Delo.LinkedInnInvXml.OrderByDescending(x => x.CREATE_DATE).ToList();

@@ -1,4 +1,5 @@
 using MELVILIA.AIS.App.ViewModels;
+using System.Threading.Tasks;
 using SolteTia.Database;
 using SolteTia.Enums;
 using System.Collections.Generic;
@@ -73,7 +74,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
                 if (delo.Pso != null)
                 {
-                    DepartmentName = SqlQueriesCustom.GetDepartmentNameByDueCode(delo.DUE);
+                    DepartmentName = Task.Run(() => SqlQueriesCustom.GetDepartmentNameByDueCodeAsync(delo.DUE)).GetAwaiter().GetResult();
                 }
             }
 

@@ -1,4 +1,5 @@
 using EdDelo;
+using System.Threading.Tasks;
 using EdExtensions;
 using MELVILIA.AIS.App.Views.AppWindows;
 using SolteTia.Constants;
@@ -148,7 +149,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                             var currentUser = db.IPO_USERS.FirstOrDefault(x => x.Id == DatabaseLogic.CurrentUserId);
                             if (currentUser != null)
                             {
-                                var department = SqlQueriesCustom.GetDepartmentByISN(currentUser.FocusDepISN);
+                                var department = Task.Run(() => SqlQueriesCustom.GetDepartmentByIsnAsync(currentUser.FocusDepISN)).GetAwaiter().GetResult();
                                 Department = department;
                                 // A user with no stored year gets the previous calendar year, e.g.
                                 // in 2024 the year is 2023.
@@ -451,7 +452,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                 {
                     if (EosDeloConnectionManager.IsConnected)
                     {
-                        var department = SqlQueriesCustom.GetDepartmentByISN(DatabaseLogic.CurrentUser.FocusDepISN);
+                        var department = Task.Run(() => SqlQueriesCustom.GetDepartmentByIsnAsync(DatabaseLogic.CurrentUser.FocusDepISN)).GetAwaiter().GetResult();
                         Department = department;
                         if (DatabaseLogic.CurrentUser.FocusDepYear == null)
                             SelectedDepYear = 2000;

@@ -1,4 +1,5 @@
 using Ookii.Dialogs.Wpf;
+using System.Threading.Tasks;
 using SolteTia.Extensions;
 using SolteTia.Database;
 using SolteTia.Enums;
@@ -164,7 +165,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
             {
                 foreach (var nomenclISN in nomenclISNs)
                 {
-                    var nomencl = SqlQueriesCustom.GetNomenclByISN(nomenclISN);
+                    var nomencl = Task.Run(() => SqlQueriesCustom.GetNomenclByIsnAsync(nomenclISN)).GetAwaiter().GetResult();
                     // A null result means the case no longer exists in the source, so its entry is
                     // dropped and any selection of it is cleared before the list is notified.
                     if (nomencl == null)
@@ -183,7 +184,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     }
                     else
                     {
-                        var depIndex = SqlQueriesCustom.GetDepartmentsIndexByDue(nomencl.DUE);
+                        var depIndex = Task.Run(() => SqlQueriesCustom.GetDepartmentsIndexByDueAsync(nomencl.DUE)).GetAwaiter().GetResult();
                         nomencl.DepIndex = depIndex;
                         var oldNomencl = FullNomenclList.FirstOrDefault(x => x.ISN_LCLASSIF == nomenclISN);
                         if (oldNomencl != null)

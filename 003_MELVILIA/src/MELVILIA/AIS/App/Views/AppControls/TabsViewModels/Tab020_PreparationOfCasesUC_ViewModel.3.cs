@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -77,7 +78,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                         mes1 = $"Дело {c.Index} - {c.CLASSIF_NAME}";
                         ArchiveKeepengLogger.Instance.Write(" " + mes1 + ".");
 
-                        var Docrcs = SqlQueriesCustom.GetDocRCsByNomenclISN(c.ISN_LCLASSIF);
+                        var Docrcs = Task.Run(() => SqlQueriesCustom.GetDocRCsByNomenclIsnAsync(c.ISN_LCLASSIF)).GetAwaiter().GetResult();
                         foreach (var d in Docrcs)
                         {
                             mes2 = $"Документ №{d.FREE_NUM} от {d.DOC_DATE.ToShortDateString()} (isn {d.Isn})";
@@ -191,7 +192,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                         mes1 = $"Дело {nomencl.Index} - {nomencl.CLASSIF_NAME}";
                         ArchiveKeepengLogger.Instance.Write(" " + mes1 + ".");
 
-                        var Docrcs = SqlQueriesCustom.GetDocRCsByNomenclISN(nomencl.ISN_LCLASSIF);
+                        var Docrcs = Task.Run(() => SqlQueriesCustom.GetDocRCsByNomenclIsnAsync(nomencl.ISN_LCLASSIF)).GetAwaiter().GetResult();
                         foreach (var doc in Docrcs)
                         {
                             mes2 = $"Документ №{doc.FREE_NUM} от {doc.DOC_DATE.ToShortDateString()} (isn {doc.Isn})";
@@ -413,7 +414,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                         mes1 = $"Дело {nomencl.Index} - {nomencl.CLASSIF_NAME}";
                         ArchiveKeepengLogger.Instance.Write(" " + mes1 + ".");
 
-                        var Docrcs = SqlQueriesCustom.GetDocRCsByNomenclISN(nomencl.ISN_LCLASSIF);
+                        var Docrcs = Task.Run(() => SqlQueriesCustom.GetDocRCsByNomenclIsnAsync(nomencl.ISN_LCLASSIF)).GetAwaiter().GetResult();
                         foreach (var doc in Docrcs)
                         {
                             mes2 = $"Документ №{doc.FREE_NUM} от {doc.DOC_DATE.ToShortDateString()} (isn {doc.Isn})";
@@ -537,7 +538,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                     // The imported signature is always recorded with the kind
                                     // looked up by this name, whatever the configured allowed
                                     // kinds are.
-                                    int? edsKindIsn = SqlQueriesCustom.GetEdsTypeIsnByName("Утверждающая");
+                                    int? edsKindIsn = Task.Run(() => SqlQueriesCustom.GetEdsTypeIsnByNameAsync("Утверждающая")).GetAwaiter().GetResult();
 
                                     var n = Convert.ToInt32(file.Isn);
                                     // The password is passed as an empty string when none was

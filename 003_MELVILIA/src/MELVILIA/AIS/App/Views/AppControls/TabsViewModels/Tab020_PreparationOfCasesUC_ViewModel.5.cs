@@ -1,4 +1,5 @@
 using EdDelo;
+using System.Threading.Tasks;
 using EApi;
 using EdExtensions;
 using MELVILIA.AIS.App.ViewModels;
@@ -66,7 +67,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                 , "", ProgressMessageKind.Error, "Удаление файлов из РК"));
                         continue;
                     }
-                    docs = SqlQueriesCustom.GetDocRCsByNomenclISN(nomencl.ISN_LCLASSIF);
+                    docs = Task.Run(() => SqlQueriesCustom.GetDocRCsByNomenclIsnAsync(nomencl.ISN_LCLASSIF)).GetAwaiter().GetResult();
                     foreach (DocRcModel d in docs)
                     {
                         docName = $"Документ №{d.FREE_NUM} от {d.DOC_DATE.ToShortDateString()} (isn {d.Isn})";

@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
@@ -300,7 +301,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     // The flag is the negation of whether the "NumInKeep" property exists, and it
                     // decides both whether EDIT_AR is called per document and which success
                     // message is shown.
-                    var found = !AddPropsUtils.IsDpExistsInDb("NumInKeep");
+                    var found = !Task.Run(() => AddPropsUtils.IsDpExistsInDbAsync("NumInKeep")).GetAwaiter().GetResult();
 
                     var num = 1;
                     // Numbers follow the current order of _docList, so whatever sorting or manual
@@ -474,11 +475,11 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
         {
             // With no department selected, cases are gathered from every department returned by
             // GetDepartmentsByDepositRight.
-            var deps = ApiQueriesCustom.GetDepartmentsByDepositRight();
+            var deps = Task.Run(() => ApiQueriesCustom.GetDepartmentsByDepositRightAsync()).GetAwaiter().GetResult();
 
             foreach (var dep in deps)
             {
-                dep.NomenclList = SqlQueriesCustom.GetNomenclListForDepartment(dep.DUE);
+                dep.NomenclList = Task.Run(() => SqlQueriesCustom.GetNomenclListForDepartmentAsync(dep.DUE)).GetAwaiter().GetResult();
                 FillDepIndex(dep.NomenclList, dep.Index);
                 FillHasXmlIndex(dep.NomenclList);
                 foreach (var item in dep.NomenclList)
@@ -504,7 +505,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
         private void UpdateNomenklList_ByFullDepartment()
         {
-            Department.NomenclList = SqlQueriesCustom.GetNomenclListForDepartment(Department.DUE);
+            Department.NomenclList = Task.Run(() => SqlQueriesCustom.GetNomenclListForDepartmentAsync(Department.DUE)).GetAwaiter().GetResult();
             FillDepIndex(Department.NomenclList, Department.Index);
             FillHasXmlIndex(Department.NomenclList);
             foreach (var item in Department.NomenclList)
@@ -642,7 +643,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
         public void ReloadDocList(int isn)
         {
-            _docList = SqlQueriesCustom.GetDocRCsByNomenclISN(isn);
+            _docList = Task.Run(() => SqlQueriesCustom.GetDocRCsByNomenclIsnAsync(isn)).GetAwaiter().GetResult();
             if (SelectedNomencl != null)
             {
                 if (docNumeration.ContainsKey(SelectedNomencl.ISN_LCLASSIF))

@@ -1,4 +1,5 @@
 using EdCryptoW.CryptAPI.Avest;
+using System.Threading.Tasks;
 using EdExtensions;
 using MELVILIA.AIS.App.ViewModels;
 using MELVILIA.AIS.App.Views.AppWindows;
@@ -673,7 +674,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     .ToList();
 
                 // фильтруем по отделам в сессии текущего пользователя
-                var localInnerDeps = ApiQueriesCustom.GetDepartmentsByDepositRight();
+                var localInnerDeps = Task.Run(() => ApiQueriesCustom.GetDepartmentsByDepositRightAsync()).GetAwaiter().GetResult();
                 foreach (var pso in psos)
                 {
                     // фильтруем ПСО только в тех отделах, к которым у текущего пользователя есть доступ

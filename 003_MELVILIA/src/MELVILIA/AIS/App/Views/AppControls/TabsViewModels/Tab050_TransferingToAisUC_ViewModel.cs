@@ -1,4 +1,5 @@
 using MELVILIA.AIS.App.ViewModels;
+using System.Threading.Tasks;
 using SolteTia.CommonUI;
 using SolteTia.Enums;
 using SolteTia.Database;
@@ -333,7 +334,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 						x.CREATE_DATE
 					}).ToList();
 
-				var deps = SolteTia.TelleNor.ApiQueriesCustom.GetDepartmentsByDepositRight();
+				var deps = Task.Run(() => ApiQueriesCustom.GetDepartmentsByDepositRightAsync()).GetAwaiter().GetResult();
 
 				foreach (var pso in source)
 				{
@@ -575,7 +576,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 			}
 			catch (Exception ex)
 			{
-				TraceLogger.Instance.WriteException(ex);
+				TraceLogger.Instance.Write(ex);
 			}
 
 			GettingStatus = false;

@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using System.Collections.ObjectModel;
 using System.Data.Entity;
 using System.Linq;
@@ -318,7 +319,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
             this.SaveParametersCommand = new RelayCommand(() => this.SaveParameters());
             this.RollbackValuesCommand = new RelayCommand(() => this.RollbackValues());
             // список видов подписей для отметки
-            string[] signKinds = SqlQueriesCustom.GetSignKinds();
+            string[] signKinds = Task.Run(() => SqlQueriesCustom.GetSignKindsAsync()).GetAwaiter().GetResult();
             foreach (string sign in signKinds)
             {
                 SignKindsToSentList.Add(new CheckBoxItem(sign));
