@@ -16,7 +16,7 @@ namespace EdDelo
 		public string RegNum { get; set; }
 		public DateTime DocDate { get; set; }
 		/// <summary>Гриф доступа</summary>
-		public string Security { get; set; }
+		public EdSecurity Security { get; set; }
 		/// <summary>Дополнительные реквизиты</summary>
 		public List<EdAddProp> AddProps { get; } = new List<EdAddProp>();
 		public List<EdRubric> Rubrics { get; } = new List<EdRubric>();
@@ -68,7 +68,7 @@ namespace EdDelo
 			Descript = info.FileName;
 			Date_CR = info.CreateDate;
 			foreach (var sign in info.SignatureContent)
-				EDSes.Add(new EdEds(sign.Isn, sign.Content));
+				EDSes.Add(new EdEds(sign.Isn, sign.SignKindName, sign.SignDate, sign.Content));
 		}
 
 		public int Isn { get; }
@@ -94,30 +94,64 @@ namespace EdDelo
 	{
 		private readonly string _content;
 
-		internal EdEds(int isn, string content)
+		internal EdEds(int isn, string signKindName, DateTime signDate, string content)
 		{
 			Isn = isn;
+			SignKind = new EdSignKind(signKindName);
+			SignDate = signDate;
 			_content = content;
 		}
 
 		public int Isn { get; }
+		public EdSignKind SignKind { get; }
+		public DateTime SignDate { get; }
 
 		/// <summary>
 		/// Записывает содержимое подписи в файл
 		/// </summary>
 		public void SaveToFile(string path)
 		{
-			SaveToFile(path, out bool _);
+			bool uploaded = false;
+			SaveToFile(path, ref uploaded);
 		}
 
 		/// <summary>
-		/// Записывает содержимое подписи в файл; isExpired - содержимое подписи в СЭД не получено (файл не записан)
+		/// Записывает содержимое подписи в файл; uploaded становится true, если файл записан (содержимое подписи получено из СЭД)
 		/// </summary>
-		public void SaveToFile(string path, out bool isExpired)
+		public void SaveToFile(string path, ref bool uploaded)
 		{
-			isExpired = string.IsNullOrEmpty(_content);
-			if (!isExpired)
-				File.WriteAllText(path, _content);
+			if (string.IsNullOrEmpty(_content))
+				return;
+			File.WriteAllText(path, _content);
+			uploaded = true;
 		}
+	}
+
+	/// <summary>
+	/// Вид подписи
+	/// </summary>
+	public sealed class EdSignKind
+	{
+		public EdSignKind(string name)
+		{
+			Name = name;
+		}
+
+		public string Name { get; }
+	}
+
+	/// <summary>
+	/// Гриф доступа РК
+	/// </summary>
+	public sealed class EdSecurity
+	{
+		public EdSecurity(string name, string note)
+		{
+			Name = name;
+			Note = note;
+		}
+
+		public string Name { get; }
+		public string Note { get; }
 	}
 }

@@ -151,7 +151,7 @@ namespace EdDelo {
         ///     РК: номер, дата, гриф, рубрики, значения дополнительных реквизитов группы документов и файлы
         /// </summary>
         public async Task<EdRcOut> GetEdRcOutAsync ( int rcIsn ) {
-            JObject response = await QueryAsync ( "{getDocRc(isnDoc:" + rcIsn + "){isnDoc,freeNum,docDate,securityCl{grifName},refRubrics{rubricCl{rubricCode}},docgroupCl{arDocgroups{arDescript{gqlApiName}}}}}" );
+            JObject response = await QueryAsync ( "{getDocRc(isnDoc:" + rcIsn + "){isnDoc,freeNum,docDate,securityCl{grifName,note},refRubrics{rubricCl{rubricCode}},docgroupCl{arDocgroups{arDescript{gqlApiName}}}}}" );
             var rc = response [ "data" ]? [ "getDocRc" ];
             if ( rc == null || rc.Type == JTokenType.Null )
                 return null;
@@ -160,7 +160,7 @@ namespace EdDelo {
                 Isn = rc.Value<int> ( "isnDoc" ),
                 RegNum = rc.Value<string> ( "freeNum" ),
                 DocDate = rc.Value<DateTime?> ( "docDate" ) ?? DateTime.MinValue,
-                Security = rc [ "securityCl" ]?.Type == JTokenType.Object ? rc [ "securityCl" ].Value<string> ( "grifName" ) : null
+                Security = rc [ "securityCl" ]?.Type == JTokenType.Object ? new EdSecurity ( rc [ "securityCl" ].Value<string> ( "grifName" ), rc [ "securityCl" ].Value<string> ( "note" ) ) : null
             };
             foreach ( var rubric in rc [ "refRubrics" ] ?? new JArray ( ) )
                 result.Rubrics.Add ( new EdRubric ( rubric [ "rubricCl" ]?.Value<string> ( "rubricCode" ) ) );

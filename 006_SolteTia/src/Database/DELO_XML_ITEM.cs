@@ -44,8 +44,8 @@ namespace SolteTia.Database
 
         public DateTime OpenTs { get; set; }
         public DateTime ClosedTs { get; set; }
-        public DateTime? BeginAkDocsTs { get; set; }
-        public DateTime? EndAkDocsTs { get; set; }
+        public DateTime BeginAkDocsTs { get; set; }
+        public DateTime EndAkDocsTs { get; set; }
 
         public int AmountED { get; set; }
         public int AmountFile { get; set; }
@@ -88,8 +88,8 @@ namespace SolteTia.Database
             EPK = delo.EPK;
             OpenTs = delo.OpenTs;
             ClosedTs = delo.ClosedTs;
-            BeginAkDocsTs = delo.BeginAkDocsTs;
-            EndAkDocsTs = delo.EndAkDocsTs;
+            BeginAkDocsTs = delo.BeginAkDocsTs ?? DateTime.Now;
+            EndAkDocsTs = delo.EndAkDocsTs ?? DateTime.Now;
             AmountED = delo.AmountED;
             AmountFile = delo.AmountFile;
             VolumeED = delo.VolumeED;

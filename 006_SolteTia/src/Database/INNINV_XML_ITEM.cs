@@ -14,7 +14,6 @@ namespace SolteTia.Database
         public INNINV_XML_ITEM()
         {
             DocXmls = new List<DOC_XML_ITEM>();
-            SignDate = DateTime.Now;
         }
 
         /// <summary>ISN дела в СЭД</summary>
@@ -33,8 +32,7 @@ namespace SolteTia.Database
 
         public string CreatorFio { get; set; }
         public string CreatorPos { get; set; }
-        [Required]
-        public DateTime SignDate { get; set; }
+        public DateTime? SignDate { get; set; }
 
         [Required]
         public bool IsDeleted { get; set; }

@@ -77,12 +77,13 @@ namespace EdStorage
 		/// </summary>
 		public async Task<RcFileSignature[]> LoadFileSignatureAsync(int fileIsn)
 		{
-			var data = await QueryAsync(_current, "{getRefFile(isnRefFile:" + fileIsn + "){refFileEdses{isnRefFileEds,signKindCl{classifName},blobHandle}}}");
+			var data = await QueryAsync(_current, "{getRefFile(isnRefFile:" + fileIsn + "){refFileEdses{isnRefFileEds,signDate,signKindCl{classifName},blobHandle}}}");
 			var result = new List<RcFileSignature>();
 			foreach (var sign in data["getRefFile"]?["refFileEdses"] ?? new JArray())
 			{
 				byte[] content = await DownloadAsync(_current, sign.Value<string>("blobHandle"));
-				result.Add(new RcFileSignature(sign.Value<int>("isnRefFileEds"), sign["signKindCl"]?.Value<string>("classifName"), Encoding.UTF8.GetString(content)));
+				result.Add(new RcFileSignature(sign.Value<int>("isnRefFileEds"), sign["signKindCl"]?.Value<string>("classifName"),
+					sign.Value<DateTime?>("signDate") ?? DateTime.MinValue, Encoding.UTF8.GetString(content)));
 			}
 			return result.ToArray();
 		}
@@ -179,15 +180,17 @@ namespace EdStorage
 	/// </summary>
 	public sealed class RcFileSignature
 	{
-		public RcFileSignature(int isn, string signKindName, string content)
+		public RcFileSignature(int isn, string signKindName, DateTime signDate, string content)
 		{
 			Isn = isn;
 			SignKindName = signKindName;
+			SignDate = signDate;
 			Content = content;
 		}
 
 		public int Isn { get; }
 		public string SignKindName { get; }
+		public DateTime SignDate { get; }
 		public string Content { get; }
 	}
 

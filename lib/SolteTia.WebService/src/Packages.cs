@@ -38,6 +38,10 @@ namespace SolteTia.WebService.IntegraService
         public string invIndex { get; set; }
         /// <summary>Идентификатор дела в АИС</summary>
         public string akIndex { get; set; }
+        /// <summary>Номер фонда организации (ответ на регистрацию)</summary>
+        public int? fundNumber { get; set; }
+        /// <summary>Идентификатор системы в АИС (ответ на регистрацию)</summary>
+        public string idSystem { get; set; }
     }
 
     /// <summary>Сведения о передающей системе</summary>

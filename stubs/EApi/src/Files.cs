@@ -15,10 +15,28 @@ namespace EApi
 		public int Isn { get; internal set; }
 		public string Descript { get; internal set; }
 		public DateTime Date_CR { get; internal set; }
-		public object Contents { get; internal set; }
+		public Contents Contents { get; internal set; }
 		/// <summary>Signatures of the file (FileEDS)</summary>
 		public IEnumerable EDS { get; internal set; }
 		public int EDScnt { get; internal set; }
+	}
+
+	/// <summary>Content of a card's file: prepared (unloaded to a temporary file) before it is read</summary>
+	public sealed class Contents
+	{
+		internal Contents()
+		{
+		}
+
+		public void PREPARE()
+		{
+			throw new EApiNotAvailableException();
+		}
+
+		public void UNPREPARE()
+		{
+			throw new EApiNotAvailableException();
+		}
 	}
 
 	/// <summary>Signature of a card's file</summary>

@@ -15,7 +15,7 @@ namespace MELVILIA.AIS.App
             var oldPos = box.SelectionStart;
             var oldLen = box.Text.Length;
 
-            box.Text = box.Text.RemoveNonDigit();
+            box.Text = StringExtensions.RemoveNonDigit(box.Text);
 
             oldPos -= oldLen - box.Text.Length;
             // Skipped when the shift would make the position negative.

@@ -438,7 +438,7 @@ namespace MELVILIA.AIS.App
         /// Null parts become empty strings; the catalog is set only when a database is given, so a
         /// null database connects to the login's default database.
         /// </summary>
-        private static string BuildConnectionString(string server, string database, string userId, string password)
+        internal static string BuildConnectionString(string server, string database, string userId, string password)
         {
             var builder = new SqlConnectionStringBuilder
             {

@@ -81,7 +81,7 @@ namespace MELVILIA.AIS.App
 
             foreach (var delo in deloList)
             {
-                var message = new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Идет проверка дела");
+                var message = new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Идет проверка дела", ProgressMessageKind.Loading, OperationKind.ПроверкаДела);
                 winVm.AddMessage(message);
                 var status = DeloItemStatusKind.ИдетФормXmlДляВнОписи;
 
@@ -561,7 +561,7 @@ namespace MELVILIA.AIS.App
                                     "Опись сформирована", ProgressMessageKind.Complete, OperationKind.ФормированиеОписи));
                                 InnInvLogger.Instance.Write($"Опись успешно сформирована: включено документов в электронном виде - {deloListItem.AmountED}, объектов хранения (файлов) - {deloListItem.AmountFile}.");
 
-                                OleQueriesCustom.ChangeDeloState(deloListItem.ISN, DeloState.Закрыто);
+                                Task.Run(() => NomenclChanger.ChangeDeloStateAsync(deloListItem.ISN, DeloState.Закрыто)).GetAwaiter().GetResult();
                                 // Every file in the temporary folder is removed, including the
                                 // exported document files and signatures. Files that cannot be
                                 // deleted are left in place.
@@ -1065,7 +1065,7 @@ namespace MELVILIA.AIS.App
 
             // Convert.ToUInt32 needs deloIsn to be a non-negative integer string. The cast of
             // NumberInKeeping to uint assumes numbering has already made it positive.
-            var xDocument = new ElectronicObject_XmlDoc().Create(Convert.ToUInt32(deloIsn), (uint)document.NumberInKeeping,
+            var xDocument = new ElectronicObject_XmlDoc().Create(deloIsn.ToString(), (uint)document.NumberInKeeping,
                 document.IdentificationCode,
                 document.Title,
                 "Наименование документа",

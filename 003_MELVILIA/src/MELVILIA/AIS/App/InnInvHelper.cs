@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading.Tasks;
 using SolteTia.Constants;
 using EdExtensions;
 using SolteTia.Database;
@@ -47,7 +48,7 @@ namespace MELVILIA.AIS.App
                     {
                         // The external case state changes before Commit, so if Commit then throws,
                         // the catch rolls back the database while that state is already set.
-                        OleQueriesCustom.ChangeDeloState(deloIsn, DeloState.Открыто);
+                        Task.Run(() => NomenclChanger.ChangeDeloStateAsync(deloIsn, DeloState.Открыто)).GetAwaiter().GetResult();
                         trans.Commit();
                     }
                     else
@@ -123,7 +124,7 @@ namespace MELVILIA.AIS.App
                 context.SaveChanges();
                 // The external state is changed only after SaveChanges succeeds; an exception from
                 // SaveChanges leaves it untouched.
-                OleQueriesCustom.ChangeDeloState(delo.ISN, DeloState.Закрыто);
+                Task.Run(() => NomenclChanger.ChangeDeloStateAsync(delo.ISN, DeloState.Закрыто)).GetAwaiter().GetResult();
                 return true;
             }
         }

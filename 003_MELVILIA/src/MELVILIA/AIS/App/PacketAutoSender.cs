@@ -905,8 +905,8 @@ namespace MELVILIA.AIS.App
                                                     orgName,
                                                     unp,
                                                     unpf,
-                                                    ref sentPackageRegDate,
-                                                    ref sentPackageRegId);
+                                                    out sentPackageRegDate,
+                                                    out sentPackageRegId);
 
                 var information = responseObject?.ListInformation?.FirstOrDefault();
 
@@ -1514,7 +1514,8 @@ namespace MELVILIA.AIS.App
                                 if (docFileDb.SedIsn == ap.Isn)
                                 {
                                     string path = Path.Combine(AppFolders.Folder_RCFILES, $"{Guid.NewGuid().ToString().ToUpper()}.sig");
-                                    ap.SaveToFile(path, out bool isExpired);
+                                    bool isExpired = false;
+                                    ap.SaveToFile(path, ref isExpired);
 
                                     SignUtils.CheckSigContentAndConvertToBase64(path, true);
 

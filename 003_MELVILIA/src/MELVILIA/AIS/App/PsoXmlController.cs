@@ -1,4 +1,6 @@
 using System;
+using EdCryptoW;
+using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
@@ -875,7 +877,7 @@ namespace MELVILIA.AIS.App
                                 // Changes the case state in the external registry as well. This
                                 // call is not part of the database transaction, so a later
                                 // rollback leaves it in place.
-                                OleQueriesCustom.ChangeDeloState(xDelo.SedIsn, DeloState.Закрыто);
+                                Task.Run(() => NomenclChanger.ChangeDeloStateAsync(xDelo.SedIsn, DeloState.Закрыто)).GetAwaiter().GetResult();
                             }
                             // Every case XML of the ПСО XML is reattached, and its inventory is
                             // protected again whether or not it was restored above.

@@ -52,7 +52,7 @@ namespace MELVILIA.AIS.App
         /// </summary>
         public static bool Connect(string server, string owner, string login, string password, bool useOfficeINI)
         {
-            var result = EosDeloConnectionManager.Connect(server, owner, login, password, useOfficeINI);
+            var result = System.Threading.Tasks.Task.Run(() => EosDeloConnectionManager.Connect(server, owner, login, password, useOfficeINI)).GetAwaiter().GetResult();
             if (result)
                 ParseOfficeIni();
             return result;

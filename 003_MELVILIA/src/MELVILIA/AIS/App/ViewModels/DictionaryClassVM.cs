@@ -44,7 +44,7 @@ namespace MELVILIA.AIS.App.ViewModels
             DictionaryClassVM classVM       = new DictionaryClassVM(classItem);
             // The entry is only written after the dialog returns true; on cancel or close nothing
             // reaches the database.
-            DocDictionaryDetails classWnd   = new DocDictionaryDetails(false, true, classVM, isChange:true);
+            DocDictionaryDetails classWnd   = new DocDictionaryDetails(false, true, classVM, true);
             classWnd.ShowDialog();
 
             if (classWnd.DialogResult == true)
@@ -144,7 +144,7 @@ namespace MELVILIA.AIS.App.ViewModels
                 }
                 CheckIn.CreateCheckIn(OperationType.Справочник_Классы_документов_редактирование_записи, ID, Enums.CheckInTargetType.DocClassDictionary);
 
-                DocDictionaryDetails wndAddEditItem = new DocDictionaryDetails(false, false, this, isChange: true);
+                DocDictionaryDetails wndAddEditItem = new DocDictionaryDetails(false, false, this, true);
                 wndAddEditItem.ShowDialog();
 
                 // The form edits this object directly, so its Name, Code and Note are saved even

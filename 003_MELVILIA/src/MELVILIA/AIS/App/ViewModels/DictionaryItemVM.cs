@@ -222,11 +222,11 @@ namespace MELVILIA.AIS.App.ViewModels
             // with DictionariesEnum values.
             switch (selectedDictIndex)
             {
-                case (int)DictionariesEnum.Language:
+                case (int)DictTypeEnum.Language:
                     { DictionaryLangVM.CreateNewDictionaryItem(); } break;
-                case (int)DictionariesEnum.Type:
+                case (int)DictTypeEnum.DocType:
                     { DictionaryTypeVM.CreateNewDictionaryItem(); } break;
-                case (int)DictionariesEnum.Class:
+                case (int)DictTypeEnum.DocClass:
                     { DictionaryClassVM.CreateNewDictionaryItem(); } break;
                 default:
                     break;
@@ -244,7 +244,7 @@ namespace MELVILIA.AIS.App.ViewModels
             {
                 switch (dictionaryIndex)
                 {
-                    case (int)DictionariesEnum.Language:
+                    case (int)DictTypeEnum.Language:
                         {
                             List<DictionaryItemVM> list = new List<DictionaryItemVM>();
                             // Loads the whole table, including rows marked IsDeleted; filtering is
@@ -257,7 +257,7 @@ namespace MELVILIA.AIS.App.ViewModels
                             }
                             return list;
                         }
-                    case (int)DictionariesEnum.Type:
+                    case (int)DictTypeEnum.DocType:
                         {
                             List<DictionaryItemVM> list = new List<DictionaryItemVM>();
                             var tableDictionaryItems = context.DOC_TYPE_CL_ITEMS.ToList();
@@ -268,7 +268,7 @@ namespace MELVILIA.AIS.App.ViewModels
                             }
                             return list;
                         }
-                    case (int)DictionariesEnum.Class:
+                    case (int)DictTypeEnum.DocClass:
                         {
                             List<DictionaryItemVM> list = new List<DictionaryItemVM>();
                             var tableDictionaryItems = context.DOC_CLASS_CL_ITEMS.ToList();

@@ -45,7 +45,7 @@ namespace MELVILIA.AIS.App.ViewModels
             // returns true, via AddToDataBase with the edited values.
             var newDictionaryItem = new DOC_TYPE_CL_ITEM();
             var docDetailsVM = new DictionaryTypeVM(newDictionaryItem);
-            var addNewDocDictionary = new DocDictionaryDetails(isViewingMode: false, isAddingNew: true, dictionaryTypeVM: docDetailsVM, isTypeDictionary: true);
+            var addNewDocDictionary = new DocDictionaryDetails(false, true, docDetailsVM, true);
             addNewDocDictionary.ShowDialog();
             if (addNewDocDictionary.DialogResult == true)
             {
@@ -139,7 +139,7 @@ namespace MELVILIA.AIS.App.ViewModels
 
                 CheckIn.CreateCheckIn(OperationType.Справочник_Виды_документов_редактирование_записи, this.ID, CheckInTargetType.DocKindDictionary);
 
-                var dictionaryDetails = new DocDictionaryDetails(isViewingMode: false, isAddingNew: false, dictionaryTypeVM: this, isTypeDictionary: true);
+                var dictionaryDetails = new DocDictionaryDetails(false, false, this, true);
                 // The dialog result is not checked: the VM's current Name, Code and Note are saved
                 // even if the dialog was cancelled.
                 dictionaryDetails.ShowDialog();

@@ -135,6 +135,6 @@ namespace MELVILIA.AIS.App.ViewModels
         /// <summary>
         /// для отображения в списках
         /// </summary>
-        public string StorageString => StorageType.GetStorageCode();
+        public string StorageString => StorageType.GetStorageCodeV2();
     }
 }

@@ -873,7 +873,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                                    .Include((nameof(DELO_LIST_ITEM.ActualInnInv) + "." + nameof(INNINV_XML_ITEM.DocxReport) + "." + nameof(INNINV_XML_ITEM.DocxReport.FileContent)))
                                                    .FirstOrDefault(x => x.Id == Delo.Id);
                                            }
-                                           InnInvLogger.Instance.Write($"Подписание ЭЦП {(SelectedIpoFile.IsXML ? "XML-" : "docx ")}документа внутренней описи для дела {Delo?.NumberIndex} с признаком хранения {Delo?.StoreAttribute.GetStorageCode()} за {Delo?.OpenTs}-{Delo?.ClosedTs} год.");
+                                           InnInvLogger.Instance.Write($"Подписание ЭЦП {(SelectedIpoFile.IsXML ? "XML-" : "docx ")}документа внутренней описи для дела {Delo?.NumberIndex} с признаком хранения {Delo?.StoreAttribute.GetStorageCodeV2()} за {Delo?.OpenTs}-{Delo?.ClosedTs} год.");
                                            // A case without an actual inventory XML Id cannot have
                                            // its documents signed.
                                            if (!dbDelo.IDXmlInInv.HasValue)
@@ -1012,7 +1012,7 @@ namespace MELVILIA.AIS.App.ViewModels
 
                                     try
                                     {
-                                         InnInvLogger.Instance.Write($"Удаление ЭЦП {(SelectedIpoFile.IsXML ? "XML-" : "docx ")}документа для внутренней описи делв с индексом {Delo?.NumberIndex} с признаком хранения {Delo?.StoreAttribute.GetStorageCode()} за {Delo?.OpenTs}-{Delo?.ClosedTs} год.");
+                                         InnInvLogger.Instance.Write($"Удаление ЭЦП {(SelectedIpoFile.IsXML ? "XML-" : "docx ")}документа для внутренней описи делв с индексом {Delo?.NumberIndex} с признаком хранения {Delo?.StoreAttribute.GetStorageCodeV2()} за {Delo?.OpenTs}-{Delo?.ClosedTs} год.");
 
                                         CheckSignatureResultMessage resuklt;
 

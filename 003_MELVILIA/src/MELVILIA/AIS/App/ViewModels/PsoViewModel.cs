@@ -59,7 +59,7 @@ namespace MELVILIA.AIS.App.ViewModels
 
         public StoreAttributeKind StoreAttribute { get; set; }
         public string StoreAttributeName => StoreAttribute.GetDescription();
-        public string StoreAttributeCode => StoreAttribute.GetStorageCode();
+        public string StoreAttributeCode => StoreAttribute.GetStorageCodeV2();
         public RequestStatus? RequestStatus { get; set; }
         
         public PsoStatusKind Status { get; set; }

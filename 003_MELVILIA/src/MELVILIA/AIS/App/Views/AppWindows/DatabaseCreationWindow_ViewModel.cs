@@ -118,7 +118,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
             {
                 var isCorrect = false;
                 var errorMessage = "";
-                var indicatorWindow = ProgessWindow.Start("Устанавливается соединение, пожалуйста, подождите...");
+                var indicatorWindow = WaitWindow.Start("Устанавливается соединение, пожалуйста, подождите...");
 
                 try
                 {
@@ -169,7 +169,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                 return;
             }
 
-            var indicatorWindow = ProgessWindow.Start("Идет создание базы данных ИПО. Пожалуйста, подождите...");
+            var indicatorWindow = WaitWindow.Start("Идет создание базы данных ИПО. Пожалуйста, подождите...");
 
             try
             {

@@ -122,7 +122,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
             }
         }
 
-        public string Storage => (Delo.StoreAttribute).GetStorageCode();
+        public string Storage => (Delo.StoreAttribute).GetStorageCodeV2();
 
         private RelayCommand _saveDelo;
         public RelayCommand SaveDelo

@@ -197,21 +197,21 @@ namespace MELVILIA.AIS.App.Views.AppWindows
         /// </summary>
         private void SelectLanguage()
         {
-            var win = new SelectDictItemWindow((int)DictionaryType.Language);
+            var win = new SelectDictItemWindow((int)DictTypeEnum.Language);
             if (win.ShowDialog() == true)
                 _instanceVM.SelectedLanguage = (DictionaryLangVM)win.SelectedItem;
         }
 
         private void SelectType()
         {
-            var win = new SelectDictItemWindow((int)DictionaryType.Type);
+            var win = new SelectDictItemWindow((int)DictTypeEnum.DocType);
             if (win.ShowDialog() == true)
                 _instanceVM.SelectedType = (DictionaryTypeVM)win.SelectedItem;
         }
 
         private void SelectClass()
         {
-            var win = new SelectDictItemWindow((int)DictionaryType.Class);
+            var win = new SelectDictItemWindow((int)DictTypeEnum.DocClass);
             if( win.ShowDialog() == true )
                 _instanceVM.SelectedClass = (DictionaryClassVM)win.SelectedItem;
         }

@@ -710,7 +710,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                         }
 
                         PsoLogger.Instance.Write(string.Format("Подписание ЭЦП {0}документа для ПСО с индексом {1} с признаком хранения {2} за {3} год.",
-                            SelectedFile.FileImg ? "docx " : "XML-", psItem?.NumberIndex, psItem?.StoreAttribute.GetStorageCode(), psItem?.ActualXml?.Year));
+                            SelectedFile.FileImg ? "docx " : "XML-", psItem?.NumberIndex, psItem?.StoreAttribute.GetStorageCodeV2(), psItem?.ActualXml?.Year));
                         if (psItem?.ActualXml?.Id != this.SelectedComboDate.Id)
                         {
                             PsoLogger.Instance.Write("Операция неприменима: подписание документов можно производить только в актуальном XML-документе для ПСО.");
@@ -966,7 +966,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                 try
                 {
                     PsoLogger.Instance.Write(string.Format("Удаление ЭЦП {0}документа для ПСО с индексом {1} с признаком хранения {2} за {3} год.",
-                        SelectedFile.FileImg ? "docx " : "XML-", psItem?.NumberIndex, psItem?.StoreAttribute.GetStorageCode(), psItem?.ActualXml?.Year));
+                        SelectedFile.FileImg ? "docx " : "XML-", psItem?.NumberIndex, psItem?.StoreAttribute.GetStorageCodeV2(), psItem?.ActualXml?.Year));
 
                     //Код операции проверки
                     SignatureCheckType signCheckType = SelectedFile.FileImg ? SignatureCheckType.УдалениеDocxПСО : SignatureCheckType.УдалениеXmlПСО;

@@ -24,7 +24,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
         private void TryLoadParameters()
         {
-            using (var context = new IPOContext(ConfigLoader.PSO_CONNECT_STRING))
+            using (var context = new IPOContext())
             {
                 // Saved settings are per user; when a row exists they override the names and
                 // positions stored on the delivery document itself.
@@ -71,7 +71,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
         {
             if (saveAllThisCheckBox.IsChecked==true)
             {
-                using (var context = new IPOContext(ConfigLoader.PSO_CONNECT_STRING))
+                using (var context = new IPOContext())
                 {
                     var psoParam =
                         context.PSO_PARAMS.FirstOrDefault(x => x.UserId == AppVariables.CurrentUserId);
@@ -97,7 +97,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
             }
             else
             {
-                using (var context = new IPOContext(ConfigLoader.PSO_CONNECT_STRING))
+                using (var context = new IPOContext())
                 {
                     var psoParam = context.PSO_PARAMS.FirstOrDefault(x => x.UserId == AppVariables.CurrentUserId);
                     if (psoParam != null)

@@ -103,7 +103,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
         private void RefreshInfo()
         {
-            using (IPOContext context = new IPOContext(ConfigLoader.IPOCONN))
+            using (IPOContext context = new IPOContext())
             {
                 // Only the first registration row is read; any row at all counts as registered.
                 var regInfo = context.SEDINAIS_ITEMS.Select(e => new { e.RegResponseTs, e.SedIdFromIpo, e.SedIdFromAis, e.FundNumber}).FirstOrDefault();
@@ -143,7 +143,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
         /// </summary>
         private void RefreshPackages()
         {
-            using (IPOContext context = new IPOContext(ConfigLoader.IPOCONN))
+            using (IPOContext context = new IPOContext())
             {
                 // Clearing inside the using block keeps the list from doubling on each refresh.
                 RegPackets.Clear();

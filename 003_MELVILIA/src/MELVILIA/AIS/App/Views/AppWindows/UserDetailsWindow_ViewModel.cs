@@ -258,13 +258,12 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                                         settings.IPO_Login = Login;
                                         if (!string.IsNullOrEmpty(Password))
                                         {
-                                            SolteTia.TelleNor.OleQueriesCustom.ChangeLoginPwd(
+                                            using (var adminDb = new IPOContext(DatabaseLogic.BuildConnectionString(
                                                 IniSettingsHelper.IniSettings.IPO_Server,
                                                 IniSettingsHelper.IniSettings.IPO_Base,
                                                 IniSettingsHelper.IniSettings.IPO_SystemLogin,
-                                                "<SYSTEM_USER_PASSWORD>",
-                                                Password,
-                                                DatabaseLogic.CurrentUser.ServerLogin);
+                                                "<SYSTEM_USER_PASSWORD>")))
+                                                adminDb.ChangeLoginPassword(IniSettingsHelper.IniSettings.IPO_Base, DatabaseLogic.CurrentUser.Id, Password);
 
                                             AppVariables.ActualConnStr =
                                                 "data source=" + IniSettingsHelper.IniSettings.IPO_Server + ";" +

@@ -11,6 +11,16 @@ namespace MELVILIA.AIS.App.Views.AppWindows
             pb1.IsIndeterminate = true;
         }
 
+        /// <summary>
+        /// Показывает окно ожидания с текстом
+        /// </summary>
+        public static WaitWindow Start(string infoText)
+        {
+            var window = new WaitWindow(infoText);
+            window.Show();
+            return window;
+        }
+
         public void SetText(string infoText)
         {
             infoTextLabel.Content = infoText;

@@ -6,6 +6,7 @@ using MELVILIA.AIS.App.Views.AppControls.TabsViewModels;
 using MELVILIA.AIS.App.Views.AppWindows;
 using SolteTia.Constants;
 using SolteTia.TelleNor;
+using SolteTia.Database;
 using EdExtensions;
 using SolteTia.CommonUI;
 using SolteTia.Extensions;
@@ -134,9 +135,9 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsControls
                 {
                     // The change runs under the system login, then the active connection string is
                     // rebuilt with the new password so later queries use it.
-                    OleQueriesCustom.ChangeLoginPwd(edIPOServerName.Text, edIPODBName.Text,
-                        IniSettingsHelper.IniSettings.IPO_SystemLogin, IniSettingsHelper.IpoSystemPassword, newPassword,
-                        DatabaseLogic.CurrentUser.ServerLogin);
+                    using (var adminDb = new IPOContext(DatabaseLogic.BuildConnectionString(edIPOServerName.Text, edIPODBName.Text,
+                        IniSettingsHelper.IniSettings.IPO_SystemLogin, DatabaseLogic.SystemPassword)))
+                        adminDb.ChangeLoginPassword(edIPODBName.Text, DatabaseLogic.CurrentUser.Id, newPassword);
                     AppVariables.ActualConnStr = "data source=" + edIPOServerName.Text + ";Initial Catalog=" + edIPODBName.Text +
                                                      ";User id=" + DatabaseLogic.CurrentUser.ServerLogin + ";Password=" +
                                                      newPassword;

@@ -544,7 +544,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                               // Only the selected count and the number of exported files are
                               // reported. The other two counts are passed as zero.
                               OperationResultWindow window = new OperationResultWindow(Application.Current.MainWindow, ResultWindowKind.ВыгрузкаФайловПСО, deloVMs.Count, unloadCount,
-                                                                                                                                                        0, 0, Constants.FileLogWriter.VnInv);
+                                                                                                                                                        0, 0, LoggerType.InnInv);
                               window.ShowDialog();
                           }
                       }
@@ -642,7 +642,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                           // return completes.
                                           notOKResult = notOKResult + (deloVMs.Count - deloVMs.IndexOf(item));
                                           OperationResultWindow window = new OperationResultWindow(Application.Current.MainWindow, ResultWindowKind.ПодписаниеЭЦПXmlВО, deloVMs.Count, okResult, cancelResult,
-                                                                                                                                                                 notOKResult, Constants.FileLogWriter.VnInv);
+                                                                                                                                                                 notOKResult, LoggerType.InnInv);
                                           window.ShowDialog();
                                           return;
                                       }
@@ -688,7 +688,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                               // The total, OK, cancelled and not-OK counts are passed in this
                               // order.
                               OperationResultWindow window1 = new OperationResultWindow(Application.Current.MainWindow, ResultWindowKind.ПодписаниеЭЦПXmlВО, deloVMs.Count, okResult, cancelResult, notOKResult,
-                                                                                                                                                                   Constants.FileLogWriter.VnInv);
+                                                                                                                                                                   LoggerType.InnInv);
                               window1.ShowDialog();
                           }
                       }
@@ -817,7 +817,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
 
                           CheckSignatureResultWindow window = new CheckSignatureResultWindow(mesList, "Результат проверки ЭЦП XML-документов для ВО",
-                                                                                                                                   Constants.FileLogWriter.VnInv);
+                                                                                                                                   LoggerType.InnInv);
                           window.ShowDialog();
                       }
 
@@ -938,7 +938,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                               }
                           }
 
-                          CheckSignatureResultWindow window = new CheckSignatureResultWindow(mesList, "Результат удаления ЭЦП XML-документов для внутренней описи", Constants.FileLogWriter.VnInv);
+                          CheckSignatureResultWindow window = new CheckSignatureResultWindow(mesList, "Результат удаления ЭЦП XML-документов для внутренней описи", LoggerType.InnInv);
                           window.ShowDialog();
                       }
                       #endregion Удаление ЭЦП актуальных внутренних описей дел
@@ -1021,7 +1021,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                           }
                           // The OK, not-OK and cancelled counts are passed in this order.
                           OperationResultWindow window = new OperationResultWindow(Application.Current.MainWindow, ResultWindowKind.СозданиеDocxПСО, deloVMs.Count, okResult,
-                                                                                                                                       notOkResult, cancelResult, Constants.FileLogWriter.VnInv);
+                                                                                                                                       notOkResult, cancelResult, LoggerType.InnInv);
                           window.ShowDialog();
                       }
                       #endregion Формирует файл docx для актуальных внутренних описей выделенных дел
