@@ -69,5 +69,33 @@ namespace EdDelo
 		/// <summary>Значение дополнительного реквизита РК</summary>
 		public static bool EDIT_AR(int rcIsn, string apiName, string dataType, string value)
 			=> Run(nameof(EDIT_AR), rcIsn, apiName, dataType, value);
+
+		/// <summary>Добавляет файл в РК; isnFile получает ISN нового файла</summary>
+		public static bool SAVE_FILE_WF(ref int? isnFile, int rcIsn, int rcKind, string fileName, string description, int security,
+			int readOnly, string note, int fileKind, string filePath, int checkName)
+		{
+			var args = new object[] { isnFile, rcIsn, rcKind, fileName, description, security, readOnly, note, fileKind, filePath, checkName };
+			var ok = Run(nameof(SAVE_FILE_WF), args);
+			isnFile = args[0] as int?;
+			return ok;
+		}
+
+		/// <summary>Добавляет подпись (содержимое файла подписи) к файлу РК</summary>
+		public static bool IMPORT_FILE_EDS(int fileIsn, string signContent, int? edsKindIsn, string password, DateTime signTime, string note)
+			=> Run(nameof(IMPORT_FILE_EDS), fileIsn, signContent, edsKindIsn, password, signTime, note);
+
+		/// <summary>Снимает запрет на редактирование файла РК</summary>
+		public static bool UnsetFileReadOnly(ref int? fileIsn, int rcIsn, int rcKind, string id, string fileName)
+		{
+			var args = new object[] { fileIsn, rcIsn, rcKind, id, fileName };
+			var ok = Run(nameof(UnsetFileReadOnly), args);
+			fileIsn = args[0] as int?;
+			return ok;
+		}
+
+		/// <summary>Удаляет файл из РК</summary>
+		public static bool DeleteFileFromRc(int fileIsn, int rcIsn, int rcKind, string id, string description, int security,
+			int readOnly, string note, int fileKind, string filePath, int checkName)
+			=> Run(nameof(DeleteFileFromRc), fileIsn, rcIsn, rcKind, id, description, security, readOnly, note, fileKind, filePath, checkName);
 	}
 }

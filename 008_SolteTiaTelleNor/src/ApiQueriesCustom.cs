@@ -47,5 +47,15 @@ namespace SolteTia.TelleNor
             if (rc == null) throw new Exception("Документ не найден в СЭД");
             return rc;
         }
+
+        /// <summary>
+        /// Returns null and the reason instead of throwing.
+        /// </summary>
+        public static EdRcOut GetRcSafe(int isn, out string msg)
+        {
+            msg = null;
+            try { return Task.Run(() => GetRcSafeAsync(isn)).GetAwaiter().GetResult(); }
+            catch (Exception ex) { msg = ex.Message; return null; }
+        }
     }
 }

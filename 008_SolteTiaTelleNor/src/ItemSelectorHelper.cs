@@ -29,5 +29,18 @@ namespace SolteTia.TelleNor
             }
             return new Tuple<int, DepartmentModel>(year, dep);
         } 
+
+        /// <summary>Окно выбора подразделения (синхронно, из потока окна); при отмене - прежнее подразделение и год</summary>
+        public static DepartmentModel SelectDepartment(Window owner, ref int year, DepartmentModel selectedDepartment = null)
+        {
+            List<CardIndexModel> cardList = ApiQueriesCustom.GetCardList(CardPermission.NomenclClassif);
+            List<DepartmentModel> deps = Task.Run(() => SqlQueriesCustom.GetDepartmentsForNomenclsAsync(cardList, false)).GetAwaiter().GetResult();
+
+            var window = new SelectDepartmentWindow(owner, deps, year, selectedDepartment?.DUE);
+            if (window.ShowDialog() != true)
+                return selectedDepartment;
+            year = window.SelectedYear;
+            return window.SelectedDepartment;
+        }
     }
 }

@@ -96,7 +96,7 @@ namespace SolteTia.Extensions
 		/// Проверяет заолнены ли все поля
 		/// </summary>
 		/// <param name="emptyFields">Незаполненные поля</param>
-		public static bool IsNotFilled(string[] fields, string[] fieldsNames, out string emptyFields)
+		public static bool IsNotFilled(this string[] fields, string[] fieldsNames, out string emptyFields)
 		{
 			// Empty names are joined as "A, B"; fieldsNames must be at least as long as fields or
 			// indexing throws.

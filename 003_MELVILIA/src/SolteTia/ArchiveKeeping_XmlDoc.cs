@@ -69,7 +69,7 @@ namespace SolteTia
             // The enum is written by its member name, not its numeric value.
             xNode.Add(new XElement("StoreAttribute", storeKind));
             // A permanently stored case never gets StorageTime, even when a value is passed.
-            if (storeKind == StoreAttributeKind.Constantly) 
+            if (storeKind == StoreAttributeKind.PERMANENT) 
                 storageTime = null;
             if (storageTime.HasValue)
                 xNode.Add(new XElement("StorageTime", storageTime.Value));

@@ -60,7 +60,7 @@ namespace SolteTia
                 if (!string.IsNullOrEmpty(sendDenyExceptionMsg))
                 {
                     sentPackageNew.RequestDenyReason = sendDenyExceptionMsg;
-                    sentPackageNew.SentResult = SentPackageResultKind.denied;
+                    sentPackageNew.SentResult = SentPackageResultKind.Пакет_не_отправлен;
                     SenderLogger.Instance.Write($"Отправка пакета {requestId} - {sendDenyExceptionMsg}...", "ProcessRequest_Internal");
                 }
 

@@ -89,7 +89,7 @@ namespace SolteTia
                 // A sent package with this PacketId must already exist. If it is not found, the
                 // property set below throws a NullReferenceException.
                 var sentPack = dbCtx.WEB_SENT_PACKAGES.FirstOrDefault(x => x.PacketId == requestId);
-                sentPack.SentResult = recPackNew.IsError ? SentPackageResultKind.failed : SentPackageResultKind.ok;
+                sentPack.SentResult = recPackNew.IsError ? SentPackageResultKind.Принят_с_ошибками : SentPackageResultKind.Принят_без_ошибок;
                 sentPack.ReceivedPackage = recPackNew;
 
                 if (recPackNew.IsError)
@@ -182,7 +182,7 @@ namespace SolteTia
                 recPackNew.IsError = recPackNew.InfoItems.Any(x => x.ErrorCode != "000");
 
                 var sentPack = dbCtx.WEB_SENT_PACKAGES.FirstOrDefault(x => x.PacketId == requestId);
-                sentPack.SentResult = recPackNew.IsError ? SentPackageResultKind.failed : SentPackageResultKind.ok;
+                sentPack.SentResult = recPackNew.IsError ? SentPackageResultKind.Принят_с_ошибками : SentPackageResultKind.Принят_без_ошибок;
                 sentPack.ReceivedPackage = recPackNew;
 
                 if (recPackNew.IsError)

@@ -28,7 +28,8 @@ namespace EApi
 		{
 		}
 
-		public void PREPARE()
+		/// <summary>Unloads the content into the folder</summary>
+		public void PREPARE(string folder)
 		{
 			throw new EApiNotAvailableException();
 		}

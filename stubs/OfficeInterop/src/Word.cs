@@ -31,6 +31,11 @@ namespace Microsoft.Office.Interop.Word
 			ref object PasswordTemplate, ref object Revert, ref object WritePasswordDocument, ref object WritePasswordTemplate, ref object Format,
 			ref object Encoding, ref object Visible, ref object OpenAndRepair, ref object DocumentDirection, ref object NoEncodingDialog, ref object XMLTransform)
 			=> throw new NotSupportedException();
+
+		public Document Open(object FileName, object ConfirmConversions, object ReadOnly, object AddToRecentFiles, object PasswordDocument,
+			object PasswordTemplate, object Revert, object WritePasswordDocument, object WritePasswordTemplate, object Format,
+			object Encoding, object Visible, object OpenAndRepair, object DocumentDirection, object NoEncodingDialog, object XMLTransform)
+			=> throw new NotSupportedException();
 	}
 
 	public class Document

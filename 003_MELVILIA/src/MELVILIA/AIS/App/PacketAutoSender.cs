@@ -1664,7 +1664,7 @@ namespace MELVILIA.AIS.App
                                             // with this name.
                                             if (SolteTia.TelleNor.AddPropsUtils.IsRcContainsAddProp(docFilesRcXml, "Nzey_Id_Document"))
                                             {
-                                                Task.Run(() => AddPropsUtils.SetApValueAsync(docFilesRcXml.Isn, "Nzey_Id_Document", packInfoAnswer.EoIndexDoc, DataTypeKind.String)).GetAwaiter().GetResult();
+                                                Task.Run(() => SolteTia.TelleNor.AddPropsUtils.SetApValueAsync(docFilesRcXml.Isn, "Nzey_Id_Document", packInfoAnswer.EoIndexDoc, DataTypeKind.String)).GetAwaiter().GetResult();
 
                                                 EdDelo.StoredProcs.EDIT_AR(submittedDocXml.SedIsn, "NumInKeep", null, submittedDocXml.NumberInKeeping.ToString());
                                             }

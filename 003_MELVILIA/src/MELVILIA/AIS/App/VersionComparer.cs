@@ -95,7 +95,7 @@ namespace MELVILIA.AIS.App
         /// from a PSO_LIST_ITEM (Id) or a DELO_LIST_ITEM (ISN); any other object keeps the "-" name
         /// and Pso/0. Result kinds not listed here yield an empty message.
         /// </summary>
-        public static CheckSignatureMessage GetMessage(object checkableObject, CheckSignatureResultKind result, string index, bool isDocx)
+        public static CheckSignatureMessage GetMessage(object checkableObject, CheckSignatureResultKind result, string index, bool isDocx = false)
         {
             string fullName = "-";
             CheckInTargetType type = CheckInTargetType.PsoId;

@@ -13,7 +13,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
-using Excel = Microsoft.Office.Interop.Excel;
+using ExcelInterop = Microsoft.Office.Interop.Excel;
 using Word = Microsoft.Office.Interop.Word;
 
 namespace MELVILIA.AIS.App.Logic
@@ -444,7 +444,7 @@ namespace MELVILIA.AIS.App.Logic
             for (int i = 0; i < pages; i++)
             {
                 page = writer.GetImportedPage(reader, i + 1);
-                if (page.Rotation == 0)
+                if (reader.GetPageRotation(i + 1) == 0)
                 {
                     if (page.Height > page.Width)
                     {
@@ -639,10 +639,10 @@ namespace MELVILIA.AIS.App.Logic
                 resultFilePath = Path.Combine(directoryToUnload, resultFileName);
 
             object Nothing = Missing.Value;
-            Excel.Application app = null;
-            Excel.Workbook document = null;
-            Excel.Worksheet worksheet = null;
-            app = new Excel.Application();
+            ExcelInterop.Application app = null;
+            ExcelInterop.Workbook document = null;
+            ExcelInterop.Worksheet worksheet = null;
+            app = new ExcelInterop.Application();
             // This timestamp is captured for KILL, but KILL looks only at Word processes.
             var timeOpeningFileAscii = DateTime.Now;
             app.Visible = false;
@@ -737,15 +737,15 @@ namespace MELVILIA.AIS.App.Logic
 
         }
 
-        private static void SaveExcelDocument(Excel.Workbook document, bool saveAsPdfA, string resultFilePath)
+        private static void SaveExcelDocument(ExcelInterop.Workbook document, bool saveAsPdfA, string resultFilePath)
         {
             // The two branches pass identical arguments, so Excel output is the same whatever the
             // saveAsPdfA flag says.
             if (saveAsPdfA)
-                document.ExportAsFixedFormat(Excel.XlFixedFormatType.xlTypePDF, resultFilePath, Type.Missing, Type.Missing,
+                document.ExportAsFixedFormat(ExcelInterop.XlFixedFormatType.xlTypePDF, resultFilePath, Type.Missing, Type.Missing,
                 Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
             else
-                document.ExportAsFixedFormat(Excel.XlFixedFormatType.xlTypePDF, resultFilePath, Type.Missing, Type.Missing,
+                document.ExportAsFixedFormat(ExcelInterop.XlFixedFormatType.xlTypePDF, resultFilePath, Type.Missing, Type.Missing,
                Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
         }
 

@@ -3,6 +3,7 @@ namespace MELVILIA.AIS.App.ViewModels
     using System;
     using System.Data.SqlClient;
     using System.Linq;
+    using System.Threading.Tasks;
     using System.Windows.Controls;
     using SolteTia.TelleNor;
 

@@ -44,7 +44,7 @@ namespace MELVILIA.AIS.App.ViewModels
             DictionaryLangVM langVM             = new DictionaryLangVM(languageItem);
             // The first argument marks this as the language form, the variant that shows the
             // numeric code.
-            DocDictionaryDetails detailsWnd     = new DocDictionaryDetails(true, true, langVM, isChange: true);
+            DocDictionaryDetails detailsWnd     = new DocDictionaryDetails(true, true, langVM, isNeedCheckInBD: true);
             detailsWnd.ShowDialog();
 
             if (detailsWnd.DialogResult == true)
@@ -138,7 +138,7 @@ namespace MELVILIA.AIS.App.ViewModels
 
                 // The form writes straight into this object, so its current values are saved after
                 // the dialog closes, cancelled or not.
-                DocDictionaryDetails wndAddEditItem = new DocDictionaryDetails(true, false, this, isChange: true);
+                DocDictionaryDetails wndAddEditItem = new DocDictionaryDetails(true, false, this, isNeedCheckInBD: true);
                 wndAddEditItem.ShowDialog();
 
                 using (IPOContext context = new IPOContext())

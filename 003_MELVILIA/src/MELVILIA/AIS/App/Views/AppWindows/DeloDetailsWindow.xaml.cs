@@ -7,7 +7,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
         /// <summary>
         /// In edit mode the two text boxes become writable and the Save/Cancel buttons are shown.
         /// </summary>
-        public DeloDetailsWindow(Window owner, int deloIsn, string title, bool isEdit)
+        public DeloDetailsWindow(Window owner, int deloIsn, string title, bool isEdit = false)
         {
             InitializeComponent();
 

@@ -20,7 +20,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
         /// Creation constructor. pso may be null, and in that case the approval and transfer panel
         /// is hidden.
         /// </summary>
-        public PsoEditorWindow(System.Windows.Window ownerWindow, DepartmentModel dep, int selectedDepYear, PsoViewModel pso)
+        public PsoEditorWindow(System.Windows.Window ownerWindow, DepartmentModel dep, int selectedDepYear, PsoViewModel pso = null)
         {
             InitializeComponent();
             Owner = ownerWindow;

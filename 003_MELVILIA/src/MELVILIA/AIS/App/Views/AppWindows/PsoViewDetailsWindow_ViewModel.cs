@@ -413,15 +413,15 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                         this.PsoNumberIndex = psx.NumberIndex;
                         this.PsoStorageKind = psx.StoreAttribute.GetDescription();
                         this.PsoTitle = psx.Title;
-                        this.FileList.Add(new PsoXmlDetailsFileItem(psx.IpoFile.Id, psx.IpoFile.FullFileName, IsEds: psx.IpoFile.EdsCount > 0,
-                            CreatedTs: psx.IpoFile.CREATE_DATE, FileImg: psx.IpoFile.DocumentTypeForImage, Caption: psx.IpoFile.DocumentType, FileSize: psx.IpoFile.FileSize,
-                            SostavilFio: psx.SostavilFIO, SostavilPos: psx.SostavilPos,
-                            UtverdilFio: psx.UtverdilFIO, UtverdilPos: psx.UtverdilPos));
+                        this.FileList.Add(new PsoXmlDetailsFileItem(psx.IpoFile.Id, psx.IpoFile.FullFileName, psx.IpoFile.EdsCount > 0,
+                            psx.IpoFile.CREATE_DATE, psx.IpoFile.DocumentTypeForImage, psx.IpoFile.DocumentType, psx.IpoFile.FileSize,
+                            psx.SostavilFIO, psx.SostavilPos,
+                            psx.UtverdilFIO, psx.UtverdilPos));
                         if (psx.DocxFile != null)
-                            this.FileList.Add(new PsoXmlDetailsFileItem(psx.DocxFile.Id, psx.DocxFile.FullFileName, IsEds: psx.DocxFile.EdsCount > 0,
-                                CreatedTs: psx.DocxFile.CREATE_DATE, FileImg: psx.DocxFile.DocumentTypeForImage, Caption: psx.DocxFile.DocumentType, FileSize: psx.DocxFile.FileSize,
-                                SostavilFio: psx.SostavilFIO, SostavilPos: psx.SostavilPos,
-                                UtverdilFio: psx.UtverdilFIO, UtverdilPos: psx.UtverdilPos));
+                            this.FileList.Add(new PsoXmlDetailsFileItem(psx.DocxFile.Id, psx.DocxFile.FullFileName, psx.DocxFile.EdsCount > 0,
+                                psx.DocxFile.CREATE_DATE, psx.DocxFile.DocumentTypeForImage, psx.DocxFile.DocumentType, psx.DocxFile.FileSize,
+                                psx.SostavilFIO, psx.SostavilPos,
+                                psx.UtverdilFIO, psx.UtverdilPos));
                         this.SelectedFile = this.FileList.FirstOrDefault();
 
                         this.PsoDescription = psx.InDescription;
@@ -566,10 +566,10 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                     psoItem.ActualXml.DocxFile = docxFileInDb;
                     db.SaveChanges();
 
-                    this.FileList.Add(new PsoXmlDetailsFileItem(docxFileInDb.Id, docxFileInDb.FullFileName, IsEds: docxFileInDb.EdsCount > 0,
-                            CreatedTs: docxFileInDb.CREATE_DATE, FileImg: docxFileInDb.DocumentTypeForImage, Caption: docxFileInDb.DocumentType, FileSize: docxFileInDb.FileSize,
-                            SostavilFio: psoItem.ActualXml.SostavilFIO, SostavilPos: psoItem.ActualXml.SostavilPos, 
-                            UtverdilFio: psoItem.ActualXml.UtverdilFIO, UtverdilPos: psoItem.ActualXml.UtverdilPos));
+                    this.FileList.Add(new PsoXmlDetailsFileItem(docxFileInDb.Id, docxFileInDb.FullFileName, docxFileInDb.EdsCount > 0,
+                            docxFileInDb.CREATE_DATE, docxFileInDb.DocumentTypeForImage, docxFileInDb.DocumentType, docxFileInDb.FileSize,
+                            psoItem.ActualXml.SostavilFIO, psoItem.ActualXml.SostavilPos, 
+                            psoItem.ActualXml.UtverdilFIO, psoItem.ActualXml.UtverdilPos));
 
                     DialogFactory.ShowInfo("ПСО в формате .docx сформирована.", "Информация");
 
@@ -759,7 +759,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                         PsoLogger.Instance.Write("Выбранная подпись: " + cert.Subject);
 
                         string funcResult = SignUtils.SignFile(cert.SerialNumber, tempFilePath, out DateTime signDate, out AvCmResultModel signResult);
-                        if (signResult.Code == unchecked((AvCmResult)-399900361))
+                        if (signResult.Code == unchecked((AvCmResult)(-399900361)))
                         {
                             PsoLogger.Instance.Write("Операция неприменима: Подписание " + (SelectedFile.FileImg ? "docx " : "XML-") + $"документа для ПСО отменено пользователем в окне ввода пароля к контейнеру НКИ");
                             DialogFactory.ShowWarning("Операция неприменима: Подписание " + (SelectedFile.FileImg ? "docx " : "XML-") + $"документа для ПСО отменено пользователем в окне ввода пароля к контейнеру НКИ");

@@ -6,6 +6,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using SolteTia.Database;
 using SolteTia.Enums;
+using SolteTia.WebService.IntegraService;
 using MELVILIA.AIS.App.ViewModels;
 using System.Data.Entity;
 using System.Runtime.CompilerServices;

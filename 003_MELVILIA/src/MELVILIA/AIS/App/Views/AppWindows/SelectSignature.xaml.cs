@@ -25,7 +25,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
         /// DialogResult false.
         /// </summary>
         private bool result = false;
-        public SelectSignature(bool isForPsoSelect, string sostavilFio, string sostavilPos, string utverdilFio, string utverdilPos)
+        public SelectSignature(bool isForPsoSelect, string sostavilFio, string sostavilPos, string utverdilFio = null, string utverdilPos = null)
         {
             // Assumes the main window exists and is shown; the dialog is centred over it.
             Owner = System.Windows.Application.Current.MainWindow;

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using SolteTia.Extensions;
 
 namespace MELVILIA.AIS.App.Views.AppControls.TabsControls
 {

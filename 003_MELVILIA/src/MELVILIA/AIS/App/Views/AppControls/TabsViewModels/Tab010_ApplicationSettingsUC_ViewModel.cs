@@ -229,7 +229,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
         public bool SaveApplicationSettings()
         {
             // 1. Запись настроек в INI-файл с перезаписью старых настроек
-            IniSettingsReaderWriter.WriteToIni(IniModel, updateSessionCode: true);
+            IniSettingsReaderWriter.WriteToIni(IniModel, needReload: true);
             AppMainWindow.Instance?.ClearStatusText();
             if (string.IsNullOrEmpty(IniModel.IPO_Server) || string.IsNullOrEmpty(IniModel.IPO_Base) || string.IsNullOrEmpty(IniModel.IPO_Login) || string.IsNullOrEmpty(IniModel.IPO_Password))
             {
@@ -246,7 +246,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                  ";Initial Catalog=" + IniModel.IPO_Base +
                                  ";User id=" + IniModel.IPO_SystemLogin + ";Password=" + "<IPO_SYSTEM_PASSWORD>";
 
-            if (!DatabaseLogic.IsDataBaseExists(ipoConnStr))
+            if (!DatabaseLogic.IsDataBaseExists(ipoConnStr, false))
             {
                 DialogFactory.ShowWarning("Вкладка \"ИПО\": Базы данных с таким именем на указанном сервере не существует.",
                    "Предупреждение");
@@ -434,6 +434,14 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                 {
                     DialogFactory.ShowWarning(ex.Message, "Предупреждение");
                 }
+        }
+
+        /// <summary>
+        /// Показывает в строке состояния, к какому серверу и базе СЭД подключен пользователь
+        /// </summary>
+        private void ShowSedConnectedUserInfo()
+        {
+            AppMainWindow.Instance?.SetStatusText($"Подключено к СЭД: сервер {EosDeloVariables.DeloSrv}, база {EosDeloVariables.DeloDbs}, пользователь {SED_Login}");
         }
 
         private void RollbackSettings()

@@ -122,7 +122,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                 ArchiveKeepengLogger.Instance.Write("     Создание генератора");
                                 var rkkrep = new RkkReportGenerator(te1, te2);
                                 ArchiveKeepengLogger.Instance.Write("     Создание отчета");
-                                string path = rkkrep.CreateForRC(rc, d);
+                                string path = rkkrep.CreateForRC(d);
 
                                 var n = Path.GetFileName(path);
                                 // The generated report is normalised to PDF/A in place. The

@@ -16,6 +16,7 @@ using SolteTia.Enums;
 using SolteTia.TelleNor;
 using MELVILIA.AIS.App.ViewModels;
 using MELVILIA.AIS.App.Views.AppWindows;
+using MELVILIA.AIS.App.Logic;
 using SolteTia.Reports;
 using Application = System.Windows.Application;
 using DialogFactory = SolteTia.CommonUI.DialogFactory;
@@ -568,7 +569,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
             // Department names are looked up on every read of NomenclList, because the getter
             // calls this method each time.
-            var deps = SqlQueriesCustom.GetDepartments(false);
+            var deps = Task.Run(() => SqlQueriesCustom.GetDepartments(false)).GetAwaiter().GetResult();
 
             foreach (var res in data)
             {

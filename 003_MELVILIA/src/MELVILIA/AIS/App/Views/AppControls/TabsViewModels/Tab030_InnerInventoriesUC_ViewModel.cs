@@ -194,6 +194,32 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
         }
 
         /// <summary>
+        /// Заново заполняет коллекцию делами текущего подразделения и года, для которых сформирована внутренняя опись
+        /// </summary>
+        private void UpdateDelos()
+        {
+            Application.Current.Dispatcher.Invoke(BeginDelosLoading);
+            List<DELO_LIST_ITEM> items = new List<DELO_LIST_ITEM>();
+            if (inWork && Department != null)
+            {
+                string depDue = Department.DUE;
+                int year = SelectedDepYear;
+                using (IPOContext context = new IPOContext(DepartmentTypeKind.ВНУТРЕННИЙ_ИНВЕНТАРЬ))
+                {
+                    items = context.DELO_LIST_ITEMS.Include("ActualInnInv.DocxReport")
+                        .Where(x => !x.IsDeleted && x.IDXmlInInv != null && x.DUE == depDue && x.ClosedTs.Year == year)
+                        .OrderBy(x => x.NumberIndex).ToList();
+                }
+            }
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                foreach (DELO_LIST_ITEM item in items)
+                    _delos.Add(new InnerInventoryDeloVM(item));
+                EndDelosLoading();
+            });
+        }
+
+        /// <summary>
         /// Блокирует окно и очищает коллекцию дел перед загрузкой
         /// </summary>
         private void BeginDelosLoading()
@@ -641,9 +667,9 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                           // below still runs for the current case before the
                                           // return completes.
                                           notOKResult = notOKResult + (deloVMs.Count - deloVMs.IndexOf(item));
-                                          OperationResultWindow window = new OperationResultWindow(Application.Current.MainWindow, ResultWindowKind.ПодписаниеЭЦПXmlВО, deloVMs.Count, okResult, cancelResult,
+                                          OperationResultWindow resultWindow = new OperationResultWindow(Application.Current.MainWindow, ResultWindowKind.ПодписаниеЭЦПXmlВО, deloVMs.Count, okResult, cancelResult,
                                                                                                                                                                  notOKResult, LoggerType.InnInv);
-                                          window.ShowDialog();
+                                          resultWindow.ShowDialog();
                                           return;
                                       }
 

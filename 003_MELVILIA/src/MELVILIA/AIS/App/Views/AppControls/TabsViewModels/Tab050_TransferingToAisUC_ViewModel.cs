@@ -6,6 +6,7 @@ using SolteTia.Database;
 using SolteTia.Loggers;
 using SolteTia.Extensions;
 using EdExtensions;
+using SolteTia.TelleNor;
 using SolteTia.WebService.IntegraService;
 using LinqKit;
 using System;
@@ -355,7 +356,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 					pvm.Fill(pso.Id, pso.IsDeleted, pso.NumberIndex, pso.Title, pso.StoreAttribute, requestStatus,
 						pso.Status, pso.StatusDate, numberKeeping, pso.BeginDeloNumber, pso.EndDeloNumber,
 						pso.ActualXml != null, isClosed, pso.AIS_invIndex, pso.RequestId, pso.SostavilFIO, pso.SostavilPos, pso.SostavilEdsDat,
-						pso.UtverdilFIO, pso.UtverdilPos, pso.UtverdilEdsDat, isDeleted: pso.IsDeleted, isProtected: pso.IsProtected, pso.SentProgressValue, pso.SentProgressTotal, pso.Note,
+						pso.UtverdilFIO, pso.UtverdilPos, pso.UtverdilEdsDat, logicalyDeleted: pso.IsDeleted, isProtected: pso.IsProtected, pso.SentProgressValue, pso.SentProgressTotal, pso.Note,
 						depDue: pso.DepDue, depName: pso.DepName, year: pso.Year);
 					Psos.Add(pvm);
 				}

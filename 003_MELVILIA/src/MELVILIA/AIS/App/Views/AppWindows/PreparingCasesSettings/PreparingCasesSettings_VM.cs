@@ -111,8 +111,8 @@ namespace MELVILIA.AIS.App.Views.AppWindows.PreparingCasesSettings
                 // The HasFlag checks make the toggle one-way. The XOR below only runs when the bit
                 // is set, so it always clears and never sets. Repeating the same value leaves the
                 // mask unchanged.
-                if (value && !_convertibleFormates.HasFlag(ConvertibleFormates.Pdf)) _convertibleFormates |= ConvertibleFormates.Pdf;
-                else if (!value && _convertibleFormates.HasFlag(ConvertibleFormates.Pdf)) _convertibleFormates ^= ConvertibleFormates.Pdf;
+                if (value && !_convertibleFormates.HasFlag(ConvertibleFormates.pdf)) _convertibleFormates |= ConvertibleFormates.pdf;
+                else if (!value && _convertibleFormates.HasFlag(ConvertibleFormates.pdf)) _convertibleFormates ^= ConvertibleFormates.pdf;
                 SetPropertyCustom(ref _convertPdf, value);
             } 
         }
@@ -125,8 +125,8 @@ namespace MELVILIA.AIS.App.Views.AppWindows.PreparingCasesSettings
             {
                 
                 // Same flag-sync rule as ConvertPdf, for Odt.
-                if (value && !_convertibleFormates.HasFlag(ConvertibleFormates.Odt)) _convertibleFormates |= ConvertibleFormates.Odt;
-                else if (!value && _convertibleFormates.HasFlag(ConvertibleFormates.Odt)) _convertibleFormates ^= ConvertibleFormates.Odt;
+                if (value && !_convertibleFormates.HasFlag(ConvertibleFormates.odt)) _convertibleFormates |= ConvertibleFormates.odt;
+                else if (!value && _convertibleFormates.HasFlag(ConvertibleFormates.odt)) _convertibleFormates ^= ConvertibleFormates.odt;
                 SetPropertyCustom(ref _convertOdt, value);
             }
         }
@@ -138,8 +138,8 @@ namespace MELVILIA.AIS.App.Views.AppWindows.PreparingCasesSettings
             set
             {
                 // Same flag-sync rule as ConvertPdf, for Rtf.
-                if (value && !_convertibleFormates.HasFlag(ConvertibleFormates.Rtf)) _convertibleFormates |= ConvertibleFormates.Rtf;
-                else if (!value && _convertibleFormates.HasFlag(ConvertibleFormates.Rtf)) _convertibleFormates ^= ConvertibleFormates.Rtf;
+                if (value && !_convertibleFormates.HasFlag(ConvertibleFormates.rtf)) _convertibleFormates |= ConvertibleFormates.rtf;
+                else if (!value && _convertibleFormates.HasFlag(ConvertibleFormates.rtf)) _convertibleFormates ^= ConvertibleFormates.rtf;
                 SetPropertyCustom(ref _convertRtf, value);
             }
         }
@@ -151,8 +151,8 @@ namespace MELVILIA.AIS.App.Views.AppWindows.PreparingCasesSettings
             set
             {
                 // Same flag-sync rule as ConvertPdf, for Docx.
-                if (value && !_convertibleFormates.HasFlag(ConvertibleFormates.Docx)) _convertibleFormates |= ConvertibleFormates.Docx;
-                else if (!value && _convertibleFormates.HasFlag(ConvertibleFormates.Docx)) _convertibleFormates ^= ConvertibleFormates.Docx;
+                if (value && !_convertibleFormates.HasFlag(ConvertibleFormates.docx)) _convertibleFormates |= ConvertibleFormates.docx;
+                else if (!value && _convertibleFormates.HasFlag(ConvertibleFormates.docx)) _convertibleFormates ^= ConvertibleFormates.docx;
                 SetPropertyCustom(ref _convertDocx, value);
             }
         }
@@ -164,8 +164,8 @@ namespace MELVILIA.AIS.App.Views.AppWindows.PreparingCasesSettings
             set
             {
                 // Same flag-sync rule as ConvertPdf, for Txt.
-                if (value && !_convertibleFormates.HasFlag(ConvertibleFormates.Txt)) _convertibleFormates |= ConvertibleFormates.Txt;
-                else if (!value && _convertibleFormates.HasFlag(ConvertibleFormates.Txt)) _convertibleFormates ^= ConvertibleFormates.Txt;
+                if (value && !_convertibleFormates.HasFlag(ConvertibleFormates.txt)) _convertibleFormates |= ConvertibleFormates.txt;
+                else if (!value && _convertibleFormates.HasFlag(ConvertibleFormates.txt)) _convertibleFormates ^= ConvertibleFormates.txt;
                 SetPropertyCustom(ref _convertTxt, value);
             }
         }
@@ -178,8 +178,8 @@ namespace MELVILIA.AIS.App.Views.AppWindows.PreparingCasesSettings
             {
                 // Same flag-sync rule as ConvertPdf, for Excel. It is the only format off by
                 // default.
-                if (value && !_convertibleFormates.HasFlag(ConvertibleFormates.Excel)) _convertibleFormates |= ConvertibleFormates.Excel;
-                else if (!value && _convertibleFormates.HasFlag(ConvertibleFormates.Excel)) _convertibleFormates ^= ConvertibleFormates.Excel;
+                if (value && !_convertibleFormates.HasFlag(ConvertibleFormates.xls)) _convertibleFormates |= ConvertibleFormates.xls;
+                else if (!value && _convertibleFormates.HasFlag(ConvertibleFormates.xls)) _convertibleFormates ^= ConvertibleFormates.xls;
                 SetPropertyCustom(ref _convertExcel, value);
             }
         }
