@@ -26,6 +26,8 @@ namespace SolteTia.Tests
                 GetOnlyPrivateCerts = true
             };
 
+            // (the settings folder follows AppFolders.HomeDir, which another test may point at a new folder)
+            Directory.CreateDirectory(Path.GetDirectoryName(IniSettingsHelper.IniWorkFilePath));
             IniSettingsReaderWriter.WriteToIni(model, false);
             var text = File.ReadAllText(IniSettingsHelper.IniWorkFilePath);
             var read = IniSettingsReaderWriter.ReadFromIni();
