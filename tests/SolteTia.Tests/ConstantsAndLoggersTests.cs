@@ -7,6 +7,7 @@ using Xunit;
 
 namespace SolteTia.Tests
 {
+    [Collection("AppFolders")]
     public class AppFoldersTests
     {
         [Fact]

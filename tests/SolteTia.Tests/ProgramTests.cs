@@ -7,7 +7,9 @@ using Xunit;
 
 namespace SolteTia.Tests
 {
-    // The program's start-up logic that runs without a window: settings file, connections, versions, converters
+    // The program's start-up logic that runs without a window: settings file, connections, versions
+    // (one collection with the AppFolders tests: the settings folder follows AppFolders.HomeDir)
+    [Collection("AppFolders")]
     public class ProgramStartTests
     {
         [Fact]
@@ -26,7 +28,6 @@ namespace SolteTia.Tests
                 GetOnlyPrivateCerts = true
             };
 
-            // (the settings folder follows AppFolders.HomeDir, which another test may point at a new folder)
             Directory.CreateDirectory(Path.GetDirectoryName(IniSettingsHelper.IniWorkFilePath));
             IniSettingsReaderWriter.WriteToIni(model, false);
             var text = File.ReadAllText(IniSettingsHelper.IniWorkFilePath);
