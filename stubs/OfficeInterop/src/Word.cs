@@ -27,11 +27,6 @@ namespace Microsoft.Office.Interop.Word
 	{
 		public Document Open(object FileName) => throw new NotSupportedException();
 
-		public Document Open(ref object FileName, ref object ConfirmConversions, ref object ReadOnly, ref object AddToRecentFiles, ref object PasswordDocument,
-			ref object PasswordTemplate, ref object Revert, ref object WritePasswordDocument, ref object WritePasswordTemplate, ref object Format,
-			ref object Encoding, ref object Visible, ref object OpenAndRepair, ref object DocumentDirection, ref object NoEncodingDialog, ref object XMLTransform)
-			=> throw new NotSupportedException();
-
 		public Document Open(object FileName, object ConfirmConversions, object ReadOnly, object AddToRecentFiles, object PasswordDocument,
 			object PasswordTemplate, object Revert, object WritePasswordDocument, object WritePasswordTemplate, object Format,
 			object Encoding, object Visible, object OpenAndRepair, object DocumentDirection, object NoEncodingDialog, object XMLTransform)
@@ -43,10 +38,6 @@ namespace Microsoft.Office.Interop.Word
 		public void Close(ref object SaveChanges, ref object OriginalFormat, ref object RouteDocument) => throw new NotSupportedException();
 
 		public void Close(object SaveChanges, ref object OriginalFormat, ref object RouteDocument) => throw new NotSupportedException();
-
-		public void ExportAsFixedFormat(string OutputFileName, WdExportFormat ExportFormat, bool OpenAfterExport, WdExportOptimizeFor OptimizeFor,
-			WdExportRange Range, int From, int To, WdExportItem Item, bool IncludeDocProps, bool KeepIRM, WdExportCreateBookmarks CreateBookmarks,
-			bool DocStructureTags, bool BitmapMissingFonts, bool UseISO19005_1, ref object FixedFormatExtClassPtr) => throw new NotSupportedException();
 
 		public void ExportAsFixedFormat(string OutputFileName, WdExportFormat ExportFormat, bool OpenAfterExport, WdExportOptimizeFor OptimizeFor,
 			WdExportRange Range, int From, int To, WdExportItem Item, bool IncludeDocProps, bool KeepIRM, WdExportCreateBookmarks CreateBookmarks,

@@ -34,7 +34,6 @@ namespace iTextSharp.text.pdf
 
 		public int CompressionLevel
 		{
-			get => _writer.CompressionLevel;
 			set => _writer.CompressionLevel = value;
 		}
 

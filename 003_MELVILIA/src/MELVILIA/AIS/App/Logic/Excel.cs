@@ -70,11 +70,8 @@ namespace MELVILIA.AIS.App.Logic
         {
             switch (value)
             {
-                case int _:
-                case long _:
-                case double _:
-                case decimal _:
-                    return new Cell { DataType = CellValues.Number, CellValue = new CellValue(System.Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)) };
+                case int i:
+                    return new Cell { DataType = CellValues.Number, CellValue = new CellValue(i.ToString(System.Globalization.CultureInfo.InvariantCulture)) };
                 case bool b:
                     return new Cell { DataType = CellValues.Boolean, CellValue = new CellValue(b ? "1" : "0") };
                 default:
