@@ -32,9 +32,6 @@ namespace EdDelo
 		public IStoredProcedures StoredProcedures { get; protected set; }
 		public IVocabularies Vocabularies { get; }
 
-		/// <summary>ISN основного кабинета основной картотеки текущего пользователя</summary>
-		public int IsnOfMainCabinetOfMainCardOfCurrentUser { get; set; }
-
 		public abstract Task<T> ExecuteScalarAsync<T>(string query);
 		public abstract Task<dynamic> ExecuteDynamicAsync(string query);
 		public abstract Task<Department_CL[]> GetDepartmentChildsAsync(int isn);

@@ -1,4 +1,5 @@
 using EdExtensions;
+using EdStorage;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -111,6 +112,7 @@ namespace EdDelo
 			{
 				case HttpStatusCode.OK:
 					AllSessionsList.Add(newLoggedClient);
+					EdFileStorage.SetSession(newLoggedClient, QueryUrl);
 
 					break;
 

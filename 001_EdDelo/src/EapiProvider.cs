@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
 using System.Threading.Tasks;
 using EdExtensions;
 
@@ -13,13 +16,12 @@ namespace EdDelo
     /// </summary>
     public sealed partial class EapiProvider : BaseProvider, IDeloProvider
     {
+        private string _connectionString;
 
         /// <summary>
-        /// Строка подключения последнего входа (для SqlQueries)
+        /// Сессия API СЭД, открытая при входе
         /// </summary>
-        internal static string LastConnectionString { get; private set; }
-
-        private string _connectionString;
+        internal EApi.Head Head { get; private set; }
 
         public EapiProvider()
         {
@@ -29,16 +31,23 @@ namespace EdDelo
         #region IDeloProvider: вход и кэш
 
         /// <summary>
-        /// Вход в базу данных СЭД (SQL Server): server - сервер, owner - база данных; без логина - учетная запись Windows
+        /// Вход в базу данных СЭД (SQL Server) owner + "_DB" и в API СЭД: server - сервер, owner - владелец
+        /// (при useIni - из office.ini); без логина - учетная запись Windows
         /// </summary>
         public async Task LoginAsync(string useIni, string server, string owner, string user, string password)
         {
+            if (bool.TryParse(useIni, out bool useOfficeIni) && useOfficeIni && File.Exists(EosLogic.OfficeIniPath))
+            {
+                string[] lines = File.ReadAllLines(EosLogic.OfficeIniPath, Encoding.Default);
+                server = lines.FirstOrDefault(x => x.ToLower().StartsWith("servername="))?.Split('=')[1] ?? server;
+                owner = lines.FirstOrDefault(x => x.ToLower().StartsWith("owner="))?.Split('=')[1] ?? owner;
+            }
             if (string.IsNullOrEmpty(server) || string.IsNullOrEmpty(owner))
-                throw new InvalidOperationException(bool.TryParse(useIni, out bool ini) && ini
+                throw new InvalidOperationException(useOfficeIni
                     ? "Параметры подключения из office.ini не получены: укажите сервер и владельца БД СЭД."
                     : "Не указаны сервер и владелец БД СЭД.");
 
-            var builder = new SqlConnectionStringBuilder { DataSource = server, InitialCatalog = owner };
+            var builder = new SqlConnectionStringBuilder { DataSource = server, InitialCatalog = owner + "_DB" };
             if (string.IsNullOrEmpty(user))
             {
                 builder.IntegratedSecurity = true;
@@ -54,7 +63,15 @@ namespace EdDelo
             using (var connection = new SqlConnection(builder.ConnectionString))
                 await connection.OpenAsync();
 
-            _connectionString = LastConnectionString = builder.ConnectionString;
+            _connectionString = builder.ConnectionString;
+            Variables.q_dbKind = (int)DatabaseKind.MSSQL;
+            Variables.q_serv = server;
+            Variables.q_base = owner;
+            Variables.q_user = new NetworkCredential(string.Empty, user ?? string.Empty).SecurePassword;
+            Variables.q_pass = new NetworkCredential(string.Empty, password ?? string.Empty).SecurePassword;
+            var head = new EApi.Head();
+            head.Open(Variables.q_dbKind, Variables.q_serv, Variables.q_base, Variables.q_user, Variables.q_pass);
+            Head = head;
             DB_SERVER = server;
             DB_OWNER = owner;
             EapiStatiko.Offi = new ParsedOfficeIni
@@ -120,7 +137,7 @@ namespace EdDelo
 
         #region IDeloProvider: SQL-запросы
 
-        private async Task<DataTable> SelectAsync(string sql, params SqlParameter[] parameters)
+        internal async Task<DataTable> SelectAsync(string sql, params SqlParameter[] parameters)
         {
             if (_connectionString == null)
                 throw new InvalidOperationException("Нет подключения к БД СЭД.");
@@ -195,9 +212,9 @@ namespace EdDelo
         /// РК с файлами читается через API СЭД
         /// </summary>
         public Task<EdRcOut> GetEdRcOutAsync(int rcIsn)
-            => Task.FromException<EdRcOut>(new EApi.EApiNotAvailableException());
+            => Task.Run(() => (EdRcOut)EdRcOut.FromEapi(EosLogic.Session.GetRc(rcIsn)));
 
-        public object GetEapiHead() => new EApi.Head();
+        public object GetEapiHead() => Head;
 
         #endregion
         /// <summary>

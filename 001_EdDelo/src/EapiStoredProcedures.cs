@@ -9,7 +9,7 @@ namespace EdDelo
 	{
 		public Task EditArAsync(int rcIsn, string apiName, string value, DataTypeKind dataType)
 		{
-			new EApi.Head().EditAr(rcIsn, apiName, value);
+			EosLogic.Session.EditAr(rcIsn, apiName, value);
 			return Task.FromResult(0);
 		}
 	}

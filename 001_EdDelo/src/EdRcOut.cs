@@ -21,6 +21,23 @@ namespace EdDelo
 		public List<EdAddProp> AddProps { get; } = new List<EdAddProp>();
 		public List<EdRubric> Rubrics { get; } = new List<EdRubric>();
 		public List<EdFile> Files { get; } = new List<EdFile>();
+
+		/// <summary>
+		/// РК из объекта РК API СЭД: его члены названы как у EdRcOut, файлы - Files (EApi.Files) с подписями EDS
+		/// </summary>
+		internal static EdRcOut FromEapi(dynamic rc)
+		{
+			var result = new EdRcOut { Isn = rc.Isn, RegNum = rc.RegNum, DocDate = rc.DocDate };
+			if (rc.Security != null)
+				result.Security = new EdSecurity(rc.Security.Name, rc.Security.Note);
+			foreach (dynamic prop in rc.AddProps)
+				result.AddProps.Add(new EdAddProp(prop.APIName, prop.ValueAsStr));
+			foreach (dynamic rubric in rc.Rubrics)
+				result.Rubrics.Add(new EdRubric(rubric.Index));
+			foreach (EApi.Files file in rc.Files)
+				result.Files.Add(new EdFile(file));
+			return result;
+		}
 	}
 
 	/// <summary>
@@ -57,18 +74,26 @@ namespace EdDelo
 	/// </summary>
 	public sealed class EdFile
 	{
-		private readonly GrafProvider _provider;
-		private readonly int _rcIsn;
+		private readonly Action<string> _saveToFolder;
 
 		internal EdFile(GrafProvider provider, int rcIsn, RcFileInfo info)
 		{
-			_provider = provider;
-			_rcIsn = rcIsn;
+			_saveToFolder = folder => Task.Run(() => provider.UnloadFileAsync(rcIsn, Isn, folder, addGuidFolder: false)).GetAwaiter().GetResult();
 			Isn = info.FileIsn;
 			Descript = info.FileName;
 			Date_CR = info.CreateDate;
 			foreach (var sign in info.SignatureContent)
 				EDSes.Add(new EdEds(sign.Isn, sign.SignKindName, sign.SignDate, sign.Content));
+		}
+
+		internal EdFile(EApi.Files file)
+		{
+			_saveToFolder = folder => file.Contents.PREPARE(folder);
+			Isn = file.Isn;
+			Descript = file.Descript;
+			Date_CR = file.Date_CR is DateTime date ? date : DateTime.MinValue;
+			foreach (EApi.FileEDS sign in file.EDS)
+				EDSes.Add(new EdEds(sign));
 		}
 
 		public int Isn { get; }
@@ -83,7 +108,7 @@ namespace EdDelo
 		/// </summary>
 		public void SaveToFile(string folder)
 		{
-			Task.Run(() => _provider.UnloadFileAsync(_rcIsn, Isn, folder, addGuidFolder: false)).GetAwaiter().GetResult();
+			_saveToFolder(folder);
 		}
 	}
 
@@ -92,14 +117,23 @@ namespace EdDelo
 	/// </summary>
 	public sealed class EdEds
 	{
-		private readonly string _content;
+		private readonly Action<string> _saveToFile;
 
-		internal EdEds(int isn, string signKindName, DateTime signDate, string content)
+		internal EdEds(int isn, string signKindName, DateTime signDate, byte[] content)
 		{
 			Isn = isn;
 			SignKind = new EdSignKind(signKindName);
 			SignDate = signDate;
-			_content = content;
+			if (content != null && content.Length > 0)
+				_saveToFile = path => File.WriteAllBytes(path, content);
+		}
+
+		internal EdEds(EApi.FileEDS sign)
+		{
+			Isn = sign.Isn;
+			SignKind = new EdSignKind(sign.SignKind.Name);
+			SignDate = sign.SignDate is DateTime date ? date : DateTime.MinValue;
+			_saveToFile = sign.SaveToFile;
 		}
 
 		public int Isn { get; }
@@ -120,9 +154,9 @@ namespace EdDelo
 		/// </summary>
 		public void SaveToFile(string path, ref bool uploaded)
 		{
-			if (string.IsNullOrEmpty(_content))
+			if (_saveToFile == null)
 				return;
-			File.WriteAllText(path, _content);
+			_saveToFile(path);
 			uploaded = true;
 		}
 	}

@@ -27,11 +27,24 @@ namespace EdDelo
 		}
 
 		/// <summary>
-		/// РК с файлами (объект API СЭД)
+		/// Сессия API СЭД, открытая при входе в базу данных СЭД
+		/// </summary>
+		internal static EApi.Head Session => (DeloProviderMgr.Current as EapiProvider)?.Head ?? throw new EApi.EApiNotAvailableException();
+
+		/// <summary>
+		/// РК с файлами (объект API СЭД); не получена - null, причина в журнале
 		/// </summary>
 		public static dynamic GetRc(int rcIsn)
 		{
-			return new EApi.Head().GetRc(rcIsn);
+			try
+			{
+				return Session.GetRc(rcIsn);
+			}
+			catch (Exception ex)
+			{
+				ExternalLogger.Write($"РК {rcIsn} не получена: {ex.Message}", nameof(GetRc));
+				return null;
+			}
 		}
 
 		/// <summary>
@@ -39,7 +52,7 @@ namespace EdDelo
 		/// </summary>
 		public static void ViewRc(int rcIsn)
 		{
-			new EApi.Head().ViewRc(rcIsn);
+			Session.ViewRc(rcIsn);
 		}
 	}
 
@@ -57,7 +70,7 @@ namespace EdDelo
 			try
 			{
 				LastError = null;
-				return Convert.ToBoolean(new EApi.Head().RunProcedure(procedure, parameters));
+				return Convert.ToBoolean(EosLogic.Session.RunProcedure(procedure, parameters));
 			}
 			catch (Exception ex)
 			{
@@ -66,9 +79,22 @@ namespace EdDelo
 			}
 		}
 
-		/// <summary>Значение дополнительного реквизита РК</summary>
+		/// <summary>Значение дополнительного реквизита РК через текущий провайдер СЭД (dataType - имя DataTypeKind, иначе строка)</summary>
 		public static bool EDIT_AR(int rcIsn, string apiName, string dataType, string value)
-			=> Run(nameof(EDIT_AR), rcIsn, apiName, dataType, value);
+		{
+			try
+			{
+				LastError = null;
+				Enum.TryParse(dataType, true, out DataTypeKind kind);
+				Task.Run(() => DeloProviderMgr.Current.StoredProcedures.EditArAsync(rcIsn, apiName, value, kind)).GetAwaiter().GetResult();
+				return true;
+			}
+			catch (Exception ex)
+			{
+				LastError = ex.Message;
+				return false;
+			}
+		}
 
 		/// <summary>Добавляет файл в РК; isnFile получает ISN нового файла</summary>
 		public static bool SAVE_FILE_WF(ref int? isnFile, int rcIsn, int rcKind, string fileName, string description, int security,

@@ -15,6 +15,7 @@ namespace EdDelo {
 
         public GrafProvider ( ) {
             StoredProcedures = new GrafStoredProcedures { Owner = this };
+            AuthKind = AuthKindEnum.UTP;
         }
 
         #region IDeloProvider: вход и кэш
@@ -22,11 +23,8 @@ namespace EdDelo {
         public async Task LoginAsync ( string server, string user, string password ) {
             CoreHost.Init ( server );
             await CoreHost.LoginAsync ( user, password );
-            EdFileStorage.SetSession ( CoreHost.LastSession, CoreHost.QueryUrl );
-            AuthKind = AuthKindEnum.UTP;
             DB_SERVER = server;
             await UpdateCacheAsync ( );
-            await GetIsnOfMainCabinetOfMainCardOfCurrentUserAsync ( );
         }
 
         /// <summary>
@@ -148,10 +146,11 @@ namespace EdDelo {
             => await IsForwardGroupSelectedForDocGroupAsync ( docGroupIsn ) ? 1 : 0;
 
         /// <summary>
-        ///     РК: номер, дата, гриф, рубрики, значения дополнительных реквизитов группы документов и файлы
+        ///     РК: номер, дата, гриф, рубрики, значения дополнительных реквизитов группы документов
+        ///     (под их именами API СЭД, как в режиме базы данных) и файлы
         /// </summary>
         public async Task<EdRcOut> GetEdRcOutAsync ( int rcIsn ) {
-            JObject response = await QueryAsync ( "{getDocRc(isnDoc:" + rcIsn + "){isnDoc,freeNum,docDate,securityCl{grifName,note},refRubrics{rubricCl{rubricCode}},docgroupCl{arDocgroups{arDescript{gqlApiName}}}}}" );
+            JObject response = await QueryAsync ( "{getDocRc(isnDoc:" + rcIsn + "){isnDoc,freeNum,docDate,securityCl{grifName,note},refRubrics{rubricCl{rubricCode}},docgroupCl{arDocgroups{arDescript{apiName,gqlApiName}}}}}" );
             var rc = response [ "data" ]? [ "getDocRc" ];
             if ( rc == null || rc.Type == JTokenType.Null )
                 return null;
@@ -166,14 +165,15 @@ namespace EdDelo {
                 result.Rubrics.Add ( new EdRubric ( rubric [ "rubricCl" ]?.Value<string> ( "rubricCode" ) ) );
 
             var apiNames = ( rc [ "docgroupCl" ]? [ "arDocgroups" ] ?? new JArray ( ) )
-                .Select ( x => x [ "arDescript" ]?.Value<string> ( "gqlApiName" ) )
-                .Where ( x => !string.IsNullOrEmpty ( x ) )
-                .Select ( x => char.ToLower ( x [ 0 ] ) + x.Substring ( 1 ) ).Distinct ( ).ToList ( );
+                .Select ( x => x [ "arDescript" ] )
+                .Where ( x => !string.IsNullOrEmpty ( x?.Value<string> ( "gqlApiName" ) ) )
+                .GroupBy ( x => char.ToLower ( x.Value<string> ( "gqlApiName" ) [ 0 ] ) + x.Value<string> ( "gqlApiName" ).Substring ( 1 ) )
+                .ToDictionary ( x => x.Key, x => x.First ( ).Value<string> ( "apiName" ) ?? x.Key );
             if ( apiNames.Count > 0 ) {
-                JObject values = await QueryAsync ( "{getDocRc(isnDoc:" + rcIsn + "){arRcValue{" + string.Join ( " ", apiNames ) + "}}}" );
+                JObject values = await QueryAsync ( "{getDocRc(isnDoc:" + rcIsn + "){arRcValue{" + string.Join ( " ", apiNames.Keys ) + "}}}" );
                 var ar = values [ "data" ] [ "getDocRc" ] [ "arRcValue" ];
                 foreach ( var name in apiNames )
-                    result.AddProps.Add ( new EdAddProp ( name, ar? [ name ]?.Type == JTokenType.Null ? null : ( string ) ar? [ name ] ) );
+                    result.AddProps.Add ( new EdAddProp ( name.Value, ar? [ name.Key ]?.Type == JTokenType.Null ? null : ( string ) ar? [ name.Key ] ) );
             }
 
             foreach ( var file in await GetFileListAsync ( rcIsn, true ) )

@@ -84,11 +84,13 @@ namespace EdDelo
         }
 
         /// <summary>
-        /// Записывает значение дополнительного реквизита РК (строки - в кавычках, числа - как есть)
+        /// Записывает значение дополнительного реквизита РК (строки - в кавычках, числа - как есть);
+        /// имя API СЭД ("Nzey_Id_Document") на сервере СЭД пишется без подчеркиваний ("nzeyIdDocument")
         /// </summary>
         public async Task EditArAsync(int rcIsn, string apiName, string value, DataTypeKind dataType)
         {
-            string field = char.ToLower(apiName[0]) + apiName.Substring(1);
+            string field = apiName.Replace("_", string.Empty);
+            field = char.ToLower(field[0]) + field.Substring(1);
             string literal = value == null ? "null" : dataType == DataTypeKind.Number ? value : ToGrafLiteral(value);
             dynamic result = await Owner.ExecuteDynamicAsync("mutation{updateDocRc(input:{clientMutationId:\"editAr\",data:{isnDoc:" + rcIsn
                 + ",arRcValue:{" + field + ":" + literal + "}}}){success,clientMutationId,message,messageCode,systemMessage}}");

@@ -166,26 +166,7 @@ namespace EdDelo
 	{
 		public AddrModel(int isn, int rcIsn, object sendPerson, object isnDelivery, object sendDate, object isnContact, object note, object regN, object regDate)
 		{
-			Isn = isn;
-			RcIsn = rcIsn;
-			SendPerson = sendPerson as string;
-			IsnDelivery = isnDelivery is DBNull || isnDelivery == null ? (int?)null : Convert.ToInt32(isnDelivery);
-			SendDate = sendDate as DateTime?;
-			IsnContact = isnContact is DBNull || isnContact == null ? (int?)null : Convert.ToInt32(isnContact);
-			Note = note as string;
-			RegN = regN as string;
-			RegDate = regDate as DateTime?;
 		}
-
-		public int Isn { get; }
-		public int RcIsn { get; }
-		public string SendPerson { get; }
-		public int? IsnDelivery { get; }
-		public DateTime? SendDate { get; }
-		public int? IsnContact { get; }
-		public string Note { get; }
-		public string RegN { get; }
-		public DateTime? RegDate { get; }
 	}
 
 	/// <summary>
@@ -196,13 +177,10 @@ namespace EdDelo
 		public GrafEds(string raw, string signBase64)
 		{
 			Raw = raw;
-			SignBase64 = signBase64;
 		}
 
 		/// <summary>Содержимое файла подписи как текст</summary>
 		public string Raw { get; }
-		/// <summary>Подпись (CMS) в Base64</summary>
-		public string SignBase64 { get; }
 	}
 
 	/// <summary>
@@ -220,7 +198,6 @@ namespace EdDelo
 	public enum LoginKind
 	{
 		ViaUsernameAndPassword,
-		ViaOsAccess,
-		DirectionPassword
+		ViaOsAccess
 	}
 }

@@ -108,7 +108,8 @@ namespace SolteTia.TelleNor
                 }
                 // Backslashes are escaped before quotes, so the added escape characters are not
                 // doubled again.
-                query_EPG = "{arDescriptsPg(filter:{gqlApiName:{equal:{value:\"" + apiName?.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"}}}){totalCount}}";
+                // On the server the name is spelled without underscores ("Nzey_Id_Document" - "NzeyIdDocument").
+                query_EPG = "{arDescriptsPg(filter:{gqlApiName:{equal:{value:\"" + apiName?.Replace("_", "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"}}}){totalCount}}";
                 {
                     int scalar = await Hatiko.CurrentProvider.ExecuteScalarAsync<int>(query_EPG);
 

@@ -18,7 +18,16 @@ namespace SolteTia.TelleNor
         /// </summary>
         public static OrganizModel SelectOrganiz()
         {
-            var organizations = Task.Run(GetOrganizationsAsync).GetAwaiter().GetResult();
+            List<OrganizModel> organizations;
+            try
+            {
+                organizations = Task.Run(GetOrganizationsAsync).GetAwaiter().GetResult();
+            }
+            catch (Exception ex)
+            {
+                DialogFactory.ShowError(ex.Message, "Ошибка");
+                organizations = new List<OrganizModel>();
+            }
             int index = SelectWindow.GetSelectedItemIndex("Выбор организации", organizations.Select(x => x.Name).ToList());
             return index < 0 ? null : organizations[index];
         }

@@ -105,9 +105,9 @@ namespace SolteTia.TelleNor
         {
             // Backslashes are escaped before quotes; the other order would double the backslash
             // just added in front of each quote.
-            string cardDuesStr = "(" + string.Join(", ", cards.Select(x => "\"" + x.DCode?.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"")) + ")";
-            string nomFilter = " AND deppg.due in " + cardDuesStr;
-            string query = "{departmentsPg(filter:{isNode:{equal:{value:\"0\"}},isnHighNode:{isNull:{value:\"false\"}}" + nomFilter + "}){items{due,isnHighNode,isnNode,classifName,deleted,isNode,departmentDue,departmentIndex,startDate,endDate}}}";
+            string cardDuesStr = string.Join("", cards.Select(x => "{value:\"" + x.DCode?.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"}"));
+            string nomFilter = "{departmentDue:{in:[" + cardDuesStr + "]}}";
+            string query = "{departmentsPg(filter:{and:[{isNode:{equal:{value:0}}}{isnHighNode:{isNull:false}}" + nomFilter + "]}){items{due,isnHighNode,isnNode,classifName,deleted,isNode,departmentDue,departmentIndex,startDate,endDate}}}";
 
             dynamic response = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
 

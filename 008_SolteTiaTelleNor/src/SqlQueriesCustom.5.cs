@@ -246,9 +246,13 @@ namespace SolteTia.TelleNor
                     // group numbers can have gaps. For example, with five documents where the
                     // third is linked to the first, the groups come out as 1, 2, 1, 4, 5.
                     n_groupnum++;
-                    if (!doc.NumGroup.HasValue)
+                    // Links are read for every document, since HasRefDoc needs them; only a document
+                    // with no group yet opens one and hands it to its linked documents.
+                    bool opensGroup = !doc.NumGroup.HasValue;
+                    doc.LinkedRcsIsns = new List<int>();
                     {
-                        doc.NumGroup = n_groupnum;
+                        if (opensGroup)
+                            doc.NumGroup = n_groupnum;
                         // Only the outgoing links of each document are read. A link stored only on
                         // the later-sorted document is picked up when that document's turn comes,
                         // and only if it has no group by then.
@@ -288,13 +292,14 @@ namespace SolteTia.TelleNor
                                 continue;
                             }
                             int ldocIsn = Convert.ToInt32(row["ISN_LINKED_DOC"]);
+                            doc.LinkedRcsIsns.Add(ldocIsn);
                             foreach (DocRcModel doc1 in result)
                             {
                                 // Only documents of this case that have no group yet get this
                                 // number. A document that already belongs to an earlier group
                                 // keeps that group, so links are not followed transitively through
                                 // it.
-                                if (doc1.Isn == ldocIsn && !doc1.NumGroup.HasValue)
+                                if (opensGroup && doc1.Isn == ldocIsn && !doc1.NumGroup.HasValue)
                                 {
                                     doc1.NumGroup = n_groupnum;
                                 }

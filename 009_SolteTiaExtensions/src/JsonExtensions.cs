@@ -16,7 +16,7 @@ namespace SolteTia.Extensions
 		{
 			// The source is copied into a new JObject, so the lookup never changes the caller's
 			// object.
-			var s = new JObject((dynamic)source);
+			var s = JObject.FromObject(source);
 			if (s.ContainsKey(tokenName))
 			{
 				var m = s[tokenName].Value<string>();
@@ -36,7 +36,7 @@ namespace SolteTia.Extensions
 		/// <param name="tokenName">Имя метода</param>
 		public static string GetTokenValueStr(object source, string tokenName)
 		{
-			var s = new JObject((dynamic)source);
+			var s = JObject.FromObject(source);
 			if (s.ContainsKey(tokenName))
 			{
 				var m = s[tokenName].Value<string>();

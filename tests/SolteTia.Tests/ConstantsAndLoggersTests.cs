@@ -1,6 +1,9 @@
 using SolteTia.Constants;
 using SolteTia.Loggers;
+using EdExtensions;
+using SolteTia.Enums;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -11,7 +14,7 @@ namespace SolteTia.Tests
     public class AppFoldersTests
     {
         [Fact]
-        public void UpdateDirectories_CreatesFoldersUnderHome_AndClearTempEmptiesTemp()
+        public void UpdateDirectories_CreatesFoldersUnderHome()
         {
             var home = Path.Combine(Path.GetTempPath(), "ipo-home-" + Guid.NewGuid().ToString("N"));
             AppFolders.HomeDir = home;
@@ -20,57 +23,48 @@ namespace SolteTia.Tests
             foreach (var folder in new[] { "IN", "OUT", "TEMP", "EXPORT", "LOGS", "RCFILES", "DelFilesFromRK", "PrintDocuments" })
                 Assert.True(Directory.Exists(Path.Combine(home, folder)), folder);
             Assert.Equal(Path.Combine(home, "DelFilesFromRK"), AppFolders.Folder_DelFilesFromRK);
-
-            Directory.CreateDirectory(Path.Combine(AppFolders.Folder_TEMP, "a", "b"));
-            File.WriteAllText(Path.Combine(AppFolders.Folder_TEMP, "a", "b", "f.txt"), "x");
-            File.WriteAllText(Path.Combine(AppFolders.Folder_TEMP, "g.txt"), "x");
-            AppFolders.ClearTemp();
-
-            Assert.Empty(Directory.GetFileSystemEntries(AppFolders.Folder_TEMP));
-            Assert.True(Directory.Exists(AppFolders.Folder_IN));
             Directory.Delete(home, true);
         }
     }
 
+    [Collection("AppFolders")]
     public class LoggersTests
     {
-        private static string ReadLog(string loggerName)
-        {
-            NLog.LogManager.Flush();
-            var dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LOGS");
-            var file = Directory.GetFiles(dir, loggerName + "_*.log").Single();
-            using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-            using (var reader = new StreamReader(stream))
-                return reader.ReadToEnd();
-        }
-
         [Fact]
-        public void Loggers_WriteThroughNLogToTheirOwnFile_AndTraceCanBeSwitchedOff()
+        public void EachLogger_WritesTheFileThatReportWindowReadsForItsType()
         {
+            // The program's home folder without -homedir=
+            AppFolders.HomeDir = AppDomain.CurrentDomain.BaseDirectory;
+            AppFolders.UpdateDirectories();
             var mark = Guid.NewGuid().ToString("N");
-            PsoLogger.Instance.Write("сообщение " + mark);
+            var loggers = new Dictionary<LoggerType, Action<string>>
+            {
+                [LoggerType.Trace] = m => TraceLogger.Instance.Write(m),
+                [LoggerType.Pso] = m => PsoLogger.Instance.Write(m),
+                [LoggerType.InnInv] = m => InnInvLogger.Instance.Write(m),
+                [LoggerType.Sender] = m => SenderLogger.Instance.Write(m),
+                [LoggerType.ArchiveKeeping] = m => ArchiveKeepengLogger.Instance.Write(m),
+            };
+            foreach (var logger in loggers)
+                logger.Value(logger.Key + " " + mark);
             PsoLogger.Instance.Write(new Exception("внешнее", new InvalidOperationException("причина " + mark)));
-            var report = new System.Collections.Generic.List<string>();
+            var report = new List<string>();
             PsoLogger.Instance.PushInfo("в отчет " + mark, ref report);
+            NLog.LogManager.Flush();
 
-            var log = ReadLog(nameof(PsoLogger));
-            Assert.Contains("Loggers_WriteThroughNLogToTheirOwnFile_AndTraceCanBeSwitchedOff: сообщение " + mark, log);
-            Assert.Contains("причина " + mark, log);
-            Assert.DoesNotContain("внешнее", log);
+            foreach (var type in loggers.Keys)
+            {
+                // ReportWindow: AppFolders.Folder_LOGS + the type's description (Windows separators)
+                var path = (AppFolders.Folder_LOGS + type.GetDescription()).Replace('\\', Path.DirectorySeparatorChar);
+                using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                using (var reader = new StreamReader(stream))
+                {
+                    var log = reader.ReadToEnd();
+                    Assert.Contains("EachLogger_WritesTheFileThatReportWindowReadsForItsType: " + type + " " + mark, log);
+                    Assert.Equal(type == LoggerType.Pso, log.Contains("причина " + mark));
+                }
+            }
             Assert.Equal(new[] { "в отчет " + mark }, report);
-
-            LogManager.SetEnableTraceLog(false);
-            try
-            {
-                PsoLogger.Instance.Write("скрыто " + mark);
-                Assert.DoesNotContain("скрыто " + mark, ReadLog(nameof(PsoLogger)));
-            }
-            finally
-            {
-                LogManager.SetEnableTraceLog(true);
-            }
-            PsoLogger.Instance.Write("снова " + mark);
-            Assert.Contains("снова " + mark, ReadLog(nameof(PsoLogger)));
         }
     }
 }

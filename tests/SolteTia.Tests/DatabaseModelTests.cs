@@ -45,10 +45,10 @@ namespace SolteTia.Tests
                 "WEB_RECEIVED_PACKAGES_ELEMENTS", "WEB_PACKAGES_CONTENTS" })
                 Assert.Contains($"create table [dbo].[{table}]", script);
 
-            // Computed members stay out of the tables; the inventory is linked to its case by DELO_LIST_ITEMID
-            Assert.DoesNotContain("[IsXML]", script);
-            Assert.DoesNotContain("SignsKindsToSendInEoPackageArray", script);
+            // The inventory is linked to its case by DELO_LIST_ITEMID; the case's current inventory is one column, IDXmlInInv
             Assert.Contains("[DELO_LIST_ITEMID] [int] null", script);
+            Assert.Contains("foreign key ([IDXmlInInv]) references [dbo].[INNINV_XML]", script);
+            Assert.DoesNotContain("ActualInnInv_Id", script);
         }
     }
 
@@ -120,30 +120,45 @@ namespace SolteTia.Tests
         public void DeloStatus_ReachesTheActualXmlOnlyWhenAsked()
         {
             var delo = new DELO_LIST_ITEM { ISN = 10, NumberIndex = "01-02", IndexInInventory = 3, ActualInnInv = new INNINV_XML_ITEM() };
-            delo.ActualInnInv.DocXmls.Add(new DOC_XML_ITEM());
             var xml = new DELO_XML_ITEM();
             xml.FillBy(delo, 12, 4, null);
             Assert.Equal(10, xml.SedIsn);
             Assert.Equal(3, xml.IndexInInventory);
             Assert.Equal(4, xml.NumberKeeping);
-            Assert.Single(xml.DocXmls);
+            Assert.Same(delo.ActualInnInv, xml.XmlInInv);
 
             delo.SetActualDeloXml(xml);
-            Assert.Same(xml, delo.CurrentActualXml);
             delo.SetStatus(DeloItemStatusKind.СформXmlДляДела, false);
             Assert.Equal(DeloItemStatusKind.ИдетФормXmlДляВнОписи, xml.Status);
             delo.SetStatus(DeloItemStatusKind.УспешнОтправПакетПСОсXmlДляДела, true);
             Assert.Equal(DeloItemStatusKind.УспешнОтправПакетПСОсXmlДляДела, xml.Status);
         }
 
+        // "Создать XML" (Tab040) reads the languages of a case's documents from its current inner inventory, before the case has its own XML
+        [Fact]
+        public void PsoXmlCreation_ReadsTheLanguagesOfTheCurrentInnerInventory()
+        {
+            var inventory = new INNINV_XML_ITEM();
+            inventory.DocXmls.Add(new DOC_XML_ITEM { DocLang = { new DOC_LANGUAGE { Code = "ru" }, new DOC_LANGUAGE { Code = "be" } } });
+            inventory.DocXmls.Add(new DOC_XML_ITEM { DocLang = { new DOC_LANGUAGE { Code = "ru" } } });
+            var delo = new DELO_LIST_ITEM { ActualInnInv = inventory };
+
+            var languages = typeof(MELVILIA.AIS.App.PsoXmlController).GetMethod("GetAllLanguages", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { delo });
+            Assert.Equal(new[] { "be", "ru" }, languages);
+        }
+
         [Fact]
         public void AuditFields_AndComputedFileMembers()
         {
+            int userId = SolteTia.Constants.AppVariables.CurrentUserId;
             SolteTia.Constants.AppVariables.CurrentUserId = 42;
             var file = new IPO_FILE { FileType = IpoFileTypeKind.PsoDocx };
+            SolteTia.Constants.AppVariables.CurrentUserId = userId;
             Assert.Equal(42, file.CREATE_WHO);
             Assert.False(file.IsXML);
             Assert.Equal("DOCX", file.DocumentType);
+            Assert.True(file.DocumentTypeForImage);
             var param = new PSO_PARAM();
             Assert.Equal(param.CREATE_DATE, param.CHANGE_DATE);
 

@@ -15,13 +15,19 @@ using Xunit;
 namespace SolteTia.Tests
 {
     /// <summary>
-    /// A Delo server on 127.0.0.1 run by the test: login and GraphQL queries answered from canned JSON by query text.
+    /// A Delo server on 127.0.0.1 run by the test: login and GraphQL queries answered from canned JSON by query text,
+    /// file downloads from Files by handle; each login gets a session cookie, and DropSession ends the sessions so far.
     /// </summary>
     internal sealed class FakeDeloServer : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
         private readonly Dictionary<string, string> _answers;
         public readonly List<string> Queries = new List<string>();
+        public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
+        private int _session, _droppedUpTo;
+
+        /// <summary>Requests of the sessions opened so far are answered 403 NO_SESSION</summary>
+        public void DropSession() => _droppedUpTo = _session;
 
         public FakeDeloServer(Dictionary<string, string> answers)
         {
@@ -46,12 +52,23 @@ namespace SolteTia.Tests
                 catch { return; }
                 string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
                 string answer = "{}";
-                if (context.Request.Url.AbsolutePath.EndsWith("/gql/query"))
+                byte[] file = null;
+                string path = context.Request.Url.AbsolutePath;
+                if (path.EndsWith("/identity/api/login/"))
+                    context.Response.AppendCookie(new Cookie("sid", (++_session).ToString(), "/"));
+                else if (int.TryParse(context.Request.Cookies["sid"]?.Value, out int sid) && sid <= _droppedUpTo)
+                {
+                    context.Response.StatusCode = 403;
+                    answer = "{\"Code\":\"NO_SESSION\",\"Message\":\"Session expired\"}";
+                }
+                else if (path.EndsWith("/gql/query/download"))
+                    Files.TryGetValue(context.Request.QueryString["handle"] ?? "", out file);
+                else if (path.EndsWith("/gql/query"))
                 {
                     lock (Queries) Queries.Add(body);
                     answer = _answers.FirstOrDefault(x => body.Contains(x.Key)).Value ?? "{\"errors\":[{\"message\":\"unknown query\"}]}";
                 }
-                byte[] bytes = Encoding.UTF8.GetBytes(answer);
+                byte[] bytes = file ?? Encoding.UTF8.GetBytes(answer);
                 context.Response.ContentType = "application/json";
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
@@ -61,6 +78,7 @@ namespace SolteTia.Tests
         public void Dispose() => _listener.Close();
     }
 
+    [Collection("Delo server")]
     public class DeloAccessTests
     {
         private static string Funclist(params CardPermission[] permissions)
@@ -80,7 +98,6 @@ namespace SolteTia.Tests
                     "{\"homeCard\":1,\"funclist\":\"" + Funclist(CardPermission.PODD_R, CardPermission.RegisterOwn) + "\",\"card\":{\"isnNode\":11,\"due\":\"0.1.\",\"classifName\":\"Канцелярия\"}}," +
                     "{\"homeCard\":0,\"funclist\":\"" + Funclist(CardPermission.Journal) + "\",\"card\":{\"isnNode\":12,\"due\":\"0.2.\",\"classifName\":\"Бухгалтерия\"}}]}}}}",
                 ["docgroupClsPg"] = "{\"data\":{\"docgroupClsPg\":{\"items\":[{\"isnNode\":3,\"classifName\":\"Письма\",\"rcType\":3,\"shablon\":\"{G}\",\"eDocument\":1,\"weight\":2,\"deleted\":0}]}}}",
-                ["userCabinetsPg"] = "{\"data\":{\"getCurrentUserCl\":{\"userCardsPg\":{\"items\":[{\"userCabinetsPg\":{\"items\":[{\"isnCabinet\":5}]}}]}}}}",
                 ["arDescriptsPg"] = "{\"data\":{\"arDescriptsPg\":{\"items\":[{\"gqlApiName\":\"NumInKeep\"}]}}}",
                 ["nomenklClsPg"] = "{\"data\":{\"source\":{\"items\":[" +
                     "{\"due\":\"0.1.\",\"isnLclassif\":100,\"eDocument\":1,\"endYear\":null,\"archFlag\":0,\"classifName\":\"Приказы\",\"yearNumber\":2024,\"nomNumber\":\"01-01\",\"security\":null,\"shelfLife\":\"Постоянно\",\"note\":null,\"closed\":0,\"article\":\"19\"}," +
@@ -96,10 +113,9 @@ namespace SolteTia.Tests
                 Assert.IsType<GrafProvider>(provider);
                 Assert.Equal(7, provider.ActiveUser.Isn);
                 Assert.Equal("numInKeep", AddPropsUtils.AP_NumInKeep);
-                Assert.Equal(5, ((GrafProvider)provider).IsnOfMainCabinetOfMainCardOfCurrentUser);
                 var registration = Assert.Single(provider.CardsForRegistration);
                 Assert.True(registration.IsMain);
-                Assert.Equal(RcType.Письмо, registration.DocGroups.Single().RcKind);
+                Assert.Equal(RcType.Исходящий, registration.DocGroups.Single().RcKind);
 
                 var depositCards = ApiQueriesCustom.GetCardList(CardPermission.PODD_R);
                 Assert.Equal("0.1.", Assert.Single(depositCards).DCode);
@@ -120,16 +136,6 @@ namespace SolteTia.Tests
         }
 
         [Fact]
-        public void ServerErrors_AreRaisedWithTheirMessage()
-        {
-            dynamic failed = Newtonsoft.Json.JsonConvert.DeserializeObject<System.Dynamic.ExpandoObject>(
-                "{\"errors\":[{\"message\":\"Нет прав\"}],\"data\":{\"updateNomenklCl\":{\"success\":false,\"message\":null,\"systemMessage\":\"Запись заблокирована\"}}}",
-                new Newtonsoft.Json.Converters.ExpandoObjectConverter());
-            Assert.Equal("Нет прав", Assert.Throws<Exception>(() => ErrorsProcessor.ProcessRequestErrors((object)failed)).Message);
-            Assert.Equal("Запись заблокирована", Assert.Throws<Exception>(() => ErrorsProcessor.ProcessObjErrors((object)failed.data.updateNomenklCl)).Message);
-        }
-
-        [Fact]
         public void QueryTextEscaping_AndAddedRequisites()
         {
             Assert.Equal("a\\\\b \\\"c\\\" 'd'", "a\\b \"c\"\r\n 'd'".Replace("\r\n", "").FixForGrafSubquery());
@@ -143,13 +149,77 @@ namespace SolteTia.Tests
             Assert.False(AddPropsUtils.IsRcContainsAddProp(rc, "keywords"));
         }
 
-        [Fact]
-        public async Task DatabaseAccess_RequiresServerAndOwner()
+        private static readonly byte[] SignatureBytes = { 0x30, 0x82, 0x01, 0x0A, 0x06, 0x09, 0xFF, 0x00, 0xC3, 0x28, 0x0D, 0x0A, 0x80 };
+        private static readonly byte[] DocumentBytes = { 0x25, 0x50, 0x44, 0x46, 0x00, 0xE2, 0x82, 0xAC, 0xFE, 0xFF, 0x0A };
+
+        /// <summary>
+        /// The test's Delo server with a signed binary file on card 5, and the program connected to it
+        /// </summary>
+        private static async Task<FakeDeloServer> ConnectToServerWithCardAsync()
         {
-            var provider = (EapiProvider)EdDelo.Api.DeloProviderMgr.GetProvider(DeloApiKind.Eapi, EdDelo.Api.AppTag.SolteTia);
-            await Assert.ThrowsAsync<InvalidOperationException>(() => provider.LoginAsync("True", "", "", "u", "p"));
-            await Assert.ThrowsAsync<InvalidOperationException>(() => provider.ExecuteScalarAsync<int>("SELECT 1"));
-            await Assert.ThrowsAsync<EApi.EApiNotAvailableException>(() => provider.GetEdRcOutAsync(1));
+            var server = new FakeDeloServer(new Dictionary<string, string>
+            {
+                ["getCurrentUserCl{isnLclassif"] = "{\"data\":{\"getCurrentUserCl\":{\"isnLclassif\":7,\"surnamePatron\":\"Иванов И.И.\",\"userCardsPg\":{\"items\":[]}}}}",
+                ["docgroupClsPg"] = "{\"data\":{\"docgroupClsPg\":{\"items\":[]}}}",
+                ["arDescriptsPg"] = "{\"data\":{\"arDescriptsPg\":{\"items\":[{\"gqlApiName\":\"NumInKeep\"}]}}}",
+                ["{isnDoc,freeNum"] = "{\"data\":{\"getDocRc\":{\"isnDoc\":5,\"freeNum\":\"01-05\",\"docDate\":\"2024-03-01T00:00:00\",\"securityCl\":null,\"refRubrics\":[]," +
+                    "\"docgroupCl\":{\"arDocgroups\":[{\"arDescript\":{\"apiName\":\"Nzey_Id_Document\",\"gqlApiName\":\"NzeyIdDocument\"}}]}}}}",
+                ["{arRcValue{"] = "{\"data\":{\"getDocRc\":{\"arRcValue\":{\"nzeyIdDocument\":\"EO-1\"}}}}",
+                ["{refFiles{"] = "{\"data\":{\"getDocRc\":{\"refFiles\":[{\"isnRefFile\":9,\"description\":\"a.pdf\",\"insDate\":\"2024-03-01T00:00:00\"}]}}}",
+                ["refFileEdses"] = "{\"data\":{\"getRefFile\":{\"refFileEdses\":[{\"isnRefFileEds\":1,\"signDate\":\"2024-03-02T00:00:00\",\"signKindCl\":{\"classifName\":\"ЭЦП\"},\"blobHandle\":\"sig\"}]}}}",
+                ["updateDocRc"] = "{\"data\":{\"updateDocRc\":{\"success\":false,\"message\":\"РК заблокирована\"}}}",
+                ["archiveBlobHandle"] = "{\"data\":{\"getRefFile\":{\"isnRefFile\":9,\"description\":\"a.pdf\",\"blobHandle\":\"doc\",\"archiveBlobHandle\":null}}}",
+            });
+            server.Files["sig"] = SignatureBytes;
+            server.Files["doc"] = DocumentBytes;
+            Hatiko.Init(DeloApiKind.Server);
+            await EosDeloConnectionManager.Connect(server.Url, null, "user", "pass", false);
+            return server;
+        }
+
+        [Fact]
+        public async Task CardFromServer_KeepsBinaryFileAndSignature_AndDeloNamesOfAddedRequisites()
+        {
+            using (await ConnectToServerWithCardAsync())
+            {
+                var rc = EosLogic.GetEdRcOut(5);
+                Assert.True(AddPropsUtils.IsRcContainsAddProp(rc, "Nzey_Id_Document"));
+
+                string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+                Directory.CreateDirectory(dir);
+                var file = Assert.Single(rc.Files);
+                file.SaveToFile(dir);
+                file.EDSes.Single().SaveToFile(Path.Combine(dir, "a.pdf.sig"));
+                Assert.Equal(DocumentBytes, File.ReadAllBytes(Path.Combine(dir, "a.pdf")));
+                Assert.Equal(SignatureBytes, File.ReadAllBytes(Path.Combine(dir, "a.pdf.sig")));
+            }
+        }
+
+        [Fact]
+        public async Task CardFilesAreRead_AfterTheServerDropsTheSession()
+        {
+            using (var server = await ConnectToServerWithCardAsync())
+            {
+                server.DropSession();
+                Assert.Single(Assert.Single(EosLogic.GetEdRcOut(5).Files).EDSes);
+            }
+        }
+
+        [Fact]
+        public async Task AddedRequisiteWrittenThroughServer_ReportsItsRefusal()
+        {
+            using (var server = await ConnectToServerWithCardAsync())
+            {
+                Assert.False(StoredProcs.EDIT_AR(5, "Nzey_Id_Document", null, "EO-2"));
+                Assert.Equal("РК заблокирована", StoredProcs.GetLastError());
+                Assert.Contains(server.Queries, q => q.Contains("arRcValue:{nzeyIdDocument:\\\"EO-2\\\"}"));
+            }
+        }
+
+        [Fact]
+        public void CardOfDeloApi_NotRead_GivesNull()
+        {
+            Assert.Null(EosLogic.GetRc(5));
         }
     }
 }

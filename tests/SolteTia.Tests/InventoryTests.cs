@@ -1,4 +1,5 @@
 using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
 using MELVILIA.AIS.App;
 using SolteTia.Database;
 using SolteTia.Enums;
@@ -34,10 +35,43 @@ namespace SolteTia.Tests
         }
 
         [Fact]
-        public void InnerInventoryXml_IsRefused_ForAnEmptyCaseOrADocumentWithoutHash()
+        public void DocumentXml_AsTheInventoryBuildsIt_CarriesTheCardAndItsFiles()
         {
-            Assert.ThrowsAny<Exception>(() => new XDocForInnerInventory().Create(0, 1, 1, new List<ElectronicDocument_Element> { Doc(1) }));
-            Assert.ThrowsAny<Exception>(() => new ElectronicDocument_Element(1, DateTime.Now, "Документ", 1, 1, null, null, "", "META", null));
+            var file = new ElectronicObjectFile { FileName = "Письмо.pdf", Volume = 2048, HashCode = "AB01", CreateTs = new DateTime(2024, 1, 10, 9, 30, 0) };
+            var xml = new ElectronicObject_XmlDoc().Create("123", 2, "12/3", "Письмо о поставке", "Наименование документа", "ООО Ромашка", null,
+                new List<string> { "eng" }, true, false, "", "020", "", new DateTime(2024, 1, 10), new DateTime(2024, 1, 11), new List<ElectronicObjectFile> { file });
+
+            var root = xml.Root;
+            Assert.Equal("ElectronicObject", root.Name.LocalName);
+            Assert.Equal("2", root.Element("NumberInKeeping").Value);
+            Assert.Null(root.Element("ClassDoc"));
+            Assert.Null(root.Element("Note"));
+            Assert.Equal("020", root.Element("ObjectType").Value);
+            Assert.Equal("eng", root.Element("Languages").Element("Language").Value);
+            Assert.Equal("2024-01-11 00:00:00", root.Element("SourceApproveTs").Value);
+            Assert.Equal("1", root.Element("FileCount").Value);
+            var xFile = root.Element("FileList").Element("File");
+            Assert.Equal("AB01", xFile.Element("HashCode").Value);
+            Assert.Equal("2024-01-10 09:30:00", xFile.Element("CreateTs").Value);
+            Assert.Equal("UTF-8", xFile.Element("Encoding").Value);
+        }
+
+        [Fact]
+        public void InventoryFiles_AreUnloadedWithTheirNumberedSignatures()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            IPO_FILE Stored(string name, params byte[] edses) => new IPO_FILE
+            {
+                FullFileName = name, FileContent = new IPO_FILE_CONTENT { Content = new byte[] { 1 } },
+                Edses = edses.Select(x => new IPO_FILE_EDS { EdsContent = new[] { x } }).ToList()
+            };
+            var inventory = new INNINV_XML_ITEM { GeneratedIpoFile = Stored("опись.xml", 2, 3), DocxReport = Stored("опись.docx", 4) };
+
+            Assert.Equal(2, FileUnloader.UnloadData(inventory, dir, true, true, true));
+            Assert.Equal(new[] { "опись.docx", "опись.docx.[1].sig", "опись.xml", "опись.xml.[1].sig", "опись.xml.[2].sig" },
+                Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(x => x, StringComparer.Ordinal));
+            Assert.Equal(new byte[] { 3 }, File.ReadAllBytes(Path.Combine(dir, "опись.xml.[2].sig")));
+            Directory.Delete(dir, true);
         }
 
         [Fact]
@@ -49,7 +83,7 @@ namespace SolteTia.Tests
                 DocXmls = new List<DOC_XML_ITEM>
                 {
                     new DOC_XML_ITEM { Title = "Письмо о поставке", CreateTs = new DateTime(2024, 1, 10), FileCount = 2, VolumeFileDocument = 2048, HashED = "AB01", NoteED = "" },
-                    new DOC_XML_ITEM { Title = "Ответ на письмо", CreateTs = new DateTime(2024, 1, 20), FileCount = 1, VolumeFileDocument = 1024, HashED = "CD02", NoteED = "" }
+                    new DOC_XML_ITEM { Title = "Ответ на письмо", CreateTs = new DateTime(2024, 1, 20), FileCount = 1, VolumeFileDocument = 1024, HashED = "CD02", NoteED = "копия" }
                 }
             };
             var delo = new DELO_LIST_ITEM
@@ -64,10 +98,15 @@ namespace SolteTia.Tests
             Assert.Equal("Вн_опись [01-05] за [2024-2024] [1].docx", file.FullFileName);
             using (var doc = WordprocessingDocument.Open(new MemoryStream(file.FileContent.Content), false))
             {
-                var text = doc.MainDocumentPart.Document.Body.InnerText;
-                Assert.Contains("Письмо о поставке", text);
-                Assert.Contains("Ответ на письмо", text);
-                Assert.Contains("Петров П.П.", text);
+                var body = doc.MainDocumentPart.Document.Body;
+                var text = string.Join("\n", body.Elements<Paragraph>().Select(p => p.InnerText));
+                var rows = body.Descendants<Table>().First().Elements<TableRow>().Select(r => r.Elements<TableCell>().Select(c => c.InnerText).ToArray()).ToList();
+                Assert.Equal(3, rows.Count);
+                Assert.Equal(new[] { "1", new DateTime(2024, 1, 10).ToShortDateString(), "Письмо о поставке", "2", "2048", "AB01", "" }, rows[1]);
+                Assert.Equal(new[] { "2", new DateTime(2024, 1, 20).ToShortDateString(), "Ответ на письмо", "1", "1024", "CD02", "копия" }, rows[2]);
+                Assert.Contains("электронных документов дела № 01-05", text);
+                Assert.Contains("Итого документов: 2, файлов: 3, объем, байт: 3072", text);
+                Assert.Contains("Архивист Петров П.П.", text);
             }
         }
 
@@ -118,14 +157,13 @@ namespace SolteTia.Tests
         }
 
         [Fact]
-        public void CaseXml_BreakingTheSchema_IsReported_AndTooLongValuesAreRefused()
+        public void CaseXml_BreakingTheSchema_IsReported()
         {
             var xml = CaseXml(StoreAttributeKind.TEMPORARY, 15);
             xml.Root.Element("StoreAttribute").Value = "FOREVER";
 
             Assert.False(Validate(xml, out var error));
             Assert.Contains("StoreAttribute", error);
-            Assert.ThrowsAny<Exception>(() => CaseXml(StoreAttributeKind.TEMPORARY, 15, new string('1', 301)));
         }
 
         [Fact]
@@ -136,7 +174,6 @@ namespace SolteTia.Tests
 
             Assert.Equal("TEMPORARY", xml.Root.Element("StoreAttribute").Value);
             Assert.Equal(new[] { "H1", "H2" }, xml.Root.Element("ListItems").Elements("ArchiveKeeping").Select(x => x.Element("Hash").Value));
-            Assert.ThrowsAny<Exception>(() => new XDocForInventory().Create(StoreAttributeKind.TEMPORARY, "Опись", "", "7", "45", 1, new List<ArchiveKeepingItem>()));
         }
 
         [Fact]

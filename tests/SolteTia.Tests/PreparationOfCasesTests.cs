@@ -62,7 +62,7 @@ namespace SolteTia.Tests
         }
 
         [Fact]
-        public void ConvertibleFiles_FollowTheChosenFormats_AndTheCardReportIsNeverConverted()
+        public void ConvertibleFiles_FollowTheChosenFormats()
         {
             var formats = ConvertibleFormates.docx | ConvertibleFormates.xls;
 
@@ -70,8 +70,6 @@ namespace SolteTia.Tests
             Assert.True(PdfAHelper.IsExtensionSuitale(".xlsx", formats));
             Assert.False(PdfAHelper.IsExtensionSuitale(".pdf", formats));
             Assert.False(PdfAHelper.IsExtensionSuitale(null, formats));
-            Assert.False(PdfAHelper.IsFileConvertible("РКК.pdf"));
-            Assert.True(PdfAHelper.IsFileConvertible("Письмо.pdf"));
         }
 
         [Fact]

@@ -1,8 +1,18 @@
+using EdDelo;
 using MELVILIA.AIS.App;
+using MELVILIA.AIS.App.Views.AppControls.TabsViewModels;
+using MELVILIA.AIS.App.Views.AppWindows;
+using SolteTia.Database;
 using SolteTia.Enums;
+using SolteTia.TelleNor;
 using System;
+using System.Collections;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Resources;
+using System.Text;
 using Xunit;
 
 namespace SolteTia.Tests
@@ -63,6 +73,68 @@ namespace SolteTia.Tests
             Assert.Equal(VersionCompareResult.Выше, VersionComparer.TargetVersionIs(new VersionModel("3.0"), new VersionModel("2.10")));
             Assert.Equal(VersionCompareResult.Ниже, VersionComparer.TargetVersionIs(new VersionModel("2.9"), new VersionModel("2.10")));
             Assert.Equal(VersionCompareResult.Равна, VersionComparer.TargetVersionIs(new VersionModel("2.10.5"), new VersionModel("2.10")));
+        }
+
+        [Fact]
+        public void Resources_HoldTheStartupPage_AndTheListViewHeaderDictionary()
+        {
+            var assembly = typeof(IniSettingsModel).Assembly;
+            using (var reader = new ResourceReader(assembly.GetManifestResourceStream("IPO.AIS.App.g.resources")))
+            {
+                var keys = reader.Cast<DictionaryEntry>().Select(x => (string)x.Key).ToList();
+                // App.xaml: StartupUri="Views/AppWindows/AppMainWindow.xaml"
+                Assert.Contains("views/appwindows/appmainwindow.baml", keys);
+
+                reader.GetResourceData("wpfcustomcontrols/generic.baml", out _, out var baml);
+                var text = Encoding.UTF8.GetString(baml);
+                foreach (var key in new[] { "HeaderTemplateClean", "HeaderTemplateArrowUp", "HeaderTemplateArrowDown", "SortableHeaderStyle" })
+                    Assert.Contains(key, text);
+            }
+        }
+
+        [Fact]
+        public void SignKinds_TickedInTab070_SurviveTheStoredText()
+        {
+            var vm = new Tab070_SystemParametersUC_ViewModel();
+            foreach (var kind in new[] { "Не определен", "Утверждающая", "Согласующая" })
+                vm.SignKindsToSentList.Add(new CheckBoxItem(kind) { IsChecked = kind != "Согласующая" });
+
+            var aisItem = new AIS_ITEM { SignsKindsToSendInEoPackage = vm.CheckedSignsKinds };
+
+            Assert.Equal(new[] { "Не определен", "Утверждающая" }, aisItem.SignsKindsToSendInEoPackageArray);
+        }
+
+        [Fact]
+        public void ChangePassword_IsValid_OnlyWhenBothFieldsMatchExactly()
+        {
+            var vm = new ChangePasswordWindow_ViewModel { NewPassword = "Secret1" };
+            Assert.False(vm.IsPasswordsValidated);
+            vm.NewPasswordConfirm = "secret1";
+            Assert.False(vm.IsPasswordsValidated);
+            vm.NewPasswordConfirm = "Secret1";
+            Assert.True(vm.IsPasswordsValidated);
+        }
+    }
+
+    [CollectionDefinition("DeloProvider", DisableParallelization = true)]
+    public class DeloProviderCollection { }
+
+    // Runs after the parallel tests (the Delo tests use the same Hatiko): the provider is made anew
+    [Collection("DeloProvider")]
+    public class DeloProviderStartTests
+    {
+        [Fact]
+        public void SettingsLoad_CreatesTheDeloServerProvider()
+        {
+            var before = Hatiko.CurrentProvider;
+            typeof(Hatiko).GetField("_initialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            Directory.CreateDirectory(Path.GetDirectoryName(IniSettingsHelper.IniWorkFilePath));
+            IniSettingsReaderWriter.WriteToIni(new IniSettingsModel(), false);
+
+            IniSettingsHelper.ReloadSettingsFromIniFile();
+
+            Assert.IsType<GrafProvider>(Hatiko.CurrentProvider);
+            Assert.NotSame(before, Hatiko.CurrentProvider);
         }
     }
 }

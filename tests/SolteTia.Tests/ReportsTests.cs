@@ -22,25 +22,6 @@ namespace SolteTia.Tests
         }
 
         [Fact]
-        public void InnerInventoryDocx_HoldsTheRowsAndTotals()
-        {
-            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            var rows = new InnerInventoryV1ReportTable();
-            rows.AddRow(1, new DateTime(2024, 1, 15), "Приказ о приеме", 2, 1024, "AB12", "");
-            rows.AddRow(2, new DateTime(2024, 2, 1), "Приказ об отпуске", 1, 512, "CD34", "копия");
-
-            string path = new DocxReportGenerator(dir).CreateFor_InnerInventory("опись.docx", "01-05", 2, 3, 1536m, "Архивист", "Петрова А.А.", new DateTime(2024, 3, 1), rows);
-
-            var table = ReadTable(path, 0, out string text);
-            Assert.Equal(3, table.Length);
-            Assert.Equal(new[] { "2", new DateTime(2024, 2, 1).ToShortDateString(), "Приказ об отпуске", "1", "512", "CD34", "копия" }, table[2]);
-            Assert.Contains("электронных документов дела № 01-05", text);
-            Assert.Contains("Итого документов: 2, файлов: 3, объем, байт: 1536", text);
-            Assert.Contains("Архивист Петрова А.А.", text);
-            Directory.Delete(dir, true);
-        }
-
-        [Fact]
         public void CaseInventoryDocx_WritesCountsInWords_AndTheExpertCommissionBlock()
         {
             var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));

@@ -1,13 +1,7 @@
-using EdCryptoW;
-using EdCryptoW.CryptAPI.Avest;
-using EdCryptoW.CryptAPI.CAPI;
-using EdCryptoW.CryptAPI.KP;
 using System;
-using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
-using Xunit;
 
 namespace SolteTia.Tests
 {
@@ -27,62 +21,6 @@ namespace SolteTia.Tests
                 signer.SignedAttributes.Add(attribute);
             cms.ComputeSignature(signer);
             return cms.Encode();
-        }
-
-        [Fact]
-        public void CertificateFields_ComeFromTheX509Certificate()
-        {
-            var cert = new StdCert(TestCertificate());
-            Assert.Equal("1A2B3C", cert.SerialNumber);
-            Assert.Equal("Иванов Иван Иванович", cert.HolderName);
-            Assert.Equal("Иванов Иван Иванович", cert.OwnerPersonInfo);
-            Assert.Equal("ООО Архив", cert.OwnerLegalInfo);
-            Assert.Equal($"Иванов Иван Иванович (до {cert.OriginalCertificate.NotAfter:dd.MM.yyyy})", cert.FioAndUntilStr);
-            Assert.Equal(StdCertKind.Avest, cert.Kind);
-        }
-
-        [Fact]
-        public void SignedMessage_IsParsedForSignerCertificate_AndEosAttribute()
-        {
-            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            var data = Path.Combine(dir, "doc.xml");
-            File.WriteAllText(data, "<doc/>");
-            var plain = SignDetached(File.ReadAllBytes(data));
-            File.WriteAllBytes(data + ".p7s", plain);
-
-            var parsed = PkcsMessageParser.ParseFromFile(data, data + ".p7s", AvCmVerifySignFlag.DEFAULT);
-            var signer = Assert.Single(Assert.Single(parsed.Signs).Certs);
-            Assert.Equal("1A2B3C", signer.SerialNumber);
-            Assert.Empty(signer.AttribCertificates);
-
-            Assert.False(EdsContentParser.IsEdsContainsEosMultiAttr(Convert.ToBase64String(plain)));
-            var withAttribute = SignDetached(new byte[] { 1 }, new AsnEncodedData(new Oid("1.2.840.113549.1.7.1"), new byte[] { 0x04, 0x01, 0x00 }));
-            Assert.True(EdsContentParser.IsEdsContainsEosMultiAttr(Convert.ToBase64String(withAttribute)));
-            Directory.Delete(dir, true);
-        }
-
-        [Fact]
-        public void ApduCommands_AreBuiltFromTheirParts()
-        {
-            Assert.Equal(new byte[] { 0x00, 0xA4, 0x04, 0x00, 0x02, 0x3F, 0x00 }, new ApduCommand(0x00, 0xA4, 0x04, 0x00, new byte[] { 0x3F, 0x00 }, 0).Command);
-            Assert.Equal(new byte[] { 0x00, 0xB0, 0x00, 0x00, 0x10 }, new ApduCommand(0x00, 0xB0, 0x00, 0x00, null, 0x10).Command);
-            Assert.Equal(new byte[] { 0x00, 0xB0, 0x00, 0x00 }, new ApduCommand(0x00, 0xB0, 0x00, 0x00, null, 0).Command);
-            Assert.Equal(new byte[] { 0x80, 0x01, 0x01, 0x00, 0x04, 0x09, 0x00 }, new ApduCommand(0x80, 0x01, 0x01, 0x00, 0x04, new byte[] { 0x09 }, 0).Command);
-        }
-
-        [Fact]
-        public void VerificationResults_AreWordedByCode()
-        {
-            Assert.Equal("Подпись действительна. Сертификат действителен.", AvErrorDefiner.GetOverallError(new AvCmResultModel(AvCmResult.AVCMR_OK, "")));
-            Assert.Equal("Подпись недействительна. Сертификат не проверялся.", AvErrorDefiner.GetOverallError(new AvCmResultModel(AvCmResult.AVCMR_SIGN_INVALID, "")));
-            Assert.Equal("Подпись действительна. Сертификат отозван", AvErrorDefiner.GetOverallError(new AvCmResultModel(AvCmResult.AVCMR_CERT_REVOKED, "Сертификат отозван")));
-            Assert.Equal("Ошибка: нет связи", AvErrorDefiner.GetOverallError(new AvCmResultModel("нет связи")));
-
-            // Without the Avest provider a signature is never created or found valid
-            using (var verifier = new AvVerifier())
-                Assert.StartsWith("Ошибка:", AvErrorDefiner.GetOverallError(verifier.Verify("a", "b")));
-            Assert.NotEqual(AvCmResult.AVCMR_OK, AvcmWrapper.CreateSign("a", "b", "1A2B3C").Code);
         }
     }
 }

@@ -39,9 +39,9 @@ namespace SolteTia
 
                 recPackNew.PacketId = Guid.Parse(responsePackage.idpackage);
                 recPackNew.DateOfTransmission = DateTime.Now;
-                // The response type string must match a PackageType name exactly, or Enum.Parse
-                // throws.
-                recPackNew.PackType = (PackageType)(Enum.Parse(typeof(PackageType), responsePackage.type));
+                // The proxy reads the response type through the same wire names as the request
+                // type (PackageType's XmlEnum names).
+                recPackNew.PackType = responsePackage.type;
 
                 foreach (var itemInfo in responsePackage.ListInformation)
                 {
@@ -105,7 +105,7 @@ namespace SolteTia
                 PackageContentProcessor.FillContentByPackage(ref packageBody, responsePackage);
                 recPackNew.PackageBody = packageBody;
 
-                PackageContentProcessor.SaveContentToFolder_IN(responsePackage.idpackage.ToUpper(), responsePackage.type, responsePackage.GetType().Name, recPackNew.PackageBody.Data);
+                PackageContentProcessor.SaveContentToFolder_IN(responsePackage.idpackage.ToUpper(), responsePackage.type.ToString(), responsePackage.GetType().Name, recPackNew.PackageBody.Data);
 
                 dbCtx.SaveChanges();
             } // using (var dbCtx = new IPOContext())

@@ -73,6 +73,7 @@ namespace SolteTia.Database
         public virtual PSO_LIST_ITEM Pso { get; set; }
 
         /// <summary>Актуальная внутренняя опись</summary>
+        [ForeignKey(nameof(IDXmlInInv))]
         public virtual INNINV_XML_ITEM ActualInnInv { get; set; }
 
         /// <summary>Все внутренние описи дела</summary>
@@ -85,8 +86,9 @@ namespace SolteTia.Database
         /// <summary>Все XML-документы дела</summary>
         public virtual List<DELO_XML_ITEM> DeloXmls { get; set; }
 
+        /// <summary>XML актуальной внутренней описи дела (документы и их языки)</summary>
         [NotMapped]
-        public DELO_XML_ITEM CurrentActualXml => DeloXml;
+        public INNINV_XML_ITEM CurrentActualXml => ActualInnInv;
 
         /// <summary>
         /// Делает XML-документ актуальным и добавляет его в список XML-документов дела

@@ -1,6 +1,5 @@
 using SolteTia.Enums;
 using System;
-using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 
@@ -14,7 +13,6 @@ namespace SolteTia.Database
     {
         public DELO_XML_ITEM()
         {
-            DocXmls = new List<DOC_XML_ITEM>();
             StatusDate = DateTime.Now;
         }
 
@@ -66,10 +64,9 @@ namespace SolteTia.Database
         public virtual PSO_XML_ITEM PsoXml { get; set; }
         public virtual INNINV_XML_ITEM XmlInInv { get; set; }
         public virtual IPO_FILE AssociatedIpoFile { get; set; }
-        public virtual List<DOC_XML_ITEM> DocXmls { get; set; }
 
         /// <summary>
-        /// Заполняет XML-документ сведениями дела; документы берутся из актуальной внутренней описи дела
+        /// Заполняет XML-документ сведениями дела и связывает его с актуальной внутренней описью дела
         /// </summary>
         public void FillBy(DELO_LIST_ITEM delo, int fundNumber, int numberXmlInPso, PSO_XML_ITEM psoXml)
         {
@@ -97,8 +94,6 @@ namespace SolteTia.Database
             AIS_akIndex = delo.AIS_akIndex;
             PsoXml = psoXml;
             XmlInInv = delo.ActualInnInv;
-            if (delo.ActualInnInv != null)
-                DocXmls.AddRange(delo.ActualInnInv.DocXmls);
         }
 
         public void SetStatus(DeloItemStatusKind status)

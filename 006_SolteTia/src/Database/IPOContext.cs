@@ -98,6 +98,16 @@ namespace SolteTia.Database
         public virtual DbSet<WEB_SENT_PACKAGE> WEB_SENT_PACKAGES { get; set; }
         public virtual DbSet<WEB_SENT_PACKAGE_ELEMENT> WEB_SENT_PACKAGES_ELEMENTS { get; set; }
 
+        /// <summary>
+        /// Удаляемая ПСО освобождает свои дела (ссылка дела на ПСО обнуляется): удаление ПСО в Tab040 дела не трогает
+        /// </summary>
+        public override int SaveChanges()
+        {
+            foreach (var pso in ChangeTracker.Entries<PSO_LIST_ITEM>().Where(x => x.State == EntityState.Deleted).ToList())
+                Database.ExecuteSqlCommand("UPDATE [dbo].[DELO_LIST] SET [Pso_Id] = NULL WHERE [Pso_Id] = @psoId", new SqlParameter("@psoId", pso.Entity.Id));
+            return base.SaveChanges();
+        }
+
         private static string TableOf<TEntity>()
         {
             return typeof(TEntity).GetCustomAttribute<TableAttribute>()?.Name ?? typeof(TEntity).Name;

@@ -39,9 +39,9 @@ namespace SolteTia.Database
         [NotMapped]
         public string DocumentType => IsXML ? "XML" : "DOCX";
 
-        /// <summary>Признак значка XML-документа</summary>
+        /// <summary>Признак значка отчета .docx</summary>
         [NotMapped]
-        public bool DocumentTypeForImage => IsXML;
+        public bool DocumentTypeForImage => !IsXML;
     }
 
     /// <summary>

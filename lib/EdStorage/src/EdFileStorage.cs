@@ -25,7 +25,7 @@ namespace EdStorage
 		/// </summary>
 		public static void SetSession(HttpClient session, string queryUrl)
 		{
-			_current = new DeloParameters(session, queryUrl);
+			if (_current == null || _current.QueryUrl != queryUrl) _current = new DeloParameters(session, queryUrl);
 		}
 
 		/// <summary>Параметры текущей сессии (null - вход не выполнен)</summary>
@@ -83,7 +83,7 @@ namespace EdStorage
 			{
 				byte[] content = await DownloadAsync(_current, sign.Value<string>("blobHandle"));
 				result.Add(new RcFileSignature(sign.Value<int>("isnRefFileEds"), sign["signKindCl"]?.Value<string>("classifName"),
-					sign.Value<DateTime?>("signDate") ?? DateTime.MinValue, Encoding.UTF8.GetString(content)));
+					sign.Value<DateTime?>("signDate") ?? DateTime.MinValue, content));
 			}
 			return result.ToArray();
 		}
@@ -180,7 +180,7 @@ namespace EdStorage
 	/// </summary>
 	public sealed class RcFileSignature
 	{
-		public RcFileSignature(int isn, string signKindName, DateTime signDate, string content)
+		public RcFileSignature(int isn, string signKindName, DateTime signDate, byte[] content)
 		{
 			Isn = isn;
 			SignKindName = signKindName;
@@ -191,7 +191,7 @@ namespace EdStorage
 		public int Isn { get; }
 		public string SignKindName { get; }
 		public DateTime SignDate { get; }
-		public string Content { get; }
+		public byte[] Content { get; }
 	}
 
 	/// <summary>

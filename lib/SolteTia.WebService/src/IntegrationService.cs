@@ -4,26 +4,30 @@ using System.ServiceModel.Channels;
 namespace SolteTia.WebService.IntegraService
 {
     /// <summary>
-    /// Веб-сервис АИС "Ведомственный архив"
+    /// Веб-сервис АИС "Ведомственный архив" (пакет запроса и ответа передается частью Package, как в SavePackageEO программы)
     /// </summary>
     [ServiceContract(Namespace = "http://norvoro.net/projets/archive")]
-    [XmlSerializerFormat]
     public interface IntegrationService
     {
-        [OperationContract]
-        packageRegSystemResponse RegistrationOrganization(packageRegSystemRequest request);
+        [OperationContract, XmlSerializerFormat]
+        [return: MessageParameter(Name = "Package")]
+        packageRegSystemResponse RegistrationOrganization([MessageParameter(Name = "Package")] packageRegSystemRequest request);
 
-        [OperationContract]
-        saveInventoryResponse SaveAcceptanceInventory(saveInventoryRequest request);
+        [OperationContract, XmlSerializerFormat]
+        [return: MessageParameter(Name = "Package")]
+        saveInventoryResponse SaveAcceptanceInventory([MessageParameter(Name = "Package")] saveInventoryRequest request);
 
-        [OperationContract]
-        innerInventoryResponse SaveInnerInventory(innerInventoryRequest request);
+        [OperationContract, XmlSerializerFormat]
+        [return: MessageParameter(Name = "Package")]
+        innerInventoryResponse SaveInnerInventory([MessageParameter(Name = "Package")] innerInventoryRequest request);
 
-        [OperationContract]
-        inventoryTransferCompletedResponse InvTransferCompleted(inventoryTransferCompletedRequest request);
+        [OperationContract, XmlSerializerFormat]
+        [return: MessageParameter(Name = "Package")]
+        inventoryTransferCompletedResponse InvTransferCompleted([MessageParameter(Name = "Package")] inventoryTransferCompletedRequest request);
 
-        [OperationContract]
-        getInventoryStatusResponse GetInventoryStatus(getInventoryStatusRequest request);
+        [OperationContract, XmlSerializerFormat]
+        [return: MessageParameter(Name = "Package")]
+        getInventoryStatusResponse GetInventoryStatus([MessageParameter(Name = "Package")] getInventoryStatusRequest request);
     }
 
     /// <summary>

@@ -1,9 +1,10 @@
 using System.ComponentModel;
+using System.Xml.Serialization;
 
 namespace SolteTia.WebService.IntegraService
 {
     /// <summary>
-    /// Вид пакета обмена с АИС (имена значений передаются в пакетах)
+    /// Вид пакета обмена с АИС (в пакетах передается имя из XmlEnum, где код программы его показывает, иначе имя значения)
     /// </summary>
     public enum PackageType
     {
@@ -13,7 +14,7 @@ namespace SolteTia.WebService.IntegraService
         saveAcceptanceInventory,
         [Description("Внутренняя опись")]
         saveInnerInventory,
-        [Description("Электронный объект")]
+        [Description("Электронный объект"), XmlEnum("ELECTRONIC_OBJECT")]
         eo,
         [Description("Передача завершена")]
         inventoryTransferCompleted,

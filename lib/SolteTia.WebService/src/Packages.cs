@@ -7,9 +7,13 @@ namespace SolteTia.WebService.IntegraService
      XmlInclude(typeof(inventoryTransferCompletedRequest)), XmlInclude(typeof(getInventoryStatusRequest))]
     public abstract class abstractPackageRequest
     {
+        [XmlAttribute]
         public string idpackage { get; set; }
+        [XmlAttribute]
         public string dateoftransmission { get; set; }
+        [XmlAttribute]
         public PackageType type { get; set; }
+        [XmlAttribute]
         public string entry { get; set; }
     }
 
@@ -18,45 +22,67 @@ namespace SolteTia.WebService.IntegraService
      XmlInclude(typeof(inventoryTransferCompletedResponse)), XmlInclude(typeof(getInventoryStatusResponse))]
     public abstract class abstractPackageResponse
     {
+        [XmlAttribute]
         public string idpackage { get; set; }
+        [XmlAttribute]
         public string dateoftransmission { get; set; }
-        public string type { get; set; }
+        /// <summary>Вид пакета (читается по тем же именам, что и в запросе)</summary>
+        [XmlAttribute]
+        public PackageType type { get; set; }
+        [XmlAttribute]
         public string entry { get; set; }
         /// <summary>Результаты обработки элементов пакета</summary>
-        [XmlArrayItem("information")]
+        [XmlArrayItem("Information")]
         public informationItem[] ListInformation { get; set; } = new informationItem[0];
     }
 
     /// <summary>Результат обработки элемента пакета</summary>
     public class informationItem
     {
+        [XmlAttribute]
         public string errorcode { get; set; }
+        [XmlAttribute]
         public string errortext { get; set; }
         /// <summary>Идентификатор элемента в программе</summary>
+        [XmlAttribute]
         public string extIndex { get; set; }
         /// <summary>Идентификатор описи в АИС</summary>
+        [XmlAttribute]
         public string invIndex { get; set; }
         /// <summary>Идентификатор дела в АИС</summary>
+        [XmlAttribute]
         public string akIndex { get; set; }
         /// <summary>Номер фонда организации (ответ на регистрацию)</summary>
+        [XmlIgnore]
         public int? fundNumber { get; set; }
+        /// <summary>Атрибут fundNumber (атрибут XML не может иметь тип int?)</summary>
+        [XmlAttribute(nameof(fundNumber))]
+        public string fundNumberAttribute { get => fundNumber?.ToString(); set => fundNumber = string.IsNullOrEmpty(value) ? (int?)null : int.Parse(value); }
         /// <summary>Идентификатор системы в АИС (ответ на регистрацию)</summary>
+        [XmlAttribute]
         public string idSystem { get; set; }
     }
 
     /// <summary>Сведения о передающей системе</summary>
     public class wsSystem
     {
+        [XmlAttribute]
         public string sysid { get; set; }
+        [XmlAttribute]
         public string sysname { get; set; }
+        [XmlAttribute]
         public string sysversion { get; set; }
+        [XmlAttribute]
         public string url { get; set; }
     }
 
     public class orgInfo
     {
+        [XmlAttribute]
         public string nameOrg { get; set; }
+        [XmlAttribute]
         public string unp { get; set; }
+        [XmlAttribute]
         public string unpf { get; set; }
     }
 
@@ -125,6 +151,7 @@ namespace SolteTia.WebService.IntegraService
     public class innerInventoryRequestBody
     {
         public wsSystem System { get; set; }
+        [XmlArrayItem("InnerInventory")]
         public innerInventory[] InnerInventories { get; set; }
     }
 
@@ -141,6 +168,7 @@ namespace SolteTia.WebService.IntegraService
     {
         public wsSystem System { get; set; }
         /// <summary>Идентификаторы описей в АИС, передача которых завершена</summary>
+        [XmlArrayItem("InventoryId")]
         public long[] CompletedInventory { get; set; }
     }
 

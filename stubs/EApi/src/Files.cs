@@ -14,14 +14,17 @@ namespace EApi
 
 		public int Isn { get; internal set; }
 		public string Descript { get; internal set; }
-		public DateTime Date_CR { get; internal set; }
-		public Contents Contents { get; internal set; }
+		/// <summary>Creation date, or DBNull; late-bound like the COM property</summary>
+		public dynamic Date_CR { get; internal set; }
+		/// <summary>Content (Contents), or DBNull when the file has none; late-bound like the COM property</summary>
+		public dynamic Contents { get; internal set; }
 		/// <summary>Signatures of the file (FileEDS)</summary>
 		public IEnumerable EDS { get; internal set; }
 		public int EDScnt { get; internal set; }
 	}
 
-	/// <summary>Content of a card's file: prepared (unloaded to a temporary file) before it is read</summary>
+	/// <summary>Content of a card's file: prepared (unloaded to a temporary file) before it is read.
+	/// COM names are not case-sensitive: the callers write both PREPARE and Prepare.</summary>
 	public sealed class Contents
 	{
 		internal Contents()
@@ -30,6 +33,11 @@ namespace EApi
 
 		/// <summary>Unloads the content into the folder</summary>
 		public void PREPARE(string folder)
+		{
+			throw new EApiNotAvailableException();
+		}
+
+		public void Prepare(string folder)
 		{
 			throw new EApiNotAvailableException();
 		}
@@ -48,7 +56,8 @@ namespace EApi
 		}
 
 		public int Isn { get; internal set; }
-		public DateTime SignDate { get; internal set; }
+		/// <summary>Signing date, or DBNull; late-bound like the COM property</summary>
+		public dynamic SignDate { get; internal set; }
 		public SignKind SignKind { get; internal set; }
 
 		public void SaveToFile(string path)

@@ -2,6 +2,7 @@
 // Delo client on Windows and cannot be had here. Every entry point answers "not available"
 // (EApiNotAvailableException); no document, file or value is ever made up.
 using System;
+using System.Security;
 
 namespace EApi
 {
@@ -21,7 +22,8 @@ namespace EApi
 	/// </summary>
 	public sealed class Head
 	{
-		public Head()
+		/// <summary>Opens the session: database kind, server, database (owner), login and password</summary>
+		public void Open(int dbKind, string server, string database, SecureString user, SecureString password)
 		{
 			throw new EApiNotAvailableException();
 		}

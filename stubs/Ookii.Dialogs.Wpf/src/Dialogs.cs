@@ -1,4 +1,4 @@
-// REPLACEMENT: Ookii.Dialogs.Wpf (not served here). The three dialogs the program uses hand on to
+// STAND-IN: replaces Ookii.Dialogs.Wpf (not served here). The three dialogs the program uses hand on to
 // the framework's own dialogs: the WinForms folder browser and the WPF open/save file dialogs.
 namespace Ookii.Dialogs.Wpf
 {

@@ -1,4 +1,4 @@
-// REPLACEMENT: a small working stand-in for the SharpConfig INI library (not served here), with
+// STAND-IN: a small working replacement for the SharpConfig INI library (not served here), with
 // the members the program calls: load and save an INI file, sections and settings with string,
 // int and bool values, and ToObject<T> to fill an object's properties from a section.
 using System;

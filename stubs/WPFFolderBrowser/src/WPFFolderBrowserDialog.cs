@@ -1,4 +1,4 @@
-// REPLACEMENT: WPFFolderBrowser (not served here). The folder dialog hands on to the framework's
+// STAND-IN: replaces WPFFolderBrowser (not served here). The folder dialog hands on to the framework's
 // WinForms folder browser; FileName is the chosen folder.
 namespace WPFFolderBrowser
 {

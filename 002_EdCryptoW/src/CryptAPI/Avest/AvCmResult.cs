@@ -13,7 +13,7 @@ namespace EdCryptoW.CryptAPI.Avest
 		AVCMR_PROVIDER_NOT_AVAILABLE = -1,
 		[Description("Объект уже существует")]
 		AVCMR_ALREADY_EXISTS = -399900301,
-		[Description("Операция отменена пользователем")]
+		[Description("Действие отменено пользователем.")]
 		AVCMR_USER_CANCELLED = -399900361,
 		[Description("Подпись недействительна")]
 		AVCMR_SIGN_INVALID = -399900377,

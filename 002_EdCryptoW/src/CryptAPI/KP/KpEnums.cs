@@ -37,7 +37,7 @@ namespace EdCryptoW.CryptAPI.KP
 		[Description("Ошибок нет")]
 		NO_ERROR_0 = 0,
 		[Description("Ввод пароля отменен")]
-		PASSWORD_ENTRY_CANCELED,
+		PASSWORD_ENTRY_CANCELED = 11,
 		[Description("Неверный пароль")]
 		PASSWORD_FIAL_25537 = 25537
 	}

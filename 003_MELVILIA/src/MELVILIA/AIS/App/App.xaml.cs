@@ -135,6 +135,8 @@ namespace MELVILIA.AIS.App
             // Without this override, WPF bindings format values with en-US no matter what the
             // thread culture is. This line sets ru-RU for every FrameworkElement.
             System.Windows.FrameworkElement.LanguageProperty.OverrideMetadata(typeof(System.Windows.FrameworkElement), new System.Windows.FrameworkPropertyMetadata(System.Windows.Markup.XmlLanguage.GetLanguage(System.Globalization.CultureInfo.CurrentCulture.IetfLanguageTag)));
+            // The program's folder is the home folder unless -homedir= names another one.
+            AppFolders.HomeDir = System.AppDomain.CurrentDomain.BaseDirectory;
 
             foreach (string opt in e.Args)
             {
@@ -158,6 +160,9 @@ namespace MELVILIA.AIS.App
             // UpdateDirectories has to run after HomeDir is set, because the temp folders deleted
             // below come from it.
             AppFolders.UpdateDirectories();
+            // The loggers write their files under this LOGS folder (NLog.config), where ReportWindow
+            // reads them.
+            NLog.GlobalDiagnosticsContext.Set("LOGS", AppFolders.Folder_LOGS);
             // A missing or locked folder is ignored. If TEMP fails, RCFILES is not attempted.
             try
             {

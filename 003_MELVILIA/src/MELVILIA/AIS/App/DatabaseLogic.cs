@@ -92,7 +92,7 @@ namespace MELVILIA.AIS.App
         {
             // Server and password settings are required only for this login type; with the office
             // INI option set, an empty server is accepted.
-            if (EosLogic.LoginType == LoginKind.DirectionPassword)
+            if (EosLogic.LoginType == LoginKind.ViaUsernameAndPassword)
             {
                 var isEmptySEDServer = !IniSettingsHelper.IniSettings.SED_UseOfficeINI && string.IsNullOrEmpty(IniSettingsHelper.IniSettings.SED_Server);
                 var isEmptySEDPassword = string.IsNullOrEmpty(IniSettingsHelper.IniSettings.SED_Password);
@@ -245,7 +245,7 @@ namespace MELVILIA.AIS.App
                 var versionApp = new VersionModel(AppVariables.SysVersion);
 
                 AppVersionIs = VersionComparer.TargetVersionIs(versionApp, versionDb);
-                if (AppVersionIs == VersionCompareResult.Выше)
+                if (AppVersionIs != VersionCompareResult.Равна)
                     AppVariables.DatVersion = $"{owner.MajorVer}.{owner.MinorVer}";
                 // On equal versions the row is rewritten with the application version and the
                 // result marked Updated.

@@ -11,23 +11,6 @@ namespace MELVILIA.AIS.App
     }
 
     /// <summary>
-    /// Справочники организаций (после справочников документов в списке вкладки "Справочники")
-    /// </summary>
-    public enum DictionaryTypeIndex
-    {
-        OrganizationType = 4,
-        Organization = 5
-    }
-
-    /// <summary>
-    /// Колонки списка справочника
-    /// </summary>
-    public enum DictListViewInEquals
-    {
-        DictParentCode = 3
-    }
-
-    /// <summary>
     /// Режим сортировки списка документов (значения DocSortMode): NoSort - порядок пользователя
     /// </summary>
     public static class ListSortMode

@@ -1,9 +1,11 @@
 using System;
 using System.IO;
+using EdDelo;
 using MELVILIA.AIS.App.ViewModels;
 using SharpConfig;
 using SolteTia.LG;
 using SolteTia.CommonUI;
+using SolteTia.TelleNor;
 
 namespace MELVILIA.AIS.App
 {
@@ -124,6 +126,11 @@ namespace MELVILIA.AIS.App
                 DialogFactory.ShowWarning("Не удалось декодировать пароль пользователя СЭД.");
                 settings.SED_Password = string.Empty;
             }
+
+            // The Delo provider is made here, before the first connections. These settings hold no
+            // choice of the Delo database API, so the Delo server is used, as the older copy does
+            // when none is stored.
+            Hatiko.Init(DeloApiKind.Server);
 
             return settings;
         }

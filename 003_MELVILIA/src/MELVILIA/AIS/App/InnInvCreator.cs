@@ -250,6 +250,10 @@ namespace MELVILIA.AIS.App
                                     CreateTs = document.DOC_DATE,
                                     SedIsn = document.Isn,
                                 };
+                                // Without an approval date in Delo (an incoming card with no
+                                // correspondent) the document date is used.
+                                if (documentXml.SourceApproveTs == DateTime.MinValue)
+                                    documentXml.SourceApproveTs = document.DOC_DATE;
                                 documentDataList.Add(documentXml);
 
                                 #endregion
@@ -356,7 +360,7 @@ namespace MELVILIA.AIS.App
                                         OpenTs = new DateTime(delo.YEAR_NUMBER, 1, 1),
                                         ISN = delo.ISN_LCLASSIF,
                                         Security = delo.SECURITY,
-                                        Status = DeloItemStatusKind.ИдетФормXmlДляВнОписи,
+                                        Status = DeloItemStatusKind.СформXmlДляВнОписи,
                                         StatusDate = DateTime.Now,
                                         InInvCount = 1,
                                         StorageArticle = delo.ARTICLE,
@@ -369,7 +373,7 @@ namespace MELVILIA.AIS.App
                                     // This runs through a separate context outside the
                                     // transaction. The Status assignment further down sets the
                                     // same value on the tracked entity anyway.
-                                    ChangeDeloStatus(deloListItem.ISN, DeloItemStatusKind.ИдетФормXmlДляВнОписи);
+                                    ChangeDeloStatus(deloListItem.ISN, DeloItemStatusKind.СформXmlДляВнОписи);
                                     deloListItem.InInvCount += 1;
                                 }
                                 deloListItem.RkkCount = documentDataList.Where(x => x.HasRkk).Count();
@@ -438,8 +442,8 @@ namespace MELVILIA.AIS.App
                                 bool fileSigned = false;
                                 string pathToEds = "";
                                 DateTime eds_signDate = new DateTime();
-                                // An empty path from SignFile is taken as the user cancelling. The
-                                // inventory is then saved unsigned with EdsCount 0.
+                                // Without a signature the inventory is saved unsigned with EdsCount 0
+                                // and the provider's reason is logged and shown.
                                 if (createParams.UseSelectedCertForEds)
                                 {
                                     AvCmResultModel avCmResult;
@@ -455,7 +459,8 @@ namespace MELVILIA.AIS.App
                                     }
                                     else
                                     {
-                                        InnInvLogger.Instance.Write("Операция подписания описи была отменена пользователем.");
+                                        InnInvLogger.Instance.Write("Опись не подписана: " + avCmResult.Text);
+                                        winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Опись не подписана: " + avCmResult.Text, ProgressMessageKind.Inform, OperationKind.ФормированиеОписи));
                                     }
                                 }
                                 #endregion
@@ -463,7 +468,7 @@ namespace MELVILIA.AIS.App
 
                                 var fileEntity = new IPO_FILE()
                                 {
-                                    FileType = IpoFileTypeKind.DocXml,
+                                    FileType = IpoFileTypeKind.InnInvXml,
                                     Hash = "",
                                     EdsCount = signCount,
                                     IsDeleted = false,
@@ -504,7 +509,7 @@ namespace MELVILIA.AIS.App
 
                                 #region Обновление записи о деле
 
-                                deloListItem.Status = DeloItemStatusKind.ИдетФормXmlДляВнОписи;
+                                deloListItem.Status = DeloItemStatusKind.СформXmlДляВнОписи;
                                 deloListItem.AmountED = documentDataList.Count;
                                 deloListItem.VolumeED = documentDataList.Sum(x => x.VolumeFileDocument);
                                 deloListItem.AmountFile = documentDataList.Sum(x => x.FileCount);
@@ -553,15 +558,23 @@ namespace MELVILIA.AIS.App
                                 db.SaveChanges();
 
                                 // The register system state is changed only after the commit. A
-                                // failure there lands in the catch below and rolls back a
-                                // transaction that has already been committed.
+                                // failure there does not undo the saved inventory and is only
+                                // reported.
                                 transaction.Commit();
                                 winVm.SuccesFormed += 1;
                                 winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME,
                                     "Опись сформирована", ProgressMessageKind.Complete, OperationKind.ФормированиеОписи));
                                 InnInvLogger.Instance.Write($"Опись успешно сформирована: включено документов в электронном виде - {deloListItem.AmountED}, объектов хранения (файлов) - {deloListItem.AmountFile}.");
 
-                                Task.Run(() => NomenclChanger.ChangeDeloStateAsync(deloListItem.ISN, DeloState.Закрыто)).GetAwaiter().GetResult();
+                                try
+                                {
+                                    Task.Run(() => NomenclChanger.ChangeDeloStateAsync(deloListItem.ISN, DeloState.Закрыто)).GetAwaiter().GetResult();
+                                }
+                                catch (Exception exp)
+                                {
+                                    InnInvLogger.Instance.Write("Не удалось закрыть дело: " + exp.GetRootMessage());
+                                    winVm.AddMessage(new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Не удалось закрыть дело: " + exp.GetRootMessage(), ProgressMessageKind.Error, OperationKind.ФормированиеОписи));
+                                }
                                 // Every file in the temporary folder is removed, including the
                                 // exported document files and signatures. Files that cannot be
                                 // deleted are left in place.
@@ -702,9 +715,9 @@ namespace MELVILIA.AIS.App
                 }
             }
 
-            winVm.AddMessage(new ProgressMessage("", string.Format("выделено дел - {0}", winVm.DelosCount), ProgressMessageKind.Loading, OperationKind.ФормированиеЗавершено));
-            winVm.AddMessage(new ProgressMessage("", string.Format("сформировано внутренних описей - {0}", winVm.SuccesFormed), ProgressMessageKind.Loading, OperationKind.ФормированиеЗавершено));
-            winVm.AddMessage(new ProgressMessage("", string.Format("не сформировано внутренних описей - {0}", winVm.NotFormed), ProgressMessageKind.Loading, OperationKind.ФормированиеЗавершено));
+            winVm.AddMessage(new ProgressMessage("", string.Format("выделено дел - {0}", winVm.DelosCount), ProgressMessageKind.Inform, OperationKind.ФормированиеЗавершено));
+            winVm.AddMessage(new ProgressMessage("", string.Format("сформировано внутренних описей - {0}", winVm.SuccesFormed), ProgressMessageKind.Inform, OperationKind.ФормированиеЗавершено));
+            winVm.AddMessage(new ProgressMessage("", string.Format("не сформировано внутренних описей - {0}", winVm.NotFormed), ProgressMessageKind.Inform, OperationKind.ФормированиеЗавершено));
 
             // The window can be closed only after every case is done.
             win.CanCloseWindow = true;
@@ -775,7 +788,9 @@ namespace MELVILIA.AIS.App
 
             List<string> pkSelectedTypeCodes = SelectPKTypeRubrics(edRc);
 
-            var objectType = GetActualType(pkSelectedTypeCodes);
+            // The row is taken again from the caller's context, so the document links it
+            // instead of inserting a copy of the dictionary row.
+            var objectType = GetActualType(pkSelectedTypeCodes) is DOC_TYPE_CL_ITEM foundType ? context.DOC_TYPE_CL_ITEMS.Find(foundType.Id) : null;
 
             // In the storage kind ВДД a missing type is allowed, and the settings are never
             // consulted.
@@ -820,7 +835,7 @@ namespace MELVILIA.AIS.App
 
             List<string> pkSelectedClassCodes = SelectPKClassRubrics(edRc);
 
-            var classDoc = GetActualClass(pkSelectedClassCodes);
+            var classDoc = GetActualClass(pkSelectedClassCodes) is DOC_CLASS_CL_ITEM foundClass ? context.DOC_CLASS_CL_ITEMS.Find(foundClass.Id) : null;
 
             // The same rule as for types: in ВДД a missing class is allowed.
             if (delo.Storage == StoreAttributeKind.END_OF_NEED)

@@ -105,7 +105,7 @@ namespace MELVILIA.AIS.App
                 delo.ActualInnInv = innInv;
 
                 // Восстановление состояния дела, если отменили удаление описи
-                delo.Status = DeloItemStatusKind.ВДелеОтсутАктуальВнОпись;
+                delo.Status = DeloItemStatusKind.СформXmlДляВнОписи;
                 delo.StatusDate = DateTime.Now;
                 delo.CHANGE_DATE = DateTime.Now;
                 delo.CHANGE_WHO = AppVariables.CurrentUserId;
@@ -167,7 +167,7 @@ namespace MELVILIA.AIS.App
                 // The inventory row is kept and only flagged deleted; the case loses its link and
                 // the summary taken from the inventory, which RestoreInnventory later copies back.
                 innerInventory.DELO_LIST_ITEM.IDXmlInInv = null;
-                innerInventory.DELO_LIST_ITEM.Status = DeloItemStatusKind.СформXmlДляВнОписи;
+                innerInventory.DELO_LIST_ITEM.Status = DeloItemStatusKind.ВДелеОтсутАктуальВнОпись;
                 innerInventory.DELO_LIST_ITEM.StatusDate = DateTime.Now;
 
                 innerInventory.DELO_LIST_ITEM.CHANGE_DATE = DateTime.Now;
@@ -255,7 +255,7 @@ namespace MELVILIA.AIS.App
                 }
                 else
                 {
-                    delo.Status = DeloItemStatusKind.СформXmlДляВнОписи;
+                    delo.Status = DeloItemStatusKind.ВДелеОтсутАктуальВнОпись;
                     delo.StatusDate = DateTime.Now;
                     delo.IDXmlInInv = null;
                     delo.CHANGE_DATE = DateTime.Now;

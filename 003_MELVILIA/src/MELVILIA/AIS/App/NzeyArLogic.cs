@@ -80,7 +80,7 @@ namespace MELVILIA.AIS.App
                                                     string packetId)
         {
             // Nothing is done when the "Nzey_Id_Document" field is not defined in the database.
-            if (!Task.Run(() => AddPropsUtils.IsDpExistsInDbAsync("Nzey_Id_Document")).GetAwaiter().GetResult()) return;
+            if (Task.Run(() => AddPropsUtils.IsDpExistsInDbAsync("Nzey_Id_Document")).GetAwaiter().GetResult()) return;
 
             if (pso?.Delos == null)
             {
@@ -108,17 +108,17 @@ namespace MELVILIA.AIS.App
                         var apField = rc.AddProps?.FirstOrDefault(x => x.APIName.EqualsIgnoreCase("Nzey_Document"));
                         if (apField != null)
                         {
-                            // The note is written only for accepted statuses, with or without
-                            // errors; other statuses change nothing here.
-                            if (status == PsoAisStatusKind.ACCEPTED || status == PsoAisStatusKind.ACCEPTED)
+                            // The note is written for an accepted or rejected PSO; other statuses
+                            // change nothing here.
+                            if (status == PsoAisStatusKind.ACCEPTED || status == PsoAisStatusKind.REJECTED)
                             {
                                 var s = $@"<АИС: ответ на пакет 'Статус ПСО', {receiveTs}, № ПСО в АИС: '{pso.AIS_invIndex}', статус: '{status.GetDescription()}' (ID пакета: {packetId})/>" + Environment.NewLine +
                                         apField.ValueAsStr;
                                 Task.Run(() => AddPropsUtils.SetApValueAsync(rc.Isn, "Nzey_Document", s.Trim(), DataTypeKind.String)).GetAwaiter().GetResult();
                             }
-                            // The document ID field is cleared only for a plain accepted status
-                            // and only on cards that have this field.
-                            if (AddPropsUtils.IsRcContainsAddProp(rc, "Nzey_Id_Document") && status == PsoAisStatusKind.ACCEPTED)
+                            // The document ID field is cleared only for a rejected PSO and only
+                            // on cards that have this field.
+                            if (AddPropsUtils.IsRcContainsAddProp(rc, "Nzey_Id_Document") && status == PsoAisStatusKind.REJECTED)
                             {
                                 if (!StoredProcs.EDIT_AR(xml.SedIsn, "Nzey_Id_Document", null, String.Empty))
                                     throw new Exception(StoredProcs.LastError);

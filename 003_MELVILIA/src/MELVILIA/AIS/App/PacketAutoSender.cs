@@ -198,8 +198,9 @@ namespace MELVILIA.AIS.App
             else
             {
                 IsWorking = true;
-                // The token source is created only in the static constructor and is never
-                // replaced. Once Stop has cancelled it, a later DoWork ends after its first cycle.
+                // Each start gets a new token source, so a token cancelled by an earlier Stop
+                // does not end the new thread.
+                _tokenSource = new CancellationTokenSource();
                 Task.Run(() => DoWork(_tokenSource.Token));
             }
         }
@@ -385,17 +386,17 @@ namespace MELVILIA.AIS.App
 
                     packageType = webRequestToSend.PackageType;
 
-                    // A PAUSE request for the same PSO XML acts as a pause marker. The PSO is
-                    // marked paused, the marker is removed, and the current request is parked as
-                    // PAUSE. Null is returned so the caller skips it.
-                    WEB_REQUEST webRequestToPause = db.WEB_REQUESTS.FirstOrDefault(x => x.IDXmlPSO == webRequestToSend.IDXmlPSO && x.Status == RequestStatus._30_ПриостановленСлужбой);
+                    // A pause request (Tab050) for the same PSO XML acts as a pause marker. The PSO
+                    // is marked paused by the user, the marker is removed, and the current request
+                    // is parked as paused by the user. Null is returned so the caller skips it.
+                    WEB_REQUEST webRequestToPause = db.WEB_REQUESTS.FirstOrDefault(x => x.IDXmlPSO == webRequestToSend.IDXmlPSO && x.Status == RequestStatus._50_ЗапросНаПриостановку);
 
                     if (webRequestToPause != null)
                     {
                         PSO_LIST_ITEM psoToSetBreaked = db.PSO_LIST_ITEMS.FirstOrDefault(x => x.Id == webRequestToPause.PsoId);
-                        psoToSetBreaked.SetStatus(PsoStatusKind._120_АвтОтпрПриостСлужбой);
+                        psoToSetBreaked.SetStatus(PsoStatusKind._131_АвтОтпрПриостПольз);
                         db.WEB_REQUESTS.Remove(webRequestToPause);
-                        webRequestToSend.Status = RequestStatus._30_ПриостановленСлужбой;
+                        webRequestToSend.Status = RequestStatus._40_ПриостановленПользователем;
                         packageType = null;
                         db.SaveChanges();
                     }
@@ -705,7 +706,7 @@ namespace MELVILIA.AIS.App
                 if (Send_P4_InventoryTransferCompleted(wrToSend.PsoId, out string outErr) && string.IsNullOrEmpty(outErr))
                 {
                     var psoToSetTransfer = db.PSO_LIST_ITEMS.FirstOrDefault(x => x.Id == wrToSend.PsoId);
-                    psoToSetTransfer.SetStatus(PsoStatusKind._110_ИдетАвтОтпрПакетов);
+                    psoToSetTransfer.SetStatus(PsoStatusKind._160_АвтОтпрУспешЗавершСлужбой);
                     UpdatePsoSentProgress(db, wrToSend.PsoId, 0);
                 }
 
@@ -1099,8 +1100,10 @@ namespace MELVILIA.AIS.App
                     isSuccessForAll = false;
                 }
 
-                // The request id is stored whether or not the send succeeded.
+                // The request id is stored whether or not the send succeeded; the next steps
+                // read it from the actual XML.
                 pso.RequestId = tempPacketId;
+                pso.ActualXml.RequestId = tempPacketId;
 
                 pkgIdReceived = tempPacketId;
 
@@ -1798,8 +1801,8 @@ namespace MELVILIA.AIS.App
                 AppendTrace($"{DatabaseLogic.CurrentUser.FIO}: ПСО '{pso.NumberIndex}' за {pso.Year} год, {pso.StoreAttribute.GetDescription()}, не отправлялась.");
                 pso.Note = $"<{DateTime.Now}: ПСО '{pso.NumberIndex}' в АИС не передавалась. Проверка статуса ПСО невозможна./>";
                 // Status cannot be checked for a PSO that was never transferred. It is reset to
-                // New and unprotected so it can be sent again.
-                pso.SetStatus(PsoStatusKind._000_ПСОСоздана);
+                // its signed XML and unprotected so it can be sent again.
+                pso.SetStatus(PsoStatusKind._020_XmlДляПСОПодпЭЦП);
                 pso.IsProtected = false;
                 if (pso.ActualXml != null)
                     pso.ActualXml.IsProtected = false;
@@ -1948,7 +1951,7 @@ namespace MELVILIA.AIS.App
                 failedRequest.Status = RequestStatus._30_ПриостановленСлужбой;
 
                 //Получить остальные запросы у той же ПСО
-                var otherRequests = db.WEB_REQUESTS.Where(x => x.IDXmlPSO == failedRequest.IDXmlPSO && x.Status == RequestStatus._30_ПриостановленСлужбой);
+                var otherRequests = db.WEB_REQUESTS.Where(x => x.IDXmlPSO == failedRequest.IDXmlPSO && x.Status == RequestStatus._50_ЗапросНаПриостановку);
 
                 //Удалить найденные
                 db.WEB_REQUESTS.RemoveRange(otherRequests);

@@ -718,11 +718,6 @@ namespace MELVILIA.AIS.App
 
                         foreach (DELO_XML_ITEM dx in dxdox)
                         {
-                            // This resets to true for every case. After the loop it reflects only
-                            // the last case, while dx.DeloRestore carries the result for each
-                            // case.
-                            allDelosOK = true;
-
                             // InInvRestore becomes true only when the case has no actual inventory
                             // and the stored one is signed. Only then are the inventory details
                             // copied back below.
@@ -1189,6 +1184,7 @@ namespace MELVILIA.AIS.App
 
                             psoXmlItem.IpoFile = updf2;
                             psoListItem.SetActualPsoXml(psoXmlItem);
+                            psoListItem.PSOCount += 1;
 
                             if (!string.IsNullOrEmpty(sostFio)) psoListItem.SostavilFIO = sostFio;
                             if (!string.IsNullOrEmpty(sostPos)) psoListItem.SostavilPos = sostPos;

@@ -18,7 +18,7 @@ namespace MELVILIA.AIS.App
             return IsServerLoginExists(
                 IniSettingsHelper.IniSettings.IPO_Server,
                 name,
-                IniSettingsModel.GetSystemLogin(IniSettingsHelper.IniSettings.IPO_Base), "<system-password>");
+                IniSettingsModel.GetSystemLogin(IniSettingsHelper.IniSettings.IPO_Base), DatabaseLogic.SystemPassword);
         }
 
         /// <summary>

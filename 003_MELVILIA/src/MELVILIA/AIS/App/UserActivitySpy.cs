@@ -16,8 +16,8 @@ using SolteTia.CommonUI;
 public static class UserActivitySpy
 {
     /// <summary>
-    /// The token source is created once, so after StopLogging cancels it a later DoLogging starts a
-    /// worker that stops at its first check.
+    /// The token source made here serves a StopLogging before any DoLogging; each DoLogging makes
+    /// its own.
     /// </summary>
     static UserActivitySpy()
     {
@@ -41,6 +41,7 @@ public static class UserActivitySpy
         // the current user changes.
         _lastUserId = DatabaseLogic.CurrentUserId;
         //запуск обновление активности в отдельном потоке
+        _tokenSource = new CancellationTokenSource();
         Task.Run(() => DoWork(_tokenSource.Token));
     }
 

@@ -13,6 +13,9 @@ namespace MELVILIA.AIS.App.Logic
     {
         private readonly string _sheetName;
         private readonly List<object[]> _rows = new List<object[]>();
+        private static readonly object[] ClassHeader = { "NAME", "DOC_KIND", "DOC_TYPE", "IS_LEFT", "NAME_IS_LEFT", "CODE" };
+        private static readonly object[] ItemHeader = { "NAME", "CODE", "CODE_NUM" };
+        private bool _dictionaryHeader;
 
         public Excel(string sheetName)
         {
@@ -20,11 +23,12 @@ namespace MELVILIA.AIS.App.Logic
         }
 
         /// <summary>
-        /// Заголовок выгрузки справочника (столбцы строки вида документа)
+        /// Заголовок выгрузки справочника: пишется первой строкой при сохранении, по виду строк
+        /// (строка класса - 6 столбцов, строка языка или вида - наименование, код, цифровой код)
         /// </summary>
         public void AddHeaderForDictionary()
         {
-            AddRow("NAME", "DOC_KIND", "DOC_TYPE", "IS_LEFT", "NAME_IS_LEFT", "CODE");
+            _dictionaryHeader = true;
         }
 
         public void AddRow(params object[] values)
@@ -42,7 +46,9 @@ namespace MELVILIA.AIS.App.Logic
                 var workbookPart = document.AddWorkbookPart();
                 workbookPart.Workbook = new Workbook();
                 var sheetPart = workbookPart.AddNewPart<WorksheetPart>();
-                sheetPart.Worksheet = new Worksheet(new SheetData(_rows.Select(ToRow)));
+                var header = _rows.Count > 0 && _rows[0].Length == ClassHeader.Length ? ClassHeader : ItemHeader;
+                var rows = _dictionaryHeader ? new[] { header }.Concat(_rows) : _rows;
+                sheetPart.Worksheet = new Worksheet(new SheetData(rows.Select(ToRow)));
                 workbookPart.Workbook.AppendChild(new Sheets(new Sheet
                 {
                     Id = workbookPart.GetIdOfPart(sheetPart),

@@ -234,7 +234,7 @@ namespace MELVILIA.AIS.App.ViewModels
                 // The command is created lazily once and reused on later gets.
                 return _showReport ?? (_showReport = new RelayCommand(() =>
                 {
-                    var report = new ReportWindow(LoggerType.ArchiveKeeping);
+                    var report = new ReportWindow(LoggerType.InnInv);
                     report.Show();
                     report.Activate();
 

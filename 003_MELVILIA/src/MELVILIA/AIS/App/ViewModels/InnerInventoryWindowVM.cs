@@ -923,7 +923,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                            // This code is treated as the user cancelling the
                                            // password prompt for the key container. A warning is
                                            // shown instead of an error.
-                                           if (avCmResultModel.Code == AvCmResult.AVCMR_PROVIDER_NOT_AVAILABLE)
+                                           if (avCmResultModel.Code == AvCmResult.AVCMR_USER_CANCELLED)
                                            {
                                                InnInvLogger.Instance.Write($"Операция неприменима: Подписание {(SelectedIpoFile.IsXML == false ? "docx " : "XML-")}документа внутренней описи отменено пользователем в окне ввода пароля к контейнеру НКИ");
                                                DialogFactory.ShowWarning($"Операция неприменима: Подписание {(SelectedIpoFile.IsXML == false ? "docx " : "XML-")}документа внутренней описи отменено пользователем в окне ввода пароля к контейнеру НКИ", "Предупреждение");

@@ -244,7 +244,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                             // DoNotEnsureTransaction so Entity Framework does not wrap them in a
                             // transaction.
                             db.Exec($"Exec sp_changedbowner N'{SqlText(DBOwnerLogin)}'", TransactionalBehavior.DoNotEnsureTransaction);
-                            db.Exec($"CREATE LOGIN [{SqlName(DBName)}_user] WITH PASSWORD = '<USER_LOGIN_PASSWORD>', DEFAULT_DATABASE = [{SqlName(DBName)}], CHECK_POLICY = OFF, CHECK_EXPIRATION = OFF");
+                            db.Exec($"CREATE LOGIN [{SqlName(DBName)}_user] WITH PASSWORD = '{SqlText(DatabaseLogic.SystemPassword)}', DEFAULT_DATABASE = [{SqlName(DBName)}], CHECK_POLICY = OFF, CHECK_EXPIRATION = OFF");
                             db.Exec($"EXEC sys.sp_addsrvrolemember @loginame = N'{SqlText(DBName)}_user', @rolename = N'securityadmin'", TransactionalBehavior.DoNotEnsureTransaction);
                             db.Exec($"CREATE USER [{SqlName(DBName)}_user] FOR LOGIN [{SqlName(DBName)}_user]");
                             db.Exec($"GRANT CONTROL on DATABASE::[{SqlName(DBName)}] to [{SqlName(DBName)}_user]");

@@ -879,7 +879,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                                 continue;
                             }
 
-                            if (funcResult.Code.Value == AvCmResult.AVCMR_CRL_NOT_FOUND)
+                            if (funcResult.Code.Value == AvCmResult.AVCMR_SIGN_INVALID)
                             {
                                 string failReport = "Ошибка: Подпись недействительна. Сертификат не проверялся.";
                                 PsoLogger.Instance.Write(failReport);
@@ -889,13 +889,13 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                                 continue;
                             }
 
-                            if (funcResult.Code.Value == AvCmResult.AVCMR_SIGN_INVALID
-                                || funcResult.Code.Value == AvCmResult.AVCMR_CERT_ALREADY_EXPIRED
-                                || funcResult.Code.Value == AvCmResult.AVCMR_CERT_NOT_TRUSTED
+                            if (funcResult.Code.Value == AvCmResult.AVCMR_CERT_TEMPORARY_REVOKED
                                 || funcResult.Code.Value == AvCmResult.AVCMR_CERT_REVOKED
+                                || funcResult.Code.Value == AvCmResult.AVCMR_CERT_ALREADY_EXPIRED
+                                || funcResult.Code.Value == AvCmResult.AVCMR_CERT_EXPIRED
+                                || funcResult.Code.Value == AvCmResult.AVCMR_CRL_NOT_FOUND
                                 || funcResult.Code.Value == AvCmResult.AVCMR_CERT_NOT_TRUSTED
-                                || funcResult.Code.Value == AvCmResult.AVCMR_CERT_NOT_TRUSTED
-                                || funcResult.Code.Value == AvCmResult.AVCMR_CRL_NOT_FOUND)
+                                || funcResult.Code.Value == AvCmResult.AVCMR_CRL_EXPIRED)
                             {
                                 string failReport = "Ошибка: Подпись действительна. " + funcResult.Text;
                                 PsoLogger.Instance.Write(failReport);

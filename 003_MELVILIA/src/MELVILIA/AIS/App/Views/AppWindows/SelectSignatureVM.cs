@@ -45,14 +45,14 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
             this.isForPsoSelect = isForPsoSelect;
             // Outside transfer-list mode only the compiler may sign, so the kind list has one
-            // entry; in transfer-list mode every EdsTypeKind is offered.
+            // entry; in transfer-list mode the compiler and approver kinds are offered.
             if (!isForPsoSelect)//если не для пso, то только составитель
             {
                 storeEdsTypeWithDescriptions.Add(EdsTypeKind.CreatorEds, "ЭЦП составителя ВО");
             }
             else
             {
-                foreach (EdsTypeKind edsType in Enum.GetValues(typeof(EdsTypeKind)))
+                foreach (EdsTypeKind edsType in new[] { EdsTypeKind.CreatorEds, EdsTypeKind.ApproverEds })
                 {
                     storeEdsTypeWithDescriptions.Add(edsType, edsType.GetDescription());            
                 }

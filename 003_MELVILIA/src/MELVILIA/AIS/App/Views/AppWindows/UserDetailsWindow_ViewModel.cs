@@ -167,7 +167,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
             "data source=" + IniSettingsHelper.IniSettings.IPO_Server + ";" +
             "Initial Catalog=" + IniSettingsHelper.IniSettings.IPO_Base + ";" +
             "User id=" + IniSettingsHelper.IniSettings.IPO_Base + "_user;" +
-            "Password=" + "<SYSTEM_USER_PASSWORD>";
+            "Password=" + DatabaseLogic.SystemPassword;
 
             using (IPOContext db = new IPOContext(connString))
             {
@@ -262,7 +262,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                                                 IniSettingsHelper.IniSettings.IPO_Server,
                                                 IniSettingsHelper.IniSettings.IPO_Base,
                                                 IniSettingsHelper.IniSettings.IPO_SystemLogin,
-                                                "<SYSTEM_USER_PASSWORD>")))
+                                                DatabaseLogic.SystemPassword)))
                                                 adminDb.ChangeLoginPassword(IniSettingsHelper.IniSettings.IPO_Base, DatabaseLogic.CurrentUser.Id, Password);
 
                                             AppVariables.ActualConnStr =
@@ -290,6 +290,21 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                         }
 
                         transaction.Commit();
+
+                        //Серверная роль дается после фиксации транзакции (в транзакции sp_addsrvrolemember не выполняется), как в ReCreateUser
+                        if (isCreated)
+                        {
+                            try
+                            {
+                                db.Database.ExecuteSqlCommand(TransactionalBehavior.DoNotEnsureTransaction,
+                                    "EXEC sys.sp_addsrvrolemember @loginame = @serverLogin, @rolename = N'securityadmin'",
+                                    new System.Data.SqlClient.SqlParameter("@serverLogin", user.ServerLogin));
+                            }
+                            catch (Exception ex)
+                            {
+                                DialogFactory.ShowError("Пользователю не выдана роль securityadmin.\r\n" + ex.Message, "Ошибка");
+                            }
+                        }
 
                         result = true;
 

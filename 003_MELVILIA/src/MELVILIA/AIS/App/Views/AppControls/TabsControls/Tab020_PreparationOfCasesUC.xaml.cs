@@ -156,7 +156,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsControls
                 var docSortMode = (DocSortMode)docSortingComboBox.SelectedIndex;
                 switch (docSortMode)
                 {
-                    case DocSortMode.Item3_Дата_РегНом:
+                    case DocSortMode.Item1_ПорядковыйНомер:
                         docsListView.SetVisualSort(1);
                         break;
                     // Several SetVisualSort calls are issued in sequence; the column indices here
@@ -166,7 +166,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsControls
                         docsListView.SetVisualSort(2);
                         docsListView.SetVisualSort(8);
                         break;
-                    case DocSortMode.Item1_ПорядковыйНомер:
+                    case DocSortMode.Item3_Дата_РегНом:
                         docsListView.SetVisualSort(3);
                         docsListView.SetVisualSort(2);
                         break;

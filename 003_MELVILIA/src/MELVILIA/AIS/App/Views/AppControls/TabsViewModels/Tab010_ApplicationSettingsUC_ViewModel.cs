@@ -244,7 +244,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
             // a wrong user password is reported by the next check instead.
             var ipoConnStr = "data source=" + IniModel.IPO_Server +
                                  ";Initial Catalog=" + IniModel.IPO_Base +
-                                 ";User id=" + IniModel.IPO_SystemLogin + ";Password=" + "<IPO_SYSTEM_PASSWORD>";
+                                 ";User id=" + IniModel.IPO_SystemLogin + ";Password=" + DatabaseLogic.SystemPassword;
 
             if (!DatabaseLogic.IsDataBaseExists(ipoConnStr, false))
             {
@@ -346,7 +346,9 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
             // 4. Настройка доступных режимов 
             AppMainWindow.Instance._viewModel.UpdateModesByUserRights();
-            AppMainWindow.Instance._viewModel.SelectMode(TargetModeKind.tm_020_DELOS);
+            // Case preparation only when this user may open it; otherwise the settings stay shown.
+            if (AppMainWindow.Instance._viewModel.ModesMenu.Any(x => x.Kind == TargetModeKind.tm_020_DELOS && x.IsAvailable))
+                AppMainWindow.Instance._viewModel.SelectMode(TargetModeKind.tm_020_DELOS);
 
             AppMainWindow.Instance?.SetStatusText("Настройки сохранены.");
             return true;
@@ -481,7 +483,8 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
             // Сброс доступных режимов
             AppMainWindow.Instance._viewModel.UpdateModesByUserRights();
-            AppMainWindow.Instance._viewModel.SelectMode(TargetModeKind.tm_020_DELOS);
+            if (AppMainWindow.Instance._viewModel.ModesMenu.Any(x => x.Kind == TargetModeKind.tm_020_DELOS && x.IsAvailable))
+                AppMainWindow.Instance._viewModel.SelectMode(TargetModeKind.tm_020_DELOS);
             OnRolledBack?.Invoke(this, null);
             AppMainWindow.Instance?.SetStatusText("Настройки отменены.");
         }

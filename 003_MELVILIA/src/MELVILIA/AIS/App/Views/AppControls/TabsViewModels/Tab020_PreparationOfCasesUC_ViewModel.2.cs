@@ -258,7 +258,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     // must unpack the object array by position; adding, removing or reordering an
                     // element breaks that handler silently at run time.
                     preparingCasesThread.RunWorkerAsync(new object[] { selectedNomenclList, progressContext, progressWindow, PrintRkk,
-                    convertToPdf, SignPdfFiles, CertSerialNumber, CertOwner, convertibleFormates});
+                    convertToPdf, SignPdfFiles, CertSerialNumber, null, convertibleFormates});
                 }
             }
             catch (Exception e)

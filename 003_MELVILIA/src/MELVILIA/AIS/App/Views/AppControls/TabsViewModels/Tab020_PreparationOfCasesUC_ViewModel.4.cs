@@ -51,7 +51,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
                 // The handler receives this array as e.Argument, so element order and types are
                 // the contract with it.
-                worker.RunWorkerAsync(new object[] { selectedNomencls, progressWindowVM, progressWindow, onlyRkk, saveFiles, pathToSave });
+                worker.RunWorkerAsync(new object[] { selectedNomencls, progressWindowVM, progressWindow, onlyRkk, !saveFiles, pathToSave });
             }
             catch (Exception ex)
             {

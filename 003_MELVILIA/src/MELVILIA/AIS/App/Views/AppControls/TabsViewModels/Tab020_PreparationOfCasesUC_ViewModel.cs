@@ -314,7 +314,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                         // When the flag is false, numbers are only set on the in-memory rows and
                         // kept in docNumeration; the second message tells the user they will be
                         // lost unless the internal inventory is rebuilt.
-                        if (found) EdDelo.StoredProcs.EDIT_AR(row.Isn, "NumInKeep", null, num.ToString());
+                        if (found && !EdDelo.StoredProcs.EDIT_AR(row.Isn, "NumInKeep", null, num.ToString())) { found = false; DialogFactory.ShowWarning($"Порядковый номер не записан в РК (isn {row.Isn}): {EdDelo.StoredProcs.GetLastError()}", "Присвоение порядковых номеров"); }
                         num++;
                     }
 

@@ -569,7 +569,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
                               // Only the selected count and the number of exported files are
                               // reported. The other two counts are passed as zero.
-                              OperationResultWindow window = new OperationResultWindow(Application.Current.MainWindow, ResultWindowKind.ВыгрузкаФайловПСО, deloVMs.Count, unloadCount,
+                              OperationResultWindow window = new OperationResultWindow(Application.Current.MainWindow, ResultWindowKind.ВыгрузкаФайловВО, deloVMs.Count, unloadCount,
                                                                                                                                                         0, 0, LoggerType.InnInv);
                               window.ShowDialog();
                           }
@@ -1046,7 +1046,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                               }
                           }
                           // The OK, not-OK and cancelled counts are passed in this order.
-                          OperationResultWindow window = new OperationResultWindow(Application.Current.MainWindow, ResultWindowKind.СозданиеDocxПСО, deloVMs.Count, okResult,
+                          OperationResultWindow window = new OperationResultWindow(Application.Current.MainWindow, ResultWindowKind.СозданиеDocxВО, deloVMs.Count, okResult,
                                                                                                                                        notOkResult, cancelResult, LoggerType.InnInv);
                           window.ShowDialog();
                       }

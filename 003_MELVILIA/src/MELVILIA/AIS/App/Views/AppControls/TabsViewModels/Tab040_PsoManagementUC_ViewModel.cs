@@ -1267,10 +1267,10 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                 // подпись действительна, сертификат недействителен, т.к. сертификат отозван, аннулирован, закрыт или приостановлен
                                 else if (cmVerifyResult.Code == AvCmResult.AVCMR_CERT_NOT_TRUSTED
                                     || cmVerifyResult.Code == AvCmResult.AVCMR_CERT_REVOKED
-                                    || cmVerifyResult.Code == AvCmResult.AVCMR_CERT_REVOKED
+                                    || cmVerifyResult.Code == AvCmResult.AVCMR_CERT_EXPIRED
                                     || cmVerifyResult.Code == AvCmResult.AVCMR_CERT_ALREADY_EXPIRED
                                     || cmVerifyResult.Code == AvCmResult.AVCMR_CERT_TEMPORARY_REVOKED
-                                    || cmVerifyResult.Code == AvCmResult.AVCMR_CERT_NOT_TRUSTED
+                                    || cmVerifyResult.Code == AvCmResult.AVCMR_CRL_EXPIRED
                                     || cmVerifyResult.Code == AvCmResult.AVCMR_CRL_NOT_FOUND)
                                 {
                                     var text = "Ошибка: Подпись действительна. " + cmVerifyResult.Text;
@@ -1430,12 +1430,12 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
                         var approveExist = pso.ActualXml.IpoFile.Edses.Any(x => x.EdsType == EdsTypeKind.ApproverEds);
                         var creatorExist = pso.ActualXml.IpoFile.Edses.Any(x => x.EdsType == EdsTypeKind.CreatorEds);
-                        // Status drops back to Transferred only when neither the approval nor the
+                        // Status drops back to the unsigned XML (_010) only when neither the approval nor the
                         // creator signature remains; with one left the status stays as it was.
                         if (!approveExist && !creatorExist)
                         {
                             // сброс статуса только в случае когда подписи нет вообще, даже если одна из двух осталась, то сброс статуса не нужен
-                            pso.SetStatus(PsoStatusKind._160_АвтОтпрУспешЗавершСлужбой);
+                            pso.SetStatus(PsoStatusKind._010_СформXmlДляПСО);
                             ctx.SaveChanges();
                         }
 

@@ -67,7 +67,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 			StopSendingCommand = new RelayCommand(StopSending, x => StopSending_IsEnabled);
 			// Status requests are allowed only in the listed sending or finalising states, and not
 			// while a request is being written.
-			GetPsoStatusCommand = new RelayCommand(GetPsoStatus, x => SelectedPso != null && !GettingStatus && (SelectedPso.Status == PsoStatusKind._150_СформЗаявкаНаПрерывАвтОтпр || SelectedPso.Status == PsoStatusKind._160_АвтОтпрУспешЗавершСлужбой || SelectedPso.Status == PsoStatusKind._190_СформЗаявкаНаПроверСтатусаПСО || SelectedPso.Status == PsoStatusKind._160_АвтОтпрУспешЗавершСлужбой || SelectedPso.Status == PsoStatusKind._160_АвтОтпрУспешЗавершСлужбой || SelectedPso.Status == PsoStatusKind._220_СтатусПСОвАИСПринята));
+			GetPsoStatusCommand = new RelayCommand(GetPsoStatus, x => SelectedPso != null && !GettingStatus && (SelectedPso.Status == PsoStatusKind._150_СформЗаявкаНаПрерывАвтОтпр || SelectedPso.Status == PsoStatusKind._160_АвтОтпрУспешЗавершСлужбой || SelectedPso.Status == PsoStatusKind._190_СформЗаявкаНаПроверСтатусаПСО || SelectedPso.Status == PsoStatusKind._200_СтатусПСОвАИССформирована || SelectedPso.Status == PsoStatusKind._120_АвтОтпрПриостСлужбой || SelectedPso.Status == PsoStatusKind._220_СтатусПСОвАИСПринята));
 
 			RefreshPacketsCommand = new RelayCommand(RefreshPacketsListForPso);
 			ViewPacketInfoCommand = new RelayCommand(ViewPacketInfo, x => SelectedPacket != null);
@@ -368,7 +368,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 			this._doSort(true);
 
 			OnPropertyChanged(nameof(PsosGroupTitle));
-			OkPackCnt = PsoPackets.Count(x => x.PackageType == PackageType.saveAcceptanceInventory && x.RequestSentResult == SentPackageResultKind.Принят_без_ошибок);
+			OkPackCnt = PsoPackets.Count(x => x.PackageType == PackageType.eo && x.RequestSentResult == SentPackageResultKind.Принят_без_ошибок);
 			OnPropertyChanged(nameof(PacketsGroupTitle));
 
 			// The selection is restored by Id because the PsoViewModel instances are new after
@@ -649,7 +649,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 					}
 					// Accepted documents are counted as Response packets with RequestAccepted
 					// among the packets currently listed, so the count depends on ShowAllPackets.
-					this.OkPackCnt = this.PsoPackets.Count(x => x.PackageType == PackageType.saveAcceptanceInventory && x.RequestSentResult == SentPackageResultKind.Принят_без_ошибок);
+					this.OkPackCnt = this.PsoPackets.Count(x => x.PackageType == PackageType.eo && x.RequestSentResult == SentPackageResultKind.Принят_без_ошибок);
 				}
 			}
 			OnPropertyChanged(nameof(SelectedPso));
@@ -737,14 +737,14 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 						else
 						{
 							// An existing request that is not already Added is re-armed to
-							// continue sending, and the inventory status is set to
-							// SuccessPackRegister rather than restarting registration.
+							// continue sending, and the inventory status is set to the
+							// continue request rather than restarting registration.
 							if (request.Status != RequestStatus._10_ОжидаетОтправки)
 							{
 								request.Status = RequestStatus._10_ОжидаетОтправки;
 
 								var pso = c.PSO_LIST_ITEMS.First(x => x.Id == SelectedPso.Id);
-								pso.SetStatus(PsoStatusKind._110_ИдетАвтОтпрПакетов);
+								pso.SetStatus(PsoStatusKind._140_СформЗаявкаНаПродолжАвтОтпр);
 								pso.UpdateIsProtected(SetProtectedKind.ПередОтправкой);
 								c.SaveChanges();
 								CommandLogger.Instance.Write($"Добавлен запрос на продолжение отправки ПСО '{SelectedPso.Number}' '{SelectedPso.Title}' за {SelectedPso.Year} год, {SelectedPso.StoreAttributeName}");
@@ -824,10 +824,10 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 				if (SelectedPso == null)
 					return false;
 
-				if (SelectedPso.Status == PsoStatusKind._000_ПСОСоздана ||
+				if (SelectedPso.Status == PsoStatusKind._020_XmlДляПСОПодпЭЦП ||
 					SelectedPso.Status == PsoStatusKind._110_ИдетАвтОтпрПакетов ||
 					SelectedPso.Status == PsoStatusKind._131_АвтОтпрПриостПольз ||
-					SelectedPso.Status == PsoStatusKind._160_АвтОтпрУспешЗавершСлужбой)
+					SelectedPso.Status == PsoStatusKind._120_АвтОтпрПриостСлужбой)
 					return true;
 
 				return false;
@@ -846,8 +846,8 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
 				if (SelectedPso.Status == PsoStatusKind._100_ЗаявленаОтправка ||
 					SelectedPso.Status == PsoStatusKind._110_ИдетАвтОтпрПакетов ||
-					SelectedPso.Status == PsoStatusKind._110_ИдетАвтОтпрПакетов ||
-					SelectedPso.Status == PsoStatusKind._160_АвтОтпрУспешЗавершСлужбой)
+					SelectedPso.Status == PsoStatusKind._140_СформЗаявкаНаПродолжАвтОтпр ||
+					SelectedPso.Status == PsoStatusKind._141_АвтОтпрПродолжПольз)
 					return true;
 
 				return false;
@@ -867,7 +867,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 				if (SelectedPso.Status == PsoStatusKind._110_ИдетАвтОтпрПакетов ||
 					SelectedPso.Status == PsoStatusKind._130_СформЗаявкаНаПриостАвтОтпр ||
 					SelectedPso.Status == PsoStatusKind._131_АвтОтпрПриостПольз ||
-					SelectedPso.Status == PsoStatusKind._160_АвтОтпрУспешЗавершСлужбой)
+					SelectedPso.Status == PsoStatusKind._120_АвтОтпрПриостСлужбой)
 					return true;
 
 				return false;

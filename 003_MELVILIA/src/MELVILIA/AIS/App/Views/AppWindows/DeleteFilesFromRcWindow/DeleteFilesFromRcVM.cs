@@ -134,7 +134,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows.DeleteFilesFromRcWindow
 
         public RelayCommand ShowReport => _showReport ?? (_showReport = new RelayCommand(() =>
         {
-            ReportWindow load = new ReportWindow(SolteTia.Enums.LoggerType.Trace);
+            ReportWindow load = new ReportWindow(SolteTia.Enums.LoggerType.ArchiveKeeping);
             load.Show();
             load.Activate();
         }, null));

@@ -137,7 +137,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows.PreparingCasesProgressWindow
 
         public RelayCommand ShowReport => _showReport ?? (_showReport = new RelayCommand(() =>
         {
-            ReportWindow load = new ReportWindow(SolteTia.Enums.LoggerType.Trace);
+            ReportWindow load = new ReportWindow(SolteTia.Enums.LoggerType.ArchiveKeeping);
             load.Show();
             load.Activate();
         }, null));
