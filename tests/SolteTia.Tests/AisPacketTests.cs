@@ -46,7 +46,7 @@ namespace SolteTia.Tests
         // The proxy writes its package as the program hand-builds SavePackageEO (part Package, lower-case names as attributes)
         // and reads a reply in the program's shape (Information items with attributes, as ResponseProcessor reads them)
         [Fact]
-        public void Proxy_WritesThePackageAsTheProgramDoes_AndReadsTheProgramsReply()
+        public async Task Proxy_WritesThePackageAsTheProgramDoes_AndReadsTheProgramsReply()
         {
             const string ns = "http://norvoro.net/projets/archive";
             var request = Create_packageRegSystemRequest("SYS-1", "ООО Архив", "190000001", "190000002");
@@ -78,7 +78,7 @@ namespace SolteTia.Tests
             {
                 var client = new integrationServiceClient(new BasicHttpBinding(), new EndpointAddress(url));
                 response = client.RegistrationOrganization(request);
-                serve.Wait();
+                await serve;
             }
             finally { listener.Close(); }
 

@@ -192,6 +192,7 @@ namespace SolteTia.Tests
                 file.EDSes.Single().SaveToFile(Path.Combine(dir, "a.pdf.sig"));
                 Assert.Equal(DocumentBytes, File.ReadAllBytes(Path.Combine(dir, "a.pdf")));
                 Assert.Equal(SignatureBytes, File.ReadAllBytes(Path.Combine(dir, "a.pdf.sig")));
+                Directory.Delete(dir, true);
             }
         }
 

@@ -25,7 +25,7 @@ namespace EdStorage
 		/// </summary>
 		public static void SetSession(HttpClient session, string queryUrl)
 		{
-			if (_current == null || _current.QueryUrl != queryUrl) _current = new DeloParameters(session, queryUrl);
+			_current = new DeloParameters(session, queryUrl);
 		}
 
 		/// <summary>Параметры текущей сессии (null - вход не выполнен)</summary>
