@@ -47,5 +47,14 @@ namespace EdDelo
             string cmd = "{docDefaultValuesPg(first:" + firstItems + ",filter:{and:[{isnDocgroup:{equal:{value:" + dgIsn + "}}}{defaultId:{equal:{value:" + "\"ISN_CARD_REG_FORWARD_W\"" + "}}}]}){items{value}}}";
             return await ExecuteScalarAsync<string>(cmd) == "1";
         }
+
+        public async Task GetIsnOfMainCabinetOfMainCardOfCurrentUserAsync()
+        {
+            ExternalLogger.Write("GetIsnOfMainCabinetOfMainCardOfCurrentUserAsync ...", "GetIsnOfMainCabinetOfMainCardOfCurrentUserAsync");
+            // Takes the first home card and, within it, the first home cabinet.
+            string cmd = "{getCurrentUserCl{userCardsPg(first:1,filter:{homeCard:{equal:{value:1}}}){items{userCabinetsPg(first:1,filter:{homeCabinet:{equal:{value:1}}}){items{isnCabinet}}}}}}";
+            IsnOfMainCabinetOfMainCardOfCurrentUser = await ExecuteScalarAsync<int>(cmd);
+            ExternalLogger.Write("GetIsnOfMainCabinetOfMainCardOfCurrentUserAsync ok", "GetIsnOfMainCabinetOfMainCardOfCurrentUserAsync");
+        }
     }
 }

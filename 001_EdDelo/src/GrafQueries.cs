@@ -4,59 +4,59 @@ using System.Net;
 
 namespace EdDelo
 {
-	/// <summary>
-	/// Запрос GraphQL к серверу СЭД (тело POST-запроса)
-	/// </summary>
-	public sealed class QueryContainer
-	{
-		public QueryContainer(string query)
-		{
-			this.query = query;
-		}
+    /// <summary>
+    /// Запрос GraphQL к серверу СЭД (тело POST-запроса)
+    /// </summary>
+    public sealed class QueryContainer
+    {
+        public QueryContainer(string query)
+        {
+            this.query = query;
+        }
 
-		public string query { get; }
-	}
+        public string query { get; }
+    }
 
-	/// <summary>
-	/// Ответ сервера СЭД на запрос
-	/// </summary>
-	public sealed class QueryExecutionResponse
-	{
-		public QueryExecutionResponse(HttpStatusCode statusCode, string content, long elapsedMilliseconds)
-		{
-			StatusCode = statusCode;
-			Content = content;
-			ElapsedMilliseconds = elapsedMilliseconds;
-		}
+    /// <summary>
+    /// Ответ сервера СЭД на запрос
+    /// </summary>
+    public sealed class QueryExecutionResponse
+    {
+        public QueryExecutionResponse(HttpStatusCode statusCode, string content, long elapsedMilliseconds)
+        {
+            StatusCode = statusCode;
+            Content = content;
+            ElapsedMilliseconds = elapsedMilliseconds;
+        }
 
-		public HttpStatusCode StatusCode { get; }
+        public HttpStatusCode StatusCode { get; }
 
-		/// <summary>JSON ответа</summary>
-		public string Content { get; }
+        /// <summary>JSON ответа</summary>
+        public string Content { get; }
 
-		public long ElapsedMilliseconds { get; }
-	}
+        public long ElapsedMilliseconds { get; }
+    }
 
-	/// <summary>
-	/// Ошибки в ответе GraphQL
-	/// </summary>
-	public sealed class ResponseGQ
-	{
-		public List<ErrorGQ> Errors { get; set; }
-	}
+    /// <summary>
+    /// Ошибки в ответе GraphQL
+    /// </summary>
+    public sealed class ResponseGQ
+    {
+        public List<ErrorGQ> Errors { get; set; }
+    }
 
-	public sealed class ErrorGQ
-	{
-		public string Message { get; set; }
-	}
+    public sealed class ErrorGQ
+    {
+        public string Message { get; set; }
+    }
 
-	/// <summary>
-	/// Внутренняя ошибка сервера СЭД (запрос повторяется один раз)
-	/// </summary>
-	public sealed class InternalServerErrorException : Exception
-	{
-		public InternalServerErrorException(string message) : base(message)
-		{
-		}
-	}
+    /// <summary>
+    /// Внутренняя ошибка сервера СЭД (запрос повторяется один раз)
+    /// </summary>
+    public sealed class InternalServerErrorException : Exception
+    {
+        public InternalServerErrorException(string message) : base(message)
+        {
+        }
+    }
 }

@@ -1,11 +1,11 @@
 namespace EdDelo
 {
-	/// <summary>
-	/// Часть провайдера, выполняющая запросы через него
-	/// </summary>
-	public abstract class _BaseSubProvider
-	{
-		/// <summary>Провайдер, через который выполняются запросы</summary>
-		protected internal BaseProvider Owner { get; internal set; }
-	}
+    /// <summary>
+    /// Часть провайдера, выполняющая запросы через него
+    /// </summary>
+    public abstract class _BaseSubProvider
+    {
+        /// <summary>Провайдер, через который выполняются запросы</summary>
+        protected internal BaseProvider Owner { get; internal set; }
+    }
 }

@@ -1,9 +1,9 @@
 namespace EdExtensions
 {
-	/// <summary>
-	/// Признак журнала библиотек (реализуется LoggerBase); члены через интерфейс не вызываются
-	/// </summary>
-	public interface IEdLogger
-	{
-	}
+    /// <summary>
+    /// Признак журнала библиотек (реализуется LoggerBase); члены через интерфейс не вызываются
+    /// </summary>
+    public interface IEdLogger
+    {
+    }
 }

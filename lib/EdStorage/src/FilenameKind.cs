@@ -2,12 +2,12 @@ using System.ComponentModel;
 
 namespace EdStorage
 {
-	/// <summary>
-	/// Имена файлов, сохраняемых библиотеками (имя - в описании)
-	/// </summary>
-	public enum FilenameKind
-	{
-		[Description("RcRegDialogFilter_SMDO.txt")]
-		RcRegDialogFilter_SMDO
-	}
+    /// <summary>
+    /// Имена файлов, сохраняемых библиотеками (имя - в описании)
+    /// </summary>
+    public enum FilenameKind
+    {
+        [Description("RcRegDialogFilter_SMDO.txt")]
+        RcRegDialogFilter_SMDO
+    }
 }

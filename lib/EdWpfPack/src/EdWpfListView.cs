@@ -2,10 +2,10 @@ using System.Windows.Controls;
 
 namespace EdWpfPack
 {
-	/// <summary>
-	/// Список (ListView) библиотеки элементов
-	/// </summary>
-	public class EdWpfListView : ListView
-	{
-	}
+    /// <summary>
+    /// Список (ListView) библиотеки элементов
+    /// </summary>
+    public class EdWpfListView : ListView
+    {
+    }
 }
