@@ -146,11 +146,10 @@ namespace EdDelo {
             => await IsForwardGroupSelectedForDocGroupAsync ( docGroupIsn ) ? 1 : 0;
 
         /// <summary>
-        ///     РК: номер, дата, гриф, рубрики, значения дополнительных реквизитов группы документов
-        ///     (под их именами API СЭД, как в режиме базы данных) и файлы
+        ///     РК: номер, дата, гриф, рубрики, значения дополнительных реквизитов группы документов и файлы
         /// </summary>
         public async Task<EdRcOut> GetEdRcOutAsync ( int rcIsn ) {
-            JObject response = await QueryAsync ( "{getDocRc(isnDoc:" + rcIsn + "){isnDoc,freeNum,docDate,securityCl{grifName,note},refRubrics{rubricCl{rubricCode}},docgroupCl{arDocgroups{arDescript{apiName,gqlApiName}}}}}" );
+            JObject response = await QueryAsync ( "{getDocRc(isnDoc:" + rcIsn + "){isnDoc,freeNum,docDate,securityCl{grifName,note},refRubrics{rubricCl{rubricCode}},docgroupCl{arDocgroups{arDescript{gqlApiName}}}}}" );
             var rc = response [ "data" ]? [ "getDocRc" ];
             if ( rc == null || rc.Type == JTokenType.Null )
                 return null;
@@ -165,15 +164,14 @@ namespace EdDelo {
                 result.Rubrics.Add ( new EdRubric ( rubric [ "rubricCl" ]?.Value<string> ( "rubricCode" ) ) );
 
             var apiNames = ( rc [ "docgroupCl" ]? [ "arDocgroups" ] ?? new JArray ( ) )
-                .Select ( x => x [ "arDescript" ] )
-                .Where ( x => !string.IsNullOrEmpty ( x?.Value<string> ( "gqlApiName" ) ) )
-                .GroupBy ( x => char.ToLower ( x.Value<string> ( "gqlApiName" ) [ 0 ] ) + x.Value<string> ( "gqlApiName" ).Substring ( 1 ) )
-                .ToDictionary ( x => x.Key, x => x.First ( ).Value<string> ( "apiName" ) ?? x.Key );
+                .Select ( x => x [ "arDescript" ]?.Value<string> ( "gqlApiName" ) )
+                .Where ( x => !string.IsNullOrEmpty ( x ) )
+                .Select ( x => char.ToLower ( x [ 0 ] ) + x.Substring ( 1 ) ).Distinct ( ).ToList ( );
             if ( apiNames.Count > 0 ) {
-                JObject values = await QueryAsync ( "{getDocRc(isnDoc:" + rcIsn + "){arRcValue{" + string.Join ( " ", apiNames.Keys ) + "}}}" );
+                JObject values = await QueryAsync ( "{getDocRc(isnDoc:" + rcIsn + "){arRcValue{" + string.Join ( " ", apiNames ) + "}}}" );
                 var ar = values [ "data" ] [ "getDocRc" ] [ "arRcValue" ];
                 foreach ( var name in apiNames )
-                    result.AddProps.Add ( new EdAddProp ( name.Value, ar? [ name.Key ]?.Type == JTokenType.Null ? null : ( string ) ar? [ name.Key ] ) );
+                    result.AddProps.Add ( new EdAddProp ( name, ar? [ name ]?.Type == JTokenType.Null ? null : ( string ) ar? [ name ] ) );
             }
 
             foreach ( var file in await GetFileListAsync ( rcIsn, true ) )

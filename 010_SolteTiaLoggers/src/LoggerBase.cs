@@ -94,8 +94,8 @@ namespace SolteTia.Loggers
         /// <param name="callerMemberName">Имя вызывающего метода (автоматически заполняется атрибутом CallerMemberName)</param>
         public void Write(string message, [CallerMemberName] string callerMemberName = "")
         {
-            // Every entry is written at Trace level, so it disappears whenever trace output is
-            // switched off through SetEnableTraceLog.
+            // Every entry is written at Trace level, so TraceLogger's (the first rule of
+            // NLog.config) disappear whenever trace output is switched off through SetEnableTraceLog.
             LoggerInstance.Trace($"{callerMemberName}: {message}");
         }
 

@@ -33,9 +33,10 @@ namespace SolteTia.Tests
         [Fact]
         public void EachLogger_WritesTheFileThatReportWindowReadsForItsType()
         {
-            // The program's home folder without -homedir=
-            AppFolders.HomeDir = AppDomain.CurrentDomain.BaseDirectory;
+            // A home folder given by -homedir=, set up as App.OnStartup does
+            AppFolders.HomeDir = Path.Combine(Path.GetTempPath(), "ipo-home-" + Guid.NewGuid().ToString("N"));
             AppFolders.UpdateDirectories();
+            NLog.GlobalDiagnosticsContext.Set("LOGS", AppFolders.Folder_LOGS);
             var mark = Guid.NewGuid().ToString("N");
             var loggers = new Dictionary<LoggerType, Action<string>>
             {

@@ -161,9 +161,10 @@ namespace SolteTia.Tests
             {
                 ["getCurrentUserCl{isnLclassif"] = "{\"data\":{\"getCurrentUserCl\":{\"isnLclassif\":7,\"surnamePatron\":\"Иванов И.И.\",\"userCardsPg\":{\"items\":[]}}}}",
                 ["docgroupClsPg"] = "{\"data\":{\"docgroupClsPg\":{\"items\":[]}}}",
+                ["value:\\\"NzeyIdDocument"] = "{\"data\":{\"arDescriptsPg\":{\"items\":[{\"gqlApiName\":\"NzeyIdDocument\"}]}}}",
                 ["arDescriptsPg"] = "{\"data\":{\"arDescriptsPg\":{\"items\":[{\"gqlApiName\":\"NumInKeep\"}]}}}",
                 ["{isnDoc,freeNum"] = "{\"data\":{\"getDocRc\":{\"isnDoc\":5,\"freeNum\":\"01-05\",\"docDate\":\"2024-03-01T00:00:00\",\"securityCl\":null,\"refRubrics\":[]," +
-                    "\"docgroupCl\":{\"arDocgroups\":[{\"arDescript\":{\"apiName\":\"Nzey_Id_Document\",\"gqlApiName\":\"NzeyIdDocument\"}}]}}}}",
+                    "\"docgroupCl\":{\"arDocgroups\":[{\"arDescript\":{\"gqlApiName\":\"NzeyIdDocument\"}}]}}}}",
                 ["{arRcValue{"] = "{\"data\":{\"getDocRc\":{\"arRcValue\":{\"nzeyIdDocument\":\"EO-1\"}}}}",
                 ["{refFiles{"] = "{\"data\":{\"getDocRc\":{\"refFiles\":[{\"isnRefFile\":9,\"description\":\"a.pdf\",\"insDate\":\"2024-03-01T00:00:00\"}]}}}",
                 ["refFileEdses"] = "{\"data\":{\"getRefFile\":{\"refFileEdses\":[{\"isnRefFileEds\":1,\"signDate\":\"2024-03-02T00:00:00\",\"signKindCl\":{\"classifName\":\"ЭЦП\"},\"blobHandle\":\"sig\"}]}}}",
@@ -178,12 +179,12 @@ namespace SolteTia.Tests
         }
 
         [Fact]
-        public async Task CardFromServer_KeepsBinaryFileAndSignature_AndDeloNamesOfAddedRequisites()
+        public async Task CardFromServer_KeepsBinaryFileAndSignature_AndAddedRequisitesUnderTheirLoginNames()
         {
             using (await ConnectToServerWithCardAsync())
             {
                 var rc = EosLogic.GetEdRcOut(5);
-                Assert.True(AddPropsUtils.IsRcContainsAddProp(rc, "Nzey_Id_Document"));
+                Assert.Equal("EO-1", AddPropsUtils.GetAddPropValue(rc, AddPropsUtils.AP_NzeyIdDocument));
 
                 string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
                 Directory.CreateDirectory(dir);

@@ -27,7 +27,7 @@ namespace MELVILIA.AIS.App
             try
             {
                 var rc = EosLogic.GetEdRcOut(rcIsn);
-                var apField = rc.AddProps.FirstOrDefault(x => x.APIName.EqualsIgnoreCase("Nzey_Document"));
+                var apField = rc.AddProps.FirstOrDefault(x => x.APIName.EqualsIgnoreCase(AddPropsUtils.AP_NzeyDocument));
                 if (apField != null)
                 {
                     // The new note goes before the old field value, so the newest entry comes
@@ -53,7 +53,7 @@ namespace MELVILIA.AIS.App
         {
             try
             {
-                var apField = rc.AddProps.FirstOrDefault(x => x.APIName.EqualsIgnoreCase("Nzey_Document"));
+                var apField = rc.AddProps.FirstOrDefault(x => x.APIName.EqualsIgnoreCase(AddPropsUtils.AP_NzeyDocument));
                 if (apField != null)
                 {
                     var s = string.Format(@"<АИС: ответ на пакет 'Документы' дела № {0} за {1} год, {2}, ",
@@ -105,7 +105,7 @@ namespace MELVILIA.AIS.App
                             continue;
                         }
 
-                        var apField = rc.AddProps?.FirstOrDefault(x => x.APIName.EqualsIgnoreCase("Nzey_Document"));
+                        var apField = rc.AddProps?.FirstOrDefault(x => x.APIName.EqualsIgnoreCase(AddPropsUtils.AP_NzeyDocument));
                         if (apField != null)
                         {
                             // The note is written for an accepted or rejected PSO; other statuses
@@ -118,7 +118,7 @@ namespace MELVILIA.AIS.App
                             }
                             // The document ID field is cleared only for a rejected PSO and only
                             // on cards that have this field.
-                            if (AddPropsUtils.IsRcContainsAddProp(rc, "Nzey_Id_Document") && status == PsoAisStatusKind.REJECTED)
+                            if (AddPropsUtils.IsRcContainsAddProp(rc, AddPropsUtils.AP_NzeyIdDocument) && status == PsoAisStatusKind.REJECTED)
                             {
                                 if (!StoredProcs.EDIT_AR(xml.SedIsn, "Nzey_Id_Document", null, String.Empty))
                                     throw new Exception(StoredProcs.LastError);

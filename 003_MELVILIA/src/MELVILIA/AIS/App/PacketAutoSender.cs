@@ -1665,7 +1665,7 @@ namespace MELVILIA.AIS.App
                                             // The document id from the response is written back
                                             // only to cards that carry the additional property
                                             // with this name.
-                                            if (SolteTia.TelleNor.AddPropsUtils.IsRcContainsAddProp(docFilesRcXml, "Nzey_Id_Document"))
+                                            if (SolteTia.TelleNor.AddPropsUtils.IsRcContainsAddProp(docFilesRcXml, SolteTia.TelleNor.AddPropsUtils.AP_NzeyIdDocument))
                                             {
                                                 Task.Run(() => SolteTia.TelleNor.AddPropsUtils.SetApValueAsync(docFilesRcXml.Isn, "Nzey_Id_Document", packInfoAnswer.EoIndexDoc, DataTypeKind.String)).GetAwaiter().GetResult();
 

@@ -647,7 +647,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 							}
 						}
 					}
-					// Accepted documents are counted as Response packets with RequestAccepted
+					// Accepted documents are counted as document (eo) packets accepted without errors
 					// among the packets currently listed, so the count depends on ShowAllPackets.
 					this.OkPackCnt = this.PsoPackets.Count(x => x.PackageType == PackageType.eo && x.RequestSentResult == SentPackageResultKind.Принят_без_ошибок);
 				}
