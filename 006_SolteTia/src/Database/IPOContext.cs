@@ -103,9 +103,18 @@ namespace SolteTia.Database
         /// </summary>
         public override int SaveChanges()
         {
-            foreach (var pso in ChangeTracker.Entries<PSO_LIST_ITEM>().Where(x => x.State == EntityState.Deleted).ToList())
-                Database.ExecuteSqlCommand("UPDATE [dbo].[DELO_LIST] SET [Pso_Id] = NULL WHERE [Pso_Id] = @psoId", new SqlParameter("@psoId", pso.Entity.Id));
-            return base.SaveChanges();
+            var deletedPsos = ChangeTracker.Entries<PSO_LIST_ITEM>().Where(x => x.State == EntityState.Deleted).ToList();
+            if (deletedPsos.Count == 0)
+                return base.SaveChanges();
+            // Освобождение дел и удаление ПСО - в одной транзакции
+            using (var transaction = Database.CurrentTransaction == null ? Database.BeginTransaction() : null)
+            {
+                foreach (var pso in deletedPsos)
+                    Database.ExecuteSqlCommand("UPDATE [dbo].[DELO_LIST] SET [Pso_Id] = NULL WHERE [Pso_Id] = @psoId", new SqlParameter("@psoId", pso.Entity.Id));
+                int result = base.SaveChanges();
+                transaction?.Commit();
+                return result;
+            }
         }
 
         private static string TableOf<TEntity>()
