@@ -1,7 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
-using System.ComponentModel;
 using System.Linq;
+using EdExtensions;
 
 namespace SolteTia.WebService
 {
@@ -23,9 +23,7 @@ namespace SolteTia.WebService
         /// </summary>
         public static string GetPackageDescription(PackageType type)
         {
-            var field = typeof(PackageType).GetField(type.ToString());
-            var attr = field?.GetCustomAttributes(typeof(DescriptionAttribute), false).OfType<DescriptionAttribute>().FirstOrDefault();
-            return attr?.Description ?? type.ToString();
+            return type.GetDescription();
         }
     }
 }
