@@ -24,7 +24,7 @@ namespace SolteTia.TelleNor
             DateTime res = default(DateTime);
             string sql = string.Empty;
 
-            // Any ApiKind other than Sql takes the query API branch.
+            // Any ApiKind other than Eapi takes the query API branch.
             if (Hatiko.ApiKind == DeloApiKind.Eapi)
             {
                 // For Rkk the correspondent date comes first and the document date second; the API

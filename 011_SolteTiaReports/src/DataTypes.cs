@@ -24,7 +24,7 @@ namespace SolteTia.Reports
                 case "Incoming":
                     this.rcType = RcType.Входящий;
                     break;
-                // A "CitizenLetter" source maps to RcType.HotLine, so the text and the enum name
+                // A "CitizenLetter" source maps to RcType.Письмо, so the text and the enum name
                 // differ by design of this mapping.
                 case "CitizenLetter":
                     this.rcType = RcType.Письмо;

@@ -4,13 +4,11 @@ namespace Ookii.Dialogs.Wpf
 {
 	public class VistaFolderBrowserDialog
 	{
-		public string Description { get; set; }
 		public string SelectedPath { get; set; }
-		public bool UseDescriptionForTitle { get; set; }
 
 		public bool? ShowDialog()
 		{
-			using (var dialog = new System.Windows.Forms.FolderBrowserDialog { Description = Description, SelectedPath = SelectedPath ?? string.Empty })
+			using (var dialog = new System.Windows.Forms.FolderBrowserDialog { SelectedPath = SelectedPath ?? string.Empty })
 			{
 				if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
 					return false;
@@ -25,12 +23,10 @@ namespace Ookii.Dialogs.Wpf
 		public string Filter { get; set; }
 		public bool Multiselect { get; set; }
 		public string FileName { get; set; }
-		public string InitialDirectory { get; set; }
-		public string Title { get; set; }
 
 		public bool? ShowDialog()
 		{
-			var dialog = new Microsoft.Win32.OpenFileDialog { Filter = Filter, Multiselect = Multiselect, FileName = FileName ?? string.Empty, InitialDirectory = InitialDirectory, Title = Title };
+			var dialog = new Microsoft.Win32.OpenFileDialog { Filter = Filter, Multiselect = Multiselect, FileName = FileName ?? string.Empty };
 			bool? result = dialog.ShowDialog();
 			if (result == true)
 				FileName = dialog.FileName;
@@ -44,12 +40,10 @@ namespace Ookii.Dialogs.Wpf
 		public string FileName { get; set; }
 		public string DefaultExt { get; set; }
 		public bool AddExtension { get; set; }
-		public string InitialDirectory { get; set; }
-		public string Title { get; set; }
 
 		public bool? ShowDialog()
 		{
-			var dialog = new Microsoft.Win32.SaveFileDialog { Filter = Filter, FileName = FileName ?? string.Empty, DefaultExt = DefaultExt, AddExtension = AddExtension, InitialDirectory = InitialDirectory, Title = Title };
+			var dialog = new Microsoft.Win32.SaveFileDialog { Filter = Filter, FileName = FileName ?? string.Empty, DefaultExt = DefaultExt, AddExtension = AddExtension };
 			bool? result = dialog.ShowDialog();
 			if (result == true)
 				FileName = dialog.FileName;

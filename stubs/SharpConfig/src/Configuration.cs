@@ -118,14 +118,12 @@ namespace SharpConfig
 			{
 				if (!Contains(property.Name))
 					continue;
-				var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+				var type = property.PropertyType;
 				string text = this[property.Name].StringValue;
 				if (type == typeof(string))
 					property.SetValue(result, text);
-				else if (!string.IsNullOrEmpty(text) && (type.IsPrimitive || type == typeof(decimal)))
+				else if (!string.IsNullOrEmpty(text) && type.IsPrimitive)
 					property.SetValue(result, Convert.ChangeType(text, type, CultureInfo.InvariantCulture));
-				else if (!string.IsNullOrEmpty(text) && type.IsEnum)
-					property.SetValue(result, Enum.Parse(type, text));
 			}
 			return result;
 		}

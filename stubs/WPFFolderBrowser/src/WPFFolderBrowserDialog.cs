@@ -5,12 +5,11 @@ namespace WPFFolderBrowser
 	public class WPFFolderBrowserDialog
 	{
 		public string InitialDirectory { get; set; }
-		public string Title { get; set; }
 		public string FileName { get; set; }
 
 		public bool? ShowDialog()
 		{
-			using (var dialog = new System.Windows.Forms.FolderBrowserDialog { Description = Title, SelectedPath = InitialDirectory ?? string.Empty })
+			using (var dialog = new System.Windows.Forms.FolderBrowserDialog { SelectedPath = InitialDirectory ?? string.Empty })
 			{
 				if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
 					return false;

@@ -1,6 +1,6 @@
 // STAND-IN: replaces the three controls of the Xceed WPF Toolkit (a NuGet package not served
 // here) that the program's views use, under the toolkit's XAML namespace. Plain working controls:
-// a text box with a watermark, a password box with a watermark and an integer box.
+// a text box with a watermark, a password box and an integer box.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
@@ -37,23 +37,14 @@ namespace Xceed.Wpf.Toolkit
 		}
 	}
 
-	/// <summary>Password box with a hint</summary>
+	/// <summary>Password box</summary>
 	public class WatermarkPasswordBox : ContentControl
 	{
 		private readonly PasswordBox _box = new PasswordBox();
 
-		public static readonly DependencyProperty WatermarkProperty =
-			DependencyProperty.Register(nameof(Watermark), typeof(object), typeof(WatermarkPasswordBox));
-
 		public WatermarkPasswordBox()
 		{
 			Content = _box;
-		}
-
-		public object Watermark
-		{
-			get => GetValue(WatermarkProperty);
-			set => SetValue(WatermarkProperty, value);
 		}
 
 		public string Password
@@ -63,7 +54,7 @@ namespace Xceed.Wpf.Toolkit
 		}
 	}
 
-	/// <summary>Box for a whole number within Minimum..Maximum</summary>
+	/// <summary>Box for a whole number not below Minimum</summary>
 	public class IntegerUpDown : TextBox
 	{
 		public static readonly DependencyProperty ValueProperty =
@@ -78,14 +69,12 @@ namespace Xceed.Wpf.Toolkit
 
 		public int Minimum { get; set; } = int.MinValue;
 
-		public int Maximum { get; set; } = int.MaxValue;
-
 		public IntegerUpDown()
 		{
 			TextChanged += (s, e) =>
 			{
 				if (int.TryParse(Text, out int value))
-					Value = value < Minimum ? Minimum : value > Maximum ? Maximum : value;
+					Value = value < Minimum ? Minimum : value;
 				else if (string.IsNullOrEmpty(Text))
 					Value = null;
 			};
