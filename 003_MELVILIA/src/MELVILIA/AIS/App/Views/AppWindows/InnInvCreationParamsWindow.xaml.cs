@@ -121,7 +121,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
             using (var context = new IPOContext())
             {
-                // Dictionary checks are skipped for the Public storage type.
+                // Dictionary checks are skipped for the END_OF_NEED storage type.
                 if ((_instanceVM.SelectedStorageType != StoreAttributeKind.END_OF_NEED))
                 {
                     // A flag of 0 together with a selected entry means the chosen entry will be
