@@ -52,15 +52,6 @@ namespace EdCryptoW.CryptAPI.Avest
             Text = text;
         }
 
-        public AvCmResultModel(AvCmResult code, System.IntPtr handle) : this(code, EdExtensions.Exts_General.GetDescription(code))
-        {
-        }
-
-        public AvCmResultModel(string text)
-        {
-            Text = text;
-        }
-
         public AvCmResult? Code { get; }
 
         public string Text { get; }

@@ -13,10 +13,10 @@ namespace EdCryptoW.CryptAPI.Avest
     {
         public static bool IsConnected { get; private set; }
 
-        public static bool Connect(bool writeToLogs = true)
+        public static bool Connect()
         {
             IsConnected = AvestCm.AvCm.Open() == 0;
-            if (!IsConnected && writeToLogs)
+            if (!IsConnected)
                 System.Diagnostics.Trace.WriteLine("Криптопровайдер Авест недоступен.", "EdCryptoW");
             return IsConnected;
         }

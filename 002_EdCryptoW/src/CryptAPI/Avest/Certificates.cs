@@ -7,13 +7,11 @@ using System.Security.Cryptography.X509Certificates;
 namespace EdCryptoW.CryptAPI.Avest
 {
     /// <summary>
-    /// Сертификат: серийный номер и дескриптор
+    /// Сертификат: серийный номер
     /// </summary>
     public abstract class BaseCert
     {
         public string SerialNumber { get; protected set; }
-
-        public IntPtr Handle { get; protected set; }
     }
 
     /// <summary>
@@ -25,7 +23,6 @@ namespace EdCryptoW.CryptAPI.Avest
         {
             OriginalCertificate = certificate;
             SerialNumber = certificate.SerialNumber;
-            Handle = certificate.Handle;
             Subject = certificate.Subject;
             HolderName = certificate.GetNameInfo(X509NameType.SimpleName, false);
             OwnerPersonInfo = GetRdn(certificate.SubjectName, "SN", "2.5.4.4") is string surname
@@ -34,7 +31,6 @@ namespace EdCryptoW.CryptAPI.Avest
             OwnerLegalInfo = GetRdn(certificate.SubjectName, "O", "2.5.4.10");
         }
 
-        public StdCertKind Kind => StdCertKind.Avest;
         public X509Certificate2 OriginalCertificate { get; }
         public string Subject { get; }
         /// <summary>Владелец (CN)</summary>
