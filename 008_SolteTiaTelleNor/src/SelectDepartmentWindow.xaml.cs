@@ -40,10 +40,5 @@ namespace SolteTia.TelleNor
             SelectedDepartment = department;
             DialogResult = true;
         }
-
-        private void departmentsListBox_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
-        {
-            selectButton_Click(sender, e);
-        }
     }
 }
