@@ -1,4 +1,3 @@
-using EdExtensions;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -28,7 +27,7 @@ namespace EdDelo
         public IEnumerable<CardModel> AvailableCards { get; protected set; } = new CardModel[0];
         public IEnumerable<CardFullModel> CardsForRegistration { get; protected set; } = new CardFullModel[0];
         /// <summary>Группы документов упорядочиваются по весу из СЭД</summary>
-        public bool SortDocGroupsBySedWeight { get; set; } = true;
+        public bool SortDocGroupsBySedWeight { get; } = true;
         public IStoredProcedures StoredProcedures { get; protected set; }
         public IVocabularies Vocabularies { get; }
 
@@ -93,8 +92,6 @@ namespace EdDelo
             var target = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
             if (target == typeof(string))
                 return (T)(object)Convert.ToString(value, CultureInfo.InvariantCulture);
-            if (target == typeof(bool) && value is string text && int.TryParse(text, out int number))
-                return (T)(object)(number != 0);
             return (T)Convert.ChangeType(value, target, CultureInfo.InvariantCulture);
         }
 

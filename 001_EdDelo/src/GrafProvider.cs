@@ -112,10 +112,8 @@ namespace EdDelo {
 
         private const string _depFields = "isnNode,due,classifName,isNode,weight";
 
-        private static string Literal ( string value ) => JsonConvert.ToString ( value ?? string.Empty );
-
         public async Task<Department_CL> GetDepartmentByDueAsync ( string due ) {
-            JObject response = await QueryAsync ( "{getDepartment(due:" + Literal ( due ) + "){" + _depFields + "}}" );
+            JObject response = await QueryAsync ( "{getDepartment(due:" + GrafStoredProcedures.ToGrafLiteral ( due ) + "){" + _depFields + "}}" );
             var item = response [ "data" ]? [ "getDepartment" ];
             return item == null || item.Type == JTokenType.Null ? null : ToDepartment ( ( dynamic ) item );
         }

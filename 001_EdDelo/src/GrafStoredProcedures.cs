@@ -98,7 +98,7 @@ namespace EdDelo
             ErrorsProcessor.ProcessObjErrors(result.data.updateDocRc);
         }
 
-        private static string ToGrafLiteral(string value)
+        internal static string ToGrafLiteral(string value)
         {
             // JsonConvert.ToString yields a double-quoted, escaped string, which is also a valid
             // GraphQL string literal; null becomes "" so the query text stays well formed.

@@ -176,11 +176,7 @@ namespace EdDelo
     {
         public GrafEds(string raw, string signBase64)
         {
-            Raw = raw;
         }
-
-        /// <summary>Содержимое файла подписи как текст</summary>
-        public string Raw { get; }
     }
 
     /// <summary>

@@ -1,6 +1,5 @@
 // STAND-IN (see Head.cs): the card and file objects of Delo's COM API. The stand-in never creates
 // them (Head cannot be opened); the members exist so the program's code that reads them compiles.
-using System;
 using System.Collections;
 
 namespace EApi
@@ -21,31 +20,6 @@ namespace EApi
 		/// <summary>Signatures of the file (FileEDS)</summary>
 		public IEnumerable EDS { get; internal set; }
 		public int EDScnt { get; internal set; }
-	}
-
-	/// <summary>Content of a card's file: prepared (unloaded to a temporary file) before it is read.
-	/// COM names are not case-sensitive: the callers write both PREPARE and Prepare.</summary>
-	public sealed class Contents
-	{
-		internal Contents()
-		{
-		}
-
-		/// <summary>Unloads the content into the folder</summary>
-		public void PREPARE(string folder)
-		{
-			throw new EApiNotAvailableException();
-		}
-
-		public void Prepare(string folder)
-		{
-			throw new EApiNotAvailableException();
-		}
-
-		public void UNPREPARE()
-		{
-			throw new EApiNotAvailableException();
-		}
 	}
 
 	/// <summary>Signature of a card's file</summary>
