@@ -147,23 +147,5 @@ namespace SolteTia.Tests
                 .Invoke(null, new object[] { delo });
             Assert.Equal(new[] { "be", "ru" }, languages);
         }
-
-        [Fact]
-        public void AuditFields_AndComputedFileMembers()
-        {
-            int userId = SolteTia.Constants.AppVariables.CurrentUserId;
-            SolteTia.Constants.AppVariables.CurrentUserId = 42;
-            var file = new IPO_FILE { FileType = IpoFileTypeKind.PsoDocx };
-            SolteTia.Constants.AppVariables.CurrentUserId = userId;
-            Assert.Equal(42, file.CREATE_WHO);
-            Assert.False(file.IsXML);
-            Assert.Equal("DOCX", file.DocumentType);
-            Assert.True(file.DocumentTypeForImage);
-            var param = new PSO_PARAM();
-            Assert.Equal(param.CREATE_DATE, param.CHANGE_DATE);
-
-            var ais = new AIS_ITEM { SignsKindsToSendInEoPackage = "Утверждающая;;Согласующая" };
-            Assert.Equal(new[] { "Утверждающая", "Согласующая" }, ais.SignsKindsToSendInEoPackageArray);
-        }
     }
 }

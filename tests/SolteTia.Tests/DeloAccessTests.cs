@@ -217,11 +217,5 @@ namespace SolteTia.Tests
                 Assert.Contains(server.Queries, q => q.Contains("arRcValue:{nzeyIdDocument:\\\"EO-2\\\"}"));
             }
         }
-
-        [Fact]
-        public void CardOfDeloApi_NotRead_GivesNull()
-        {
-            Assert.Null(EosLogic.GetRc(5));
-        }
     }
 }

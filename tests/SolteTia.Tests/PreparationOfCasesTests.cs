@@ -12,7 +12,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
 using Xunit;
 
 namespace SolteTia.Tests
@@ -72,12 +74,26 @@ namespace SolteTia.Tests
             Assert.False(PdfAHelper.IsExtensionSuitale(null, formats));
         }
 
+        // Self-signed RSA test certificate "CN=Иванов Иван Иванович, SN=Иванов, G=Иван Иванович, O=ООО Архив", serial 1A2B3C, with its key (password "test")
+        private const string TestPfx = "MIIG8QIBAzCCBrcGCSqGSIb3DQEHAaCCBqgEggakMIIGoDCCA58GCSqGSIb3DQEHBqCCA5AwggOMAgEAMIIDhQYJKoZIhvcNAQcBMBwGCiqGSIb3DQEMAQMwDgQI8TCantQGQCwCAggAgIIDWP1qupYTAh8gCy3IQM8+rvnFJ0JeKkrEuTk3QJ8PWsWkHvh41nwWxt7NBkVHQnTa/7OsdkCLoTNjc4gFBDTu6/3H2TnZYuXsrrgbpz9m8pambRfJlFCuYm3Xl4yV835+hHqY3yBA6JfKDd6ldbBEvu6xSD1A5wCKyegDNtQSMr0sQVOVBMSZsxC8bT1DoKK0WUbe8LCFi/NGk83UXgqwplX6MQl2uLYdbzWpa+1GAPEIoRR22TJN1T4RO8Sql+4qoK3cpY+4jmouq7/vKfRgjpvSiAn7j/3tBCPllAiqe1RH2h0ZqUir3g8WhEATwnk4+q8yUdrq7J7UhqlQkChW4QhwDvmF9VsJSJ5VAUX24JLk1RLQG1OxacKlQ9KLeqO1jmSIjXEm0TdR+cIWAKC68tvhjHIL9CW+fWcjQ21BAiV4sx+oI7i1t1gLEDRhdUs9gx6wcSr+Ckvf9V+fRnTESmMrCnPOHMpm3Rg0BGZKOKuAjb9sl/9jHTAyzwc6FBPFQrBka4YtVLH0chjkx5N6D+YlZn/93fRxYTRQ6K0o3kqnAAbGSs+PrySd/mxrM4Ycz20l0AeNrEMxKBjZVB031HgAkYObAOODVCj310P4GFQuIFuJk0/7s2w9hvFxOXgvZehWYB0PMdBJEvu4kI7Kx4IlsgcQNfuOxZOxFA0YLWvyZfnxhMRbPOymTx1KqUDIZ+YvMbgXjFGr07Yg0dCO7QZV30ZcPkArnEbCYMK+doR1VSHdJXsAtKeStHEx+c/aq+tLZdd9ZKnJOscmDQWDdzx0tw+JVhGg7yxd29WIFkobAJD8x+ezgUOCPGjcAM2YKo1g/BY79ewc77SGKLDzg+rej+q2ZQUbUWiuLCRmHkfkZLtu8UnjG4YjpLXANFTRkV7Y+IBgovEeLT+b/Qsjw56MnhWZlLh0OFy2s1lJPZLBCPz0D6dDqAgEQ50dwvbNQf2GNGms++R7RaXs3Rijo91Xfb+XEV+kFHRmvIU0paDx8RMvJ59MswUe14jnrj/RNHiV4o7L5Ihq16LZic9x3DX2CP/O4GwvcopEb2iw3qBih0yz3uuEBiXYwcJ8+RvJYGEBqq1VngstkAxRxigOERsL5jPxCdjEB6dIzyTUpA5qDUMvLmAfuGkwggL5BgkqhkiG9w0BBwGgggLqBIIC5jCCAuIwggLeBgsqhkiG9w0BDAoBAqCCAqYwggKiMBwGCiqGSIb3DQEMAQMwDgQIdrzAWtMrMqMCAggABIICgAagANKZFTBkU3/oh8xFeH4uYHyfdeo3tEb2/x/bgER5+5Xcbd+Ya3JM+FCdb0+n3w2IYEVtE5kLRsYZ5DZiFkJoi5qjV3BMMXap4P/m1kG71/b/iaHhzo0JF4O93Y9Gkdk9sPCLSp2vK1hDP8vyT/2G+jKh+yyDiI+jvPLzPvxzu78VNhVQpiynwzulW15GSonRKKWYnXeZEopDGchdNerwj9I8upqA5PqoPGg4yuQ/LNc26paXYyguSWgZfc9Y8iPn6WiWbMLRgo0yikW44ifrppzP0/l6SqsFPN3aFtSolULv2Ey68/1cOKdicy63Ly4P2yOtC+MFQNXdoN4GgEbS408/5cnD8byDMFs3mxGKmwMASgSINP4cFypU5To8/R+ing72ii7t5lxuqKMFCWeaLEdcZo17XMNwqzDV9MOi154A+p2KFjKlGv99/FD8H8OuWeVG8OQHEEbP0v2GBS+HmbYXn8Qtb4SAgn6+EPMjy6AT82K2aYr5OWAoJQkPrr0T/DvNehq9pPTOQi6DSCn457jNsmg1wQWMEFOf40IAlPaLUf7eg35z1ML+UfKxGrC7MWaFGOK+2y5guf8DmSA8w4EnZYwqsuZAgay0SKNSrLMQ/CWq++AZadt4YHHA7TR7MSrxWUpFsERl9Jroarl4AYPDq724Syf6ju5/6Q6xE6QljuqFFEyX5+Zpzg15Cfzg8Rf/uy4WImEF6XVmDAw91G4u+x5GDILrJG4pKVY6FyWvaRC7y+2YNY/EOeJrtct2qicx3loIuUF4RFl8f9dzURECofjSoPTANP6wRks47VbvOL1V50vLa7d3QeMazgUXvwjz0UeLlhH0SuTj+2QxJTAjBgkqhkiG9w0BCRUxFgQUb/ZMdx4vhS3o+fg1MMSKdbxSE1swMTAhMAkGBSsOAwIaBQAEFMbfx3jVZQBJS4KYHLJutP21+bwaBAj1DFRncHJ7SwICCAA=";
+
+        private static byte[] SignDetached(byte[] data, params AsnEncodedData[] signedAttributes)
+        {
+            var cms = new SignedCms(new ContentInfo(data), detached: true);
+            var signer = new CmsSigner(new X509Certificate2(Convert.FromBase64String(TestPfx), "test", X509KeyStorageFlags.Exportable));
+            signer.SignedAttributes.Add(new Pkcs9SigningTime(new DateTime(2024, 3, 1, 10, 0, 0, DateTimeKind.Utc)));
+            foreach (var attribute in signedAttributes)
+                signer.SignedAttributes.Add(attribute);
+            cms.ComputeSignature(signer);
+            return cms.Encode();
+        }
+
         [Fact]
         public void SignatureFile_IsReadForSignerCertificateAndSigningTime()
         {
             var dir = NewDir();
             var sig = Path.Combine(dir, "file.sig");
-            File.WriteAllBytes(sig, SigningTests.SignDetached(new byte[] { 1, 2, 3 }));
+            File.WriteAllBytes(sig, SignDetached(new byte[] { 1, 2, 3 }));
 
             var info = SignUtils.GetSignInfoBySigFile(sig);
             Assert.Equal("1A2B3C", info.CertSerial);
@@ -97,7 +113,7 @@ namespace SolteTia.Tests
         {
             var dir = NewDir();
             var sig = Path.Combine(dir, "file.sig");
-            var bytes = SigningTests.SignDetached(new byte[] { 1, 2, 3 }, new Pkcs9AttributeObject("1.2.840.113549.1.7.1", new byte[] { 0x04, 0x01, 0x00 }));
+            var bytes = SignDetached(new byte[] { 1, 2, 3 }, new Pkcs9AttributeObject("1.2.840.113549.1.7.1", new byte[] { 0x04, 0x01, 0x00 }));
             File.WriteAllText(sig, "----- BEGIN PKCS7 SIGNED -----\r\n" + Convert.ToBase64String(bytes) + "\r\n----- END PKCS7 SIGNED -----");
 
             // as the program does: the text is cleaned to bare Base64 first
