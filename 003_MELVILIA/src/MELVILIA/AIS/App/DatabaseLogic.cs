@@ -4,12 +4,12 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Threading.Tasks;
 using SolteTia.Database;
-using SolteTia.Enums;
 using EdDelo;
 using EdExtensions;
 using MELVILIA.AIS.App.Views.AppWindows;
 using SolteTia.Constants;
 using SolteTia.CommonUI;
+using SolteTia.Enums;
 
 namespace MELVILIA.AIS.App
 {
@@ -248,7 +248,7 @@ namespace MELVILIA.AIS.App
                 if (AppVersionIs != VersionCompareResult.Равна)
                     AppVariables.DatVersion = $"{owner.MajorVer}.{owner.MinorVer}";
                 // On equal versions the row is rewritten with the application version and the
-                // result marked Updated.
+                // result stays Равна.
                 if (AppVersionIs == VersionCompareResult.Равна)
                 {
                     var newVersion = new VersionModel(AppVariables.SysVersion);
@@ -492,7 +492,7 @@ namespace MELVILIA.AIS.App
         public static bool NeedCheckDbCompatibleVersion { get; set; } = true;
 
         /// <summary>
-        /// Starts as Updated until the version check runs.
+        /// Starts as Равна until the version check runs.
         /// </summary>
         public static VersionCompareResult AppVersionIs { get; set; } = VersionCompareResult.Равна;
     }

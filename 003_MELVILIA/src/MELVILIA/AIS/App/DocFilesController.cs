@@ -1,4 +1,3 @@
-using EdCryptoW.CryptAPI.CAPI;
 using EdCryptoW;
 using EdDelo;
 using SolteTia.Constants;

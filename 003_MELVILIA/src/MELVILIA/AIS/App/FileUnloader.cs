@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using SolteTia.Database;
-using SolteTia.Enums;
 using SolteTia.Constants;
 using SolteTia.CommonUI;
 

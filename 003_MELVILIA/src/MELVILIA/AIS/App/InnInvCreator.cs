@@ -1,6 +1,4 @@
 using System;
-using System.Threading.Tasks;
-using EdCryptoW;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data.Entity;
@@ -10,10 +8,11 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Xml;
+using EdCryptoW;
 using EdCryptoW.CryptAPI.Avest;
-using EdCryptoW.CryptAPI.CAPI;
 using EdDelo;
 using EdExtensions;
 using MELVILIA.AIS.App.CustomExceptions;
@@ -22,11 +21,11 @@ using MELVILIA.AIS.App.ViewModels;
 using MELVILIA.AIS.App.Views.AppWindows;
 using SolteTia.Constants;
 using SolteTia.Database;
-using SolteTia.Enums;
 using SolteTia.TelleNor;
 using SolteTia;
 using SolteTia.Loggers;
 using SolteTia.CommonUI;
+using SolteTia.Enums;
 using Ookii.Dialogs.Wpf;
 
 namespace MELVILIA.AIS.App
@@ -1078,9 +1077,8 @@ namespace MELVILIA.AIS.App
                 filenum++;
             }
 
-            // Convert.ToUInt32 needs deloIsn to be a non-negative integer string. The cast of
-            // NumberInKeeping to uint assumes numbering has already made it positive.
-            var xDocument = new ElectronicObject_XmlDoc().Create(deloIsn.ToString(), (uint)document.NumberInKeeping,
+            // The cast of NumberInKeeping to uint assumes numbering has already made it positive.
+            var xDocument = new ElectronicObject_XmlDoc().Create(deloIsn, (uint)document.NumberInKeeping,
                 document.IdentificationCode,
                 document.Title,
                 "Наименование документа",

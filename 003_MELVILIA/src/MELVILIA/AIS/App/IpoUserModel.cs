@@ -1,6 +1,5 @@
 using MELVILIA.AIS.App.ViewModels;
 using SolteTia.Database;
-using SolteTia.Enums;
 
 namespace MELVILIA.AIS.App
 {

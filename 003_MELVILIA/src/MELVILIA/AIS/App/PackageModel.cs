@@ -1,5 +1,4 @@
 using System;
-using SolteTia.Database;
 using SolteTia.Enums;
 
 namespace MELVILIA.AIS.App

@@ -4,7 +4,6 @@ namespace MELVILIA.AIS.App
     using System.Xml;
 
     using SolteTia.Database;
-    using SolteTia.Enums;
     using SolteTia.WebService.IntegraService;
 
     using WPFFolderBrowser;

@@ -3,7 +3,6 @@ namespace MELVILIA.AIS.App
     using System.Windows;
 
     using SolteTia.Database;
-    using SolteTia.Enums;
 
     using SolteTia.CommonUI;
 

@@ -1,6 +1,4 @@
 using System;
-using EdCryptoW;
-using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
@@ -8,20 +6,21 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Windows;
 using EdCryptoW.CryptAPI.Avest;
-using EdCryptoW.CryptAPI.CAPI;
 
 using EdExtensions;
 using MELVILIA.AIS.App.Views.AppWindows;
 using SolteTia.Constants;
 using SolteTia.Database;
-using SolteTia.Enums;
 using SolteTia.TelleNor;
 using SolteTia.Loggers;
 using SolteTia.CommonUI;
+using SolteTia.Enums;
 using SolteTia;
 using System.Xml.Linq;
 using System.Xml;
 using System.Text;
+using EdCryptoW;
+using System.Threading.Tasks;
 
 namespace MELVILIA.AIS.App
 {

@@ -1,7 +1,7 @@
 using System;
 using SolteTia.Database;
-using SolteTia.Enums;
 using EdExtensions;
+using SolteTia.Enums;
 using MELVILIA.AIS.App.ViewModels;
 
 namespace MELVILIA.AIS.App

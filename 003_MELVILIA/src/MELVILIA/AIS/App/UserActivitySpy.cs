@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using EdExtensions;
 using SolteTia.Constants;
 using SolteTia.Database;
-using SolteTia.Enums;
 using SolteTia.CommonUI;
 
 /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using SolteTia.Database;
 using SolteTia.Enums;
 
 namespace MELVILIA.AIS.App.Converters
