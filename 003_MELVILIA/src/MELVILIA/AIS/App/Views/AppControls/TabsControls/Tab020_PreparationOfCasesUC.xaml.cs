@@ -56,7 +56,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsControls
             _init = true;
             // The initial mode marks the list as ordered as the document system delivered it; any
             // manual column sort or item move switches it to NoSort.
-            _vm.SortingMode = ListSortMode.SortedByEosOrder;
+            _vm.SortingMode = (int)DocSortMode.Item2_Дата_РегНом_СвязДокумент;
         }
 
         private void ComboBoxEndCap_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -129,7 +129,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsControls
         /// </summary>
         private void _vm_OnItemMoved(object sender, EventArgs e)
         {
-            _vm.SortingMode = ListSortMode.NoSort;
+            _vm.SortingMode = (int)DocSortMode.Item0_Пользовательская;
             docsListView.ClearSorting();
         }
         /// <summary>
@@ -138,10 +138,10 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsControls
         /// </summary>
         private void DocsListView_OnBeforeColumnHeaderClicked(object sender, EventArgs e)
         {
-            if (_vm.SortingMode != ListSortMode.NoSort)
+            if (_vm.SortingMode != (int)DocSortMode.Item0_Пользовательская)
             {
                 docsListView.ClearSorting();
-                _vm.SortingMode = ListSortMode.NoSort;
+                _vm.SortingMode = (int)DocSortMode.Item0_Пользовательская;
             }
         }
         private void docSortingComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -150,7 +150,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsControls
 
             if (docsListView != null)
             {
-                if(_vm.SortingMode != ListSortMode.NoSort) docsListView.ClearSorting();
+                if(_vm.SortingMode != (int)DocSortMode.Item0_Пользовательская) docsListView.ClearSorting();
                 // The combo box index is cast straight to DocSortMode, so item order in the XAML
                 // must match the enum order.
                 var docSortMode = (DocSortMode)docSortingComboBox.SelectedIndex;
