@@ -12,7 +12,6 @@ namespace MELVILIA.AIS.App.ViewModels
 {
     using Views.AppControls.TabsViewModels;
     using SolteTia.Database;
-    using SolteTia.Enums;
 
     /// <summary>
     /// View model for importing a dictionary from XML. It either adds only entries whose code is

@@ -1,6 +1,5 @@
 using EdDelo;
 using SolteTia.Database;
-using SolteTia.Enums;
 using System;
 
 namespace MELVILIA.AIS.App.ViewModels

@@ -1,5 +1,4 @@
 using System;
-using SolteTia.Database;
 using SolteTia.Enums;
 using SolteTia.WebService.IntegraService;
 using SolteTia.WebService;

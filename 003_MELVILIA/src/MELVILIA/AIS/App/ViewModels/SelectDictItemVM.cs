@@ -1,5 +1,4 @@
 using SolteTia.Database;
-using SolteTia.Enums;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Input;
 using MELVILIA.AIS.App.ViewModels;
 using SolteTia.Constants;
-using SolteTia.Database;
 using SolteTia.Enums;
 using SolteTia.TelleNor;
 

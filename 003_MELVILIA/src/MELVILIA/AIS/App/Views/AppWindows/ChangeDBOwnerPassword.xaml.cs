@@ -1,6 +1,5 @@
 using System.Windows;
 using SolteTia.Database;
-using SolteTia.Enums;
 using SolteTia.CommonUI;
 using SolteTia.Extensions;
 using static SolteTia.CommonUI.DialogFactory;

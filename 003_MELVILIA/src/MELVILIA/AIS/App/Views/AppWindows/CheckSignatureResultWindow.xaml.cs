@@ -1,4 +1,3 @@
-using SolteTia.Database;
 using SolteTia.Enums;
 using System.Collections.Generic;
 using System.Net.Http;

@@ -6,7 +6,6 @@ using SolteTia.CommonUI;
 using EdCryptoW.CryptAPI.Avest;
 using SolteTia.Constants;
 using SolteTia.Database;
-using SolteTia.Enums;
 
 namespace MELVILIA.AIS.App.Views.AppWindows
 {

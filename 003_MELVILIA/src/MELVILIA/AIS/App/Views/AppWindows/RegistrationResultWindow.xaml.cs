@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using SolteTia.Database;
-using SolteTia.Enums;
 using SolteTia.WebService.IntegraService;
 using MELVILIA.AIS.App.ViewModels;
 using System.Data.Entity;

@@ -1,7 +1,6 @@
 namespace MELVILIA.AIS.App.Views.AppWindows
 {
     using EdCryptoW.CryptAPI.Avest;
-    using SolteTia.Database;
     using SolteTia.Enums;
     using EdExtensions;
     using System;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Input;
 using MELVILIA.AIS.App.ViewModels;
 using SolteTia.Database;
-using SolteTia.Enums;
 using SolteTia.Loggers;
 using System.Data.Entity;
 using SolteTia.CommonUI;

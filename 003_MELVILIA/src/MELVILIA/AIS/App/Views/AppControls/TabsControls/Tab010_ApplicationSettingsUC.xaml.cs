@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using MELVILIA.AIS.App.Views.AppControls.TabsViewModels;
 using MELVILIA.AIS.App.Views.AppWindows;
 using SolteTia.Constants;
-using SolteTia.TelleNor;
 using SolteTia.Database;
 using EdExtensions;
 using SolteTia.CommonUI;

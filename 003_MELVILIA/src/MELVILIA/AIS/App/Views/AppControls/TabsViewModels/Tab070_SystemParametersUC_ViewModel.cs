@@ -8,7 +8,6 @@ using EdExtensions;
 using MELVILIA.AIS.App.Views.AppWindows;
 using SolteTia.Constants;
 using SolteTia.Database;
-using SolteTia.Enums;
 using SolteTia.TelleNor;
 using SolteTia.CommonUI;
 using SolteTia.Extensions;

@@ -2,7 +2,6 @@ using MELVILIA.AIS.App.Logic;
 using MELVILIA.AIS.App.ViewModels;
 using MELVILIA.AIS.App.Views.AppWindows;
 using SolteTia.Database;
-using SolteTia.Enums;
 using System;
 using System.CodeDom;
 using System.Collections.Generic;
