@@ -55,9 +55,9 @@ namespace SolteTia.Tests
 
             foreach (var type in loggers.Keys)
             {
-                // ReportWindow: AppFolders.Folder_LOGS + the type's description (Windows separators)
+                // ReportWindow: AppFolders.Folder_LOGS + the type's description (Windows separators), opened by File.OpenRead
                 var path = (AppFolders.Folder_LOGS + type.GetDescription()).Replace('\\', Path.DirectorySeparatorChar);
-                using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                using (var stream = File.OpenRead(path))
                 using (var reader = new StreamReader(stream))
                 {
                     var log = reader.ReadToEnd();
@@ -66,6 +66,8 @@ namespace SolteTia.Tests
                 }
             }
             Assert.Equal(new[] { "в отчет " + mark }, report);
+            // ReportWindow's File.OpenRead is refused on Windows while a target keeps the file open for writing
+            Assert.All(NLog.LogManager.Configuration.AllTargets.OfType<NLog.Targets.FileTarget>(), target => Assert.False(target.KeepFileOpen));
         }
     }
 }

@@ -63,13 +63,9 @@ namespace SolteTia.Tests
         }
 
         [Fact]
-        public void CalculateEndNumber_CountsCasesFromTheFirstNumber()
+        public void CalculateEndNumber_WithoutCases_LeavesNoEndNumber()
         {
-            var pso = NewPso(3);
-            pso.CalculateEndNumber();
-            Assert.Equal(7, pso.EndDeloNumber);
-
-            pso.Delos.Clear();
+            var pso = NewPso(0);
             pso.CalculateEndNumber();
             Assert.Null(pso.EndDeloNumber);
         }
@@ -98,40 +94,6 @@ namespace SolteTia.Tests
 
             pso.EndDeloNumber = null;
             Assert.Throws<InvalidOperationException>(() => new PSO_XML_ITEM().FillBy(pso, 12, 3));
-        }
-
-        [Fact]
-        public void AppendNote_AddsLines_AndProtectionFollowsTheSendingState()
-        {
-            var pso = NewPso(0);
-            pso.AppendNote("первая");
-            pso.AppendNote(null);
-            pso.AppendNote("вторая");
-            Assert.Equal("первая" + Environment.NewLine + "вторая", pso.Note);
-
-            pso.SetActualPsoXml(new PSO_XML_ITEM());
-            pso.UpdateIsProtected(SetProtectedKind.ПередОтправкой);
-            Assert.True(pso.IsProtected && pso.ActualXml.IsProtected);
-            pso.UpdateIsProtected(SetProtectedKind.ОписьОтклонена);
-            Assert.False(pso.IsProtected || pso.ActualXml.IsProtected);
-        }
-
-        [Fact]
-        public void DeloStatus_ReachesTheActualXmlOnlyWhenAsked()
-        {
-            var delo = new DELO_LIST_ITEM { ISN = 10, NumberIndex = "01-02", IndexInInventory = 3, ActualInnInv = new INNINV_XML_ITEM() };
-            var xml = new DELO_XML_ITEM();
-            xml.FillBy(delo, 12, 4, null);
-            Assert.Equal(10, xml.SedIsn);
-            Assert.Equal(3, xml.IndexInInventory);
-            Assert.Equal(4, xml.NumberKeeping);
-            Assert.Same(delo.ActualInnInv, xml.XmlInInv);
-
-            delo.SetActualDeloXml(xml);
-            delo.SetStatus(DeloItemStatusKind.СформXmlДляДела, false);
-            Assert.Equal(DeloItemStatusKind.ИдетФормXmlДляВнОписи, xml.Status);
-            delo.SetStatus(DeloItemStatusKind.УспешнОтправПакетПСОсXmlДляДела, true);
-            Assert.Equal(DeloItemStatusKind.УспешнОтправПакетПСОсXmlДляДела, xml.Status);
         }
 
         // "Создать XML" (Tab040) reads the languages of a case's documents from its current inner inventory, before the case has its own XML

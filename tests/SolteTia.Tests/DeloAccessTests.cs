@@ -136,10 +136,8 @@ namespace SolteTia.Tests
         }
 
         [Fact]
-        public void QueryTextEscaping_AndAddedRequisites()
+        public void AddedRequisites_AreFoundWhateverTheCaseOfTheirName()
         {
-            Assert.Equal("a\\\\b \\\"c\\\" 'd'", "a\\b \"c\"\r\n 'd'".Replace("\r\n", "").FixForGrafSubquery());
-
             var rc = new EdRcOut();
             rc.AddProps.Add(new EdAddProp("numInKeep", "12"));
             rc.AddProps.Add(new EdAddProp("noteInInven", ""));

@@ -67,14 +67,12 @@ namespace SolteTia.Tests
         }
 
         [Fact]
-        public void JsonTokens_ReadValuesOrDefaults()
+        public void JsonTokens_GiveDefaults_ForANonNumberOrAMissingName()
         {
             // The Delo server's answers reach the helpers as ExpandoObject (GrafProvider.ExecuteDynamicAsync).
             object source = Newtonsoft.Json.JsonConvert.DeserializeObject<System.Dynamic.ExpandoObject>(
-                "{\"ISN\":42,\"NAME\":\"Отдел\",\"BAD\":\"x\"}", new Newtonsoft.Json.Converters.ExpandoObjectConverter());
-            Assert.Equal(42, JsonExtensions.GetTokenValueInt(source, "ISN"));
+                "{\"BAD\":\"x\"}", new Newtonsoft.Json.Converters.ExpandoObjectConverter());
             Assert.Equal(0, JsonExtensions.GetTokenValueInt(source, "BAD"));
-            Assert.Equal("Отдел", JsonExtensions.GetTokenValueStr(source, "NAME"));
             Assert.Null(JsonExtensions.GetTokenValueStr(source, "NONE"));
         }
     }

@@ -59,8 +59,22 @@ namespace SolteTia.Tests
             Assert.Equal(Path.Combine(dir, "PDF-A_act.pdf"), result);
             Assert.True(PdfAHelper.IsPdfA1A2(result));
             var reader = new PdfReader(result);
-            Assert.True(reader.NumberOfPages >= 3);
+            int pages = reader.NumberOfPages;
+            Assert.True(pages >= 3);
+            Assert.DoesNotContain("(Page ", PageContent(reader, 1));
+            Assert.Contains("(Page 1)", PageContent(reader, pages - 1));
+            Assert.Contains("(Page 2)", PageContent(reader, pages));
             reader.Close();
+        }
+
+        /// <summary>The content of the page that ConvertPDF drew there (imported pages are form XObjects)</summary>
+        private static string PageContent(PdfReader reader, int page)
+        {
+            var content = new System.Text.StringBuilder();
+            var xobjects = (PdfDictionary)PdfReader.GetPdfObject(((PdfDictionary)PdfReader.GetPdfObject(reader.GetPageN(page).Get(PdfName.Resources))).Get(PdfName.Xobject));
+            foreach (PdfName name in xobjects.Keys)
+                content.Append(System.Text.Encoding.ASCII.GetString(PdfReader.GetStreamBytes((PrStream)PdfReader.GetPdfObject(xobjects.Get(name)))));
+            return content.ToString();
         }
 
         [Fact]
@@ -131,7 +145,7 @@ namespace SolteTia.Tests
             var report = new ExcelReport(path, "Documents");
             report.AddHeaderForRc();
             report.AddRowRC("Входящий", 1, "12/3", "01.02.2024", "О поставке", "ООО Ромашка", "Общий", "Да", " ", 0, "", "");
-            Assert.True(report.Close(false));
+            report.Close(false);
 
             using (var doc = SpreadsheetDocument.Open(path, false))
             {

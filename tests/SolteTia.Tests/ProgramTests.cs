@@ -1,5 +1,6 @@
 using EdDelo;
 using MELVILIA.AIS.App;
+using MELVILIA.AIS.App.ViewModels;
 using MELVILIA.AIS.App.Views.AppControls.TabsViewModels;
 using MELVILIA.AIS.App.Views.AppWindows;
 using SolteTia.Database;
@@ -104,6 +105,28 @@ namespace SolteTia.Tests
             Assert.Equal(new[] { "Не определен", "Утверждающая" }, aisItem.SignsKindsToSendInEoPackageArray);
         }
 
+        // Tab050: "Передать", "Пауза", "Прервать" and "Статус ПСО" at the statuses the sender sets
+        [Fact]
+        public void Tab050Commands_FollowThePsoSendingStatus()
+        {
+            var vm = new Tab050_TransferingToAisUC_ViewModel();
+            var selected = typeof(Tab050_TransferingToAisUC_ViewModel).GetField("_selectedPso", BindingFlags.NonPublic | BindingFlags.Instance);
+            var offered = new[]
+            {
+                (PsoStatusKind._110_ИдетАвтОтпрПакетов, "-+--"),
+                (PsoStatusKind._120_АвтОтпрПриостСлужбой, "+-+-"),
+                (PsoStatusKind._151_АвтОтпрПрервПольз, "--+-"),
+                (PsoStatusKind._210_СтатусПСОвАИСОтклонена, "+--+"),
+            };
+            foreach (var (status, commands) in offered)
+            {
+                selected.SetValue(vm, new PsoViewModel { Status = status });
+                var actual = string.Concat(new[] { vm.AddSendRequestCommand, vm.PauseSendingCommand, vm.StopSendingCommand, vm.GetPsoStatusCommand }
+                    .Select(c => c.CanExecute(null) ? '+' : '-'));
+                Assert.True(commands == actual, status + ": " + actual);
+            }
+        }
+
         [Fact]
         public void ChangePassword_IsValid_OnlyWhenBothFieldsMatchExactly()
         {
@@ -124,7 +147,7 @@ namespace SolteTia.Tests
     public class DeloProviderStartTests
     {
         [Fact]
-        public void SettingsLoad_CreatesTheDeloServerProvider()
+        public void SettingsLoad_CreatesTheDeloDatabaseProvider()
         {
             var before = Hatiko.CurrentProvider;
             typeof(Hatiko).GetField("_initialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
@@ -133,7 +156,7 @@ namespace SolteTia.Tests
 
             IniSettingsHelper.ReloadSettingsFromIniFile();
 
-            Assert.IsType<GrafProvider>(Hatiko.CurrentProvider);
+            Assert.IsType<EapiProvider>(Hatiko.CurrentProvider);
             Assert.NotSame(before, Hatiko.CurrentProvider);
         }
     }

@@ -127,10 +127,9 @@ namespace MELVILIA.AIS.App
                 settings.SED_Password = string.Empty;
             }
 
-            // The Delo provider is made here, before the first connections. These settings hold no
-            // choice of the Delo database API, so the Delo server is used, as the older copy does
-            // when none is stored.
-            Hatiko.Init(DeloApiKind.Server);
+            // The Delo provider is made here, before the first connections. The login these settings
+            // describe (server and owner or office.ini, Standard/AD) is the Delo database through its API.
+            Hatiko.Init(DeloApiKind.Eapi);
 
             return settings;
         }

@@ -33,5 +33,19 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsControls
         {
             _instance.ReloadDictionaries();
         }
+
+        private void cbxDictionary_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            // The parent-code column is shown at 100 pixels only for the two organization
+            // dictionaries and is hidden at width 0 for all others.
+            if (((ComboBox)sender).SelectedIndex == (int)DictionaryTypeIndex.OrganizationType || ((ComboBox)sender).SelectedIndex == (int)DictionaryTypeIndex.Organization)
+            {
+                ((GridView)dictList.View).Columns[(int)DictListViewInEquals.DictParentCode].Width = 100;
+            }
+            else
+            {
+                ((GridView)dictList.View).Columns[(int)DictListViewInEquals.DictParentCode].Width = 0;
+            }
+        }
     }
 }

@@ -67,7 +67,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 			StopSendingCommand = new RelayCommand(StopSending, x => StopSending_IsEnabled);
 			// Status requests are allowed only in the listed sending or finalising states, and not
 			// while a request is being written.
-			GetPsoStatusCommand = new RelayCommand(GetPsoStatus, x => SelectedPso != null && !GettingStatus && (SelectedPso.Status == PsoStatusKind._150_СформЗаявкаНаПрерывАвтОтпр || SelectedPso.Status == PsoStatusKind._160_АвтОтпрУспешЗавершСлужбой || SelectedPso.Status == PsoStatusKind._190_СформЗаявкаНаПроверСтатусаПСО || SelectedPso.Status == PsoStatusKind._200_СтатусПСОвАИССформирована || SelectedPso.Status == PsoStatusKind._120_АвтОтпрПриостСлужбой || SelectedPso.Status == PsoStatusKind._220_СтатусПСОвАИСПринята));
+			GetPsoStatusCommand = new RelayCommand(GetPsoStatus, x => SelectedPso != null && !GettingStatus && (SelectedPso.Status == PsoStatusKind._150_СформЗаявкаНаПрерывАвтОтпр || SelectedPso.Status == PsoStatusKind._160_АвтОтпрУспешЗавершСлужбой || SelectedPso.Status == PsoStatusKind._190_СформЗаявкаНаПроверСтатусаПСО || SelectedPso.Status == PsoStatusKind._200_СтатусПСОвАИССформирована || SelectedPso.Status == PsoStatusKind._210_СтатусПСОвАИСОтклонена || SelectedPso.Status == PsoStatusKind._220_СтатусПСОвАИСПринята));
 
 			RefreshPacketsCommand = new RelayCommand(RefreshPacketsListForPso);
 			ViewPacketInfoCommand = new RelayCommand(ViewPacketInfo, x => SelectedPacket != null);
@@ -825,9 +825,9 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 					return false;
 
 				if (SelectedPso.Status == PsoStatusKind._020_XmlДляПСОПодпЭЦП ||
-					SelectedPso.Status == PsoStatusKind._110_ИдетАвтОтпрПакетов ||
+					SelectedPso.Status == PsoStatusKind._120_АвтОтпрПриостСлужбой ||
 					SelectedPso.Status == PsoStatusKind._131_АвтОтпрПриостПольз ||
-					SelectedPso.Status == PsoStatusKind._120_АвтОтпрПриостСлужбой)
+					SelectedPso.Status == PsoStatusKind._210_СтатусПСОвАИСОтклонена)
 					return true;
 
 				return false;
@@ -864,10 +864,10 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 				if (SelectedPso == null)
 					return false;
 
-				if (SelectedPso.Status == PsoStatusKind._110_ИдетАвтОтпрПакетов ||
+				if (SelectedPso.Status == PsoStatusKind._120_АвтОтпрПриостСлужбой ||
 					SelectedPso.Status == PsoStatusKind._130_СформЗаявкаНаПриостАвтОтпр ||
 					SelectedPso.Status == PsoStatusKind._131_АвтОтпрПриостПольз ||
-					SelectedPso.Status == PsoStatusKind._120_АвтОтпрПриостСлужбой)
+					SelectedPso.Status == PsoStatusKind._151_АвтОтпрПрервПольз)
 					return true;
 
 				return false;
