@@ -19,6 +19,7 @@ namespace EdDelo
         private Window _win;
         internal ClassifSelectorOptions _cso;
         private List<int> slots;
+        private List<int> _slotsBeforeFilter;
         public GrafClassifSelectorDialogVM()
         {
             // root level should be always = 0
@@ -80,6 +81,11 @@ namespace EdDelo
                 return;
             }
             // A filtered search starts again from the root, so the stack is cut back to just 0.
+            // The unfiltered stack is kept so that ResetFilter can restore it with _SourceItems.
+            if (_slotsBeforeFilter == null)
+            {
+                _slotsBeforeFilter = new List<int>(slots);
+            }
             slots.Clear();
             slots.Add(0);
             // The filter is stored in the shared options, so later GetAsync calls and GoDownAsync
@@ -102,6 +108,11 @@ namespace EdDelo
         {
             FilterValue = string.Empty;
             _cso.Filter = string.Empty;
+            if (_slotsBeforeFilter != null)
+            {
+                slots = _slotsBeforeFilter;
+                _slotsBeforeFilter = null;
+            }
             CompleteItems.Clear();
             foreach (var item in _SourceItems)
             {
