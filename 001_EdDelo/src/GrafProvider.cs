@@ -215,7 +215,7 @@ namespace EdDelo {
             if ( fileInfo.DocumentIsArchived ) {
                 //  долговременный файл пока нигде не правится - нет смысла перезаписывать его каждый раз. А если его нет - выгружаем.
                 var alternativeFileIsn = -fileIsn;
-                if ( !storageProvider.IsFileValid ( targetFolder, fileIsn ) )
+                if ( !storageProvider.IsFileValid ( targetFolder, alternativeFileIsn ) )
                     await UnloadFileAsync ( rcIsn, alternativeFileIsn, targetFolder, addGuidFolder: false );
             }
             // Only the working file's name is returned, even when the archive copy is also
