@@ -102,7 +102,7 @@ namespace EdDelo
         internal void Init()
         {
             RefreshDeps(_prevNomIsn);
-            SelectedDep = _allDeps.FirstOrDefault();
+            SelectedDep = Deps.FirstOrDefault();
             Year = DateTime.Today.Year;
         }
 
