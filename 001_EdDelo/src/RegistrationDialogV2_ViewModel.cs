@@ -29,6 +29,7 @@ namespace EdDelo {
 		private int _flag;
 		private string _numCopy = string.Empty;
 		private bool _goodSedDbVer;
+		private bool _forwardStopShown;
 
 		private Visibility _EdCheckBox_Visible = Visibility.Collapsed;
 		private bool _IsLockedUI;
@@ -473,6 +474,7 @@ namespace EdDelo {
 
 		private async Task CheckSedSettinsAsync() {
 			Result.AllowForward = false;
+			_forwardStopShown = false;
 			// For GrafProvider the forwarding check is skipped and forwarding is always allowed.
 			if (_deloProv is GrafProvider) {
 				Result.AllowForward = true;
@@ -483,6 +485,7 @@ namespace EdDelo {
 			// flag is on and the user's markdoc parameter is "0".
 			if (await _deloProv.GetRightForwardRecord(SelectedDgr.Isn) == 0 && EdCheckBox_Checked == true && markdoc == "0") {
 				EdMessa.ShowStop("Пересылка документа по полю \"Кому\" невозможна, так как в справочнике СЭД в группе документов \"" + SelectedDgr.Name + "\" не поставлен флаг в настройке \"Переслать РК (Журнал пересылок РК): По значению реквизита \"Кому\" (адресован).", "Стоп");
+				_forwardStopShown = true;
 				// The message is already shown; this empty exception only makes CheckOnClose
 				// return false.
 				throw new Exception();
@@ -501,7 +504,11 @@ namespace EdDelo {
 					// Wait blocks the calling thread until the check finishes; exceptions arrive
 					// wrapped, which is why the root message is used below.
 					Task.Run(async () => { await CheckSedSettinsAsync(); }).Wait();
-				} catch {
+				} catch (Exception ex) {
+					ExternalLogger.Write("Ошибка в CheckSedSettinsAsync: " + ex.GetRootMessage(), nameof(CheckOnClose));
+					if (!_forwardStopShown) {
+						EdMessa.ShowError(ex.GetRootMessage(), "Ошибка");
+					}
 					return false;
 				}
 			}
