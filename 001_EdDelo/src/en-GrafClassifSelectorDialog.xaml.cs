@@ -48,9 +48,9 @@ namespace EdDelo
             else
             {
                 var list = vm.ItemsMulti.ToList();
-                // In multi mode the current selection is added unless an item with the same
+                // In multi mode the current selection, if any, is added unless an item with the same
                 // display text, ignoring case, is already in the list.
-                if (!list.Any(x => x.DisplayValue.EqualsIgnoreCase(vm.Selected.DisplayValue)))
+                if (vm.Selected != null && !list.Any(x => x.DisplayValue.EqualsIgnoreCase(vm.Selected.DisplayValue)))
                 {
                     list.Add(vm.Selected);
                 }
