@@ -138,9 +138,9 @@ namespace EdCryptoW
             }
             else
             {
-                // Two extra bytes are reserved, but data still starts at index 5, so the last byte
-                // stays zero.
+                // Two extra bytes are reserved: data starts at index 5 and the last byte holds LE.
                 apduCommand = new byte[minParamsCnt + 2 + DATA.Length];
+                apduCommand[apduCommand.Length - 1] = LE;
                 for (int i = 0; i < DATA.Length; i++)
                 {
                     apduCommand[i + minParamsCnt + 1] = DATA[ i ];
