@@ -140,7 +140,7 @@ namespace EdCryptoW.CryptAPI.KP
 
                 using (var key = rk.OpenSubKey(sk))
                 {
-                    foreach (var innerKey in key.GetSubKeyNames())
+                    foreach (var innerKey in key?.GetSubKeyNames() ?? new string[0])
                     {
                         using (var k2 = key.OpenSubKey(innerKey))
                         {
