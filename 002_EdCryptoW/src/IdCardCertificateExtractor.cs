@@ -42,6 +42,11 @@ namespace EdCryptoW
                     EdMessa.ShowWarning("Неверный пароль.", "Внимание");
                     return;
                 }
+                else if (r.error != KpErrors.NO_ERROR_0)
+                {
+                    EdMessa.ShowError(r.GetErrorStr(), "Ошибка");
+                    return;
+                }
                 // Value throws on a null checkbox state; any exception here is shown to the user
                 // by the catch below.
                 if (impCertToAvest.Value)
