@@ -48,13 +48,14 @@ namespace EdCryptoW
         }
 
         /// <summary>
-        /// The reply buffer holds 255 bytes. SCardTransmit takes the buffer size in and writes back
+        /// The reply buffer holds 258 bytes. SCardTransmit takes the buffer size in and writes back
         /// the received length, and the copy is trimmed to that length.
         /// </summary>
         public ApduResponse Send(params byte[] data)
         {
-            var encapsulatedResponse = new byte[255];
-            var encapsulatedResponseLength = 255;
+            // 256 data bytes of a short APDU reply plus the two status bytes
+            var encapsulatedResponse = new byte[258];
+            var encapsulatedResponseLength = encapsulatedResponse.Length;
 
             // The protocol control block must match the protocol negotiated when the card was
             // connected.
@@ -76,11 +77,11 @@ namespace EdCryptoW
         }
 
         /// <summary>
-        /// Works like the byte overload but with a 256-byte reply buffer.
+        /// Works like the byte overload.
         /// </summary>
         public ApduResponse Send(ApduCommand apdu)
         {
-            byte[] response = new byte[256];
+            byte[] response = new byte[258];
             var responseLength = response.Length;
             var activeProtocol = PspHelper.GetByProt(ActiveProtocol);
             SCardErrorProcessor.Process(Winscard_dll.SCardTransmit(Handle, activeProtocol, apdu.Command, apdu.Command.Length, IntPtr.Zero, response, ref responseLength), nameof(Send));
@@ -90,7 +91,7 @@ namespace EdCryptoW
 
         public ApduResponse Sendd(params byte[] data)
         {
-            byte[] response = new byte[256];
+            byte[] response = new byte[258];
             int responseLength = response.Length;
             var activeProtocol = PspHelper.GetByProt(ActiveProtocol);
             SCardErrorProcessor.Process(Winscard_dll.SCardTransmit(this.Handle, activeProtocol, data, data.Length, IntPtr.Zero, response, ref responseLength), nameof(Sendd));
