@@ -24,9 +24,8 @@ namespace MELVILIA.AIS.App.Logic
     public static class PdfAHelper
     {
         /// <summary>
-        /// This timer is shared by every conversion. Its Enabled flag is the only signal a
-        /// conversion loop waits on. Two conversions running at once would therefore stop each
-        /// other's wait.
+        /// This timer is shared by every conversion. Its Interval sets how long each conversion
+        /// waits for its own export task.
         /// </summary>
         static System.Timers.Timer timer;
 
@@ -41,8 +40,7 @@ namespace MELVILIA.AIS.App.Logic
 
         private static void Time_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            // The timer fires once and then disables itself. This sets Enabled to false, which
-            // releases the busy-wait loops in ConvertWordDocument and ConvertExcel.
+            // The timer fires once and then disables itself. This sets Enabled to false.
             timer.Stop();
         }
 
@@ -397,9 +395,8 @@ namespace MELVILIA.AIS.App.Logic
             // "act" becomes "PDF-A_act.pdf".
             var pathToResultFile = Path.Combine(directoryToUnload, "PDF-A_" + fileName + ".pdf");
             Document doc = new Document();
-            // FileMode.OpenOrCreate does not truncate, so an existing longer file could keep
-            // trailing bytes. The conformance level is PDF/A-1b.
-            PdfAWriter writer = PdfAWriter.GetInstance(doc, new FileStream(pathToResultFile, FileMode.OpenOrCreate), PdfAConformanceLevel.PDF_A_1B);
+            // FileMode.Create truncates any existing file. The conformance level is PDF/A-1b.
+            PdfAWriter writer = PdfAWriter.GetInstance(doc, new FileStream(pathToResultFile, FileMode.Create), PdfAConformanceLevel.PDF_A_1B);
 
             doc.AddAuthor("Author");
             doc.AddSubject("Subject");
@@ -562,14 +559,21 @@ namespace MELVILIA.AIS.App.Logic
             app.Visible = false;
 
             Word.Documents documents = app.Documents;
-            document = documents.Open(filePath, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value
-                , Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value);
+            try
+            {
+                document = documents.Open(filePath, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value
+                    , Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value);
+            }
+            catch
+            {
+                app.Quit(false, ref Nothing, ref Nothing);
+                throw;
+            }
 
             var cancelTokenSource = new CancellationTokenSource();
             var token = cancelTokenSource.Token;
 
-            // The timer is started before the export task, so the wait loop below sees
-            // Enabled=true at once.
+            // The timer is started before the export task.
             timer.Start();
            
             try
@@ -577,20 +581,16 @@ namespace MELVILIA.AIS.App.Logic
                 bool taskCompleted = false;
                 Task task = new Task(() =>
                 {
-                    // The export runs on a worker thread. If it completes, it stops the timer,
-                    // which ends the wait early.
+                    // The export runs on a worker thread. If it completes, it stops the timer.
                     SaveWordDocument(document, saveAsPdfA, resultFilePath);
                     taskCompleted = true;
                     timer.Stop();
                 }, token);
 
                 task.Start();
-                // This busy-wait keeps the calling thread spinning until the export finishes or
-                // ten minutes pass.
-                while (timer.Enabled)
-                {
-                   
-                }
+                // The calling thread waits until this export finishes or ten minutes pass. An
+                // error raised by the export is rethrown here.
+                task.Wait(TimeSpan.FromMilliseconds(timer.Interval));
                 // On timeout, the COM references are dropped and a Word process is killed before
                 // the failure is reported.
                 if (!taskCompleted)
@@ -599,7 +599,7 @@ namespace MELVILIA.AIS.App.Logic
                     document = null;
                     app = null;
 
-                    KILL(timeOpeningFileAscii);
+                    KILL(timeOpeningFileAscii, "winword");
 
                     throw new Exception("Произошла ошибка таймаута при преобразовании файла");
                 }
@@ -608,7 +608,9 @@ namespace MELVILIA.AIS.App.Logic
             catch (Exception ex)
             {
                 // "throw ex" resets the stack trace to this line.
-                throw ex;
+                if (app != null)
+                    app.Quit(false, ref Nothing, ref Nothing);
+                throw ex is AggregateException ae ? ae.InnerException : ex;
             }
 
             // Word is closed without saving, so the source file is never modified.
@@ -643,7 +645,7 @@ namespace MELVILIA.AIS.App.Logic
             ExcelInterop.Workbook document = null;
             ExcelInterop.Worksheet worksheet = null;
             app = new ExcelInterop.Application();
-            // This timestamp is captured for KILL, but KILL looks only at Word processes.
+            // This timestamp is captured for KILL, which here looks at Excel processes.
             var timeOpeningFileAscii = DateTime.Now;
             app.Visible = false;
 
@@ -652,9 +654,17 @@ namespace MELVILIA.AIS.App.Logic
             app.DisplayAlerts = false;
             app.SheetsInNewWorkbook = 1;
 
-            document = app.Workbooks.Open(filePath, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
-                Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
-                Type.Missing);
+            try
+            {
+                document = app.Workbooks.Open(filePath, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
+                    Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
+                    Type.Missing);
+            }
+            catch
+            {
+                app.Quit();
+                throw;
+            }
 
             var cancelTokenSource = new CancellationTokenSource();
             var token = cancelTokenSource.Token;
@@ -673,10 +683,7 @@ namespace MELVILIA.AIS.App.Logic
 
                 task.Start();
 
-                while (timer.Enabled)
-                {
-
-                }
+                task.Wait(TimeSpan.FromMilliseconds(timer.Interval));
 
                 if (!taskCompleted)
                 {
@@ -684,7 +691,7 @@ namespace MELVILIA.AIS.App.Logic
                     document = null;
                     app = null;
 
-                    KILL(timeOpeningFileAscii);
+                    KILL(timeOpeningFileAscii, "excel");
 
                     throw new Exception("Произошла ошибка таймаута при преобразовании файла");
                 }
@@ -692,7 +699,9 @@ namespace MELVILIA.AIS.App.Logic
             }
             catch (Exception ex)
             {
-                throw ex;
+                if (app != null)
+                    app.Quit();
+                throw ex is AggregateException ae ? ae.InnerException : ex;
             }
 
             if (document != null)
@@ -776,11 +785,11 @@ namespace MELVILIA.AIS.App.Logic
         private static string UnitePdfDocuments(string pathToPdfTable, string pathToConvertedWordDocument,
             string directoryToUnload, string resultFileName)
         {
-            // The output uses the same PDF/A-1b settings as ConvertPDF and the same OpenOrCreate
+            // The output uses the same PDF/A-1b settings as ConvertPDF and the same Create
             // behaviour.
             var pathToResultFile = Path.Combine(directoryToUnload, "PDF-A_" + resultFileName);
             Document doc = new Document();
-            PdfAWriter writer = PdfAWriter.GetInstance(doc, new FileStream(pathToResultFile, FileMode.OpenOrCreate), PdfAConformanceLevel.PDF_A_1B);
+            PdfAWriter writer = PdfAWriter.GetInstance(doc, new FileStream(pathToResultFile, FileMode.Create), PdfAConformanceLevel.PDF_A_1B);
 
             doc.AddAuthor("Author");
             doc.AddSubject("Subject");
@@ -843,10 +852,10 @@ namespace MELVILIA.AIS.App.Logic
         /// Завершает процессы 
         /// </summary>
         /// <param name="timeStamp"></param>
-        private static void KILL(DateTime timeStamp)
+        private static void KILL(DateTime timeStamp, string processName)
         {
-            Process[] wrdProcesses = Process.GetProcessesByName("winword");
-            // Among all "winword" processes, this picks the one with the largest StartTime minus
+            Process[] wrdProcesses = Process.GetProcessesByName(processName);
+            // Among all processes of that name, this picks the one with the largest StartTime minus
             // timeStamp, which is the most recently started. StartTime can throw for processes the
             // caller cannot access.
             Process p = wrdProcesses.OrderBy(x => x.StartTime - timeStamp).LastOrDefault();
