@@ -59,7 +59,7 @@ namespace MELVILIA.AIS.App
             get => this._visibility;
             set
             {
-                this._visibility = value;
+                SetPropertyCustom(ref _visibility, value);
                 // Reads Caption at the moment of assignment, so a later Caption change does not
                 // update the tooltip until Visibility is set again.
                 Tooltip = this.Visibility == Visibility.Visible
