@@ -193,7 +193,7 @@ namespace MELVILIA.AIS.App
                             string docCode = item.IdentificationCode.RemoveInvalidFileNameChars();
                             // ToShortDateString follows the current culture, so the file name
                             // depends on regional settings.
-                            string filePath = Path.Combine(_fullFolderPath, "XML_Документ [" + docCode + "] от [" + item.CreateTs.ToShortDateString() + "].xml");
+                            string filePath = Path.Combine(_fullFolderPath, "XML_Документ [" + docCode + "] от [" + item.CreateTs.ToShortDateString().RemoveInvalidFileNameChars() + "].xml");
                             var doc = new XmlDocument();
                             doc.LoadXml(System.Text.Encoding.UTF8.GetString(item.GeneratedIpoFile.FileContent.Content));
                             doc.Save(filePath);
