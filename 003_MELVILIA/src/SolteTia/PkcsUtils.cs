@@ -122,6 +122,7 @@ namespace SolteTia
                 {
                     // A value that itself contains '=' is cut at the second '='.
                     var keyVal = pair.Split('=');
+                    if (keyVal.Length < 2) continue;
                     var key = keyVal[0];
                     var val = keyVal[1];
                     // Surrounding quotes are stripped and inner quotes become apostrophes.

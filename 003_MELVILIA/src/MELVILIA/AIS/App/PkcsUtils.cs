@@ -115,14 +115,14 @@ namespace MELVILIA.AIS.App
                     // The value is taken from the second part only, so a value that itself
                     // contains '=' is cut short there.
                     string[] rows = s.Split(new[] { '=' });
+                    if (rows.Length < 2) continue;
                     string key = rows[0];
                     string value = rows[1];
                     if (value.StartsWith("\"")) value = value.Substring(1);
                     if (value.EndsWith("\"")) value = value.Substring(0, value.Length - 1);
                     value = value.Replace("\"", "'");
-                    // Add throws on a repeated key, and the empty catch then returns only the
-                    // fields read so far.
-                    d.Add(key, value.Trim());
+                    // A repeated key keeps its first value.
+                    if (!d.ContainsKey(key)) d.Add(key, value.Trim());
                 }
             }
             catch
