@@ -818,6 +818,10 @@ namespace MELVILIA.AIS.App
                         var psoXmlItem = dbContext.PSO_XML_ITEMS.First(x => x.Id == psxId);
 
                         psoXmlItem.IsDeleted = false;
+                        if (psoXmlItem.IpoFile != null)
+                            psoXmlItem.IpoFile.IsDeleted = false;
+                        if (psoXmlItem.DocxFile != null)
+                            psoXmlItem.DocxFile.IsDeleted = false;
                         psoListItem.IsDeleted = false;
                         // The ПСО fields are copied from the XML snapshot, which puts the ПСО back
                         // to its state when the XML was made, as the confirmation text warns.
@@ -876,6 +880,8 @@ namespace MELVILIA.AIS.App
                             // Every case XML of the ПСО XML is reattached, and its inventory is
                             // protected again whether or not it was restored above.
                             xDelo.XmlInInv.IsProtected = true;
+                            if (xDelo.AssociatedIpoFile != null)
+                                xDelo.AssociatedIpoFile.IsDeleted = false;
                             xDelo.IsDeleted = false;
                             delListItem.Pso = psoListItem;
                             delListItem.DeloXml = xDelo;
