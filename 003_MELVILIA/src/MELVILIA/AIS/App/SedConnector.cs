@@ -39,9 +39,9 @@ namespace MELVILIA.AIS.App
 
         private static bool CheckConnectionInternal(string server, string owner, string login, string password, bool useOfficeINI)
         {
-            // Runs before Connect, so office.ini must exist and be readable even to test a
-            // connection; a missing file throws here and no connection is attempted.
-            ParseOfficeIni();
+            // Runs before Connect; when office.ini is used it must exist and be readable, else
+            // this throws and no connection is attempted.
+            ParseOfficeIni(server, owner, useOfficeINI);
             Connect(server, owner, login, password, useOfficeINI);
             return EosDeloConnectionManager.IsConnected;
         }
@@ -54,19 +54,17 @@ namespace MELVILIA.AIS.App
         {
             var result = System.Threading.Tasks.Task.Run(() => EosDeloConnectionManager.Connect(server, owner, login, password, useOfficeINI)).GetAwaiter().GetResult();
             if (result)
-                ParseOfficeIni();
+                ParseOfficeIni(server, owner, useOfficeINI);
             return result;
         }
 
-        private static void ParseOfficeIni()
+        private static void ParseOfficeIni(string server, string owner, bool useOfficeINI)
         {
-            // Read in full even when SED_UseOfficeINI is false, so a missing office.ini throws on
-            // both branches.
-            string[] ofLines = File.ReadAllLines(EosLogic.OfficeIniPath, Encoding.Default);
-
             // если используется данные из office.ini, парсим их
-            if (IniSettingsHelper.IniSettings.SED_UseOfficeINI)
+            if (useOfficeINI)
             {
+                // Read in full only when office.ini is used, so a missing file throws only here.
+                string[] ofLines = File.ReadAllLines(EosLogic.OfficeIniPath, Encoding.Default);
                 // First throws if no line starts with "servername=", and Split('=')[1] keeps only
                 // the text up to the next '=' in the value.
                 EosDeloVariables.DeloSrv = ofLines.First(x => x.ToLower().StartsWith("servername=")).Split('=')[1];
@@ -75,8 +73,8 @@ namespace MELVILIA.AIS.App
             // иначе считываем данные с ini файла
             else
             {
-                EosDeloVariables.DeloSrv = IniSettingsHelper.IniSettings.SED_Server;
-                EosDeloVariables.DeloDbs = IniSettingsHelper.IniSettings.SED_Owner;
+                EosDeloVariables.DeloSrv = server;
+                EosDeloVariables.DeloDbs = owner;
             }
         }
     }
