@@ -23,7 +23,7 @@ namespace MELVILIA.AIS.App
         /// <summary>
         /// Appends to CertOwnerAndCompany rather than resetting it, so a second call extends the
         /// text. Items must have the form "key=value": an item without '=' throws IndexOutOfRange,
-        /// a repeated key throws on Add, and text after a second '=' is lost.
+        /// a repeated key keeps its first value, and text after a second '=' is lost.
         /// </summary>
         public void SetSubj(String[] items)
         {
@@ -31,7 +31,7 @@ namespace MELVILIA.AIS.App
             foreach (string item in items)
             {
                 string[] detparts = item.Split('=');
-                parts.Add(detparts[0].ToLower(), detparts[1]);
+                if (!parts.ContainsKey(detparts[0].ToLower())) parts.Add(detparts[0].ToLower(), detparts[1]);
             }
             if (parts.ContainsKey("sn")) CertOwnerAndCompany += parts["sn"];
             if (parts.ContainsKey("имя, отчество")) CertOwnerAndCompany += " " + parts["имя, отчество"];
