@@ -70,7 +70,7 @@ namespace MELVILIA.AIS.App
         {
             // Called with saveInBase64 false, so the file is only read here and never rewritten.
             CheckSigContentAndConvertToBase64(pathToSig, false);
-            var fileContent = File.ReadAllText(pathToSig);
+            var fileContent = File.ReadAllText(pathToSig).Replace("----- BEGIN PKCS7 SIGNED -----", String.Empty).Replace("----- END PKCS7 SIGNED -----", String.Empty);
             // Throws FormatException when the file holds raw binary rather than Base64 text, so
             // only text-form signatures get past this point.
             var decodedContent = Convert.FromBase64String(fileContent);
