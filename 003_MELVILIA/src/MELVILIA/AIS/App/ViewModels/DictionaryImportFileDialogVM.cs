@@ -285,7 +285,7 @@ namespace MELVILIA.AIS.App.ViewModels
                 var name = xmlNode.SelectSingleNode("Name").InnerText;
                 var codeNum = xmlNode.SelectSingleNode("Code_Num").InnerText;
                 var code = xmlNode.SelectSingleNode("Code").InnerText;
-                if(name == null || ((codeNum == null || !num.IsMatch(codeNum) || codeNum.Length != 3) && (code == null && (!symb.IsMatch(code) || code.Length != 3))))
+                if(name == null || ((codeNum == null || !num.IsMatch(codeNum) || codeNum.Length != 3) || (code == null || (!symb.IsMatch(code) || code.Length != 3))))
                 {
                     return null;
                 }
@@ -309,7 +309,7 @@ namespace MELVILIA.AIS.App.ViewModels
             {
                 var name = xmlNode.SelectSingleNode("Name").InnerText;
                 var codeNum = xmlNode.SelectSingleNode("Code").InnerText;
-                if (name == null || (codeNum == null && (!num.IsMatch(codeNum) || codeNum.Length != 3)))
+                if (name == null || (codeNum == null || (!num.IsMatch(codeNum) || codeNum.Length != 3)))
                 {
                     return null;
                 }
@@ -332,7 +332,7 @@ namespace MELVILIA.AIS.App.ViewModels
             {
                 var name = xmlNode.SelectSingleNode("Name").InnerText;
                 var codeNum = xmlNode.SelectSingleNode("Code").InnerText;
-                if (name == null || (codeNum == null && (!num.IsMatch(codeNum) || codeNum.Length != 4)))
+                if (name == null || (codeNum == null || (!num.IsMatch(codeNum) || (codeNum.Length != 2 && codeNum.Length != 4))))
                 {
                     return null;
                 }
