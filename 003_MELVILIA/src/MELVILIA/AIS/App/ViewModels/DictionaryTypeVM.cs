@@ -140,9 +140,12 @@ namespace MELVILIA.AIS.App.ViewModels
                 CheckIn.CreateCheckIn(OperationType.Справочник_Виды_документов_редактирование_записи, this.ID, CheckInTargetType.DocKindDictionary);
 
                 var dictionaryDetails = new DocDictionaryDetails(false, false, this, true);
-                // The dialog result is not checked: the VM's current Name, Code and Note are saved
-                // even if the dialog was cancelled.
+                // The VM's current Name, Code and Note are saved only when the dialog is confirmed.
                 dictionaryDetails.ShowDialog();
+                if (dictionaryDetails.DialogResult != true)
+                {
+                    return;
+                }
 
                 using (var context = new IPOContext())
                 {
