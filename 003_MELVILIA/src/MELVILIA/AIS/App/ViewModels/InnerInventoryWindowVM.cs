@@ -258,6 +258,14 @@ namespace MELVILIA.AIS.App.ViewModels
         /// </summary>
         private void LoadPackages()
         {
+            if (SelectedInnerInventoryItem == null)
+            {
+                _packets.Clear();
+                OnPropertyChanged(nameof(Packets));
+                OnPropertyChanged(nameof(PacketsTitle));
+                return;
+            }
+
             using (var context = new IPOContext())
             {
                 // The old collection is cleared before the reload because the new instance below
