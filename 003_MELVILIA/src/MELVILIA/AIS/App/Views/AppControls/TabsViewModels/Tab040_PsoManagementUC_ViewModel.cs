@@ -921,8 +921,8 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
                 // The order comes from the on-screen Delos collection, not from the database sort
                 // above, so moves made with MoveUpDelo/MoveDownDelo are what get saved as numbers.
-                // Cases hidden by the signature combo filter are not in Delos and keep their old
-                // IndexInInventory.
+                // Cases hidden by the signature combo filter are not in Delos; they are numbered
+                // after the shown cases, in their stored order.
                 var ids = Delos.Select(x => x.Id).ToList();
                 foreach (var id in ids)
                 {
@@ -935,6 +935,13 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                             indexInInventory++;
                         }
                     }
+                }
+
+                foreach (var delo in delos.Where(x => !ids.Contains(x.Id)))
+                {
+                    delo.IndexInInventory = indexInInventory;
+
+                    indexInInventory++;
                 }
 
                 // Set here from the last assigned number, then recalculated by CalculateEndNumber
