@@ -177,8 +177,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
                 RefreshPsosCollection();
 
-                // If an exception is thrown, AllowRefresh stays false, so the refresh command
-                // remains disabled until another load succeeds.
+                // AllowRefresh is also restored in the finally block if an exception is thrown.
                 AllowRefresh = true;
                 
                 OnCompletePacketsReloading?.Invoke(null, EventArgs.Empty);
@@ -186,6 +185,10 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
+            }
+            finally
+            {
+                AllowRefresh = true;
             }
         }
 
