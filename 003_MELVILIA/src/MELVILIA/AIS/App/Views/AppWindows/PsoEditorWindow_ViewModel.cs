@@ -584,13 +584,13 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                     record.Title = Title;
                     record.InDescription = Comment;
                     // Files that have a position in the inventory are renumbered consecutively
-                    // from the new start number, in the collection's enumeration order, with no
-                    // sort applied. Files without a position stay unnumbered.
+                    // from the new start number, keeping their existing inventory order.
+                    // Files without a position stay unnumbered.
                     if (record.Delos != null && record.Delos.Any())
                     {
                         record.BeginDeloNumber = Convert.ToInt32(BeginNumber);
                         int newIndInInv = record.BeginDeloNumber;
-                        foreach (var delo in record.Delos.Where(x => x.IndexInInventory.HasValue))
+                        foreach (var delo in record.Delos.Where(x => x.IndexInInventory.HasValue).OrderBy(x => x.IndexInInventory))
                         {
                             delo.IndexInInventory = newIndInInv;
                             newIndInInv++;
