@@ -37,16 +37,17 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                 const byte R = 13;          //кодконец строки  WIN, MAC 
                 var lastLineIsNotReaded = true;
 
-                FileStream fs = File.OpenRead(path);
+                using (FileStream fs = File.OpenRead(path))
+                {
                 // Scanning starts from the end so a large log is not read in full.
                 fs.Position = fs.Length;
 
-                while (lastLineIsNotReaded)
+                while (lastLineIsNotReaded && fs.Position > 0)
                 {
                     fs.Position--;
                     var _byte = fs.ReadByte();
                     fs.Position--;
-                    if (_byte == N)
+                    if (_byte == N && fs.Position >= 3)
                     {
                         // A line feed preceded by another break byte marks an empty line, the
                         // boundary of the last block.
@@ -78,6 +79,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                 foreach (var line in splittedText)
                 {
                     ReportList.Items.Add(line);
+                }
                 }
             }
             else
