@@ -103,9 +103,10 @@ namespace MELVILIA.AIS.App.Views.AppWindows
         /// </summary>
         private void FillListToShow()
         {
-            // Only ticks on currently shown items are kept; a ticked item hidden by an earlier
-            // filter is not in DelosToShow, so its tick is lost on the next rebuild.
-            _checkedItems = DelosToShow.Where(x => x.IsChecked).ToDictionary(x => x.Id, x => x.IsChecked);
+            // Tick states of currently shown items are merged in; a ticked item hidden by an
+            // earlier filter keeps its stored tick for the next rebuild.
+            foreach (var shown in DelosToShow)
+                _checkedItems[shown.Id] = shown.IsChecked;
             
             DelosToShow.Clear();
 
