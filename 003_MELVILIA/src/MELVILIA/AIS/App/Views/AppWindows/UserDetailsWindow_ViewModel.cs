@@ -232,8 +232,8 @@ namespace MELVILIA.AIS.App.Views.AppWindows
                             }
                             catch(Exception ex)
                             {
-                                DialogFactory.ShowError(
-                                    "Пользователь не создан.\r\n" + ex.Message, "Ошибка");
+                                throw new Exception(
+                                    "Пользователь не создан.\r\n" + ex.Message, ex);
                             }
                             
                         }
@@ -336,7 +336,8 @@ namespace MELVILIA.AIS.App.Views.AppWindows
             {
                 using (IPOContext db = new IPOContext())
                 {
-                    IPO_USER exists = db.IPO_USERS.FirstOrDefault(x => x.Login.Equals(Login, StringComparison.OrdinalIgnoreCase));
+                    string loginLower = Login.ToLower();
+                    IPO_USER exists = db.IPO_USERS.FirstOrDefault(x => x.Login.ToLower() == loginLower);
                     if (exists != null)
                     {
                         string msg = "Пользователь с именем " + Login + " уже существует";
