@@ -113,9 +113,12 @@ namespace MELVILIA.AIS.App.WpfCustomControls
                 else
                 {
                     autoGreyScaleImg.ToolTip = autoGreyScaleImg.OnTitle;
-                    // This assumes Source is still the grey bitmap built above. A Source set while
-                    // disabled would fail this cast when the image is enabled again.
-                    autoGreyScaleImg.Source = ((System.Windows.Media.Imaging.FormatConvertedBitmap)autoGreyScaleImg.Source).Source;
+                    // Only the grey bitmap built above is unwrapped; any other Source is kept as is.
+                    var grey = autoGreyScaleImg.Source as System.Windows.Media.Imaging.FormatConvertedBitmap;
+                    if (grey != null)
+                    {
+                        autoGreyScaleImg.Source = grey.Source;
+                    }
                     autoGreyScaleImg.OpacityMask = null;
                 }
             }
