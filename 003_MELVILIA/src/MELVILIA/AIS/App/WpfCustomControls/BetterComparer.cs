@@ -46,8 +46,8 @@ namespace MELVILIA.AIS.App.WpfCustomControls
                 System.IComparable working = (System.IComparable)propInfoX.GetValue(x);
                 System.IComparable comparandum = (System.IComparable)propInfoY.GetValue(y);
                 if (this.sortDirection == System.ComponentModel.ListSortDirection.Ascending)
-                    return working == null ? 1 : working.CompareTo(comparandum);
-                return comparandum == null ? 1 : comparandum.CompareTo(working);
+                    return working == null ? (comparandum == null ? 0 : -1) : working.CompareTo(comparandum);
+                return comparandum == null ? (working == null ? 0 : -1) : comparandum.CompareTo(working);
             }
             catch
             {
