@@ -59,9 +59,9 @@ namespace MELVILIA.AIS.App.WpfCustomControls
                     // updated.
                     if (column.SortMemberPath == Items.SortDescriptions[0].PropertyName)
                     {
-                        // DisplayIndex is saved, but RestoreSort uses it as a position in Columns,
-                        // and these differ once columns are reordered.
-                        _sortColIndex = column.DisplayIndex;
+                        // The position in Columns is saved, since RestoreSort uses it as a position
+                        // in Columns, which differs from DisplayIndex once columns are reordered.
+                        _sortColIndex = Columns.IndexOf(column);
                         break;
                     }
                 }
