@@ -187,6 +187,7 @@ namespace MELVILIA.AIS.App.WpfCustomControls
                 if (_lastClickedColumn != null && _lastClickedColumn.Header != gvColHeader.Header)
                     _lastClickedColumn.HeaderTemplate = _hdrTemplWithoutArrow;
                 _lastClickedColumn = gvColHeader;
+                _lastSortDirection = SortDirection;
                 SortDirection = SortDirection == System.ComponentModel.ListSortDirection.Ascending ?
                     System.ComponentModel.ListSortDirection.Descending : System.ComponentModel.ListSortDirection.Ascending;
                 _emptySort = false;
