@@ -59,7 +59,9 @@ namespace SolteTia
             else
             {
                 img.ToolTip = img.OnTitle;
-                img.Source = ((FormatConvertedBitmap)img.Source).Source;
+                var greyBitmapSource = img.Source as FormatConvertedBitmap;
+                if (greyBitmapSource != null)
+                    img.Source = greyBitmapSource.Source;
                 img.OpacityMask = null;
             }
         }
