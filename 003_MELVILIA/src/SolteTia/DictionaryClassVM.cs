@@ -46,9 +46,9 @@ namespace SolteTia
 
             if (detailsWindow.DialogResult == true)
             {
-                // Only an OK result saves; the return value of AddToDataBase is ignored, so a
-                // failed insert is silent here.
-                dictionaryItem.AddToDataBase(dictionaryItem.Code, dictionaryItem.Code_Num, dictionaryItem.Name, dictionaryItem.Note);
+                // Only an OK result saves; a failed insert is reported to the user.
+                if (!dictionaryItem.AddToDataBase(dictionaryItem.Code, dictionaryItem.Code_Num, dictionaryItem.Name, dictionaryItem.Note))
+                    DialogFactory.ShowWarning("Не удалось сохранить запись.", "Предупреждение");
             }
 
         }
@@ -236,7 +236,7 @@ namespace SolteTia
                     var doc_class = dbcontext.DOC_CLASS_CL_ITEMS.FirstOrDefault(x => x.Code == code);
                     if (doc_class == null)
                     {
-                        AddToDataBase(code, codeNum, name, note);
+                        return AddToDataBase(code, codeNum, name, note);
                     }
                     else
                     {
