@@ -128,10 +128,12 @@ namespace SolteTia
                     CheckIn.CreateCheckIn(OperationType.DocType_Edited, ID, CheckInTargetType.DocType);
                 }
 
-                // The dialog edits this object directly, so whatever it holds on close is saved,
-                // regardless of how the dialog was closed.
+                // The dialog edits this object directly; what it holds on close is saved only when
+                // the dialog was accepted.
                 var dialog = new DocDictionaryDetails(false, false, this, true);
                 dialog.ShowDialog();
+                if (dialog.DialogResult != true)
+                    return;
 
                 using (var context = new MELVILIAContextA())
                 {
