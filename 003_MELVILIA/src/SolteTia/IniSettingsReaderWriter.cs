@@ -161,9 +161,8 @@ namespace SolteTia
             SetValue(config, s_Settings, "IPO_Server", SettingValueType.StringValue, Model.IPO_Server);
             SetValue(config, s_Settings, "IPO_Base", SettingValueType.StringValue, Model.IPO_Base);
             SetValue(config, s_Settings, "IPO_Login", SettingValueType.StringValue, Model.IPO_Login);
-            // The Encrypted type has no case in SetValue, so these two values are never stored,
-            // and a fresh configuration gets empty keys.
-            SetValue(config, s_Settings, "IPO_Password", SettingValueType.Encrypted, Encrypter.Encrypt(Model.IPO_Password ?? ""));
+            // Passwords are stored encrypted, as string values.
+            SetValue(config, s_Settings, "IPO_Password", SettingValueType.StringValue, Encrypter.Encrypt(Model.IPO_Password ?? ""));
 
             SetValue(config, s_Settings, "MinimizeMainMenu", SettingValueType.BoolValue, Model.MinimizeMainMenu);
             SetValue(config, s_Settings, "NotificationShowTime", SettingValueType.IntValue, Model.NotificationShowTime);
@@ -173,7 +172,7 @@ namespace SolteTia
             SetValue(config, s_Settings, "SED_Server", SettingValueType.StringValue, Model.SED_Server);
             SetValue(config, s_Settings, "SED_Owner", SettingValueType.StringValue, Model.SED_Owner);
             SetValue(config, s_Settings, "SED_Login", SettingValueType.StringValue, Model.SED_Login);
-            SetValue(config, s_Settings, "SED_Password", SettingValueType.Encrypted, Encrypter.Encrypt(Model.SED_Password ?? ""));
+            SetValue(config, s_Settings, "SED_Password", SettingValueType.StringValue, Encrypter.Encrypt(Model.SED_Password ?? ""));
             SetValue(config, s_Settings, "SED_UseOfficeINI", SettingValueType.BoolValue, Model.SED_UseOfficeINI);
 
             SetValue(config, s_Settings, "FontPath", SettingValueType.StringValue, Model.FontPath);
