@@ -61,6 +61,7 @@ namespace SolteTia
             WriteHeaderToLog(iiCreateParams, deloList.Count);
             foreach (var delo in deloList)
             {
+                var deloCheckInCreated = false;
                 var progressMessage = new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Идет проверка дела", ProgressMessageKind.Process, OperationKind.Checking);
                 createProgressWindowVM.AddMessage(progressMessage);
 
@@ -78,7 +79,7 @@ namespace SolteTia
                     using (var context = new MELVILIAContextA())
                     {
                         var errors = new List<ProgressMessage>();
-                        if (IsDeloHaveErrors(delo, depModel, errors, iiCreateParams))
+                        if (IsDeloHaveErrors(delo, depModel, errors, iiCreateParams, out deloCheckInCreated))
                         {
                             createProgressWindowVM.NotFormed += 1;
                             createProgressWindowVM.DeleteMessage(progressMessage);
@@ -491,6 +492,7 @@ namespace SolteTia
                             {
                                 var ex = exep;
                                 transaction.Rollback();
+                                ChangeDeloStatus(delo.ISN_LCLASSIF, deloOldStatus);
                                 InnInvLogger.Instance.Write("Возникла ошибка при сохранении в бд: " + ex.GetRootMessage(), nameof(worker_DoWork));
                                 var innerEx = ex.InnerException;
                                 while (innerEx != null)
@@ -573,9 +575,10 @@ namespace SolteTia
                 finally
                 {
                     // Runs for every case that was processed, even one whose readiness check
-                    // failed. CheckCheckIn creates the lock only when the case was free, so a case
-                    // locked by someone else may also have that lock removed here.
-                    CheckIn.DeleteCheckIn(delo.ISN_LCLASSIF, CheckInTargetType.Delo);
+                    // failed. CheckCheckIn creates the lock only when the case was free, and only
+                    // a lock created here is removed.
+                    if (deloCheckInCreated)
+                        CheckIn.DeleteCheckIn(delo.ISN_LCLASSIF, CheckInTargetType.Delo);
                 }
                 #endregion
             }
@@ -1069,9 +1072,9 @@ namespace SolteTia
             }
             else
             {
-                // ANNOTAT is read without a null check here, although the title assignment later
-                // allows for an empty value.
-                var longTitle = documents.Where(x => x.ANNOTAT.Length > 1500).ToList();
+                // An empty ANNOTAT passes here, as the title assignment later allows for an empty
+                // value.
+                var longTitle = documents.Where(x => x.ANNOTAT != null && x.ANNOTAT.Length > 1500).ToList();
                 if (longTitle.Count > 0)
                 {
                     var sb = new StringBuilder();
@@ -1193,7 +1196,7 @@ namespace SolteTia
         /// </summary>
         /// <param name="delo"></param>
         /// <returns></returns>
-        private static bool IsDeloHaveErrors(NomenclDeloModel delo, DepartmentModel depModel, List<ProgressMessage> errors, InnInvCreationParamsVM formingParams)
+        private static bool IsDeloHaveErrors(NomenclDeloModel delo, DepartmentModel depModel, List<ProgressMessage> errors, InnInvCreationParamsVM formingParams, out bool checkInCreated)
         {
             var result = false;
             // All checks run, even after one fails, so every problem is reported together. A case
@@ -1204,6 +1207,7 @@ namespace SolteTia
                 errors.Add(pm);
                 result = true;
             }
+            checkInCreated = pm == null;
             if (CheckDeloEndYear(delo, out pm))
             {
                 errors.Add(pm);
