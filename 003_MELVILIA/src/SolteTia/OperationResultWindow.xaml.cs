@@ -36,32 +36,32 @@ namespace SolteTia
             if (resultWindowKind == ResultWindowKind.SignDelosFile || resultWindowKind == ResultWindowKind.SignPSO)
             {
                 // Which wording is used depends only on whether the enum member's name contains
-                // "ВО"; renaming enum members changes the text.
-                Title = (resultWindowKind.ToString().Contains("ВО")) ? "Подписание ЭЦП XML-документа для внутренней описи" : "Подписание ЭЦП XML-документа для ПСО";
+                // "Delos"; renaming enum members changes the text.
+                Title = (resultWindowKind.ToString().Contains("Delos")) ? "Подписание ЭЦП XML-документа для внутренней описи" : "Подписание ЭЦП XML-документа для ПСО";
                 OperationLabel.Content = Title + " завершено:";
             }
             if (resultWindowKind == ResultWindowKind.CheckDelosFile|| resultWindowKind == ResultWindowKind.CheckPSO)
             {
-                Title = (resultWindowKind.ToString().Contains("ВО")) ? "Проверка ЭЦП XML-документа для внутренней описи" : "Проверка ЭЦП XML-документа для ПСО";
+                Title = (resultWindowKind.ToString().Contains("Delos")) ? "Проверка ЭЦП XML-документа для внутренней описи" : "Проверка ЭЦП XML-документа для ПСО";
                 OperationLabel.Content = Title + " завершено:";
             }
             if (resultWindowKind == ResultWindowKind.RemoveDelosXmlSigns || resultWindowKind == ResultWindowKind.RemovePsoXmlSigns)
             {
-                Title = (resultWindowKind.ToString().Contains("ВО")) ? "Удаление ЭЦП XML-документа для внутренней описи" : "Удаление ЭЦП XML-документа для ПСО";
+                Title = (resultWindowKind.ToString().Contains("Delos")) ? "Удаление ЭЦП XML-документа для внутренней описи" : "Удаление ЭЦП XML-документа для ПСО";
                 OperationLabel.Content = Title + " завершено:";
             }
             if (resultWindowKind == ResultWindowKind.FormDelosDastFile || resultWindowKind == ResultWindowKind.FormPSODastFile)
             {
-                Title = (resultWindowKind.ToString().Contains("ВО")) ? "Операция формирования актуальной внутренней описи в формате .docx" : "Операция формирования ПСО в формате .docx";
-                OperationLabel.Content = (resultWindowKind.ToString().Contains("ВО")) ? "Формирование актуальной внутренней описи в формате .docx завершено:" : "Формирование ПСО в формате .docx завершено:";
+                Title = (resultWindowKind.ToString().Contains("Delos")) ? "Операция формирования актуальной внутренней описи в формате .docx" : "Операция формирования ПСО в формате .docx";
+                OperationLabel.Content = (resultWindowKind.ToString().Contains("Delos")) ? "Формирование актуальной внутренней описи в формате .docx завершено:" : "Формирование ПСО в формате .docx завершено:";
                 // The XAML already sizes to height; only the width differs per variant.
                 SizeToContent = SizeToContent.Height;
-                if (resultWindowKind.ToString().Contains("ВО")) Width = 490;
+                if (resultWindowKind.ToString().Contains("Delos")) Width = 490;
                 else Width = 350;
             }
             if (resultWindowKind == ResultWindowKind.RemoveDelosDastFile || resultWindowKind == ResultWindowKind.RemovePsoDastFile)
             {
-                Title = (resultWindowKind.ToString().Contains("ВО")) ? "Удаление XML-документа для внутренней описи" : "Удаление XML-документа для ПСО";
+                Title = (resultWindowKind.ToString().Contains("Delos")) ? "Удаление XML-документа для внутренней описи" : "Удаление XML-документа для ПСО";
                 OperationLabel.Content = Title + " завершено:";
             }
             if (resultWindowKind == ResultWindowKind.SetPsoXml)
@@ -76,7 +76,7 @@ namespace SolteTia
             }
             if (resultWindowKind == ResultWindowKind.UploadDelosFiles || resultWindowKind == ResultWindowKind.UploadPsoFiles)
             {
-                Title = (resultWindowKind.ToString().Contains("ВО")) ? "Выгрузка файлов ВО" : "Выгрузка файлов ПСО";
+                Title = (resultWindowKind.ToString().Contains("Delos")) ? "Выгрузка файлов ВО" : "Выгрузка файлов ПСО";
                 OperationLabel.Content = Title + " завершена:";
                 // For uploads only a single count is meaningful, so both the fail and error rows
                 // are hidden and the success row is relabelled.
@@ -85,7 +85,7 @@ namespace SolteTia
                 successLabel.Content = "выгружено файлов:";
             }
             // Runs for every kind, including ones none of the blocks above matched.
-            SelecteditemsLabel.Content = (resultWindowKind.ToString().Contains("ВО")) ? "выделено дел: " : "выделено ПСО: ";
+            SelecteditemsLabel.Content = (resultWindowKind.ToString().Contains("Delos")) ? "выделено дел: " : "выделено ПСО: ";
         }
 
         private void Button_Close_Click(object sender, RoutedEventArgs e)
