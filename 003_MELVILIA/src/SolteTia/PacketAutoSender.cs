@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Security;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -156,6 +157,8 @@ namespace SolteTia
                 IsWorking = true;
                 // The loop runs on a pool thread with the shared token, and Stop cancels that
                 // token.
+                if (_tokenSource.IsCancellationRequested)
+                    _tokenSource = new CancellationTokenSource();
                 Task.Run(() => DoWorkAsync(_tokenSource.Token));
             }
         }
@@ -235,6 +238,18 @@ namespace SolteTia
 
                 // остальные пакеты зависят от external_sys_id
                 bool applied = ApplyExternalSysId();
+                if (!applied)
+                {
+                    using (IPOContextA db = new IPOContextA())
+                    {
+                        WEB_REQUEST wr = db.WEB_REQUESTS.FirstOrDefault(x => x.Id == wrId);
+                        if (wr != null && wr.Status == RequestStatus.InWork)
+                        {
+                            wr.Status = RequestStatus.New;
+                            db.SaveChanges();
+                        }
+                    }
+                }
                 if (applied)
                 {
                     switch (packageTypeToSend.Value)
@@ -1275,7 +1290,7 @@ namespace SolteTia
 
                                 #region формировать часть пакета документов
                                 esb.Append("<File>");
-                                esb.Append("<FileName>" + docFile.Name + "</FileName>");
+                                esb.Append("<FileName>" + SecurityElement.Escape(docFile.Name) + "</FileName>");
                                 esb.Append($"<Volume>{docFile.Volume}</Volume>");
                                 esb.Append("<Hash>" + docFile.HashCode + "</Hash>");
                                 esb.Append($"<DocumentHashNumber>{docFile.DocumentHashNumber}</DocumentHashNumber>");
@@ -1388,7 +1403,7 @@ namespace SolteTia
 
                                     #region формировать часть пакета документов
                                     esb.Append("<File>");
-                                    esb.Append("<FileName>" + docFile.Name + "</FileName>");
+                                    esb.Append("<FileName>" + SecurityElement.Escape(docFile.Name) + "</FileName>");
                                     esb.Append($"<Volume>{docFile.Volume}</Volume>");
                                     esb.Append("<Hash>" + docFile.HashCode + "</Hash>");
                                     esb.Append($"<DocumentHashNumber>{docFile.DocumentHashNumber}</DocumentHashNumber>");
