@@ -129,9 +129,9 @@ namespace SolteTia
                     if (val.StartsWith("\"")) val = val.Substring(1);
                     if (val.EndsWith("\"")) val = val.Substring(0, val.Length - 1);
                     val = val.Replace("\"", "'");
-                    // Add throws on a repeated key, which stops parsing and keeps only the earlier
+                    // A repeated key keeps its first value, and parsing goes on with the later
                     // pairs.
-                    certDictionary.Add(key, val.Trim());
+                    if (!certDictionary.ContainsKey(key)) certDictionary.Add(key, val.Trim());
                 }
             }
             catch
