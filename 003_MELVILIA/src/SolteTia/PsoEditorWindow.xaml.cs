@@ -742,9 +742,11 @@ namespace SolteTia
                         var nextIndex = upPso.BeginDeloNumber;
 
                         var actualDelosInPso = upPso.Delos
-                            .Where(x => x.IndexInInventory != null);
-                        // Numbered cases are renumbered consecutively from the new start, in the
-                        // collection's enumeration order. For example, a start of 5 with three
+                            .Where(x => x.IndexInInventory != null)
+                            .OrderBy(x => x.IndexInInventory)
+                            .ToList();
+                        // Numbered cases are renumbered consecutively from the new start, in their
+                        // current order. For example, a start of 5 with three
                         // numbered cases gives 5, 6 and 7. Unnumbered cases are skipped and keep
                         // null.
                         foreach (var item in actualDelosInPso)
