@@ -780,7 +780,7 @@ namespace SolteTia
                         }
                         // Failure ends the restore before any change is made; the transaction is
                         // not committed and disposing it discards it.
-                        if (!deloRestoreSuccess)
+                        if (!deloRestoreSuccess || xmlDocsOfDelo.Any(x => !x.DeloRestore))
                         {
                             PsoLogger.Instance.PushInfo($"Восстановление XML-документа от '{psxCreateDate}' для ПСО с индексом '{psoIndex}' с признаком хранения '{psoStoreAttrCaption}' за '{psoYear}' год невозможно.", ref buff);
 
