@@ -211,7 +211,7 @@ namespace SolteTia
                         ResponseReceivedTs = webPack.ReceivedPackage?.DateOfTransmission,
                         PackageType = webPack.PackType,
                         SentResult = webPack.SentResult,
-                        ErrorCode = webPack.ReceivedPackage?.InfoItems?.First()?.ErrorCode,
+                        ErrorCode = webPack.ReceivedPackage?.InfoItems?.FirstOrDefault()?.ErrorCode,
                         DenyReason = webPack.RequestDenyReason,
                         PackageId = webPack.PacketId
                     });
