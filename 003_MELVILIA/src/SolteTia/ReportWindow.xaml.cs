@@ -57,6 +57,7 @@ namespace SolteTia
                 // If no such break is found the position reaches zero and the whole file is shown.
                 byte[] bytes = new byte[fs.Length - fs.Position];
                 fs.Read(bytes, 0, bytes.Length);
+                fs.Dispose();
                 string textLogs = Encoding.UTF8.GetString(bytes);
                 // Splitting on both CR and LF with empty entries removed gives one list item per
                 // non-empty line.
