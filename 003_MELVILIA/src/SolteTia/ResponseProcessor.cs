@@ -131,6 +131,7 @@ namespace SolteTia
                 recPackNew.PackType = PackageType.eo;
 
                 var responseMessage2 = string.Empty;
+                var parseFailed = false;
                 
                 try
                 {
@@ -177,9 +178,10 @@ namespace SolteTia
                     }
                     catch{ }
                     SenderLogger.Instance.Write("responseMessage try-catch 187", "ProcessEoResponse");
+                    parseFailed = true;
                 }
 
-                recPackNew.IsError = recPackNew.InfoItems.Any(x => x.ErrorCode != "000");
+                recPackNew.IsError = parseFailed || recPackNew.InfoItems.Any(x => x.ErrorCode != "000");
 
                 var sentPack = dbCtx.WEB_SENT_PACKAGES.FirstOrDefault(x => x.PacketId == requestId);
                 sentPack.SentResult = recPackNew.IsError ? SentPackageResultKind.Принят_с_ошибками : SentPackageResultKind.Принят_без_ошибок;
