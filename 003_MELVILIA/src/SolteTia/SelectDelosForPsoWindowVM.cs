@@ -132,7 +132,8 @@ namespace SolteTia {
     private void FillListToShow() {
       // Checks are remembered by Id before the list is rebuilt with fresh item objects, because
       // the new objects start unchecked.
-      _checkedItems = DelosToShow.Where(x => x.IsChecked).ToDictionary(x => x.Id, x => x.IsChecked);
+      foreach(DeloForAddingToPsoVM shown in DelosToShow)
+        _checkedItems[shown.Id] = shown.IsChecked;
       DelosToShow.Clear();
       foreach(DeloForAddingToPsoVM item in _delosListFull) {
         // A new object is built for each shown item, so the items in _delosListFull never carry
