@@ -69,10 +69,11 @@ namespace SolteTia
                 // or when Kind is not an XML item kind.
                 if (data == null) return;
                 var doc = new XmlDocument();
-                // Content is decoded as UTF-8 and parsed. Malformed XML throws here, before any
+                // Content is parsed with the encoding given by its byte-order mark or declaration.
+                // Malformed XML throws here, before any
                 // file is written. Re-saving through XmlDocument changes the formatting, not the
                 // content.
-                doc.LoadXml(Encoding.UTF8.GetString(data));
+                using (var ms = new MemoryStream(data)) doc.Load(ms);
                 doc.Save(filePath);
             }
 
