@@ -15,7 +15,7 @@ namespace SolteTia
     {
         /// <summary>
         /// A user counts as online if their last heartbeat is under 15 seconds old; the heartbeat
-        /// loop waits the same 15 seconds.
+        /// loop waits half of that.
         /// </summary>
         public const int UserInactiveTimeInSeconds = 15;
 
@@ -101,7 +101,7 @@ namespace SolteTia
 
                 GetAisWorker();
 
-                while (iter < UserInactiveTimeInSeconds)
+                while (iter < UserInactiveTimeInSeconds / 2)
                 {
                     iter++;
                     Thread.Sleep(1000);
