@@ -350,7 +350,7 @@ namespace SolteTia
             {
                 using (var iPOContext = new IPOContextA())
                 {
-                    var existUsers = iPOContext.IPO_USERS.FirstOrDefault(x => x.Login.Equals(Login, StringComparison.OrdinalIgnoreCase));
+                    var existUsers = iPOContext.IPO_USERS.FirstOrDefault(x => x.Login.ToLower() == Login.ToLower());
                     if (existUsers != null)
                     {
                         var m = $"Пользователь с именем {Login} уже существует";
