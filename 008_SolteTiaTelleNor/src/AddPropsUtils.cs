@@ -89,7 +89,7 @@ namespace SolteTia.TelleNor
         #region IsDpExistsInDb
 
         /// <summary>
-        /// Returns true only when the count is zero, meaning the name is not in use; any exception
+        /// Returns true only when the count is above zero, meaning the name is in use; any exception
         /// gives false.
         /// </summary>
         public static async Task<bool> IsDpExistsInDbAsync(string apiName)
@@ -104,7 +104,7 @@ namespace SolteTia.TelleNor
                     // Single quotes are doubled so the name stays one SQL string literal.
                     query_EPG = "SELECT count(*) FROM AR_DESCRIPT WHERE API_NAME = '" + apiName?.Replace("'", "''") + "'";
                     int scalar = await Hatiko.CurrentProvider.ExecuteScalarAsync<int>(query_EPG);
-                    return scalar == 0;
+                    return scalar > 0;
                 }
                 // Backslashes are escaped before quotes, so the added escape characters are not
                 // doubled again.
@@ -113,7 +113,7 @@ namespace SolteTia.TelleNor
                 {
                     int scalar = await Hatiko.CurrentProvider.ExecuteScalarAsync<int>(query_EPG);
 
-                    result = (scalar == 0);
+                    result = (scalar > 0);
                     return result;
                 }
                 

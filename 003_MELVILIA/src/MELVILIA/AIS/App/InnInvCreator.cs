@@ -1019,10 +1019,10 @@ namespace MELVILIA.AIS.App
                 try
                 {
                     // The number is written back to the register card only when IsDpExistsInDb
-                    // returns false. A failure while writing is logged and never stops the
+                    // returns true. A failure while writing is logged and never stops the
                     // numbering.
-                    bool numIKNotExists = !Task.Run(() => AddPropsUtils.IsDpExistsInDbAsync("NumInKeep")).GetAwaiter().GetResult();
-                    if(numIKNotExists) EdDelo.StoredProcs.EDIT_AR(document.SedIsn, "NumInKeep", null, currentNumber.ToString());
+                    bool numIKExists = Task.Run(() => AddPropsUtils.IsDpExistsInDbAsync("NumInKeep")).GetAwaiter().GetResult();
+                    if(numIKExists) EdDelo.StoredProcs.EDIT_AR(document.SedIsn, "NumInKeep", null, currentNumber.ToString());
                 }
                 catch (Exception ex)
                 {

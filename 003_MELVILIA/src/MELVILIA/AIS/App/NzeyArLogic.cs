@@ -80,7 +80,7 @@ namespace MELVILIA.AIS.App
                                                     string packetId)
         {
             // Nothing is done when the "Nzey_Id_Document" field is not defined in the database.
-            if (Task.Run(() => AddPropsUtils.IsDpExistsInDbAsync("Nzey_Id_Document")).GetAwaiter().GetResult()) return;
+            if (!Task.Run(() => AddPropsUtils.IsDpExistsInDbAsync("Nzey_Id_Document")).GetAwaiter().GetResult()) return;
 
             if (pso?.Delos == null)
             {

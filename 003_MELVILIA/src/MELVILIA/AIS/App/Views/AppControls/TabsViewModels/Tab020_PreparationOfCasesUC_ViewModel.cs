@@ -299,10 +299,10 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     // loop, so it covers the whole numbering pass.
                     CheckIn.CreateCheckIn(OperationType.Присвоение_порядковых_номеров, SelectedNomencl.ISN_LCLASSIF, CheckInTargetType.ISNDelo);
 
-                    // The flag is the negation of whether the "NumInKeep" property exists, and it
+                    // The flag says whether the "NumInKeep" property exists, and it
                     // decides both whether EDIT_AR is called per document and which success
                     // message is shown.
-                    var found = !Task.Run(() => AddPropsUtils.IsDpExistsInDbAsync("NumInKeep")).GetAwaiter().GetResult();
+                    var found = Task.Run(() => AddPropsUtils.IsDpExistsInDbAsync("NumInKeep")).GetAwaiter().GetResult();
 
                     var num = 1;
                     // Numbers follow the current order of _docList, so whatever sorting or manual
