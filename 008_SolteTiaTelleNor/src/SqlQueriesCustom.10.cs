@@ -86,7 +86,7 @@ namespace SolteTia.TelleNor
                     var resultMore = await Hatiko.CurrentProvider.ExecuteDynamicAsync(oneMoreTxt);
                     dynamic more = resultMore;
                     if (more.data.source.items.Count == 0)
-                        return new List<DepartmentModel>();
+                        break;
                     List<DepartmentModel> currentMore = await RecordsetToDepListForGrafAsync(more, loadNomencl);
                     // Добавляем и возвращаемся делать полную провеку подразделений на наличие всех родительских
                     list.AddRange(currentMore);
