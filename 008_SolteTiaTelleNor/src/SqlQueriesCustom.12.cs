@@ -28,7 +28,7 @@ namespace SolteTia.TelleNor
             if (Hatiko.ApiKind == DeloApiKind.Eapi)
             {
                 // For Rkk the correspondent date comes first and the document date second; the API
-                // branch reads them in the opposite order.
+                // branch reads them in the same order.
                 if (kind == RcType.Входящий)
                     sql = " select CORRESP_DATE as approveTs, DOC_RC.DOC_DATE from REF_CORRESP" +
                         string.Format(" left join DOC_RC on DOC_RC.ISN_DOC = REF_CORRESP.ISN_DOC_INP where DOC_RC.ISN_DOC={0}", isn);
@@ -65,11 +65,8 @@ namespace SolteTia.TelleNor
                     if (row.data.source.items.Count == 0)
                         return res;
 
-                    // first check on document date and get it
-                    if (row.data.source.items[0].docDate is DateTime resDt1)
-                        res = resDt1;
-                    // else try correspondent date
-                    else if (row.data.source.items[0].refCorresps.Count > 0)
+                    // first check on correspondent date and get it
+                    if (row.data.source.items[0].refCorresps.Count > 0)
                     {
                         // The correspondent date is read through Convert.ToString and TryParse, so
                         // a null or unparsable value leaves the result at default(DateTime)
@@ -77,6 +74,9 @@ namespace SolteTia.TelleNor
                         if (DateTime.TryParse(Convert.ToString(row.data.source.items[0].refCorresps[0].correspDate), out DateTime resDt2))
                             res = resDt2;
                     }
+                    // else try document date
+                    if (res == default(DateTime) && row.data.source.items[0].docDate is DateTime resDt1)
+                        res = resDt1;
                 }
                 else if (kind == RcType.Исходящий || kind == RcType.Письмо)
                 {
