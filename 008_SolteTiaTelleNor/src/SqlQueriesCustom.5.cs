@@ -63,15 +63,15 @@ namespace SolteTia.TelleNor
                 frORA = "";
             }
 
-            if (!await AddPropsUtils.IsDpExistsInDbAsync(AddPropsUtils.AP_NumInKeep))
+            if (await AddPropsUtils.IsDpExistsInDbAsync(AddPropsUtils.AP_NumInKeep))
             {
                 // The value is read from the attribute table only when the check reports that the
-                // additional property does not exist. Otherwise the column stays a literal null
+                // additional property exists. Otherwise the column stays a literal null
                 // and the storage number falls back to 0 further down.
                 numInKeepQuery = " (SELECT numInKeep FROM AR_RC_VALUE WHERE ISN_RC = JOR.ISN_DOC) ";
             }
 
-            if (!await AddPropsUtils.IsDpExistsInDbAsync(AddPropsUtils.AP_NoteInInven))
+            if (await AddPropsUtils.IsDpExistsInDbAsync(AddPropsUtils.AP_NoteInInven))
             {
                 noteInInvenQuery = " (SELECT noteInInven FROM AR_RC_VALUE WHERE ISN_RC = JOR.ISN_DOC) ";
             }
