@@ -33,11 +33,11 @@ namespace SolteTia.TelleNor
                     // every code.
                     var sqlPrefix = prefix?.Replace("'", "''");
 
-                    // On Oracle the code is compared as stored. On other servers the column is
-                    // lowered first, so only a prefix in lower case can match there.
+                    // On Oracle the code is compared as stored. On other servers both the column
+                    // and the prefix are lowered, so the match there ignores case.
                     query = EapiStatiko.Offi.DBMSType == DatabaseKind.Oracle
                         ? $"SELECT RUBRIC_CODE, DELETED FROM RUBRIC_CL WHERE RUBRIC_CODE LIKE '{sqlPrefix}%'"
-                        : $"SELECT RUBRIC_CODE, DELETED FROM RUBRIC_CL WHERE LOWER(RUBRIC_CODE) LIKE '{sqlPrefix}%'";
+                        : $"SELECT RUBRIC_CODE, DELETED FROM RUBRIC_CL WHERE LOWER(RUBRIC_CODE) LIKE LOWER('{sqlPrefix}%')";
 
                     DataTable dt = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
 
