@@ -147,7 +147,7 @@ namespace SolteTia.Extensions
 		{
 			string returnStr = "";
 
-			string letters = "абвгдеёжзийклмнопрстуфхтцчщъыьэюя";
+			string letters = "абвгдеёжзийклмнопрстуфхцчшщъыьэюя";
 
 			for (int i = 0; i < str.Length; i++)
 			{
