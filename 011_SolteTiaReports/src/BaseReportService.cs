@@ -127,9 +127,11 @@ namespace SolteTia.Reports
                 }
                 docTable.Append(clonedRow);
             }
-            // With no rows the sample is still null, so an empty container throws here rather than
-            // leaving the sample row in place.
-            tblRowSample.Remove();
+            // With no rows the sample is still null, so it is looked up here and the sample row
+            // is removed all the same.
+            if (tblRowSample == null)
+                tblRowSample = docTable.ChildElements.LastOrDefault() as TableRow;
+            tblRowSample?.Remove();
         }
 
         /// <summary>
