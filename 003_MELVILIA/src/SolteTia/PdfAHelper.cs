@@ -16,8 +16,8 @@ namespace SolteTia
 {
     /// <summary>
     /// Converts input files into PDF/A and checks existing PDFs for a PDF/A-1 or PDF/A-2
-    /// declaration. The single static timer is shared by every Word and Excel conversion, so only
-    /// one conversion at a time can use it correctly.
+    /// declaration. The single static timer's Interval sets how long each Word and Excel conversion
+    /// waits for its own export task.
     /// </summary>
     public static class PdfAHelper
     {
@@ -27,8 +27,7 @@ namespace SolteTia
         {
             timer = new System.Timers.Timer();
             timer.Elapsed += Time_Elapsed;
-            // 600000 ms is ten minutes; when it elapses the handler stops the timer, which ends
-            // the wait loop in the conversion methods.
+            // 600000 ms is ten minutes; when it elapses the handler stops the timer.
             timer.Interval = 600000; //10 минут
         }
 
@@ -491,7 +490,15 @@ namespace SolteTia
             word.Visible = false;
             Microsoft.Office.Interop.Word.Documents documents = word.Documents;
 
-            document = documents.Open(filePath);
+            try
+            {
+                document = documents.Open(filePath);
+            }
+            catch
+            {
+                word.Quit(false, ref missing, ref missing);
+                throw;
+            }
 
             CancellationTokenSource source;
             CancellationToken token;
@@ -516,11 +523,9 @@ namespace SolteTia
 
                 saveTask.Start();
 
-                // Busy-waits until the task stops the timer or the ten minutes elapse.
-                while(timer.Enabled)
-                {
-                    
-                }
+                // Waits until this export finishes or the ten minutes elapse; an error raised by
+                // the export is rethrown here.
+                saveTask.Wait(TimeSpan.FromMilliseconds(timer.Interval));
 
                 // On timeout, no Close or Quit is called; the Office process is killed instead.
                 if (!taskCompleted)
@@ -536,7 +541,9 @@ namespace SolteTia
 
             catch (Exception e)
             {
-                throw e;
+                if (word != null)
+                    word.Quit(false, ref missing, ref missing);
+                throw e is AggregateException ae ? ae.InnerException : e;
             }
 
             if (document != null)
@@ -575,7 +582,15 @@ namespace SolteTia
             excel.Visible = false;
             excel.DisplayAlerts = false;
             excel.SheetsInNewWorkbook = 1;
-            workbook = excel.Workbooks.Open(filePath);
+            try
+            {
+                workbook = excel.Workbooks.Open(filePath);
+            }
+            catch
+            {
+                excel.Quit();
+                throw;
+            }
 
             CancellationTokenSource source = new CancellationTokenSource();
             CancellationToken token = source.Token;
@@ -595,10 +610,7 @@ namespace SolteTia
 
                 saveTask.Start();
 
-                while (timer.Enabled)
-                {
-
-                }
+                saveTask.Wait(TimeSpan.FromMilliseconds(timer.Interval));
 
                 if (!taskCompleted)
                 {
@@ -613,7 +625,9 @@ namespace SolteTia
 
             catch (Exception e)
             {
-                throw e;
+                if (excel != null)
+                    excel.Quit();
+                throw e is AggregateException ae ? ae.InnerException : e;
             }
 
             if (workbook != null)
