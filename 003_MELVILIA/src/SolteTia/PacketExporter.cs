@@ -225,7 +225,7 @@ namespace SolteTia
                             // The identification code is cleaned before use because it goes into a
                             // file name.
                             var safeIdCode = doc.IdentificationCode.RemoveInvalidFileNameChars();
-                            var filePath = Path.Combine(_fullFolderPath, "XML_Документ [" + safeIdCode + "] от [" + doc.CreateTs.ToShortDateString() + "].xml");
+                            var filePath = Path.Combine(_fullFolderPath, "XML_Документ [" + safeIdCode + "] от [" + doc.CreateTs.ToShortDateString().RemoveInvalidFileNameChars() + "].xml");
                             var xml = new XmlDocument();
                             xml.LoadXml(Encoding.UTF8.GetString(doc.GeneratedIpoFile.FileContent.Content));
                             xml.Save(filePath);
