@@ -807,6 +807,10 @@ namespace SolteTia
                         var psoXml = db.PSO_XML_ITEMS.First(x => x.Id == psxId);
 
                         psoXml.IsDeleted = false;
+                        if (psoXml.IpoFile != null)
+                            psoXml.IpoFile.IsDeleted = false;
+                        if (psoXml.DocxFile != null)
+                            psoXml.DocxFile.IsDeleted = false;
                         psoList.IsDeleted = false;
                         psoList.ActualXml = psoXml;
                         psoList.RequestId = psoXml.RequestId;
@@ -871,6 +875,8 @@ namespace SolteTia
                                 await NomenclChanger.ChangeDeloStateAsync(xDelo.SedIsn, DeloState.ДелоПередаетсяНаХранение);
                             }
                             xDelo.XmlInInv.IsProtected = true;
+                            if (xDelo.AssociatedIpoFile != null)
+                                xDelo.AssociatedIpoFile.IsDeleted = false;
                             xDelo.IsDeleted = false;
                             delo.Pso = psoList;
                             delo.DeloXml = xDelo;
