@@ -142,11 +142,10 @@ namespace SolteTia
         /// <returns></returns>
         public static bool IsSigContainsPkcs7Data(string pathToSig)
         {
-            // Called with saveInBase64 false, so it changes nothing on disk; the file must already
-            // hold bare Base64 text, or FromBase64String throws on PEM markers, line breaks or
-            // binary data.
+            // Called with saveInBase64 false, so it changes nothing on disk; the markers of a
+            // text-form signature are removed, and FromBase64String throws on binary data.
             CheckSigContentAndConvertToBase64(pathToSig, false);
-            string rText = File.ReadAllText(pathToSig);
+            string rText = File.ReadAllText(pathToSig).Replace("----- BEGIN PKCS7 SIGNED -----", String.Empty).Replace("----- END PKCS7 SIGNED -----", String.Empty);
             byte[] bContent = Convert.FromBase64String(rText);
             if (bContent == null) throw new Exception("Не удалось извлечь содержимое ЭЦП из файла.");
 
