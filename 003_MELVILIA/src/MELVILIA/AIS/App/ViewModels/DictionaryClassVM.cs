@@ -146,9 +146,12 @@ namespace MELVILIA.AIS.App.ViewModels
 
                 DocDictionaryDetails wndAddEditItem = new DocDictionaryDetails(false, false, this, true);
                 wndAddEditItem.ShowDialog();
+                if (wndAddEditItem.DialogResult != true)
+                {
+                    return;
+                }
 
-                // The form edits this object directly, so its Name, Code and Note are saved even
-                // when the dialog was cancelled.
+                // The form's Name, Code and Note are saved only when the dialog was confirmed.
                 using (IPOContext context = new IPOContext())
                 {
                     var item = context.DOC_CLASS_CL_ITEMS.FirstOrDefault(x => x.Id == ID);

@@ -136,10 +136,13 @@ namespace MELVILIA.AIS.App.ViewModels
                 }
                 CheckIn.CreateCheckIn(OperationType.Справочник_Языки_документов_редактирование_записи, ID, Enums.CheckInTargetType.LangDictionary);
 
-                // The form writes straight into this object, so its current values are saved after
-                // the dialog closes, cancelled or not.
+                // The form's values are saved only when the dialog is confirmed.
                 DocDictionaryDetails wndAddEditItem = new DocDictionaryDetails(true, false, this, isNeedCheckInBD: true);
                 wndAddEditItem.ShowDialog();
+                if (wndAddEditItem.DialogResult != true)
+                {
+                    return;
+                }
 
                 using (IPOContext context = new IPOContext())
                 {
