@@ -129,12 +129,12 @@ namespace SolteTia
 
                 SolteTia.Database.CheckIn.CreateCheckIn(OperationType.EditClassifierRecord, ID, Enums.CheckInTargetType.DOC_CLASS_CL_ITEM);
 
-                // Whatever the dialog result, the fields below are written back, so values changed
-                // in the dialog and then cancelled are still saved if the dialog kept them on this
-                // object.
+                // The fields below are written back only when the dialog was accepted.
                 var detailsWindow = new DocDictionaryDetails(false, false, this, true);
 
                 detailsWindow.ShowDialog();
+                if (detailsWindow.DialogResult != true)
+                    return;
 
                 using (var dbcontext = new MELVILIAContextA())
                 {

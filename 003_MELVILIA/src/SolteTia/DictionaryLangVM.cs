@@ -124,6 +124,8 @@ namespace SolteTia
                 var detailsWindow = new DocDictionaryDetails(true, false, this, true);
 
                 detailsWindow.ShowDialog();
+                if (detailsWindow.DialogResult != true)
+                    return;
 
                 using (var dbcontext = new MELVILIAContextA())
                 {
