@@ -454,7 +454,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                        }
                                    }
                                }
-                           }));
+                           }, (x) => SelectedInnerInventoryItem != null));
             }
         }
 
@@ -517,7 +517,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                        }
                                    }
                                }
-                           }));
+                           }, (x) => SelectedInnerInventoryItem != null));
             }
         }
 
