@@ -679,9 +679,16 @@ namespace SolteTia
           }
         }
 
-        // After the loop, index is one past the last assigned number. For example, with
+        // Cases hidden by the signature filter are numbered after the shown ones, in their stored order.
+        foreach (DELO_LIST_ITEM poDelo in poDelos.Where(x => !Delos.Any(y => y.Id == x.Id)))
+        {
+          poDelo.IndexInInventory = index;
+          index += 1;
+        }
+
+        // After the loops, index is one past the last assigned number. For example, with
         // BeginDeloNumber 10 and 3 cases, the cases get 10, 11 and 12 and EndDeloNumber becomes
-        // 12. With no visible cases, the end number is Begin - 1.
+        // 12. With no cases, the end number is Begin - 1.
         pso.EndDeloNumber = index - 1;
         db.SaveChanges();
 
