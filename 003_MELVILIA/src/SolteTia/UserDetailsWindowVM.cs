@@ -269,8 +269,7 @@ namespace SolteTia
                             }
                             catch (Exception ex)
                             {
-                                DialogFactory.ShowError("Пользователь не создан." + Environment.NewLine + ex.GetRootMessage(),
-                                    "Ошибка");
+                                throw new Exception("Пользователь не создан." + Environment.NewLine + ex.GetRootMessage());
                             }
                         }
                         else
