@@ -41,7 +41,7 @@ namespace SolteTia
                 {
                     if (c.SortMemberPath == Items.SortDescriptions[0].PropertyName)
                     {
-                        _sortColIndex = c.DisplayIndex;
+                        _sortColIndex = Columns.IndexOf(c);
                         break;
                     }
                 }
