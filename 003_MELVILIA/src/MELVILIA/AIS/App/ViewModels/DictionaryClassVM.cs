@@ -49,9 +49,9 @@ namespace MELVILIA.AIS.App.ViewModels
 
             if (classWnd.DialogResult == true)
             {
-                // The result of AddToDataBase is discarded, so a failed insert is not reported to
-                // the caller.
-                classVM.AddToDataBase(classVM.Code, classVM.Code_Num, classVM.Name, classVM.Note);
+                // A failed insert is reported to the user.
+                if (!classVM.AddToDataBase(classVM.Code, classVM.Code_Num, classVM.Name, classVM.Note))
+                    SolteTia.CommonUI.DialogFactory.ShowWarning("Не удалось сохранить запись.", "Предупреждение");
             }
         }
 
@@ -267,7 +267,7 @@ namespace MELVILIA.AIS.App.ViewModels
                     // the deleted state.
                     var item = context.DOC_CLASS_CL_ITEMS.FirstOrDefault(x => x.Code == code);
                     if (item == null)
-                        AddToDataBase(code, codeNum, name, note);
+                        return AddToDataBase(code, codeNum, name, note);
                     else
                     {
                         item.Note = note;
