@@ -83,6 +83,7 @@ namespace MELVILIA.AIS.App
                 var message = new ProgressMessage(delo.Index + " " + delo.CLASSIF_NAME, "Идет проверка дела", ProgressMessageKind.Loading, OperationKind.ПроверкаДела);
                 winVm.AddMessage(message);
                 var status = DeloItemStatusKind.ИдетФормXmlДляВнОписи;
+                var checkInCreated = false;
 
                 try
                 {
@@ -100,7 +101,7 @@ namespace MELVILIA.AIS.App
 
                         var errors = new List<ProgressMessage>();
 
-                        if (IsDeloHaveErrors(delo, depModel, errors, createParams))
+                        if (IsDeloHaveErrors(delo, depModel, errors, createParams, out checkInCreated))
                         {
                             // дело не прошло проверку - пишем ошибки в журнал и в лог-файл и переходим к следующему
                             winVm.NotFormed += 1;
@@ -708,9 +709,10 @@ namespace MELVILIA.AIS.App
                 finally
                 {
                     // The check-in created by CheckCheckIn is released on every path, including
-                    // rejection at validation and "continue". A case that failed its own check-in
-                    // check also gets this call.
-                    CheckIn.DeleteCheckIn(delo.ISN_LCLASSIF, CheckInTargetType.ISNDelo);
+                    // rejection at validation and "continue". A case locked by someone else keeps
+                    // that lock.
+                    if (checkInCreated)
+                        CheckIn.DeleteCheckIn(delo.ISN_LCLASSIF, CheckInTargetType.ISNDelo);
                 }
             }
 
@@ -1396,13 +1398,14 @@ namespace MELVILIA.AIS.App
         /// All checks run even after one fails, so every reason for rejection is reported together.
         /// CheckCheckIn still creates a check-in even when a later check rejects the case.
         /// </summary>
-        private static bool IsDeloHaveErrors(NomenclDeloModel delo, DepartmentModel depModel, List<ProgressMessage> errors, InnInvCreationParamsVM formingParams)
+        private static bool IsDeloHaveErrors(NomenclDeloModel delo, DepartmentModel depModel, List<ProgressMessage> errors, InnInvCreationParamsVM formingParams, out bool checkInCreated)
         {
             bool result = false;
 
             ProgressMessage error;
 
-            if (CheckCheckIn(delo, out error))
+            checkInCreated = !CheckCheckIn(delo, out error);
+            if (!checkInCreated)
             {
                 errors.Add(error);
                 result = true;
