@@ -1408,7 +1408,7 @@ namespace MELVILIA.AIS.App
                                 }
 
                                 sb.Append(@"<File>");
-                                sb.Append($@"<FileName>{docFileDb.Name}</FileName>");
+                                sb.Append($@"<FileName>{System.Security.SecurityElement.Escape(docFileDb.Name)}</FileName>");
                                 sb.Append($@"<Volume>{docFileDb.Volume}</Volume>");
                                 sb.Append($@"<Hash>{docFileDb.HashCode}</Hash>");
                                 sb.Append($@"<DocumentHashNumber>{docFileDb.DocumentHashNumber}</DocumentHashNumber>");
@@ -1523,7 +1523,7 @@ namespace MELVILIA.AIS.App
                                     SignUtils.CheckSigContentAndConvertToBase64(path, true);
 
                                     sb.Append(@"<File>");
-                                    sb.Append($@"<FileName>{docFileDb.Name}</FileName>");
+                                    sb.Append($@"<FileName>{System.Security.SecurityElement.Escape(docFileDb.Name)}</FileName>");
                                     sb.Append($@"<Volume>{docFileDb.Volume}</Volume>");
                                     sb.Append($@"<Hash>{docFileDb.HashCode}</Hash>");
                                     sb.Append($@"<DocumentHashNumber>{docFileDb.DocumentHashNumber}</DocumentHashNumber>");
