@@ -298,6 +298,16 @@ namespace MELVILIA.AIS.App
                 // Если что-то пошло не так - пропустить текущий запрос
                 if (!rc)
                 {
+                    //Вернуть статус Готов к отправке, чтобы запрос ушел после регистрации
+                    using (var db = new IPOContext(1))
+                    {
+                        WEB_REQUEST webRequest = db.WEB_REQUESTS.FirstOrDefault(x => x.Id == wrId);
+                        if (webRequest != null && webRequest.Status == RequestStatus._20_ВзятВРаботу)
+                        {
+                            webRequest.Status = RequestStatus._10_ОжидаетОтправки;
+                            db.SaveChanges();
+                        }
+                    }
                     OnCompleteCycleIteration?.Invoke(null, EventArgs.Empty);
                     continue;
                 }
