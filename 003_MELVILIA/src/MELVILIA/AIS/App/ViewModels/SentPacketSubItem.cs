@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Windows.Input;
 using System.Xml;
 using SolteTia.Database;
@@ -84,9 +83,9 @@ namespace MELVILIA.AIS.App.ViewModels
                 var xmlDocument = new XmlDocument();
                 // With no resolver, external entities and DTDs are not fetched while loading.
                 xmlDocument.XmlResolver = null;
-                // The bytes are read as UTF-8; the load throws if the content is not well-formed
-                // XML.
-                xmlDocument.LoadXml(Encoding.UTF8.GetString(content));
+                // The bytes are read with the encoding given by their byte-order mark or
+                // declaration; the load throws if the content is not well-formed XML.
+                using (var ms = new MemoryStream(content)) xmlDocument.Load(ms);
                 xmlDocument.Save(path);
             }
 
