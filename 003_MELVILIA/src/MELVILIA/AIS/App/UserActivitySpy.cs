@@ -126,16 +126,16 @@ public static class UserActivitySpy
     /// <param name="token"></param>
     private static void DoWork(CancellationToken token)
     {
-        // The loop refreshes once, then sleeps in 1 s steps 15 times, so cancellation is noticed
-        // within about a second rather than 15.
+        // The loop refreshes once, then sleeps in 1 s steps 7 times, so cancellation is noticed
+        // within about a second.
         var i = 0;
         while (true)
         {
             UpdateActivity();
             GetAisWorker();
-            // The refresh interval equals the online threshold, so a slow save can briefly make an
+            // The refresh interval is half the online threshold, so a slow save does not make an
             // active user look offline to others.
-            while (i < UserInactiveTimeInSeconds)
+            while (i < UserInactiveTimeInSeconds / 2)
             {
                 i++;
                 Thread.Sleep(1000);
