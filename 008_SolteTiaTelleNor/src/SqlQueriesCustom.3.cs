@@ -78,10 +78,10 @@ namespace SolteTia.TelleNor
 
                     query = "SELECT  (SELECT COUNT(*) FROM DEPARTMENT WHERE ISN_HIGH_NODE = DEP.ISN_NODE AND IS_NODE = 0) AS ChildCount,  CLASSIF_NAME, ISN_NODE, ISN_HIGH_NODE, DUE, START_DATE, END_DATE, DELETED, DEPARTMENT_DUE, DEPARTMENT_INDEX, IS_NODE  FROM DEPARTMENT DEP WHERE IS_NODE = 0 AND ISN_HIGH_NODE IS NOT NULL AND ISN_NODE in (" + parentsFilter + ")";
                     DataTable dt2 = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
-                    // If none of the requested parents come back, the whole method returns an
-                    // empty list and discards the departments already found.
+                    // If none of the requested parents come back, the departments already found
+                    // are returned as they are.
                     if (dt2.Rows.Count == 0)
-                        return new List<DepartmentModel>();
+                        break;
 
                     List<DepartmentModel> parentList = await RecordsetToDepListForEapiAsync(dt2, loadNomencl);
 
