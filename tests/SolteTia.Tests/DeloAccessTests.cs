@@ -136,6 +136,25 @@ namespace SolteTia.Tests
         }
 
         [Fact]
+        public void ConnectionCheck_WithoutOfficeIni_TakesTheServerAndOwnerGiven()
+        {
+            var answers = new Dictionary<string, string>
+            {
+                ["getCurrentUserCl{isnLclassif"] = "{\"data\":{\"getCurrentUserCl\":{\"isnLclassif\":7,\"surnamePatron\":\"Иванов И.И.\",\"userCardsPg\":{\"items\":[]}}}}",
+                ["docgroupClsPg"] = "{\"data\":{\"docgroupClsPg\":{\"items\":[]}}}",
+                ["arDescriptsPg"] = "{\"data\":{\"arDescriptsPg\":{\"items\":[{\"gqlApiName\":\"NumInKeep\"}]}}}",
+            };
+            using (var server = new FakeDeloServer(answers))
+            {
+                Hatiko.Init(DeloApiKind.Server);
+                Assert.False(File.Exists(EosLogic.OfficeIniPath));
+                Assert.True(MELVILIA.AIS.App.SedConnector.CheckConnection(server.Url, "dbo", "user", "pass", false));
+                Assert.Equal(server.Url, EosDeloVariables.DeloSrv);
+                Assert.Equal("dbo", EosDeloVariables.DeloDbs);
+            }
+        }
+
+        [Fact]
         public void AddedRequisites_AreFoundWhateverTheCaseOfTheirName()
         {
             var rc = new EdRcOut();

@@ -57,6 +57,32 @@ namespace SolteTia.Tests
         }
 
         [Fact]
+        public async Task ApproveDateOfIncomingCard_IsTheCorrespondentsDate()
+        {
+            var answers = new Dictionary<string, string>
+            {
+                ["refCorresps{correspDate}"] = "{\"data\":{\"source\":{\"items\":[{\"docDate\":\"2024-03-01T00:00:00\",\"refCorresps\":[{\"correspDate\":\"2024-02-20T00:00:00\"}]}]}}}",
+            };
+            using (await ConnectAsync(answers))
+                Assert.Equal(new DateTime(2024, 2, 20), await SqlQueriesCustom.GetRcApproveDate(5, RcType.Входящий));
+        }
+
+        [Fact]
+        public async Task AddedRequisiteCheck_IsTrueOnlyForOneInTheDatabase()
+        {
+            var answers = new Dictionary<string, string>
+            {
+                ["NumInKeep\\\"}}}){totalCount"] = "{\"data\":{\"arDescriptsPg\":{\"totalCount\":1}}}",
+                ["NoteInInven\\\"}}}){totalCount"] = "{\"data\":{\"arDescriptsPg\":{\"totalCount\":0}}}",
+            };
+            using (await ConnectAsync(answers))
+            {
+                Assert.True(await AddPropsUtils.IsDpExistsInDbAsync("NumInKeep"));
+                Assert.False(await AddPropsUtils.IsDpExistsInDbAsync("NoteInInven"));
+            }
+        }
+
+        [Fact]
         public async Task QueryTexts_SentInServerMode_ParseAsGraphQL()
         {
             var answers = new Dictionary<string, string>

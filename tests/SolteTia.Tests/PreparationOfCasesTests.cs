@@ -67,6 +67,18 @@ namespace SolteTia.Tests
             reader.Close();
         }
 
+        [Fact]
+        public void PdfA_ReplacesALongerEarlierOutputWhole()
+        {
+            var dir = NewDir();
+            var source = MakePdf(dir, 1);
+            File.WriteAllBytes(Path.Combine(dir, "PDF-A_act.pdf"), new byte[1000000]);
+
+            var result = PdfAHelper.Convert(source, "act", false, new List<TableEdsModel>());
+
+            Assert.EndsWith("%%EOF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(result)).TrimEnd());
+        }
+
         /// <summary>The content of the page that ConvertPDF drew there (imported pages are form XObjects)</summary>
         private static string PageContent(PdfReader reader, int page)
         {

@@ -127,6 +127,38 @@ namespace SolteTia.Tests
             }
         }
 
+        // Tab090: records of a dictionary file are taken only with codes of the dictionary's form
+        [Fact]
+        public void DictionaryImport_RefusesMalformedCodes_AndTakesTwoDigitClasses()
+        {
+            var vm = new DictionaryImportFileDialogVM(2, 0, 0, null);
+            Func<string, string, object> create = (method, xml) =>
+            {
+                var doc = new System.Xml.XmlDocument();
+                doc.LoadXml(xml);
+                return typeof(DictionaryImportFileDialogVM).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(vm, new object[] { doc.DocumentElement });
+            };
+            Assert.Null(create("CreateType", "<Item><Name>Акт</Name><Code>1x2</Code></Item>"));
+            Assert.NotNull(create("CreateType", "<Item><Name>Акт</Name><Code>012</Code></Item>"));
+            Assert.NotNull(create("CreateClass", "<Item><Name>Финансы</Name><Code>12</Code></Item>"));
+            Assert.Null(create("CreateClass", "<Item><Name>Финансы</Name><Code>123</Code></Item>"));
+            Assert.Null(create("CreateLang", "<Item><Name>Русский</Name><Code_Num>570</Code_Num><Code>ру</Code></Item>"));
+        }
+
+        // Sorting a list view column with empty values: the order is the same whichever item comes first
+        [Fact]
+        public void ColumnSort_PutsEmptyValuesOnOneSide_InBothDirections()
+        {
+            var empty = new DELO_LIST_ITEM();
+            var one = new DELO_LIST_ITEM { IndexInInventory = 1 };
+            foreach (var direction in new[] { System.ComponentModel.ListSortDirection.Ascending, System.ComponentModel.ListSortDirection.Descending })
+            {
+                var comparer = new MELVILIA.AIS.App.WpfCustomControls.BetterComparer(nameof(DELO_LIST_ITEM.IndexInInventory), direction);
+                Assert.Equal(0, comparer.Compare(empty, new DELO_LIST_ITEM()));
+                Assert.Equal(-Math.Sign(comparer.Compare(one, empty)), Math.Sign(comparer.Compare(empty, one)));
+            }
+        }
+
         [Fact]
         public void ChangePassword_IsValid_OnlyWhenBothFieldsMatchExactly()
         {

@@ -52,5 +52,16 @@ namespace SolteTia.Tests
             Assert.DoesNotContain("Протокол заседания ЭК", text);
             Directory.Delete(dir, true);
         }
+
+        [Fact]
+        public void CaseInventoryDocx_WithNoCases_KeepsOnlyTheHeaderRow()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            string path = new DocxReportGenerator(dir).CreateFor_EDocOpis("ООО Архив", "Канцелярия", "Директор", "Иванов И.И.", null,
+                "8", "Переписка", 2024, 0, 0, 0, "Архивист", "Петрова А.А.", null,
+                null, null, null, 0, null, null, null, 0, null, null, null, false, new EDocInventoryV1ReportTable(), false);
+            Assert.Single(ReadTable(path, 1, out _));
+            Directory.Delete(dir, true);
+        }
     }
 }
