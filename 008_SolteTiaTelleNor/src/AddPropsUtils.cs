@@ -27,7 +27,7 @@ namespace SolteTia.TelleNor
         {
             // The stored procedures API uses fixed names; the other API looks each name up, and
             // the names there are spelled without underscores.
-            if (Hatiko.ApiKind == DeloApiKind.Eapi)
+            if (DeloProviderHolder.ApiKind == DeloApiKind.Eapi)
             {
                 AP_Keywords = "Keywords";
                 AP_NoteInInven = "NoteInInven";
@@ -58,7 +58,7 @@ namespace SolteTia.TelleNor
         /// </summary>
         private static async Task<string> FindArByName_IgnoreCase_Async(string expectedArName)
         {
-            string apiName = await Hatiko.CurrentProvider.ExecuteScalarAsync<string>(
+            string apiName = await DeloProviderHolder.CurrentProvider.ExecuteScalarAsync<string>(
                 "{arDescriptsPg(filter:{gqlApiName:{equal:{value:\"" + expectedArName + "\"}}}){items{gqlApiName}}}"
                 );
             if (!string.IsNullOrEmpty(apiName))
@@ -69,7 +69,7 @@ namespace SolteTia.TelleNor
 
         private static async Task<string> FindArByNameV2_IgnoreCase_Async(string expectedArName)
         {
-            string apiName = await Hatiko.CurrentProvider.ExecuteScalarAsync<string>(
+            string apiName = await DeloProviderHolder.CurrentProvider.ExecuteScalarAsync<string>(
                 "{arDescriptsPg(filter:{gqlApiName:{equal:{value:\"" + expectedArName + "\"}}}){items{gqlApiName}}}"
                 );
             if (!string.IsNullOrEmpty(apiName))
@@ -99,11 +99,11 @@ namespace SolteTia.TelleNor
             try
             {
                 string query_EPG = string.Empty;
-                if (Hatiko.ApiKind == DeloApiKind.Eapi)
+                if (DeloProviderHolder.ApiKind == DeloApiKind.Eapi)
                 {
                     // Single quotes are doubled so the name stays one SQL string literal.
                     query_EPG = "SELECT count(*) FROM AR_DESCRIPT WHERE API_NAME = '" + apiName?.Replace("'", "''") + "'";
-                    int scalar = await Hatiko.CurrentProvider.ExecuteScalarAsync<int>(query_EPG);
+                    int scalar = await DeloProviderHolder.CurrentProvider.ExecuteScalarAsync<int>(query_EPG);
                     return scalar > 0;
                 }
                 // Backslashes are escaped before quotes, so the added escape characters are not
@@ -111,7 +111,7 @@ namespace SolteTia.TelleNor
                 // On the server the name is spelled without underscores ("Nzey_Id_Document" - "NzeyIdDocument").
                 query_EPG = "{arDescriptsPg(filter:{gqlApiName:{equal:{value:\"" + apiName?.Replace("_", "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"}}}){totalCount}}";
                 {
-                    int scalar = await Hatiko.CurrentProvider.ExecuteScalarAsync<int>(query_EPG);
+                    int scalar = await DeloProviderHolder.CurrentProvider.ExecuteScalarAsync<int>(query_EPG);
 
                     result = (scalar > 0);
                     return result;
@@ -139,7 +139,7 @@ namespace SolteTia.TelleNor
                 LoggerBase<TraceLogger>.Instance.Write($"Изменение допа:{apiName} для РК:{rcIsn}, значение:\"{value}\"",
                     nameof(SetApValueAsync));
                 // Errors are logged with their root message and rethrown unchanged.
-                await Hatiko.CurrentProvider.StoredProcedures.EditArAsync(rcIsn, apiName, value, dataType);
+                await DeloProviderHolder.CurrentProvider.StoredProcedures.EditArAsync(rcIsn, apiName, value, dataType);
                 LoggerBase<TraceLogger>.Instance.Write("Изменение допа OK", nameof(SetApValueAsync));
             }
             catch (Exception ex)

@@ -20,7 +20,7 @@ namespace SolteTia.TelleNor
         public static List<CardIndexModel> GetCardList(params CardPermission[] rights)
         {
             var list = new List<CardIndexModel>();
-            foreach (var card in Hatiko.CurrentProvider.AvailableCards)
+            foreach (var card in DeloProviderHolder.CurrentProvider.AvailableCards)
             {
                 bool everyRightInCard = true;
                 foreach (var right in rights)
@@ -42,7 +42,7 @@ namespace SolteTia.TelleNor
         /// </summary>
         public static async Task<EdRcOut> GetRcSafeAsync(int isn)
         {
-            var rc = await Hatiko.CurrentProvider.GetEdRcOutAsync(isn);
+            var rc = await DeloProviderHolder.CurrentProvider.GetEdRcOutAsync(isn);
             // A null result is turned into an exception, so callers never receive null.
             if (rc == null) throw new Exception("Документ не найден в СЭД");
             return rc;

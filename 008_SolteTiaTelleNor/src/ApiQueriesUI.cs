@@ -35,16 +35,16 @@ namespace SolteTia.TelleNor
         private static async Task<List<OrganizModel>> GetOrganizationsAsync()
         {
             var result = new List<OrganizModel>();
-            if (Hatiko.ApiKind == DeloApiKind.Eapi)
+            if (DeloProviderHolder.ApiKind == DeloApiKind.Eapi)
             {
-                DataTable table = await Hatiko.CurrentProvider.ExecuteSelectQueryAsync(
+                DataTable table = await DeloProviderHolder.CurrentProvider.ExecuteSelectQueryAsync(
                     "SELECT CLASSIF_NAME, INN FROM ORGANIZ_CL WHERE DELETED = 0 AND IS_NODE = 1 ORDER BY CLASSIF_NAME", CommandBehavior.Default);
                 foreach (DataRow row in table.Rows)
                     result.Add(new OrganizModel(Convert.ToString(row["CLASSIF_NAME"]), Convert.ToString(row["INN"])));
             }
             else
             {
-                dynamic response = await Hatiko.CurrentProvider.ExecuteDynamicAsync(
+                dynamic response = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(
                     "{source:organizClsPg(first:100000,filter:{and:[{deleted:{equal:{value:0}}}{isNode:{equal:{value:1}}}]}){items{classifName,inn}}}");
                 foreach (dynamic item in response.data.source.items)
                     result.Add(new OrganizModel(Convert.ToString(item.classifName), Convert.ToString(item.inn)));

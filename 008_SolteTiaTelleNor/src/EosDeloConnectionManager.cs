@@ -23,7 +23,7 @@ namespace SolteTia.TelleNor
         {
             bool hasEmpty = false;
             string emty = string.Empty;
-            if(Hatiko.CurrentProvider.AuthKind == AuthKindEnum.UTP)
+            if(DeloProviderHolder.CurrentProvider.AuthKind == AuthKindEnum.UTP)
             {
                 // For UTP the server, login and password are checked.
                 hasEmpty = StringExtensions.IsNotFilled(
@@ -36,19 +36,19 @@ namespace SolteTia.TelleNor
                 // checked, so the result is true.
                 if (useOfficeINI)
                 {
-                    if(Hatiko.CurrentProvider.AuthKind == AuthKindEnum.Standard) 
+                    if(DeloProviderHolder.CurrentProvider.AuthKind == AuthKindEnum.Standard) 
                         hasEmpty = StringExtensions.IsNotFilled(
                         new string[] { login, password },
                         new string[] { "Логин", "Пароль" }, out emty);
                 }
                 else
                 {
-                    if (Hatiko.CurrentProvider.AuthKind == AuthKindEnum.Standard) 
+                    if (DeloProviderHolder.CurrentProvider.AuthKind == AuthKindEnum.Standard) 
                         hasEmpty = StringExtensions.IsNotFilled(
                         new string[] { server, owner, login, password }, 
                         new string[] { "Сервер", "Владелец", "Логин", "Пароль" }, out emty);
                     // AD sign-in needs no login or password, only server and owner.
-                    if (Hatiko.CurrentProvider.AuthKind == AuthKindEnum.AD) 
+                    if (DeloProviderHolder.CurrentProvider.AuthKind == AuthKindEnum.AD) 
                         hasEmpty = StringExtensions.IsNotFilled(
                         new string[] { server, owner }, 
                         new string[] { "Сервер", "Владелец" }, out emty);
@@ -66,7 +66,7 @@ namespace SolteTia.TelleNor
         /// </summary>
         public static async Task<bool> Connect(string server, string owner, string login, string password, bool useOfficeINI)
         {
-            await Hatiko.CheckConnectionAsync(useOfficeINI, server, owner, login, password);
+            await DeloProviderHolder.CheckConnectionAsync(useOfficeINI, server, owner, login, password);
             connected = true;
             return IsConnected;
         }

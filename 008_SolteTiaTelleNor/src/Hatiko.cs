@@ -12,7 +12,7 @@ namespace SolteTia.TelleNor
     /// Holds the single provider for the session; Init must run before any other member, or
     /// CurrentProvider is null.
     /// </summary>
-    public static class Hatiko
+    public static class DeloProviderHolder
     {
         internal static bool _initialized;
 

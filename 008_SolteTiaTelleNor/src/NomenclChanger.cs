@@ -6,14 +6,14 @@ namespace SolteTia.TelleNor
     {
         public static async Task ChangeDeloStateAsync(int deloIsn, DeloState newState)
         {
-            if (Hatiko.ApiKind == EdDelo.DeloApiKind.Eapi) ChangeDeloState_EAPI(deloIsn, newState);
+            if (DeloProviderHolder.ApiKind == EdDelo.DeloApiKind.Eapi) ChangeDeloState_EAPI(deloIsn, newState);
             else await ChangeDeloState_GRAFAsync(deloIsn, newState);
         }
 
         private static void ChangeDeloState_EAPI(int deloIsn, DeloState newState)
         {
-            string server = Hatiko.CurrentProvider.DB_SERVER;
-            string owner = Hatiko.CurrentProvider.DB_OWNER;
+            string server = DeloProviderHolder.CurrentProvider.DB_SERVER;
+            string owner = DeloProviderHolder.CurrentProvider.DB_OWNER;
             string connString;
             if (EdDelo.EapiStatiko.Offi.DBMSType == EdDelo.DatabaseKind.MSSQL)
                 connString = "Data Source=" + server + "; Initial Catalog=" + owner + "_DB; User Id=" + owner + "_web_user; Password=web_user; Provider=SqlOleDb";
@@ -35,7 +35,7 @@ namespace SolteTia.TelleNor
 
                     commandText = "update nomenkl_cl set close_who=? where isn_lclassif=?";
                     dc = new System.Data.OleDb.OleDbCommand(commandText, cn);
-                    dc.Parameters.AddWithValue("@who", Hatiko.CurrentProvider.ActiveUser.Isn);
+                    dc.Parameters.AddWithValue("@who", DeloProviderHolder.CurrentProvider.ActiveUser.Isn);
                     dc.Parameters.AddWithValue("@isn", deloIsn);
                     dc.ExecuteNonQuery();
                 }
@@ -54,22 +54,22 @@ namespace SolteTia.TelleNor
         {
             //узнать состояние дела
             var query = $"{{getNomenklCl(isnLclassif:{deloIsn}){{closed}}}}";
-            dynamic objQuery1 = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
+            dynamic objQuery1 = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(query);
             if (objQuery1.data.getNomenklCl == null) return;
             long deloClosed = (long)objQuery1.data.getNomenklCl.closed;
             //закрыть/открыть дело
 
             if (deloClosed == 0 && newState == DeloState.Закрыто)
             {
-                query = $"mutation {{updateNomenklCl(input:{{clientMutationId:\"zarkNomenkl\",data:{{isnLclassif:{deloIsn},closed:1,archFlag:1,closeWho:{Hatiko.CurrentProvider.ActiveUser.Isn}}}}}){{success,clientMutationId,message,messageCode,systemMessage}}}}";
-                dynamic objQuery = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
+                query = $"mutation {{updateNomenklCl(input:{{clientMutationId:\"zarkNomenkl\",data:{{isnLclassif:{deloIsn},closed:1,archFlag:1,closeWho:{DeloProviderHolder.CurrentProvider.ActiveUser.Isn}}}}}){{success,clientMutationId,message,messageCode,systemMessage}}}}";
+                dynamic objQuery = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(query);
                 EdDelo.ErrorsProcessor.ProcessObjErrors(objQuery.data.updateNomenklCl);
             }
 
             if (deloClosed == 1 && newState == DeloState.Открыто)
             {
                 query = $"mutation {{updateNomenklCl(input:{{clientMutationId:\"zarkNomenkl\",data:{{isnLclassif:{deloIsn},closed:0,archFlag:0,closeWho:null,closeDate:null}}}}){{success,clientMutationId,message,messageCode,systemMessage}}}}";
-                dynamic objQuery = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
+                dynamic objQuery = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(query);
                 EdDelo.ErrorsProcessor.ProcessObjErrors(objQuery.data.updateNomenklCl);
             }
         }

@@ -18,7 +18,7 @@ namespace SolteTia.TelleNor
             var cDepInitTxt = $"{{departmentDue:{{in:[{string.Join("", arrayIn)}]}}}}";
             //edelo отдает слишком много информации в ответе, особенно о потомках, нам это не нужно, пользуем собственный запрос
             var depInitTxt = _cDepartmentQueryFieldsGraf.Replace(_cGrafPico, cDepInitTxt);
-            var resultQueryRaw = await Hatiko.CurrentProvider.ExecuteDynamicAsync(depInitTxt);
+            var resultQueryRaw = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(depInitTxt);
 
             dynamic depInit = resultQueryRaw;
             List<DepartmentModel> result;
@@ -48,7 +48,7 @@ namespace SolteTia.TelleNor
                         // то делаем запрос для его получения
                         var query = "{" + $"source:getDepartment(due:\"{resultItem.ParentDue}\")" +
                                     "{classifName,isnNode,isnHighNode,parentNode{due},due,deleted,startDate,endDate,departmentDue,departmentIndex,isNode,childNodesPg{totalCount}}}";
-                        var resultN = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
+                        var resultN = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(query);
                         // получаем новое подразделение
                         dynamic depN = resultN;
                         if (Convert.ToInt32(depN.data.source.isnNode) == 0) continue;
@@ -83,7 +83,7 @@ namespace SolteTia.TelleNor
                     var cSelectTxtB = $"{{isnNode:{{in:[{string.Join("", arrayInB)}]}}}}";
                     // запрос недостающих вышестоящих подразделений
                     var oneMoreTxt = _cDepartmentQueryFieldsGraf.Replace(_cGrafPico, cSelectTxtB);
-                    var resultMore = await Hatiko.CurrentProvider.ExecuteDynamicAsync(oneMoreTxt);
+                    var resultMore = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(oneMoreTxt);
                     dynamic more = resultMore;
                     if (more.data.source.items.Count == 0)
                         break;

@@ -25,7 +25,7 @@ namespace SolteTia.TelleNor
             string sql = string.Empty;
 
             // Any ApiKind other than Eapi takes the query API branch.
-            if (Hatiko.ApiKind == DeloApiKind.Eapi)
+            if (DeloProviderHolder.ApiKind == DeloApiKind.Eapi)
             {
                 // For Rkk the correspondent date comes first and the document date second; the API
                 // branch reads them in the same order.
@@ -39,7 +39,7 @@ namespace SolteTia.TelleNor
 
                 // The left join can yield several rows for one document; only the first row is
                 // used.
-                DataTable dt = await Hatiko.CurrentProvider.ExecuteDynamicAsync(sql);
+                DataTable dt = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(sql);
                 
                 // if no approve rows in db
                 if (dt.Rows.Count == 0)
@@ -59,7 +59,7 @@ namespace SolteTia.TelleNor
                     // Only the first item and its first correspondent are read; further matches
                     // are ignored.
                     sql = @"{source:docRcsPg(filter:{isnDoc:{equal:{value:" + isn.ToString() + @"}}}){items{docDate,refCorresps{correspDate}}}}";
-                    dynamic row = await Hatiko.CurrentProvider.ExecuteDynamicAsync(sql);
+                    dynamic row = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(sql);
 
                     // if no approve rows in db
                     if (row.data.source.items.Count == 0)
@@ -83,7 +83,7 @@ namespace SolteTia.TelleNor
                     // Here docDate is parsed from text, unlike the Rkk branch, which accepts it
                     // only when it is already a DateTime.
                     sql = @"{source:docRcsPg(filter:{isnDoc:{equal:{value:" + isn.ToString() + @"}}}){items{docDate}}}";
-                    dynamic row = await Hatiko.CurrentProvider.ExecuteDynamicAsync(sql);
+                    dynamic row = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(sql);
 
                     // if no approve rows in db
                     if (row.data.source.items.Count == 0)

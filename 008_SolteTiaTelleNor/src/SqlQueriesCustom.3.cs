@@ -19,7 +19,7 @@ namespace SolteTia.TelleNor
         /// <returns>Список подразделений.</returns>
         public static async Task<List<DepartmentModel>> GetDepartmentsForNomenclsAsync(List<CardIndexModel> cards, bool loadNomencl = false)
         {
-            if (Hatiko.ApiKind == DeloApiKind.Eapi)
+            if (DeloProviderHolder.ApiKind == DeloApiKind.Eapi)
                 return await GetDepartmentsForNomenclsInternalEapiAsync(cards, loadNomencl);
             else
                 return await GetDepartmentsForNomenclsInternalGrafAsync(cards, loadNomencl);
@@ -35,7 +35,7 @@ namespace SolteTia.TelleNor
 
             string query = "SELECT  (SELECT COUNT(*) FROM DEPARTMENT WHERE ISN_HIGH_NODE = DEP.ISN_NODE AND IS_NODE = 0) AS ChildCount,  CLASSIF_NAME, ISN_NODE, ISN_HIGH_NODE, DUE, START_DATE, END_DATE, DELETED, DEPARTMENT_DUE, DEPARTMENT_INDEX, IS_NODE  FROM DEPARTMENT DEP WHERE IS_NODE = 0 AND ISN_HIGH_NODE IS NOT NULL " + nomFilter;
 
-            DataTable dt = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
+            DataTable dt = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(query);
             if (dt.Rows.Count == 0)
                 return new List<DepartmentModel>();
 
@@ -77,7 +77,7 @@ namespace SolteTia.TelleNor
                     parentsFilter = parentsFilter.Remove(parentsFilter.Length - 1);
 
                     query = "SELECT  (SELECT COUNT(*) FROM DEPARTMENT WHERE ISN_HIGH_NODE = DEP.ISN_NODE AND IS_NODE = 0) AS ChildCount,  CLASSIF_NAME, ISN_NODE, ISN_HIGH_NODE, DUE, START_DATE, END_DATE, DELETED, DEPARTMENT_DUE, DEPARTMENT_INDEX, IS_NODE  FROM DEPARTMENT DEP WHERE IS_NODE = 0 AND ISN_HIGH_NODE IS NOT NULL AND ISN_NODE in (" + parentsFilter + ")";
-                    DataTable dt2 = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
+                    DataTable dt2 = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(query);
                     // If none of the requested parents come back, the departments already found
                     // are returned as they are.
                     if (dt2.Rows.Count == 0)
@@ -109,7 +109,7 @@ namespace SolteTia.TelleNor
             string nomFilter = "{departmentDue:{in:[" + cardDuesStr + "]}}";
             string query = "{departmentsPg(filter:{and:[{isNode:{equal:{value:0}}}{isnHighNode:{isNull:false}}" + nomFilter + "]}){items{due,isnHighNode,isnNode,classifName,deleted,isNode,departmentDue,departmentIndex,startDate,endDate}}}";
 
-            dynamic response = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
+            dynamic response = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(query);
 
             List<DepartmentModel> depList = new List<DepartmentModel>();
             foreach (object item in response.data.departmentsPg.items)
@@ -145,7 +145,7 @@ namespace SolteTia.TelleNor
                     {
                         parentsFilter = parentsFilter.Remove(parentsFilter.Length - 1);
                         query = "{departmentsPg(filter:{isnNode:{in:[" + parentsFilter + "]}}){items{due,isnHighNode,isnNode,classifName,deleted,isNode,departmentDue,departmentIndex,startDate,endDate}}}";
-                        response = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
+                        response = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(query);
 
                         List<DepartmentModel> parentList = new List<DepartmentModel>();
                         foreach (object item in response.data.departmentsPg.items)
@@ -199,10 +199,10 @@ namespace SolteTia.TelleNor
             if (string.IsNullOrEmpty(due))
                 return null;
 
-            if (Hatiko.ApiKind == DeloApiKind.Eapi)
+            if (DeloProviderHolder.ApiKind == DeloApiKind.Eapi)
             {
                 string query = "select * from nomenkl_cl where nomenkl_cl.due='" + due.Replace("'", "''") + "'";
-                DataTable dt = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
+                DataTable dt = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(query);
                 foreach (DataRow row in dt.Rows)
                     result.Add(GetNomenclDeloModelFromEapi(row));
             }
@@ -211,7 +211,7 @@ namespace SolteTia.TelleNor
                 // The GraphQL branch asks for at most 500 case files; the SQL branch has no such
                 // limit.
                 string query = "{source:nomenklClsPg(first:500,filter:{due:{equal:{value:\"" + due.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"}}}){items{due,isnLclassif,eDocument,endYear,archFlag,classifName,yearNumber,nomNumber,security,shelfLife,note,closed,article}}}";
-                dynamic response = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
+                dynamic response = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(query);
                 foreach (var item in response.data.source.items)
                     result.Add(GetNomenclDeloModelFromGraf(item));
             }
@@ -226,10 +226,10 @@ namespace SolteTia.TelleNor
         public static async Task<NomenclDeloModel> GetNomenclByIsnAsync(int isn)
         {
             NomenclDeloModel result = null;
-            if (Hatiko.ApiKind == DeloApiKind.Eapi)
+            if (DeloProviderHolder.ApiKind == DeloApiKind.Eapi)
             {
                 string query = string.Format("select * from nomenkl_cl where nomenkl_cl.ISN_LCLASSIF={0}", isn);
-                DataTable dt = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
+                DataTable dt = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(query);
                 foreach (DataRow row in dt.Rows)
                 {
                     result = GetNomenclDeloModelFromEapi(row);
@@ -240,7 +240,7 @@ namespace SolteTia.TelleNor
             else
             {
                 string query = "{nomenklClsPg(filter:{isnLclassif:{equal:{value:" + isn.ToString() + "}}}){items{due,isnLclassif,eDocument,endYear,archFlag,classifName,yearNumber,nomNumber,security,shelfLife,note,closed,article}}}";
-                dynamic response = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
+                dynamic response = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(query);
                 foreach (dynamic item in response.data.nomenklClsPg.items)
                 {
                     result = GetNomenclDeloModelFromGraf(item);
@@ -267,7 +267,7 @@ namespace SolteTia.TelleNor
             int? E_DOCUMENT = null;
             // E_DOCUMENT is read only when the database version is above 15.3; otherwise it stays
             // null.
-            if (Hatiko.CurrentProvider.IsDBVerGreaterThan15_3)
+            if (DeloProviderHolder.CurrentProvider.IsDBVerGreaterThan15_3)
             {
                 try
                 {

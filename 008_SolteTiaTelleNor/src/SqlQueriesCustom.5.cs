@@ -21,7 +21,7 @@ namespace SolteTia.TelleNor
         {
             // Errors in the Eapi mode are not caught here and reach the caller. In the other mode,
             // errors are shown to the user and an empty list is returned.
-            if (Hatiko.ApiKind == DeloApiKind.Eapi)
+            if (DeloProviderHolder.ApiKind == DeloApiKind.Eapi)
             {
                 return await GetDocRCsByNomenclIsnInternalEapiAsync(nomIsn);
             }
@@ -108,7 +108,7 @@ namespace SolteTia.TelleNor
 
             // The query text is built by concatenation, including the case ISN, so the number is
             // embedded as a literal.
-            DataTable dt = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query891_EAPI);
+            DataTable dt = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(query891_EAPI);
 
             if (dt.Rows.Count == 0)
             {
@@ -150,7 +150,7 @@ namespace SolteTia.TelleNor
                     {
                         // The electronic-document flag is read only on database versions above
                         // 15.3. On older versions, or if conversion fails, it stays null.
-                        if (Hatiko.CurrentProvider.IsDBVerGreaterThan15_3)
+                        if (DeloProviderHolder.CurrentProvider.IsDBVerGreaterThan15_3)
                         {
                             e_document = Convert.ToInt32(row["E_DOCUMENT"]);
                         }
@@ -257,7 +257,7 @@ namespace SolteTia.TelleNor
                         // the later-sorted document is picked up when that document's turn comes,
                         // and only if it has no group by then.
                         string query892_EAPI = $"SELECT ISN_LINKED_DOC FROM REF_LINK WHERE ISN_REF_DOC = {doc.Isn}";
-                        DataTable dt2 = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query892_EAPI);
+                        DataTable dt2 = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(query892_EAPI);
                         foreach (DataRow row in dt2.Rows)
                         {
                             // Columns

@@ -26,7 +26,7 @@ namespace SolteTia.TelleNor
             {
                 var query = string.Empty;
 
-                if (Hatiko.ApiKind == DeloApiKind.Eapi)
+                if (DeloProviderHolder.ApiKind == DeloApiKind.Eapi)
                 {
                     // Doubling single quotes keeps a quote in the prefix inside the SQL string
                     // literal. A null prefix stays null and interpolates as nothing, which matches
@@ -39,7 +39,7 @@ namespace SolteTia.TelleNor
                         ? $"SELECT RUBRIC_CODE, DELETED FROM RUBRIC_CL WHERE RUBRIC_CODE LIKE '{sqlPrefix}%'"
                         : $"SELECT RUBRIC_CODE, DELETED FROM RUBRIC_CL WHERE LOWER(RUBRIC_CODE) LIKE LOWER('{sqlPrefix}%')";
 
-                    DataTable dt = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
+                    DataTable dt = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(query);
 
                     foreach (DataRow row in dt.Rows)
                     {
@@ -59,7 +59,7 @@ namespace SolteTia.TelleNor
                             "first:100,filter:{rubricCode:{like:{value:\"" + graphPrefix + "%\"}}}" +
                             "){items{rubricCode,deleted}}}";
 
-                    dynamic data = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
+                    dynamic data = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(query);
 
                     foreach (dynamic item in data.data.source.items)
                     {
@@ -88,7 +88,7 @@ namespace SolteTia.TelleNor
             string query = null;
             string result;
 
-            if (Hatiko.ApiKind == DeloApiKind.Eapi)
+            if (DeloProviderHolder.ApiKind == DeloApiKind.Eapi)
             {
                 switch (kind)
                 {
@@ -113,7 +113,7 @@ namespace SolteTia.TelleNor
 
                 // A scalar call takes only the first value, so with several correspondents or
                 // signers only one name comes back.
-                result = await Hatiko.CurrentProvider.ExecuteScalarAsync<string>(query);
+                result = await DeloProviderHolder.CurrentProvider.ExecuteScalarAsync<string>(query);
             }
             else
             {
@@ -132,7 +132,7 @@ namespace SolteTia.TelleNor
                         break;
                 }
 
-                result = await Hatiko.CurrentProvider.ExecuteScalarAsync<string>(query);
+                result = await DeloProviderHolder.CurrentProvider.ExecuteScalarAsync<string>(query);
             }
 
             // A null result becomes an empty string. Surrounding whitespace is trimmed before the
@@ -154,12 +154,12 @@ namespace SolteTia.TelleNor
 
             try
             {
-                if (Hatiko.ApiKind == DeloApiKind.Eapi)
+                if (DeloProviderHolder.ApiKind == DeloApiKind.Eapi)
                 {
                     // Ordering by weight gives the signature kinds in their set order, not
                     // alphabetical order.
                     query = "SELECT classif_name from sign_kind_cl order by weight";
-                    DataTable dt = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
+                    DataTable dt = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(query);
 
                     foreach (DataRow row in dt.Rows)
                     {
@@ -174,7 +174,7 @@ namespace SolteTia.TelleNor
                     // The API request is capped at 1000 kinds and sorted ascending by weight to
                     // match the SQL order.
                     query = "{signKindClsPg(first:1000,orderby:{weight:Asc}){items{classifName}}}";
-                    dynamic data = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query);
+                    dynamic data = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(query);
 
                     foreach (dynamic item in data.data.signKindClsPg.items)
                     {
@@ -195,7 +195,7 @@ namespace SolteTia.TelleNor
         /// <param name="dueCode">Код подразделения.</param>
         public static async Task<string> GetDepartmentNameByDueCodeAsync(string dueCode)
         {
-            var department = await Hatiko.CurrentProvider.GetDepartmentByDueAsync(dueCode);
+            var department = await DeloProviderHolder.CurrentProvider.GetDepartmentByDueAsync(dueCode);
 
             // A missing department or name yields an empty string rather than null.
             return department?.Name?.Trim() ?? string.Empty;

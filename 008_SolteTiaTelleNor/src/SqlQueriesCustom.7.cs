@@ -30,10 +30,10 @@ namespace SolteTia.TelleNor
         {
             var sqlName = name?.Replace("'", "''");
             var graphName = name?.Replace("\\", "\\\\").Replace("\"", "\\\"");
-            string query_EPG = Hatiko.ApiKind == DeloApiKind.Eapi
+            string query_EPG = DeloProviderHolder.ApiKind == DeloApiKind.Eapi
                 ? $"SELECT ISN_LCLASSIF FROM SIGN_KIND_CL where CLASSIF_NAME = '{sqlName}'" 
                 : $"{{signKindClsPg(filter:{{classifName:{{equal:{{value:\"{graphName}\"}}}}}}){{items{{isnLclassif}}}}}}";
-            var scalar = await Hatiko.CurrentProvider.ExecuteScalarAsync<string>(query_EPG);
+            var scalar = await DeloProviderHolder.CurrentProvider.ExecuteScalarAsync<string>(query_EPG);
             int? result = null;
             if (string.IsNullOrEmpty(scalar)) return result;
             int.TryParse(scalar, out var isn);

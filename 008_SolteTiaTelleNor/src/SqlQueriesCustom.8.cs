@@ -21,12 +21,12 @@ namespace SolteTia.TelleNor
         {
             // Any access interface other than Eapi takes the graph-style filter path; only Eapi
             // builds a plain SELECT.
-            if (Hatiko.ApiKind != DeloApiKind.Eapi)
+            if (DeloProviderHolder.ApiKind != DeloApiKind.Eapi)
             {
                 // The filter placeholder in the field template is replaced with an equality
                 // condition on isnNode, e.g. isn 42 gives {isnNode:{equal:{value:42}}}.
                 var sql = _cDepartmentQueryFieldsGraf.Replace(_cGrafPico, "{isnNode:{equal:{value:" + isn + "}}}");
-                var result = await Hatiko.CurrentProvider.ExecuteDynamicAsync(sql);
+                var result = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(sql);
                 if (result.data.source.items.Count > 0)
                 {
                     List<DepartmentModel> depList = await RecordsetToDepListForGrafAsync(result.data.source, loadNomencl);
@@ -38,7 +38,7 @@ namespace SolteTia.TelleNor
                 // The field template must already end in a WHERE condition, since ISN_NODE is
                 // appended with AND.
                 var sql = string.Format("SELECT {0} AND ISN_NODE = {1} ", _cDepartmentQueryFieldsEapi, isn);
-                DataTable dataTable = await Hatiko.CurrentProvider.ExecuteDynamicAsync(sql);
+                DataTable dataTable = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(sql);
                 if (dataTable.Rows.Count > 0)
                 {
                     List<DepartmentModel> depList = await RecordsetToDepListForEapiAsync(dataTable, loadNomencl);

@@ -23,7 +23,7 @@ namespace SolteTia.TelleNor
         {
             // Two access modes are served here. With EAPI the result comes back as a DataTable
             // from SQL. Otherwise the graph query's result is read through its data collection.
-            if (Hatiko.ApiKind == DeloApiKind.Eapi)
+            if (DeloProviderHolder.ApiKind == DeloApiKind.Eapi)
             {
                 // ChildCount counts the direct children that are not nodes, matched on
                 // ISN_HIGH_NODE. Rows with a null ISN_HIGH_NODE are left out, so only departments
@@ -32,7 +32,7 @@ namespace SolteTia.TelleNor
                         " (SELECT COUNT(*) FROM DEPARTMENT WHERE ISN_HIGH_NODE = DEP.ISN_NODE AND IS_NODE = 0) AS ChildCount, " +
                         " CLASSIF_NAME, ISN_NODE, ISN_HIGH_NODE, DUE, START_DATE, END_DATE, DELETED, DEPARTMENT_DUE, DEPARTMENT_INDEX, IS_NODE " +
                         " FROM DEPARTMENT DEP WHERE IS_NODE = 0 AND ISN_HIGH_NODE IS NOT NULL";
-                DataTable dtDepartments = await Hatiko.CurrentProvider.ExecuteDynamicAsync(departmentsQuery);
+                DataTable dtDepartments = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(departmentsQuery);
                 // With no rows the method returns an empty list and the conversion is never
                 // called.
                 if (dtDepartments.Rows.Count == 0)
@@ -50,7 +50,7 @@ namespace SolteTia.TelleNor
             else
             {
                 string departmentsQueryGraf = _cDepartmentQueryFieldsGraf;
-                var result = await Hatiko.CurrentProvider.ExecuteDynamicAsync(departmentsQueryGraf);
+                var result = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(departmentsQueryGraf);
                 // The result is dynamic, so data.source.items.Count is resolved at run time through
                 // Microsoft.CSharp.
                 if (result.data.source.items.Count == 0)

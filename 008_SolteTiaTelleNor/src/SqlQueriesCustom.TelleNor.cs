@@ -86,7 +86,7 @@ namespace SolteTia.TelleNor
             dynamic qrsp;
             using (var ts = new TimeSpy("query 891"))
             {
-                qrsp = await Hatiko.CurrentProvider.ExecuteDynamicAsync(query891_GRAF);
+                qrsp = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(query891_GRAF);
             }
             if (qrsp.data.journalsPg.items.Count == 0)
                 return result;

@@ -34,21 +34,21 @@ namespace SolteTia.TelleNor
 
         public static async Task<List<DepartmentModel>> GetDepartmentsAsync(bool loadNomencl = false)
         {
-            string query_EPG = (Hatiko.ApiKind == DeloApiKind.Eapi)
+            string query_EPG = (DeloProviderHolder.ApiKind == DeloApiKind.Eapi)
                 ? "SELECT " + _cDepartmentQueryFieldsEapi
                 : _cDepartmentQueryFieldsGraf;
-            return (Hatiko.ApiKind == DeloApiKind.Eapi)
-                 ? await RecordsetToDepListForEapiAsync(await Hatiko.CurrentProvider.ExecuteSelectQueryAsync(query_EPG, CommandBehavior.Default), loadNomencl)
-                 : await RecordsetToDepListForGrafAsync(await Hatiko.CurrentProvider.GetObjectByQueryGrafAsync(query_EPG, true), loadNomencl);
+            return (DeloProviderHolder.ApiKind == DeloApiKind.Eapi)
+                 ? await RecordsetToDepListForEapiAsync(await DeloProviderHolder.CurrentProvider.ExecuteSelectQueryAsync(query_EPG, CommandBehavior.Default), loadNomencl)
+                 : await RecordsetToDepListForGrafAsync(await DeloProviderHolder.CurrentProvider.GetObjectByQueryGrafAsync(query_EPG, true), loadNomencl);
         }
 
         public static async Task<string> GetDepartmentsIndexByDueAsync(string due)
         {
             // The code is escaped for the target syntax before it is placed inside the literal.
-            string query_EPG = (Hatiko.ApiKind == DeloApiKind.Eapi)
+            string query_EPG = (DeloProviderHolder.ApiKind == DeloApiKind.Eapi)
                 ? "SELECT DEPARTMENT_INDEX from DEPARTMENT where DUE = '" + EscapeSqlLiteral(due) + "'"
                 : "{getDepartment(due:\"" + EscapeGrafLiteral(due) + "\"){departmentIndex}}";
-            string scalar = await Hatiko.CurrentProvider.ExecuteScalarAsync<string>(query_EPG);
+            string scalar = await DeloProviderHolder.CurrentProvider.ExecuteScalarAsync<string>(query_EPG);
             // Null or missing index becomes an empty string, and padding is trimmed off.
             string result = (scalar?.Trim() ?? String.Empty);
             return result;
@@ -58,13 +58,13 @@ namespace SolteTia.TelleNor
         {
             // The number is embedded as a quoted literal in SQL; the graph form replaces the
             // pass-all filter, so the shared query text keeps its other conditions.
-            string query_EPG = (Hatiko.ApiKind == DeloApiKind.Eapi)
+            string query_EPG = (DeloProviderHolder.ApiKind == DeloApiKind.Eapi)
                 ? "SELECT " + _cDepartmentQueryFieldsEapi + " AND ISN_NODE = '" + isn + "'"
                 : _cDepartmentQueryFieldsGraf.Replace(_cGrafPico, "{isnNode:{equal:{value:" + isn + "}}}");
             // Returns null when no matching department exists.
-            return (Hatiko.ApiKind == DeloApiKind.Eapi)
-                ? (await RecordsetToDepListForEapiAsync(await Hatiko.CurrentProvider.ExecuteSelectQueryAsync(query_EPG, CommandBehavior.Default), loadNomencl)).FirstOrDefault()
-                : (await RecordsetToDepListForGrafAsync(await Hatiko.CurrentProvider.GetObjectByQueryGrafAsync(query_EPG, true), loadNomencl)).FirstOrDefault();
+            return (DeloProviderHolder.ApiKind == DeloApiKind.Eapi)
+                ? (await RecordsetToDepListForEapiAsync(await DeloProviderHolder.CurrentProvider.ExecuteSelectQueryAsync(query_EPG, CommandBehavior.Default), loadNomencl)).FirstOrDefault()
+                : (await RecordsetToDepListForGrafAsync(await DeloProviderHolder.CurrentProvider.GetObjectByQueryGrafAsync(query_EPG, true), loadNomencl)).FirstOrDefault();
         }
 
         private static async Task<List<DepartmentModel>> RecordsetToDepListForEapiAsync(DataTable dt, bool loadNomencl = false)

@@ -63,7 +63,7 @@ namespace SolteTia.Reports
             // The number is spliced into the query text in place of the xxx marker, so the marker
             // must appear exactly once in the template.
             string query_EPG = rawQuery.Replace("xxx", rcIsn.ToString());
-            dynamic raw = await SolteTia.TelleNor.Hatiko.CurrentProvider.ExecuteDynamicAsync(query_EPG);
+            dynamic raw = await SolteTia.TelleNor.DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(query_EPG);
 
             // Only the source node is checked; a missing data node throws at runtime because
             // access is dynamic.

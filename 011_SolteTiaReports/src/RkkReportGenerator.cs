@@ -90,7 +90,7 @@ namespace SolteTia.Reports
             // Boxed as object because the COM Run call takes its macro arguments as objects.
             object isn = rcModel.Isn,
                 kind = (int)rcModel.DocKind,
-                eapiHead = Hatiko.CurrentProvider.GetEapiHead();
+                eapiHead = DeloProviderHolder.CurrentProvider.GetEapiHead();
 
             // The Word macro named "Start" in the opened template does the work: it gets the
             // document id, the kind as an int and the head value, and is handed both target paths,

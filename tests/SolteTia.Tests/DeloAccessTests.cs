@@ -106,10 +106,10 @@ namespace SolteTia.Tests
             };
             using (var server = new FakeDeloServer(answers))
             {
-                Hatiko.Init(DeloApiKind.Server);
+                DeloProviderHolder.Init(DeloApiKind.Server);
                 Assert.True(await EosDeloConnectionManager.Connect(server.Url, null, "user", "pass", false));
 
-                var provider = Hatiko.CurrentProvider;
+                var provider = DeloProviderHolder.CurrentProvider;
                 Assert.IsType<GrafProvider>(provider);
                 Assert.Equal(7, provider.ActiveUser.Isn);
                 Assert.Equal("numInKeep", AddPropsUtils.AP_NumInKeep);
@@ -146,7 +146,7 @@ namespace SolteTia.Tests
             };
             using (var server = new FakeDeloServer(answers))
             {
-                Hatiko.Init(DeloApiKind.Server);
+                DeloProviderHolder.Init(DeloApiKind.Server);
                 Assert.False(File.Exists(EosLogic.OfficeIniPath));
                 Assert.True(MELVILIA.AIS.App.SedConnector.CheckConnection(server.Url, "dbo", "user", "pass", false));
                 Assert.Equal(server.Url, EosDeloVariables.DeloSrv);
@@ -190,7 +190,7 @@ namespace SolteTia.Tests
             });
             server.Files["sig"] = SignatureBytes;
             server.Files["doc"] = DocumentBytes;
-            Hatiko.Init(DeloApiKind.Server);
+            DeloProviderHolder.Init(DeloApiKind.Server);
             await EosDeloConnectionManager.Connect(server.Url, null, "user", "pass", false);
             return server;
         }

@@ -27,7 +27,7 @@ namespace SolteTia.Tests
             answers["docgroupClsPg"] = "{\"data\":{\"docgroupClsPg\":{\"items\":[]}}}";
             answers["userCabinetsPg"] = "{\"data\":{\"getCurrentUserCl\":{\"userCardsPg\":{\"items\":[{\"userCabinetsPg\":{\"items\":[{\"isnCabinet\":5}]}}]}}}}";
             var server = new FakeDeloServer(answers);
-            Hatiko.Init(DeloApiKind.Server);
+            DeloProviderHolder.Init(DeloApiKind.Server);
             Assert.True(await EosDeloConnectionManager.Connect(server.Url, null, "user", "pass", false));
             return server;
         }

@@ -174,22 +174,22 @@ namespace SolteTia.Tests
     [CollectionDefinition("DeloProvider", DisableParallelization = true)]
     public class DeloProviderCollection { }
 
-    // Runs after the parallel tests (the Delo tests use the same Hatiko): the provider is made anew
+    // Runs after the parallel tests (the Delo tests use the same DeloProviderHolder): the provider is made anew
     [Collection("DeloProvider")]
     public class DeloProviderStartTests
     {
         [Fact]
         public void SettingsLoad_CreatesTheDeloDatabaseProvider()
         {
-            var before = Hatiko.CurrentProvider;
-            typeof(Hatiko).GetField("_initialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            var before = DeloProviderHolder.CurrentProvider;
+            typeof(DeloProviderHolder).GetField("_initialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             Directory.CreateDirectory(Path.GetDirectoryName(IniSettingsHelper.IniWorkFilePath));
             IniSettingsReaderWriter.WriteToIni(new IniSettingsModel(), false);
 
             IniSettingsHelper.ReloadSettingsFromIniFile();
 
-            Assert.IsType<EapiProvider>(Hatiko.CurrentProvider);
-            Assert.NotSame(before, Hatiko.CurrentProvider);
+            Assert.IsType<EapiProvider>(DeloProviderHolder.CurrentProvider);
+            Assert.NotSame(before, DeloProviderHolder.CurrentProvider);
         }
     }
 }

@@ -474,7 +474,7 @@ namespace SolteTia
             waitWind.Close();
 
             AvConnector.Disconnect();
-            await Hatiko.CurrentProvider.DisconnectAsync();
+            await DeloProviderHolder.CurrentProvider.DisconnectAsync();
             CloseTraceLogs();
 
             Application.Current.Shutdown();

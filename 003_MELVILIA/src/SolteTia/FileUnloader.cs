@@ -73,7 +73,7 @@ namespace SolteTia
                 // before giving up.
                 for (Int32 i = 0; i < 60; i++)
                 {
-                    tmpFilename = await Hatiko.CurrentProvider.UnloadFileAsync(rcIsn, fileIsn, folder, false);
+                    tmpFilename = await DeloProviderHolder.CurrentProvider.UnloadFileAsync(rcIsn, fileIsn, folder, false);
 
                     if (!String.IsNullOrEmpty(tmpFilename))
                     {

@@ -94,12 +94,12 @@ namespace SolteTia
 
             #region Установка API
 
-            // Hatiko must be initialised before any file request to the document server; only Rest
+            // DeloProviderHolder must be initialised before any file request to the document server; only Rest
             // selects the Server kind, every other value selects Rx24.
             if (Model.SedDbApi == DbApi.Rest)
-                Hatiko.Init(DeloApiKind.Server);
+                DeloProviderHolder.Init(DeloApiKind.Server);
             else
-                Hatiko.Init(DeloApiKind.Rx24);
+                DeloProviderHolder.Init(DeloApiKind.Rx24);
 
             #endregion
 

@@ -144,7 +144,7 @@ namespace SolteTia
                                 InnInvLogger.Instance.Write("----------------------------------------------------", nameof(worker_DoWork));
                                 InnInvLogger.Instance.Write($"Обработка документа № {document.FREE_NUM} от {document.DOC_DATE.ToShortDateString()}" +
                                                            $"(isn:{document.Isn}, {GetDocKindAsString(document.DocKind)})", nameof(worker_DoWork));
-                                var docRc = await Hatiko.CurrentProvider.GetFlatRcAsync(document.Isn);
+                                var docRc = await DeloProviderHolder.CurrentProvider.GetFlatRcAsync(document.Isn);
 
                                 var checkErors = new List<string>();
                                 var hasRkk = false;
@@ -166,7 +166,7 @@ namespace SolteTia
                                 }
 
 
-                                var rubrs = await Hatiko.CurrentProvider.GetRubricsAsync(document.Isn);
+                                var rubrs = await DeloProviderHolder.CurrentProvider.GetRubricsAsync(document.Isn);
 
                                 //Проверка номер языков документа
                                 var docLangs = CheckLangs(iiCreateParams, delo, document, rubrs);
@@ -184,19 +184,19 @@ namespace SolteTia
                                 documentXML.HasRkk = hasRkk;
                                 documentXML.IdentificationCode = document.FREE_NUM;
 
-                                string secureNote = await Hatiko.CurrentProvider.GetSecurityNoteAsync(document.Isn);
+                                string secureNote = await DeloProviderHolder.CurrentProvider.GetSecurityNoteAsync(document.Isn);
                                 // An empty annotation is replaced with a fixed placeholder text.
                                 // Otherwise the title is cut to 1500 characters, matching the
                                 // limit in CheckDocumentsTitle.
                                 documentXML.Title = String.IsNullOrEmpty(document.ANNOTAT) ? "Заголовок документа не указан" : (document.ANNOTAT.Length > 1500 ? document.ANNOTAT.Substring(0, 1500) : document.ANNOTAT);
-                                var kw = await Hatiko.CurrentProvider.GetRcArValueAsync(document.Isn, AddPropsUtils.AP_Keywords);
+                                var kw = await DeloProviderHolder.CurrentProvider.GetRcArValueAsync(document.Isn, AddPropsUtils.AP_Keywords);
                                 // A single space is stored in place of missing keywords, so the
                                 // field is never empty.
                                 documentXML.Keywords = String.IsNullOrEmpty(kw) ? " " : kw;
                                 documentXML.NeedSanction = secureNote.EqualsIgnoreCase("СМДО_ограничение доступа");
 
                                 documentXML.Note = iiCreateParams.PassRkNoteToAis ? document.Note : "";
-                                documentXML.NoteED = await Hatiko.CurrentProvider.GetRcArValueAsync(document.Isn, AddPropsUtils.AP_NoteInInven);
+                                documentXML.NoteED = await DeloProviderHolder.CurrentProvider.GetRcArValueAsync(document.Isn, AddPropsUtils.AP_NoteInInven);
                                 documentXML.OwnerName = await SqlQueriesCustom.GetRcOwnerAsync(document.DocKind, document.Isn);
                                 documentXML.SourceApproveTs = await SqlQueriesCustom.GetSourceApproveTsAsync(document.DocKind, document.Isn);
                                 // MinValue means the query found no approval time. The document
@@ -1306,7 +1306,7 @@ namespace SolteTia
         private static async Task<List<DOC_FILE>> CheckFiles(int rcIsn, string docNum, DateTime docDate, InnInvCreationParamsVM createParams, List<string> errorsList)
         {
             var result = new List<DOC_FILE>();
-            var rcFiles = await Hatiko.CurrentProvider.GetFileListAsync(rcIsn, true);
+            var rcFiles = await DeloProviderHolder.CurrentProvider.GetFileListAsync(rcIsn, true);
             InnInvLogger.Instance.Write($"Кол-во файлов в РК - {rcFiles.Length}", nameof(CheckFiles));
             foreach (var file in rcFiles)
             {
@@ -1329,7 +1329,7 @@ namespace SolteTia
                     // gives up with an exception.
                     for (int i = 0; i < 60;i+= 1, System.Threading.Thread.Sleep(1000), await SedConnector.CheckConnection() )
                     {
-                        await Hatiko.CurrentProvider.UnloadFileAsync(rcIsn, file.Isn, dir,false);
+                        await DeloProviderHolder.CurrentProvider.UnloadFileAsync(rcIsn, file.Isn, dir,false);
                         var files = Directory.GetFiles(dir);
                         if (files.Length > 0)
                         {

@@ -23,7 +23,7 @@ namespace SolteTia
         {
             try
             {
-                var arValue = await Hatiko.CurrentProvider.GetRcArValueAsync(rcIsn, AddPropsUtils.AP_NzeyDocument);
+                var arValue = await DeloProviderHolder.CurrentProvider.GetRcArValueAsync(rcIsn, AddPropsUtils.AP_NzeyDocument);
                 // Each record is one line followed by the earlier history; Trim removes the
                 // trailing line break when the history is empty.
                 var newValue = $"<ИПО_АИС: пакет 'Документы', {sentTs}, отправлен в АИС (ID пакета: {packetId})/>\r\n{arValue}";
@@ -87,7 +87,7 @@ namespace SolteTia
                         // the other documents are still processed.
                         try
                         {
-                            rc = await Hatiko.CurrentProvider.GetEdRcOutAsync(doc.SedIsn);
+                            rc = await DeloProviderHolder.CurrentProvider.GetEdRcOutAsync(doc.SedIsn);
                         }
                         catch (Exception rex)
                         {

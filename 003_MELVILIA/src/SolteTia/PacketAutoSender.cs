@@ -1228,7 +1228,7 @@ namespace SolteTia
                     result.IsSent = false;
                     return result;
                 }
-                RcFileInfo[] rcFiles = await Hatiko.CurrentProvider.GetFileListAsync(docXmlInDelo.SedIsn, true);
+                RcFileInfo[] rcFiles = await DeloProviderHolder.CurrentProvider.GetFileListAsync(docXmlInDelo.SedIsn, true);
 
                 LoggerBase<SenderLogger>.Instance.Write($"Отправляется документ - дело: {deloToSend.NumberIndex}; порядковый номер в ВО: {docXmlInDelo.NumberInKeeping}; isn: {docXmlInDelo.SedIsn}; заголовок '{docXmlInDelo.Title}'", nameof(Send_P3_ElectronicObject_AutoAsync));
                 // Files go into the package in DocumentHashNumber order.
@@ -1269,7 +1269,7 @@ namespace SolteTia
                                         return result;
                                     }
 
-                                    await Hatiko.CurrentProvider.UnloadFileAsync(docXmlInDelo.SedIsn, rcFile.Isn, unloadPath, false);
+                                    await DeloProviderHolder.CurrentProvider.UnloadFileAsync(docXmlInDelo.SedIsn, rcFile.Isn, unloadPath, false);
 
                                     var unloadedFiles = Directory.GetFiles(unloadPath);
                                     if (unloadedFiles.Length == 0)
@@ -1393,7 +1393,7 @@ namespace SolteTia
                                 {
                                     string edsFilePath = Path.Combine(AppFolders.Folder_RCFILES, Guid.NewGuid().ToString().ToUpper() + ".sig");
 
-                                    string fileEdsContent = await Hatiko.CurrentProvider.GetEdsContentAsync(rc.Isn, edFile.Isn, foundFileEds.Isn);
+                                    string fileEdsContent = await DeloProviderHolder.CurrentProvider.GetEdsContentAsync(rc.Isn, edFile.Isn, foundFileEds.Isn);
                                     File.WriteAllText(edsFilePath, fileEdsContent);
 
                                     // The signature file is checked and converted before its hash

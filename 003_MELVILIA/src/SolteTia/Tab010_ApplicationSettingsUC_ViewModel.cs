@@ -94,7 +94,7 @@ namespace SolteTia
                 var can = false;
                 // With the Micro API only the server is required. Otherwise the required fields
                 // depend on whether office ini is used and on its login type.
-                if (EosDelo.Hatiko.ApiKind == EdDelo.DeloApiKind.Micro)
+                if (EosDelo.DeloProviderHolder.ApiKind == EdDelo.DeloApiKind.Micro)
                     can = !string.IsNullOrEmpty(SED_Server);
 
                 else
@@ -194,7 +194,7 @@ namespace SolteTia
             OnReloaded?.Invoke(this, null);
 
 
-            switch (EosDelo.Hatiko.CurrentProvider.AuthKind)
+            switch (EosDelo.DeloProviderHolder.CurrentProvider.AuthKind)
             {
                 case EdDelo.AuthKindEnum.Undefined: SedAuthTypeStr = ""; IsSedClassicAuthEnabled = true; OnPropertyChanged(nameof(SedAuthTypeStr)); OnPropertyChanged(nameof(IsSedClassicAuthEnabled)); break;
                 case EdDelo.AuthKindEnum.Standart: SedAuthTypeStr = ""; IsSedClassicAuthEnabled = true; OnPropertyChanged(nameof(SedAuthTypeStr)); OnPropertyChanged(nameof(IsSedClassicAuthEnabled)); break;
@@ -523,7 +523,7 @@ namespace SolteTia
             if (EosDelo.EosDeloConnectionManager.NotEmptyParams(server, owner, login, password, useOfficeIni))
                 try
                 {
-                    EosDelo.Hatiko.CurrentProvider.AllowShowSuccessConnectionMessage();
+                    EosDelo.DeloProviderHolder.CurrentProvider.AllowShowSuccessConnectionMessage();
                     await SedConnector.Connect(server, owner, login, password, useOfficeIni);
                 }
                 catch (System.Exception ex) { CommonUI.DialogFactory.ShowWarning(ex.GetRootMessage()); }

@@ -129,7 +129,7 @@ namespace MELVILIA.AIS.App
 
             // The Delo provider is made here, before the first connections. The login these settings
             // describe (server and owner or office.ini, Standard/AD) is the Delo database through its API.
-            Hatiko.Init(DeloApiKind.Eapi);
+            DeloProviderHolder.Init(DeloApiKind.Eapi);
 
             return settings;
         }
