@@ -73,7 +73,7 @@ namespace EdDelo
             Head = head;
             DB_SERVER = server;
             DB_OWNER = owner;
-            EapiStatiko.Offi = new ParsedOfficeIni
+            EapiStatic.OfficeIni = new ParsedOfficeIni
             {
                 DBMSType = DatabaseKind.MSSQL,
                 LoginType = AuthKind == AuthKindEnum.AD ? LoginKind.ViaOsAccess : LoginKind.ViaUsernameAndPassword

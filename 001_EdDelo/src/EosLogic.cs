@@ -14,7 +14,7 @@ namespace EdDelo
         public static string OfficeIniPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "office.ini");
 
         /// <summary>Способ входа последнего подключения</summary>
-        public static LoginKind LoginType => EapiStatiko.Offi?.LoginType ?? LoginKind.ViaUsernameAndPassword;
+        public static LoginKind LoginType => EapiStatic.OfficeIni?.LoginType ?? LoginKind.ViaUsernameAndPassword;
 
         /// <summary>
         /// РК через текущий провайдер СЭД

@@ -15,7 +15,7 @@ namespace SolteTia.TelleNor
             string server = DeloProviderHolder.CurrentProvider.DB_SERVER;
             string owner = DeloProviderHolder.CurrentProvider.DB_OWNER;
             string connString;
-            if (EdDelo.EapiStatiko.Offi.DBMSType == EdDelo.DatabaseKind.MSSQL)
+            if (EdDelo.EapiStatic.OfficeIni.DBMSType == EdDelo.DatabaseKind.MSSQL)
                 connString = "Data Source=" + server + "; Initial Catalog=" + owner + "_DB; User Id=" + owner + "_web_user; Password=web_user; Provider=SqlOleDb";
             else
                 connString = "Provider=OraOLEDB.Oracle;Data Source=" + server + ";User Id=" + owner + "_web_user;Password=web_user;DBA Privilege=SYSDBA;";

@@ -54,7 +54,7 @@ namespace SolteTia.TelleNor
             // Only one of the two row-limit fragments is kept, either TOP 1 for MSSQL or rownum =
             // 1 for Oracle. This makes each correspondent subquery return at most one value
             // whichever database is in use.
-            if (EapiStatiko.Offi.DBMSType == DatabaseKind.Oracle)
+            if (EapiStatic.OfficeIni.DBMSType == DatabaseKind.Oracle)
             {
                 frSQL = "";
             }

@@ -35,7 +35,7 @@ namespace SolteTia.TelleNor
 
                     // On Oracle the code is compared as stored. On other servers both the column
                     // and the prefix are lowered, so the match there ignores case.
-                    query = EapiStatiko.Offi.DBMSType == DatabaseKind.Oracle
+                    query = EapiStatic.OfficeIni.DBMSType == DatabaseKind.Oracle
                         ? $"SELECT RUBRIC_CODE, DELETED FROM RUBRIC_CL WHERE RUBRIC_CODE LIKE '{sqlPrefix}%'"
                         : $"SELECT RUBRIC_CODE, DELETED FROM RUBRIC_CL WHERE LOWER(RUBRIC_CODE) LIKE LOWER('{sqlPrefix}%')";
 

@@ -102,7 +102,7 @@ namespace SolteTia
                     // The office ini is parsed again each time this property is read, and the
                     // result is stored in a shared static field. Because command availability
                     // queries it often, this is a repeated side effect.
-                    EdDelo.EapiStatiko.Offi = EdDelo.OfficeIniParser.Parse(null);
+                    EdDelo.EapiStatic.OfficeIni = EdDelo.OfficeIniParser.Parse(null);
 
 
                     // When office ini is used the server and owner come from that file, so only
@@ -110,20 +110,20 @@ namespace SolteTia
                     // authentication.
                     if (SED_UseOfficeINI)
                     {
-                        if (EdDelo.EapiStatiko.Offi.LoginType == EdDelo.LoginKind.Standart)
+                        if (EdDelo.EapiStatic.OfficeIni.LoginType == EdDelo.LoginKind.Standart)
                             can = !string.IsNullOrEmpty(SED_Login) && !string.IsNullOrEmpty(SED_Password);
 
-                        if (EdDelo.EapiStatiko.Offi.LoginType == EdDelo.LoginKind.UseOsAuth)
+                        if (EdDelo.EapiStatic.OfficeIni.LoginType == EdDelo.LoginKind.UseOsAuth)
                         {
                             can = true;
                         }
                     }
                     else
                     {
-                        if (EdDelo.EapiStatiko.Offi.LoginType == EdDelo.LoginKind.Standart)
+                        if (EdDelo.EapiStatic.OfficeIni.LoginType == EdDelo.LoginKind.Standart)
                             can = !string.IsNullOrEmpty(SED_Server) && !string.IsNullOrEmpty(SED_Owner) && !string.IsNullOrEmpty(SED_Login) && !string.IsNullOrEmpty(SED_Password);
 
-                        if (EdDelo.EapiStatiko.Offi.LoginType == EdDelo.LoginKind.UseOsAuth)
+                        if (EdDelo.EapiStatic.OfficeIni.LoginType == EdDelo.LoginKind.UseOsAuth)
                             can = !string.IsNullOrEmpty(SED_Server) && !string.IsNullOrEmpty(SED_Owner);
                     }
 

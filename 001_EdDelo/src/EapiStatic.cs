@@ -5,11 +5,11 @@ using Newtonsoft.Json;
 
 namespace EdDelo
 {
-    public static class EapiStatiko
+    public static class EapiStatic
     {
         /// <summary>
         /// Shared by the whole process; stays null until something sets it.
         /// </summary>
-        public static ParsedOfficeIni Offi { get; set; }
+        public static ParsedOfficeIni OfficeIni { get; set; }
     }
 }
