@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 namespace SolteTia.Reports
 {
-    public static partial class Foow
+    public static partial class RcReportQueries
     {
         /// <summary>
         /// Builds the print model for one document card; returns null when the query service has no

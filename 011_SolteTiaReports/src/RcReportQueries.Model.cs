@@ -6,7 +6,7 @@ namespace SolteTia.Reports
     /// <summary>
     /// Отчеты
     /// </summary>
-    public static partial class Foow
+    public static partial class RcReportQueries
     {
     }
 
