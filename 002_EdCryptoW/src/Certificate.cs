@@ -1,8 +1,8 @@
 namespace EdCryptoW
 {
-    public class Certificate_M87
+    public class Certificate
     {
-        public Certificate_M87 ()
+        public Certificate ()
         {
         }
 
@@ -10,7 +10,7 @@ namespace EdCryptoW
         /// Only the serial number is set; Kind, HolderName, LifeRange and AcSerials keep their
         /// default values.
         /// </summary>
-        public Certificate_M87 (string serialNumber)
+        public Certificate (string serialNumber)
         {
             SerialNumber = serialNumber;
         }
