@@ -17,7 +17,7 @@ namespace SolteTia.TelleNor
             var arrayIn = cards.Select(x => "{" + $"value:\"{x.DCode}\"" + "}");
             var cDepInitTxt = $"{{departmentDue:{{in:[{string.Join("", arrayIn)}]}}}}";
             //edelo отдает слишком много информации в ответе, особенно о потомках, нам это не нужно, пользуем собственный запрос
-            var depInitTxt = _cDepartmentQueryFieldsGraf.Replace(_cGrafPico, cDepInitTxt);
+            var depInitTxt = _cDepartmentQueryFieldsGraf.Replace(_cGrafAllNodesFilter, cDepInitTxt);
             var resultQueryRaw = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(depInitTxt);
 
             dynamic depInit = resultQueryRaw;
@@ -52,7 +52,7 @@ namespace SolteTia.TelleNor
                         // получаем новое подразделение
                         dynamic depN = resultN;
                         if (Convert.ToInt32(depN.data.source.isnNode) == 0) continue;
-                        var departmentNew = await GetByFoo45Async(depN.data.source, loadNomencl);
+                        var departmentNew = await GetDepartmentFromItemAsync(depN.data.source, loadNomencl);
                         // добавляем новое подразделение к списку
                         list.Add(departmentNew);
                         break;
@@ -82,7 +82,7 @@ namespace SolteTia.TelleNor
                     var arrayInB = deps.Select(x => "{" + $"value:{x.ToString()}" + "}");
                     var cSelectTxtB = $"{{isnNode:{{in:[{string.Join("", arrayInB)}]}}}}";
                     // запрос недостающих вышестоящих подразделений
-                    var oneMoreTxt = _cDepartmentQueryFieldsGraf.Replace(_cGrafPico, cSelectTxtB);
+                    var oneMoreTxt = _cDepartmentQueryFieldsGraf.Replace(_cGrafAllNodesFilter, cSelectTxtB);
                     var resultMore = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(oneMoreTxt);
                     dynamic more = resultMore;
                     if (more.data.source.items.Count == 0)

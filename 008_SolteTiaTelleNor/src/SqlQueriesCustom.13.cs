@@ -16,8 +16,8 @@ namespace SolteTia.TelleNor
             List<DepartmentModel> result = new List<DepartmentModel>();
             foreach (dynamic item in obj.data.source.items)
             {
-                // GetByFoo45Async is bound at runtime because item is dynamic.
-                result.Add(await GetByFoo45Async(item, loadNomencl));
+                // GetDepartmentFromItemAsync is bound at runtime because item is dynamic.
+                result.Add(await GetDepartmentFromItemAsync(item, loadNomencl));
             }
             return result;
         }

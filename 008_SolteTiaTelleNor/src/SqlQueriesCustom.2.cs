@@ -12,7 +12,7 @@ namespace SolteTia.TelleNor
         /// <summary>
         /// Отделы с выборкой за период дат
         /// </summary>
-        private static async Task<DepartmentModel> GetByFoo45Async(dynamic item, bool loadNomencl)
+        private static async Task<DepartmentModel> GetDepartmentFromItemAsync(dynamic item, bool loadNomencl)
         {
             // A date field that is missing, null or not a DateTime leaves the date null instead of
             // throwing, so both period bounds stay optional.

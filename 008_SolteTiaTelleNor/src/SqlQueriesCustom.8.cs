@@ -25,7 +25,7 @@ namespace SolteTia.TelleNor
             {
                 // The filter placeholder in the field template is replaced with an equality
                 // condition on isnNode, e.g. isn 42 gives {isnNode:{equal:{value:42}}}.
-                var sql = _cDepartmentQueryFieldsGraf.Replace(_cGrafPico, "{isnNode:{equal:{value:" + isn + "}}}");
+                var sql = _cDepartmentQueryFieldsGraf.Replace(_cGrafAllNodesFilter, "{isnNode:{equal:{value:" + isn + "}}}");
                 var result = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(sql);
                 if (result.data.source.items.Count > 0)
                 {

@@ -23,13 +23,13 @@ namespace SolteTia.TelleNor
         /// Filter on ISN_NODE &gt;= -1 passes every row; GetDepartmentByIsnAsync swaps this exact
         /// substring for an equality filter, so it must appear in the query text unchanged.
         /// </summary>
-        private const string _cGrafPico = "{isnNode:{greaterOrEqual:{value:-1}}}";
+        private const string _cGrafAllNodesFilter = "{isnNode:{greaterOrEqual:{value:-1}}}";
         /// <summary>
         /// first:100000 caps how many departments one graph query returns; anything beyond that
         /// count is not loaded.
         /// </summary>
         private const string _cDepartmentQueryFieldsGraf = 
-            "{source:departmentsPg(first:100000,filter:{and:[{isNode:{equal:{value:0}}}{isnHighNode:{isNull:false}}" + _cGrafPico + "]})" +
+            "{source:departmentsPg(first:100000,filter:{and:[{isNode:{equal:{value:0}}}{isnHighNode:{isNull:false}}" + _cGrafAllNodesFilter + "]})" +
             "{totalCount,items{childNodesPg(filter:{isNode:{equal:{value:0}}}){totalCount},parentNode{due},classifName,isnNode,isnHighNode,due,deleted,startDate,endDate,departmentDue,departmentIndex,isNode}}}";
 
         public static async Task<List<DepartmentModel>> GetDepartmentsAsync(bool loadNomencl = false)
@@ -60,7 +60,7 @@ namespace SolteTia.TelleNor
             // pass-all filter, so the shared query text keeps its other conditions.
             string query_EPG = (DeloProviderHolder.ApiKind == DeloApiKind.Eapi)
                 ? "SELECT " + _cDepartmentQueryFieldsEapi + " AND ISN_NODE = '" + isn + "'"
-                : _cDepartmentQueryFieldsGraf.Replace(_cGrafPico, "{isnNode:{equal:{value:" + isn + "}}}");
+                : _cDepartmentQueryFieldsGraf.Replace(_cGrafAllNodesFilter, "{isnNode:{equal:{value:" + isn + "}}}");
             // Returns null when no matching department exists.
             return (DeloProviderHolder.ApiKind == DeloApiKind.Eapi)
                 ? (await RecordsetToDepListForEapiAsync(await DeloProviderHolder.CurrentProvider.ExecuteSelectQueryAsync(query_EPG, CommandBehavior.Default), loadNomencl)).FirstOrDefault()
