@@ -30,7 +30,7 @@ namespace SolteTia
         public static void Create(DepartmentModel depModel, List<NomenclDeloModel> deloList, InnInvCreationParamsVM iiCreateParams)
         {
             var createProgressWindow = new InnInvCreationProgressWindow();
-            var createProgressWindowVM = (InnIvvCreateProgressWindowVM)createProgressWindow.DataContext;
+            var createProgressWindowVM = (InnInvCreationProgressWindowVM)createProgressWindow.DataContext;
             createProgressWindow.Show();
             createProgressWindow.Activate();
 
@@ -51,7 +51,7 @@ namespace SolteTia
             var depModel = (DepartmentModel)arguments.GetValue(0);
             var deloList = (List<NomenclDeloModel>)arguments.GetValue(1);
             var iiCreateParams = (InnInvCreationParamsVM)arguments.GetValue(2);
-            var createProgressWindowVM = (InnIvvCreateProgressWindowVM)arguments.GetValue(3);
+            var createProgressWindowVM = (InnInvCreationProgressWindowVM)arguments.GetValue(3);
             var createProgressWindow = (InnInvCreationProgressWindow)arguments.GetValue(4);
 
             createProgressWindowVM.DelosCount = deloList.Count;

@@ -8,7 +8,7 @@ namespace SolteTia
     /// </summary>
     public partial class UnloadInnInvOnDiskWindow : Window
     {
-        private UnloadInnInvFilesOnDiskVW instance;
+        private UnloadInnInvFilesOnDiskVM instance;
         public string FilePath;
         public bool UnloadEds;
         public bool UnloadXML;
@@ -23,7 +23,7 @@ namespace SolteTia
             Owner = owner;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
-            instance = new UnloadInnInvFilesOnDiskVW();
+            instance = new UnloadInnInvFilesOnDiskVM();
             this.DataContext = instance;
             // The view model decides when to close; the confirm action lives there, not in this
             // window.

@@ -51,7 +51,7 @@ namespace MELVILIA.AIS.App
             // The window and its view model are handed to the worker. All progress goes through
             // winVm, and no ReportProgress call is made.
             var win = new InnInvCreationProgressWindow();
-            var winVm = (InnIvvCreateProgressWindowVM)win.DataContext;
+            var winVm = (InnInvCreationProgressWindowVM)win.DataContext;
             win.Show();
             win.Activate();
             var bw = new BackgroundWorker
@@ -69,7 +69,7 @@ namespace MELVILIA.AIS.App
             var depModel = (DepartmentModel)args[0];
             var deloList = (List<NomenclDeloModel>)args[1];
             var createParams = (InnInvCreationParamsVM)args[2];
-            var winVm = (InnIvvCreateProgressWindowVM)args[3];
+            var winVm = (InnInvCreationProgressWindowVM)args[3];
             var win = (InnInvCreationProgressWindow)args[4];
             // DelosCount includes cases rejected at validation, and SuccesFormed plus NotFormed
             // make up the summary.

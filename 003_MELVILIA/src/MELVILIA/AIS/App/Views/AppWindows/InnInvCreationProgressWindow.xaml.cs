@@ -12,7 +12,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
     /// </summary>
     public partial class InnInvCreationProgressWindow : Window
     {
-        private InnIvvCreateProgressWindowVM _instance;
+        private InnInvCreationProgressWindowVM _instance;
         /// <summary>
         /// While false, closing is refused, so the caller must reset it once the operation finishes
         /// or the window cannot be closed.
@@ -21,7 +21,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
         public InnInvCreationProgressWindow()
         {
             InitializeComponent();
-            _instance = new InnIvvCreateProgressWindowVM();
+            _instance = new InnInvCreationProgressWindowVM();
             _instance.action += () =>
             {
                Close();

@@ -10,7 +10,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
         /// View model bound as DataContext. Its values are copied into the public fields when the
         /// window closes.
         /// </summary>
-        UnloadInnInvFilesOnDiskVW instance;
+        UnloadInnInvFilesOnDiskVM instance;
 
         public string FilePath;
         public bool UnloadEds;
@@ -31,7 +31,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
             Owner = owner;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
-            instance = new UnloadInnInvFilesOnDiskVW();
+            instance = new UnloadInnInvFilesOnDiskVM();
             this.DataContext = instance;
 
             instance.CloseWindow += () =>

@@ -7,7 +7,7 @@ namespace MELVILIA.AIS.App.ViewModels
     /// <summary>
     /// Options for writing inventory files to a folder; the window owner sets both actions.
     /// </summary>
-    public class UnloadInnInvFilesOnDiskVW : BaseViewModel
+    public class UnloadInnInvFilesOnDiskVM : BaseViewModel
     {
        
         public Action CloseWindow;

@@ -11,7 +11,7 @@ namespace MELVILIA.AIS.App.ViewModels
     /// Progress model for building case inventories: counters for the window plus a message list
     /// whose changes are marshalled to the UI thread.
     /// </summary>
-    class InnIvvCreateProgressWindowVM : BaseViewModel
+    class InnInvCreationProgressWindowVM : BaseViewModel
     {
         private int _succesFormed = 0;
         private int _notFormed = 0;
@@ -71,7 +71,7 @@ namespace MELVILIA.AIS.App.ViewModels
 
         ObservableCollection<ProgressMessageViewModel> messages;
 
-        public InnIvvCreateProgressWindowVM()
+        public InnInvCreationProgressWindowVM()
         {
             messages = new ObservableCollection<ProgressMessageViewModel>();
         }
