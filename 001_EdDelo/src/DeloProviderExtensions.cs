@@ -2,7 +2,7 @@ using System;
 
 namespace EdDelo
 {
-    public static class DeloProviderExtensionsP
+    public static class DeloProviderExtensions
     {
         // to provide valid values for `GRAF` sql queries
         public static string FixForGrafSubquery(this string source)
