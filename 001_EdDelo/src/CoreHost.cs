@@ -444,7 +444,7 @@ namespace EdDelo
 
 						if (!IsSignedCms)
 						{
-							EdExtensions.EdMessa.ShowError("Foo", "Ошибка");
+							EdExtensions.EdMessageBox.ShowError("Foo", "Ошибка");
 						}
 
 						return new GrafEds(allRawText, strgSign);

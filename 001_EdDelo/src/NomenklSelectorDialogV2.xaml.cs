@@ -51,7 +51,7 @@ namespace EdDelo
             // affected.
             if (DialogResult == true && SelectedNomencl == null)
             {
-                EdMessa.ShowStop("Выберите номенклатуру", "Стоп");
+                EdMessageBox.ShowStop("Выберите номенклатуру", "Стоп");
                 e.Cancel = true;
             }
         }

@@ -228,7 +228,7 @@ namespace EdDelo {
 					AddWhosWithDuesLenghtCheck(selectedDeps);
 				}
 			} catch (Exception ex) {
-				EdMessa.ShowError(ex.GetRootMessage(), "Ошибка");
+				EdMessageBox.ShowError(ex.GetRootMessage(), "Ошибка");
 			}
 		}
 
@@ -366,7 +366,7 @@ namespace EdDelo {
 			} catch (Exception ex) {
 				string modMess = ex.GetRootMessage();
 				ExternalLogger.Write("HandleEdSettings: " + modMess, nameof(HandleEdSettings));
-				EdMessa.ShowError(modMess + "\r\nИнформация записана в лог.", "Ошибка");
+				EdMessageBox.ShowError(modMess + "\r\nИнформация записана в лог.", "Ошибка");
 			}
 		}
 
@@ -459,7 +459,7 @@ namespace EdDelo {
 					// stay.
 					bool lenIsMore = ((string.Join("|", WhosList.Select(x => x.DCode)) + "|" + dep.DCode).Length >= 2000);
 					if (lenIsMore) {
-						EdMessa.ShowInfo($"Добавлено записей - {added}. Остальные не будут добавлены из-за превышения допустимого " +
+						EdMessageBox.ShowInfo($"Добавлено записей - {added}. Остальные не будут добавлены из-за превышения допустимого " +
 							"количества должностных лиц, выбранных для занесения в реквизит \"Кому\".", "Информация");
 						return;
 					}
@@ -484,7 +484,7 @@ namespace EdDelo {
 			// Closing is blocked only when the group has no forward right, the electronic-original
 			// flag is on and the user's markdoc parameter is "0".
 			if (await _deloProv.GetRightForwardRecord(SelectedDgr.Isn) == 0 && EdCheckBox_Checked == true && markdoc == "0") {
-				EdMessa.ShowStop("Пересылка документа по полю \"Кому\" невозможна, так как в справочнике СЭД в группе документов \"" + SelectedDgr.Name + "\" не поставлен флаг в настройке \"Переслать РК (Журнал пересылок РК): По значению реквизита \"Кому\" (адресован).", "Стоп");
+				EdMessageBox.ShowStop("Пересылка документа по полю \"Кому\" невозможна, так как в справочнике СЭД в группе документов \"" + SelectedDgr.Name + "\" не поставлен флаг в настройке \"Переслать РК (Журнал пересылок РК): По значению реквизита \"Кому\" (адресован).", "Стоп");
 				_forwardStopShown = true;
 				// The message is already shown; this empty exception only makes CheckOnClose
 				// return false.
@@ -507,7 +507,7 @@ namespace EdDelo {
 				} catch (Exception ex) {
 					ExternalLogger.Write("Ошибка в CheckSedSettinsAsync: " + ex.GetRootMessage(), nameof(CheckOnClose));
 					if (!_forwardStopShown) {
-						EdMessa.ShowError(ex.GetRootMessage(), "Ошибка");
+						EdMessageBox.ShowError(ex.GetRootMessage(), "Ошибка");
 					}
 					return false;
 				}
@@ -519,7 +519,7 @@ namespace EdDelo {
 				return true;
 			} catch (Exception ex) {
 				ExternalLogger.Write("Ошибка в CheckSelectedAsync: " + ex.GetRootMessage(), nameof(CheckOnClose));
-				EdMessa.ShowError(ex.GetRootMessage(), "Ошибка");
+				EdMessageBox.ShowError(ex.GetRootMessage(), "Ошибка");
 			}
 			return false;
 		}

@@ -51,7 +51,7 @@ namespace EdDelo {
 		private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e) {
 			// Closing with OK and an empty target list is cancelled, keeping the window open.
 			if (this.DialogResult == true && _vm.TargetList.FirstOrDefault() == null) {
-				EdMessa.ShowStop("Ничего не выбрано", "Стоп");
+				EdMessageBox.ShowStop("Ничего не выбрано", "Стоп");
 				e.Cancel = true;
 			}
 		}

@@ -33,7 +33,7 @@ namespace EdDelo
             }
             catch (Exception ex)
             {
-                EdMessa.ShowError(ex.GetRootMessage(), "Ошибка");
+                EdMessageBox.ShowError(ex.GetRootMessage(), "Ошибка");
                 this.DialogResult = false;
                 this.Close();
             }

@@ -39,12 +39,12 @@ namespace EdCryptoW
                 }
                 else if (r.error == KpErrors.PASSWORD_FIAL_25537)
                 {
-                    EdMessa.ShowWarning("Неверный пароль.", "Внимание");
+                    EdMessageBox.ShowWarning("Неверный пароль.", "Внимание");
                     return;
                 }
                 else if (r.error != KpErrors.NO_ERROR_0)
                 {
-                    EdMessa.ShowError(r.GetErrorStr(), "Ошибка");
+                    EdMessageBox.ShowError(r.GetErrorStr(), "Ошибка");
                     return;
                 }
                 // Value throws on a null checkbox state; any exception here is shown to the user
@@ -54,15 +54,15 @@ namespace EdCryptoW
                     var ir = AvCertificates.ImportToAvest(r.cokX509.RawData);
                     if (ir == AvCmResult.AVCMR_OK)
                     {
-                        EdMessa.ShowInfo("Импорт сертификата в хранилище текущего пользователя завершен успешно.", "Информация");
+                        EdMessageBox.ShowInfo("Импорт сертификата в хранилище текущего пользователя завершен успешно.", "Информация");
                     }
                     else if (ir == AvCmResult.AVCMR_ALREADY_EXISTS)
                     {
-                        EdMessa.ShowWarning("Сертификат не добавлен, уже существует.", "Внимание");
+                        EdMessageBox.ShowWarning("Сертификат не добавлен, уже существует.", "Внимание");
                     }
                     else
                     {
-                        EdMessa.ShowError(ir.ToString(), "Ошибка");
+                        EdMessageBox.ShowError(ir.ToString(), "Ошибка");
                     }
                 }
                 if (impCertToFile.Value)
@@ -84,7 +84,7 @@ namespace EdCryptoW
             }
             catch (Exception ex)
             {
-                EdMessa.ShowError(ex.GetRootMessage(), "Ошибка");
+                EdMessageBox.ShowError(ex.GetRootMessage(), "Ошибка");
                 return;
             }
         }

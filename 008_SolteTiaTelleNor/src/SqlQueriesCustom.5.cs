@@ -32,7 +32,7 @@ namespace SolteTia.TelleNor
             }
             catch (Exception e)
             {
-                EdMessa.ShowError(e.Message, "Ошибка");
+                EdMessageBox.ShowError(e.Message, "Ошибка");
                 return new List<DocRcModel>();
             }
         }

@@ -92,7 +92,7 @@ namespace SolteTia
                 {
                     // -update exits the process in every case, so the main window never opens.
                     try { ProcessUpdate(); }
-                    catch (Exception ex) { EdMessa.ShowError(ex.Message, "Ошибка"); }
+                    catch (Exception ex) { EdMessageBox.ShowError(ex.Message, "Ошибка"); }
                     Environment.Exit(0);
                     break;
                 }
@@ -128,13 +128,13 @@ namespace SolteTia
             UpdateManager updateManager = new UpdateManager(AppForUpdate.Ais, Assembly.GetExecutingAssembly(), true, null);
             if (!updateManager.IsUpdateAvail)
             {
-                EdMessa.ShowInfo("У вас актуальная версия ИПО АИС.", "Информация");
+                EdMessageBox.ShowInfo("У вас актуальная версия ИПО АИС.", "Информация");
                 return;
             }
             // When the download returns false, no message is shown.
             if (updateManager.DownloadUpdate()) // Обновление успешно завершено
             {
-                EdMessa.ShowInfo("Обновление успешно завершено. Перезапустите модуль.", "Информация");
+                EdMessageBox.ShowInfo("Обновление успешно завершено. Перезапустите модуль.", "Информация");
             }
         }
         /// <summary>

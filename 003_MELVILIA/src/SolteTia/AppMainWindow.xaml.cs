@@ -135,7 +135,7 @@ namespace SolteTia
             {
                 var ver = Assembly.GetExecutingAssembly().GetName().Version;
                 var info = await EdUpdater.UpdateManagerV2.GetUpdateVersionAsync(EdUpdater.AppForUpdate.IPO, ver, null);
-                if (!string.IsNullOrEmpty(info)) EdMessa.ShowInfo(info, "Информация");
+                if (!string.IsNullOrEmpty(info)) EdMessageBox.ShowInfo(info, "Информация");
             }
         }
 
@@ -516,7 +516,7 @@ namespace SolteTia
             }
             catch (Exception ex)
             {
-                EdMessa.ShowError(ex.Message);
+                EdMessageBox.ShowError(ex.Message);
             }
             // The menu is shown even when first-run processing failed or ended in shutdown.
             btnExpand.Visibility = Visibility.Visible;

@@ -3,7 +3,7 @@ using EdCryptoW;
 using SolteTia.CommonUI;
 using SolteTia.Extensions;
 using System.Windows;
-using MessageBox = EdExtensions.EdMessa;
+using MessageBox = EdExtensions.EdMessageBox;
 
 namespace SolteTia
 {

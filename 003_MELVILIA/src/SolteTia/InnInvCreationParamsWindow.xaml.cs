@@ -127,7 +127,7 @@ namespace SolteTia
                         + "Продолжить формирование XML-документа для ВО?";
                     // Declining stops here; agreeing goes on with CertForSign still null, which
                     // the check further down still rejects while UseSelectedCertForEds is set.
-                    if (!EdMessa.IsAgree(agreed, "Предупреждение", MessageBoxIcon.Warning))
+                    if (!EdMessageBox.IsAgree(agreed, "Предупреждение", MessageBoxIcon.Warning))
                     {
                         return;
                     }

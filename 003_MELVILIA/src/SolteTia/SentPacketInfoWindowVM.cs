@@ -402,7 +402,7 @@ namespace SolteTia
             // Only a document package sets _rkIsn, so every other type ends in the info message.
             if (_rkIsn.HasValue)
             {
-                EdMessa.ShowWarning("Переписать на IDeloProvider");
+                EdMessageBox.ShowWarning("Переписать на IDeloProvider");
             }
             else
                 DialogFactory.ShowInfo("Ответ не был получен.");

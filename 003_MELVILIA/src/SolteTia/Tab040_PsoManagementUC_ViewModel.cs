@@ -361,13 +361,13 @@ namespace SolteTia
         bool isStorageKindEquals = IsStorageKindEquals(out string psoIndex, out string psoStorageKind);
         if (!isStorageKindEquals)
         {
-          EdMessa.ShowWarning($"В ПСО с индексом \"{psoIndex}\" и признаком хранения \"{psoStorageKind}\" включены дела с отличным от ПСО признаком хранения (выделены красным шрифтом в списке дел).\r\n\r\nОбновите список дел, удалите из него дела, выделенные красным шрифтом, и повторите формирование XML-документа для ПСО.", "Формирование XML-документа для ПСО");
+          EdMessageBox.ShowWarning($"В ПСО с индексом \"{psoIndex}\" и признаком хранения \"{psoStorageKind}\" включены дела с отличным от ПСО признаком хранения (выделены красным шрифтом в списке дел).\r\n\r\nОбновите список дел, удалите из него дела, выделенные красным шрифтом, и повторите формирование XML-документа для ПСО.", "Формирование XML-документа для ПСО");
           return;
         }
       }
       catch (Exception ex)
       {
-        EdMessa.ShowError(ex.GetRootMessage(), "Проверка типов хранения");
+        EdMessageBox.ShowError(ex.GetRootMessage(), "Проверка типов хранения");
         TraceLogger.Instance.Write($"Проверка типов хранения: {ex.GetRootMessage()}", "CreatePsoXmlAsync");
       }
 
@@ -997,7 +997,7 @@ namespace SolteTia
           // Without a certificate nothing is signed or logged, and the result window is not shown.
           if (CertForEds == null)
           {
-            EdMessa.ShowStop("Не выбран сертификат для подписания", "Стоп");
+            EdMessageBox.ShowStop("Не выбран сертификат для подписания", "Стоп");
             return;
           }
 

@@ -32,7 +32,7 @@ namespace EdCryptoW.CryptAPI.Avest
                 if (this.c1.IsChecked.Value == false)
                     if (this.c2.IsChecked.Value == false)
                     {
-                        EdMessa.ShowWarning("Выберите действие", "Внимание");
+                        EdMessageBox.ShowWarning("Выберите действие", "Внимание");
                         e.Cancel = true;
                     }
             }

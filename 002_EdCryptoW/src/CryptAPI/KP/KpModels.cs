@@ -155,7 +155,7 @@ namespace EdCryptoW.CryptAPI.KP
             }
             catch (Exception ex)
             {
-                EdMessa.ShowError(ex.Message, "Поиск NTClientSoftware");
+                EdMessageBox.ShowError(ex.Message, "Поиск NTClientSoftware");
             }
             return directory;
         }
@@ -262,7 +262,7 @@ namespace EdCryptoW.CryptAPI.KP
                 {
                     if(acCert.BaseSerial != sok.SerialNumber)
                     {
-                        EdMessa.ShowError("При подписании были использованы атрибутные сертификаты не предназначенные для сертификата ID-карты", "Ошибка");
+                        EdMessageBox.ShowError("При подписании были использованы атрибутные сертификаты не предназначенные для сертификата ID-карты", "Ошибка");
                         File.Delete(sigFilePath);
                         return;
                     }
@@ -272,7 +272,7 @@ namespace EdCryptoW.CryptAPI.KP
                 //проверка всего сертификата
                 if (sok.SerialNumber.Equals(parsed.Signs[0].Certs[0].SerialNumber) == false)
                 {
-                    if (EdMessa.IsAgree("Сертификат на ID-карте:\r\n\r\n'" + parsed.Signs[0].Certs[0].HolderName + "'\r\n\r\nне соответствует сертификату, выбранному для подписания:\r\n\r\n'" + sok.HolderName + "'\r\n\r\nСохранить подпись, созданную с использованием сертификата с ID-карты?", "Запрос", MessageBoxIcon.Question) == false)
+                    if (EdMessageBox.IsAgree("Сертификат на ID-карте:\r\n\r\n'" + parsed.Signs[0].Certs[0].HolderName + "'\r\n\r\nне соответствует сертификату, выбранному для подписания:\r\n\r\n'" + sok.HolderName + "'\r\n\r\nСохранить подпись, созданную с использованием сертификата с ID-карты?", "Запрос", MessageBoxIcon.Question) == false)
                     {
                         File.Delete(sigFilePath);
                     }

@@ -5,7 +5,7 @@ namespace EdExtensions
     /// <summary>
     /// Стандартные окна сообщений
     /// </summary>
-    public static class EdMessa
+    public static class EdMessageBox
     {
         public static void ShowError(string message, string caption)
         {
