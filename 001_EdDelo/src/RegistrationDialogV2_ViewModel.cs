@@ -239,15 +239,15 @@ namespace EdDelo {
 			}
 		}
 
-		private async Task Fuf(List<Department_CL> gots, Department_CL dep) {
+		private async Task CollectNodesAsync(List<Department_CL> nodes, Department_CL dep) {
 			// Walks the whole subtree depth-first, children ordered by Ves, collecting only node
 			// entries.
 			Department_CL[] childs = await _deloProv.GetDepartmentChildsAsync(dep.Isn);
 			foreach (Department_CL child in childs.OrderBy(x => x.Ves)) {
 				if (child.IsNode) {
-					gots.Add(child);
+					nodes.Add(child);
 				}
-				await Fuf(gots, child);
+				await CollectNodesAsync(nodes, child);
 			}
 		}
 
