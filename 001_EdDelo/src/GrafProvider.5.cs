@@ -25,7 +25,7 @@ namespace EdDelo
 
 
 
-        #region O6pe6otka cobbITuЙ
+        #region Обработка событий
 
         public async Task Echo(int rcIsn = 0, int fileIsn = 0, string path = null)
         {

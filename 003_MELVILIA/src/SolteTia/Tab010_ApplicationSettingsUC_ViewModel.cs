@@ -13,7 +13,7 @@ namespace SolteTia
         private System.Windows.Visibility _VisByEapi;// видимость некоторых параметров
         private int _mainTabSelectedIndex = 0;
         private bool _IsEnabled = true;
-        private bool _ipoСanChangePassword = false;
+        private bool _ipoCanChangePassword = false;
         private bool _isDepSelectEnabled = true;
         #endregion
 
@@ -690,8 +690,8 @@ namespace SolteTia
         public bool IPOCanChangePassword
         {
             // Password change also requires a non-empty login, whatever the stored flag says.
-            get => _ipoСanChangePassword && !string.IsNullOrEmpty(IPO_Login);
-            set { _ipoСanChangePassword = value; OnPropertyChanged("IPOCanChangePassword"); }
+            get => _ipoCanChangePassword && !string.IsNullOrEmpty(IPO_Login);
+            set { _ipoCanChangePassword = value; OnPropertyChanged("IPOCanChangePassword"); }
         }
 
 

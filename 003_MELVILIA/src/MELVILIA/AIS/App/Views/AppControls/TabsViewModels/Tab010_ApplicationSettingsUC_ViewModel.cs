@@ -191,7 +191,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
             }
         }
 
-        private bool _ipoСanChangePassword;
+        private bool _ipoCanChangePassword;
 
         /// <summary>
         /// Only the first SEDINAIS_ITEMS row is read; the table is treated as holding one
@@ -633,10 +633,10 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
          /// </summary>
          public bool IPOCanChangePassword
         {
-            get => _ipoСanChangePassword && ! String.IsNullOrEmpty(IPO_Login);
+            get => _ipoCanChangePassword && ! String.IsNullOrEmpty(IPO_Login);
             set
             {
-                _ipoСanChangePassword = value;
+                _ipoCanChangePassword = value;
                 OnPropertyChanged(nameof(IPOCanChangePassword));
             }
         }

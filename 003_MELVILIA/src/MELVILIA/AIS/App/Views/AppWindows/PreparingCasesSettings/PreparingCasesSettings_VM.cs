@@ -22,7 +22,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows.PreparingCasesSettings
         /// </summary>
         public Action<bool, bool, bool, bool, string, string, ConvertibleFormates> SetDialogResult;
         private IntPtr _parWinHandle;
-        #region Сontrols
+        #region Controls
         /// <summary>
         /// Словарь для валидации контролов
         /// </summary>
