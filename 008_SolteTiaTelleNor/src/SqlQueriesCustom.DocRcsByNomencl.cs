@@ -76,7 +76,7 @@ namespace SolteTia.TelleNor
                 noteInInvenQuery = " (SELECT noteInInven FROM AR_RC_VALUE WHERE ISN_RC = JOR.ISN_DOC) ";
             }
 
-            string query891_EAPI =
+            string queryEapi =
                 "SELECT " +
                 "  DISTINCT JOR.ISN_DOC, JOR.KIND_DOC, " +
                 numInKeepQuery + " as NumInKeep, " +
@@ -108,7 +108,7 @@ namespace SolteTia.TelleNor
 
             // The query text is built by concatenation, including the case ISN, so the number is
             // embedded as a literal.
-            DataTable dt = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(query891_EAPI);
+            DataTable dt = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(queryEapi);
 
             if (dt.Rows.Count == 0)
             {

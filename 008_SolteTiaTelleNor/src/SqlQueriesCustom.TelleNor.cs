@@ -14,12 +14,11 @@ namespace SolteTia.TelleNor
 {
     public static partial class SqlQueriesCustom
     {
-        //new 891
         private static async Task<List<DocRcModel>> GetRCsPureAsync(int nomIsn)
         {
             List<DocRcModel> result = new List<DocRcModel>();
 
-            string query891_VALUE = @"
+            string queryTemplate = @"
 {
     journalsPg(
         filter:{
@@ -75,18 +74,18 @@ namespace SolteTia.TelleNor
             // set; an empty selection would make the query invalid, so otherwise the placeholder
             // is removed.
             if (arAddProps.Length > 0)
-                query891_VALUE = query891_VALUE.Replace("_AR_value_mark", "arRcValue{" + arAddProps.ToString() + "}");
+                queryTemplate = queryTemplate.Replace("_AR_value_mark", "arRcValue{" + arAddProps.ToString() + "}");
             else
-                query891_VALUE = query891_VALUE.Replace("_AR_value_mark", "");
+                queryTemplate = queryTemplate.Replace("_AR_value_mark", "");
 
             // The case id is put into the query text directly; being an int, it cannot change the
             // query structure.
-            string query891_GRAF = query891_VALUE.Replace("NOM_ISN_PAR", nomIsn.ToString());
+            string queryGraf = queryTemplate.Replace("NOM_ISN_PAR", nomIsn.ToString());
 
             dynamic qrsp;
-            using (var ts = new TimeSpy("query 891"))
+            using (var ts = new TimeSpy(nameof(GetRCsPureAsync)))
             {
-                qrsp = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(query891_GRAF);
+                qrsp = await DeloProviderHolder.CurrentProvider.ExecuteDynamicAsync(queryGraf);
             }
             if (qrsp.data.journalsPg.items.Count == 0)
                 return result;
