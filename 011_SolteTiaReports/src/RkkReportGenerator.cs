@@ -54,7 +54,7 @@ namespace SolteTia.Reports
         {
             // Missing.Value fills the optional COM parameters of Close and Quit.
             object missing = System.Reflection.Missing.Value;
-            var logger = (LoggerBase<ArchiveKeepengLogger>)LoggerBase<ArchiveKeepengLogger>.Instance;
+            var logger = LoggerBase<ArchiveKeepengLogger>.Instance;
 
             logger.Write("        Выгрузка шаблона RKK.dot", nameof(CreateForRC));
             var templatePath = ExtractTemplate("RKK.dot", false);

@@ -76,7 +76,7 @@ namespace MELVILIA.AIS.App
                             var sedIsnInfo = db.SEDINAIS_ITEMS.FirstOrDefault();
                             var usrEntrypointUrlS = db.AIS_ITEMS.FirstOrDefault()?.URL_WebService;
                             if(!string.IsNullOrEmpty(usrEntrypointUrlS) && sedIsnInfo != null)
-                                _aisSender = new AisSender((string)usrEntrypointUrlS);
+                                _aisSender = new AisSender(usrEntrypointUrlS);
                         }
                     }
                     catch

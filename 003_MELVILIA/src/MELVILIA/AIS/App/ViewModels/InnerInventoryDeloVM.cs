@@ -23,11 +23,9 @@ namespace MELVILIA.AIS.App.ViewModels
             ActualInnInvDate = delo.ActualInnInv?.CREATE_DATE;
             DeloIndex = delo.NumberIndex;
             DeloTitle = delo.Title;
-            // The stored integers are cast directly to the enums; a value with no matching member
-            // is kept as an unnamed enum value without error.
-            StorageType = (StoreAttributeKind)delo.StoreAttribute;
+            StorageType = delo.StoreAttribute;
             StorageTime = delo.StorageTime;
-            DeloStatus = (SolteTia.Enums.DeloItemStatusKind)delo.Status;
+            DeloStatus = delo.Status;
             StatusChangeDate = delo.StatusDate;
             DocsCount = delo.AmountED;
             FilesCount = delo.AmountFile;

@@ -773,7 +773,7 @@ namespace MELVILIA.AIS.App.ViewModels
                                         {
                                             InnInvLogger.Instance.Write($"Проверка {eds.Key.EdsType.GetDescription()}:{eds.Key.EdsOwner}, дата: {eds.Key.EdsDate}, ФИО: {eds.Key.SignerFIO}.");
 
-                                            var avVerify2 = avVerifier1.Verify((string)ipoFile, eds.Value);
+                                            var avVerify2 = avVerifier1.Verify(ipoFile, eds.Value);
                                             // A result without a code is reported as an error with
                                             // the verifier's text.
                                             if (avVerify2.Code.HasValue)

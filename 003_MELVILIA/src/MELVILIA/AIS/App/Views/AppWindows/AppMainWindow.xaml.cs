@@ -349,7 +349,7 @@ namespace MELVILIA.AIS.App.Views.AppWindows
           // end in one unit; e.g. a plan of 2 gives 2048 and 2147483648 used gives 2048, leaving 0
           // below the 150 threshold.
           decimal maxSizeOfAllFilesInGb = (decimal)conf.Plan_FileSize * 1024.0M;
-          decimal sizeOfIpoFilesInGb = (decimal)conf.IPO_FileSize / 1024.0M / 1024.0M;
+          decimal sizeOfIpoFilesInGb = conf.IPO_FileSize / 1024.0M / 1024.0M;
 
           // Either condition alone triggers the warning: less than 150 units of space left or
           // fewer than 50 files left.

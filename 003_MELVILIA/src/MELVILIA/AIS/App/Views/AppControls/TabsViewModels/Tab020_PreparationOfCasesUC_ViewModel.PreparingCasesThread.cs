@@ -340,7 +340,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                     // its own name from Convert. That name is what gets stored in
                                     // the card.
                                     var converted = PdfAHelper.Convert(filePath, file.Descript, true, signs);
-                                    var newFilename = Path.GetFileName((string)converted);
+                                    var newFilename = Path.GetFileName(converted);
                                     int? isnFile = 0;
                                     ArchiveKeepengLogger.Instance.Write($"       Добавление файла {newFilename} в РК.");
                                     var ok = StoredProcs.SAVE_FILE_WF(ref isnFile, doc.Isn, (int)doc.DocKind,
