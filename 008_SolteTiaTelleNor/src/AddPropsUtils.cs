@@ -156,8 +156,7 @@ namespace SolteTia.TelleNor
             // Name match ignores case; a missing attribute or an empty value gives a single space
             // so the cell is not empty.
             string val = rc.AddProps.FirstOrDefault(x => x.APIName.Equals(apiName, StringComparison.OrdinalIgnoreCase))?.ValueAsStr;
-            string result = string.IsNullOrEmpty(val) ? " " : val;
-            return result;
+            return string.IsNullOrEmpty(val) ? " " : val;
         }
 
         public static bool IsRcContainsAddProp(EdRcOut rc, string apiName)

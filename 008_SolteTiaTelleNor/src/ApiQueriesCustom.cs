@@ -13,8 +13,7 @@ namespace SolteTia.TelleNor
         {
             // Only cards that grant PODD_R are passed on.
             var cards = GetCardList(CardPermission.PODD_R);
-            var depsList = await SqlQueriesCustom.GetDepartmentsForNomenclsAsync(cards, false);
-            return depsList;
+            return await SqlQueriesCustom.GetDepartmentsForNomenclsAsync(cards, false);
         }
 
         public static List<CardIndexModel> GetCardList(params CardPermission[] rights)

@@ -50,8 +50,7 @@ namespace SolteTia.TelleNor
                 : "{getDepartment(due:\"" + EscapeGrafLiteral(due) + "\"){departmentIndex}}";
             string scalar = await DeloProviderHolder.CurrentProvider.ExecuteScalarAsync<string>(query_EPG);
             // Null or missing index becomes an empty string, and padding is trimmed off.
-            string result = (scalar?.Trim() ?? String.Empty);
-            return result;
+            return (scalar?.Trim() ?? String.Empty);
         }
 
         public static async Task<DepartmentModel> GetDepartmentByIsnAsync(int isn, bool loadNomencl = false)

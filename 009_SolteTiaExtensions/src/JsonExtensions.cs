@@ -39,8 +39,7 @@ namespace SolteTia.Extensions
 			var s = JObject.FromObject(source);
 			if (s.ContainsKey(tokenName))
 			{
-				var m = s[tokenName].Value<string>();
-				return m;
+				return s[tokenName].Value<string>();
 			}
 
 			// A missing token gives null, while a present token whose value is null also gives

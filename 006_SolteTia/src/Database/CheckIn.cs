@@ -186,8 +186,7 @@ public static bool DeleteCheckIn(int targetTypeId, CheckInTargetType targetType,
                 {
                     IPO_USER user = c.IPO_USERS.Where(x => x.Id == checkIn1.UserId).FirstOrDefault();
                     // If the user row is missing, the message is still built, with an empty name.
-                    string error = "Пользователь " + user?.FIO + " уже выполняет данную операцию.";
-                    return error;
+                    return "Пользователь " + user?.FIO + " уже выполняет данную операцию.";
                 }
             }
             return null;
@@ -201,8 +200,7 @@ public static bool DeleteCheckIn(int targetTypeId, CheckInTargetType targetType,
                 if (checkIn1 != null)
                 {
                     IPO_USER user = context.IPO_USERS.Where(x => x.Id == checkIn1.UserId).FirstOrDefault();
-                    string error = "Пользователь " + user?.FIO + " уже выполняет данную операцию.";
-                    return error;
+                    return "Пользователь " + user?.FIO + " уже выполняет данную операцию.";
                 }
             return null;
         }

@@ -362,16 +362,13 @@ namespace MELVILIA.AIS.App
         public static bool IsUserConnected(string user)
         {
             var login = DatabaseLogic.GetServerLogin(user);
-            var isConnected = DatabaseLogic.CheckLoginConnected(login);
-
-            return isConnected;
+            return DatabaseLogic.CheckLoginConnected(login);
         }
 
         [Obsolete]
         public static async Task<bool> IsLoginConnected(string login)
         {
-            var result = await Task.Run(() => DatabaseLogic.CheckLoginConnected(login));
-            return result;
+            return await Task.Run(() => DatabaseLogic.CheckLoginConnected(login));
         }
 
         [Obsolete]
@@ -383,8 +380,7 @@ namespace MELVILIA.AIS.App
 
         public static bool IsUserExists(string server, string login, string password)
         {
-            var result = IsCorrectConnection(BuildConnectionString(server, null, login, password), out var errorMessage);
-            return result;
+            return IsCorrectConnection(BuildConnectionString(server, null, login, password), out var errorMessage);
         }
 
         /// <summary>

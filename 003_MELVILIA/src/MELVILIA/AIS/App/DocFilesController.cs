@@ -17,8 +17,7 @@ namespace MELVILIA.AIS.App
 
         public static List<DOC_FILE> GetFiles(EdRcOut rc)
         {
-            var out_docs = UnloadFilesWithEdsFromSed(rc);
-            return out_docs;
+            return UnloadFilesWithEdsFromSed(rc);
         }
 
         /// <summary>

@@ -1269,8 +1269,7 @@ namespace MELVILIA.AIS.App
             foreach (var docLangs in deloListItem.CurrentActualXml.DocXmls.Select(x => x.DocLang).ToList())
                 langs.AddRange(docLangs.Select(x => x.Code));
 
-            var res = langs.Distinct().OrderBy(x => x).ToList();
-            return res;
+            return langs.Distinct().OrderBy(x => x).ToList();
         }
 
         /// <summary>

@@ -23,9 +23,7 @@ namespace MELVILIA.AIS.App
             var login = IniSettingsHelper.IniSettings.SED_Login;
             var password = IniSettingsHelper.IniSettings.SED_Password;
             var officeIni = IniSettingsHelper.IniSettings.SED_UseOfficeINI;
-            var result = CheckConnectionInternal(server, owner, login, password, officeIni);
-
-            return result;
+            return CheckConnectionInternal(server, owner, login, password, officeIni);
         }
 
         /// <summary>
@@ -33,8 +31,7 @@ namespace MELVILIA.AIS.App
         /// </summary>
         public static bool CheckConnection(string server, string owner, string login, string password, bool useOfficeINI)
         {
-            var result = CheckConnectionInternal(server, owner, login, password, useOfficeINI);
-            return result;
+            return CheckConnectionInternal(server, owner, login, password, useOfficeINI);
         }
 
         private static bool CheckConnectionInternal(string server, string owner, string login, string password, bool useOfficeINI)

@@ -198,8 +198,7 @@ namespace MELVILIA.AIS.App
             // be replaced before the double one.
             sb.Replace("\"\"\"", "\"");
             sb.Replace("\"\"", "\"");
-            string r = sb.ToString();
-            return r;
+            return sb.ToString();
         }
     }
 }

@@ -116,8 +116,7 @@ public static class UserActivitySpy
         var diff = DateTime.Now - lastActivityTs;
         // Online means a refresh within the last 15 seconds, for example 14.9 s ago is online and
         // 15 s ago is not.
-        var res = diff.TotalSeconds < UserInactiveTimeInSeconds;
-        return res;
+        return diff.TotalSeconds < UserInactiveTimeInSeconds;
     }
 
     /// <summary>

@@ -294,8 +294,7 @@ namespace MELVILIA.AIS.App.ViewModels
                 item.Code = code;
                 item.Code_Num = codeNum;
                 item.IsDeleted = false;
-                var vmitem = new DictionaryLangVM(item);
-                return vmitem;
+                return new DictionaryLangVM(item);
             }
             catch
             {
@@ -317,8 +316,7 @@ namespace MELVILIA.AIS.App.ViewModels
                 item.Name = name;
                 item.Code = codeNum;
                 item.IsDeleted = false;
-                var vmitem = new DictionaryTypeVM(item);
-                return vmitem;
+                return new DictionaryTypeVM(item);
             }
             catch
             {
@@ -340,8 +338,7 @@ namespace MELVILIA.AIS.App.ViewModels
                 item.Name = name;
                 item.Code = codeNum;
                 item.IsDeleted = false;
-                var vmitem = new DictionaryClassVM(item);
-                return vmitem;
+                return new DictionaryClassVM(item);
             }
             catch
             {
