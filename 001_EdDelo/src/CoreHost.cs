@@ -479,28 +479,24 @@ namespace EdDelo
 					break;
 				}
 
-				string graf00 = Encoding.UTF8.GetString(fullTextBase64);
+				string text = Encoding.UTF8.GetString(fullTextBase64);
 
-				string graf01 = graf00.RemovePkcs7Headers();
+				string base64 = text.RemovePkcs7Headers().RemoveReturns().Trim();
 
-				string graf02 = graf01.RemoveReturns();
-
-				string graf03 = graf02.Trim();
-
-				if (graf03.IsBase64String())
+				if (base64.IsBase64String())
 				{
-					byte[] graf04 = Convert.FromBase64String(graf03);
+					byte[] decoded = Convert.FromBase64String(base64);
 
-					if (CheckArrayIsSignedCms(graf04))
+					if (CheckArrayIsSignedCms(decoded))
 					{
-						resultStrg = graf03;
+						resultStrg = base64;
 
 						break;
 					}
 				}
 				else
 				{
-					fullTextBase64 = Convert.FromBase64String(graf00);
+					fullTextBase64 = Convert.FromBase64String(text);
 				}
 			}
 
