@@ -118,7 +118,7 @@ namespace MELVILIA.AIS.App
         /// <summary>
         /// Размер одного документа
         /// </summary>
-        private static int _docPacketSize { get; set; } = 100;
+        private static int _docPacketSize { get; set; } = AppVariables.DefaultDocPacketSize;
 
         static PacketAutoSender()
         {
@@ -1268,7 +1268,7 @@ namespace MELVILIA.AIS.App
 
                 // When no signature kinds are configured, two default kinds are sent.
                 if (sigsKindsToSend.Length == 0)
-                    sigsKindsToSend = new string[] { "Не определен", "Утверждающая" };
+                    sigsKindsToSend = new string[] { AppVariables.SK_НеОпределен, AppVariables.SK_Утверждающая };
 
                 var pso = db.PSO_LIST_ITEMS.First(x => x.Id == psoId);
 
@@ -1305,7 +1305,7 @@ namespace MELVILIA.AIS.App
 
                 string lastElEntityXmlDocCid = String.Empty;
 
-                string externalSystemName = "Интеграционное ПО \"Электронное ДЕЛО – АИС Ведомственный архив\"".Replace("\"", "&quot;");
+                string externalSystemName = AppVariables.SysName.Replace("\"", "&quot;");
 
                 var sb = new StringBuilder();
 
@@ -1316,7 +1316,7 @@ namespace MELVILIA.AIS.App
                 sb.Append(@"<SavePackageEO xmlns=""http://norvoro.net/projets/archive"">");
                 sb.Append($@"<Package dateoftransmission=""{requestDtEo:yyyy-MM-dd HH:mm:ss}"" entry=""Пакет документов"" idpackage=""{requestIdEo}"" type=""ELECTRONIC_OBJECT"">");
                 sb.Append("<PackageBody>");
-                sb.Append($@"<System sysid=""{_externalSysId}"" sysname=""{externalSystemName}"" sysversion=""1.0"" url=""url""/>");
+                sb.Append($@"<System sysid=""{_externalSysId}"" sysname=""{externalSystemName}"" sysversion=""{AppVariables.SysVersionForPackets}"" url=""url""/>");
                 sb.Append("<ElectronicObjectList>");
                 sb.Append("<ElectronicObjectDocument>");
                 sb.Append($@"<ArchiveKeepingId>{akIndex}</ArchiveKeepingId>");

@@ -112,7 +112,7 @@ namespace MELVILIA.AIS.App.ViewModels
         /// <summary>
         /// Выбранный год начала срока хранения для дел
         /// </summary>
-        private int _selectedDepYear = 2000;
+        private int _selectedDepYear = DepartmentLogic.MinDepartmentYear;
 
         public int SelectedDepYear
         {
@@ -121,7 +121,7 @@ namespace MELVILIA.AIS.App.ViewModels
             {
                 // Values outside 2000..current year are ignored silently, so IncYear and DecYear
                 // stop at these bounds.
-                if (value <= DateTime.Now.Year && value >= 2000)
+                if (value <= DateTime.Now.Year && value >= DepartmentLogic.MinDepartmentYear)
                 {
                     this._selectedDepYear = value;
                     this.OnPropertyChanged();

@@ -40,7 +40,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsControls
                 // in step by hand.
                 ipoPasswordPwdBox.Password = _instance.IPO_Password;
                 sedPasswordPwdBox.Password = _instance.SED_Password;
-                beltOidTextBox.Text = "1.2.112.0.2.0.34.101.31.81";
+                beltOidTextBox.Text = EdCryptoW.BeltCalculator.BeltOid;
             }
             else
             {

@@ -465,7 +465,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                         var department = Task.Run(() => SqlQueriesCustom.GetDepartmentByIsnAsync(DatabaseLogic.CurrentUser.FocusDepISN)).GetAwaiter().GetResult();
                         Department = department;
                         if (DatabaseLogic.CurrentUser.FocusDepYear == null)
-                            SelectedDepYear = 2000;
+                            SelectedDepYear = DepartmentLogic.MinDepartmentYear;
                         else
                             SelectedDepYear = DatabaseLogic.CurrentUser.FocusDepYear.Value;
 

@@ -538,7 +538,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                                     // The imported signature is always recorded with the kind
                                     // looked up by this name, whatever the configured allowed
                                     // kinds are.
-                                    int? edsKindIsn = Task.Run(() => SqlQueriesCustom.GetEdsTypeIsnByNameAsync("Утверждающая")).GetAwaiter().GetResult();
+                                    int? edsKindIsn = Task.Run(() => SqlQueriesCustom.GetEdsTypeIsnByNameAsync(AppVariables.SK_Утверждающая)).GetAwaiter().GetResult();
 
                                     var n = Convert.ToInt32(file.Isn);
                                     // The password is passed as an empty string when none was

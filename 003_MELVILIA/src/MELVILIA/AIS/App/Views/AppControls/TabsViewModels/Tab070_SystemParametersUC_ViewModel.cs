@@ -76,7 +76,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
         /// <summary>
         /// Размер пакета на отправку.
         /// </summary>
-        private int _aisPackageSize = 100;
+        private int _aisPackageSize = AppVariables.DefaultDocPacketSize;
 
         /// <summary>
         /// Нужно ли проверять максимально допустимый размер отправки для пакета.
@@ -405,7 +405,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     // The sent count and size are not reset on this path, so they keep the field
                     // initial values of 0 and 2.0 or the last values loaded.
                     this.AIS_URL_WebService = string.Empty;
-                    this.AIS_Package_Size = 100;
+                    this.AIS_Package_Size = AppVariables.DefaultDocPacketSize;
                     this.AIS_NeedWarnAboutLimit = false;
                     this.AIS_Plan_FileCount = 1000;
                     this.AIS_Plan_FileSize = 2;
@@ -415,7 +415,7 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                 // neither name is in the list, nothing is ticked and saving is then refused.
                 if (string.IsNullOrEmpty(this.CheckedSignsKinds))
                 {
-                    SignKindsToSentList.Where(x => x.Text.Equals("Не определен", StringComparison.OrdinalIgnoreCase) || x.Text.Equals("Утверждающая", StringComparison.OrdinalIgnoreCase)).ToList().ForEach(x => x.IsChecked = true);
+                    SignKindsToSentList.Where(x => x.Text.Equals(AppVariables.SK_НеОпределен, StringComparison.OrdinalIgnoreCase) || x.Text.Equals(AppVariables.SK_Утверждающая, StringComparison.OrdinalIgnoreCase)).ToList().ForEach(x => x.IsChecked = true);
                 }
             }
         }
