@@ -6,6 +6,7 @@ namespace MELVILIA.AIS.App.ViewModels
     using System.Threading.Tasks;
     using System.Windows.Controls;
     using SolteTia.TelleNor;
+    using Views.AppControls.TabsViewModels;
 
     /// <summary>
     /// VM для текущего отдела в зависимости от конкретного интерфейса
@@ -50,7 +51,7 @@ namespace MELVILIA.AIS.App.ViewModels
 
                     foreach (var depConItem in DepartmentLogic.DepartamentInstances)
                     {
-                        if (depConItem.Key == "Tab010_ApplicationSettingsUC_ViewModel" || depConItem.Key == this.ownerName)
+                        if (depConItem.Key == nameof(Tab010_ApplicationSettingsUC_ViewModel) || depConItem.Key == this.ownerName)
                         {
                             continue;
                         }
@@ -150,9 +151,9 @@ namespace MELVILIA.AIS.App.ViewModels
 
             // Any other registered container, excluding the settings tab and this owner, takes
             // precedence over the user's saved focus.
-            if (DepartmentLogic.DepartamentInstances.Any(x => x.Key != "Tab010_ApplicationSettingsUC_ViewModel" && x.Key != this.ownerName))
+            if (DepartmentLogic.DepartamentInstances.Any(x => x.Key != nameof(Tab010_ApplicationSettingsUC_ViewModel) && x.Key != this.ownerName))
             {
-                var depConItem = DepartmentLogic.DepartamentInstances.FirstOrDefault(x => x.Key != "Tab010_ApplicationSettingsUC_ViewModel" && x.Key != this.ownerName);
+                var depConItem = DepartmentLogic.DepartamentInstances.FirstOrDefault(x => x.Key != nameof(Tab010_ApplicationSettingsUC_ViewModel) && x.Key != this.ownerName);
                 this.Department = depConItem.Value.Department;
                 this.SelectedDepYear = depConItem.Value.SelectedDepYear;
             }
@@ -177,7 +178,7 @@ namespace MELVILIA.AIS.App.ViewModels
 
             foreach (var depConItem in DepartmentLogic.DepartamentInstances)
             {
-                if (depConItem.Key == "Tab010_ApplicationSettingsUC_ViewModel" || depConItem.Key == this.ownerName)
+                if (depConItem.Key == nameof(Tab010_ApplicationSettingsUC_ViewModel) || depConItem.Key == this.ownerName)
                 {
                     continue;
                 }
