@@ -854,11 +854,11 @@ namespace MELVILIA.AIS.App.Logic
         /// <param name="timeStamp"></param>
         private static void KILL(DateTime timeStamp, string processName)
         {
-            Process[] wrdProcesses = Process.GetProcessesByName(processName);
+            Process[] processes = Process.GetProcessesByName(processName);
             // Among all processes of that name, this picks the one with the largest StartTime minus
             // timeStamp, which is the most recently started. StartTime can throw for processes the
             // caller cannot access.
-            Process p = wrdProcesses.OrderBy(x => x.StartTime - timeStamp).LastOrDefault();
+            Process p = processes.OrderBy(x => x.StartTime - timeStamp).LastOrDefault();
             if (p != null)
                 p.Kill();
         }
