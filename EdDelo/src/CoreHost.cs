@@ -187,7 +187,7 @@ namespace EdDelo
 			}
 		}
 
-		private static async Task<QueryExecutionResponse> ExecuteInternalAsync(QueryContainer qc, string urlParameters)
+		private static async Task<QueryExecutionResponse> ExecuteInternalAsync(QueryContainer qc, string urlParameters, bool reloginOnForbidden = true)
 		{
 			string requestText = JsonConvert.SerializeObject(qc, Formatting.None);
 
@@ -224,7 +224,7 @@ namespace EdDelo
 
 					var resp0 = JsonConvert.DeserializeObject<BaseResponse>(content);
 
-					if (resp0.Code.ContainsIgnoreCase("NO_SESSION") || resp0.Code.ContainsIgnoreCase("UNAUTHORIZED_ACCESS"))
+					if (reloginOnForbidden && (resp0.Code.ContainsIgnoreCase("NO_SESSION") || resp0.Code.ContainsIgnoreCase("UNAUTHORIZED_ACCESS")))
 					{
 						int attempts = 0;
 
@@ -238,7 +238,8 @@ namespace EdDelo
 							{
 								await LoginAsync(_lastUser, new NetworkCredential(string.Empty, _lastPass).Password);
 
-								return await ExecuteAsync(qc, urlParameters);
+								// A query refused again after the new login is not answered by another login.
+								return await ExecuteInternalAsync(qc, urlParameters, false);
 							}
 							catch (Exception eex)
 							{
@@ -440,7 +441,7 @@ namespace EdDelo
 
 						string strgSign = GetSignAsBase64FromGraf(content);
 
-						bool IsSignedCms = CheckArrayIsSignedCms(Convert.FromBase64String(strgSign));
+						bool IsSignedCms = strgSign != null && CheckArrayIsSignedCms(Convert.FromBase64String(strgSign));
 
 						if (!IsSignedCms)
 						{
@@ -493,10 +494,14 @@ namespace EdDelo
 
 						break;
 					}
+
+					// Another layer of Base64 is taken off on the next pass.
+					fullTextBase64 = decoded;
 				}
 				else
 				{
-					fullTextBase64 = Convert.FromBase64String(text);
+					// Neither a signature nor Base64 text: there is no signature to find.
+					break;
 				}
 			}
 

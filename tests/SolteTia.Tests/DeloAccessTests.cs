@@ -29,6 +29,10 @@ namespace SolteTia.Tests
         /// <summary>Requests of the sessions opened so far are answered 403 NO_SESSION</summary>
         public void DropSession() => _droppedUpTo = _session;
 
+        /// <summary>Queries are answered 403 UNAUTHORIZED_ACCESS whatever the session, as for a user without rights</summary>
+        public bool RefuseQueries;
+        public int Logins => _session;
+
         public FakeDeloServer(Dictionary<string, string> answers)
         {
             _answers = answers;
@@ -60,6 +64,11 @@ namespace SolteTia.Tests
                 {
                     context.Response.StatusCode = 403;
                     answer = "{\"Code\":\"NO_SESSION\",\"Message\":\"Session expired\"}";
+                }
+                else if (RefuseQueries && path.EndsWith("/gql/query"))
+                {
+                    context.Response.StatusCode = 403;
+                    answer = "{\"Code\":\"UNAUTHORIZED_ACCESS\",\"Message\":\"Нет прав\"}";
                 }
                 else if (path.EndsWith("/gql/query/download"))
                     Files.TryGetValue(context.Request.QueryString["handle"] ?? "", out file);
@@ -221,6 +230,20 @@ namespace SolteTia.Tests
             {
                 server.DropSession();
                 Assert.Single(Assert.Single(EosLogic.GetEdRcOut(5).Files).EDSes);
+            }
+        }
+
+        [Fact]
+        public async Task CaseClosing_RefusedForLackOfRights_FailsAfterAFewNewLogins()
+        {
+            using (var server = await ConnectToServerWithCardAsync())
+            {
+                server.RefuseQueries = true;
+                int logins = server.Logins;
+                var closing = Task.Run(() => NomenclChanger.ChangeDeloStateAsync(100, DeloState.Закрыто));
+                Assert.Same(closing, await Task.WhenAny(closing, Task.Delay(30000)));
+                await Assert.ThrowsAnyAsync<Exception>(() => closing);
+                Assert.InRange(server.Logins - logins, 1, 3);
             }
         }
 
