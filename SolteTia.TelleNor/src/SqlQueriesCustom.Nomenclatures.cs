@@ -150,6 +150,10 @@ namespace SolteTia.TelleNor
                         List<DepartmentModel> parentList = new List<DepartmentModel>();
                         foreach (object item in response.data.departmentsPg.items)
                             parentList.Add(GetDepartmentFromGraf(item));
+                        // As in the SQL branch, when none of the requested parents come back the
+                        // departments already found are returned as they are.
+                        if (parentList.Count == 0)
+                            break;
 
                         depList.AddRange(parentList);
 

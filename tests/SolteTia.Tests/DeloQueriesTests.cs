@@ -83,6 +83,23 @@ namespace SolteTia.Tests
         }
 
         [Fact]
+        public async Task DepartmentsForDeposit_AreListed_WhenTheParentIsNotVisible()
+        {
+            var answers = new Dictionary<string, string>
+            {
+                ["departmentDue:{in:[{value:\\\"0.1.\\\"}]}"] = "{\"data\":{\"departmentsPg\":{\"items\":[{\"due\":\"0.9.1.\",\"isnHighNode\":9,\"isnNode\":11,\"classifName\":\"Канцелярия\"," +
+                    "\"deleted\":0,\"isNode\":0,\"departmentDue\":\"0.1.\",\"departmentIndex\":\"01\",\"startDate\":null,\"endDate\":null}]}}}",
+                ["isnNode:{in:[9]}"] = "{\"data\":{\"departmentsPg\":{\"items\":[]}}}",
+            };
+            using (await ConnectAsync(answers))
+            {
+                var listing = ApiQueriesCustom.GetDepartmentsByDepositRightAsync();
+                Assert.Same(listing, await Task.WhenAny(listing, Task.Delay(30000)));
+                Assert.Equal(11, Assert.Single(await listing).ISN_NODE);
+            }
+        }
+
+        [Fact]
         public async Task QueryTexts_SentInServerMode_ParseAsGraphQL()
         {
             var answers = new Dictionary<string, string>
