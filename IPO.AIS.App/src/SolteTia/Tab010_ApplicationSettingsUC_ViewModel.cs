@@ -317,9 +317,8 @@ namespace SolteTia
 
         public async System.Threading.Tasks.Task<bool> SaveApplicationSettingsAsync()
         {
-            // The file is written before any validation, so a failed check below still leaves the
-            // new values on disk; the early returns only decide whether the rest of the save runs.
-            IniSettingsReaderWriter.SaveToFile(IniModel, true);
+            // The file is written only after every check below has passed, so a rejected save
+            // leaves it as it was.
             AppMainWindow.Instance?.ClearStatusText();
 
             if (string.IsNullOrEmpty(IniModel.IPO_Server) ||
@@ -328,8 +327,8 @@ namespace SolteTia
                 string.IsNullOrEmpty(IniModel.IPO_Password))
             {
                 CommonUI.DialogFactory.ShowWarning("Введите значения всех параметров для соединения с базой данных ИПО!");
-                AppMainWindow.Instance?.SetStatusText("Настройки не сохранены. Введены не все обязательные параметры соединения с БД ИПО.");
                 MainTabSelectedIndex = 0;
+                AppMainWindow.Instance?.SetStatusText("Настройки не сохранены. Введены не все обязательные параметры соединения с БД ИПО.");
                 return false;
             }
 
@@ -339,8 +338,8 @@ namespace SolteTia
             if (!DatabaseLogic.IsDataBaseExists(tempStr, false))
             {
                 CommonUI.DialogFactory.ShowWarning("Вкладка \"ИПО\": Базы данных с таким именем на указанном сервере не существует.");
-                AppMainWindow.Instance?.SetStatusText("Настройки не сохранены. Некорректное имя сервера или БД ИПО.");
                 MainTabSelectedIndex = 0;
+                AppMainWindow.Instance?.SetStatusText("Настройки не сохранены. Некорректное имя сервера или БД ИПО.");
                 return false;
             }
 
@@ -353,8 +352,8 @@ namespace SolteTia
                 else
                     CommonUI.DialogFactory.ShowWarning("Вкладка \"ИПО\": Пользователь с таким логином и паролем в указанной базе данных ИПО не существует. Сохранение настроек невозможно.");
 
-                AppMainWindow.Instance?.SetStatusText("Настройки не сохранены. Некорректное имя пользователя или пароль.");
                 MainTabSelectedIndex = 0;
+                AppMainWindow.Instance?.SetStatusText("Настройки не сохранены. Некорректное имя пользователя или пароль.");
                 return false;
             }
 
@@ -371,8 +370,8 @@ namespace SolteTia
             {
                 if (!await SedConnector.CheckConnection(IniModel.SED_Server, IniModel.SED_Owner, IniModel.SED_Login, IniModel.SED_Password, IniModel.SED_UseOfficeINI))
                 {
-                    AppMainWindow.Instance?.SetStatusText("Настройки не сохранены. Неверные настройки соединения с базой данных СЭД.");
                     MainTabSelectedIndex = 1;
+                    AppMainWindow.Instance?.SetStatusText("Настройки не сохранены. Неверные настройки соединения с базой данных СЭД.");
                     return false;
                 }
             }
@@ -383,11 +382,13 @@ namespace SolteTia
             catch (System.Exception ex)
             {
                 CommonUI.DialogFactory.ShowError(ex.GetRootMessage(), "Ошибка");
-                AppMainWindow.Instance?.SetStatusText("Настройки не сохранены. Неверные настройки соединения с базой данных СЭД.");
                 MainTabSelectedIndex = 1;
+                AppMainWindow.Instance?.SetStatusText("Настройки не сохранены. Неверные настройки соединения с базой данных СЭД.");
                 return false;
             }
 
+
+            IniSettingsReaderWriter.SaveToFile(IniModel, true);
 
             // The settings are reloaded from the file just written, so the code that follows works
             // with the saved values rather than the previous ones.

@@ -222,21 +222,19 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
         }
 
         /// <summary>
-        /// Writes the INI file before any check, so a save rejected by a later check still leaves
-        /// the new values on disk. Each failure sets a status text and jumps to the tab with the
-        /// bad fields: 0 for the archive database, 1 for the SED server.
+        /// Writes the INI file only once every check has passed, so a rejected save leaves the
+        /// file as it was. Each failure jumps to the tab with the bad fields (0 for the archive
+        /// database, 1 for the SED server) and then sets a status text.
         /// </summary>
         public bool SaveApplicationSettings()
         {
-            // 1. Запись настроек в INI-файл с перезаписью старых настроек
-            IniSettingsReaderWriter.WriteToIni(IniModel, needReload: true);
             AppMainWindow.Instance?.ClearStatusText();
             if (string.IsNullOrEmpty(IniModel.IPO_Server) || string.IsNullOrEmpty(IniModel.IPO_Base) || string.IsNullOrEmpty(IniModel.IPO_Login) || string.IsNullOrEmpty(IniModel.IPO_Password))
             {
                 DialogFactory.ShowWarning("Введите значения всех параметров для соединения с базой данных ИПО!",
                 "Предупреждение");
-                AppMainWindow.Instance?.SetStatusText("Настройки не сохранены. Введены не все обязательные параметры соединения с БД ИПО.");
                 MainTabSelectedIndex = 0; // Переход на вкладку Администрирования
+                AppMainWindow.Instance?.SetStatusText("Настройки не сохранены. Введены не все обязательные параметры соединения с БД ИПО.");
                 return false;
             }
 
@@ -250,8 +248,8 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
             {
                 DialogFactory.ShowWarning("Вкладка \"ИПО\": Базы данных с таким именем на указанном сервере не существует.",
                    "Предупреждение");
-                AppMainWindow.Instance?.SetStatusText("Настройки не сохранены. Некорректное имя сервера или БД ИПО.");
                 MainTabSelectedIndex = 0; // Переход на вкладку Администрирования
+                AppMainWindow.Instance?.SetStatusText("Настройки не сохранены. Некорректное имя сервера или БД ИПО.");
                 return false;
             }
 
@@ -265,8 +263,8 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                 else
                     DialogFactory.ShowWarning("Вкладка \"ИПО\": Пользователь с таким логином и паролем в указанной базе данных ИПО не существует. Сохранение настроек невозможно.",
                        "Предупреждение");
-                AppMainWindow.Instance?.SetStatusText("Настройки не сохранены. Некорректное имя пользователя или пароль.");
                 MainTabSelectedIndex = 0; // Переход на вкладку Администрирования
+                AppMainWindow.Instance?.SetStatusText("Настройки не сохранены. Некорректное имя пользователя или пароль.");
                 return false;
             }
 
@@ -281,8 +279,8 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
             {
                 if (!SedConnector.CheckConnection(IniModel.SED_Server, IniModel.SED_Owner, IniModel.SED_Login, IniModel.SED_Password, IniModel.SED_UseOfficeINI))
                 {
-                    AppMainWindow.Instance?.SetStatusText("Настройки не сохранены. Неверные настройки соединения с базой данных СЭД.");
                     MainTabSelectedIndex = 1; // Переход на вкладку Сервера СЭД
+                    AppMainWindow.Instance?.SetStatusText("Настройки не сохранены. Неверные настройки соединения с базой данных СЭД.");
                     return false;
                 }
             }
@@ -293,10 +291,13 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
             catch (Exception ex)
             {
                 DialogFactory.ShowError(ex.Message);
-                AppMainWindow.Instance?.SetStatusText("Настройки не сохранены. Неверные настройки соединения с базой данных СЭД.");
                 MainTabSelectedIndex = 1; // Переход на вкладку Сервера СЭД
+                AppMainWindow.Instance?.SetStatusText("Настройки не сохранены. Неверные настройки соединения с базой данных СЭД.");
                 return false;
             }
+
+            // 1. Запись настроек в INI-файл с перезаписью старых настроек
+            IniSettingsReaderWriter.WriteToIni(IniModel, needReload: true);
 
             // В случае если файл INI был создан заново, то IniSettings - пуст
             // Проверяется корректность введенных значений и далее происходит обновление IniSettings и ListOfSettings
