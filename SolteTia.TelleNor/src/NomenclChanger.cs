@@ -4,6 +4,11 @@ namespace SolteTia.TelleNor
 {
     public static class NomenclChanger
     {
+        /// <summary>
+        /// Password of the owner's web user for the direct connection; the program sets it from its settings.
+        /// </summary>
+        public static string WebUserPassword { get; set; }
+
         public static async Task ChangeDeloStateAsync(int deloIsn, DeloState newState)
         {
             if (DeloProviderHolder.ApiKind == EdDelo.DeloApiKind.Eapi) ChangeDeloState_EAPI(deloIsn, newState);
@@ -16,9 +21,9 @@ namespace SolteTia.TelleNor
             string owner = DeloProviderHolder.CurrentProvider.DB_OWNER;
             string connString;
             if (EdDelo.EapiStatic.OfficeIni.DBMSType == EdDelo.DatabaseKind.MSSQL)
-                connString = "Data Source=" + server + "; Initial Catalog=" + owner + "_DB; User Id=" + owner + "_web_user; Password=web_user; Provider=SqlOleDb";
+                connString = "Data Source=" + server + "; Initial Catalog=" + owner + "_DB; User Id=" + owner + "_web_user; Password=" + WebUserPassword + "; Provider=SqlOleDb";
             else
-                connString = "Provider=OraOLEDB.Oracle;Data Source=" + server + ";User Id=" + owner + "_web_user;Password=web_user;DBA Privilege=SYSDBA;";
+                connString = "Provider=OraOLEDB.Oracle;Data Source=" + server + ";User Id=" + owner + "_web_user;Password=" + WebUserPassword + ";DBA Privilege=SYSDBA;";
             using (var cn = new System.Data.OleDb.OleDbConnection(connString))
             {
                 cn.Open();

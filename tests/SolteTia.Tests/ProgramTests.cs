@@ -46,11 +46,13 @@ namespace SolteTia.Tests
 
             Assert.DoesNotContain("Пароль-1", text);
             Assert.DoesNotContain("delo-pass", text);
+            Assert.DoesNotContain("web_user", text);
             Assert.Equal("srv01", read.IPO_Server);
             Assert.Equal("IPO_DB", read.IPO_Base);
             Assert.Equal("archivist", read.IPO_Login);
             Assert.Equal("Пароль-1", read.IPO_Password);
             Assert.Equal("delo-pass", read.SED_Password);
+            Assert.Equal("web_user", read.SED_WebUserPassword);
             Assert.Equal(7, read.NotificationShowTime);
             Assert.True(read.GetOnlyPrivateCerts);
         }

@@ -25,6 +25,7 @@ namespace MELVILIA.AIS.App
             CheckForUpdatesOnStartup = false;
             // Defaults used when no INI file exists yet.
             FontPath = @"C:\Windows\Fonts\times.ttf";
+            SED_WebUserPassword = "web_user";
         }
 
         public string IPO_Server { get; set; }
@@ -67,6 +68,12 @@ namespace MELVILIA.AIS.App
         public int NotificationShowTime { get; set; }
 
         public bool SED_UseOfficeINI { get; set; }
+
+        /// <summary>
+        /// Password of the owner's web user, through which a case is closed or opened directly in the Delo database.
+        /// </summary>
+        public string SED_WebUserPassword { get; set; }
+
         public bool CheckForUpdatesOnStartup { get; set; }
 
         public string FontPath { get; set; }
@@ -127,9 +134,19 @@ namespace MELVILIA.AIS.App
                 settings.SED_Password = string.Empty;
             }
 
+            try
+            {
+                settings.SED_WebUserPassword = Encrypter.Decript(settings.SED_WebUserPassword);
+            }
+            catch
+            {
+                // A file without the web user's password keeps the plain default.
+            }
+
             // The Delo provider is made here, before the first connections. The login these settings
             // describe (server and owner or office.ini, Standard/AD) is the Delo database through its API.
             DeloProviderHolder.Init(DeloApiKind.Eapi);
+            NomenclChanger.WebUserPassword = settings.SED_WebUserPassword;
 
             return settings;
         }

@@ -7,7 +7,7 @@ using SolteTia.LG;
 using SharpConfig;
 
 /// <summary>
-/// Reads and writes the INI through SharpConfig, storing both passwords encrypted.
+/// Reads and writes the INI through SharpConfig, storing the passwords encrypted.
 /// </summary>
 public static class IniSettingsReaderWriter
 {
@@ -24,6 +24,8 @@ public static class IniSettingsReaderWriter
         {
             res.IPO_Password = Encrypter.Decript(res.IPO_Password);
             res.SED_Password = Encrypter.Decript(res.SED_Password);
+            // A file without the web user's password keeps the plain default.
+            res.SED_WebUserPassword = Encrypter.Decript(res.SED_WebUserPassword);
         }
         catch
         {
@@ -74,6 +76,8 @@ public static class IniSettingsReaderWriter
             Model.SED_UseOfficeINI);
         SetValue(cfg, s_Settings, nameof(IniSettingsModel.FontPath), SettingValueType.StringValue,
             Model.FontPath);
+        SetValue(cfg, s_Settings, nameof(IniSettingsModel.SED_WebUserPassword), SettingValueType.StringValue,
+            Encrypter.Encrypt(Model.SED_WebUserPassword == null ? "" : Model.SED_WebUserPassword));
 
         // The application version is stored in its own section beside the settings.
         SetValue(cfg, s_SoftwareInfo, "Version", SettingValueType.StringValue,
