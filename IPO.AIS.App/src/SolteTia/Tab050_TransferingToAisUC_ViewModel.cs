@@ -213,12 +213,12 @@ namespace SolteTia
 
         private void PacketSenderTask_OnCompleteCycleIteration(object sender, EventArgs e)
         {
-            UpdatePsosList();
-            OnPropertyChanged(nameof(SelectedPso));
-            // Packets are rebuilt on the UI thread because PsoPackets is an ObservableCollection
-            // bound to the view. UpdatePsosList above runs on the thread that raised the event.
+            // The rows and packets are updated on the UI thread because Psos and PsoPackets are
+            // ObservableCollections bound to the view, which the UI thread also rebuilds.
             Application.Current.Dispatcher.Invoke(() =>
             {
+                UpdatePsosList();
+                OnPropertyChanged(nameof(SelectedPso));
                 RefreshPacketsListForPso();
             });
             CommandManager.InvalidateRequerySuggested();

@@ -228,10 +228,11 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
 
 		private void PacketSenderTask_OnCompleteCycleIteration(object sender, EventArgs e)
 		{
-			UpdatePsosList();
-			OnPropertyChanged("SelectedPso");
+			// Psos is rebuilt by the UI thread too, so its rows are updated there.
 			Application.Current.Dispatcher.Invoke(() =>
 			{
+				UpdatePsosList();
+				OnPropertyChanged("SelectedPso");
 				RefreshPacketsListForPso();
 			});
 			CommandManager.InvalidateRequerySuggested();
