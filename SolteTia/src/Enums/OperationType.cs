@@ -2,7 +2,7 @@ namespace SolteTia.Enums
 {
     /// <summary>
     /// Codes written into lock rows. Hundreds group the area: 1xx cases, 2xx inner inventories, 3xx
-    /// inventories, and 6xx and 7xx reference books.
+    /// inventories, and 6xx, 7xx and 8xx reference books.
     /// </summary>
     public enum OperationType
     {
@@ -37,12 +37,8 @@ namespace SolteTia.Enums
         Справочник_Виды_документов_редактирование_записи = 701,
         Справочник_Виды_документов_удаление_записи = 702,
         Справочник_Виды_документов_загрузка_из_файла = 703,
-        /// <summary>
-        /// These three reuse the values 701 to 703 from the document kinds above, so lock rows and
-        /// comparisons cannot tell the two groups apart.
-        /// </summary>
-        Справочник_Классы_документов_редактирование_записи = 701,
-        Справочник_Классы_документов_удаление_записи = 702,
-        Справочник_Классы_документов_загрузка_из_файла = 703
+        Справочник_Классы_документов_редактирование_записи = 801,
+        Справочник_Классы_документов_удаление_записи = 802,
+        Справочник_Классы_документов_загрузка_из_файла = 803
     }
 }
