@@ -35,9 +35,10 @@ namespace EdDelo
             {
                 case "I":
                     // The duplicate check matches surname, duty, department and organization
-                    // exactly; any returned id means a matching contact already exists, so nothing
-                    // is created and 0 is returned instead of an id.
-                    var isnCl = await Owner.ExecuteScalarAsync<string>("{contactsPg(first:2000,filter:{and:[{surname:{equal:{value:" + ToGrafLiteral(surname) + "}}}{duty:{equal:{value:" + ToGrafLiteral(duty) + "}}}{department:{equal:{value:" + ToGrafLiteral(dep) + "}}}{isnOrganiz:{equal:{value:" + orgIsn + "}}}]}){items{isnContact}}}");
+                    // exactly, a contact without organization by null; any returned id means a
+                    // matching contact already exists, so nothing is created and 0 is returned
+                    // instead of an id.
+                    var isnCl = await Owner.ExecuteScalarAsync<string>("{contactsPg(first:2000,filter:{and:[{surname:{equal:{value:" + ToGrafLiteral(surname) + "}}}{duty:{equal:{value:" + ToGrafLiteral(duty) + "}}}{department:{equal:{value:" + ToGrafLiteral(dep) + "}}}{isnOrganiz:{equal:{value:" + (string.IsNullOrEmpty(orgIsn) ? "null" : orgIsn) + "}}}]}){items{isnContact}}}");
                     if (!string.IsNullOrEmpty(isnCl)) return 0;
 
                     var req = "mutation{createContact(input:{clientMutationId:\"createContact\",data:{"
