@@ -1140,9 +1140,9 @@ namespace MELVILIA.AIS.App.ViewModels
 
         private void ExportPacketsOnDisk()
         {
-            // SentResult.Value requires the selected packet to have a send result, otherwise it
-            // throws.
-            var packet = new PsoPacketViewModel(SelectedPacket.Id, SelectedPacket.RequestSentTs, SelectedPacket.PackageType, SelectedPacket.SentResult.Value, SelectedPacket.PackageId,
+            // A packet without a send result is exported too; the exporter does not read the
+            // result.
+            var packet = new PsoPacketViewModel(SelectedPacket.Id, SelectedPacket.RequestSentTs, SelectedPacket.PackageType, SelectedPacket.SentResult.GetValueOrDefault(), SelectedPacket.PackageId,
                 SelectedPacket.ResponseReceivedTs, SelectedPacket.DenyReason);
             PacketExporter.ExportPackets(packet);
         }

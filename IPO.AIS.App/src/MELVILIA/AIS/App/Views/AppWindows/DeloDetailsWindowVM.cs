@@ -222,8 +222,8 @@ namespace MELVILIA.AIS.App.Views.AppWindows
 
         private void ExportPacketsOnDisk()
         {
-            // SentResult.Value throws if the selected packet has no sent result.
-            PsoPacketViewModel psoPacketViewModel = new PsoPacketViewModel(SelectedPacket.Id, SelectedPacket.RequestSentTs, SelectedPacket.PackageType, SelectedPacket.SentResult.Value, SelectedPacket.PackageId, SelectedPacket.ResponseReceivedTs, SelectedPacket.DenyReason);
+            // A packet without a sent result is exported too; the exporter does not read the result.
+            PsoPacketViewModel psoPacketViewModel = new PsoPacketViewModel(SelectedPacket.Id, SelectedPacket.RequestSentTs, SelectedPacket.PackageType, SelectedPacket.SentResult.GetValueOrDefault(), SelectedPacket.PackageId, SelectedPacket.ResponseReceivedTs, SelectedPacket.DenyReason);
             PacketExporter.ExportPackets(psoPacketViewModel);
         }
     }

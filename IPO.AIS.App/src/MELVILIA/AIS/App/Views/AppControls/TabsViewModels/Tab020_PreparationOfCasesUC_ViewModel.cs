@@ -343,10 +343,10 @@ namespace MELVILIA.AIS.App.Views.AppControls.TabsViewModels
                     }
 
                     // FirstOrDefault can return null if the user id from the check-in is not in
-                    // IPO_USERS.
+                    // IPO_USERS; the warning is then shown without a name.
                     var usr = context.IPO_USERS.FirstOrDefault(x => x.Id == test.UserId);
 
-                    DialogFactory.ShowWarning($"Невозможно выполнить присвоение порядковых номеров, т.к. пользователь {usr.FIO} уже работает с делом {SelectedNomencl.Index}. Повторите выполнение операции позже." , "Предупреждение");
+                    DialogFactory.ShowWarning($"Невозможно выполнить присвоение порядковых номеров, т.к. пользователь {usr?.FIO} уже работает с делом {SelectedNomencl.Index}. Повторите выполнение операции позже." , "Предупреждение");
                     return;
                 }
             }
