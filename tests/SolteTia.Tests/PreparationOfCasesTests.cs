@@ -132,6 +132,15 @@ namespace SolteTia.Tests
 
             Assert.False(PkcsUtils.ExtractSignerInfoAndSigningTime("bm90IGEgc2lnbmF0dXJl", out _, out _, out err));
             Assert.NotNull(err);
+
+            // a binary signature is read as it is, and it holds no PKCS#7 data attribute
+            Assert.False(SignUtils.IsSigContainsPkcs7Data(sig));
+
+            // with a second signer (GetSignInfoBySigFile sets each in turn), the owner is the last signer's, not both run together
+            var signers = new SignInfoNew();
+            signers.SetSubj(new[] { "SN=Петров", "G=Пётр Петрович", "O=ООО Ромашка" });
+            signers.SetSubj(new[] { "SN=Иванов", "G=Иван Иванович", "O=ООО Архив" });
+            Assert.Equal("Иванов Иван Иванович, ООО Архив", signers.CertOwnerAndCompany);
         }
 
         [Fact]

@@ -142,10 +142,9 @@ namespace SolteTia
         /// <returns></returns>
         public static bool IsSigContainsPkcs7Data(string pathToSig)
         {
-            // Called with saveInBase64 false, so it changes nothing on disk; the markers of a
-            // text-form signature are removed, and FromBase64String throws on binary data.
-            CheckSigContentAndConvertToBase64(pathToSig, false);
-            string rText = File.ReadAllText(pathToSig).Replace("----- BEGIN PKCS7 SIGNED -----", String.Empty).Replace("----- END PKCS7 SIGNED -----", String.Empty);
+            // Called with saveInBase64 false, so it changes nothing on disk; a binary or a
+            // text-form signature both come back as bare Base64.
+            string rText = CheckSigContentAndConvertToBase64(pathToSig, false);
             byte[] bContent = Convert.FromBase64String(rText);
             if (bContent == null) throw new Exception("Не удалось извлечь содержимое ЭЦП из файла.");
 
@@ -204,7 +203,7 @@ namespace SolteTia
         /// Проверять содержимое ЭЦП и конвертировать в Base64.
         /// </summary>
         /// <param name="sigPath"></param>
-        public static void CheckSigContentAndConvertToBase64(string sigPath, bool saveInBase64 = true)
+        public static string CheckSigContentAndConvertToBase64(string sigPath, bool saveInBase64 = true)
         {
             //конвертирование не обходимо для того, чтобы посмотреть в файле есть ли строка ----- BEGIN PKCS7 SIGNED -----
             //> в таком случаи было произведено только внешнее подписание
@@ -227,6 +226,7 @@ namespace SolteTia
             //сохраняем результат. теперь в этом файле содержится строка формата Base64
             if (saveInBase64)
                 File.WriteAllText(sigPath, base64, Encoding.UTF8);
+            return base64;
         }
 
         /// <summary>

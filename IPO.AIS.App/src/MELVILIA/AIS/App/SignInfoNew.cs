@@ -21,13 +21,14 @@ namespace MELVILIA.AIS.App
         public DateTime CertValidTo { get; set; }
         public string CertIssuer { get; set; }
         /// <summary>
-        /// Appends to CertOwnerAndCompany rather than resetting it, so a second call extends the
-        /// text. Items must have the form "key=value": an item without '=' throws IndexOutOfRange,
+        /// Builds CertOwnerAndCompany anew, so a second call replaces the text of the first.
+        /// Items must have the form "key=value": an item without '=' throws IndexOutOfRange,
         /// a repeated key keeps its first value, and text after a second '=' is lost.
         /// </summary>
         public void SetSubj(String[] items)
         {
             Dictionary<String, String> parts = new Dictionary<string, string>();
+            CertOwnerAndCompany = "";
             foreach (string item in items)
             {
                 string[] detparts = item.Split('=');

@@ -68,11 +68,9 @@ namespace MELVILIA.AIS.App
         //Если файл сигнатуры содержит pkcs7 данные
         public static bool IsSigContainsPkcs7Data(string pathToSig)
         {
-            // Called with saveInBase64 false, so the file is only read here and never rewritten.
-            CheckSigContentAndConvertToBase64(pathToSig, false);
-            var fileContent = File.ReadAllText(pathToSig).Replace("----- BEGIN PKCS7 SIGNED -----", String.Empty).Replace("----- END PKCS7 SIGNED -----", String.Empty);
-            // Throws FormatException when the file holds raw binary rather than Base64 text, so
-            // only text-form signatures get past this point.
+            // Called with saveInBase64 false, so the file is only read here and never rewritten;
+            // a binary or a text-form signature both come back as bare Base64.
+            var fileContent = CheckSigContentAndConvertToBase64(pathToSig, false);
             var decodedContent = Convert.FromBase64String(fileContent);
             if (decodedContent == null) throw new Exception("Не удалось извлечь содержимое ЭЦП из файла.");
             ContentInfo ci = new ContentInfo(decodedContent);
@@ -91,7 +89,7 @@ namespace MELVILIA.AIS.App
         }
 
         //Проверка содержимого файла сигнатуры.
-        public static void CheckSigContentAndConvertToBase64(string sigPath, bool saveInBase64 = true)
+        public static string CheckSigContentAndConvertToBase64(string sigPath, bool saveInBase64 = true)
         {
             byte[] bytes = File.ReadAllBytes(sigPath);
             var content = Convert.ToBase64String(bytes, 0, bytes.Length);
@@ -104,6 +102,7 @@ namespace MELVILIA.AIS.App
             content = content.Replace("\r\n", String.Empty);
             content = content.Replace("\r", String.Empty);
             if (saveInBase64) File.WriteAllText(sigPath, content, Encoding.UTF8);
+            return content;
         }
 
         /// <summary>
