@@ -1032,7 +1032,9 @@ namespace SolteTia
                                 {
                                     // Numbers follow case index and then opening year, starting at
                                     // BeginDeloNumber; for example, a start of 5 and three cases
-                                    // give 5, 6 and 7 and an EndDeloNumber of 7.
+                                    // give 5, 6 and 7 and an EndDeloNumber of 7. A PSO without a first
+                                    // number starts at 1.
+                                    if (psoList.BeginDeloNumber == 0) psoList.BeginDeloNumber = 1;
                                     var i = psoList.BeginDeloNumber - 1;
                                     foreach (var pDelo in psoList.Delos.OrderBy(x => x.NumberIndex).ThenBy(x => x.OpenTs.Year))
                                     {

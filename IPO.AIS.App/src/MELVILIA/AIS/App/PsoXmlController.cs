@@ -1021,7 +1021,9 @@ namespace MELVILIA.AIS.App
                                 {
                                     // Numbers continue from BeginDeloNumber, sorted by index and
                                     // then by opening year. With BeginDeloNumber 5 and three
-                                    // cases, they get 5, 6 and 7, and EndDeloNumber becomes 7.
+                                    // cases, they get 5, 6 and 7, and EndDeloNumber becomes 7. A PSO
+                                    // without a first number starts at 1.
+                                    if (psoListItem.BeginDeloNumber == 0) psoListItem.BeginDeloNumber = 1;
                                     int num = psoListItem.BeginDeloNumber - 1;
 
                                     foreach (var deli in psoListItem.Delos.OrderBy(x => x.NumberIndex).ThenBy(x => x.OpenTs.Year))
