@@ -461,7 +461,8 @@ namespace SolteTia
             }
             else
             {
-                savedDocumentPath = ConvertExcel(filePath, resultFileName, directoryToUnload, true);
+                // Excel writes only a plain PDF, so ConvertPDF makes the PDF/A file from it.
+                savedDocumentPath = ConvertPDF(ConvertExcel(filePath, resultFileName, directoryToUnload, false), Path.GetFileNameWithoutExtension(resultFileName), directoryToUnload, false, edsModels);
             }
 
             return savedDocumentPath;

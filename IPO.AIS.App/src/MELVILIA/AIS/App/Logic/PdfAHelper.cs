@@ -519,7 +519,8 @@ namespace MELVILIA.AIS.App.Logic
             bool isHaveEds, List<TableEdsModel> edsModels)
         {
             // This follows the same two-step pattern as ConvertDocTxtRtfOdt, using the Excel
-            // exporter.
+            // exporter. Excel writes only a plain PDF, so without a table ConvertPDF makes the
+            // "PDF-A_" file from it.
             if (isHaveEds)
             {
                 var edsTablePath = CreatePdfTableWithEdsInfo(directoryToUnload, edsModels);
@@ -529,7 +530,7 @@ namespace MELVILIA.AIS.App.Logic
                 return UnitePdfDocuments(edsTablePath, result, directoryToUnload, resultFileName);
             }
 
-            return ConvertExcel(filePath, resultFileName, directoryToUnload, true);
+            return ConvertPDF(ConvertExcel(filePath, resultFileName, directoryToUnload, false), Path.GetFileNameWithoutExtension(resultFileName), directoryToUnload, false, edsModels);
         }
 
         /// <summary>
